@@ -1,0 +1,504 @@
+using System.ComponentModel;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using AIAssistantClient.Config;
+using AIAssistantClient.Models;
+using AIAssistantClient.Api;
+using AIAssistantClient.Core;
+using AIAssistantClient.UI.Controls;
+using AIAssistantClient.Utils;
+using System.IO.Compression;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using DocumentFormat.OpenXml.Presentation;
+
+using DocumentFormat.OpenXml.Wordprocessing;
+using A = DocumentFormat.OpenXml.Drawing;
+
+namespace AIAssistantClient.Services;
+
+/// <summary>
+/// 原生 Chat 客户端（驱动 /api/native/chat/events 的 SSE）。
+/// </summary>
+public partial class WebSocketChatService : INotifyPropertyChanged
+{
+    public async Task SendMessageAsync(string text, List<MessageImage>? images = null)
+    {
+        var sid = CurrentSessionId ?? "";
+        // Only one send runs per session. A second call while a stream is active for the same id,
+        // including the empty id, is ignored.
+        if (_activeStreams.ContainsKey(sid)) return;
+
+        var msgImages = images ?? new List<MessageImage>();
+        var msgId = Guid.NewGuid().ToString();
+        var requestSessionId = sid;
+        var activeStream = new ActiveStream { MsgId = msgId };
+        var historySnapshot = new List<ChatMessage>();
+        // This runs synchronously on the UI thread so that historySnapshot is filled before the
+        // request body is built below.
+        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            PrepareSendOnUi(sid, msgId, text, msgImages, activeStream, historySnapshot));
+
+        var snapshotFolder = _appState?.WorkingFolderPath;
+        if (!string.IsNullOrEmpty(snapshotFolder))
+        {
+            var folderForSnap = snapshotFolder;
+            // The snapshot runs in the background. Every exit path later finalizes or discards it
+            // under this msgId.
+            _ = Task.Run(() => BeginTaskSnapshot(msgId, folderForSnap));
+        }
+
+        var memoryContext = await FetchMemoryContextAsync();
+
+        string? folderIndex = null;
+        var folderPath = _appState?.WorkingFolderPath;
+        if (!string.IsNullOrEmpty(folderPath))
+        {
+            var checkStep = new ThinkingStep
+            {
+                Type = ThinkingStepType.ToolCall,
+                ToolName = "check_folder_changes",
+                ToolInput = "{\"path\": " + JsonSerializer.Serialize(folderPath) + "}",
+                Status = ThinkingStepStatus.Running
+            };
+            System.Windows.Application.Current.Dispatcher.Invoke(() => AddThinkingStep(msgId, checkStep));
+            folderIndex = await BuildFolderIndexAsync(folderPath);
+            System.Windows.Application.Current.Dispatcher.Invoke(() => CompleteThinkingStep(msgId, checkStep, folderIndex));
+        }
+
+        var assetRefs = msgImages
+            .Where(i => i.IsAssetRef)
+            .Select(i => new Dictionary<string, string> { ["kind"] = i.AssetRefKind, ["refId"] = i.AssetRefId })
+            .ToList();
+        // Asset references go to the server by id in asset_refs, so they are removed before
+        // attachments are read or uploaded.
+        msgImages = msgImages.Where(i => !i.IsAssetRef).ToList();
+
+        object content;
+        if (msgImages.Count > 0)
+        {
+            var imgData = msgImages.Select(i => ReadAttachment(i)).ToList();
+            var inlineDocMimes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            {
+                "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
+                "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
+                "application/vnd.openxmlformats-officedocument.presentationml.presentation",
+                "application/vnd.ms-excel",
+                "application/vnd.ms-powerpoint",
+                "application/msword",
+                "application/vnd.ms-word.document.macroEnabled.12",
+                "application/vnd.ms-excel.sheet.macroEnabled.12",
+                "application/vnd.ms-powerpoint.presentation.macroEnabled.12"
+            };
+            // Office documents are kept inline for BuildUserContent. Every other MIME type is
+            // uploaded and referenced by URL.
+            bool ShouldUpload(string mime) => !inlineDocMimes.Contains(mime);
+
+            // The numbering counts only attachments that have an absolute path. With three
+            // attachments where the second has no path, the lines read 附件1 and 附件2.
+            var attachmentLines = imgData
+                .Where(img => !string.IsNullOrEmpty(img.Item4))
+                .Select((img, index) => $"- 附件{index + 1}: 文件名={img.Item3}; 绝对路径={img.Item4}; MIME={img.Item2}")
+                .ToList();
+
+            var uploadedUrls = new Dictionary<string, string>();
+            string? quotaMessage = null;
+            foreach (var (bytes, mime, fileName, _) in imgData)
+            {
+                if (!ShouldUpload(mime)) continue;
+                var upload = await _serverlessApi.ChatAttachmentUploadAsync(
+                    bytes, string.IsNullOrWhiteSpace(fileName) ? "chat-attachment" : fileName, mime);
+                // A quota block stops all uploads and abandons the whole message. Nothing is sent,
+                // and the task snapshot is dropped.
+                if (upload.QuotaMessage != null)
+                {
+                    quotaMessage = upload.QuotaMessage;
+                    break;
+                }
+                // Upload URLs are keyed by name, MIME and size, so BuildUserContent can match each
+                // attachment to its URL. Two identical files share a single entry.
+                if (upload.OssUrl != null)
+                    uploadedUrls[UploadKey(fileName, mime, bytes.Length)] = upload.OssUrl;
+            }
+
+            if (quotaMessage != null)
+            {
+                Logger.Info("[ChatUpload] 🛑 附件被存储配额拦下，本条消息未发送");
+                System.Windows.Application.Current.Dispatcher.Invoke(() => ShowUploadQuotaBlocked(msgId, quotaMessage));
+                DiscardTaskSnapshot(msgId);
+                return;
+            }
+
+            var txtCapture = text;
+            if (attachmentLines.Count > 0)
+            {
+                var attachmentBlock = "## 用户本次发送的图片/文件附件\n" + string.Join("\n", attachmentLines)
+                    + "\n\n如果用户要求分析图片、文档或附件，必须优先使用上方附件的绝对路径（可用 read_excel / read_file 等工具读取 Office、Excel 等文件），不要猜测其他文件名。";
+                txtCapture = string.IsNullOrWhiteSpace(txtCapture) ? attachmentBlock : txtCapture + "\n\n" + attachmentBlock;
+            }
+            content = await Task.Run(() => BuildUserContent(txtCapture, imgData, uploadedUrls, inlineDocMimes));
+        }
+        else
+        {
+            content = text;
+        }
+
+        var url = _config.ApiBaseUrl + "/api/native/chat/events";
+        var isFolderSession = !string.IsNullOrEmpty(folderPath);
+        var excelFilePath = _appState?.ExcelFilePath;
+        var isExcelSession = !string.IsNullOrEmpty(excelFilePath);
+        string businessModule;
+        // A working folder takes precedence over an open spreadsheet when both are set.
+        if (isFolderSession) businessModule = "folder_session";
+        else if (isExcelSession) businessModule = "excel_session";
+        else businessModule = "chat";
+
+        var messages = new List<object>();
+        foreach (var m in historySnapshot)
+        {
+            var role = m.Role == MessageRole.User ? "user" : "assistant";
+            messages.Add(new { role, content = (object)m.Text });
+        }
+        messages.Add(new { role = "user", content });
+
+        var bodyObj = new Dictionary<string, object>
+        {
+            ["messages"] = messages,
+            ["max_tokens"] = 8192,
+            ["business_module"] = businessModule,
+            ["client_caps"] = SidePanelProtocol.ClientCaps(
+                new[] { "action_card", "param_panel", "cloud_pc_consent", "expert_model_picker" },
+                sid.Length > 0 ? sid : null)
+        };
+
+        // A pending cloud PC consent is bound to the session before Apply, so this request carries
+        // it.
+        if (sid.Length > 0)
+            _config.CloudPcConsent.AdoptPending(sid);
+        _config.CloudPcConsent.Apply(bodyObj, sid.Length > 0 ? sid : null);
+
+        // The confirm continuation is used once. It is removed from the pending map as it is
+        // attached, so a resend does not repeat it.
+        if (sid.Length > 0 && _pendingConfirmContinuation.Remove(sid, out var confirmContinuation))
+            bodyObj["confirm_continuation"] = confirmContinuation;
+
+        if (SidePanelProtocol.IsEnabled && bodyObj["client_caps"] is JsonArray caps)
+            Logger.Info("[SidePanel] 能力位 sid=" + (sid.Length > 8 ? sid.Substring(0, 8) : sid) + " " + SidePanelProtocol.Describe(caps));
+
+        if (assetRefs.Count > 0)
+            bodyObj["asset_refs"] = assetRefs;
+        if (sid.Length > 0)
+            bodyObj["session_id"] = sid;
+
+        // Forced skill settings apply to one send only. They are cleared before use whether or not
+        // they are set.
+        var forcedSkillId = ForcedSkillIdForNextSend;
+        ForcedSkillIdForNextSend = null;
+        if (!string.IsNullOrEmpty(forcedSkillId))
+            bodyObj["forced_skill_id"] = forcedSkillId;
+
+        var forcedSkillArgs = ForcedSkillArgsForNextSend;
+        ForcedSkillArgsForNextSend = null;
+        if (forcedSkillArgs != null && forcedSkillArgs.Count > 0)
+            bodyObj["forced_skill_args"] = forcedSkillArgs;
+
+        var pageHint = _appState?.CurrentPageHint;
+        if (pageHint != null)
+            bodyObj["webview_mode"] = true;
+
+        string? pageContext = null;
+        if (System.Windows.Application.Current != null)
+        {
+            // Page context is collected on the dispatcher because it reads UI state. Unwrap waits
+            // for the inner async task, not only for the dispatch.
+            pageContext = await System.Windows.Application.Current.Dispatcher
+                .InvokeAsync(() => CollectPageContextAsync(sid)).Task.Unwrap();
+        }
+
+        ChatContextAssembler.Apply(bodyObj, new ChatContextAssembler.Inputs
+        {
+            UserUnionId = _config.UserUnionId,
+            UserName = _config.UserName,
+            MemoryContext = memoryContext,
+            FolderPath = folderPath,
+            PendingExtraContext = string.Join("\n\n", new[] { _pendingExtraContext, pageContext }.Where(v => !string.IsNullOrEmpty(v))),
+            IsFolderSession = isFolderSession,
+            FolderIndex = folderIndex,
+            IsExcelSession = isExcelSession,
+            ExcelFilePath = excelFilePath,
+            HasPageHint = pageHint != null,
+            PageName = pageHint?.PageName,
+            PageId = pageHint?.PageId,
+            PageTools = pageHint?.Tools.Select(t => new ChatContextAssembler.PageTool { Name = t.Name, Description = t.Description }).ToList()
+                        ?? new List<ChatContextAssembler.PageTool>()
+        });
+        // Extra context is used once. It is cleared after it has been folded into the body.
+        _pendingExtraContext = null;
+
+        var attempt = 0;
+        var done = false;
+        var userCancelled = false;
+        Exception? lastError = null;
+        string? fatalHint = null;
+        var keepUnaccepted = false;
+        // One request id is shared by all attempts, which lets the server recognise a retry of the
+        // same send rather than a new round.
+        var sendRequestId = NativeChatRoundRejection.NewSendRequestId();
+
+        try
+        {
+            // At most three attempts. Each pass ends in one of three ways: done (the reply
+            // completed or the server confirmed it), userCancelled (the token was cancelled), or a
+            // retry after reconciliation with the server.
+            while (attempt < 3 && !done && !userCancelled)
+            {
+                attempt++;
+                var shouldRetry = false;
+                try
+                {
+                    var ct = activeStream.Cts.Token;
+                    using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+                    // The body is serialized again on each attempt. The dictionary is not changed
+                    // inside the loop, so every attempt sends the same payload.
+                    var json = await Task.Run(() => JsonSerializer.Serialize(bodyObj));
+                    var request = new HttpRequestMessage(HttpMethod.Post, url)
+                    {
+                        Content = new StringContent(json, Encoding.UTF8, "application/json")
+                    };
+                    var token = _serverlessApi.GetCurrentToken();
+                    if (!string.IsNullOrEmpty(token))
+                        request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
+                    request.Headers.TryAddWithoutValidation("X-Client-OS", "windows");
+                    ClientIdentityHeaders.Apply(request, _config.DeviceId);
+                    var tenantCode = _config.TenantCode;
+                    if (!string.IsNullOrEmpty(tenantCode))
+                        request.Headers.TryAddWithoutValidation("User-Tenant-Code", tenantCode);
+                    ApplyBrowserBridgeHeaders(request, requestSessionId);
+                    NativeChatRoundRejection.ApplyRequestId(request, sendRequestId);
+
+                    // With ResponseHeadersRead the call returns as soon as headers arrive, so the
+                    // SSE body can be read while it streams instead of being buffered.
+                    using var resp = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+                    if (!resp.IsSuccessStatusCode)
+                    {
+                        var status = (int)resp.StatusCode;
+                        string? errorBody = null;
+                        // Reading the error body is best effort. A failure here leaves errorBody
+                        // null, and the status alone still drives the decision.
+                        try
+                        {
+                            errorBody = await resp.Content.ReadAsStringAsync(ct);
+                        }
+                        catch
+                        {
+                        }
+
+                        var failure = ChatHttpFailure.Parse(status, errorBody);
+                        var detail = failure.Detail;
+                        var requestBytes = ChatHttpFailure.RequestBytes(json);
+                        Logger.Warn($"[WebSocketChat] HTTP {status} msgId={msgId.Substring(0, 8)} bytes={requestBytes} "
+                                    + $"has_detail={failure.HasServerDetail} detail={detail}"
+                                    + (failure.HasServerDetail ? "" : " body=" + failure.BodyPreview));
+
+                        var rejection = NativeChatRoundRejection.Classify(status,
+                            name => resp.Headers.TryGetValues(name, out var values) ? values.FirstOrDefault() : null);
+                        // Only rejections that are not recognised round rejections are reported as
+                        // errors. Known 409 conflicts are expected.
+                        if (rejection.Kind == RoundRejectionKind.None)
+                        {
+                            _ = ErrorReporter.Instance.ReportAsync("api_chat_http_error", $"HTTP {status} /api/native/chat/events", null,
+                                ChatHttpFailure.ReportExtra(failure, "/api/native/chat/events", requestBytes, requestSessionId,
+                                    sendRequestId, attempt, messages.Count, resp.Content.Headers.ContentType?.MediaType));
+                        }
+
+                        // A recognised 409 round rejection never retries. Resending could start a
+                        // second round next to the one the server already holds, so the client
+                        // reconciles against the session and lets Decide pick the outcome.
+                        if (rejection.Kind != RoundRejectionKind.None)
+                        {
+                            Logger.Info($"[WebSocketChat] 🔁 409 {rejection.Kind}（{rejection.DuplicateKind ?? "-"}{(rejection.IsReplay ? ", replay" : "")}）原轮={Trunc8(rejection.DuplicateMsg ?? "")}，"
+                                        + $"改走对账 msgId={msgId.Substring(0, 8)}");
+                            var inFlightHint = !string.IsNullOrWhiteSpace(detail) ? detail : "上一轮还在进行中，它的结果会自己落到这个会话里。";
+                            System.Windows.Application.Current.Dispatcher.Invoke(() => ShowInFlightHint(msgId, inFlightHint));
+
+                            ReconcileOutcome outcome;
+                            string? failureHint;
+                            // Without a session id there is nothing to reconcile against, so the
+                            // outcome stays Unknown and the default branch shows the in-flight
+                            // hint.
+                            if (string.IsNullOrEmpty(requestSessionId))
+                            {
+                                outcome = ReconcileOutcome.Unknown;
+                                failureHint = null;
+                            }
+                            else
+                            {
+                                (outcome, failureHint) = await ReconcileAfterDisconnectAsync(requestSessionId, msgId, ct);
+                            }
+
+                            switch (NativeChatRoundRejection.Decide(rejection.Kind, outcome))
+                            {
+                                case RoundRejectionNext.PullAnswer:
+                                    done = true;
+                                    break;
+                                case RoundRejectionNext.ShowFailure:
+                                    fatalHint = failureHint ?? "这轮处理未能完成，请重新发送。";
+                                    break;
+                                case RoundRejectionNext.PullPriorKeepUnaccepted:
+                                    fatalHint = "上一轮已经结束，结果见上方。这条消息当时没有被受理、没有运行，需要的话请重新发送。";
+                                    keepUnaccepted = true;
+                                    break;
+                                default:
+                                    fatalHint = inFlightHint;
+                                    break;
+                            }
+                            // This break leaves the retry loop, not only the switch. PullAnswer
+                            // ends as done; every other decision ends with fatalHint set.
+                            break;
+                        }
+
+                        if (status == 409)
+                        {
+                            fatalHint = ChatHttpFailure.UserHint(failure);
+                            break;
+                        }
+                        // Any other 4xx means the request itself was refused, so sending it again
+                        // would not help. Only 5xx responses and exceptions reach the retry path.
+                        if (status >= 400 && status < 500)
+                        {
+                            fatalHint = ChatHttpFailure.UserHint(failure);
+                            break;
+                        }
+                        shouldRetry = true;
+                        lastError = new Exception($"HTTP {status}");
+                    }
+                    else
+                    {
+                        using var stream = await resp.Content.ReadAsStreamAsync();
+                        // The idle clock is seeded before reading begins, so the watcher measures
+                        // silence from the moment the response headers arrive.
+                        activeStream.LastByteMs = Environment.TickCount64;
+                        // The idle watcher is linked to ct, so cancelling the round also stops it.
+                        // It is cancelled once reading ends, so it cannot act on a finished
+                        // stream.
+                        var idleCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                        _ = WatchIdleStreamAsync(requestSessionId, msgId, activeStream, idleCts.Token);
+                        await Task.Run(() => ReadSseStreamAsync(stream, requestSessionId, msgId, activeStream, ct));
+                        idleCts.Cancel();
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    // A cancellation is not always the user leaving. If reconciliation already
+                    // found this round finished on the server, it records msgId here, and the loop
+                    // then counts the round as done instead of cancelled.
+                    if (_reconciledDoneMsgIds.Remove(msgId))
+                    {
+                        Logger.Info("[WebSocketChat] ✅ 对账收尾（服务端已完成）msgId=" + msgId.Substring(0, 8));
+                        done = true;
+                        break;
+                    }
+                    Logger.Info("[WebSocketChat] SSE cancelled (session switch)");
+                    userCancelled = true;
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error($"[WebSocketChat] SSE 失败 attempt={attempt}", ex);
+                    shouldRetry = true;
+                    lastError = ex;
+                }
+
+                // A stream can end without an error while the assistant bubble is still streaming,
+                // for example when the connection drops before a final event. That counts as
+                // unfinished and goes to reconciliation and retry.
+                var stillStreaming = false;
+                System.Windows.Application.Current.Dispatcher.Invoke(() => stillStreaming = IsAssistantStreaming(msgId));
+                if (!shouldRetry && !stillStreaming)
+                {
+                    done = true;
+                    break;
+                }
+
+                // Once a confirmation card has been shown, resending would repeat the round that
+                // is waiting for the user's answer, so the loop stops here as done.
+                if (_msgsWithConfirmCard.Contains(msgId))
+                {
+                    Logger.Info("[WebSocketChat] ⛔\uFE0F 已下发确认卡，跳过自动重试 msgId=" + msgId.Substring(0, 8));
+                    done = true;
+                    break;
+                }
+
+                // Before a retry, the server is asked whether the round already completed or
+                // failed. This avoids resending a message the backend already processed.
+                if ((shouldRetry || stillStreaming) && !string.IsNullOrEmpty(requestSessionId))
+                {
+                    var (outcome, failureHint) = await ReconcileAfterDisconnectAsync(requestSessionId, msgId, activeStream.Cts.Token);
+                    if (outcome == ReconcileOutcome.Done)
+                    {
+                        done = true;
+                        break;
+                    }
+                    if (outcome == ReconcileOutcome.Failed)
+                    {
+                        fatalHint = failureHint ?? "这轮处理未能完成，请重新发送。";
+                        break;
+                    }
+                }
+
+                if (attempt < 3)
+                {
+                    // The first retry waits 2000 ms and the second waits StreamIdleTickMs. No wait
+                    // follows the third attempt.
+                    var delay = attempt == 1 ? 2000 : StreamIdleTickMs;
+                    Logger.Info($"[WebSocketChat] 🔁 retry attempt={attempt + 1} delay={delay}ms msgId={msgId.Substring(0, 8)}");
+                    try
+                    {
+                        await Task.Delay(delay, activeStream.Cts.Token);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        userCancelled = true;
+                        break;
+                    }
+                }
+            }
+
+            if (!done && !userCancelled)
+            {
+                System.Windows.Application.Current.Dispatcher.Invoke(() => ShowSendFailure(msgId, fatalHint, lastError));
+                // The message was not accepted because an earlier round was still running. The
+                // session is reloaded so the earlier result appears, while this message stays
+                // visible for the user to resend.
+                if (keepUnaccepted)
+                    await ReloadKeepingUnacceptedAsync(requestSessionId, msgId);
+            }
+            else if (done)
+            {
+                System.Windows.Application.Current.Dispatcher.Invoke(() => MarkAssistantDone(msgId));
+                _ = AutoNameIfDefaultAsync();
+            }
+
+            // Only a completed round keeps its folder snapshot. Failures and cancellations discard
+            // it.
+            if (done && !userCancelled)
+                FinalizeTaskSnapshot(msgId);
+            else
+                DiscardTaskSnapshot(msgId);
+        }
+        finally
+        {
+            // The send state for this msgId is always torn down on the UI thread, even after an
+            // exception, so the session can send again.
+            System.Windows.Application.Current.Dispatcher.Invoke(() => EndSendOnUi(sid, msgId));
+        }
+    }
+}
