@@ -27,6 +27,9 @@ public static class ProjectFilesScanner
         "bin", "obj",
     };
 
+    /// <summary>列表不下钻的目录名（项目快照也按它跳过）。</summary>
+    internal static bool IsSkippedDir(string name) => SkipDirs.Contains(name);
+
     /// <summary>
     /// Holding a Lazy per folder means concurrent loads of the same folder share one scan.
     /// CompletedCache holds finished results only, for the non-blocking TryGetCached. CacheOrder
