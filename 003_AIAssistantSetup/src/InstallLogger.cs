@@ -158,7 +158,7 @@ public sealed class InstallLogger : IDisposable
 
     // ── WebView2 版本检测 ────────────────────────────────────────
 
-    private static string? GetWebView2Version()
+    internal static string? GetWebView2Version()
     {
         // 系统级（64-bit 优先）
         string[] subKeys = new[]

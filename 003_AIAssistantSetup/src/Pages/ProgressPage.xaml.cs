@@ -56,7 +56,7 @@ public partial class ProgressPage : Page
             {
                 // 准备阶段占总进度的 0%～3%
                 SetOverall(p, stepStart: 0, stepEnd: 3);
-            }));
+            }), CancellationToken.None);
             _steps[0].SetDone();
             _logger?.Info("Step 1/5 prepare completed.");
 
@@ -81,7 +81,7 @@ public partial class ProgressPage : Page
                 _steps[2].Detail = $"{p.Percent}%";
                 // 复制阶段占总进度的 50%～85%
                 SetOverall(p, stepStart: 50, stepEnd: 85);
-            }));
+            }), CancellationToken.None);
             _steps[2].SetDone();
             _logger?.Info("Step 3/5 copy files completed.");
 
