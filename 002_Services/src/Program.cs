@@ -112,8 +112,8 @@ internal sealed class ChunkAssembler
     public byte[]? Feed(JsonElement obj)
     {
         if (!obj.TryGetProperty("request_id", out var rid) || rid.ValueKind != JsonValueKind.String) return null;
-        if (!obj.TryGetProperty("seq", out var seqEl) || !seqEl.TryGetInt32(out var seq)) return null;
-        if (!obj.TryGetProperty("total", out var totalEl) || !totalEl.TryGetInt32(out var total)) return null;
+        if (!obj.TryGetProperty("seq", out var seqEl) || seqEl.ValueKind != JsonValueKind.Number || !seqEl.TryGetInt32(out var seq)) return null;
+        if (!obj.TryGetProperty("total", out var totalEl) || totalEl.ValueKind != JsonValueKind.Number || !totalEl.TryGetInt32(out var total)) return null;
         if (!obj.TryGetProperty("payload", out var payEl) || payEl.ValueKind != JsonValueKind.String) return null;
         if (total <= 0 || seq < 0 || seq >= total) return null;
 
