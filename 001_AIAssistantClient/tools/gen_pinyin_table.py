@@ -16,8 +16,9 @@ FIRST, LAST = 0x4E00, 0x9FFF
 
 
 def toneless(s):
-    s = s.replace('ü', 'v').replace('Ü', 'v')
-    s = ''.join(c for c in unicodedata.normalize('NFD', s) if not unicodedata.combining(c))
+    # ü carries its tone as a second mark (ǜ = u + diaeresis + grave), so decompose first.
+    s = unicodedata.normalize('NFD', s).replace('u\u0308', 'v').replace('U\u0308', 'v')
+    s = ''.join(c for c in s if not unicodedata.combining(c))
     return s.lower()
 
 
