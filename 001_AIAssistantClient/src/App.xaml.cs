@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using AIAssistantClient.Services;
 
 namespace AIAssistantClient;
 
@@ -29,6 +30,20 @@ public partial class App : Application
         ["AccentMicroBrush"] = ("#F0F7FF", "#1A2736"),
         ["DesignBlueBrush"] = ("#3370FF", "#4C84FF"),
     };
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        // The settings store comes first: the theme, the backend calls and the browser bridge read it.
+        var config = new ConfigManager();
+        ThemeManager.Shared.SetConfigManager(config);
+        ApplyTheme(ThemeManager.Shared.IsDarkMode);
+        // DarkModeChanged can fire on the theme watcher thread.
+        ThemeManager.Shared.DarkModeChanged += dark => Dispatcher.BeginInvoke(() => ApplyTheme(dark));
+        var credentials = new CredentialManager();
+        ApiHttp.Init(config, credentials);
+        BrowserBridgeService.SetConfigManager(config);
+    }
 
     /// <summary>Swaps the palette's brushes for the light or dark set.</summary>
     internal void ApplyTheme(bool dark)
