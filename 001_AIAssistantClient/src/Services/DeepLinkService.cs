@@ -295,8 +295,8 @@ public static class DeepLinkService
         }
     }
 
-    /// <summary>解析 swork://designWeb?... → <see cref="AIAssistantClient.Models.DesignNavTarget"/>。</summary>
-    public static bool TryParseDesignWeb(string url, out AIAssistantClient.Models.DesignNavTarget? target)
+    /// <summary>解析 swork://designWeb?... → <see cref="DesignNavTarget"/>。</summary>
+    public static bool TryParseDesignWeb(string url, out DesignNavTarget? target)
     {
         target = null;
         try
@@ -328,13 +328,13 @@ public static class DeepLinkService
                     resultIndex = ri;
             }
 
-            var t = new AIAssistantClient.Models.DesignNavTarget(
-                capability: capability,
-                toolId: toolId,
-                taskId: taskId,
-                resultIndex: resultIndex,
-                page: page,
-                id: id);
+            var t = new DesignNavTarget(
+                Capability: capability,
+                ToolId: toolId,
+                TaskId: taskId,
+                ResultIndex: resultIndex,
+                Page: page,
+                Id: id);
             // Returning true with a null target means the link was a designWeb link but named no
             // destination.
             if (!t.IsEmpty) target = t;

@@ -10,9 +10,9 @@ namespace AIAssistantClient.Services;
 /// <summary>
 /// 菜单服务 — 从 API /api/menu 拉取菜单（4 级：大类 → 小类 → 二级小类 → 菜单项）
 /// </summary>
-public record MenuItem(string Id, string Name, string Icon, string Url);
-public record MenuSubSubGroup(string Id, string Name, List<MenuItem> Items);
-public record MenuSubGroup(string Id, string Name, List<MenuItem> Items, List<MenuSubSubGroup>? SubSubGroups = null);
+public record MenuEntry(string Id, string Name, string Icon, string Url);
+public record MenuSubSubGroup(string Id, string Name, List<MenuEntry> Items);
+public record MenuSubGroup(string Id, string Name, List<MenuEntry> Items, List<MenuSubSubGroup>? SubSubGroups = null);
 
 public record MenuGroup(string Id, string Name, List<MenuSubGroup> SubGroups);  // 4 级时
 
@@ -228,7 +228,7 @@ public class MenuService
             // When no third-level group has items, parsing falls through to plain items on this
             // same element.
             if (subSubGroups.Count > 0)
-                return new MenuSubGroup(sgId, sgName, new List<MenuItem>(), subSubGroups);
+                return new MenuSubGroup(sgId, sgName, new List<MenuEntry>(), subSubGroups);
         }
 
         if (!sg.TryGetProperty("items", out var sgItems)) return null;
@@ -237,9 +237,9 @@ public class MenuService
         return new MenuSubGroup(sgId, sgName, items);
     }
 
-    private static List<MenuItem> ParseItems(JsonElement arr)
+    private static List<MenuEntry> ParseItems(JsonElement arr)
     {
-        var list = new List<MenuItem>();
+        var list = new List<MenuEntry>();
         // EnumerateArray throws on a non-array value. The "items" checks at the third level and
         // below do not test ValueKind, so such a value aborts the whole fetch through the caller's
         // catch.
@@ -252,7 +252,7 @@ public class MenuService
                 item.TryGetProperty("url", out var iurl))
             {
                 var ico = item.TryGetProperty("icon", out var iIco) ? (iIco.GetString() ?? "link") : "link";
-                list.Add(new MenuItem(iid.GetString() ?? "", iname.GetString() ?? "", ico, iurl.GetString() ?? ""));
+                list.Add(new MenuEntry(iid.GetString() ?? "", iname.GetString() ?? "", ico, iurl.GetString() ?? ""));
             }
         }
         return list;

@@ -1,5 +1,6 @@
 namespace AIAssistantClient.Services;
 
+using System.IO;
 using System.ComponentModel;
 using System.Net.WebSockets;
 using System.Text.Json;

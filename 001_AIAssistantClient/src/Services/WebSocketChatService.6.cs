@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using AIAssistantClient.Models;
 using Microsoft.Win32;
-using ServerlessAPIClient;
 
 namespace AIAssistantClient.Services
 {

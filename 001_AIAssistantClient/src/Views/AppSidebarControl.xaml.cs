@@ -299,7 +299,7 @@ namespace AIAssistantClient.Views
             // freshly created blank session stays visible while it is open.
             sessions = sessions.Where(c =>
                         !string.IsNullOrEmpty(c.LastMessage) || c.Id == currentId
-                        || c.Kind != SessionKind.Normal || !string.IsNullOrEmpty(c.FolderPath)).ToList();
+                        || c.Kind != ConversationKind.Normal || !string.IsNullOrEmpty(c.FolderPath)).ToList();
             }
             foreach (var c in sessions) _convItems.Add(BuildConvRow(c));
 

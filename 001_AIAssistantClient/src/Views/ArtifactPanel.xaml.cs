@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
 using AIAssistantClient.Models;
-using AIAssistantClient.ViewModels;
 
 namespace AIAssistantClient.Views
 {

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
 using AIAssistantClient.Services;
-using AIAssistantClient.ViewModels;
 
 namespace AIAssistantClient.Views
 {

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.ViewModels;
 using WpfCursors = System.Windows.Input.Cursors;
 using System.Collections.Generic;
 using WpfButton = System.Windows.Controls.Button;

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using DashScopeVoice;
 
 namespace AIAssistantClient.Views;
 
@@ -690,7 +689,7 @@ public partial class ChatPanelView
         if (_appState.TryNavigateToDesign(idx >= 0
             ? new DesignNavTarget(null, null, list[idx].Id,
                 DesignService.FindResultIndexInItem(list[idx], oss), "detail")
-            : new DesignNavTarget(Screen: "home")))
+            : new DesignNavTarget(Page: "home")))
             return;
         _appState.RequestNavigateToTab("design");
         if (idx >= 0)

@@ -1,7 +1,5 @@
-using AIAssistantClient.Controls;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.ViewModels;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

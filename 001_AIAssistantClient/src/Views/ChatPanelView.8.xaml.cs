@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using AIAssistantClient.Models;
-using AIAssistantClient.Plugins.Zhiban;
 using AIAssistantClient.Services;
 
 

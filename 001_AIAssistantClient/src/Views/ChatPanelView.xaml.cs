@@ -1,8 +1,6 @@
-using AIAssistantClient.Controls;
 using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.ViewModels;
 using AIAssistantClient.Views.SidePanel;
 using System;
 using System.Windows;

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.ViewModels;
 
 namespace AIAssistantClient.Views;
 

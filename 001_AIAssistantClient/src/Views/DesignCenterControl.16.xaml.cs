@@ -1,7 +1,6 @@
 using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.Views.Controls;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Wpf;
 using System.Diagnostics;

@@ -13,10 +13,8 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Documents;
-using AIAssistantClient.Base;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.Tools;
 using DrawingSize = System.Drawing.Size;
 
 namespace AIAssistantClient.Views;

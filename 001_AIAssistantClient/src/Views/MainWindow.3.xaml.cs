@@ -18,8 +18,6 @@ using System.Windows.Threading;
 using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.ViewModels;
-using AIAssistantClient.Views.Controls;
 using Microsoft.Win32;
 using Image = System.Windows.Controls.Image;
 using WF = System.Windows.Forms;

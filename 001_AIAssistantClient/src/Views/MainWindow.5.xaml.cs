@@ -8,7 +8,6 @@ using System.Windows.Media.Effects;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging;
-using AIAssistantClient.Messages;
 using WpfButton = System.Windows.Controls.Button;
 using WpfRadioButton = System.Windows.Controls.RadioButton;
 using WpfPlacementMode = System.Windows.Controls.Primitives.PlacementMode;
@@ -20,9 +19,6 @@ using WinFormsMouseButtons = System.Windows.Forms.MouseButtons;
 using WinFormsScreen = System.Windows.Forms.Screen;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.Services.Design;
-using AIAssistantClient.Views.Sidebar;
-using AIAssistantClient.ViewModels;
 using AIAssistantClient.Helpers;
 using QRCoder;
 

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using AIAssistantClient.Controls;
 using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
@@ -326,7 +325,7 @@ public partial class MainWindow : Window
                     case "office": SelectTab(NavTab.Office); break;
                     case "canvas":
                         // 鲸宝 canvas_analysis 完成确认按钮（设计中心网页化 4.1 批次 D）
-                        if (!_appState.TryNavigateToDesign(new DesignNavTarget(teamId: "teamSpace")))
+                        if (!_appState.TryNavigateToDesign(new DesignNavTarget(Page: "teamSpace")))
                             SelectTab(NavTab.Design);   // 批次 E：teamSpace 经共享设计网页查看（顶层设计 Tab）
                         break;
                     case "prefs":

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
-using H5PanelWebView;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
 
