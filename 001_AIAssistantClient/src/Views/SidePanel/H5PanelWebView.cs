@@ -14,6 +14,17 @@ using AIAssistantClient.Services;
 namespace AIAssistantClient.Views.SidePanel;
 
 /// <summary>
+/// 拖出的那只 tab 的归属信息——有它才会挂桥、管导航。
+/// </summary>
+internal sealed record PanelContext(
+    string TabId,
+    PanelOwner Owner,
+    SidePanelKind Kind,
+    PanelOriginTier Tier,
+    SidePanelBridgeHost Bridge,
+    Action<string> OnSelfNavigated);
+
+/// <summary>
 /// 边栏里的 H5 面板（WebView2）：初始化、凭据注入、导航、深色主题与页面消息都收在这一处，左右边栏共用。
 /// 是否登记进 <see cref="WebViewRegistry"/> 由构造参数决定。
 /// Tab 隔离：<c>panel</c> 为 null = 旧单 tab 面板；非 null 为可拖出的 H5 tab，挂桥并接管导航。
@@ -28,17 +39,6 @@ internal sealed class H5PanelWebView
         Action<IReadOnlyList<string>> OnLivePublish,
         Action<IReadOnlyList<string>> OnLiveHandoff,
         Action<PageHintBadge> OnPageHint);
-
-    /// <summary>
-    /// 拖出的那只 tab 的归属信息——有它才会挂桥、管导航。
-    /// </summary>
-    internal sealed record PanelContext(
-        string TabId,
-        PanelOwner Owner,
-        SidePanelKind Kind,
-        PanelOriginTier Tier,
-        SidePanelBridgeHost Bridge,
-        Action<string> OnSelfNavigated);
 
     private readonly Deps _deps;
     private readonly bool _registerInRegistry;

@@ -75,7 +75,7 @@ namespace AIAssistantClient.Views.SidePanel
             // The navigation callback is built before the slot exists; self is filled right after,
             // and navigations reported before that only reach the router.
             Slot? self = null;
-            var ctx = new H5PanelWebView.PanelContext(tab.Id, owner, tab.Kind, tier, Bridge,
+            var ctx = new PanelContext(tab.Id, owner, tab.Kind, tier, Bridge,
                 url => { if (self != null) self.LoadedUrl = url; SidePanelRouter.NoteNavigated(owner, tab.Id, url); });
             var created = new Slot(tab.Id, new H5PanelWebView(wv, DepsFactory(tab.Id), false, ctx), host, tier);
             self = created;
