@@ -163,7 +163,7 @@ namespace AIAssistantClient.Helpers
                 {
                     var st = CriteriaAutoExtractCls.StatusLine(folder);
                     footer.Text = st?.text ?? defaultFooter;
-                    footer.Foreground = st is { isError: true } ? errorBrush : textSecondary;
+                    footer.Foreground = st is { failed: true } ? errorBrush : textSecondary;
                 }
                 async void Flash(string text, bool isError)
                 {

@@ -72,6 +72,64 @@ static partial class WindowChromeHelper
         bool _hasMaximizeWork;
 
         public MinMaxHook(Window win) => _win = win;
+
+        /// <summary>HwndSource 钩子：最大化尺寸/位置取所在显示器的工作区，最小拖拽尺寸按该显示器 DPI 换算。</summary>
+        public IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            switch (msg)
+            {
+                case WM_SYSCOMMAND when ((long)wParam & 0xFFF0) == SC_MAXIMIZE:
+                    _hasMaximizeWork = TryWork(MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST), out _, out _maximizeWork);
+                    break;
+                case WM_GETMINMAXINFO:
+                {
+                    var mon = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
+                    if (!TryWork(mon, out var monitor, out var work)) break;
+                    var mmi = Marshal.PtrToStructure<MINMAXINFO>(lParam);
+                    // ptMaxPosition is relative to the monitor's own origin.
+                    mmi.ptMaxPosition.X = work.left - monitor.left;
+                    mmi.ptMaxPosition.Y = work.top - monitor.top;
+                    mmi.ptMaxSize.X = work.right - work.left;
+                    mmi.ptMaxSize.Y = work.bottom - work.top;
+                    if (GetDpiForMonitor(mon, MDT_EFFECTIVE_DPI, out var dpiX, out var dpiY) == 0)
+                    {
+                        mmi.ptMinTrackSize.X = (int)Math.Ceiling(_win.MinWidth * dpiX / 96.0);
+                        mmi.ptMinTrackSize.Y = (int)Math.Ceiling(_win.MinHeight * dpiY / 96.0);
+                    }
+                    Marshal.StructureToPtr(mmi, lParam, false);
+                    break;
+                }
+                case WM_WINDOWPOSCHANGING:
+                {
+                    if (!IsZoomed(hwnd)) { _hasMaximizeWork = false; break; }
+                    var pos = Marshal.PtrToStructure<WINDOWPOS>(lParam);
+                    if ((pos.flags & (SWP_NOSIZE | SWP_NOMOVE)) == (SWP_NOSIZE | SWP_NOMOVE)) break;
+                    var work = _maximizeWork;
+                    if (!_hasMaximizeWork)
+                    {
+                        var target = new WINRECT { left = pos.x, top = pos.y, right = pos.x + pos.cx, bottom = pos.y + pos.cy };
+                        if (!TryWork(MonitorFromRect(ref target, MONITOR_DEFAULTTONEAREST), out _, out work)) break;
+                    }
+                    pos.x = work.left;
+                    pos.y = work.top;
+                    pos.cx = work.right - work.left;
+                    pos.cy = work.bottom - work.top;
+                    pos.flags &= ~(SWP_NOSIZE | SWP_NOMOVE);
+                    Marshal.StructureToPtr(pos, lParam, false);
+                    break;
+                }
+            }
+            return IntPtr.Zero;
+        }
+
+        static bool TryWork(IntPtr monitor, out WINRECT rcMonitor, out WINRECT rcWork)
+        {
+            var mi = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
+            var ok = monitor != IntPtr.Zero && GetMonitorInfo(monitor, ref mi);
+            rcMonitor = mi.rcMonitor;
+            rcWork = mi.rcWork;
+            return ok;
+        }
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -121,6 +121,9 @@ public record DesignHistoryItem(
     /// <summary>判断指定 url 是否已收藏。</summary>
     public bool IsImageFavorite(string url) => FavoriteImageUrls?.Contains(url) == true;
 
+    /// <summary>整条或其中任一张图已收藏。</summary>
+    public bool IsAnyFavorite => IsFavorite || FavoriteImageUrls?.Count > 0;
+
     /// <summary>是否有输入参数面板可展示（图片/颜色/滑块/模式等）。</summary>
     public bool HasInputInfo =>
         InputImage1Url != null ||

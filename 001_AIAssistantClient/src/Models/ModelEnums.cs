@@ -22,7 +22,7 @@ public enum PanelNavigationVerdict { Allow, Proceed, OpenIsolated, Cancel }
 
 public enum PanelOrigin { Other, OwnApp, OwnReport }
 
-public enum PanelOriginTier { ThirdParty, First, Local, OwnApp, OwnReport, SynerenProtector }
+public enum PanelOriginTier { ThirdParty, Local, OwnApp, OwnReport }
 
 public enum PersonaDraftFrameAction { RefreshOnly, NotifyAndRefresh, Duplicate }
 

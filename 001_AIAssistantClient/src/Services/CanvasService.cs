@@ -275,7 +275,7 @@ namespace AIAssistantClient.Services
                         if (n == null) continue;
                         // Leaves are dropped here because only folders can be picked in the
                         // multi-select tree.
-                        if (n.Type != ViewNode.NodeType.Folder) continue; // 文件夹多选树只收文件夹
+                        if (n.Type != ViewNodeType.Folder) continue; // 文件夹多选树只收文件夹
                         map[n.Id] = n;
                     }
                     return map;

@@ -167,7 +167,7 @@ namespace AIAssistantClient.Services
         public event Action? SpaceDocsChanged;
 
         /// <summary>点气泡「打开」：把文档 id、线程 id、块 id 交给订阅者打开。</summary>
-        public event EventHandler<(string, string, string)>? OpenDocRequested;
+        public event EventHandler<(string DocId, string ThreadId, string BlockId)>? OpenDocRequested;
 
         /// <summary>收到属于当前租户的 mention 推送。</summary>
         public event Action? MentionPushed;

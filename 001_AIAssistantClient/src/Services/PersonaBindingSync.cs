@@ -270,7 +270,7 @@ internal sealed class PersonaBindingSync
         // would tell the server to remove everything, so the server only gets a root_missing or
         // permission_denied report. Dropping the dirty set and flagging a full rescan means the
         // first readable round rebuilds everything from scratch.
-        if (probe != PersonaLocalScanner.RootProbe.Ready)
+        if (probe != PersonaLocalScanner.RootProbe.Ok)
         {
             // The watcher goes with the unreadable root; EnsureWatcher below puts it back once a
             // probe succeeds.

@@ -292,7 +292,7 @@ namespace AIAssistantClient.Services
                     if(!Current(epoch,session))return;_state.FeishuAuthorized=authorized;_state.FeishuAvailable=available;_state.FeishuAuthChecked=true;_feishuError="";
                     var data=await TimedReadAsync("host.tenants",section,traceId,epoch,session,()=>_api.FetchTenantListAsync());
                     if(!Current(epoch,session))return;
-                    _tenants=data.Select(t=>(t.tenantCode,t.tenantName)).ToList();
+                    _tenants=data.Select(t=>(t.code,t.name)).ToList();
                 }catch(Exception e){if(Current(epoch,session))_feishuError="授权状态查询失败："+e.Message;}
             }
         }

@@ -34,11 +34,11 @@ public static class SidePanelBridge
         if (!PanelOriginTierInfo.HasBridge(tier)) return set;
         if (kind == SidePanelKind.CloudPc) return set;
         set.Add("close"); set.Add("set_title");   // 宿主侧 UX
-        // send_message is reachable from any bridged video meeting panel, but a web panel needs
+        // send_message is reachable from any bridged report panel, but a web panel needs
         // the OwnApp tier.
-        if (kind == SidePanelKind.VideoMeeting || (kind == SidePanelKind.Web && tier == PanelOriginTier.OwnApp))
+        if (kind == SidePanelKind.Report || (kind == SidePanelKind.Web && tier == PanelOriginTier.OwnApp))
             set.Add("send_message");
-        if (kind == SidePanelKind.VideoMeeting) set.Add("handoff");
+        if (kind == SidePanelKind.Report) set.Add("handoff");
         // auth.request depends only on the OwnApp tier, whatever the panel kind.
         if (tier == PanelOriginTier.OwnApp) set.Add("auth.request");
         return set;
@@ -119,7 +119,7 @@ public static class SidePanelBridge
             var legacy = SelfHostedReport.ParseMessage(webMessageAsJson);
             if (legacy == null) return new(InboundKind.Malformed, null, "老消息体 reportIds 不合法");
             var ids = new JsonArray(legacy.ReportIds.Select(id => (JsonNode?)JsonValue.Create(id)).ToArray());
-            return legacy.Kind == SelfHostedReport.LiveActionKind.EvidencePublish
+            return legacy.Kind == SelfHostedReport.LiveActionKind.Publish
                 ? new(InboundKind.Request, new Request(null, "send_message",
                     new JsonObject { ["text"] = SelfHostedReport.PublishMessageText(legacy.ReportIds) }, Via.LegacyLive))
                 : new(InboundKind.Request, new Request(null, "handoff",
@@ -223,7 +223,7 @@ public static class SidePanelBridge
     {
         null
             => new(null, false, true, true, false, false, true, true),
-        PanelOriginTier.SynerenProtector or PanelOriginTier.OwnApp
+        PanelOriginTier.OwnReport or PanelOriginTier.OwnApp
             => new(null, false, true, true, true, true, false, true),
         _
             => new(ThirdPartyProfileName, true, false, false, false, false, false, false),

@@ -401,9 +401,9 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     Logger.Warn("[WS] todo_changed 坏帧不转：" + v.Reason + " " + v.Summary);
                     return;
                 }
-                // Verdicts other than Malformed and Transform are dropped silently; only Malformed
+                // Verdicts other than Malformed and Forward are dropped silently; only Malformed
                 // is logged.
-                if (v.Kind != TodoWebVerdictKind.Transform) return;
+                if (v.Kind != TodoWebVerdictKind.Forward) return;
 
                 Logger.Info("[WS] todo_changed → todo.changed " + v.Summary);
                 // A throwing subscriber is logged here so it cannot abort handling of the frame.

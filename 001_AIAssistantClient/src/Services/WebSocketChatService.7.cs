@@ -307,7 +307,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                             name => resp.Headers.TryGetValues(name, out var values) ? values.FirstOrDefault() : null);
                         // Only rejections that are not recognised round rejections are reported as
                         // errors. Known 409 conflicts are expected.
-                        if (rejection.Kind == RoundRejectionKind.None)
+                        if (rejection.Kind == RoundRejectionKind.NotInFlight)
                         {
                             _ = ErrorReporter.Instance.ReportAsync("api_chat_http_error", $"HTTP {status} /api/native/chat/events", null,
                                 ChatHttpFailure.ReportExtra(failure, "/api/native/chat/events", requestBytes, requestSessionId,
@@ -317,7 +317,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                         // A recognised 409 round rejection never retries. Resending could start a
                         // second round next to the one the server already holds, so the client
                         // reconciles against the session and lets Decide pick the outcome.
-                        if (rejection.Kind != RoundRejectionKind.None)
+                        if (rejection.Kind != RoundRejectionKind.NotInFlight)
                         {
                             Logger.Info($"[WebSocketChat] 🔁 409 {rejection.Kind}（{rejection.DuplicateKind ?? "-"}{(rejection.IsReplay ? ", replay" : "")}）原轮={Trunc8(rejection.DuplicateMsg ?? "")}，"
                                         + $"改走对账 msgId={msgId.Substring(0, 8)}");

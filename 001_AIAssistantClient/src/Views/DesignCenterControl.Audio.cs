@@ -82,7 +82,7 @@ public partial class DesignCenterControl
             {
                 // The chip is removed by URL, not by its captured index, because the list may have
                 // shifted since this chip was built.
-                int idx = _audioRefs.FindIndex(x => x.url == url);
+                int idx = _audioRefs.FindIndex(x => x.FileId == url);
                 if (idx >= 0) _audioRefs.RemoveAt(idx);
                 RebuildAudioRefList();
                 RefreshGenerateButton();

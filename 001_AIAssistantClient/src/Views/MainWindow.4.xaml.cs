@@ -259,7 +259,7 @@ public partial class MainWindow : Window
         // are signed in. It is passed into conversation creation and checked again after the
         // await, so a slow request cannot open a skill in a chat the user has since left.
         bool StillWanted() =>
-            _webChatSkills.IsSelectionCurrent(selection)
+            _webChatSkills.IsCurrentSelection(selection)
             && _config.TenantCode == tenant
             && _config.UserUnionId == user;
 

@@ -26,8 +26,8 @@ namespace AIAssistantClient.Views;
 
 public partial class MainWindow
 {
-    private static readonly EmbeddedWebSite PersonaWebSite = EmbeddedWebSite.Projects.Entry("/persona", showPreview: true, "正在打开我的分身…");
-    private static readonly EmbeddedWebSite AssetsWebSite = EmbeddedWebSite.Syneren.Entry("/assetLibrary", showPreview: true, "正在打开资料库…");
+    private static readonly EmbeddedWebSite PersonaWebSite = EmbeddedWebSite.Projects.Entry("/persona", fillsCenterCorner: true, "正在打开我的分身…");
+    private static readonly EmbeddedWebSite AssetsWebSite = EmbeddedWebSite.Swork.Entry("/assetLibrary", fillsCenterCorner: true, "正在打开资料库…");
 
     /// <summary>Pushes sidebar width to the grid column.</summary>
     private static readonly DependencyProperty SidebarWidthProperty =

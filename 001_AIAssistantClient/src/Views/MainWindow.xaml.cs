@@ -164,7 +164,7 @@ public partial class MainWindow : Window
         _cloudDocAuth = cloudDocAuth;
         // 文档 chip 点击 → 独立窗口；副作用在此（消费方），InboxService 保持纯缓存（裁决 10）
         _docInbox.OpenDocRequested += (_, t) => _ = Dispatcher.InvokeAsync(() =>
-            CloudDocWindow.Open(t.DocId, _config, _cloudDocAuth, null, t.ConvId, t.DocName));
+            CloudDocWindow.Open(t.DocId, _config, _cloudDocAuth, null, t.ThreadId, t.BlockId));
         _docInbox.MentionPushed += () => _ = Dispatcher.InvokeAsync(() => ForwardDocInboxChanged("mention"));
 
         // Subscriptions made above only queue work on the Dispatcher. Anything raised during
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
             else _prefsControl?.NavigateToUpdate();
         };
         _sidebar.LogoutRequested += (_, _) => OnSidebarLogout();
-        _sidebar.TeamSwitchRequested += async (_, t) => await OnSwitchTeamAsync(t.tenantCode, t.teamName);
+        _sidebar.TeamSwitchRequested += async (_, t) => await OnSwitchTeamAsync(t.Code, t.Name);
         SidebarHost.Content = _sidebar;
         // Window-level: Ctrl+B 收起/展开侧栏
         PreviewKeyDown += MainWindow_PreviewKeyDown;

@@ -204,7 +204,7 @@ internal sealed class H5PanelWebView
             }
 
             // 页面注册上报：H5 用 swork-dom.js（WebMessageReceived 路径）。
-            if (_plan.SworkDom)
+            if (_plan.SynerenDom)
                 core.WebMessageReceived += OnWebViewMessage;
 
             // 面板桥消息。
@@ -247,7 +247,7 @@ internal sealed class H5PanelWebView
                 }
             }
 
-            if (_plan.SworkDom)
+            if (_plan.SynerenDom)
             {
                 try
                 {
@@ -684,9 +684,9 @@ internal sealed class H5PanelWebView
     {
         // Only first-tier chat tabs report their address, and only while the current source still
         // resolves to the first tier.
-        if (Panel is not { Kind: SidePanelKind.Chat, Tier: PanelOriginTier.First } chat) return;
+        if (Panel is not { Kind: SidePanelKind.Web, Tier: PanelOriginTier.OwnApp } chat) return;
         var s = Web.CoreWebView2?.Source;
-        if (string.IsNullOrEmpty(s) || PanelOriginPolicy.Tier(s, _config.ApiBaseUrl) is not PanelOriginTier.First) return;
+        if (string.IsNullOrEmpty(s) || PanelOriginPolicy.Tier(s, _config.ApiBaseUrl) is not PanelOriginTier.OwnApp) return;
         chat.OnSelfNavigated(s);
     }
 

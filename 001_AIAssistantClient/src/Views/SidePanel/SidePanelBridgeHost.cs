@@ -173,7 +173,7 @@ sealed class SidePanelBridgeHost(WebSocketChatService chat, AppState appState, C
     {
         // Only requests that came over the channel port with an id can be answered; other requests
         // run their action with no reply at all.
-        if (core is null || req.Via != SidePanelBridge.ReplyVia.ChannelPort || req.Id is null) return;
+        if (core is null || req.Via != SidePanelBridge.Via.Panel || req.Id is null) return;
         // 应答前再核一次 Source：async 动作可能横跨一次跳转。
         string? src;
         try { src = core.Source; }

@@ -396,7 +396,7 @@ internal sealed class SidePanelContainerControl : UserControl
         {
             Text = t.DisplayTitle, MaxWidth = 150, TextTrimming = TextTrimming.CharacterEllipsis,
             FontSize = 12, VerticalAlignment = VerticalAlignment.Center,
-            ToolTip = t.Kind is SidePanelKind.Link or SidePanelKind.File ? t.Url : t.Title,
+            ToolTip = t.Kind is SidePanelKind.Excel or SidePanelKind.File ? t.Url : t.Title,
         };
         title.SetResourceReference(TextBlock.ForegroundProperty, active ? "TextPrimaryBrush" : "TextSecondaryBrush");
         panel.Children.Add(title);
@@ -532,7 +532,7 @@ internal sealed class SidePanelContainerControl : UserControl
         moveLeft.Click += (_, _) => SidePanelRouter.MoveTab(owner, id, -1);
         var moveRight = new MenuItem { Header = "标签右移", IsEnabled = myIndex >= 0 && myIndex < (tabsNow?.Count ?? 0) - 1 };
         moveRight.Click += (_, _) => SidePanelRouter.MoveTab(owner, id, +1);
-        if (t.Kind is SidePanelKind.Link or SidePanelKind.File)
+        if (t.Kind is SidePanelKind.Excel or SidePanelKind.File)
         {
             void OpenFromMenu(bool revealInExplorer)
             {
