@@ -67,7 +67,7 @@ namespace AIAssistantClient.Services
         /// Generation can run for minutes, so this client waits up to ten before the request times
         /// out.
         /// </summary>
-        private readonly HttpClient _http = ApiHttp.Create(TimeSpan.FromMinutes(10), disablePooling: true);
+        private readonly HttpClient _http = ApiHttp.Create(TimeSpan.FromMinutes(10), true);
 
         // ── Image Version ─────────────────────────────────────────────────────
         private bool _isGeneratingImageVersion;

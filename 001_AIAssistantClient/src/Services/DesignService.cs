@@ -1577,9 +1577,9 @@ namespace AIAssistantClient.Services
                     OutputUrls: outputUrls,
                     ThumbnailUrl: thumbnailUrl,
                     CreatedAt: createdAt,
-                    UserPrompt: userPrompt,
-                    SourceImageUrl: sourceImageUrl,
-                    SourceImage2Url: sourceImage2Url,
+                    Prompt: userPrompt,
+                    InputImage1Url: sourceImageUrl,
+                    InputImage2Url: sourceImage2Url,
                     GarmentType: garmentType,
                     ColorHex: colorHex,
                     SliderValue: sliderValue,
@@ -1838,7 +1838,7 @@ namespace AIAssistantClient.Services
 
         public Task<List<AudioLanguageItem>> FetchAudioLanguagesAsync() => _api.FetchAudioLanguagesAsync();
 
-        public Task<List<VoiceItem>> FetchVoicesAsync(string? keyword = null) => _api.FetchVoicesAsync(keyword);
+        public Task<List<VoiceItem>> FetchVoicesAsync(string? keyword = null) => _api.GetAudioVoicesAsync(keyword ?? "");
 
         public void GenerateAudio(DesignCapability capability, string userPrompt, List<string>? speakers, string? refImageUrl, List<string>? refAudioUrls,
             string language, string audioFormat, int sampleRate, int speechRate, int loudnessRate, int pitchRate, bool enableSubtitle,

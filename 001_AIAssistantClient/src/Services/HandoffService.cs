@@ -14,7 +14,7 @@ public class HandoffService
     private int _inProgress; // 0=空闲；收到重复深链时丢弃
 
     public HandoffService(ConfigManager config)
-        : this(config, () => ApiHttp.Create(TimeSpan.FromSeconds(20), withAuth: true)) { }
+        : this(config, () => ApiHttp.Create(TimeSpan.FromSeconds(20), true)) { }
 
     internal HandoffService(ConfigManager config, Func<HttpClient> createHttp)
     {

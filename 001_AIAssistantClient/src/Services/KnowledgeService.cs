@@ -29,7 +29,7 @@ namespace AIAssistantClient.Services
         /// The five-minute timeout covers long streamed answers. ResponseHeadersRead means the
         /// timeout does not wait for the whole body.
         /// </summary>
-        private readonly HttpClient _http = ApiHttp.Create(TimeSpan.FromMinutes(5), wantsSse: true);
+        private readonly HttpClient _http = ApiHttp.Create(TimeSpan.FromMinutes(5), true);
         private CancellationTokenSource? _streamCts;
 
         public ObservableCollection<KnowledgeMessage> Messages { get; } = new();

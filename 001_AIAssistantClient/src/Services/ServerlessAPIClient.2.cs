@@ -273,7 +273,7 @@ public partial class ServerlessAPIClient
     /// <summary>获取用户结构化记忆。返回 fact 文本字典（向后兼容旧 caller）。</summary>
     public async Task<Dictionary<string, List<string>>?> FetchUserMemoryAsync()
     {
-        var facts = await FetchUserMemoryFactsAsync();
+        var facts = await GetUserMemoryGroupedAsync();
         // Only the fact texts are kept; a null fetch stays null and does not become an empty
         // dictionary.
         return facts?.ToDictionary(
@@ -447,7 +447,7 @@ public partial class ServerlessAPIClient
         int cursor = 0;
         for (int hops = 0; hops < 8; hops++)
         {
-            var page = await FetchSceneHallCatalogAsync(null, cursor, 200);
+            var page = await GetSceneHallCatalogAsync(200, cursor);
             if (page is null) break;   // 拉取失败即停止翻页
             all.AddRange(page.Items);
             // Stops when the server gives no next cursor or one that does not move forward, so a

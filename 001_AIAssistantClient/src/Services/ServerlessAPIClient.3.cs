@@ -235,9 +235,9 @@ namespace AIAssistantClient.Services
                         if (string.IsNullOrEmpty(pInline)) pInline = Str(p, "phrase");
                         parms.Add(new SceneParam(pk, string.IsNullOrEmpty(pLabel) ? pk : pLabel, pc,
                             Bool(p, "required"), Str(p, "default"), Str(p, "placeholder"),
-                            inline: pInline,
-                            options: opts, inSentence: pInSentence, wide: Bool(p, "wide"),
-                            accept: pAccept, visibleWhen: pVisibleWhen));
+                            Phrase: pInline,
+                            Options: opts, InSentence: pInSentence, Wide: Bool(p, "wide"),
+                            Accept: pAccept, VisibleWhen: pVisibleWhen));
                     }
 
                 // 素材槽位（旧格式；技能场景走 params 不读）
@@ -254,38 +254,33 @@ namespace AIAssistantClient.Services
                     }
 
                 items.Add(new SceneHallItem(
-                    segments: null, // 后台快捷方式可填，客户端当前不读
-                    id: id,
-                    skill: Str(e, "skill"),
-                    name: name,
-                    category: Str(e, "category"),
-                    description: Str(e, "description"),
-                    example: Str(e, "example"),
-                    output: Str(e, "output"),
-                    icon: Str(e, "icon"),
-                    isExpert: Bool(e, "isExpert") || Str(e, "source") == "open_capability",
-                    postAction: Bool(e, "postAction"),
-                    usage30d: usage,
-                    usageDays: usageDays,
-                    inputsHint: inputs,
-                    locked: Bool(e, "locked"),
-                    expert: Str(e, "expert"),
-                    expertScope: Str(e, "expertScope"),
-                    source: Str(e, "source"),
-                    capabilityId: Str(e, "capabilityId"),
-                    iconUrl: Str(e, "iconUrl"),
-                    parms: parms,
-                    paramsLead: Str(e, "paramsLead"),
-                    paramsLeadRaw: Str(e, "paramsLeadRaw"),
-                    sourceImage: Str(e, "sourceImage"),
-                    promptHint: Str(e, "promptHint"),
-                    promptRequired: Bool(e, "promptRequired"),
-                    sourceSlots: slots,
-                    descriptionFull: Str(e, "descriptionFull"),
-                    // 后台 v21 起下发的原始字段；老包/老后台这里解不到(null)时
-                    // SceneHallItem 构造函数内会自动从 descriptionFull 提取兜底（同源同效果）。
-                    descriptionSummary: Str(e, "descriptionSummary"),
-                    examples: SceneExamples.Parse(e)));
+                    Id: id,
+                    Skill: Str(e, "skill"),
+                    Name: name,
+                    Category: Str(e, "category"),
+                    Description: Str(e, "description"),
+                    Example: Str(e, "example"),
+                    Output: Str(e, "output"),
+                    Icon: Str(e, "icon"),
+                    IsExpert: Bool(e, "isExpert") || Str(e, "source") == "open_capability",
+                    PostAction: Bool(e, "postAction"),
+                    Usage: usage,
+                    UsageDays: usageDays,
+                    Inputs: inputs,
+                    Locked: Bool(e, "locked"),
+                    Expert: Str(e, "expert"),
+                    ExpertScope: Str(e, "expertScope"),
+                    Source: Str(e, "source"),
+                    CapabilityId: Str(e, "capabilityId"),
+                    IconUrl: Str(e, "iconUrl"),
+                    Params: parms,
+                    ParamsLead: Str(e, "paramsLead"),
+                    SourceImage: Str(e, "sourceImage"),
+                    PromptHint: Str(e, "promptHint"),
+                    PromptRequired: Bool(e, "promptRequired"),
+                    SourceSlots: slots,
+                    DescriptionFull: Str(e, "descriptionFull"),
+                    Examples: SceneExamples.Parse(e)));
             }
             return items;
         }
@@ -474,7 +469,24 @@ namespace AIAssistantClient.Services
 
         // ─── 私有方法 ────────────────────────────────────────────
 
-        private async Task<string?> PostJsonAsync(string url, object payload, bool authenticated)
+        /// <summary>取 JSON 字符串字段；缺失/非字符串返回空串。</summary>
+        private static string ReadString(JsonElement el, string key) =>
+            el.ValueKind == JsonValueKind.Object && el.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String
+                ? v.GetString() ?? "" : "";
+
+        /// <summary>取选项值的文本：字符串原样，数字/布尔取原始文本；缺失或 null 返回 null。</summary>
+        private static string? dpv(JsonElement el, string key)
+        {
+            if (!el.TryGetProperty(key, out var v)) return null;
+            return v.ValueKind switch
+            {
+                JsonValueKind.String => v.GetString(),
+                JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => v.GetRawText(),
+                _ => null,
+            };
+        }
+
+        private async Task<string?> PostJsonAsync(string url, object payload, bool authenticated = true)
         {
             var operationId = DiagnosticContextService.Shared.CreateOperationId("api");
             var apiName = GetApiName(url);

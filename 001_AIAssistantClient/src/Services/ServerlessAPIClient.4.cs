@@ -20,7 +20,7 @@ namespace AIAssistantClient.Services;
 public partial class ServerlessAPIClient
 {
     /// <summary>Fire-and-forget 发送 JSON 体，返回 (状态码, 响应体)。失败返回 (0, null)。</summary>
-    private async Task<(int StatusCode, string Body)> PostJsonWithBodyAsync(string url, object payload, bool authenticated)
+    private async Task<(int StatusCode, string Body)> PostJsonWithBodyAsync(string url, object payload, bool authenticated = true)
     {
         try
         {
@@ -488,6 +488,33 @@ public partial class ServerlessAPIClient
         }
     }
 
+    /// <summary>余额汇总（GET /api/v2/balance/summary）：人民币余额 + 积分。失败返回 null。</summary>
+    public async Task<UsageSummary?> FetchUsageSummaryAsync(string unionId)
+    {
+        if (string.IsNullOrEmpty(unionId)) return null;
+        var url = $"{_config.ApiBaseUrl}/api/v2/balance/summary";
+        try
+        {
+            var req = new HttpRequestMessage(HttpMethod.Get, url);
+            AddAuthHeaders(req);
+            var resp = await _http.SendAsync(req);
+            var json = await resp.Content.ReadAsStringAsync();
+            if (!resp.IsSuccessStatusCode)
+            {
+                Logger.Error($"[ForceUsage] HTTP {(int)resp.StatusCode} url={url} body={json.Substring(0, Math.Min(200, json.Length))}");
+                return null;
+            }
+            using var doc = JsonDocument.Parse(json);
+            if (!doc.RootElement.TryGetProperty("data", out var data)) return null;
+            return new UsageSummary(ParseCny(data, "balance_cny"), GetIntOrNull(data, "total_points") ?? 0);
+        }
+        catch (Exception ex)
+        {
+            Logger.Error("[ForceUsage] 余额汇总查询失败: " + ex.Message);
+            return null;
+        }
+    }
+
     // ── 生成中浮层：生效套餐标识图（已沉淀的跨端接口，勿擅自变更路径/响应结构）──
 
     /// <summary>拉取当前时段生效套餐（跨端接口 GET /api/v2/balance/vip_package）。认证头经 AddAuthHeaders（恒空）；门户已登录靠 Cookie 自动随请求。非 200/异常一律返回 Failure，绝不抛出。</summary>
@@ -561,6 +588,9 @@ public partial class ServerlessAPIClient
             return null;
         }
     }
+
+    /// <summary>下载任意二进制（聊天里的生成图等）。非 200/异常 → null。</summary>
+    public Task<byte[]?> FetchBinaryAsync(string url) => DownloadImageBytesAsync(url);
 
     /// <summary>从云跨端 API 获取今日所有调用记录。返回 (detailEnabled, 记录列表)。</summary>
     public async Task<(bool DetailEnabled, List<ApiCallRecord> Records)> GetTodayCallsAsync(string? unionId)

@@ -266,82 +266,6 @@ public partial class ServerlessAPIClient
     // 造型库图片库（我的模特）
     // ========================================================================
 
-    /// <summary>拉衣柜 · 造型库列表。失败时返回空列表（不抛异常）。</summary>
-    public async Task<List<ModelLibraryItem>> GetModelLibraryAsync()
-    {
-        var url = $"{_config.ApiBaseUrl}/client/creation/modelLibrary";
-        using var request = new HttpRequestMessage(HttpMethod.Get, url);
-        AddAuthHeaders(request);
-        var unionId = _config.UserUnionId;
-        if (!string.IsNullOrEmpty(unionId))
-            request.Headers.TryAddWithoutValidation("X-Union-Id", unionId);
-
-        try
-        {
-            using var response = await _http.SendAsync(request);
-            var json = await response.Content.ReadAsStringAsync();
-            using var doc = JsonDocument.Parse(json);
-            var root = doc.RootElement;
-
-            // { "code": 0, "data": [...] } 或顶层数组
-            JsonElement items;
-            // The first key present wins in this order: data, list, models, items. If "data"
-            // exists but has an unexpected shape, the other keys are not tried and an empty list
-            // is returned.
-            var hasPayload = root.TryGetProperty("data", out var payload)
-                || root.TryGetProperty("list", out payload)
-                || root.TryGetProperty("models", out payload)
-                || root.TryGetProperty("items", out payload);
-            if (hasPayload)
-            {
-                if (payload.ValueKind == JsonValueKind.Array) items = payload;
-                else if (payload.ValueKind == JsonValueKind.Object &&
-                         payload.TryGetProperty("models", out var inner) && inner.ValueKind == JsonValueKind.Array) items = inner;
-                else return new List<ModelLibraryItem>();
-            }
-            else if (root.ValueKind == JsonValueKind.Array) items = root;
-            else return new List<ModelLibraryItem>();
-
-            var list = new List<ModelLibraryItem>();
-            foreach (var item in items.EnumerateArray())
-            {
-                var id = GlStr(item, "id", "modelId", "model_id");
-                var name = GlStr(item, "name", "modelName", "model_name");
-                var thumb = GlStr(item, "thumbnailUrl", "thumbnail_url");
-                var image = GlStr(item, "imageUrl", "image_url", "originalUrl", "original_url");
-                // Entries without an id are skipped; name, thumbnail and image may be empty.
-                if (string.IsNullOrEmpty(id)) continue;
-
-                var tags = new List<string>();
-                if (item.TryGetProperty("tags", out var t) && t.ValueKind == JsonValueKind.Array)
-                    foreach (var x in t.EnumerateArray())
-                        if (x.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(x.GetString()))
-                            tags.Add(x.GetString()!);
-
-                var sourceRaw = GlStr(item, "source");
-                // Any source other than the exact string "ALBUM_IMPORT", including a missing one,
-                // maps to GENERATED.
-                ModelLibraryItem.SourceType source = sourceRaw == "ALBUM_IMPORT" ? ModelLibraryItem.SourceType.ALBUM_IMPORT : ModelLibraryItem.SourceType.GENERATED;
-
-                Dictionary<string, object>? charObj = null;
-                if (item.TryGetProperty("character", out var ch) && ch.ValueKind == JsonValueKind.Object)
-                    charObj = JsonSerializer.Deserialize<Dictionary<string, object>>(ch.GetRawText());
-
-                DateTime? createdAt = null;
-                if (item.TryGetProperty("createdAt", out var ct) || item.TryGetProperty("created_at", out ct))
-                    if (ct.ValueKind == JsonValueKind.String && DateTime.TryParse(ct.GetString(), out var dt)) createdAt = dt;
-
-                list.Add(new ModelLibraryItem(id, name, thumb, image, tags, source, charObj, createdAt));
-            }
-            return list;
-        }
-        catch (Exception ex)
-        {
-            Logger.Warn($"[ModelLibrary] GetModelLibrary 失败: {ex.Message}");
-            return new List<ModelLibraryItem>();
-        }
-    }
-
     /// <summary>保存造型到造型库。成功返回 true。</summary>
     public async Task<bool> SaveModelAsync(string name, string imageUrl, string? thumbnailUrl,
                                            IReadOnlyList<string>? tags, Dictionary<string, object?>? character)
@@ -461,7 +385,7 @@ public partial class ServerlessAPIClient
         };
 
         // 自定义超时（180秒）
-        using var customHttp = ApiHttp.Create(TimeSpan.FromSeconds(180), includeApiKey: true);
+        using var customHttp = ApiHttp.Create(TimeSpan.FromSeconds(180), true);
 
         try
         {
@@ -600,6 +524,225 @@ public partial class ServerlessAPIClient
 
         Logger.Warn("[GenerateImage] Response has neither oss_url nor image_base64");
         return null;
+    }
+
+    // ========================================================================
+    // 创作：图片 / 视频 / 音乐 / 音频 生成、状态、历史（/client/creation/...）
+    // ========================================================================
+
+    /// <summary>图片类创作提交。返回 data（含 taskId）；后端拒绝时抛 DesignApiException。</summary>
+    public Task<JsonElement?> DesignGenerateAsync(Dictionary<string, object?> body) =>
+        CreationRequestAsync(HttpMethod.Post, "/client/creation/generate", body, throwOnApiError: true);
+
+    /// <summary>按历史记录原参数重新生成，返回 (新 taskId, 能力 Id)。</summary>
+    public async Task<(string?, string?)> DesignRegenerateAsync(string taskId)
+    {
+        var data = await CreationRequestAsync(HttpMethod.Post, "/client/creation/regenerate",
+            new Dictionary<string, object?> { ["taskId"] = taskId }, throwOnApiError: true);
+        if (data == null) return (null, null);
+        return (ReadString(data.Value, "taskId"), ReadString(data.Value, "capability"));
+    }
+
+    /// <summary>创作历史分页（records / pages / current）。</summary>
+    public Task<JsonElement?> DesignHistoryAsync(int page, int size, string? capability, bool favoriteOnly, string? startDate, string? endDate)
+    {
+        var path = $"/client/creation/history?current={page}&size={size}";
+        if (!string.IsNullOrEmpty(capability)) path += "&capability=" + Uri.EscapeDataString(capability);
+        if (favoriteOnly) path += "&favorite=true";
+        if (!string.IsNullOrEmpty(startDate)) path += "&startDate=" + Uri.EscapeDataString(startDate);
+        if (!string.IsNullOrEmpty(endDate)) path += "&endDate=" + Uri.EscapeDataString(endDate);
+        return CreationRequestAsync(HttpMethod.Get, path);
+    }
+
+    /// <summary>POST ?action={action} 形式的设计接口（design_task_status / design_history_pending）。返回 data，失败 null。</summary>
+    public async Task<JsonElement?> PostDesignAsync(string action, Dictionary<string, object?> body)
+    {
+        var json = await PostJsonAsync(_config.ApiBaseUrl + "?action=" + action, body);
+        if (json == null) return null;
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            var root = doc.RootElement;
+            if (root.TryGetProperty("code", out var c) && c.GetInt32() != 0) return null;
+            return root.TryGetProperty("data", out var data) ? data.Clone() : (JsonElement?)null;
+        }
+        catch (Exception ex)
+        {
+            Logger.Warn($"[Design] {action} 解析失败: {ex.Message}");
+            return null;
+        }
+    }
+
+    /// <summary>当前租户可用的设计能力（远端清单与本地 All 合并；未知 Id 丢弃）。失败返回 null。</summary>
+    public async Task<List<DesignCapability>?> FetchDesignCapabilitiesAsync(string tenantCode)
+    {
+        var data = await CreationRequestAsync(HttpMethod.Get, "/client/design/capabilities?tenant_id=" + Uri.EscapeDataString(tenantCode));
+        if (data == null) return null;
+        var arr = data.Value.ValueKind == JsonValueKind.Array ? data.Value
+            : data.Value.TryGetProperty("capabilities", out var a) && a.ValueKind == JsonValueKind.Array ? a : default;
+        if (arr.ValueKind != JsonValueKind.Array) return null;
+        var list = new List<DesignCapability>();
+        foreach (var c in arr.EnumerateArray())
+        {
+            // A missing "enabled" counts as enabled; only an explicit false marks the tool coming soon.
+            var cap = DesignCapability.Merge(ReadString(c, "id"), ReadString(c, "name"), ReadString(c, "group"),
+                !(c.TryGetProperty("enabled", out var en) && en.ValueKind == JsonValueKind.False),
+                c.TryGetProperty("supports4K", out var k4) && k4.ValueKind == JsonValueKind.True);
+            if (cap != null) list.Add(cap);
+        }
+        return list;
+    }
+
+    /// <summary>能力下的设计模板；参数控件本端不支持的记入 DroppedParamKeys。失败返回 null。</summary>
+    public async Task<List<DesignTemplate>?> FetchDesignTemplatesAsync(string capabilityId)
+    {
+        var data = await CreationRequestAsync(HttpMethod.Get, "/client/design/templates?capability=" + Uri.EscapeDataString(capabilityId));
+        if (data == null) return null;
+        var arr = data.Value.ValueKind == JsonValueKind.Array ? data.Value
+            : data.Value.TryGetProperty("templates", out var a) && a.ValueKind == JsonValueKind.Array ? a : default;
+        if (arr.ValueKind != JsonValueKind.Array) return null;
+        var list = new List<DesignTemplate>();
+        foreach (var t in arr.EnumerateArray())
+        {
+            var parms = new List<SceneParam>();
+            var dropped = new List<string>();
+            if (t.TryGetProperty("params", out var pa) && pa.ValueKind == JsonValueKind.Array)
+                foreach (var p in pa.EnumerateArray())
+                {
+                    var key = ReadString(p, "key");
+                    var control = ReadString(p, "control");
+                    if (key.Length == 0) continue;
+                    if (!SceneParamControls.IsSupported(control)) { dropped.Add(key); continue; }
+                    var opts = new List<SceneParamOption>();
+                    if (p.TryGetProperty("options", out var op) && op.ValueKind == JsonValueKind.Array)
+                        foreach (var o in op.EnumerateArray())
+                        {
+                            var v = dpv(o, "value"); if (string.IsNullOrEmpty(v)) continue;
+                            var l = dpv(o, "label"); opts.Add(new SceneParamOption(v, string.IsNullOrEmpty(l) ? v : l));
+                        }
+                    var label = ReadString(p, "label");
+                    parms.Add(new SceneParam(key, label.Length == 0 ? key : label, control,
+                        p.TryGetProperty("required", out var rq) && rq.ValueKind == JsonValueKind.True,
+                        dpv(p, "default"), ReadString(p, "placeholder"), ReadString(p, "phrase"), opts));
+                }
+            list.Add(new DesignTemplate(ReadString(t, "key"), capabilityId, ReadString(t, "displayName"),
+                ReadString(t, "oneLiner"), ReadString(t, "coverUrl"), ReadString(t, "sourceImage"),
+                t.TryGetProperty("sortOrder", out var so) && so.ValueKind == JsonValueKind.Number ? so.GetInt32() : 0,
+                parms, dropped));
+        }
+        return list;
+    }
+
+    public Task<JsonElement?> VideoGenerateAsync(Dictionary<string, object?> body) =>
+        CreationRequestAsync(HttpMethod.Post, "/client/creation/video/generate", body, throwOnApiError: true);
+
+    public Task<JsonElement?> VideoTaskStatusAsync(string taskId) =>
+        CreationRequestAsync(HttpMethod.Get, "/client/creation/video/status/" + Uri.EscapeDataString(taskId));
+
+    public Task<JsonElement?> MusicGenerateAsync(Dictionary<string, object?> body) =>
+        CreationRequestAsync(HttpMethod.Post, "/client/creation/music/generate", body, throwOnApiError: true);
+
+    public Task<JsonElement?> MusicTaskStatusAsync(string taskId) =>
+        CreationRequestAsync(HttpMethod.Get, "/client/creation/music/status/" + Uri.EscapeDataString(taskId));
+
+    public Task<JsonElement?> MusicHistoryAsync(string unionId, int page) =>
+        CreationRequestAsync(HttpMethod.Get, $"/client/creation/music/history?unionId={Uri.EscapeDataString(unionId)}&current={page}");
+
+    public Task<JsonElement?> AudioGenerateAsync(Dictionary<string, object?> body) =>
+        CreationRequestAsync(HttpMethod.Post, "/client/creation/audio/generate", body, throwOnApiError: true);
+
+    public Task<JsonElement?> AudioTaskStatusAsync(string taskId) =>
+        CreationRequestAsync(HttpMethod.Get, "/client/creation/audio/status/" + Uri.EscapeDataString(taskId));
+
+    public Task<JsonElement?> AudioHistoryAsync(int page) =>
+        CreationRequestAsync(HttpMethod.Get, $"/client/creation/audio/history?current={page}");
+
+    /// <summary>GET /client/creation/audio/languages — 音频可选语言。失败返回空列表（调用方用 Fallback）。</summary>
+    public async Task<List<AudioLanguageItem>> FetchAudioLanguagesAsync()
+    {
+        var list = new List<AudioLanguageItem>();
+        var data = await CreationRequestAsync(HttpMethod.Get, "/client/creation/audio/languages");
+        if (data is not { } d) return list;
+        var arr = d.ValueKind == JsonValueKind.Array ? d
+            : d.TryGetProperty("languages", out var a) && a.ValueKind == JsonValueKind.Array ? a : default;
+        if (arr.ValueKind == JsonValueKind.Array)
+            foreach (var l in arr.EnumerateArray())
+                if (AudioLanguageItem.FromJson(l) is { } item) list.Add(item);
+        return list;
+    }
+
+    /// <summary>商品详情长图：可选模块清单。</summary>
+    public Task<JsonElement?> ProductDetailModulesAsync() =>
+        CreationRequestAsync(HttpMethod.Get, "/client/creation/product-detail/modules");
+
+    /// <summary>商品详情长图：按卖点 + 模块生成分屏方案。</summary>
+    public Task<JsonElement?> ProductDetailPlanAsync(Dictionary<string, object?> body) =>
+        CreationRequestAsync(HttpMethod.Post, "/client/creation/product-detail/plan", body);
+
+    /// <summary>窗口激活对账：服务端已出片、客户端还未确认的 taskId。失败返回空列表。</summary>
+    public async Task<List<string>> FetchPendingCreationResultsAsync()
+    {
+        var ids = new List<string>();
+        var data = await CreationRequestAsync(HttpMethod.Get, "/client/creation/pending-results");
+        if (data is not { } d) return ids;
+        var arr = d.ValueKind == JsonValueKind.Array ? d
+            : d.TryGetProperty("taskIds", out var a) && a.ValueKind == JsonValueKind.Array ? a : default;
+        if (arr.ValueKind == JsonValueKind.Array)
+            foreach (var t in arr.EnumerateArray())
+                if (t.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(t.GetString())) ids.Add(t.GetString()!);
+        return ids;
+    }
+
+    /// <summary>确认已处理的出片结果，服务端不再下发。</summary>
+    public Task AckPendingCreationResultsAsync(List<string> taskIds) =>
+        CreationRequestAsync(HttpMethod.Post, "/client/creation/pending-results/ack",
+            new Dictionary<string, object?> { ["taskIds"] = taskIds });
+
+    /// <summary>
+    /// 创作接口统一请求：返回 data 节点 Clone（code 缺省按成功）。
+    /// throwOnApiError 时，后端拒绝（HTTP 429 + error=quota_exceeded → QuotaExceededException；
+    /// 其余带 detail/msg/error 文案 → DesignApiException）向上抛；其他失败一律返回 null。
+    /// </summary>
+    private async Task<JsonElement?> CreationRequestAsync(HttpMethod method, string path, object? body = null, bool throwOnApiError = false)
+    {
+        var request = new HttpRequestMessage(method, _config.ApiBaseUrl + path);
+        if (body != null)
+            request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        AddAuthHeaders(request);
+        var unionId = _config.UserUnionId;
+        if (!string.IsNullOrEmpty(unionId))
+            request.Headers.TryAddWithoutValidation("X-Union-Id", unionId);
+
+        try
+        {
+            var response = await _http.SendAsync(request);
+            var responseJson = await response.Content.ReadAsStringAsync();
+            using var doc = JsonDocument.Parse(responseJson);
+            var root = doc.RootElement;
+            var ok = response.IsSuccessStatusCode
+                && (!root.TryGetProperty("code", out var c) || c.ValueKind != JsonValueKind.Number || c.GetInt32() == 0);
+            if (ok && root.TryGetProperty("data", out var data))
+                return data.Clone();
+            var error = ReadString(root, "error");
+            var message = ReadString(root, "detail");
+            if (message.Length == 0) message = ReadString(root, "msg");
+            if (message.Length == 0) message = ReadString(root, "message");
+            Logger.Warn($"[Design] {method} {path} HTTP {(int)response.StatusCode} {error} {message}");
+            if (throwOnApiError)
+            {
+                if ((int)response.StatusCode == 429 && error == "quota_exceeded")
+                    throw new QuotaExceededException(message.Length > 0 ? message : "额度已用尽");
+                if (!ok && (message.Length > 0 || error.Length > 0))
+                    throw new DesignApiException(message.Length > 0 ? message : error);
+            }
+            return null;
+        }
+        catch (DesignApiException) { throw; }
+        catch (Exception ex)
+        {
+            Logger.Warn($"[Design] {method} {path} 失败: {ex.Message}");
+            return null;
+        }
     }
 
     public sealed class ChatAttachmentUploadResult

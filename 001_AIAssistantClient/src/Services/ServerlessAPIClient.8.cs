@@ -351,6 +351,12 @@ namespace AIAssistantClient.Services
         public QuotaExceededException(string message) : base(message) { }
     }
 
+    /// <summary>?action=feishu_app_credentials 的返回值：租户绑定的飞书应用。</summary>
+    public record FeishuAppCredentials(string AppId);
+
+    /// <summary>GET /api/v2/balance/summary 的返回值。</summary>
+    public record UsageSummary(double BalanceCNY, int TotalPoints);
+
     // ════════════════════════════════════════════
     // v1.7.0 裂变版登录重构 Phase B/C 数据模型
     // ════════════════════════════════════════════

@@ -79,7 +79,7 @@ namespace AIAssistantClient.Services
             var body = new { code, code_verifier = codeVerifier, redirect_uri = redirectUri, hardware_fingerprint = hardwareFingerprint, os_type = osType, os_version = osVersion, machine_name = machineName, tenant_code = tenantCode };
             // The authorization-code exchange runs before a device token exists, so no auth
             // headers are sent.
-            var resp = await PostJsonAsync(url, body, needAuth: false);
+            var resp = await PostJsonAsync(url, body, authenticated: false);
             if (resp == null) { Logger.Error("[OAuth] OAuthAuthorizeAsync: PostJsonAsync 返回 null（网络错误或超时）", null); return null; }
 
             using var doc = JsonDocument.Parse(resp);
@@ -208,6 +208,37 @@ namespace AIAssistantClient.Services
         }
 
         /// <summary>
+        /// 拉取租户绑定的飞书应用凭据（登录前调用，不带认证）。
+        /// 返回 (credentials, errorMessage)：成功时 errorMessage 为空串；失败时 credentials 为 null。
+        /// </summary>
+        public async Task<(FeishuAppCredentials? credentials, string? errorMessage)> FetchFeishuAppCredentialsAsync(string tenantCode)
+        {
+            var url = _config.ApiBaseUrl + "?action=feishu_app_credentials";
+            var resp = await PostJsonAsync(url, new { tenant_code = tenantCode }, authenticated: false);
+            if (resp == null)
+                return (null, "无法连接服务器，请检查网络后重试");
+            try
+            {
+                using var doc = JsonDocument.Parse(resp);
+                var root = doc.RootElement;
+                if (root.TryGetProperty("code", out var c) && c.GetInt32() != 0)
+                {
+                    var m = root.TryGetProperty("msg", out var em) ? em.GetString() : "";
+                    return (null, string.IsNullOrEmpty(m) ? "获取飞书应用信息失败" : m);
+                }
+                var appId = root.TryGetProperty("data", out var data) && data.TryGetProperty("app_id", out var a) ? a.GetString() : null;
+                if (string.IsNullOrEmpty(appId))
+                    return (null, "该企业未配置飞书应用");
+                return (new FeishuAppCredentials(appId), "");
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"[LarkQR] FetchFeishuAppCredentialsAsync 解析失败: {ex.Message}", null);
+                return (null, "获取飞书应用信息失败");
+            }
+        }
+
+        /// <summary>
         /// 飞书扫码登录 第 1 步：启动会话 + 拉取飞书官方 verification_url
         /// </summary>
         public async Task<(LarkQRStartResult? result, string? errorMessage)> LarkQRStartAsync(
@@ -224,7 +255,7 @@ namespace AIAssistantClient.Services
             };
             // QR login starts before the device is signed in, so the request goes out without auth
             // headers.
-            var resp = await PostJsonAsync(url, body, needAuth: false);
+            var resp = await PostJsonAsync(url, body, authenticated: false);
             if (resp == null)
                 return (null, "无法连接服务器，请检查网络后重试");
 
@@ -357,7 +388,7 @@ namespace AIAssistantClient.Services
             var url = _config.ApiBaseUrl + "?action=task_result&task_id=" + taskId;
             // The status argument is not part of the request body; only the result object is sent.
             var body = new { result };
-            var resp = await PostJsonAsync(url, body, needAuth: true);
+            var resp = await PostJsonAsync(url, body, authenticated: true);
             if (resp == null) { return false; }
             // A non-JSON response or a missing "code" field throws from here instead of returning
             // false.
