@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using AIAssistantClient.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 
@@ -77,6 +78,12 @@ namespace AIAssistantClient.Models
 
         [ObservableProperty]
         private bool _forceDetailEnabled;
+
+        [ObservableProperty]
+        private double _balanceCNY;
+
+        [ObservableProperty]
+        private int _pointsBalance;
 
         private ThirdPanelMode _thirdPanelMode;
         private WebPanelInfo? _webPanelInfo;
@@ -340,6 +347,27 @@ namespace AIAssistantClient.Models
         {
             get => _h5PreviewPanel;
             set { _h5PreviewPanel = value; OnPropertyChanged(nameof(H5PreviewPanel)); }
+        }
+
+        /// <summary>
+        /// 侧窗栏模式：后端推来的页面面板（open_h5）挂到当前会话的报告标签，null（close_h5）收起报告。
+        /// </summary>
+        public Task ApplyPagePanelAsync(H5PreviewInfo? info)
+        {
+            if (info == null)
+                SidePanelRouter.CloseReport(null);
+            else
+                SidePanelRouter.PlaceReport(SidePanelRouter.Host?.CurrentSessionId ?? "", info.Url, info.Title, info.BfpToken ?? "");
+            return Task.CompletedTask;
+        }
+
+        /// <summary>旧（无侧窗栏）路径：页面预览在聊天窗右侧单窗口显示。</summary>
+        public void PromoteLegacyWindowH5Preview(H5PreviewInfo info) => H5PreviewPanel = info;
+
+        /// <summary>后端把会话重绑到规范 id 时，侧窗栏的归属先换到新会话。</summary>
+        public void ReanchorToCanonical(string sessionId)
+        {
+            if (SidePanelFeature.IsEnabled) SidePanelRouter.DidSwitchSession(sessionId);
         }
 
         public PageHintBadge? CurrentPageHint

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -145,7 +146,7 @@ public class ConversationService : INotifyPropertyChanged
                         // message is still kept.
                         return File.Exists(p)
                             ? new MessageImage(File.ReadAllBytes(p), a.Mime,
-                                a.Name ?? "", sourcePath: a.Source, remoteSize: a.Size)
+                                a.Name ?? "", SourcePath: a.Source, RemoteSize: a.Size)
                             : null;
                     }
                     catch { return null; }
@@ -1483,7 +1484,7 @@ public class ConversationService : INotifyPropertyChanged
                             var bytes = Convert.FromBase64String(b64);
                             // The list is copied rather than appended to, and the record is
                             // replaced with "with", so the earlier Images list is left unchanged.
-                            result[^1] = result[^1] with { Images = new List<MessageImage>(result[^1].Images) { new(bytes, mime, sourceUrl: null, anchor: anchor) } };
+                            result[^1] = result[^1] with { Images = new List<MessageImage>(result[^1].Images) { new(bytes, mime, SourceUrl: null, RowAnchor: anchor) } };
                         }
                         else if (imgDoc.RootElement.TryGetProperty("oss_url", out var ossEl) && ossEl.GetString() is { Length: > 0 } ossUrl)
                         {
@@ -1508,7 +1509,7 @@ public class ConversationService : INotifyPropertyChanged
                                             // The SourceUrl check stops a second download or
                                             // reload from adding the same image twice.
                                             if (msg.Images.Any(x => x.SourceUrl == ossUrl)) return;
-                                            _chat.Messages[idx] = msg with { Images = new List<MessageImage>(msg.Images) { new(bytes, mime, sourceUrl: ossUrl, anchor: anchor) } };
+                                            _chat.Messages[idx] = msg with { Images = new List<MessageImage>(msg.Images) { new(bytes, mime, SourceUrl: ossUrl, RowAnchor: anchor) } };
                                             PersistMessagesToDisk(sessionId, _chat.Messages.ToList());
                                         }
                                     });
@@ -1572,7 +1573,7 @@ public class ConversationService : INotifyPropertyChanged
                             // a placeholder holding the name, size and local path.
                             if (result.Count > 0)
                             {
-                                var fileImg = new MessageImage(Array.Empty<byte>(), mime, name, srcPath, sourceUrl: null, remoteSize: remoteSize);
+                                var fileImg = new MessageImage(Array.Empty<byte>(), mime, name, srcPath, SourceUrl: null, RemoteSize: remoteSize);
                                 result[^1] = result[^1] with { Images = new List<MessageImage>(result[^1].Images) { fileImg } };
                             }
                         }

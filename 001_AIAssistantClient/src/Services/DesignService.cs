@@ -821,29 +821,52 @@ namespace AIAssistantClient.Services
         /// </summary>
         public void GenerateQuickTextEdit(string imageUrl, string prompt, Action? regenerateAction = null)
         {
-            if (IsSubmitting) return;
             if (string.IsNullOrEmpty(imageUrl) || string.IsNullOrEmpty(prompt)) return;
+            SubmitQuickDesign("text_to_image", new Dictionary<string, object?>
+            {
+                ["type"] = "design",
+                ["capability"] = "text_to_image",
+                ["userPrompt"] = prompt,
+                ["inputImages"] = new List<Dictionary<string, object?>>
+                {
+                    new()
+                    {
+                        ["image"] = imageUrl,
+                        ["type"] = "person"
+                    }
+                },
+                ["smartCutout"] = false,
+                ["sliderValue"] = 0.8,
+            }, regenerateAction);
+        }
+
+        /// <summary>作品流上的快捷操作：把这张结果图直接交给对应能力（去背景 / 变高清 / 多视角）。</summary>
+        public void GenerateQuickRemoveBg(string imageUrl) => GenerateQuickFromImage("background_removal", imageUrl);
+        public void GenerateQuickHd(string imageUrl) => GenerateQuickFromImage("image_enhance", imageUrl);
+        public void GenerateQuickThreeView(string imageUrl) => GenerateQuickFromImage("studio_photography", imageUrl);
+
+        private void GenerateQuickFromImage(string capabilityId, string imageUrl)
+        {
+            if (string.IsNullOrEmpty(imageUrl)) return;
+            SubmitQuickDesign(capabilityId, new Dictionary<string, object?>
+            {
+                ["type"] = "design",
+                ["capability"] = capabilityId,
+                ["inputImages"] = new List<Dictionary<string, object?>>
+                {
+                    new() { ["image"] = imageUrl, ["type"] = "person" }
+                },
+            }, null);
+        }
+
+        private void SubmitQuickDesign(string capabilityId, Dictionary<string, object?> body, Action? regenerateAction)
+        {
+            if (IsSubmitting) return;
             IsSubmitting = true;
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    var body = new Dictionary<string, object?>
-                    {
-                        ["type"] = "design",
-                        ["capability"] = "text_to_image",
-                        ["userPrompt"] = prompt,
-                        ["inputImages"] = new List<Dictionary<string, object?>>
-                        {
-                            new()
-                            {
-                                ["image"] = imageUrl,
-                                ["type"] = "person"
-                            }
-                        },
-                        ["smartCutout"] = false,
-                        ["sliderValue"] = 0.8,
-                    };
                     var data = await _api.DesignGenerateAsync(body);
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -851,13 +874,13 @@ namespace AIAssistantClient.Services
                         var taskId = data?.TryGetProperty("taskId", out var t) == true ? t.GetString() : null;
                         if (taskId == null)
                         {
-                            AddFailure("text_to_image", "提交失败，请检查网络后重试", regenerateAction);
+                            AddFailure(capabilityId, "提交失败，请检查网络后重试", regenerateAction);
                             return;
                         }
                         AddPendingTask(new DesignTask
                         {
                             Id = taskId,
-                            CapabilityId = "text_to_image",
+                            CapabilityId = capabilityId,
                             Status = DesignTaskStatus.Pending,
                             CreatedAt = DateTime.Now,
                             IsVideoTask = false,
@@ -871,7 +894,7 @@ namespace AIAssistantClient.Services
                     {
                         IsSubmitting = false;
                         var reason = ex is QuotaExceededException ? "额度已用尽" : ex.Message;
-                        AddFailure("text_to_image", reason, regenerateAction);
+                        AddFailure(capabilityId, reason, regenerateAction);
                         if (ex is QuotaExceededException)
                             _appState.RequestErrorAlert("您的使用额度已用尽，请联系管理员充值或升级套餐。");
                     });
@@ -881,8 +904,8 @@ namespace AIAssistantClient.Services
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         IsSubmitting = false;
-                        AddFailure("text_to_image", "提交失败，请重试", regenerateAction);
-                        Logger.Error("[Design] 快捷文本改图异常: " + ex.Message);
+                        AddFailure(capabilityId, "提交失败，请重试", regenerateAction);
+                        Logger.Error("[Design] 快捷生成异常: " + ex.Message);
                     });
                 }
             });
@@ -997,6 +1020,73 @@ namespace AIAssistantClient.Services
                 }
             });
         }
+
+        /// <summary>
+        /// 视频入口（图片为 JPEG 字节）：先把图传 OSS 换 URL，再走 <see cref="GenerateVideo"/>。
+        /// 上传失败的图按未提供处理。
+        /// </summary>
+        public async Task GenerateVideoAsync(DesignCapability capability, string userPrompt, VideoModel model, VideoDuration duration, VideoRatio ratio, VideoResolution resolution,
+            byte[]? image1Jpeg, byte[]? image2Jpeg, string subjectType, List<byte[]>? refImagesJpeg)
+        {
+            var image1Url = await UploadJpegAsync(image1Jpeg);
+            var image2Url = await UploadJpegAsync(image2Jpeg);
+            List<string>? imageUrls = null;
+            if (refImagesJpeg != null)
+            {
+                imageUrls = new List<string>();
+                foreach (var jpeg in refImagesJpeg)
+                    if (await UploadJpegAsync(jpeg) is { } u) imageUrls.Add(u);
+            }
+            Application.Current.Dispatcher.Invoke(() => GenerateVideo(capability, userPrompt, image1Url, image2Url, null, null,
+                model, duration, ratio, resolution, subjectType, imageUrls: imageUrls));
+        }
+
+        // 编辑 / 替换 / 延长以源素材为准：模型与比例不另选，取默认值。
+        public Task GenerateVideoEditAsync(DesignCapability capability, string userPrompt, byte[]? imageJpeg, VideoDuration duration, VideoResolution resolution) =>
+            GenerateVideoAsync(capability, userPrompt, default, duration, default, resolution, imageJpeg, null, "character", null);
+
+        public Task GenerateVideoReplaceAsync(DesignCapability capability, string userPrompt, byte[]? imageJpeg, VideoDuration duration, VideoResolution resolution) =>
+            GenerateVideoAsync(capability, userPrompt, default, duration, default, resolution, imageJpeg, null, "character", null);
+
+        public async Task GenerateVideoExtendAsync(DesignCapability capability, byte[]? image2Jpeg, VideoDuration duration, VideoResolution resolution, List<string>? refUrls = null)
+        {
+            var image2Url = await UploadJpegAsync(image2Jpeg);
+            Application.Current.Dispatcher.Invoke(() => GenerateVideo(capability, "", null, image2Url, null, null,
+                default, duration, default, resolution, imageUrls: refUrls));
+        }
+
+        private async Task<string?> UploadJpegAsync(byte[]? jpeg) =>
+            jpeg == null ? null : await UploadToOSSAsync(jpeg, Guid.NewGuid().ToString("N") + ".jpg", "image/jpeg");
+
+        /// <summary>本地视频 / 音频文件传 OSS，返回公开 URL；失败返回 null。</summary>
+        public async Task<string?> UploadLocalFilePublicAsync(string path)
+        {
+            byte[] data;
+            try { data = await System.IO.File.ReadAllBytesAsync(path); }
+            catch (Exception ex) { Logger.Error("[Design] 读取本地文件失败: " + ex.Message); return null; }
+            var mime = System.IO.Path.GetExtension(path).ToLowerInvariant() switch
+            {
+                ".mp4" => "video/mp4",
+                ".mov" => "video/quicktime",
+                ".mp3" => "audio/mpeg",
+                ".wav" => "audio/wav",
+                _ => "application/octet-stream",
+            };
+            return await UploadToOSSAsync(data, System.IO.Path.GetFileName(path), mime);
+        }
+
+        /// <summary>删除一条历史作品（团队画布里的节点），成功后从当前列表移除。</summary>
+        public async Task DeleteHistoryItemAsync(string taskId, string imageUrl)
+        {
+            if (!await _api.DesignDeleteHistoryAsync(taskId, imageUrl)) return;
+            Application.Current.Dispatcher.Invoke(() => HistoryItems = HistoryItems.Where(h => h.Id != taskId).ToList());
+        }
+
+        /// <summary>当前积分余额（用于估价提示）。</summary>
+        public int GetBalance() => _appState.PointsBalance;
+
+        public Task<PricingEstimate> PostPricingEstimateAsync(object brief, System.Threading.CancellationToken ct) =>
+            _api.PostPricingEstimateAsync(brief, ct);
 
         /// <summary>
         /// This returns null on any upload error, after logging. Callers treat null as failure.

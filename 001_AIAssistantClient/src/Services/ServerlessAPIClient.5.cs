@@ -92,6 +92,36 @@ public partial class ServerlessAPIClient
         }
     }
 
+    /// <summary>
+    /// 按计价方案估算一次生成的原力消耗与耗时（POST /api/native/pricing/estimate，body 为调用方的计价摘要）。
+    /// 失败返回 Status="error"。
+    /// </summary>
+    public async Task<PricingEstimate> PostPricingEstimateAsync(object brief, CancellationToken ct)
+    {
+        var req = new HttpRequestMessage(HttpMethod.Post, _config.ApiBaseUrl + "/api/native/pricing/estimate")
+        {
+            Content = new StringContent(JsonSerializer.Serialize(brief), Encoding.UTF8, "application/json")
+        };
+        AddAuthHeaders(req);
+        try
+        {
+            var resp = await _http.SendAsync(req, ct);
+            var text = await resp.Content.ReadAsStringAsync(ct);
+            using var doc = JsonDocument.Parse(text);
+            if (!resp.IsSuccessStatusCode || !doc.RootElement.TryGetProperty("data", out var data))
+                return new PricingEstimate("error", null, null);
+            int? Num(string key) => data.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number ? (int)v.GetDouble() : null;
+            var status = data.TryGetProperty("status", out var st) && st.ValueKind == JsonValueKind.String ? st.GetString() ?? "ok" : "ok";
+            return new PricingEstimate(status, Num("estimated_seconds"), Num("estimated_force"));
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        catch (Exception ex)
+        {
+            Logger.Error($"[Design] pricing estimate 失败: {ex.Message}");
+            return new PricingEstimate("error", null, null);
+        }
+    }
+
     public async Task<SuperresEstimate?> EstimateSuperresCostAsync(
         string resolution, int srcWidth, int srcHeight,
         string capability = "image_superres")

@@ -633,6 +633,14 @@ public partial class ServerlessAPIClient
         return list;
     }
 
+    /// <summary>删除一条创作历史（DELETE /client/creation/history，参数走 query，同收藏取消）。成功返回 true。</summary>
+    public async Task<bool> DesignDeleteHistoryAsync(string taskId, string imageUrl)
+    {
+        var data = await CreationRequestAsync(HttpMethod.Delete,
+            $"/client/creation/history?taskId={Uri.EscapeDataString(taskId)}&imageUrl={Uri.EscapeDataString(imageUrl)}");
+        return data != null;
+    }
+
     public Task<JsonElement?> VideoGenerateAsync(Dictionary<string, object?> body) =>
         CreationRequestAsync(HttpMethod.Post, "/client/creation/video/generate", body, throwOnApiError: true);
 

@@ -354,6 +354,9 @@ namespace AIAssistantClient.Services
     /// <summary>?action=feishu_app_credentials 的返回值：租户绑定的飞书应用。</summary>
     public record FeishuAppCredentials(string AppId);
 
+    /// <summary>POST /api/native/pricing/estimate 的返回值：Status 为 "ok" 时其余字段可用。</summary>
+    public record PricingEstimate(string Status, int? EstimatedSeconds, int? EstimatedForce);
+
     /// <summary>GET /api/v2/balance/summary 的返回值。</summary>
     public record UsageSummary(double BalanceCNY, int TotalPoints);
 
