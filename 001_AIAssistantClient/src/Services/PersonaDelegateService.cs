@@ -35,7 +35,7 @@ namespace AIAssistantClient.Services
             _api = api;
             _frames = new PersonaFrameRouter(
                 onDraft: HandleDraftPush,
-                onBadge: () => _ = RefreshBadgeAsync(),
+                refreshBadge: () => _ = RefreshBadgeAsync(),
                 onOther: HandleOtherPush,
                 onChanged: ForwardToWeb,
                 onTabNotice: HandleTabNoticePush);

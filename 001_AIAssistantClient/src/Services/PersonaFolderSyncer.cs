@@ -191,7 +191,7 @@ public sealed class PersonaFolderSyncer : IDisposable
             $"start/full={starts.Count} stop={stops.Count}", false);
         // Rounds for every started or reconciled binding run together, and the method returns only
         // when all have finished.
-        await Task.WhenAll(starts.Select(w => w.RunRoundAsync(reason, fullRound: true))).ConfigureAwait(false);
+        await Task.WhenAll(starts.Select(w => w.RunRoundAsync(reason, forceFull: true))).ConfigureAwait(false);
         return true;
     }
 
@@ -240,7 +240,7 @@ public sealed class PersonaFolderSyncer : IDisposable
         }
         _log($"[PersonaLocal] 已关联 binding={b.BindingId} root={w.Root}", false);
         Emit(PersonaLocalFolderEvent.Bound(b.BindingId));
-        _ = w.RunRoundAsync("bound", fullRound: true);
+        _ = w.RunRoundAsync("bound", forceFull: true);
         return b.BindingId;
     }
 
@@ -260,7 +260,7 @@ public sealed class PersonaFolderSyncer : IDisposable
             Emit(PersonaLocalFolderEvent.Error(bindingId, "这个文件夹不是在这台电脑上关联的，只能在关联它的那台电脑上同步"));
             return;
         }
-        await w.RunRoundAsync("syncNow", fullRound: true).ConfigureAwait(false);
+        await w.RunRoundAsync("syncNow", forceFull: true).ConfigureAwait(false);
     }
 
     /// <summary>用户解绑（已经调过远端解绑 API 了）。本机状态文件删掉。</summary>

@@ -292,7 +292,7 @@ namespace AIAssistantClient.Services
                     if(!Current(epoch,session))return;_state.FeishuAuthorized=authorized;_state.FeishuAvailable=available;_state.FeishuAuthChecked=true;_feishuError="";
                     var data=await TimedReadAsync("host.tenants",section,traceId,epoch,session,()=>_api.FetchTenantListAsync());
                     if(!Current(epoch,session))return;
-                    _tenants=data.Select(t=>(t.tenantCode,t.tenantName)).ToList();
+                    _tenants=data.Select(t=>(t.code,t.name)).ToList();
                 }catch(Exception e){if(Current(epoch,session))_feishuError="授权状态查询失败："+e.Message;}
             }
         }
@@ -330,7 +330,7 @@ namespace AIAssistantClient.Services
                     // The upload gets an epoch check delegate so the service can tell that the
                     // identity changed. Failure is thrown so the caller records the operation as
                     // unknown.
-                    var upload=await _upload.UploadBundleAsync(progress:progress,currentEpoch:()=>epoch==_epoch);if(!upload.Ok)throw new IOException(upload.ErrorMessage!);
+                    var upload=await _upload.UploadBundleAsync(progress:progress,contextValid:()=>epoch==_epoch);if(!upload.Ok)throw new IOException(upload.ErrorMessage!);
                     // The server may return a log id, an object key, or neither; the result text
                     // covers the no-identifier case.
                     if(epoch==_epoch){_diagUploadLogId=upload.LogId??upload.ObjectKey??"";_diagResult=_diagUploadLogId.Length>0?"上报 ID："+_diagUploadLogId:"上报成功（服务端未返回标识）";}return(_diagResult,null);

@@ -369,7 +369,7 @@ public static class SidePanelProtocol
 
         // The new tab opens in the background, so the user's current view is not switched by the
         // server.
-        string id = SidePanelRouter.OpenIsolated(owner, url, tab.Id, foreground: false);
+        string id = SidePanelRouter.OpenIsolated(owner, url, tab.Id, activate: false);
         if (id == null) return null;
         SidePanelRouter.Host?.Log(
             $"webview_navigate 跨档（{PanelOriginTierInfo.Name(tab.Tier(state))} → {PanelOriginTierInfo.Name(PanelOriginPolicy.Tier(url, state))}）：" +

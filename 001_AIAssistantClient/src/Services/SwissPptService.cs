@@ -410,11 +410,11 @@ namespace AIAssistantClient.Services
                     systemPrompt: system,
                     messages: messages,
                     maxTokens: 16000,
-                    mode: "ppt",
+                    businessModule: "ppt",
                     onChunk: chunk => sb.Append(chunk),
-                    onDone: () => onDone(sb.ToString()),
+                    onComplete: () => onDone(sb.ToString()),
                     onError: err => onError(err),
-                    cancellationToken: ct);
+                    ct: ct);
             }
             // 用户 RequestAbort 取消 — 静默结束，不回调 onError。
             catch (OperationCanceledException) { Logger.Info("[SwissPPT] ask_llm cancelled by abort request"); return; }
@@ -436,7 +436,7 @@ namespace AIAssistantClient.Services
             int cards = Regex.Matches(html, "class=\"canvas-card\"").Count;
             int swiss = Regex.Matches(html, "class=\"bslide\\b").Count;
             int pageCount = Math.Max(Math.Max(cards, swiss), 0);
-            _store.UpsertSwiss(id, title, html, pageCount, msgs, markdown: _inputMarkdown);
+            _store.UpsertSwiss(id, title, html, pageCount, msgs, inputMarkdown: _inputMarkdown);
         }
 
         /// <summary>打开历史会话时恢复 HTML 到 deck。webview 没 ready 就排队。</summary>

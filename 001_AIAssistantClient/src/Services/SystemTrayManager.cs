@@ -455,7 +455,7 @@ public class SystemTrayManager : IDisposable
                 await Task.Delay(800);
                 // A duration of 0 is passed for progress bubbles, and each one is replaced by the
                 // next bubble.
-                _appState.ShowBubble("Dev: 截图中...", BubbleType.Info, duration: 0);
+                _appState.ShowBubble("Dev: 截图中...", BubbleType.Info, durationMs: 0);
                 var (filePath, resolution) = await _screenCapture.CaptureScreenAsync();
                 if (filePath == null)
                 {
@@ -472,7 +472,7 @@ public class SystemTrayManager : IDisposable
                     _appState.ShowBubble("Dev: 未登录，跳过上传", BubbleType.Warning, 3000);
                     return;
                 }
-                _appState.ShowBubble("Dev: 上传中...", BubbleType.Info, duration: 0);
+                _appState.ShowBubble("Dev: 上传中...", BubbleType.Info, durationMs: 0);
                 var uploadUrl = await _api.UploadScreenshotAsync(filePath);
                 if (uploadUrl == null)
                 {
@@ -480,7 +480,7 @@ public class SystemTrayManager : IDisposable
                     return;
                 }
 
-                _appState.ShowBubble("Dev: 发送飞书中...", BubbleType.Info, duration: 0);
+                _appState.ShowBubble("Dev: 发送飞书中...", BubbleType.Info, durationMs: 0);
                 var sent = await _api.SendFeishuImageAsync(userId, uploadUrl);
                 _appState.ShowBubble(sent ? $"Dev: 截图已发送 ✓ ({resolution})"
                     : "Dev: 上传成功但飞书发送失败", sent ? BubbleType.Success : BubbleType.Warning, 5000);
