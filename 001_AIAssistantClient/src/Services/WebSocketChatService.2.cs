@@ -26,63 +26,6 @@ namespace AIAssistantClient.Services
     /// </summary>
     public partial class WebSocketChatService : INotifyPropertyChanged
     {
-        /// <summary>经 WebSocket 发送一条用户消息，并在界面上先放入用户消息与流式占位回复。</summary>
-        public async Task SendMessageAsync(string text, List<MessageImage>? images = null)
-        {
-            var deviceId = _config.DeviceId;
-            if (deviceId == null) return;
-            var msgId = Guid.NewGuid().ToString();
-            var payload = new Dictionary<string, object>
-            {
-                ["device_id"] = deviceId,
-                ["text"] = text,
-                ["msg_id"] = msgId,
-            };
-            if (_config.UserUnionId != null) payload["user_union_id"] = _config.UserUnionId;
-            if (_config.UserName != null) payload["user_name"] = _config.UserName;
-            if (CurrentSessionId != null) payload["session_id"] = CurrentSessionId;
-            if (images?.Count > 0)
-            {
-                payload["images"] = images.Select(img => new Dictionary<string, string>
-                {
-                    ["data"] = Convert.ToBase64String(ImageDecodeHelper.ShrinkOversizedImageForChat(img.Data, img.MimeType)),
-                    ["mime_type"] = img.MimeType,
-                }).ToList();
-            }
-            var msgImages = images ?? new List<MessageImage>();
-            // The user bubble and the streaming placeholder are added synchronously before the
-            // socket send, so stream events that arrive for msgId always find the placeholder
-            // already in the list.
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                // The user bubble takes msgId plus "-user" as its id, so the user message and the
-                // assistant reply can share one msgId; ReloadKeepingUnacceptedAsync looks both up
-                // by these ids.
-                Messages.Add(new ChatMessage { Id = msgId + "-user", Role = MessageRole.User, Text = text, Images = msgImages });
-                CurrentThinkingSteps = new List<ThinkingStep>();
-                CurrentContentBlocks = new List<ContentBlock>();
-                // Per-turn state (thinking steps, content blocks, queued inline cards, context
-                // warning) is reset here, before the new placeholder is added.
-                _pendingInlineCards.Clear();
-                _charsSinceCardQueued = 0;
-                ContextWarning = null;
-                ContextWarningRaw = null;
-                Messages.Add(new ChatMessage { Id = msgId, Role = MessageRole.Assistant, IsStreaming = true });
-            });
-            try
-            {
-                var json = JsonSerializer.Serialize(payload);
-                var bytes = Encoding.UTF8.GetBytes(json);
-                // A send failure is only logged, so the placeholder added above stays in the list
-                // with IsStreaming still true.
-                await _ws!.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
-            }
-            catch (Exception ex)
-            {
-                Logger.Error("[WebSocketChat] 发送失败", ex);
-            }
-        }
-
         /// <summary>本轮回复结束后补查：把这条消息新增/修改过的文件登记成卡片。</summary>
         private void FinalizeTaskSnapshot(string msgId)
         {
@@ -149,6 +92,9 @@ namespace AIAssistantClient.Services
             if (handle != null) ProjectSnapshotService.Shared.DiscardAsync(handle);
         }
 
+        /// <summary>本机 NativeAPIServer 的端口（与它监听的端口一致）。</summary>
+        internal static int NativeApiPort { get; set; } = NativeAPIServer.DefaultPort;
+
         /// <summary>把工具调用转发给本机 NativeAPIServer，失败时返回带 ok=false 的错误对象。</summary>
         private static async Task<(string Content, bool IsError)> PostToNativeApiServerAsync(string toolInputJson, string sessionId)
         {
@@ -158,7 +104,7 @@ namespace AIAssistantClient.Services
                 var content = new StringContent(toolInputJson, Encoding.UTF8, "application/json");
                 // The header value is never empty: an empty session id is sent as "(none)".
                 content.Headers.Add("X-SWork-Session-Id", sessionId.Length == 0 ? "(none)" : sessionId);
-                var resp = await http.PostAsync("http://127.0.0.1:9123/", content);
+                var resp = await http.PostAsync($"http://127.0.0.1:{NativeApiPort}/", content);
                 var body = await resp.Content.ReadAsStringAsync();
                 // The body is returned as a non-error whatever the HTTP status; only an exception
                 // produces an error result.
@@ -213,21 +159,21 @@ namespace AIAssistantClient.Services
             }
             catch (Exception e)
             {
-                return ErrorResponse("bad_input", "参数解析失败：" + e.Message);
+                return BuildErrorJson("bad_input", "参数解析失败：" + e.Message);
             }
             // A missing, non-string or all-blank action is rejected before the bridge is called.
-            if (string.IsNullOrEmpty(action)) return ErrorResponse("bad_input", "缺少 action");
+            if (string.IsNullOrEmpty(action)) return BuildErrorJson("bad_input", "缺少 action");
             try
             {
                 var r = await BrowserBridgeService.Shared.ExecuteAsync(action!, p).ConfigureAwait(false);
                 // A success without RawJson is also returned as an error object, with code
                 // "unknown" when the bridge gives none.
                 if (r.Ok && r.RawJson != null) return r.RawJson;
-                return ErrorResponse(r.ErrorCode ?? "unknown", r.ErrorMessage ?? "");
+                return BuildErrorJson(r.ErrorCode ?? "unknown", r.ErrorMessage ?? "");
             }
             catch (Exception e)
             {
-                return ErrorResponse("bridge_exception", e.Message);
+                return BuildErrorJson("bridge_exception", e.Message);
             }
         }
 
@@ -317,7 +263,7 @@ namespace AIAssistantClient.Services
         {
             var idleSec = (Environment.TickCount64 - stream.LastByteMs) / 1000;
             Logger.Info($"[WebSocketChat] 🩺 stream idle {idleSec}s，向服务端对账 sid={Trunc8(sessionId)}");
-            var (status, lastUserTs, reachable, roundError) = await FetchRoundStatusAsync(sessionId, ct);
+            var (status, lastUserTs, reachable, roundError) = await ReconcileRoundStatusAsync(sessionId, ct);
             if (!reachable) return; // 服务端不可达——保持现状
             if (status == "running")
             {
@@ -436,7 +382,7 @@ namespace AIAssistantClient.Services
             for (int i = 0; i < DisconnectReconcileMaxAttempts; i++)
             {
                 if (ct.IsCancellationRequested) return (ReconcileOutcome.Unknown, null);
-                var (status, lastUserTs, reachable, error) = await FetchRoundStatusAsync(sessionId, ct);
+                var (status, lastUserTs, reachable, error) = await ReconcileRoundStatusAsync(sessionId, ct);
                 // An unreachable server gives Unknown, not Failed, so the caller falls back to its
                 // own handling and no error is shown.
                 if (!reachable) return (ReconcileOutcome.Unknown, null);

@@ -400,9 +400,9 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     Logger.Warn("[WS] todo_changed 坏帧不转：" + v.Reason + " " + v.Summary);
                     return;
                 }
-                // Verdicts other than Malformed and Transform are dropped silently; only Malformed
+                // Verdicts other than Malformed and Forward are dropped silently; only Malformed
                 // is logged.
-                if (v.Kind != TodoWebVerdictKind.Transform) return;
+                if (v.Kind != TodoWebVerdictKind.Forward) return;
 
                 Logger.Info("[WS] todo_changed → todo.changed " + v.Summary);
                 // A throwing subscriber is logged here so it cannot abort handling of the frame.
@@ -426,7 +426,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 if (string.IsNullOrEmpty(requestId)) return;
                 // Any failure, or an empty tool name, still posts an empty text so the backend
                 // receives a reply for every request id.
-                _ = Task.Run(async () => { var text = ""; try { if (!string.IsNullOrEmpty(invokeTool)) text = await ExecuteToolInvokeAsync(invokeTool, toolInput); } catch { } await PostToolResultAsync(requestId, text); });
+                _ = Task.Run(async () => { var text = ""; try { if (!string.IsNullOrEmpty(invokeTool)) text = await ExecuteToolInvokeAsync(invokeTool, toolInput); } catch { } await _serverlessApi.PostToolResultAsync(requestId, text); });
             }
             else if (type == "session_list_updated")
             {
@@ -500,4 +500,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         }
         catch { }
     }
+
+    /// <summary>WS 推来的带 msg_id 的消息帧：按流式事件落到对应气泡（UI 线程）。</summary>
+    private void OnMessageReceived(string msgId, JsonElement json) => ApplyEvent(json, msgId);
 }

@@ -120,7 +120,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     var streamEndStatus = isDone ? ThinkingStepStatus.Completed : ThinkingStepStatus.Failed;
                     // The shared step state is settled only when this message owns it. A stale
                     // done for another bubble must not settle the current round.
-                    if (AssemblyOwnedBy(msgId)) SettleAssemblyState(streamEndStatus, settle: true);
+                    if (AssemblyOwnedBy(msgId)) SettleAssemblyState(streamEndStatus, stampDuration: true);
                     // The live lists can already be empty, for example after they were cleared.
                     // The lists stored on the message are then kept rather than being overwritten
                     // with nothing.
@@ -489,7 +489,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                                     // The image is matched by URL and not by position, so one
                                     // message with several downloading images updates the right
                                     // one.
-                                    int ph2 = imgs2.FindIndex(im => im.OssUrl == url);
+                                    int ph2 = imgs2.FindIndex(im => im.SourceUrl == url);
                                     if (ph2 < 0) return;
                                     imgs2[ph2] = new MessageImage(null, mime, "图片（下载失败）", null, null, null, null, null, anchor);
                                     Messages[idx2] = m2 with { Images = imgs2 };
@@ -504,7 +504,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                                 var imgs2 = new List<MessageImage>(m2.Images);
                                 // 换掉对应占位（按 URL 匹配）：同消息多图时顺序 FirstOrDefault 会
                                 // 错位到别的占位上（审查 C 建议1）
-                                int ph = imgs2.FindIndex(im => im.OssUrl == url);
+                                int ph = imgs2.FindIndex(im => im.SourceUrl == url);
                                 // If no image has this URL, the list is still written back
                                 // unchanged.
                                 if (ph >= 0)

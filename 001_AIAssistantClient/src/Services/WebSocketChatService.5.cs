@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
-using AIAssistantClient.Native;
 
 namespace AIAssistantClient.Services;
 

@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using AIAssistantClient.Models;
 using Microsoft.Win32;
-using ServerlessAPIClient;
 
 namespace AIAssistantClient.Services
 {
@@ -30,6 +29,30 @@ namespace AIAssistantClient.Services
             // Every tool other than "browser_operate" goes to the caller's fallback, which
             // receives only the input JSON, not the tool name.
             return await nativeFallback(toolInputJson).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// 执行后端经 WS 下发的工具调用：侧边面板动作就地处理，browser_operate 交浏览器桥，
+        /// 其余转本机 NativeAPIServer（带发起会话头）。返回回传给服务端的结果文本。
+        /// </summary>
+        internal async Task<string> ExecuteToolInvokeAsync(string toolName, string toolInputJson)
+        {
+            string? action = null, sessionId = null;
+            var p = new Dictionary<string, JsonElement>();
+            try
+            {
+                using var doc = JsonDocument.Parse(toolInputJson);
+                if (doc.RootElement.ValueKind == JsonValueKind.Object)
+                    foreach (var prop in doc.RootElement.EnumerateObject()) p[prop.Name] = prop.Value.Clone();
+                if (p.TryGetValue("action", out var a) && a.ValueKind == JsonValueKind.String) action = a.GetString();
+                if (p.TryGetValue("session_id", out var s) && s.ValueKind == JsonValueKind.String) sessionId = s.GetString();
+            }
+            catch (JsonException) { }
+            if (action != null && SidePanelProtocol.DispatchActions.Contains(action))
+                return SidePanelProtocol.Handle(action, p).ToJsonString();
+            var sid = sessionId ?? CurrentSessionId ?? "";
+            var (content, _) = await TryRunClientToolAsync(toolName, toolInputJson, json => PostToNativeApiServerAsync(json, sid));
+            return content;
         }
 
         /// <summary>

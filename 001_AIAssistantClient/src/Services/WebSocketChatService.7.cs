@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -8,12 +9,7 @@ using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using AIAssistantClient.Config;
 using AIAssistantClient.Models;
-using AIAssistantClient.Api;
-using AIAssistantClient.Core;
-using AIAssistantClient.UI.Controls;
-using AIAssistantClient.Utils;
 using System.IO.Compression;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -312,7 +308,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                             name => resp.Headers.TryGetValues(name, out var values) ? values.FirstOrDefault() : null);
                         // Only rejections that are not recognised round rejections are reported as
                         // errors. Known 409 conflicts are expected.
-                        if (rejection.Kind == RoundRejectionKind.None)
+                        if (rejection.Kind == RoundRejectionKind.NotInFlight)
                         {
                             _ = ErrorReporter.Instance.ReportAsync("api_chat_http_error", $"HTTP {status} /api/native/chat/events", null,
                                 ChatHttpFailure.ReportExtra(failure, "/api/native/chat/events", requestBytes, requestSessionId,
@@ -322,7 +318,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                         // A recognised 409 round rejection never retries. Resending could start a
                         // second round next to the one the server already holds, so the client
                         // reconciles against the session and lets Decide pick the outcome.
-                        if (rejection.Kind != RoundRejectionKind.None)
+                        if (rejection.Kind != RoundRejectionKind.NotInFlight)
                         {
                             Logger.Info($"[WebSocketChat] 🔁 409 {rejection.Kind}（{rejection.DuplicateKind ?? "-"}{(rejection.IsReplay ? ", replay" : "")}）原轮={Trunc8(rejection.DuplicateMsg ?? "")}，"
                                         + $"改走对账 msgId={msgId.Substring(0, 8)}");
@@ -500,5 +496,224 @@ public partial class WebSocketChatService : INotifyPropertyChanged
             // exception, so the session can send again.
             System.Windows.Application.Current.Dispatcher.Invoke(() => EndSendOnUi(sid, msgId));
         }
+    }
+
+    /// <summary>发送按钮的目标：把用户消息交给原生对话通道。</summary>
+    public Task SendToLocalAgentAsync(string text, List<MessageImage>? images = null) => SendMessageAsync(text, images);
+
+    /// <summary>发送前的界面准备（UI 线程）：登记在飞流，取历史快照，放入用户消息与流式占位回复。</summary>
+    private void PrepareSendOnUi(string sid, string msgId, string text, List<MessageImage> msgImages,
+        ActiveStream activeStream, List<ChatMessage> historySnapshot)
+    {
+        _activeStreams[sid] = activeStream;
+        UpdateStreamingState();
+        // The history is taken before this round's bubbles are added; bubbles still streaming and
+        // empty ones are left out.
+        historySnapshot.AddRange(Messages.Where(m => !m.IsStreaming && !string.IsNullOrEmpty(m.Text)));
+        // The user bubble takes msgId plus "-user" as its id, so the user message and the
+        // assistant reply can share one msgId; ReloadKeepingUnacceptedAsync looks both up by these
+        // ids.
+        Messages.Add(new ChatMessage { Id = msgId + "-user", Role = MessageRole.User, Text = text, Images = msgImages });
+        // Per-turn state (thinking steps, content blocks, queued inline cards, context warning) is
+        // reset here, before the new placeholder is added.
+        CurrentThinkingSteps = new List<ThinkingStep>();
+        CurrentContentBlocks = new List<ContentBlock>();
+        _pendingInlineCards.Clear();
+        _charsSinceCardQueued = 0;
+        ContextWarning = null;
+        ContextWarningRaw = null;
+        Messages.Add(new ChatMessage { Id = msgId, Role = MessageRole.Assistant, IsStreaming = true });
+    }
+
+    /// <summary>本轮开始时给工作文件夹拍快照（后台线程）并按 msgId 登记；本轮已收尾则直接丢弃。</summary>
+    private void BeginTaskSnapshot(string msgId, string folder)
+    {
+        var handle = ProjectSnapshotService.Shared.Begin(folder);
+        lock (_taskSnapshotLock)
+        {
+            if (!_taskSnapshotsClosed.Contains(msgId))
+            {
+                _taskSnapshots[msgId] = handle;
+                return;
+            }
+        }
+        // The round ended while the snapshot was being taken, so nothing would close it any more.
+        ProjectSnapshotService.Shared.Discard(handle);
+    }
+
+    /// <summary>给本轮回复追加一个步骤（UI 线程）。</summary>
+    private void AddThinkingStep(string msgId, ThinkingStep step)
+    {
+        CurrentThinkingSteps = new List<ThinkingStep>(CurrentThinkingSteps) { step };
+        UpdateMessageThinkingSteps(msgId, CurrentThinkingSteps);
+    }
+
+    /// <summary>把 AddThinkingStep 加入的步骤收尾为完成并记下结果（UI 线程）。</summary>
+    private void CompleteThinkingStep(string msgId, ThinkingStep step, string? result)
+    {
+        var steps = new List<ThinkingStep>(CurrentThinkingSteps);
+        var i = steps.FindIndex(s => s.Id == step.Id);
+        if (i < 0) return;
+        steps[i] = steps[i].Finalize(ThinkingStepStatus.Completed) with { ToolResult = result };
+        CurrentThinkingSteps = steps;
+        UpdateMessageThinkingSteps(msgId, steps);
+    }
+
+    /// <summary>取附件的字节、类型、文件名与本机路径；有工作文件夹时把来源文件拷进去。</summary>
+    private (byte[] Bytes, string Mime, string FileName, string? Path) ReadAttachment(MessageImage img)
+    {
+        var path = img.SourcePath;
+        var folder = _appState?.WorkingFolderPath;
+        if (!string.IsNullOrEmpty(path) && !string.IsNullOrEmpty(folder))
+            path = CopyIntoWorkingFolder(path, folder);
+        return (img.Data ?? Array.Empty<byte>(), img.MimeType, img.FileName, path);
+    }
+
+    /// <summary>
+    /// 组装多模态用户内容：图片用上传后的 URL（没传上则内联 base64），其他已上传文件用 URL，
+    /// Office 文档按本机路径抽出正文内联；文字放最后。
+    /// </summary>
+    private static List<object> BuildUserContent(string text,
+        List<(byte[] Bytes, string Mime, string FileName, string? Path)> attachments,
+        Dictionary<string, string> uploadedUrls, HashSet<string> inlineDocMimes)
+    {
+        var blocks = new List<object>();
+        foreach (var (bytes, mime, fileName, path) in attachments)
+        {
+            if (inlineDocMimes.Contains(mime))
+            {
+                // Office documents are not uploaded: their text goes inline when the file is on
+                // this machine and can be read.
+                if (string.IsNullOrEmpty(path)) continue;
+                var doc = FilePreviewContent.Load(path);
+                if (doc.Ok && doc.Text.Length > 0)
+                    blocks.Add(new { type = "text", text = $"## 附件：{fileName}\n{doc.Text}" });
+                continue;
+            }
+            uploadedUrls.TryGetValue(UploadKey(fileName, mime, bytes.Length), out var url);
+            if (mime.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
+                blocks.Add(new
+                {
+                    type = "image",
+                    source = url != null
+                        ? (object)new { type = "url", url }
+                        : new { type = "base64", media_type = mime, data = Convert.ToBase64String(bytes) }
+                });
+            else if (url != null)
+                blocks.Add(new { type = "document", source = new { type = "url", url }, title = fileName });
+        }
+        if (!string.IsNullOrEmpty(text)) blocks.Add(new { type = "text", text });
+        return blocks;
+    }
+
+    /// <summary>本轮要带上的页面上下文：当前会话绑定的 Office 编辑器状态（UI 线程；取不到为 null）。</summary>
+    private async Task<string?> CollectPageContextAsync(string sessionId)
+    {
+        if (string.IsNullOrEmpty(sessionId)) return null;
+        try
+        {
+            return await OfficeEditorRegistry.ContextAsync(sessionId);
+        }
+        catch (Exception ex)
+        {
+            Logger.Warn("[WebSocketChat] 编辑器上下文读取失败：" + ex.Message);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// 读 SSE 响应体：每个 "data: " 行解析成一帧进批，隔 SseFlushIntervalMs 交 UI 线程一次，
+    /// 流正常结束时同步冲掉余下的帧；不是 JSON 的帧跳过并计数。
+    /// </summary>
+    private async Task ReadSseStreamAsync(Stream stream, string sessionId, string msgId, ActiveStream active, CancellationToken ct)
+    {
+        using var reader = new StreamReader(stream, Encoding.UTF8);
+        string? line;
+        while ((line = await reader.ReadLineAsync(ct)) != null)
+        {
+            active.LastByteMs = Environment.TickCount64;
+            if (!line.StartsWith("data: ", StringComparison.Ordinal)) continue;
+            try
+            {
+                using var doc = JsonDocument.Parse(line.Substring(6));
+                active.Batch.Add(doc.RootElement.Clone());
+            }
+            catch (JsonException)
+            {
+                active.DroppedFrames++;
+                continue;
+            }
+            if (Environment.TickCount64 - active.LastFlushMs >= SseFlushIntervalMs)
+                FlushSseBatchBlocking(msgId, active, sessionId);
+        }
+        FlushSseBatchBlocking(msgId, active, sessionId, blocking: true);
+        if (active.DroppedFrames > 0)
+            Logger.Warn($"[WebSocketChat] SSE 跳过 {active.DroppedFrames} 个非 JSON 帧 msgId={Trunc8(msgId)}");
+    }
+
+    /// <summary>把一批 SSE 帧按序落到气泡（UI 线程）。</summary>
+    private void ApplySseBatch(string msgId, List<JsonElement> frames)
+    {
+        foreach (var json in frames) ApplyEvent(json, msgId);
+    }
+
+    private bool IsAssistantStreaming(string msgId)
+    {
+        var i = IndexOf(msgId);
+        return i >= 0 && Messages[i].IsStreaming;
+    }
+
+    /// <summary>
+    /// 本轮按完成收尾（UI 线程）。done 帧已落时无事可做；对账判定服务端已完成时占位仍在流式，
+    /// 收尾后从服务端拉取这一轮的结果。
+    /// </summary>
+    private void MarkAssistantDone(string msgId)
+    {
+        if (!IsAssistantStreaming(msgId)) return;
+        SettleStreamEnd(msgId, ThinkingStepStatus.Completed, "reconciled_done");
+        var sid = CurrentSessionId;
+        if (sid != null && ConversationService != null)
+            _ = ConversationService.ReloadCurrentMessagesAsync(sid);
+    }
+
+    /// <summary>409 回合进行中：占位回复先显示提示，等对账定终局（UI 线程）。</summary>
+    private void ShowInFlightHint(string msgId, string hint)
+    {
+        var i = IndexOf(msgId);
+        if (i >= 0) Messages[i] = Messages[i] with { Text = hint };
+    }
+
+    /// <summary>发送最终失败（UI 线程）：占位回复收尾为失败并显示原因；已流出的正文保留，原因接在后面。</summary>
+    private void ShowSendFailure(string msgId, string? fatalHint, Exception? lastError)
+    {
+        var hint = fatalHint ?? "发送失败，请检查网络后重试。";
+        if (lastError != null)
+            Logger.Warn($"[WebSocketChat] 发送失败 msgId={Trunc8(msgId)}：{lastError.Message}");
+        SettleStreamEnd(msgId, ThinkingStepStatus.Failed, "send_failure", m => m with
+        {
+            Text = m.ContentBlocks.Count == 0 ? hint : m.Text + "\n\n⚠️ " + hint,
+            TerminalStatus = "error"
+        });
+    }
+
+    /// <summary>附件被存储配额拦下、本条未发出（UI 线程）：占位回复改成配额提示，结束本次发送。</summary>
+    private void ShowUploadQuotaBlocked(string msgId, string quotaMessage)
+    {
+        SettleStreamEnd(msgId, ThinkingStepStatus.Failed, "upload_quota", m => m with { Text = quotaMessage });
+        var sid = _activeStreams.FirstOrDefault(kv => kv.Value.MsgId == msgId).Key;
+        if (sid != null) EndSendOnUi(sid, msgId);
+    }
+
+    /// <summary>本次发送收尾（UI 线程）：撤下这条的在飞流登记，再收尾仍挂着的孤儿气泡。</summary>
+    private void EndSendOnUi(string sid, string msgId)
+    {
+        // A newer send in the same session keeps its registration.
+        if (_activeStreams.TryGetValue(sid, out var stream) && stream.MsgId == msgId)
+        {
+            _activeStreams.Remove(sid);
+            _bgThinkingSteps.Remove(sid);
+        }
+        SettleOrphanStreams("send_end");
+        UpdateStreamingState();
     }
 }

@@ -44,6 +44,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     private const int StreamReconcileMinGapMs = 30_000; // 流沉默时的对账节流
     private const int DisconnectReconcileGapMs = 8_000; // 断连对账每轮最小间隔
     private const int DisconnectReconcileMaxAttempts = 40;
+    private const int SseFlushIntervalMs = 50;          // SSE 帧攒批交 UI 线程的间隔
 
     private string? _pendingExtraContext;
 
@@ -409,7 +410,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     /// <summary>
     /// v1.7.192 —— 将助手气泡内"进行中"的工具/步骤卡片标记为 Failed 并结算耗时，
     ///   防止 stop 后卡片永久停在"进行中"。
-    /// v1.7.194 —— 转调 StepSettling.SettleRunningSteps(raw=true)，作用于所有挂着 Running 步骤的助手气泡。
+    /// v1.7.194 —— 转调 StepSettling.SettleRunningSteps(stampDuration=true)，作用于所有挂着 Running 步骤的助手气泡。
     /// </summary>
     private void FinalizeRunningToolSteps()
     {
@@ -417,7 +418,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         {
             var m = Messages[i];
             if (m.Role != MessageRole.Assistant || !StepSettling.HasRunningSteps(m)) continue;
-            Messages[i] = StepSettling.SettleRunningSteps(m, ThinkingStepStatus.Failed, raw: true);
+            Messages[i] = StepSettling.SettleRunningSteps(m, ThinkingStepStatus.Failed, stampDuration: true);
         }
     }
 
@@ -714,5 +715,60 @@ public partial class WebSocketChatService : INotifyPropertyChanged
             await ConnectWithTokenAsync(_lastToken);
         else
             await ConnectAsync();
+    }
+
+    /// <summary>记下令牌后连接聊天网关（重连沿用这个令牌）。</summary>
+    public async Task ConnectWithTokenAsync(string token)
+    {
+        _lastToken = token;
+        await ConnectAsync();
+    }
+
+    /// <summary>
+    /// 连接 ChatGatewayUrl：换上新的 socket 与接收代次，连上后登记能力、起 ping、开接收循环；
+    /// 连不上则按退避计划重连。
+    /// </summary>
+    public async Task ConnectAsync()
+    {
+        var url = _config.ChatGatewayUrl;
+        if (string.IsNullOrEmpty(url))
+        {
+            Logger.Warn("[WebSocketChat] 未配置 chat_gateway_url，不连接");
+            return;
+        }
+        // A new generation first, so the receive loop of the socket aborted here does not schedule
+        // a reconnect of its own.
+        var generation = ++_connGeneration;
+        _cts?.Cancel();
+        _ws?.Abort();
+        var ws = new ClientWebSocket();
+        if (!string.IsNullOrEmpty(_lastToken))
+            ws.Options.SetRequestHeader("Authorization", "Bearer " + _lastToken);
+        ws.Options.SetRequestHeader("X-Client-OS", "windows");
+        foreach (var (name, value) in ClientIdentityHeaders.For(ClientIdentityHeaders.CurrentVersion, _config.DeviceId))
+            ws.Options.SetRequestHeader(name, value);
+        var tenant = _config.TenantCode;
+        if (!string.IsNullOrEmpty(tenant))
+            ws.Options.SetRequestHeader("User-Tenant-Code", tenant);
+        _ws = ws;
+        _cts = new CancellationTokenSource();
+        try
+        {
+            await ws.ConnectAsync(new Uri(url), _cts.Token);
+        }
+        catch (Exception ex)
+        {
+            Logger.Warn("[WebSocketChat] 连接失败: " + ex.Message);
+            if (generation == _connGeneration) _ = ScheduleReconnectAsync();
+            return;
+        }
+        Logger.Info("[WebSocketChat] 已连接 " + url);
+        _reconnectAttempt = 0;
+        _reconnectDelay = TimeSpan.FromSeconds(1);
+        _reconnectAlertShown = false;
+        ConnectionState = WsConnectionState.Connected;
+        await SendRegisterMessageAsync();
+        StartPingTimer();
+        _ = ReceiveLoopAsync(generation);
     }
 }
