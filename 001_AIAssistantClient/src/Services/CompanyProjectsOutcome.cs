@@ -4,9 +4,11 @@ namespace AIAssistantClient.Services;
 public enum CompanyProjectsOutcome
 {
     /// <summary>
-    /// Companies and Projects say which list Items holds; Failed is the case that carries Error.
+    /// Companies and Projects say which list Items holds; Ok is a loaded list of my projects
+    /// (possibly empty); Failed is the case that carries Error.
     /// </summary>
     Companies,
     Projects,
+    Ok,
     Failed
 }

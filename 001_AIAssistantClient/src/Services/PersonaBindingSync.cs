@@ -217,7 +217,7 @@ internal sealed class PersonaBindingSync
     /// 传需要的 → 没收的记下 → 存本地状态 → 推进度。
     /// 不变条件：资料绝不会因为根目录不可读而被删。
     /// </summary>
-    public async Task RunRoundAsync(string trigger, bool forceFull = false)
+    public async Task RunRoundAsync(string trigger, bool fullRound = false)
     {
         if (_stopped) return;
         try { await _round.WaitAsync(_cts.Token).ConfigureAwait(false); }
@@ -225,9 +225,9 @@ internal sealed class PersonaBindingSync
         try
         {
             if (_stopped) return;
-            // Bumps the full flag even when forceFull is set, so a pending full request is
+            // Bumps the full flag even when fullRound is set, so a pending full request is
             // consumed by this round instead of triggering a second one right after.
-            var full = Interlocked.Exchange(ref _fullPending, 0) == 1 || forceFull;
+            var full = Interlocked.Exchange(ref _fullPending, 0) == 1 || fullRound;
             await RoundCoreAsync(trigger, full).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { }
@@ -270,7 +270,7 @@ internal sealed class PersonaBindingSync
         // would tell the server to remove everything, so the server only gets a root_missing or
         // permission_denied report. Dropping the dirty set and flagging a full rescan means the
         // first readable round rebuilds everything from scratch.
-        if (probe != PersonaLocalScanner.RootProbe.Ready)
+        if (probe != PersonaLocalScanner.RootProbe.Ok)
         {
             // The watcher goes with the unreadable root; EnsureWatcher below puts it back once a
             // probe succeeds.
@@ -367,7 +367,7 @@ internal sealed class PersonaBindingSync
             _owner.Emit(PersonaLocalFolderEvent.Error(Id, plan.StatusReason ?? $"同步状态：{plan.Status}"));
             return;
         }
-        var uploadSet = new HashSet<string>(plan.Upload.Select(u => u.rel), StringComparer.Ordinal);
+        var uploadSet = new HashSet<string>(plan.Upload.Select(u => u.Rel), StringComparer.Ordinal);
 
         // ⑤ 本地状态：没传的（搬过 / 没变）立刻记下——下一轮别再上报 moved。
         foreach (var f in body.Files)
@@ -391,7 +391,7 @@ internal sealed class PersonaBindingSync
 
         // ⑥ 传文件；没传上的留到下一轮。
         var byRel = body.Files.ToDictionary(f => f.Rel, StringComparer.Ordinal);
-        var okAll = await UploadAllAsync(plan.Upload.Select(u => u.rel).ToList(),
+        var okAll = await UploadAllAsync(plan.Upload.Select(u => u.Rel).ToList(),
             byRel, paths, ct).ConfigureAwait(false);
         // This second save keeps the entries recorded by successful uploads, even when the upload
         // pass stops part way.

@@ -58,9 +58,9 @@ public class PhoneLoginManager
     }
 
     /// <summary>
-    /// 身份进内存和配置，DeviceToken 进凭据。
+    /// 身份进内存和配置，DeviceToken 进凭据。飞书扫码登录（FeishuQRLoginManager）也经这里落定。
     /// </summary>
-    private void ApplyLoginResult(PhoneLoginResult result, string? tenantCode)
+    internal void ApplyLoginResult(PhoneLoginResult result, string? tenantCode)
     {
         // This captures whether a session already existed before the new identity overwrites it;
         // it decides the re-authentication event below.
