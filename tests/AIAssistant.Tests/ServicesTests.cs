@@ -1,0 +1,86 @@
+using System.Net;
+using System.Text;
+using AIAssistantClient.Services;
+using Xunit;
+
+namespace AIAssistant.Tests;
+
+public class ServicesTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("svctest").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>每个请求交给 respond；记下收到的请求（方法 + 路径与查询）。</summary>
+    private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
+    {
+        public List<string> Seen { get; } = new();
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            lock (Seen) Seen.Add(request.Method + " " + request.RequestUri!.PathAndQuery);
+            return Task.FromResult(respond(request));
+        }
+    }
+
+    private static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK)
+        => new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+
+    private ConfigManager Config()
+    {
+        var cfg = new ConfigManager(Path.Combine(_dir, "cfg"), Path.Combine(_dir, "none.json"));
+        cfg.Set("api_base_url", "http://127.0.0.1:1");
+        return cfg;
+    }
+
+    // ── 更新 ──
+
+    [Fact]
+    public async Task Update_check_stages_a_newer_version_and_install_aborts_once_it_is_withdrawn()
+    {
+        var feed = """{"code":0,"data":{"version":"99.0.0","notes":"- 修复","url":"http://127.0.0.1:1/pkg/setup-99.exe"}}""";
+        var handler = new Handler(r => r.RequestUri!.AbsolutePath == "/pkg/setup-99.exe"
+            ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(new byte[1000]) }
+            : Json(feed));
+        var svc = new UpdateCheckService(Config(), new HttpClient(handler), Path.Combine(_dir, "updates"));
+
+        await svc.CheckAsync();
+        Assert.StartsWith("GET /client/update/latest?current=", handler.Seen[0]);
+        Assert.True(svc.UpdateAvailable);
+        Assert.True(svc.UpdateReady);
+        Assert.Equal("99.0.0", svc.StagedVersion);
+        Assert.True(File.Exists(Path.Combine(_dir, "updates", "99.0.0", "setup-99.exe")));
+
+        // 安装前重验：服务端已不再给这个版本 → 撤回，不装。
+        feed = """{"code":0,"data":{"version":""}}""";
+        await svc.InstallAsync(explicitUserAction: true);
+        Assert.False(svc.UpdateReady);
+        Assert.Null(svc.StagedVersion);
+        Assert.Contains("撤回", svc.UpdateError);
+        Assert.False(svc.InstallBusy);
+    }
+
+    [Fact]
+    public async Task Update_check_reports_a_failed_feed_and_a_failed_download()
+    {
+        var status = HttpStatusCode.InternalServerError;
+        var handler = new Handler(r => r.RequestUri!.AbsolutePath.StartsWith("/pkg/")
+            ? new HttpResponseMessage(HttpStatusCode.NotFound)
+            : Json("""{"version":"99.0.0","url":"http://127.0.0.1:1/pkg/setup.exe"}""", status));
+        var cfg = Config();
+        cfg.Set(UpdateCheckService.FeedUrlKey, "http://127.0.0.1:1/feed.json");
+        var svc = new UpdateCheckService(cfg, new HttpClient(handler), Path.Combine(_dir, "updates"));
+
+        await svc.CheckAsync();
+        Assert.StartsWith("GET /feed.json?current=", handler.Seen[0]);
+        Assert.StartsWith("检查更新失败", svc.UpdateError);
+        Assert.False(svc.UpdateAvailable);
+
+        status = HttpStatusCode.OK;
+        await svc.CheckAsync();
+        Assert.StartsWith("下载更新失败", svc.UpdateError);
+        Assert.True(svc.UpdateAvailable);
+        Assert.False(svc.UpdateReady);
+        Assert.False(svc.IsDownloading);
+    }
+}
