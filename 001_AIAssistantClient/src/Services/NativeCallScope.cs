@@ -30,7 +30,7 @@ public sealed record ConversationFolder(bool Known, string? Folder, string? Reas
 public static class NativeCallScope
 {
     /// <summary>携带本地 session id 的请求头。</summary>
-    public const string SessionHeader = "X-SyneRen-Session-Id";
+    public const string SessionHeader = "X-SWork-Session-Id";
 
     /// <summary>「这次调用没有会话」的哨兵值 —— 区别于未携带（上下文未注入）。</summary>
     public const string MissingSession = "(none)";

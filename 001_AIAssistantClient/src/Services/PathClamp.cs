@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace AIAssistantClient.Services;
 
 /// <summary>

@@ -1,0 +1,350 @@
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+
+namespace AIAssistantClient.Services;
+
+/// <summary>
+/// 本机工具服务（127.0.0.1:9123）：聊天的 tool_invoke 经 POST / 转来（带会话头），
+/// Excel 面板经 GET /v1/excel/* 读写工作簿。本机文件动作先按 NativeCallScope 判会话文件夹，
+/// 再按 PathClamp 判路径；未实现的动作回 ok=false。
+/// </summary>
+public sealed class NativeAPIServer
+{
+    public const int DefaultPort = 9123;
+
+    private readonly HttpListener _listener = new();
+    private readonly int _port;
+
+    /// <summary>按会话 id 查它的工作文件夹；本机查不到这个会话时返回 null。</summary>
+    public Func<string, ConversationFolder?> ConversationFolderOf { get; set; } = _ => null;
+    /// <summary>当前会话 id 与它的交互文件夹。</summary>
+    public Func<string?> CurrentSessionId { get; set; } = () => null;
+    public Func<string?> InteractiveFolder { get; set; } = () => null;
+    /// <summary>普通聊天（无文件夹）下相对路径的落点。</summary>
+    public string WorkspaceDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SWork");
+
+    public NativeAPIServer(int port = DefaultPort) => _port = port;
+
+    public void Start()
+    {
+        if (_listener.IsListening) return;
+        _listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
+        _listener.Start();
+        Logger.Info($"[NativeAPI] 本机工具服务已启动 127.0.0.1:{_port}");
+        _ = Task.Run(AcceptLoopAsync);
+    }
+
+    public void Stop()
+    {
+        if (!_listener.IsListening) return;
+        _listener.Stop();
+        Logger.Info("[NativeAPI] 本机工具服务已停止");
+    }
+
+    private async Task AcceptLoopAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await _listener.GetContextAsync(); }
+            catch (Exception) { return; }
+            _ = Task.Run(() => HandleAsync(ctx));
+        }
+    }
+
+    private async Task HandleAsync(HttpListenerContext ctx)
+    {
+        string body;
+        try
+        {
+            var path = ctx.Request.Url?.AbsolutePath ?? "/";
+            if (ctx.Request.HttpMethod == "GET" && path.StartsWith("/v1/excel/", StringComparison.Ordinal))
+                body = Excel(path["/v1/excel/".Length..], ctx.Request.QueryString);
+            else if (ctx.Request.HttpMethod == "POST" && path == "/")
+            {
+                using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
+                body = Invoke(await reader.ReadToEndAsync(), ctx.Request.Headers[NativeCallScope.SessionHeader]);
+            }
+            else body = Error("not_found", "未知接口：" + ctx.Request.HttpMethod + " " + path);
+        }
+        catch (Exception ex)
+        {
+            Logger.Warn("[NativeAPI] 请求失败：" + ex.Message);
+            body = Error("exception", ex.Message);
+        }
+        try
+        {
+            var bytes = Encoding.UTF8.GetBytes(body);
+            ctx.Response.ContentType = "application/json; charset=utf-8";
+            ctx.Response.ContentLength64 = bytes.Length;
+            await ctx.Response.OutputStream.WriteAsync(bytes);
+            ctx.Response.Close();
+        }
+        catch (Exception ex) { Logger.Warn("[NativeAPI] 回写失败：" + ex.Message); }
+    }
+
+    private static string Ok(object extra)
+    {
+        var d = JsonSerializer.SerializeToNode(extra)!.AsObject();
+        d["ok"] = true;
+        return d.ToJsonString();
+    }
+
+    private static string Error(string code, string message)
+        => JsonSerializer.Serialize(new { ok = false, code, error = message });
+
+    /// <summary>一次工具调用：会话 → 文件夹绑定 → 拒绝判定 → 路径判定 → 执行。</summary>
+    internal string Invoke(string toolInputJson, string? sessionId)
+    {
+        JsonElement input;
+        try { input = JsonSerializer.Deserialize<JsonElement>(toolInputJson); }
+        catch (JsonException ex) { return Error("bad_input", "参数解析失败：" + ex.Message); }
+        if (input.ValueKind != JsonValueKind.Object) return Error("bad_input", "参数必须是 JSON 对象");
+        var action = Str(input, "action") ?? "";
+        var sid = (sessionId ?? "").Trim();
+        var binding = NativeCallScope.Resolve(sid, ScheduledTaskFolders.Shared.Lookup(sid),
+            ConversationFolderOf(sid)!, CurrentSessionId(), InteractiveFolder());
+        if (NativeCallScope.DenyReason(action, binding) is { } deny)
+        {
+            Logger.Warn($"[NativeAPI] 拒绝 {action}：{deny}");
+            return Error("session_folder_unresolved", deny);
+        }
+        var folderRoot = binding.Kind == FolderBindingKind.Folder ? binding.Folder : null;
+        string? Resolve(string? requested, PathIntent intent, out string? denied)
+        {
+            denied = null;
+            if (string.IsNullOrEmpty(requested)) { denied = "缺少 path"; return null; }
+            var r = PathClamp.Resolve(requested, intent, folderRoot, WorkspaceDir);
+            if (r.Allowed) return r.Resolved;
+            Logger.Warn("[NativeAPI] " + r.DenyLog);
+            denied = r.DenyMessage;
+            return null;
+        }
+        var pathArg = Str(input, "path") ?? Str(input, "file_path");
+        try
+        {
+            switch (action)
+            {
+                case "file_read" or "read_file":
+                {
+                    var p = Resolve(pathArg, PathIntent.Read, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    return Ok(new { path = p, content = File.ReadAllText(p) });
+                }
+                case "file_write" or "write_file":
+                {
+                    var p = Resolve(pathArg, PathIntent.Write, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    Directory.CreateDirectory(Path.GetDirectoryName(p)!);
+                    File.WriteAllText(p, Str(input, "content") ?? "");
+                    return Ok(new { path = p });
+                }
+                case "file_list" or "list_files":
+                {
+                    var p = Resolve(Str(input, "dir") ?? pathArg ?? folderRoot ?? WorkspaceDir, PathIntent.Read, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    var entries = new DirectoryInfo(p).EnumerateFileSystemInfos()
+                        .Select(e => new { name = e.Name, is_dir = e is DirectoryInfo, size = (e as FileInfo)?.Length }).ToList();
+                    return Ok(new { path = p, entries });
+                }
+                case "file_delete" or "delete_file":
+                {
+                    var p = Resolve(pathArg, PathIntent.Write, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    File.Delete(p);
+                    return Ok(new { path = p });
+                }
+                case "dir_create":
+                {
+                    var p = Resolve(pathArg, PathIntent.Write, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    Directory.CreateDirectory(p);
+                    return Ok(new { path = p });
+                }
+                case "file_move" or "move_file":
+                {
+                    var src = Resolve(Str(input, "src") ?? pathArg, PathIntent.Write, out var denied);
+                    if (src == null) return Error("path_denied", denied!);
+                    var dest = Resolve(Str(input, "dest") ?? Str(input, "destination"), PathIntent.Write, out denied);
+                    if (dest == null) return Error("path_denied", denied!);
+                    File.Move(src, dest);
+                    return Ok(new { src, dest });
+                }
+                case "read_excel":
+                {
+                    var p = Resolve(pathArg, PathIntent.Read, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    return ReadWorkbook(p, Str(input, "sheet"));
+                }
+                case "write_excel":
+                {
+                    var p = Resolve(pathArg, PathIntent.Write, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    var cells = input.TryGetProperty("cells", out var c) && c.ValueKind == JsonValueKind.Object
+                        ? c.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.ValueKind == JsonValueKind.String ? x.Value.GetString() ?? "" : x.Value.GetRawText())
+                        : new Dictionary<string, string>();
+                    return WriteWorkbook(p, Str(input, "sheet"), cells);
+                }
+                default:
+                    return Error("unsupported_action", "本机不支持这个动作：" + action);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OpenXmlPackageException or InvalidDataException)
+        {
+            return Error("io_error", ex.Message);
+        }
+    }
+
+    private static string? Str(JsonElement o, string name)
+        => o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+    /// <summary>Excel 面板：GET /v1/excel/read?path=&amp;sheet= 与 /v1/excel/write?path=&amp;sheet=&amp;cell=&amp;value=。</summary>
+    private string Excel(string op, System.Collections.Specialized.NameValueCollection q)
+    {
+        var intent = op == "write" ? PathIntent.Write : PathIntent.Read;
+        var r = PathClamp.Resolve(q["path"] ?? "", intent, null, WorkspaceDir);
+        if (!r.Allowed) return Error("path_denied", r.DenyMessage!);
+        return op switch
+        {
+            "read" => ReadWorkbook(r.Resolved, q["sheet"]),
+            "write" when q["cell"] is { } cell => WriteWorkbook(r.Resolved, q["sheet"], new Dictionary<string, string> { [cell] = q["value"] ?? "" }),
+            _ => Error("not_found", "未知的表格接口：" + op),
+        };
+    }
+
+    private static string ReadWorkbook(string path, string? sheet)
+    {
+        var sheets = ReadSheets(path, sheet, int.MaxValue);
+        if (sheets.Count == 0) return Error("sheet_not_found", "找不到工作表：" + sheet);
+        return Ok(new { path, sheets = sheets.Select(s => new { name = s.Name, rows = s.Rows }) });
+    }
+
+    private static string WriteWorkbook(string path, string? sheet, Dictionary<string, string> cells)
+    {
+        using var doc = SpreadsheetDocument.Open(path, true);
+        var wb = doc.WorkbookPart!;
+        var s = wb.Workbook.Sheets!.Elements<Sheet>().FirstOrDefault(x => sheet == null || x.Name == sheet);
+        if (s == null) return Error("sheet_not_found", "找不到工作表：" + sheet);
+        var data = ((WorksheetPart)wb.GetPartById(s.Id!)).Worksheet.GetFirstChild<SheetData>()!;
+        foreach (var (reference, value) in cells)
+        {
+            var (col, rowIndex) = ParseRef(reference);
+            var row = data.Elements<Row>().FirstOrDefault(x => x.RowIndex?.Value == rowIndex);
+            if (row == null)
+            {
+                row = new Row { RowIndex = rowIndex };
+                data.InsertBefore(row, data.Elements<Row>().FirstOrDefault(x => x.RowIndex?.Value > rowIndex));
+            }
+            var cellRef = reference.ToUpperInvariant();
+            var cell = row.Elements<Cell>().FirstOrDefault(x => x.CellReference?.Value == cellRef);
+            if (cell == null)
+            {
+                cell = new Cell { CellReference = cellRef };
+                row.InsertBefore(cell, row.Elements<Cell>().FirstOrDefault(x => ParseRef(x.CellReference!.Value!).Col > col));
+            }
+            if (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+            {
+                cell.InlineString = null;
+                cell.DataType = null;
+                cell.CellValue = new CellValue(value);
+            }
+            else
+            {
+                cell.CellValue = null;
+                cell.DataType = CellValues.InlineString;
+                cell.InlineString = new InlineString(new Text(value));
+            }
+        }
+        doc.Save();
+        return Ok(new { path, written = cells.Count });
+    }
+
+    /// <summary>"B12" → (2, 12)。</summary>
+    private static (int Col, uint Row) ParseRef(string reference)
+    {
+        int col = 0, i = 0;
+        var r = reference.ToUpperInvariant();
+        for (; i < r.Length && r[i] is >= 'A' and <= 'Z'; i++) col = col * 26 + r[i] - 'A' + 1;
+        if (col == 0 || !uint.TryParse(r[i..], out var row) || row == 0) throw new IOException("单元格地址无效：" + reference);
+        return (col, row);
+    }
+
+    private sealed record SheetRows(string Name, List<List<string>> Rows, int TotalRows);
+
+    /// <summary>按工作表读出前 maxRows 行的显示文本（共享字符串、内联字符串、布尔值已解出）。</summary>
+    private static List<SheetRows> ReadSheets(string path, string? sheet, int maxRows)
+    {
+        using var doc = SpreadsheetDocument.Open(path, false);
+        var wb = doc.WorkbookPart!;
+        var shared = wb.SharedStringTablePart?.SharedStringTable.Elements<SharedStringItem>().Select(x => x.InnerText).ToList() ?? new();
+        var result = new List<SheetRows>();
+        foreach (var s in wb.Workbook.Sheets?.Elements<Sheet>() ?? Enumerable.Empty<Sheet>())
+        {
+            if (sheet != null && s.Name != sheet) continue;
+            var rows = ((WorksheetPart)wb.GetPartById(s.Id!)).Worksheet.GetFirstChild<SheetData>()?.Elements<Row>().ToList() ?? new();
+            var list = new List<List<string>>();
+            foreach (var row in rows.Take(maxRows))
+            {
+                var line = new List<string>();
+                foreach (var cell in row.Elements<Cell>())
+                {
+                    var col = cell.CellReference?.Value is { } cr ? ParseRef(cr).Col : line.Count + 1;
+                    while (line.Count < col - 1) line.Add("");
+                    var raw = cell.CellValue?.Text ?? "";
+                    line.Add(cell.DataType?.Value == CellValues.SharedString && int.TryParse(raw, out var idx) && idx < shared.Count ? shared[idx]
+                        : cell.DataType?.Value == CellValues.InlineString ? cell.InlineString?.InnerText ?? ""
+                        : cell.DataType?.Value == CellValues.Boolean ? (raw == "1" ? "TRUE" : "FALSE")
+                        : raw);
+                }
+                list.Add(line);
+            }
+            result.Add(new SheetRows(s.Name?.Value ?? "", list, rows.Count));
+        }
+        return result;
+    }
+
+    /// <summary>文件预览：工作簿转 Markdown 表格，每张表一个小标题，只取前 maxRows 行。</summary>
+    public static string ReadXlsxToMarkdownForPreview(string path, string? sheet, int maxRows)
+    {
+        var sb = new StringBuilder();
+        foreach (var s in ReadSheets(path, sheet, maxRows + 1))
+        {
+            sb.AppendLine("## " + s.Name).AppendLine();
+            if (s.Rows.Count == 0) { sb.AppendLine("（空表）").AppendLine(); continue; }
+            int cols = Math.Max(1, s.Rows.Max(r => r.Count));
+            for (int r = 0; r < s.Rows.Count; r++)
+            {
+                var cells = Enumerable.Range(0, cols).Select(c => c < s.Rows[r].Count ? s.Rows[r][c].Replace("|", "\\|").Replace("\n", " ").Trim() : "");
+                sb.Append("| ").Append(string.Join(" | ", cells)).AppendLine(" |");
+                if (r == 0) sb.Append("| ").Append(string.Join(" | ", Enumerable.Repeat("---", cols))).AppendLine(" |");
+            }
+            if (s.TotalRows > maxRows + 1) sb.AppendLine().AppendLine($"> 共 {s.TotalRows} 行，只渲染前 {maxRows} 行。");
+            sb.AppendLine();
+        }
+        var md = sb.ToString().Trim();
+        return md.Length == 0 ? "（这个工作簿没有工作表）" : md;
+    }
+
+    /// <summary>OfficeCLI 可执行文件：先找程序目录，再找 PATH；找不到返回 null。</summary>
+    public static string? ResolveOfficeCliExe()
+    {
+        var name = OperatingSystem.IsWindows() ? "officecli.exe" : "officecli";
+        var dirs = new[] { AppContext.BaseDirectory, Path.Combine(AppContext.BaseDirectory, "officecli") }
+            .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries));
+        foreach (var dir in dirs)
+        {
+            try
+            {
+                var candidate = Path.Combine(dir, name);
+                if (File.Exists(candidate)) return candidate;
+            }
+            catch (ArgumentException) { }
+        }
+        return null;
+    }
+}

@@ -1,0 +1,143 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using AIAssistantClient.Services;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using Xunit;
+
+namespace AIAssistant.Tests;
+
+public class LocalToolsTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("localtools").FullName;
+    private readonly NativeAPIServer _server;
+    private readonly HttpClient _http = new();
+    private readonly string _base;
+
+    public LocalToolsTests()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _base = $"http://127.0.0.1:{port}/";
+        var folder = Path.Combine(_root, "session");
+        Directory.CreateDirectory(folder);
+        _server = new NativeAPIServer(port) { ConversationFolderOf = sid => sid == "s1" ? ConversationFolder.Of(folder) : null };
+        _server.Start();
+    }
+
+    public void Dispose()
+    {
+        _server.Stop();
+        Directory.Delete(_root, true);
+    }
+
+    private async Task<JsonElement> CallAsync(object input, string? session)
+    {
+        var content = new StringContent(JsonSerializer.Serialize(input), Encoding.UTF8, "application/json");
+        if (session != null) content.Headers.Add("X-SWork-Session-Id", session);
+        var resp = await _http.PostAsync(_base, content);
+        return JsonSerializer.Deserialize<JsonElement>(await resp.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Tool_call_reads_and_writes_in_the_session_folder_and_is_refused_outside()
+    {
+        var written = await CallAsync(new { action = "file_write", path = "notes/a.txt", content = "hello" }, "s1");
+        Assert.True(written.GetProperty("ok").GetBoolean());
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(_root, "session", "notes", "a.txt")));
+
+        var read = await CallAsync(new { action = "file_read", path = "notes/a.txt" }, "s1");
+        Assert.Equal("hello", read.GetProperty("content").GetString());
+
+        var outside = Path.Combine(_root, "outside.txt");
+        File.WriteAllText(outside, "secret");
+        var refused = await CallAsync(new { action = "file_read", path = outside }, "s1");
+        Assert.False(refused.GetProperty("ok").GetBoolean());
+        Assert.Equal("path_denied", refused.GetProperty("code").GetString());
+        var escaped = await CallAsync(new { action = "file_write", path = "../escape.txt", content = "x" }, "s1");
+        Assert.False(escaped.GetProperty("ok").GetBoolean());
+        Assert.False(File.Exists(Path.Combine(_root, "escape.txt")));
+    }
+
+    [Fact]
+    public async Task File_actions_without_a_known_session_folder_are_refused_and_unknown_tools_answer_ok_false()
+    {
+        var noSession = await CallAsync(new { action = "file_list" }, "(none)");
+        Assert.Equal("session_folder_unresolved", noSession.GetProperty("code").GetString());
+        var otherSession = await CallAsync(new { action = "file_read", path = "a.txt" }, "s-unknown");
+        Assert.Equal("session_folder_unresolved", otherSession.GetProperty("code").GetString());
+
+        var unknown = await CallAsync(new { action = "teleport" }, "s1");
+        Assert.False(unknown.GetProperty("ok").GetBoolean());
+        Assert.Equal("unsupported_action", unknown.GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task Scheduled_session_uses_its_registered_folder()
+    {
+        var folder = Path.Combine(_root, "scheduled");
+        Directory.CreateDirectory(folder);
+        ScheduledTaskFolders.Shared.Register("sched-1", folder);
+        try
+        {
+            var written = await CallAsync(new { action = "file_write", path = "r.txt", content = "done" }, "sched-1");
+            Assert.True(written.GetProperty("ok").GetBoolean());
+            Assert.True(File.Exists(Path.Combine(folder, "r.txt")));
+        }
+        finally { ScheduledTaskFolders.Shared.Release("sched-1"); }
+        var after = await CallAsync(new { action = "file_write", path = "r.txt", content = "late" }, "sched-1");
+        Assert.Equal("session_folder_unresolved", after.GetProperty("code").GetString());
+    }
+
+    private static string MakeWorkbook(string path, int dataRows)
+    {
+        using var doc = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook);
+        var wb = doc.AddWorkbookPart();
+        wb.Workbook = new Workbook();
+        var ws = wb.AddNewPart<WorksheetPart>();
+        var data = new SheetData();
+        var shared = wb.AddNewPart<SharedStringTablePart>();
+        shared.SharedStringTable = new SharedStringTable(new SharedStringItem(new Text("name")), new SharedStringItem(new Text("apple")));
+        data.Append(new Row(new Cell { CellReference = "A1", DataType = CellValues.SharedString, CellValue = new CellValue("0") },
+            new Cell { CellReference = "B1", DataType = CellValues.InlineString, InlineString = new InlineString(new Text("qty")) }) { RowIndex = 1 });
+        for (uint r = 2; r < 2 + dataRows; r++)
+            data.Append(new Row(new Cell { CellReference = "A" + r, DataType = CellValues.SharedString, CellValue = new CellValue("1") },
+                new Cell { CellReference = "B" + r, CellValue = new CellValue(r.ToString()) }) { RowIndex = r });
+        ws.Worksheet = new Worksheet(data);
+        wb.Workbook.AppendChild(new Sheets(new Sheet { Id = wb.GetIdOfPart(ws), SheetId = 1, Name = "Stock" }));
+        return path;
+    }
+
+    [Fact]
+    public void Workbook_previews_as_markdown_and_long_sheets_are_cut()
+    {
+        var path = MakeWorkbook(Path.Combine(_root, "book.xlsx"), 5);
+        var md = FilePreviewContent.Load(path).Text;
+        Assert.Contains("## Stock", md);
+        Assert.Contains("| name | qty |", md);
+        Assert.Contains("| apple | 2 |", md);
+
+        var cut = NativeAPIServer.ReadXlsxToMarkdownForPreview(path, null, 2);
+        Assert.Contains("| apple | 3 |", cut);
+        Assert.DoesNotContain("| apple | 4 |", cut);
+        Assert.Contains("共 6 行", cut);
+    }
+
+    [Fact]
+    public async Task Excel_panel_writes_a_cell_and_reads_it_back()
+    {
+        var path = MakeWorkbook(Path.Combine(_root, "panel.xlsx"), 1);
+        var q = "?path=" + Uri.EscapeDataString(path);
+        var write = JsonSerializer.Deserialize<JsonElement>(await _http.GetStringAsync(_base + "v1/excel/write" + q + "&cell=C2&value=fresh"));
+        Assert.True(write.GetProperty("ok").GetBoolean());
+        var read = JsonSerializer.Deserialize<JsonElement>(await _http.GetStringAsync(_base + "v1/excel/read" + q));
+        var row = read.GetProperty("sheets")[0].GetProperty("rows")[1];
+        Assert.Equal("apple", row[0].GetString());
+        Assert.Equal("fresh", row[2].GetString());
+    }
+}
