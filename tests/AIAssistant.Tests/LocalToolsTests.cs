@@ -140,4 +140,56 @@ public class LocalToolsTests : IDisposable
         Assert.Equal("apple", row[0].GetString());
         Assert.Equal("fresh", row[2].GetString());
     }
+    [Fact]
+    public async Task New_office_files_are_real_documents_and_never_overwrite_an_existing_file()
+    {
+        foreach (var (name, create) in new (string, Func<string, string?, Task>)[] {
+            ("a.docx", OfficeWorkspaceFiles.CreateWordAsync), ("b.xlsx", OfficeWorkspaceFiles.CreateWorkbookAsync), ("c.pptx", OfficeWorkspaceFiles.CreatePresentationAsync) })
+        {
+            var path = Path.Combine(_root, name);
+            await create(path, OfficeWorkspaceFiles.CreateBaseline(path));
+            var snapshot = await OfficeLocalFile.ReadAsync(path);
+            Assert.Equal(OfficeWorkspaceFiles.CreateBaseline(path), snapshot.Baseline);
+            await Assert.ThrowsAsync<IOException>(() => create(path, null));
+        }
+        Assert.Contains("第 1 页", FilePreviewContent.PptxToMarkdown(Path.Combine(_root, "c.pptx")));
+    }
+
+    [Fact]
+    public void Recent_files_are_kept_per_account_newest_first()
+    {
+        var history = Path.Combine(_root, "recent.json");
+        var a = Path.Combine(_root, "a.md");
+        var b = Path.Combine(_root, "b.md");
+        File.WriteAllText(a, "");
+        File.WriteAllText(b, "");
+        OfficeWorkspaceFiles.Remember(history, "me", a);
+        OfficeWorkspaceFiles.Remember(history, "me", b);
+        OfficeWorkspaceFiles.Remember(history, "me", a);
+        OfficeWorkspaceFiles.Remember(history, "other", b);
+        Assert.Equal(new[] { a, b }, OfficeWorkspaceFiles.List(history, "me").Select(r => r.Path));
+        File.Delete(a);
+        Assert.Equal(new[] { b }, OfficeWorkspaceFiles.List(history, "me").Select(r => r.Path));
+    }
+
+    [Fact]
+    public void Clipboard_snapshots_are_per_account_and_the_oldest_is_dropped()
+    {
+        var store = new OfficeClipboardStore(null, 100, 1000, 2);
+        store.Put("t", "u", "k1", "one");
+        Assert.Null(store.Read("t", "other", "k1"));
+        store.Put("t", "u", "k2", "two");
+        store.Put("t", "u", "k3", "three");
+        Assert.Null(store.Read("t", "u", "k1"));
+        Assert.Equal("three", store.Read("t", "u", "k3"));
+        Assert.Throws<IOException>(() => store.Put("t", "u", "big", new string('x', 51)));
+    }
+
+    [Fact]
+    public void A_broken_encrypted_container_is_refused()
+    {
+        var bytes = new byte[1024];
+        new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }.CopyTo(bytes, 0);
+        Assert.Throws<IOException>(() => OfficeLocalFile.Validate("locked.xlsx", bytes));
+    }
 }
