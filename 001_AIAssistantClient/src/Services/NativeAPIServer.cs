@@ -25,6 +25,8 @@ public sealed class NativeAPIServer
     /// <summary>当前会话 id 与它的交互文件夹。</summary>
     public Func<string?> CurrentSessionId { get; set; } = () => null;
     public Func<string?> InteractiveFolder { get; set; } = () => null;
+    /// <summary>office_editor 交给打开着这个文件的编辑器（工具输入、会话 id、文件夹绑定 → 回复）。</summary>
+    public Func<string, string, FolderBinding, Task<string>>? OfficeEditorTool { get; set; }
     /// <summary>普通聊天（无文件夹）下相对路径的落点。</summary>
     public string WorkspaceDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SWork");
 
@@ -68,7 +70,7 @@ public sealed class NativeAPIServer
             else if (ctx.Request.HttpMethod == "POST" && path == "/")
             {
                 using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
-                body = Invoke(await reader.ReadToEndAsync(), ctx.Request.Headers[NativeCallScope.SessionHeader]);
+                body = await InvokeAsync(await reader.ReadToEndAsync(), ctx.Request.Headers[NativeCallScope.SessionHeader]);
             }
             else body = Error("not_found", "未知接口：" + ctx.Request.HttpMethod + " " + path);
         }
@@ -99,7 +101,7 @@ public sealed class NativeAPIServer
         => JsonSerializer.Serialize(new { ok = false, code, error = message });
 
     /// <summary>一次工具调用：会话 → 文件夹绑定 → 拒绝判定 → 路径判定 → 执行。</summary>
-    internal string Invoke(string toolInputJson, string? sessionId)
+    internal async Task<string> InvokeAsync(string toolInputJson, string? sessionId)
     {
         JsonElement input;
         try { input = JsonSerializer.Deserialize<JsonElement>(toolInputJson); }
@@ -109,6 +111,8 @@ public sealed class NativeAPIServer
         var sid = (sessionId ?? "").Trim();
         var binding = NativeCallScope.Resolve(sid, ScheduledTaskFolders.Shared.Lookup(sid),
             ConversationFolderOf(sid)!, CurrentSessionId(), InteractiveFolder());
+        // 编辑器托管的文档由编辑器一侧按它的会话归属判定。
+        if (action == "office_editor" && OfficeEditorTool != null) return await OfficeEditorTool(toolInputJson, sid, binding);
         if (NativeCallScope.DenyReason(action, binding) is { } deny)
         {
             Logger.Warn($"[NativeAPI] 拒绝 {action}：{deny}");

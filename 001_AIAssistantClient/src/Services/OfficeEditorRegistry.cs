@@ -198,4 +198,34 @@ internal static class OfficeEditorRegistry
             return null;
         }
     }
+    /// <summary>
+    /// 本机工具 office_editor：{path, command, payload}。找到持有该路径的编辑器，会话须判得出
+    /// 文件夹或拥有这个编辑器；除首次 get_state 外须带当前 instanceId/documentKey，再转给编辑器页面。
+    /// </summary>
+    internal static async Task<string> ExecuteToolAsync(string toolInputJson, string sessionId, FolderBinding binding)
+    {
+        var request = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(toolInputJson) ?? new();
+        string? Str(string name) => request.TryGetValue(name, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() : null;
+        var path = Str("path") ?? "";
+        var command = Str("command") ?? "";
+        var editor = path.Length == 0 ? null : FindCurrent(path);
+        if (editor == null)
+            return new JsonObject { ["ok"] = false, ["code"] = "editor_not_open", ["error"] = "这个文件没有在编辑器中打开：" + path }.ToJsonString();
+        if (NativeCallScope.DenyReason("office_editor", binding, editor.OwnsConversation(sessionId)) is { } deny)
+            return new JsonObject { ["ok"] = false, ["code"] = "session_folder_unresolved", ["error"] = deny }.ToJsonString();
+        JsonObject payload;
+        try { payload = OfficeEditorPayload.Read(request, out _); }
+        catch (IOException ex) { return OfficeEditorPayload.Failure(path, request, ex.Message).ToJsonString(); }
+        if (command != "get_state" && !OfficeEditorTarget.Matches(editor.InstanceId, editor.DocumentKey, payload))
+            return new JsonObject { ["ok"] = false, ["code"] = "stale_identity", ["error"] = "instanceId/documentKey 与当前编辑器不一致，请先 get_state", ["command"] = command,
+                ["diagnostic"] = OfficeEditorTarget.Diagnose(editor.InstanceId, editor.DocumentKey, payload) }.ToJsonString();
+        try
+        {
+            var result = await editor.Dispatcher.InvokeAsync(() => editor.SendAsync(command, OfficeEditorTarget.AdapterPayload(payload))).Task.Unwrap();
+            result["instanceId"] = editor.InstanceId;
+            result["documentKey"] = editor.DocumentKey;
+            return result.ToJsonString();
+        }
+        catch (Exception ex) { return OfficeEditorPayload.ExecutionFailure(path, command, ex).ToJsonString(); }
+    }
 }
