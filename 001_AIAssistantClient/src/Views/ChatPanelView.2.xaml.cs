@@ -3,7 +3,6 @@ using System.ComponentModel;
 using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.ViewModels;
 using WpfCursors = System.Windows.Input.Cursors;
 using System.Collections.Generic;
 using WpfButton = System.Windows.Controls.Button;
@@ -40,7 +39,7 @@ using WpfApplication = System.Windows.Application;
 
 namespace AIAssistantClient.Views
 {
-    public partial class ChatPanelView : WpfUserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class ChatPanelView : WpfUserControl
     {
         // ----- 定位轨 -----
         private readonly List<RailItem> _railItems = new();
@@ -89,9 +88,6 @@ namespace AIAssistantClient.Views
         // 输入辅助改写前的原文（撤销用）
         private string _inputAssistUndoOriginal = "";
 
-        // 每张行动卡片内已打开的动作按钮（每张仅首次点击主动打开预览面板）
-        private readonly HashSet<ActionButton> _actionCardOpenedActions = new();
-
         // 产物卡片行的测量高度（首轮用估计值占位）
         private double _artifactRowHeight = 44;
 
@@ -120,6 +116,7 @@ namespace AIAssistantClient.Views
             _container = container;
             _voice = voice;
             InitializeComponent();
+            InitializeLayout();
 
             // The chat-files button is hidden when the side-panel feature is disabled.
             ChatFilesBtn.Visibility = SidePanelFeature.IsEnabled ? Visibility.Visible : Visibility.Collapsed;

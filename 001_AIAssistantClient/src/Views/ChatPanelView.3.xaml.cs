@@ -1,7 +1,5 @@
-using AIAssistantClient.Controls;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.ViewModels;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -652,7 +650,7 @@ namespace AIAssistantClient.Views
             // Reselecting the current session does not reload it. The input assist UI is still
             // reset and the input refocused.
             if (conv.Id != _chat.CurrentSessionId)
-                _ = _conv.SwitchConversation(conv);
+                _conv.SwitchConversation(conv);
             InputAssistBar.Visibility = Visibility.Collapsed;
             HideInputAssistUndoPill();
             UpdateConvEmptyState();

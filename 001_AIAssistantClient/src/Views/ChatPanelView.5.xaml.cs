@@ -10,8 +10,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.Utils;
-using AIAssistantClient.Views.Controls;
 using ChatConversation = global::AIAssistantClient.Models.Conversation;
 
 namespace AIAssistantClient.Views

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using AIAssistantClient.Controls;
 using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;

@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using AIAssistantClient.Models;
-using AIAssistantClient.Plugins.Zhiban;
 using AIAssistantClient.Services;
 
 
@@ -21,9 +20,6 @@ namespace AIAssistantClient.Views;
 
 public partial class ChatPanelView : UserControl
 {
-    // 动态选项的加载状态
-    private enum DynamicOptionsState { Idle, Loading, NeedsLogin, Failed }
-
     // ---- 参数列块的搭建
 
     /// <summary>

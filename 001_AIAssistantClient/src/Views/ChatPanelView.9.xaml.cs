@@ -78,9 +78,6 @@ public partial class ChatPanelView : UserControl
         ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx",
     };
 
-    /// <summary>消息导航条上的一项</summary>
-    private sealed record RailItem(string Id, int Ordinal, string Preview);
-
     /// <summary>下拉动态选项的加载状态</summary>
     private enum DynamicOptionsState
     {
@@ -89,6 +86,8 @@ public partial class ChatPanelView : UserControl
         Ready,
         Unavailable,
         NeedsLogin,
+        Loaded,
+        Empty,
     }
 
     /// <summary>操作卡片按钮：分派动作，打开链接后刷新卡片</summary>

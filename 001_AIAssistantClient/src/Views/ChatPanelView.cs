@@ -183,7 +183,7 @@ namespace AIAssistantClient.Views
             // An empty result means either nothing to offer or not logged in; only the login case
             // is shown as a failure, so the panel can tell the two apart.
             _dynamicOptionsState = opts.Count == 0
-                ? (needsLogin ? DynamicOptionsState.LoadFailed : DynamicOptionsState.Empty)
+                ? (needsLogin ? DynamicOptionsState.NeedsLogin : DynamicOptionsState.Empty)
                 : DynamicOptionsState.Loaded;
             // 服务端给的预填只补还空着的参数，已有值不动
             foreach (var (k, v) in prefilled)
@@ -220,6 +220,25 @@ namespace AIAssistantClient.Views
         }
 
         private static string FormatPanelDate(DateTime d) => d.ToString(PanelDateFormat);
+
+        private static string FormatPanelDate(DateTime day, TimeSpan t) => FormatPanelDate(day.Date + t);
+
+        /// <summary>日期+时刻控件的时刻框失焦：HH:mm 合法就连同所选日期写回；不合法恢复显示值，不写。</summary>
+        private void ApplyPanelTime(DatePicker date, TextBox time, string key, DateTime shown)
+        {
+            var t = ParseClock(time.Text);
+            if (t is null) { time.Text = shown.ToString("HH:mm"); return; }
+            _skillParamValues[key] = [ FormatPanelDate(date.SelectedDate ?? shown, t.Value) ];
+        }
+
+        /// <summary>摘要里的选项显示名：静态选项、动态候选依次查，都没有就用原值。</summary>
+        private string DigestLabel(SceneParam p, string value)
+        {
+            var label = p.Options?.FirstOrDefault(o => o.Value == value)?.Label;
+            if (label == null && _dynamicParamOptions.TryGetValue(p.Key, out var dyn))
+                label = dyn.FirstOrDefault(o => o.Value == value)?.Label;
+            return label ?? value;
+        }
 
         /// <summary>面板格式之外，也收只到分钟或只有日期的写法。</summary>
         private static DateTime? ParsePanelDate(string? s)

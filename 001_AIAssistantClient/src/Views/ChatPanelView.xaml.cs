@@ -1,8 +1,6 @@
-using AIAssistantClient.Controls;
 using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.ViewModels;
 using AIAssistantClient.Views.SidePanel;
 using System;
 using System.Windows;
@@ -53,9 +51,6 @@ public partial class ChatPanelView : UserControl
     private bool _inputAssistLoading;
     private bool _inputAssistSuppressTextChangedHide;
     private DispatcherTimer _inputAssistUndoTimer;
-    private DispatcherTimer _actionCardTicker;
-    private bool _actionCardCollapsed;
-    private ActionCardData _actionCardLastRendered;
     private const int ArtifactVisibleRowCap = 5;
     private const double ArtifactPeekHeight = 14;
     private const double ArtifactFadeHeight = 22;

@@ -20,12 +20,11 @@ public partial class ChatPanelView
         {
             // 开一轮连续会话；期间按同一键结束当前这段说话并发送。
             case RecordingStateKind.Idle when _voice.PlayingMessageId == null:
-                // The task is discarded; the controller is expected to drive the UI through its
-                // own state updates.
-                _ = _voice.StartRecording(fromVoiceMode: true);
+                // The controller drives the UI through its own state updates.
+                _voice.StartRecording(autoStopOnSilence: true);
                 break;
             case RecordingStateKind.Recording:
-                _ = _voice.StopRecordingAndSend();
+                _voice.StopRecordingAndSend();
                 break;
         }
     }
