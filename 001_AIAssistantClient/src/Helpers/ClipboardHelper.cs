@@ -17,7 +17,11 @@ public static class ClipboardHelper
     public static bool TrySetText(string text) => TrySetText(text, out _);
 
     public static bool TrySetText(string text, out string? error)
-        => TryRun(() => Clipboard.SetDataObject(text ?? "", true), SyncAttempts, out error);
+    {
+        if (TryRun(() => Clipboard.SetDataObject(text ?? "", true), SyncAttempts, out error)) return true;
+        Logger.Warn("[Clipboard] 写入剪贴板失败: " + error);
+        return false;
+    }
 
     /// <summary>异步重试直到成功或超过 timeoutMs；重试间隔让出 UI 线程。</summary>
     public static async Task<(bool Ok, string? Error)> TrySetTextAsync(string text, int timeoutMs)
@@ -26,18 +30,26 @@ public static class ClipboardHelper
         while (true)
         {
             if (TryRun(() => Clipboard.SetDataObject(text ?? "", true), 1, out var error)) return (true, null);
-            if (Environment.TickCount64 >= deadline) return (false, error);
+            if (Environment.TickCount64 >= deadline)
+            {
+                Logger.Warn("[Clipboard] 写入剪贴板失败: " + error);
+                return (false, error);
+            }
             await Task.Delay(RetryDelayMs);
         }
     }
 
     public static bool TrySetImage(BitmapSource image)
-        => TryRun(() => Clipboard.SetImage(image), SyncAttempts, out _);
+    {
+        if (TryRun(() => Clipboard.SetImage(image), SyncAttempts, out var error)) return true;
+        Logger.Warn("[Clipboard] 图片写入剪贴板失败: " + error);
+        return false;
+    }
 
     public static bool ContainsText()
     {
         try { return Clipboard.ContainsText(); }
-        catch (Exception ex) when (ex is COMException or ExternalException) { return false; }
+        catch (ExternalException) { return false; }
     }
 
     private static bool TryRun(Action set, int attempts, out string? error)
@@ -50,7 +62,7 @@ public static class ClipboardHelper
                 set();
                 return true;
             }
-            catch (Exception ex) when (ex is COMException or ExternalException)
+            catch (ExternalException)
             {
                 error = "剪贴板被其他程序占用";
                 if (i + 1 < attempts) Thread.Sleep(RetryDelayMs);
@@ -61,7 +73,6 @@ public static class ClipboardHelper
                 break;
             }
         }
-        Logger.Warn("[Clipboard] 写入剪贴板失败: " + error);
         return false;
     }
 }

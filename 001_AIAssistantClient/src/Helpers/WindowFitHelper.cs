@@ -37,9 +37,10 @@ public static class WindowFitHelper
 
     private static void KeepInside(Window w, Rect area, double margin)
     {
-        var width = double.IsNaN(w.ActualWidth) || w.ActualWidth == 0 ? w.Width : Math.Min(w.ActualWidth, w.MaxWidth);
-        var height = double.IsNaN(w.ActualHeight) || w.ActualHeight == 0 ? w.Height : Math.Min(w.ActualHeight, w.MaxHeight);
-        if (double.IsNaN(w.Left) || double.IsNaN(w.Top) || double.IsNaN(width) || double.IsNaN(height)) return;
+        // A size-to-content side has no Width/Height of its own, so its rendered size is used.
+        var width = Math.Min(double.IsNaN(w.Width) ? w.ActualWidth : w.Width, w.MaxWidth);
+        var height = Math.Min(double.IsNaN(w.Height) ? w.ActualHeight : w.Height, w.MaxHeight);
+        if (double.IsNaN(w.Left) || double.IsNaN(w.Top)) return;
         w.Left = Math.Max(area.Left + margin, Math.Min(w.Left, area.Right - margin - width));
         w.Top = Math.Max(area.Top + margin, Math.Min(w.Top, area.Bottom - margin - height));
     }
