@@ -1,0 +1,57 @@
+using System.Text.Json;
+using AIAssistantClient.Helpers;
+using AIAssistantClient.Models;
+using AIAssistantClient.Services;
+using Xunit;
+
+namespace AIAssistant.Tests;
+
+public class ModelsTests
+{
+    [Fact]
+    public void Team_canvas_lays_folder_files_inside_their_card_and_loose_files_in_a_head_card()
+    {
+        var nodes = new Dictionary<string, ViewNode>
+        {
+            ["f"] = new() { Id = "f", Type = ViewNodeType.Folder, Title = "素材", SortOrder = 1 },
+            ["a"] = new() { Id = "a", ParentId = "f", Type = ViewNodeType.Image, Width = 1920, Height = 1080 },
+            ["b"] = new() { Id = "b", Type = ViewNodeType.Image, Width = 512, Height = 512 },
+        };
+
+        var cards = TeamCanvasLayout.BuildCards(TeamCanvasLayout.BuildTreeNodes(nodes), "");
+        var (w, h) = TeamCanvasLayout.PackCards(cards);
+
+        Assert.Equal(2, cards.Count);
+        Assert.Equal("团队空间", cards[0].Title);
+        var folder = cards[1];
+        Assert.True(folder.IsCard);
+        Assert.Equal(("f", 1), (folder.NodeId, folder.Count));
+        var file = Assert.Single(folder.Children);
+        Assert.Equal(("file", "f", 338.0, 190.0), (file.Kind, file.ParentNodeId, file.W, file.H));
+        Assert.Equal(folder.AbsX + file.X, file.AbsX);
+        Assert.Equal(folder.AbsY + file.Y, file.AbsY);
+        Assert.True(cards.All(c => c.AbsX >= 70 && c.AbsX + c.W <= w && c.AbsY + c.H <= h));
+    }
+
+    [Fact]
+    public void Param_dictionary_reads_plain_values_and_json_elements_and_gives_null_on_mismatch()
+    {
+        var json = JsonDocument.Parse("""{"mode":"print","cut":true,"count":3,"sv":0.5,"big":3.5}""").RootElement;
+        var p = new Dictionary<string, object?>
+        {
+            ["mode"] = json.GetProperty("mode"), ["cut"] = json.GetProperty("cut"),
+            ["count"] = json.GetProperty("count"), ["sv"] = json.GetProperty("sv"),
+            ["jbig"] = json.GetProperty("big"),
+            ["size"] = "1024x1024", ["smart"] = false, ["n"] = 4L, ["i"] = 2, ["d"] = 0.25, ["nul"] = null,
+        };
+
+        Assert.Equal(("print", "1024x1024"), (p.TryGetString("mode"), p.TryGetString("size")));
+        Assert.Equal((true, false), (p.TryGetBool("cut"), p.TryGetBool("smart")));
+        Assert.Equal((3, 4, 2), (p.TryGetInt("count"), p.TryGetInt("n"), p.TryGetInt("i")));
+        Assert.Equal((0.5, 0.25, 3.0), (p.TryGetDouble("sv"), p.TryGetDouble("d"), p.TryGetDouble("count")));
+        Assert.Null(p.TryGetInt("jbig"));
+        Assert.Null(p.TryGetString("count"));
+        Assert.Null(p.TryGetBool("nul"));
+        Assert.Null(p.TryGetDouble("missing"));
+    }
+}
