@@ -120,7 +120,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     var streamEndStatus = isDone ? ThinkingStepStatus.Completed : ThinkingStepStatus.Failed;
                     // The shared step state is settled only when this message owns it. A stale
                     // done for another bubble must not settle the current round.
-                    if (AssemblyOwnedBy(msgId)) SettleAssemblyState(streamEndStatus, settle: true);
+                    if (AssemblyOwnedBy(msgId)) SettleAssemblyState(streamEndStatus, stampDuration: true);
                     // The live lists can already be empty, for example after they were cleared.
                     // The lists stored on the message are then kept rather than being overwritten
                     // with nothing.

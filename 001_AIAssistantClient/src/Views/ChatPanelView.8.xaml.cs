@@ -20,9 +20,6 @@ namespace AIAssistantClient.Views;
 
 public partial class ChatPanelView : UserControl
 {
-    // 动态选项的加载状态
-    private enum DynamicOptionsState { Idle, Loading, NeedsLogin, Failed }
-
     // ---- 参数列块的搭建
 
     /// <summary>

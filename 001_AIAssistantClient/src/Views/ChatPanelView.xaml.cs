@@ -51,9 +51,6 @@ public partial class ChatPanelView : UserControl
     private bool _inputAssistLoading;
     private bool _inputAssistSuppressTextChangedHide;
     private DispatcherTimer _inputAssistUndoTimer;
-    private DispatcherTimer _actionCardTicker;
-    private bool _actionCardCollapsed;
-    private ActionCardData _actionCardLastRendered;
     private const int ArtifactVisibleRowCap = 5;
     private const double ArtifactPeekHeight = 14;
     private const double ArtifactFadeHeight = 22;
