@@ -34,6 +34,18 @@ public class ModelsTests
     }
 
     [Fact]
+    public void Design_deep_link_parses_into_a_nav_target_and_a_link_without_destination_gives_none()
+    {
+        Assert.True(DeepLinkService.TryParseDesignWeb(
+            "swork://designWeb?capability=tryon&taskId=t%201&resultIndex=2&page=&id=x", out var t));
+        Assert.Equal(new DesignNavTarget(Capability: "tryon", TaskId: "t 1", ResultIndex: 2, Id: "x"), t);
+
+        Assert.True(DeepLinkService.TryParseDesignWeb("swork://designWeb?id=x&resultIndex=1", out var none));
+        Assert.Null(none);
+        Assert.False(DeepLinkService.TryParseDesignWeb("swork://chat?text=a", out _));
+    }
+
+    [Fact]
     public void Param_dictionary_reads_plain_values_and_json_elements_and_gives_null_on_mismatch()
     {
         var json = JsonDocument.Parse("""{"mode":"print","cut":true,"count":3,"sv":0.5,"big":3.5}""").RootElement;
