@@ -652,7 +652,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     }
 
     /// <summary>把一批 SSE 帧按序落到气泡（UI 线程）。</summary>
-    private void ApplySseBatch(string msgId, List<JsonElement> frames)
+    internal void ApplySseBatch(string msgId, List<JsonElement> frames)
     {
         foreach (var json in frames) ApplyEvent(json, msgId);
     }
