@@ -217,7 +217,7 @@ internal sealed class PersonaBindingSync
     /// 传需要的 → 没收的记下 → 存本地状态 → 推进度。
     /// 不变条件：资料绝不会因为根目录不可读而被删。
     /// </summary>
-    public async Task RunRoundAsync(string trigger, bool fullRound = false)
+    public async Task RunRoundAsync(string trigger, bool forceFull = false)
     {
         if (_stopped) return;
         try { await _round.WaitAsync(_cts.Token).ConfigureAwait(false); }
@@ -225,9 +225,9 @@ internal sealed class PersonaBindingSync
         try
         {
             if (_stopped) return;
-            // Bumps the full flag even when fullRound is set, so a pending full request is
+            // Bumps the full flag even when forceFull is set, so a pending full request is
             // consumed by this round instead of triggering a second one right after.
-            var full = Interlocked.Exchange(ref _fullPending, 0) == 1 || fullRound;
+            var full = Interlocked.Exchange(ref _fullPending, 0) == 1 || forceFull;
             await RoundCoreAsync(trigger, full).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { }
