@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using AIAssistantClient.Models;
 using AIAssistantClient.Services;
 using Xunit;
 
@@ -82,5 +83,74 @@ public class ServicesTests : IDisposable
         Assert.True(svc.UpdateAvailable);
         Assert.False(svc.UpdateReady);
         Assert.False(svc.IsDownloading);
+    }
+
+    // ── 本机义体文件夹同步 ──
+
+    [Fact]
+    public async Task Persona_folder_sync_plans_and_uploads_the_files_of_this_devices_binding()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(_dir, "persona")).FullName;
+        var rootJson = System.Text.Json.JsonSerializer.Serialize(root);
+        var file = Path.Combine(root, "notes.md");
+        File.WriteAllText(file, "hello");
+        File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
+        string? plan = null;
+        byte[]? uploaded = null;
+        var handler = new Handler(r =>
+        {
+            var path = r.RequestUri!.AbsolutePath;
+            if (r.Method == HttpMethod.Get)
+                return Json($$$"""
+                    {"code":0,"data":{"maxFileMb":20,"bindings":[{"bindingId":7,"rootPath":{{{rootJson}}},"isThisDevice":true},
+                    {"bindingId":8,"rootPath":"/elsewhere","isThisDevice":false}]}}
+                    """);
+            if (path.EndsWith("/plan"))
+            {
+                plan = r.Content!.ReadAsStringAsync().Result;
+                return Json("""{"code":0,"data":{"status":"active","upload":[{"rel_path":"notes.md","reason":"new"}]}}""");
+            }
+            uploaded = r.Content!.ReadAsByteArrayAsync().Result;
+            return new HttpResponseMessage(HttpStatusCode.NoContent);
+        });
+        var events = new List<string>();
+        using var syncer = new PersonaFolderSyncer(new PersonaLocalHttpApi(new HttpClient(handler), () => "http://127.0.0.1:1/"),
+            null, (_, _) => { }, "test-pc");
+        syncer.Changed += e => { lock (events) events.Add(e.Kind); };
+
+        await syncer.StartAsync("login");
+
+        Assert.Equal(new long[] { 7 }, syncer.Watching);
+        Assert.Equal(new[] { "GET /client/persona/local/bindings", "POST /client/persona/local/bindings/7/plan",
+            "PUT /client/persona/local/bindings/7/files?rel_path=notes.md" }, handler.Seen);
+        Assert.Contains("\"rel_path\":\"notes.md\"", plan);
+        Assert.Equal("hello", Encoding.UTF8.GetString(uploaded!));
+        Assert.Contains("synced", events);
+    }
+
+    [Fact]
+    public async Task Persona_folder_sync_drops_a_binding_the_server_no_longer_knows_and_reports_a_dead_server()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(_dir, "persona")).FullName;
+        var rootJson = System.Text.Json.JsonSerializer.Serialize(root);
+        var down = false;
+        var handler = new Handler(r => down
+            ? throw new HttpRequestException("connection refused")
+            : r.Method == HttpMethod.Get
+                ? Json($$$"""{"bindings":[{"bindingId":7,"rootPath":{{{rootJson}}},"isThisDevice":true}]}""")
+                : Json("""{"detail":{"reason":"binding_not_found","message":"关联已解除"}}""", HttpStatusCode.NotFound));
+        var api = new PersonaLocalHttpApi(new HttpClient(handler), () => "http://127.0.0.1:1");
+        var errors = new List<string?>();
+        using var syncer = new PersonaFolderSyncer(api, null, (_, _) => { }, "test-pc");
+        syncer.Changed += e => { lock (errors) if (e.Kind == "error") errors.Add(e.Message); };
+
+        await syncer.StartAsync("login");
+        Assert.Empty(syncer.Watching);
+        Assert.Equal("关联已解除", Assert.Single(errors));
+
+        down = true;
+        var r = await api.ListBindingsAsync(CancellationToken.None);
+        Assert.Equal((false, 0, "network"), (r.Ok, r.Http, r.Reason));
+        Assert.False(await syncer.RefreshBindingsAsync("network", fullAll: true));
     }
 }
