@@ -90,15 +90,18 @@ public sealed class NativeAPIServer
         catch (Exception ex) { Logger.Warn("[NativeAPI] 回写失败：" + ex.Message); }
     }
 
+    /// <summary>回复要喂给模型：中文别写成 \uXXXX。</summary>
+    internal static readonly JsonSerializerOptions Relaxed = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     private static string Ok(object extra)
     {
         var d = JsonSerializer.SerializeToNode(extra)!.AsObject();
         d["ok"] = true;
-        return d.ToJsonString();
+        return d.ToJsonString(Relaxed);
     }
 
     private static string Error(string code, string message)
-        => JsonSerializer.Serialize(new { ok = false, code, error = message });
+        => JsonSerializer.Serialize(new { ok = false, code, error = message }, Relaxed);
 
     /// <summary>一次工具调用：会话 → 文件夹绑定 → 拒绝判定 → 路径判定 → 执行。</summary>
     internal async Task<string> InvokeAsync(string toolInputJson, string? sessionId)
