@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using DocumentFormat.OpenXml;
@@ -17,7 +18,7 @@ public sealed class NativeAPIServer
 {
     public const int DefaultPort = 9123;
 
-    private readonly HttpListener _listener = new();
+    private TcpListener? _listener;
     private readonly int _port;
 
     /// <summary>按会话 id 查它的工作文件夹；本机查不到这个会话时返回 null。</summary>
@@ -32,47 +33,74 @@ public sealed class NativeAPIServer
 
     public NativeAPIServer(int port = DefaultPort) => _port = port;
 
+    /// <summary>
+    /// 只监听回环地址。用 TcpListener 而非 HttpListener：后者在 Windows 上绑 127.0.0.1 需要管理员
+    /// 预留 URL。请求只有两种：带 Content-Length 的 POST /，和 GET /v1/excel/*；每个连接答一次即关。
+    /// </summary>
     public void Start()
     {
-        if (_listener.IsListening) return;
-        _listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
+        if (_listener != null) return;
+        _listener = new TcpListener(IPAddress.Loopback, _port);
         _listener.Start();
         Logger.Info($"[NativeAPI] 本机工具服务已启动 127.0.0.1:{_port}");
-        _ = Task.Run(AcceptLoopAsync);
+        _ = Task.Run(() => AcceptLoopAsync(_listener));
     }
 
     public void Stop()
     {
-        if (!_listener.IsListening) return;
+        if (_listener == null) return;
         _listener.Stop();
+        _listener = null;
         Logger.Info("[NativeAPI] 本机工具服务已停止");
     }
 
-    private async Task AcceptLoopAsync()
+    private async Task AcceptLoopAsync(TcpListener listener)
     {
-        while (_listener.IsListening)
+        while (true)
         {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); }
+            TcpClient client;
+            try { client = await listener.AcceptTcpClientAsync(); }
             catch (Exception) { return; }
-            _ = Task.Run(() => HandleAsync(ctx));
+            _ = Task.Run(() => HandleAsync(client));
         }
     }
 
-    private async Task HandleAsync(HttpListenerContext ctx)
+    private async Task HandleAsync(TcpClient client)
     {
+        using var connection = client;
+        var stream = connection.GetStream();
         string body;
         try
         {
-            var path = ctx.Request.Url?.AbsolutePath ?? "/";
-            if (ctx.Request.HttpMethod == "GET" && path.StartsWith("/v1/excel/", StringComparison.Ordinal))
-                body = Excel(path["/v1/excel/".Length..], ctx.Request.QueryString);
-            else if (ctx.Request.HttpMethod == "POST" && path == "/")
+            // 请求头读到空行为止，正文按 Content-Length 补足。
+            var buffer = new List<byte>();
+            var chunk = new byte[8192];
+            int headerEnd;
+            while ((headerEnd = IndexOfBlankLine(buffer)) < 0)
             {
-                using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
-                body = await InvokeAsync(await reader.ReadToEndAsync(), ctx.Request.Headers[NativeCallScope.SessionHeader]);
+                var n = await stream.ReadAsync(chunk);
+                if (n == 0 || buffer.Count > 64 * 1024) return;
+                buffer.AddRange(chunk.AsSpan(0, n).ToArray());
             }
-            else body = Error("not_found", "未知接口：" + ctx.Request.HttpMethod + " " + path);
+            var lines = Encoding.ASCII.GetString(buffer.GetRange(0, headerEnd).ToArray()).Split("\r\n");
+            var requestLine = lines[0].Split(' ');
+            var headers = lines.Skip(1).Select(l => l.Split(':', 2)).Where(kv => kv.Length == 2)
+                .GroupBy(kv => kv[0].Trim(), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First()[1].Trim(), StringComparer.OrdinalIgnoreCase);
+            var length = headers.TryGetValue("Content-Length", out var cl) && int.TryParse(cl, out var len) ? len : 0;
+            var content = buffer.Skip(headerEnd + 4).ToList();
+            while (content.Count < length)
+            {
+                var n = await stream.ReadAsync(chunk);
+                if (n == 0) return;
+                content.AddRange(chunk.AsSpan(0, n).ToArray());
+            }
+            var method = requestLine[0];
+            var target = new Uri("http://127.0.0.1" + (requestLine.Length > 1 ? requestLine[1] : "/"));
+            if (method == "GET" && target.AbsolutePath.StartsWith("/v1/excel/", StringComparison.Ordinal))
+                body = Excel(target.AbsolutePath["/v1/excel/".Length..], System.Web.HttpUtility.ParseQueryString(target.Query));
+            else if (method == "POST" && target.AbsolutePath == "/")
+                body = await InvokeAsync(Encoding.UTF8.GetString(content.ToArray()), headers.GetValueOrDefault(NativeCallScope.SessionHeader));
+            else body = Error("not_found", "未知接口：" + method + " " + target.AbsolutePath);
         }
         catch (Exception ex)
         {
@@ -82,12 +110,18 @@ public sealed class NativeAPIServer
         try
         {
             var bytes = Encoding.UTF8.GetBytes(body);
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.ContentLength64 = bytes.Length;
-            await ctx.Response.OutputStream.WriteAsync(bytes);
-            ctx.Response.Close();
+            var head = $"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n";
+            await stream.WriteAsync(Encoding.ASCII.GetBytes(head));
+            await stream.WriteAsync(bytes);
         }
         catch (Exception ex) { Logger.Warn("[NativeAPI] 回写失败：" + ex.Message); }
+    }
+
+    private static int IndexOfBlankLine(List<byte> b)
+    {
+        for (int i = 0; i + 3 < b.Count; i++)
+            if (b[i] == '\r' && b[i + 1] == '\n' && b[i + 2] == '\r' && b[i + 3] == '\n') return i;
+        return -1;
     }
 
     /// <summary>回复要喂给模型：中文别写成 \uXXXX。</summary>
