@@ -92,14 +92,14 @@ public static class PersonaWebRoute
     public static string Understanding => "/persona?tab=understanding";
 
     /// <summary>
-    /// syneren:// 深链 → 站内路径；不是认得的深链返回 null。
+    /// swork:// 深链 → 站内路径；不是认得的深链返回 null。
     /// persona 页签认不出时回落到首页，并从 unknownTab 带出那个页签名。
     /// </summary>
     public static string? FromDeepLink(string? url, out string? unknownTab)
     {
         unknownTab = null;
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return null;
-        if (!string.Equals(uri.Scheme, "syneren", StringComparison.OrdinalIgnoreCase)) return null;
+        if (!string.Equals(uri.Scheme, Services.DeepLinkService.Scheme, StringComparison.OrdinalIgnoreCase)) return null;
 
         var target = (string.IsNullOrEmpty(uri.Host)
             ? uri.AbsolutePath.Trim('/').Split('/')[0]

@@ -118,7 +118,7 @@ public partial class MainWindow
 
         // The path is sent through the same route parser as links so only files it accepts reach
         // the panel; a path it rejects becomes an error instead of an open.
-        if (AIAssistantClient.Services.OfficeFileRoute.Parse("syneren://office?path=" + System.Uri.EscapeDataString(path)) is { } routedPath)
+        if (AIAssistantClient.Services.OfficeFileRoute.Parse("swork://office?path=" + System.Uri.EscapeDataString(path)) is { } routedPath)
             path = routedPath;
         else
             throw new System.IO.IOException("请选择本地普通 DOCX 或 PDF 文件");
