@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using AIAssistantClient.Models;
 using AIAssistantClient.Services;
 
 namespace AIAssistantClient;
@@ -34,6 +35,17 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // The process identity goes first: it must be set before any window or toast exists.
+        ToastService.InitProcessIdentity();
+        // Single instance: a link for a running client is handed to it over the deep-link pipe.
+        var link = DeepLinkService.GetUrlFromArgs(e.Args) ?? DeepLinkService.GetIngestUrlFromArgs(e.Args)
+                   ?? OfficeFileRoute.FromArgs(e.Args);
+        if (link != null && DeepLinkService.ForwardToRunningInstance(link))
+        {
+            Shutdown();
+            return;
+        }
+
         // The settings store comes first: the theme, the backend calls and the browser bridge read it.
         var config = new ConfigManager();
         ThemeManager.Shared.SetConfigManager(config);
@@ -42,7 +54,69 @@ public partial class App : Application
         ThemeManager.Shared.DarkModeChanged += dark => Dispatcher.BeginInvoke(() => ApplyTheme(dark));
         var credentials = new CredentialManager();
         ApiHttp.Init(config, credentials);
+        var appState = new AppState();
+        AppLogger.Shared.Initialize(config, credentials, appState);
+        UiJankTracker.Start();
         BrowserBridgeService.SetConfigManager(config);
+        BrowserBridgeService.Shared.Start();
+        CriteriaExtractorHost.Install(config);
+        ToolDisplayMapping.LoadCache();
+        _ = ToolDisplayMapping.RefreshAsync(config.ApiBaseUrl);
+
+        var api = new ServerlessAPIClient(config, credentials);
+        RestoreLogin(config, credentials, appState);
+        new NativeAPIServer().Start();
+        var executor = new TaskExecutor(api, config);
+        new HeartbeatService(api, appState, executor, config).Start();
+        _ = PollTasksAsync(api, config, appState, executor);
+        PersonaFolderSyncLifecycle.HookSystemTriggers(PersonaFolderSyncLifecycle.Create(config));
+        var updates = new UpdateCheckService(config);
+        ToastService.RegisterActivator(() => Dispatcher.BeginInvoke(() => updates.InstallUpdate(true)));
+
+        DeepLinkService.RegisterScheme();
+        DeepLinkService.RegisterContextMenu();
+        DeepLinkService.RegisterOfficeOpenWith();
+        // Links from later processes arrive on the pipe thread; the router runs on the UI thread.
+        DeepLinkService.StartServer(url => Dispatcher.BeginInvoke(() => DeepLinkService.RouteInProcess(url)));
+    }
+
+    /// <summary>
+    /// AppInitializer: restores the saved login before any window is built, so views see an
+    /// authenticated state from the start.
+    /// </summary>
+    private static void RestoreLogin(ConfigManager config, CredentialManager credentials, AppState appState)
+    {
+        if (string.IsNullOrEmpty(config.DeviceId) || string.IsNullOrEmpty(credentials.LoadDeviceToken())) return;
+        appState.DeviceId = config.DeviceId;
+        appState.UserName = config.UserName ?? "用户";
+        appState.UserUnionId = config.UserUnionId;
+        appState.UserAvatarUrl = config.UserAvatarUrl;
+        if (!string.IsNullOrEmpty(config.TenantName)) appState.TenantName = config.TenantName;
+        appState.IsAuthenticated = true;
+    }
+
+    /// <summary>The worker long-poll: tasks the server queues for this device run through the task executor.</summary>
+    private static async Task PollTasksAsync(ServerlessAPIClient api, ConfigManager config, AppState appState, TaskExecutor executor)
+    {
+        while (true)
+        {
+            if (!appState.IsAuthenticated || string.IsNullOrEmpty(config.DeviceId))
+            {
+                await Task.Delay(TimeSpan.FromSeconds(10));
+                continue;
+            }
+            var task = await api.PollTaskAsync(config.DeviceId);
+            if (task is not { HasTask: true })
+            {
+                // A failed poll returns at once; the pause keeps it from spinning.
+                if (task is null) await Task.Delay(TimeSpan.FromSeconds(10));
+                continue;
+            }
+            object? extra = string.IsNullOrEmpty(task.LoadingMessageId) ? null
+                : new { source = "feishu", chat_id = task.ChatId, loading_message_id = task.LoadingMessageId };
+            _ = Task.Run(() => executor.ExecuteAsync(task.TaskType, task.UserInput, task.UserId, task.Memories, task.TaskId,
+                extra: extra, folderPath: config.FolderPath));
+        }
     }
 
     /// <summary>Swaps the palette's brushes for the light or dark set.</summary>
