@@ -8,7 +8,6 @@ using System.Windows.Media.Effects;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging;
-using AIAssistantClient.Messages;
 using WpfButton = System.Windows.Controls.Button;
 using WpfRadioButton = System.Windows.Controls.RadioButton;
 using WpfPlacementMode = System.Windows.Controls.Primitives.PlacementMode;
@@ -20,9 +19,6 @@ using WinFormsMouseButtons = System.Windows.Forms.MouseButtons;
 using WinFormsScreen = System.Windows.Forms.Screen;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using AIAssistantClient.Services.Design;
-using AIAssistantClient.Views.Sidebar;
-using AIAssistantClient.ViewModels;
 using AIAssistantClient.Helpers;
 using QRCoder;
 
@@ -30,8 +26,8 @@ namespace AIAssistantClient.Views;
 
 public partial class MainWindow
 {
-    private static readonly EmbeddedWebSite PersonaWebSite = EmbeddedWebSite.Projects.Entry("/persona", showPreview: true, "正在打开我的分身…");
-    private static readonly EmbeddedWebSite AssetsWebSite = EmbeddedWebSite.Syneren.Entry("/assetLibrary", showPreview: true, "正在打开资料库…");
+    private static readonly EmbeddedWebSite PersonaWebSite = EmbeddedWebSite.Projects.Entry("/persona", fillsCenterCorner: true, "正在打开我的分身…");
+    private static readonly EmbeddedWebSite AssetsWebSite = EmbeddedWebSite.Swork.Entry("/assetLibrary", fillsCenterCorner: true, "正在打开资料库…");
 
     /// <summary>Pushes sidebar width to the grid column.</summary>
     private static readonly DependencyProperty SidebarWidthProperty =
