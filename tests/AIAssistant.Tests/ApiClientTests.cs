@@ -1,0 +1,160 @@
+using System.Net;
+using System.Text;
+using AIAssistantClient.Services;
+using Xunit;
+
+namespace AIAssistant.Tests;
+
+/// <summary>ServerlessAPIClient and the services on it, over a stub HttpMessageHandler (no network).</summary>
+public class ApiClientTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("apitest").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private sealed class Handler : HttpMessageHandler
+    {
+        private readonly Func<HttpRequestMessage, (HttpStatusCode, string)> _reply;
+        public readonly List<(HttpMethod Method, string Path, string? Body)> Seen = new();
+        public Handler(Func<HttpRequestMessage, (HttpStatusCode, string)> reply) => _reply = reply;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct)
+        {
+            var body = req.Content == null ? null : await req.Content.ReadAsStringAsync(ct);
+            Seen.Add((req.Method, req.RequestUri!.PathAndQuery, body));
+            var (status, json) = _reply(req);
+            return new HttpResponseMessage(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+        }
+    }
+
+    private ServerlessAPIClient Client(Handler h, string? tenant = null)
+    {
+        var cfg = new ConfigManager(_dir);
+        if (tenant != null) cfg.TenantCode = tenant;
+        return new ServerlessAPIClient(cfg, new CredentialManager(), new HttpClient(h));
+    }
+
+    private static string Q(HttpRequestMessage r) => r.RequestUri!.PathAndQuery;
+
+    [Fact]
+    public async Task Phone_code_login_returns_the_device_token_and_a_rejected_code_returns_the_server_reason()
+    {
+        var h = new Handler(r => Q(r).Contains("phone_send_code")
+            ? (HttpStatusCode.OK, "{\"code\":0}")
+            : Q(r).Contains("phone_verify_login") && r.Content!.ReadAsStringAsync().Result.Contains("\"code\":\"1234\"")
+                ? (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"device_id\":\"d1\",\"device_token\":\"dt_x\",\"tenant_name\":\"T\"}}")
+                : (HttpStatusCode.BadRequest, "{\"code\":40001,\"msg\":\"验证码错误\"}"));
+        var api = Client(h);
+
+        Assert.True((await api.PhoneSendCodeAsync("13800000000")).success);
+        var (ok, err) = await api.PhoneVerifyLoginAsync("13800000000", "1234", "fp", "windows", "10", "pc");
+        Assert.Equal(("d1", "dt_x", "T", ""), (ok!.DeviceId, ok.DeviceToken, ok.TenantName, err));
+
+        var (bad, reason) = await api.PhoneVerifyLoginAsync("13800000000", "9999", "fp", "windows", "10", "pc");
+        Assert.Null(bad);
+        Assert.Equal("验证码错误", reason);
+    }
+
+    [Fact]
+    public async Task Design_generate_returns_the_task_and_status_reads_it()
+    {
+        var h = new Handler(r => Q(r) switch
+        {
+            "/client/creation/generate" => (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"taskId\":\"t1\"}}"),
+            "/client/creation/video/status/t1" => (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"status\":\"succeeded\",\"outputUrl\":\"u\"}}"),
+            _ => (HttpStatusCode.NotFound, "{}"),
+        });
+        var api = Client(h);
+
+        var data = await api.DesignGenerateAsync(new() { ["capability"] = "text_to_image", ["userPrompt"] = "p" });
+        Assert.Equal("t1", data!.Value.GetProperty("taskId").GetString());
+        Assert.Contains("\"userPrompt\":\"p\"", h.Seen[0].Body);
+        var status = await api.VideoTaskStatusAsync("t1");
+        Assert.Equal("succeeded", status!.Value.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Design_errors_become_quota_and_api_exceptions_on_submit_and_null_on_status()
+    {
+        var reply = (HttpStatusCode.TooManyRequests, "{\"error\":\"quota_exceeded\",\"detail\":\"额度不足\"}");
+        var api = Client(new Handler(_ => reply));
+
+        var quota = await Assert.ThrowsAsync<QuotaExceededException>(() => api.DesignGenerateAsync(new()));
+        Assert.Equal("额度不足", quota.Message);
+        Assert.Null(await api.MusicTaskStatusAsync("t1"));
+
+        reply = (HttpStatusCode.BadRequest, "{\"detail\":\"提示词违规\"}");
+        var ex = await Assert.ThrowsAsync<DesignApiException>(() => api.VideoGenerateAsync(new()));
+        Assert.IsNotType<QuotaExceededException>(ex);
+        Assert.Equal("提示词违规", ex.Message);
+
+        reply = (HttpStatusCode.BadGateway, "<html>bad gateway</html>");
+        Assert.Null(await api.AudioGenerateAsync(new()));
+    }
+
+    [Fact]
+    public async Task Usage_summary_reads_balance_and_points_and_an_http_error_gives_null()
+    {
+        var reply = (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"balance_cny\":\"12.5\",\"total_points\":300}}");
+        var api = Client(new Handler(_ => reply));
+
+        var summary = await api.FetchUsageSummaryAsync("u1");
+        Assert.Equal(new UsageSummary(12.5, 300), summary);
+
+        reply = (HttpStatusCode.Unauthorized, "{\"detail\":\"no\"}");
+        Assert.Null(await api.FetchUsageSummaryAsync("u1"));
+    }
+
+    [Fact]
+    public async Task Scene_catalog_is_paged_by_cursor_until_the_server_gives_none()
+    {
+        var h = new Handler(r =>
+        {
+            var first = Q(r).Contains("cursor=0&");
+            var item = first ? "s1" : "s2";
+            var next = first ? "200" : "null";
+            return (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"items\":[{\"id\":\"" + item + "\",\"name\":\"N\",\"usage30d\":7," +
+                "\"params\":[{\"key\":\"k\",\"control\":\"text\",\"phrase\":\"写{value}\"}]}],\"nextCursor\":" + next + "}}");
+        });
+        var api = Client(h, tenant: "scene-tenant");
+
+        var all = await api.FetchAllScenesAsync(forceReload: true);
+
+        Assert.Equal(new[] { "s1", "s2" }, all.Select(s => s.Id));
+        Assert.Equal(7, all[0].Usage);
+        Assert.Equal(2, h.Seen.Count);
+        Assert.All(h.Seen, s => Assert.Contains("limit=200", s.Path));
+    }
+
+    [Fact]
+    public async Task Expense_bill_preview_is_built_for_the_selected_invoices_and_a_server_refusal_shows_its_message()
+    {
+        var refuse = false;
+        var h = new Handler(r => Q(r) switch
+        {
+            "/client/expense/invoices" => (HttpStatusCode.OK,
+                "{\"code\":0,\"data\":[{\"invoiceId\":\"i1\",\"invoiceNumber\":\"N1\",\"totalAmount\":\"88\"},{\"invoiceId\":\"i2\"}]}"),
+            "/client/expense/bill/build-bill" when refuse => (HttpStatusCode.OK, "{\"code\":5001,\"msg\":\"发票已报销\"}"),
+            "/client/expense/bill/build-bill" => (HttpStatusCode.OK,
+                "{\"code\":0,\"data\":{\"sections\":{\"billFields\":{\"fields\":[{\"key\":\"costAmount\",\"value\":\"88\"}]}," +
+                "\"invoiceFields\":{\"fields\":[[{\"key\":\"invoiceNumber\",\"value\":\"N1\"}]]}}}}"),
+            _ => (HttpStatusCode.NotFound, "{}"),
+        });
+        var expense = new AutoExpenseService(Client(h));
+        BillPreview? preview = null;
+        expense.PreviewReady += p => preview = p;
+
+        await expense.RefreshListAsync();
+        expense.SelectedIds.Add("i1");
+        await expense.StartBillForSelectionAsync();
+
+        Assert.Equal((1, 88d), (preview!.InvoiceCount, preview.CostAmount));
+        Assert.Contains("\"invoiceIds\":[\"i1\"]", h.Seen.Last().Body);
+
+        refuse = true;
+        preview = null;
+        await expense.StartBillForSelectionAsync();
+        Assert.Null(preview);
+        Assert.Equal("发票已报销", expense.ErrorMessage);
+    }
+}
