@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         var enterprises = new List<EnterpriseAccount>();
         // If fetching fails, an empty list is used, so the account dialog still opens, just
         // without any accounts greyed out.
-        try { enterprises = await _api.FetchMyEnterprisesAsync(); }
+        try { enterprises = await _api.GetMyEnterprisesAsync(); }
         catch (Exception ex) { Logger.Warn($"[MainWindow] my_enterprises 拉取失败: {ex.Message}"); }
 
         var accountWindow = new AccountManagerWindow(enterprises) { Owner = this };

@@ -741,7 +741,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var (userName, avatarUrl) = await _api.FetchUserProfileAsync(forTenantCode);
+        var (userName, avatarUrl) = await _api.GetUserProfileAsync(forTenantCode);
         // The team may have been switched while the profile was loading. A late answer for the old
         // team is dropped so it cannot overwrite the current profile.
         if (_config.TenantCode != forTenantCode)
