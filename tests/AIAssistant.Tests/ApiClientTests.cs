@@ -71,6 +71,25 @@ public class ApiClientTests : IDisposable
         Assert.Contains("\"userPrompt\":\"p\"", h.Seen[0].Body);
         var status = await api.VideoTaskStatusAsync("t1");
         Assert.Equal("succeeded", status!.Value.GetProperty("status").GetString());
+
+        await api.DesignHistoryAsync(2, 20, "text_to_image", true, null, null);
+        Assert.Equal("/client/creation/history?current=2&size=20&capability=text_to_image&favorite=true", h.Seen.Last().Path);
+    }
+
+    [Fact]
+    public async Task Pending_creation_results_are_fetched_and_acknowledged_by_task_id()
+    {
+        var h = new Handler(r => Q(r) == "/client/creation/pending-results"
+            ? (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"taskIds\":[\"a\",\"\",\"b\"]}}")
+            : (HttpStatusCode.OK, "{\"code\":0,\"data\":{}}"));
+        var api = Client(h);
+
+        var ids = await api.FetchPendingCreationResultsAsync();
+        await api.AckPendingCreationResultsAsync(ids);
+
+        Assert.Equal(new[] { "a", "b" }, ids);
+        Assert.Equal((HttpMethod.Post, "/client/creation/pending-results/ack"), (h.Seen[1].Method, h.Seen[1].Path));
+        Assert.Contains("\"taskIds\":[\"a\",\"b\"]", h.Seen[1].Body);
     }
 
     [Fact]
