@@ -2,7 +2,6 @@ using System.IO;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
