@@ -85,6 +85,33 @@ public class ServicesTests : IDisposable
         Assert.False(svc.IsDownloading);
     }
 
+    // ── 公司项目 ──
+
+    [Fact]
+    public async Task Company_projects_and_overdue_todos_load_and_failures_come_back_as_failed_and_null()
+    {
+        var fail = false;
+        var handler = new Handler(r => fail
+            ? Json("""{"detail":"后端维护中"}""", HttpStatusCode.ServiceUnavailable)
+            : r.RequestUri!.AbsolutePath.EndsWith("/todos")
+                ? Json("""{"code":0,"data":{"overdue":3}}""")
+                : Json("""{"items":[{"id":"p1","status":"ok","title":"增长"},{"id":"","status":"ok"}]}"""));
+        var http = new HttpClient(handler);
+        var svc = new CompanyProjectsService(new ServerlessAPIClient(Config(), new CredentialManager(), http), http);
+
+        var r = await svc.LoadAsync(CancellationToken.None);
+        Assert.Equal(CompanyProjectsOutcome.Ok, r.Outcome);
+        Assert.Equal("p1", Assert.Single(r.Items).Id);
+        Assert.Equal(3, await svc.LoadOverdueTodosAsync(CancellationToken.None));
+        Assert.Equal(new[] { "GET /client/projects/my", "GET /client/projects/my/todos" }, handler.Seen);
+
+        fail = true;
+        r = await svc.LoadAsync(CancellationToken.None);
+        Assert.Equal((CompanyProjectsOutcome.Failed, "后端维护中"), (r.Outcome, r.Error));
+        Assert.Empty(r.Items);
+        Assert.Null(await svc.LoadOverdueTodosAsync(CancellationToken.None));
+    }
+
     // ── 本机义体文件夹同步 ──
 
     [Fact]
