@@ -201,8 +201,11 @@ public partial class ChatPanelView
     // 有工作目录 → 文件胶囊可见；否则 Collapsed。
     private void RefreshProjectFilesEntry() => RefreshProjectFilesEntry(false);
 
-    private void RefreshProjectFilesEntry(bool forceRefresh)
+    private void RefreshProjectFilesEntry(bool forceRefresh = false, bool scheduleGalleryRefreshAfterDownloads = false)
     {
+        // 后台下载要过几秒才落盘：稍后再强制重扫一次，把新文件补进来
+        if (scheduleGalleryRefreshAfterDownloads)
+            _ = Dispatcher.InvokeAsync(async () => { await Task.Delay(3000); RefreshProjectFilesEntry(true); });
         var hasDir = !string.IsNullOrEmpty(_appState.WorkingFolderPath);
         ProjectFilesBtn.Visibility = hasDir ? Visibility.Visible : Visibility.Collapsed;
         if (!hasDir)
