@@ -125,7 +125,7 @@ public partial class DesignCenterControl : UserControl
 
             _design.Generate(_selectedCap, PromptBox.Text.Trim(), _image1Jpeg, tryonGarment, null,
                 QualityValue("standard"), 1, oparams, tryonMore,
-                accessories: tryonAccessories, accessoryTypes: tryonAccessoryTypes);
+                accessoryImages: tryonAccessories, accessoryTypes: tryonAccessoryTypes);
             return;
         }
         if (_selectedCap.Id == "garment_extraction") // 服装拆解 — 支持多张服装拆解
@@ -154,7 +154,7 @@ public partial class DesignCenterControl : UserControl
             List<byte[]>? fsAccessories = _accessories.Count > 0 ? _accessories.Select(a => a.Bytes).ToList() : null;
             List<string>? fsAccessoryTypes = _accessories.Count > 0 ? _accessories.Select(a => MapAccessoryCategory(a.Category)).ToList() : null;
             _design.Generate(_selectedCap, PromptBox.Text.Trim(), _image1Jpeg, null, null, QualityValue("standard"), 1,
-                fsparams, _sources.ToList(), accessories: fsAccessories, accessoryTypes: fsAccessoryTypes);
+                fsparams, _sources.ToList(), accessoryImages: fsAccessories, accessoryTypes: fsAccessoryTypes);
             return;
         }
         if (_selectedCap.Id == "product_detail_page")
@@ -175,7 +175,7 @@ public partial class DesignCenterControl : UserControl
             var listMore = _styleGarments.Count > 1 ? _styleGarments.Skip(1).Select(g => g.Bytes).ToList() : null;
             _design.Generate(_selectedCap, PromptBox.Text.Trim(), listGarment, null, null,
                 QualityValue("standard"), 7, listParams,
-                styleMoreGarmentsJpegs: listMore);
+                garmentImages: listMore);
             return;
         }
         if (_selectedCap.Id == "studio_photography") // 商拍摄影 — 多角度选取 + 商品图
@@ -203,7 +203,7 @@ public partial class DesignCenterControl : UserControl
             var ttiReference = _styleGarments.Count > 0 ? _styleGarments.Select(g => g.Bytes).ToList() : null;
             _design.Generate(_selectedCap, PromptBox.Text.Trim(), null, null, null,
                 QualityValue("standard"), _countIndex + 1, ttiParams.Count > 0 ? ttiParams : null, null,
-                referenceImagesJpegs: ttiReference);
+                referenceImages: ttiReference);
             return;
         }
         if (_selectedCap.Id == "local_restyle") // 局部改款 — 原图 + 参考图，描述必填

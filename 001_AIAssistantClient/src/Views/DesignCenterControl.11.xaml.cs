@@ -167,7 +167,7 @@ public partial class DesignCenterControl : UserControl
     {
         _design.FetchAllHistory(
             favoriteOnly: _feedFavoriteOnly,
-            toolParam: BuildFeedToolParam(),
+            tool: BuildFeedToolParam(),
             startDate: GetStartDate(_feedTimeKey),
             endDate: GetEndDate(_feedTimeKey),
             true);
@@ -320,7 +320,7 @@ public partial class DesignCenterControl : UserControl
             // 当前能力提交中：生成占位卡片
             if (_design.IsSubmitting && cap != null)
             {
-                OutputFeedPanel.Children.Add(BuildFeedGeneratingCard(cap, failed: false));
+                OutputFeedPanel.Children.Add(BuildFeedGeneratingCard(cap, isFailed: false, errorMsg: null));
                 hasFeedGenCard = true;
             }
             // 多任务并发 —— 仍处理中的每条任务各自一条生成卡片（按创建倒序）；已失败的任务展示失败状态。
@@ -332,7 +332,7 @@ public partial class DesignCenterControl : UserControl
                 if (pendingCap != null)
                 {
                     OutputFeedPanel.Children.Add(BuildFeedGeneratingCard(
-                        pendingCap, failed: false, taskId: null,
+                        pendingCap, isFailed: false, errorMsg: null,
                         retrying: pending.Retrying, retryMessage: pending.RetryMessage));
                     hasFeedGenCard = true;
                 }
@@ -343,7 +343,7 @@ public partial class DesignCenterControl : UserControl
                 if (failedCap != null)
                 {
                     OutputFeedPanel.Children.Add(BuildFeedGeneratingCard(
-                        failedCap, failed: true, failure.ErrorMessage, failure.Id));
+                        failedCap, isFailed: true, failure.ErrorMessage, failure.Id));
                     hasFeedGenCard = true;
                 }
             }

@@ -281,11 +281,11 @@ public partial class DesignCenterControl : UserControl
             // the URL when the id is missing.
             var theme = AudioInlinePlayer.ThemeFor(string.IsNullOrEmpty(item.Id) ? url : item.Id);
             bg.Background = new SolidColorBrush(theme.CardBg);
-            bg.Child = AudioInlinePlayer.Build(url, prompt: item.Prompt, badge: badge,
-                theme: theme, host: this, vertical: false, plainBand: !isMusicText,
-                subtitleTaskId: item.Id, subtitleFetcher: _design.FetchSubtitleAsync,
-                initialExpanded: item.Id != null && _expandedSubtitleTaskIds.Contains(item.Id),
-                onExpandedChanged: expanded =>
+            bg.Child = AudioInlinePlayer.Build(url, prompt: item.Prompt, modeLabel: badge,
+                theme: theme, fontOwner: this, detail: false, showSubtitle: !isMusicText,
+                taskId: item.Id, subtitleLoader: _design.FetchSubtitleAsync,
+                subtitleExpanded: item.Id != null && _expandedSubtitleTaskIds.Contains(item.Id),
+                onSubtitleToggle: expanded =>
                 {
                     // Subtitle expansion is remembered per task id and persisted on every change.
                     // Items without an id cannot be remembered.
@@ -295,7 +295,7 @@ public partial class DesignCenterControl : UserControl
                     AIAssistantClient.Services.FeedExpansionStore.Save(
                         _expandedSubtitleTaskIds);
                 },
-                subtitleResolver: taskId => _design.TryResolveCachedSubtitle(taskId, item));
+                subtitleCache: taskId => _design.TryGetCachedSubtitle(taskId, out var cached) ? cached : null);
         }
         else if (!isVideo)
         {

@@ -124,8 +124,8 @@ public partial class DesignCenterControl : System.Windows.Controls.UserControl
         // Captured once so the buttons, menu items and download all act on the same primary output
         // URL.
         var url = item.OutputUrl;
-        var openBtn = MakeCardAction("\uE8A7");
-        var copyBtn = MakeCardAction("\uE8C8");
+        var openBtn = CreateIconButton("\uE8A7");
+        var copyBtn = CreateIconButton("\uE8C8");
         openBtn.MouseLeftButtonDown += (_, e) =>
         {
             // Marked handled so the click does not bubble to the card and also select it and open

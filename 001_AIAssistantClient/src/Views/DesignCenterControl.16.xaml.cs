@@ -127,7 +127,7 @@ public partial class DesignCenterControl : UserControl
                     // act on this card's audio.
                     _lastOutputUrl = url;
                     ShowUrlInOutputCanvas(url);
-                    ShowOutputState(running: false, failed: false, empty: false, output: true);
+                    ShowOutputState(result: true);
                 };
 
                 var menu = new ContextMenu();

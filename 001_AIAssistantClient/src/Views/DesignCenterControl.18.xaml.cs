@@ -151,15 +151,15 @@ public partial class DesignCenterControl : UserControl
                 {
                     this._design.DecomposeLastFrameUrl = this._customLastFrameOSSUrl;
                     this._design.GenerateVideo(cap, "", img1Url, null, null, null,
-                        model, duration, ratio, resolution, subjectType, refinalizeModel: false,
-                        lastFrameOssUrl: this._customLastFrameOSSUrl);
+                        model, duration, ratio, resolution, subjectType, previewOnly: false,
+                        lastFrameUrl: this._customLastFrameOSSUrl);
                 }
                 else
                 {
                     this._design.DecomposeHasPerson = false;
                     this._lastDecomposePersonAlertShown = false;
                     this._design.GenerateVideo(cap, "", img1Url, null, null, null,
-                        model, duration, ratio, resolution, subjectType, refinalizeModel: true);
+                        model, duration, ratio, resolution, subjectType, previewOnly: true);
                 }
             }
             else
@@ -171,9 +171,9 @@ public partial class DesignCenterControl : UserControl
                 // retried again with the same uploaded URLs and settings. It must be declared null
                 // first so the lambda can refer to it.
                 regen = () => this._design.GenerateVideo(cap, prompt, img1Url, img2Url, videoOss, audioOss, model, duration, ratio,
-                    resolution, subjectType, refinalizeModel: false, preUploadedImageUrls: imageUrls, regenerate: regen);
+                    resolution, subjectType, previewOnly: false, imageUrls: imageUrls, regenerateAction: regen);
                 this._design.GenerateVideo(cap, prompt, img1Url, img2Url, videoOss, audioOss, model, duration, ratio,
-                    resolution, subjectType, refinalizeModel: false, preUploadedImageUrls: imageUrls, regenerate: regen);
+                    resolution, subjectType, previewOnly: false, imageUrls: imageUrls, regenerateAction: regen);
             }
         });
     }
@@ -201,7 +201,7 @@ public partial class DesignCenterControl : UserControl
     // ── (4) 询价 ──────────────────────────
     private async Task UpdateTextEditCostEstimateAsync(CancellationTokenSource cts)
     {
-        var r = await this._design.EstimateCostAsync("1K", 1, true, 1, capabilityId: "text_to_image");
+        var r = await this._design.EstimateCostAsync("1K", 1, true, 1, null, null, capability: "text_to_image");
         // A newer estimate request cancels this one, so a late result never overwrites a newer
         // hint. The request is for one 1K text-to-image output.
         if (!cts.IsCancellationRequested)

@@ -17,22 +17,6 @@ namespace AIAssistantClient.Views;
 
 public partial class DesignCenterControl : UserControl
 {
-    private enum AudioInputKind
-    {
-        Voice,
-        RefAudio,
-        RefImage,
-    }
-
-    private enum HistoryFilterKind
-    {
-        All,
-        Image,
-        Video,
-        Music,
-        Audio,
-    }
-
     [StructLayout(LayoutKind.Sequential)]
     private struct POINT
     {
@@ -40,7 +24,7 @@ public partial class DesignCenterControl : UserControl
         public int Y;
     }
 
-    private sealed partial class uo
+    private sealed partial class HistoryGridItemState
     {
         /// <summary>
         /// Set on the first MediaOpened so the cover-frame handling runs only once per card.
@@ -94,7 +78,7 @@ public partial class DesignCenterControl : UserControl
             }
             // A drag ends with a mouse release over the card. This flag keeps that release from
             // counting as a click.
-            if (glx._feedDragActive) return;
+            if (control._feedDragActive) return;
 
             // 2. 视频：点击仅作为【暂停 / 继续播放】开关，不再弹独立的播放器窗口。
             if (isVideo && video != null)
@@ -102,7 +86,7 @@ public partial class DesignCenterControl : UserControl
                 if (videoBroken)
                 {
                     // 客户端播不了 → 用系统默认浏览器打开
-                    glx.ShowFeedToast("这段视频客户端播不了，已在浏览器打开");
+                    control.ShowFeedToast("这段视频客户端播不了，已在浏览器打开");
                     try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
                     catch (Exception ex) { Services.Logger.Warn($"[Design] 视频转浏览器也失败 url={url} err={ex.Message}"); }
                     return;
@@ -130,20 +114,10 @@ public partial class DesignCenterControl : UserControl
             }
 
             // 3. 预览（可在历史中左右切换）
-            int idx = snapshot.ToList().FindIndex(x => x.Id == item.Id);
-            // If the item is no longer in the snapshot, FindIndex gives -1, so the preview opens
-            // on the first entry.
-            if (idx < 0) idx = 0;
-            var pw = new DesignHistoryPreviewWindow(snapshot, idx, url => glx._design.FetchSubtitleAsync(url))
-            {
-                Owner = Window.GetWindow(glx),
-                CanvasService = glx.CanvasServiceIfCanvasEnabled,
-                QuickAction = glx.PreviewQuickAction
-            };
-            pw.ShowDialog();
+            control.TryOpenFromFeed(item, snapshot, url);
         }
 
-        internal async Task CopyImageAsync()
+        internal async Task CopyImageToClipboardAsync()
         {
             byte[]? bytes = await ThumbnailDiskCache.FetchRawBytesAsync(url);
             // A null result means the bytes could not be fetched, and the copy does nothing.
@@ -160,24 +134,24 @@ public partial class DesignCenterControl : UserControl
 
             // The await may resume off the UI thread, but the clipboard and the toast need the UI
             // thread.
-            glx.Dispatcher.Invoke(() =>
+            control.Dispatcher.Invoke(() =>
             {
                 ClipboardHelper.TrySetImage(bmp);
-                glx.ShowFeedToast("已复制到剪贴板");
+                control.ShowFeedToast("已复制到剪贴板");
             });
         }
 
-        internal async Task SaveImageAsync(string format, string outPath, string downloadsDir)
+        internal async Task DownloadResultAsync(string format, string downloadsDir, string outPath)
         {
             var r = await ImageExport.ExportAsync(url, format, outPath, ImageTranscoder.Convert);
             // 先回到 UI 线程再弹反馈
-            glx.Dispatcher.Invoke(() =>
+            control.Dispatcher.Invoke(() =>
             {
                 if (!r.Ok)
-                    glx.ReportExportFailure(url, r.Error);
+                    control.ReportExportFailure(url, r.Error);
                 else
                 {
-                    glx.ShowFeedToast("已保存至下载文件夹");
+                    control.ShowFeedToast("已保存至下载文件夹");
                     // Opening the folder is best-effort. If it fails, the file is still saved and
                     // the toast still shows.
                     try { Process.Start(new ProcessStartInfo(downloadsDir) { UseShellExecute = true }); } catch { }
@@ -224,16 +198,16 @@ public partial class DesignCenterControl : UserControl
                 return;
 
             dragged = true;
-            glx._feedDragActive = true;
+            control._feedDragActive = true;
             var data = new DataObject();
             // The url is set in both text formats so targets that read either the Unicode or the
             // plain format get it.
             data.SetData(DataFormats.UnicodeText, url);
             data.SetData(DataFormats.Text, url);
-            glx.SetFeedDragHighlight(true);
+            control.SetFeedDragHighlight(true);
             var img = (bg.Child as Image)?.Source;
             // 挂一张拖拽跟随的图，拖完/取消自己摘掉
-            var removeGhost = glx.AttachDragGhost(container, img);
+            var removeGhost = control.AttachDragGhost(container, img);
             // DoDragDrop blocks until a drop or a cancel. The finally block removes the ghost,
             // clears the highlight and resets the flags even if it throws.
             try
@@ -243,8 +217,8 @@ public partial class DesignCenterControl : UserControl
             finally
             {
                 removeGhost();
-                glx.SetFeedDragHighlight(false);
-                glx._feedDragActive = false;
+                control.SetFeedDragHighlight(false);
+                control._feedDragActive = false;
                 dragged = false;
             }
         }

@@ -263,14 +263,13 @@ public partial class DesignCenterControl : UserControl
         // prompt, garments, quality and extra that were captured at submit time, not later edits
         // in the panel.
         Action? regen = null;
-        regen = () => _design.Generate(cap, prompt,
-            styleImage: first,
-            styleImages: rest,
-            quality: quality, count: 1, extra: extra,
-            regenerate: regen!);
-        _design.Generate(cap, prompt, styleImage: first, styleImages: rest,
-            quality: quality, count: 1, extra: extra,
-            regenerate: regen);
+        regen = () => _design.Generate(cap, prompt, first, null,
+            garmentImages: rest,
+            quality: quality, count: 1, extraParams: extra,
+            regenerateAction: regen!);
+        _design.Generate(cap, prompt, first, null, garmentImages: rest,
+            quality: quality, count: 1, extraParams: extra,
+            regenerateAction: regen);
     }
 
     /// <summary>构建"查看拼合长图"按钮（点击弹长图窗）。</summary>

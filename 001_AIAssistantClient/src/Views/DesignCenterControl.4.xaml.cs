@@ -533,7 +533,7 @@ namespace AIAssistantClient.Views
             {
                 string pending = _design.PendingInputUrl;
                 _design.PendingInputUrl = null;
-                _ = LoadImageFromUrl(pending);
+                LoadImageFromUrl(pending);
             }
 
             // Same handoff for pending extra parameters.

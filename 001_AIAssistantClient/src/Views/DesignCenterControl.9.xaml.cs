@@ -188,7 +188,7 @@ namespace AIAssistantClient.Views
                     }
                     // Images are normalised to JPEG with a long edge of at most 1024. If
                     // conversion returns null, the original file bytes are kept.
-                    var jpg = ConvertToJpeg(bmp, maxLongEdge: 1024) ?? bytes;
+                    var jpg = ConvertToJpeg(bmp, maxSide: 1024) ?? bytes;
                     _accessories.Add(new StyleGarmentItem { Bytes = jpg });
                 }
                 catch { }
@@ -226,7 +226,7 @@ namespace AIAssistantClient.Views
                             bmp.StreamSource = ms;
                             bmp.EndInit();
                         }
-                        var jpg = ConvertToJpeg(bmp, maxLongEdge: 1024) ?? bytes;
+                        var jpg = ConvertToJpeg(bmp, maxSide: 1024) ?? bytes;
                         _accessories.Add(new StyleGarmentItem { Bytes = jpg });
                     }
                     catch { }
@@ -266,7 +266,7 @@ namespace AIAssistantClient.Views
                             // Check the cap again on the UI thread. Other drops or downloads may
                             // have filled the four slots while this one was being fetched.
                             if (_accessories.Count >= 4) return;
-                            var jpg = ConvertToJpeg(bmp, maxLongEdge: 1024) ?? bytes;
+                            var jpg = ConvertToJpeg(bmp, maxSide: 1024) ?? bytes;
                             _accessories.Add(new StyleGarmentItem { Bytes = jpg });
                             RefreshAccessories();
                         }
@@ -406,7 +406,7 @@ namespace AIAssistantClient.Views
                         bmp.BeginInit(); bmp.CacheOption = BitmapCacheOption.OnLoad; bmp.StreamSource = ms; bmp.EndInit();
                     }
                     // Fall back to the original bytes when JPEG conversion gives null.
-                    _sources.Add(ConvertToJpeg(bmp, maxLongEdge: 1024) ?? bytes);
+                    _sources.Add(ConvertToJpeg(bmp, maxSide: 1024) ?? bytes);
                 }
                 catch { }
             }
@@ -437,7 +437,7 @@ namespace AIAssistantClient.Views
                         {
                             bmp.BeginInit(); bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; bmp.StreamSource = ms; bmp.EndInit();
                         }
-                        _sources.Add(ConvertToJpeg(bmp, maxLongEdge: 1024) ?? bytes);
+                        _sources.Add(ConvertToJpeg(bmp, maxSide: 1024) ?? bytes);
                     }
                     catch { }
                 }
@@ -470,7 +470,7 @@ namespace AIAssistantClient.Views
                             // Re-check the 15-image cap after the download, because the list may
                             // have filled while the request was running.
                             if (_sources.Count >= 15) return;
-                            _sources.Add(ConvertToJpeg(bmp, maxLongEdge: 1024) ?? bytes);
+                            _sources.Add(ConvertToJpeg(bmp, maxSide: 1024) ?? bytes);
                             RefreshSources();
                         }
                         catch { }

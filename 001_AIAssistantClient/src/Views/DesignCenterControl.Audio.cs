@@ -259,7 +259,7 @@ public partial class DesignCenterControl
         _lastHighlightIndex = -1;
         // A missing subtitle gives an empty list, never null, so the tick and the count checks can
         // rely on it.
-        _currentWords = subtitle?.AllWords ?? new();
+        _currentWords = subtitle?.AllWords ?? [];
 
         // Without word timings only the full text, or a hint, is shown and no word blocks are
         // created, so the tick skips highlighting.
@@ -437,7 +437,7 @@ public partial class DesignCenterControl
         _audioIsPlaying = false;
         // The word list and blocks are cleared together so the tick's count check stays
         // consistent.
-        _currentWords = new();
+        _currentWords = [];
         _wordBlocks.Clear();
         _lastHighlightIndex = -1;
     }

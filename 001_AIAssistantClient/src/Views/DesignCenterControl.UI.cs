@@ -692,7 +692,7 @@ public partial class DesignCenterControl
                 // re-enabled.
                 if (jpegData != null && jpegData.Length > 0)
                 {
-                    Dispatcher.InvokeAsync(() => { LoadImageFromBytes(jpegData); ((UIElement)PickerButtonsPanel).IsEnabled = true; });
+                    Dispatcher.InvokeAsync(() => { ApplyImage1Bytes(jpegData); ((UIElement)PickerButtonsPanel).IsEnabled = true; });
                 }
                 else
                 {

@@ -42,7 +42,7 @@ namespace AIAssistantClient.Views
         /// <summary>
         /// One service instance per control, shared by every request this page makes.
         /// </summary>
-        private readonly DesignService _design = new();
+        private readonly DesignService _design;
         /// <summary>
         /// Null until a capability is picked, and IsProductDetail is false while it is null.
         /// </summary>
@@ -75,11 +75,6 @@ namespace AIAssistantClient.Views
 
         /// <summary>风格迁移 display group：参考风格图 Panel（共用构建，显隐编排见 pages.md）。</summary>
         private bool _showsStyleCategory;
-        private static readonly string[] _styleCategoryOptions = { "通用", "首饰", "杯子", "包" };
-        private static readonly string[] _accessoryCategoryOptions = { "项链", "戒指", "耳饰", "手链" };
-        /// <summary>
-        /// Matches the four entries in _accessoryCategoryOptions, one image per accessory category.
-        /// </summary>
         private const int AccessoryMax = 4;
         /// <summary>
         /// Fifteen source images in total: one subject plus fourteen outfit images.
@@ -112,90 +107,6 @@ namespace AIAssistantClient.Views
         private double _maskImageAspect;
         private int _maskImagePixelWidth;
         private int _maskImagePixelHeight;
-
-        /// <summary>
-        /// One client shared by every instance of this control, so sockets are reused instead of
-        /// opening a new HttpClient per request. The 120-second timeout applies to every call made
-        /// through it, so a slow generation or upload longer than that fails with a cancellation
-        /// rather than hanging.
-        /// </summary>
-        private static readonly System.Net.Http.HttpClient SharedHttpClient = new() { Timeout = TimeSpan.FromSeconds(120) };
-
-        // ── @图N 词库 ──
-        // 词库抽屉预设：按「生图能力 category」绑定。图1-6 为通用槽位位置（@图1=参考图1 … @图6=参考图6），
-        // 仅图像编辑模型支持「按位置」反推图片；生图 / 线上 / 其他能力只用 example（填入提示词时 @图N→自然语言）。
-        private static readonly Dictionary<string, Dictionary<string, string[]>> _lexiconPresetsByCapability =
-            new(StringComparer.Ordinal)
-            {
-                // ── 图像编辑：按位置（@图1=参考图N）──
-                ["image_edit"] = new()
-                {
-                    ["动作姿势"] = new[] { "穿@图4和@图5相同风格、颜色、款式的连衣裙，然后带上这个@图1项链，脚上搭配@图2口红色高跟鞋", "图一主体穿着图二衣服" },
-                    ["背景场景"] = new[] { "图三人物手持图一衣服，放在图二店铺的展示柜里，给出店铺中的图片，图片中是摆在柜子上的一排在展示柜子上的衣服" },
-                    ["风格艺术"] = new[] { "图片中人物换成日系动漫风格", "短发换成齐刘海长发" },
-                },
-                // ── 线上风格复刻：按位置（@图1..@图6=6 张风格参考图，其余同图像编辑）──
-                ["style_transfer"] = new()
-                {
-                    ["动作姿势"] = new[] { "穿@图4和@图5相同风格、颜色、款式的连衣裙，然后带上这个@图1项链，脚上搭配@图2口红色高跟鞋", "图一主体穿着图二衣服" },
-                    ["背景场景"] = new[] { "图三人物手持图一衣服，放在图二店铺的展示柜里，给出店铺中的图片，图片中是摆在柜子上的一排在展示柜子上的衣服" },
-                    ["风格艺术"] = new[] { "图片中人物换成日系动漫风格", "短发换成齐刘海长发" },
-                },
-                ["multiangle_pan"] = new()
-                {
-                    ["动作姿势"] = new[] { "图一主体穿着图二衣服" },
-                    ["背景场景"] = new[] { "图三人物手持图一衣服，放在图二店铺的展示柜里，给出店铺中的图片，图片中是摆在柜子上的一排在展示柜子上的衣服" },
-                    ["风格艺术"] = new[] { "图片中人物换成日系动漫风格", "短发换成齐刘海长发" },
-                },
-                // ── 电商与视觉生成：示例词条各一条 ──
-                ["color_change"] = new()
-                {
-                    ["动作姿势"] = new[] { "模特脱下商品外套置于背景左侧的白色置物架上，模特穿上图二中模特的长袖衬衫" },
-                    ["背景场景"] = new[] { "将商品放置于为图二的产品广告中，仿照图二的效果图，产品的大小参照图二产品的比例来定" },
-                    ["风格艺术"] = new[] { "将图一中的产品的颜色变为图二中的产品颜色" },
-                },
-                ["outfit_default"] = new()
-                {
-                    ["动作姿势"] = new[] { "模特脱下商品外套置于背景左侧的白色置物架上，模特穿上图二中模特的长袖衬衫" },
-                    ["背景场景"] = new[] { "将商品放置于为图二的产品广告中，仿照图二的效果图，产品的大小参照图二产品的比例来定" },
-                    ["风格艺术"] = new[] { "将图一中的产品的颜色变为图二中的产品颜色" },
-                },
-                ["outfit_anyone"] = new()
-                {
-                    ["动作姿势"] = new[] { "模特脱下商品外套置于背景左侧的白色置物架上，模特穿上图二中模特的长袖衬衫" },
-                    ["背景场景"] = new[] { "将商品放置于为图二的产品广告中，仿照图二的效果图，产品的大小参照图二产品的比例来定" },
-                    ["风格艺术"] = new[] { "将图一中的产品的颜色变为图二中的产品颜色" },
-                },
-                ["scene_transfer"] = new()
-                {
-                    ["动作姿势"] = new[] { "模特脱下商品外套置于背景左侧的白色置物架上，模特穿上图二中模特的长袖衬衫" },
-                    ["背景场景"] = new[] { "将商品放置于为图二的产品广告中，仿照图二的效果图，产品的大小参照图二产品的比例来定" },
-                    ["风格艺术"] = new[] { "将图一中的产品的颜色变为图二中的产品颜色" },
-                },
-                ["super_resolution"] = new()
-                {
-                    ["动作姿势"] = new[] { "模特脱下商品外套置于背景左侧的白色置物架上，模特穿上图二中模特的长袖衬衫" },
-                    ["背景场景"] = new[] { "将商品放置于为图二的产品广告中，仿照图二的效果图，产品的大小参照图二产品的比例来定" },
-                    ["风格艺术"] = new[] { "将图一中的产品的颜色变为图二中的产品颜色" },
-                },
-                // ── 视频（i2v / r2v ：按位置，@图N=图生视频首/尾帧、参考生视频输出视频）──
-                ["video_i2v"] = new()
-                {
-                    ["动作姿势"] = new[] { "图中女孩身穿图片消失连衣裙跳舞，周围是热闹街道" },
-                    ["背景场景"] = new[] { "参考图1的动作" },
-                },
-                ["video_r2v"] = new()
-                {
-                    ["动作姿势"] = new[] { "参考图中的主体，站在少女的身边", "提取图1衣服的材质和颜色，给图2的模特换上", "提取图2衣服的材质和颜色，给图3的模特换上" },
-                    ["转场"] = new[] {
-                        "@Image1 然后 @Image2 然后 @Image3",
-                        "@Image1 缓慢变换至 @Image2 并转变为 @Image3",
-                        "@Image1 的衣饰材质细节平滑过渡到 @Image2，然后再次变化到 @Image3",
-                        "产品从 @Image1 转换为 @Image2 转换为 @Image3",
-                        "@Image1, transitions to @Image2 then to @Image3 と、静かに切り替わる" },
-                    ["管理指令"] = new[] { "视频中第9秒，暂停3秒" },
-                },
-            };
 
         // VmLexiconPopup hover 桥当前编辑的类别（一次只编辑一个类别）
         private string? _vmLexiconEditingCategory;
@@ -242,17 +153,11 @@ namespace AIAssistantClient.Views
         private bool _feedDragActive;
 
         // ── inpainting · A 工具栏选项（item-data.m_inpaintingTool）──
-        private int _countIndex;                 // 0=单张（生成张数，2026-08-29 重命名 InpaintingTool→CountTool）
-        /// <summary>
-        /// _countIndex indexes this array (0 = single, 1 = 3x3, 2 = 4x4), so reordering entries
-        /// changes which count an index selects.
-        /// </summary>
-        private static readonly string[] _countOptions = { "单张", "3x3", "4x4" };
+        private int _countIndex;                 // 0=1张（生成张数，2026-08-29 重命名 InpaintingTool→CountTool）
         /// <summary>
         /// Indexes _extractionModeOptions; keep both in the same order.
         /// </summary>
-        private int _extractionModeIndex;        // 0=直接分割 1=组件分割
-        private static readonly string[] _extractionModeOptions = { "直接分割", "组件分割" };
+        private int _extractionModeIndex;        // 0=图案 1=印花
         /// <summary>
         /// Thumb borders and their transforms for the sliding segment selectors. They are null
         /// until the panel is built, so callers must check them first.
@@ -269,9 +174,6 @@ namespace AIAssistantClient.Views
         private Point _dragStart;
         private bool _dragTracking;
 
-        // 色彩变换预设（PRODUCT_DETAIL_PAGE.md §3.4 #6）。色彩 hex 按行业可由配置接口覆盖。
-        private static readonly string[] DefaultColorSwatches = { "#E8763B", "#D4A08A", "#8B5A3C", "#8A9B7A", "#98A8C4", "#2E8B8B", "#7B68EE", "#C97B9D", "#B8864A", "#C47A3A", "#5C7A3C", "#6B9E8A" };
-
         /// <summary>优化提示词进行中（防重入 + 按钮 Loading）。</summary>
         private bool _isOptimizingPrompt;
         /// <summary>
@@ -279,64 +181,6 @@ namespace AIAssistantClient.Views
         /// pending, so a second click can be matched against it.
         /// </summary>
         private (string Category, string Name)? _vmLexiconPendingDelete;
-        /// <summary>
-        /// Pairs of code and display label. The code is the value sent, the label is only shown, so
-        /// renaming a label does not change the stored value.
-        /// </summary>
-        private static readonly (string, string)[] _ccRegionAsian =
-        {
-            ("EA_CN", "东亚·中国"),
-            ("EA_JP", "东亚·日本"),
-            ("EA_KR", "东亚·韩国"),
-            ("SEA_TH", "东南亚·泰国"),
-            ("SEA_VN", "东南亚·越南"),
-            ("SEA_MY", "东南亚·马来西亚"),
-            ("SEA_ID", "东南亚·印度尼西亚"),
-            ("SEA_PH", "东南亚·菲律宾"),
-        };
-        private static readonly (string, string)[] _ccRegionBlack =
-        {
-            ("BLACK_WEST", "黑人·欧美黑人"),
-            ("BLACK_AFR", "黑人·非洲黑人"),
-        };
-        private static readonly (string, string)[] _ccRegionWestern =
-        {
-            ("WEST_NW", "欧美·北欧"),
-            ("WEST_WE", "欧美·西欧"),
-            ("WEST_EE", "欧美·东欧"),
-            ("WEST_MED", "欧美·地中海"),
-            ("WEST_AF", "欧美·非洲"),
-            ("WEST_CA", "欧美·加勒比"),
-            ("WEST_SA", "欧美·南亚·印度"),
-            ("WEST_EA", "欧美·东亚·日韩"),
-            ("WEST_SEA", "欧美·东南亚·越南"),
-            ("WEST_AU", "欧美·澳洲"),
-        };
-        /// <summary>
-        /// Kept apart from _ccRegionWestern even though its code carries the same WEST_ prefix.
-        /// </summary>
-        private static readonly (string, string)[] _ccRegionOther = { ("WEST_ME", "欧美·中东") };
-
-        // ── 社媒发布：全部10比例，按平台动态展示 ──
-        private static readonly (string, string)[] _allRatios = {
-            ("1:1","1:1 - 正方"), ("2:1","2:1 - 平台图4:2"), ("2:3","3:2 竖"), ("3:2","3:2 横"), ("3:3","3:3 - 正方"),
-            ("2:4","1:2 长图 - 平台图9:18图7:16"), ("3:4","3:4 - 平台图3:5图3:4"),
-            ("9:16","9:16 - 竖屏抖音/快手"), ("16:9","16:9 - 平台图顶部"), ("21:9","21:9 - 平台图底图"),
-        };
-
-        // 后端可能返回"步骤 1/3：校准本体系数"风格的编号——仅刷新辅助标签，不得进入文案（写回链路）。
-        private static readonly System.Text.RegularExpressions.Regex StepPrefixRe =
-            new(@"^(?:[:：-]\s*)?(?:步骤\s*\d+(?:\s*/\s*\d+)?|Step\s*\d+(?:\s*/\s*\d+)?)",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-
-        // ── 推荐直接输入 ──
-        private static readonly string[] _poseRecommendations = { "一键脱衣", "改变动作", "改变表情", "衣服上身效果", "移除遮挡", "光影变化" };
-        /// <summary>
-        /// Quick-fill suggestions for their input boxes. Each entry is inserted as it stands.
-        /// </summary>
-        private static readonly string[] _colorRecommendations = { "深棕", "可可棕", "奶茶色", "冰川青", "极光绿", "莓果粉", "复古粉" };
-        private static readonly string[] _tryonRecommendations = { "优雅知性", "时尚复古", "适合检视版型，简单百搭" };
-        private static readonly string[] _inpaintRecommendations = { "换成格子裙", "换成法式长裙，近距离", "前面加条红丝巾" };
 
         // ── 论文 §3.1.3：实时预估成本（防抖 + 取消） ──
         private CancellationTokenSource? _estimateCts;
@@ -369,11 +213,6 @@ namespace AIAssistantClient.Views
         private bool _teamCanvasOpen;
         private CanvasDetailControl? _teamCanvas;
         private const int TeamPreviewLimit = 8;
-        /// <summary>
-        /// Static and read-only, but with no initializer here, so it has to be assigned in a static
-        /// constructor before first use.
-        /// </summary>
-        private static readonly Dictionary<string, string[]> SceneCapabilities;
         /// <summary>
         /// Resize timer that settles feed relayout; _cachedFeedWidth holds the last width laid out,
         /// so a resize that leaves the width unchanged can skip the relayout.
@@ -413,28 +252,11 @@ namespace AIAssistantClient.Views
         private const int MusicLyricsMax = 3500;    // pages.md §3 用户歌词上限
         private const int MusicCoverLyricsMax = 1000;
         /// <summary>
-        /// Reference audio is limited to these two extensions; the comparison against a file's
-        /// extension must match this casing.
-        /// </summary>
-        private static readonly string[] MusicRefAudioExts = { ".mp3", ".wav" };
-        /// <summary>
         /// 50 * 1024 * 1024 = 52,428,800 bytes. The long literal keeps the product out of int
         /// arithmetic.
         /// </summary>
         private const long MusicRefAudioMaxBytes = 50L * 1024 * 1024;
 
-        /// <summary>
-        /// Maps a group name to the shorter label shown in the jump bar; a group missing from this
-        /// map has no short name here.
-        /// </summary>
-        private static readonly Dictionary<string, string> GroupShortNames = new()
-        {
-            ["创作"] = "创作",
-            ["精修"] = "精修",
-            ["视频生成"] = "视频",
-            ["运营"] = "运营",
-            ["上传原始素材"] = "上传素材",
-        };
         /// <summary>
         /// Drag state for the group jump bar: scroll offset and pointer position at drag start,
         /// used to turn pointer movement into a scroll distance.
