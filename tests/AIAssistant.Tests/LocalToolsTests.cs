@@ -192,4 +192,57 @@ public class LocalToolsTests : IDisposable
         new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }.CopyTo(bytes, 0);
         Assert.Throws<IOException>(() => OfficeLocalFile.Validate("locked.xlsx", bytes));
     }
+    private sealed class StubHandler(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => answer(request);
+    }
+
+    private (TaskExecutor, List<(string Url, string Body)>) Executor(Func<HttpRequestMessage, HttpResponseMessage> chat)
+    {
+        var config = new ConfigManager(Path.Combine(_root, "cfg"), Path.Combine(_root, "no-servers.json"));
+        config.Set("api_base_url", "http://api.test");
+        var reports = new List<(string, string)>();
+        var http = new HttpClient(new StubHandler(async req =>
+        {
+            if (req.RequestUri!.AbsolutePath == "/api/native/chat/events") return chat(req);
+            reports.Add((req.RequestUri.PathAndQuery, await req.Content!.ReadAsStringAsync()));
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"code\":0}") };
+        }));
+        return (new TaskExecutor(new ServerlessAPIClient(config, new CredentialManager(), http), config, http), reports);
+    }
+
+    [Fact]
+    public async Task Scheduled_task_runs_in_its_session_folder_and_its_result_is_reported()
+    {
+        var folder = Path.Combine(_root, "session");
+        (bool, string?) seen = default;
+        string chatBody = "";
+        var (executor, reports) = Executor(req =>
+        {
+            seen = ScheduledTaskFolders.Shared.Lookup("sched-9");
+            chatBody = req.Content!.ReadAsStringAsync().Result;
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(
+                "data: {\"type\":\"chunk\",\"content\":\"report \"}\n\ndata: {\"type\":\"chunk\",\"content\":\"ready\"}\n\ndata: {\"type\":\"done\"}\n\n") };
+        });
+        await executor.ExecuteScheduledTaskAsync(42, "weekly", "write the weekly report", "sched-9", folder);
+
+        Assert.Equal((true, folder), seen);
+        Assert.Contains("\"session_id\":\"sched-9\"", chatBody);
+        var (url, body) = Assert.Single(reports);
+        Assert.Contains("action=task_result&task_id=42", url);
+        Assert.Contains("\"text\":\"report ready\"", body);
+        Assert.False(ScheduledTaskFolders.Shared.Lookup("sched-9").Known);
+    }
+
+    [Fact]
+    public async Task A_failed_feishu_task_is_answered_on_its_feishu_message()
+    {
+        var (executor, reports) = Executor(_ => new HttpResponseMessage(HttpStatusCode.InternalServerError));
+        await executor.ExecuteAsync("chat", "hi", "", new List<string>(), "t-1", sessionId: "s1",
+            extra: new { source = "feishu", chat_id = "c", union_id = "u", loading_message_id = "lm-1" });
+        var (url, body) = Assert.Single(reports);
+        Assert.Contains("feishu_task_result", url);
+        Assert.Contains("\"loading_message_id\":\"lm-1\"", body);
+        Assert.Contains("HTTP 500", body);
+    }
 }
