@@ -924,7 +924,7 @@ namespace AIAssistantClient.Views
             // Exported parameters are boxed to object to match the extra argument of Generate. The
             // prompt is left empty.
             var extra = _state.ExportParams().ToDictionary(kv => kv.Key, kv => (object)kv.Value);
-            _design.Generate(cap, prompt: "", extra: extra);
+            _design.Generate(cap, "", null, null, extraParams: extra);
         }
 
         // ------------------------------------------------------------------ 重置 / 下载
