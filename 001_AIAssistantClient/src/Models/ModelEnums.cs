@@ -42,7 +42,7 @@ public enum ThinkingStepType { Thinking, ToolCall }
 
 public enum ThirdPanelMode { Chat, Thinking, Web, Excel }
 
-public enum VideoDuration { Short, Medium, Long, Extended }
+public enum VideoDuration { Short = 5, Medium = 10, Long = 15, Extended = 30 }
 
 public enum VideoModel { Seedance20, Seedance20Fast, Seedance25 }
 
