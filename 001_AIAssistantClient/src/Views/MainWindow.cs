@@ -148,72 +148,6 @@ public partial class MainWindow : Window
     private DispatcherTimer? _loginCountdownTimer; // 倒计时定时器
     private int _loginCountdownRemaining; // 倒计时剩余秒数
 
-    #region ═══ 窗口控件引用 ═══
-
-    internal System.Windows.Controls.Button ToggleSidebarBtn = null!;
-    internal System.Windows.Controls.TextBlock TitleBarText = null!;
-    internal System.Windows.Controls.Button BtnMinimize = null!;
-    internal System.Windows.Controls.Button BtnMaximize = null!;
-    internal System.Windows.Controls.Button BtnClose = null!;
-    internal System.Windows.Controls.Grid MainSplitGrid = null!;
-    internal System.Windows.Controls.ColumnDefinition SidebarCol = null!;
-    internal System.Windows.Controls.ColumnDefinition PreviewSplitterCol = null!;
-    internal System.Windows.Controls.ColumnDefinition PreviewCol = null!;
-    internal System.Windows.Controls.ContentControl SidebarHost = null!;
-    internal System.Windows.Controls.Primitives.Thumb SidebarSplitter = null!;
-    internal System.Windows.Controls.Grid CenterColumn = null!;
-    internal System.Windows.Controls.Primitives.Popup UpdateBannerPopup = null!;
-    internal System.Windows.Controls.Grid UpdateBannerPopupRoot = null!;
-    internal UpdateBannerControl UpdateBanner = null!;
-    internal System.Windows.Controls.Border CenterClipHost = null!;
-    internal System.Windows.Controls.ContentControl CenterHost = null!;
-    internal System.Windows.Shapes.Path CenterTopRightCorner = null!;
-    internal DeferredColumnSplitter PreviewSplitter = null!;
-    internal System.Windows.Controls.Border PreviewClipHost = null!;
-    internal System.Windows.Media.TranslateTransform PreviewSlideTransform = null!;
-    internal System.Windows.Controls.ContentControl PreviewHost = null!;
-    internal System.Windows.Controls.Grid LoginOverlayGrid = null!;
-    internal System.Windows.Controls.Border LoginCardBorder = null!;
-    internal System.Windows.Controls.Border LoginTabSlider = null!;
-    internal System.Windows.Media.TranslateTransform LoginTabSliderTransform = null!;
-    internal System.Windows.Controls.TextBlock LoginPhoneTabText = null!;
-    internal System.Windows.Controls.TextBlock LoginFeishuTabText = null!;
-    internal System.Windows.Controls.StackPanel LoginPhonePanel = null!;
-    internal System.Windows.Media.TranslateTransform LoginPhonePanelTransform = null!;
-    internal System.Windows.Controls.TextBox LoginPhoneInput = null!;
-    internal System.Windows.Controls.TextBlock LoginPhoneHint = null!;
-    internal System.Windows.Controls.TextBox LoginCodeInput = null!;
-    internal System.Windows.Controls.TextBlock LoginCodeHint = null!;
-    internal System.Windows.Controls.Button LoginPhoneLoginBtn = null!;
-    internal System.Windows.Controls.TextBlock LoginPhoneLoginBtnText = null!;
-    internal System.Windows.Controls.Border LoginPhoneErrorBox = null!;
-    internal System.Windows.Controls.TextBlock LoginPhoneErrorText = null!;
-    internal System.Windows.Controls.StackPanel LoginFeishuPanel = null!;
-    internal System.Windows.Media.TranslateTransform LoginFeishuPanelTransform = null!;
-    internal System.Windows.Controls.TextBox LoginTenantCodeInput = null!;
-    internal System.Windows.Controls.TextBlock LoginTenantCodeHint = null!;
-    internal System.Windows.Controls.Button LoginAuthBtn = null!;
-    internal System.Windows.Controls.TextBlock LoginLoadingDots = null!;
-    internal System.Windows.Controls.TextBlock LoginAuthBtnText = null!;
-    internal System.Windows.Controls.StackPanel LoginQRPanel = null!;
-    internal System.Windows.Controls.Image LoginQRImage = null!;
-    internal System.Windows.Controls.TextBlock LoginQRStatusText = null!;
-    internal System.Windows.Controls.TextBlock LoginQRHintText = null!;
-    internal System.Windows.Documents.Hyperlink LoginCancelQRLink = null!;
-    internal System.Windows.Controls.Border LoginErrorBox = null!;
-    internal System.Windows.Controls.TextBlock LoginErrorText = null!;
-    internal System.Windows.Controls.StackPanel LoginAuthHintPanel = null!;
-    internal UpdateBannerControl LoginUpdateBanner = null!;
-    internal System.Windows.Controls.ContentControl ExpensePreviewHost = null!;
-    internal System.Windows.Controls.ContentControl ExpenseTransferHost = null!;
-    internal System.Windows.Controls.ContentControl ExpenseInvoiceDetailHost = null!;
-    internal System.Windows.Controls.Border AppToastBorder = null!;
-    internal System.Windows.Media.ScaleTransform AppToastScale = null!;
-    internal System.Windows.Controls.TextBlock AppToastText = null!;
-    internal System.Windows.Controls.Canvas PrewarmHost = null!;
-
-    #endregion
-
     #region ═══ 右侧面板 ═══
 
     /// <summary>当前右侧面板的归属者：聊天页按会话，项目页按预览目录；其余为 null。</summary>
@@ -493,10 +427,10 @@ public partial class MainWindow : Window
     private void QueueCloudPcRefit()
     {
         if (_cloudPcRefitPending) return;
-        // The flag is set before queueing; RefitCloudPcPanel must clear it, or later refits never
+        // The flag is set before queueing; OnContext2SettledCloudPcRefit clears it, or later refits never
         // run.
         _cloudPcRefitPending = true;
-        Dispatcher.InvokeAsync(RefitCloudPcPanel, DispatcherPriority.Loaded);
+        Dispatcher.InvokeAsync(OnContext2SettledCloudPcRefit, DispatcherPriority.Loaded);
     }
 
     private bool IsSidePanelShowing() => SidePanelRouter.IsContainerShowing(CurrentSidePanelOwner());

@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         });
         OfficeEditorRegistry.Configure(config);
         // Office 编辑壳三通道接线（DDD-06, E3.Q4）：聊天外链入口 / 回话叙事路由 / 开删清理。
-        OfficeEditorRegistry.OpenInChatRequested = OpenOfficeInChatAsync;
+        OfficeEditorRegistry.OpenInChatRequested = OpenOfficeFileFromChatSidePanelAsync;
         OfficeEditorRegistry.Conversations = convService;
         OfficeEditorRegistry.AppState = appState;
         // An id that matches no loaded conversation is ignored. The conversation is switched only
@@ -176,9 +176,9 @@ public partial class MainWindow : Window
         ExpensePreviewHost.Content = _expensePreviewControl;
         ExpenseInvoiceDetailHost.Content = _expenseInvoiceDetailControl;
         ExpenseTransferHost.Content = _expenseTransferControl;
-        _expensePreviewControl.IsVisibleChanged += (_, _) => RefreshExpenseKeepView();
-        _expenseInvoiceDetailControl.IsVisibleChanged += (_, _) => RefreshExpenseKeepView();
-        _expenseTransferControl.IsVisibleChanged += (_, _) => RefreshExpenseKeepView();
+        _expensePreviewControl.IsVisibleChanged += (_, _) => UpdateCenterHostVisibility();
+        _expenseInvoiceDetailControl.IsVisibleChanged += (_, _) => UpdateCenterHostVisibility();
+        _expenseTransferControl.IsVisibleChanged += (_, _) => UpdateCenterHostVisibility();
 
         // Setup sidebar
         _sidebar = new AppSidebarControl(_convService, _container, _appState, _api, _expertService, _config);
