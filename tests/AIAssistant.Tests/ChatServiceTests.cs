@@ -1,0 +1,107 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using AIAssistantClient.Models;
+using AIAssistantClient.Services;
+using Xunit;
+
+namespace AIAssistant.Tests;
+
+/// <summary>
+/// WebSocketChatService sends and reconciles through the WPF Dispatcher, which can't run here; these
+/// tests go through its parts that load no WPF type: the tool dispatch, the frame handling of the
+/// streamed reply, and the 409 round rules the send loop reconciles with.
+/// </summary>
+public class ChatServiceTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("chattest").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private WebSocketChatService NewChat() => new(new ConfigManager(_dir), null!, null!);
+
+    private static List<JsonElement> Frames(params string[] frames) =>
+        frames.Select(f => JsonDocument.Parse(f).RootElement.Clone()).ToList();
+
+    [Fact]
+    public async Task Tool_invoke_from_the_server_runs_on_the_local_tool_server_of_its_session()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "work")).FullName;
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var server = new NativeAPIServer(port) { ConversationFolderOf = sid => sid == "s1" ? ConversationFolder.Of(folder) : null };
+        server.Start();
+        WebSocketChatService.NativeApiPort = port;
+        var chat = NewChat();
+        chat.CurrentSessionId = "s1";
+        try
+        {
+            var result = await chat.ExecuteToolInvokeAsync("file_operations", """{"action":"file_write","path":"a.txt","content":"hi"}""");
+            Assert.True(JsonDocument.Parse(result).RootElement.GetProperty("ok").GetBoolean());
+            Assert.Equal("hi", File.ReadAllText(Path.Combine(folder, "a.txt")));
+        }
+        finally
+        {
+            server.Stop();
+        }
+
+        // With the tool server gone the invoke still answers, with an error object for the model.
+        var down = JsonDocument.Parse(await chat.ExecuteToolInvokeAsync("file_operations", """{"action":"file_read","path":"a.txt"}""")).RootElement;
+        Assert.False(down.GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public void Streamed_frames_fill_the_reply_bubble_and_an_error_frame_ends_it_as_failed()
+    {
+        var chat = NewChat();
+        chat.Messages.Add(new ChatMessage { Id = "m1", Role = MessageRole.Assistant, IsStreaming = true });
+
+        chat.ApplySseBatch("m1", Frames(
+            """{"type":"chunk","content":"先看一下。"}""",
+            """{"type":"tool_call","tool_id":"t1","tool_name":"file_read","tool_input":{"path":"a.txt"}}"""));
+        var live = chat.Messages[0];
+        Assert.True(live.IsStreaming);
+        Assert.Equal("先看一下。", live.Text);
+        Assert.Equal(ThinkingStepStatus.Running, live.ThinkingSteps.Single().Status);
+
+        chat.ApplySseBatch("m1", Frames(
+            """{"type":"chunk","content":"读到了"}""",
+            """{"type":"error","content":"模型超时"}"""));
+        var ended = chat.Messages[0];
+        Assert.False(ended.IsStreaming);
+        Assert.StartsWith("先看一下。读到了", ended.Text);
+        Assert.EndsWith("模型超时", ended.Text);
+        Assert.Equal(ThinkingStepStatus.Failed, ended.ThinkingSteps.Single().Status);
+        Assert.Equal(new[] { ContentBlockType.Text, ContentBlockType.Tool, ContentBlockType.Text },
+            ended.ContentBlocks.Select(b => b.Type));
+        // Frames for a bubble that is no longer listed are dropped.
+        chat.ApplySseBatch("gone", Frames("""{"type":"chunk","content":"x"}"""));
+        Assert.Single(chat.Messages);
+    }
+
+    [Fact]
+    public void A_409_round_rejection_is_reconciled_with_the_server_instead_of_resent()
+    {
+        var headers = new Dictionary<string, string> { ["X-Round-In-Flight"] = "1", ["X-Round-Duplicate"] = "user", ["X-Round-Duplicate-Msg"] = "m0" };
+        string? Header(string name) => headers.TryGetValue(name, out var v) ? v : null;
+
+        var duplicate = NativeChatRoundRejection.Classify(409, Header);
+        Assert.Equal(RoundRejectionKind.Duplicate, duplicate.Kind);
+        Assert.Equal("m0", duplicate.DuplicateMsg);
+        Assert.Equal(RoundRejectionNext.PullAnswer, NativeChatRoundRejection.Decide(duplicate.Kind, ReconcileOutcome.Done));
+        Assert.Equal(RoundRejectionNext.ShowFailure, NativeChatRoundRejection.Decide(duplicate.Kind, ReconcileOutcome.Failed));
+        Assert.Equal(RoundRejectionNext.ShowFailure, NativeChatRoundRejection.Decide(duplicate.Kind, ReconcileOutcome.Unknown));
+        Assert.Equal(RoundRejectionNext.ShowHint, NativeChatRoundRejection.Decide(duplicate.Kind, ReconcileOutcome.Indeterminate));
+
+        headers.Remove("X-Round-Duplicate");
+        var busy = NativeChatRoundRejection.Classify(409, Header);
+        Assert.Equal(RoundRejectionKind.LockBusy, busy.Kind);
+        Assert.Equal(RoundRejectionNext.PullPriorKeepUnaccepted, NativeChatRoundRejection.Decide(busy.Kind, ReconcileOutcome.Done));
+
+        // Any other failure is no round rejection and goes to the retry path.
+        Assert.Equal(RoundRejectionKind.NotInFlight, NativeChatRoundRejection.Classify(502, Header).Kind);
+        Assert.Equal(RoundRejectionKind.NotInFlight, NativeChatRoundRejection.Classify(409, _ => null).Kind);
+    }
+}
