@@ -33,16 +33,7 @@ internal static class OfficeEditorRegistry
 
     private static OfficeFileEditorControl[] Snapshot() { lock (Gate) return Editors.ToArray(); }
 
-    /// <summary>登记新编辑器；没有会话的编辑器沿用这个文件上次关联的聊天。</summary>
-    internal static void Register(OfficeFileEditorControl editor)
-    {
-        lock (Gate) Editors.Add(editor);
-        if (editor.ConversationId == null)
-        {
-            try { editor.ConversationId = OfficeConversationBindings.Find(Key(editor.FilePath), BindingFile); }
-            catch (Exception ex) { Logger.Warn("[OfficeEditor] 读取文件对话关联失败：" + ex.Message); }
-        }
-    }
+    internal static void Register(OfficeFileEditorControl editor) { lock (Gate) Editors.Add(editor); }
 
     internal static void Unregister(OfficeFileEditorControl editor) { lock (Gate) Editors.Remove(editor); }
 
@@ -98,13 +89,15 @@ internal static class OfficeEditorRegistry
     }
 
     /// <summary>
-    /// 把编辑器接到一个聊天并切过去：指定的会话；或（非新任务时）它已关联的会话；都没有就新建一个。
+    /// 把编辑器接到一个聊天并切过去：指定的会话；或（非新任务时）它当前的会话、这个文件上次关联的会话；
+    /// 都没有就新建一个。
     /// 侧栏里的文件页随之挪到这个会话下。
     /// </summary>
     internal static async Task AttachConversationAsync(OfficeFileEditorControl editor, bool newTask = false, string? conversationId = null)
     {
         if (editor.IsClosed || !editor.IsCurrentIdentity) throw new IOException("文件或账号已变化，请重新打开");
-        var id = conversationId ?? (newTask ? null : editor.ConversationId);
+        var id = conversationId ?? (newTask ? null : editor.ConversationId
+            ?? await Task.Run(() => OfficeConversationBindings.Find(Key(editor.FilePath), BindingFile)));
         if (id == null)
         {
             var conversations = Conversations ?? throw new IOException("客户端会话尚未就绪");
