@@ -141,7 +141,7 @@ public partial class MainWindow : Window
         // unchanged, the relayout waits until no animation or drag is in progress.
         _sidebarLayout.ObserveContext(CenterHost.Content as DesignWebControl, IsH5PanelVisible());
         if (prevMode != _sidebarLayout.Mode)
-            ApplySidebarLayout(immediate: true);
+            ApplySidebarLayout(animate: true);
         else if (!_sidebarAnimating && !_sidebarInDrag)
             ApplySidebarLayout(false);
     }

@@ -428,11 +428,11 @@ namespace AIAssistantClient.Views
             w.WebChatContextRequested += GetWebChatContextAsync;
             w.ChatFileOpenRequested += OpenWebChatFileAsync;
             w.ChatSkillIntentRequested += (payload, declared) => _webChatSkills.Handle(payload, new WebChatSkillHandoff.HostState(
-                SkillIntentDeclared: declared,
-                IsAuthenticated: _appState.IsAuthenticated,
+                CapabilityDeclared: declared,
+                Authenticated: _appState.IsAuthenticated,
                 CurrentSessionId: _chat.CurrentSessionId,
-                DraftText: () => _chatPanel.DraftText,
-                ClearDraft: _chatPanel.ClearDraftText));
+                ReadNativeDraft: () => _chatPanel.DraftText,
+                ClearNativeDraft: _chatPanel.ClearDraftText));
             // Web control events may arrive off the UI thread, so window work is marshalled
             // through the Dispatcher.
             w.LoginRequested += reason =>

@@ -286,7 +286,7 @@ public partial class MainWindow : Window
         Deactivated += (_, _) => SyncUpdateBannerPopup();
         StateChanged += (_, _) => SyncUpdateBannerPopup();
         SyncUpdateBannerPopup();
-        LoginUpdateBanner.Attach(_updateService, _config, loginLayout: true);
+        LoginUpdateBanner.Attach(_updateService, _config, loginPageMode: true);
 
         // Wire navigation handlers
         _appState.NavigateToChatRequested += (_, _) =>
