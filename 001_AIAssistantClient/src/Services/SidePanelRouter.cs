@@ -163,7 +163,7 @@ public static class SidePanelRouter
         AfterChange();
     }
 
-    public static void CloseFile(string path)
+    public static void CloseFile(string? path = null)
     {
         if (!SidePanelFeature.IsEnabled || Store == null || CurrentOwner is not { } owner) return;
         // With a null path, the active tab is closed only if it is a file tab.

@@ -32,7 +32,7 @@ internal static class OfficeFileMenu
         // openCreated is worked out before open gets its default, so a null open argument falls
         // back the same way in both.
         Action<string> openCreated = CreatedFileOpener(owner, state, open);
-        open ??= owner is FilePreviewWindow preview ? preview.OpenCreatedFile : path => _ = OfficeEditorRegistry.OpenInChatAsync(path);
+        open ??= owner is FilePreviewWindow preview ? (Action<string>)preview.OpenCreatedFile : path => _ = OfficeEditorRegistry.OpenInChatAsync(path);
         ContextMenu menu = new() { PlacementTarget = anchor, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
         MenuItem create = new() { Header = "新建文件" };
         menu.Items.Add(create);
@@ -118,7 +118,7 @@ internal static class OfficeFileMenu
         catch (Exception ex) { Logger.Warn("[OfficeEditor] 新文件已保存但未打开："+ex.Message); state.ShowBubble("文件已保存，但未打开：" + ex.Message, BubbleType.Warning, 6000); }
     }
     internal static Action<string> CreatedFileOpener(Window? owner, AppState state, Action<string>? open = null)
-        => open ?? (owner is FilePreviewWindow preview ? preview.OpenCreatedFile : path => _ = OfficeEditorRegistry.OpenInChatAsync(path));
+        => open ?? (owner is FilePreviewWindow preview ? (Action<string>)preview.OpenCreatedFile : path => _ = OfficeEditorRegistry.OpenInChatAsync(path));
     internal static Action<string> SidePanelFileOpener(PanelOwner owner)
     {
         // The account and store are captured when the opener is built; if either has changed by
