@@ -1,0 +1,125 @@
+using AIAssistantClient.Models;
+using AIAssistantClient.Services;
+using Xunit;
+
+namespace AIAssistant.Tests;
+
+/// <summary>The side panel, its navigation policy, file preview kinds and the sidebar layout: the logic behind the views.</summary>
+public class ViewsTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("views-tests").FullName;
+
+    private sealed class Host : ISidePanelHost
+    {
+        public string? CurrentSessionId { get; set; }
+        public PanelOwner? CurrentOwner { get; set; }
+        public string? ContextFolder { get; set; }
+        public List<string> Logs { get; } = new();
+        public void Log(string message, bool warn = false) => Logs.Add(message);
+    }
+
+    public ViewsTests() => SidePanelFeature.TestOverride = true;
+
+    public void Dispose()
+    {
+        SidePanelFeature.TestOverride = null;
+        SidePanelRouter.Configure(null!, null!);
+        Directory.Delete(_root, true);
+    }
+
+    private SidePanelStore NewStore() =>
+        new(Path.Combine(_root, "panels.json"), Path.Combine(_root, "h5.json"), () => "t1");
+
+    [Fact]
+    public async Task Opening_a_working_folder_file_puts_a_file_tab_in_the_session_panel_and_closing_without_a_path_closes_it()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "work")).FullName;
+        var file = Path.Combine(folder, "notes.md");
+        File.WriteAllText(file, "# hi");
+        var host = new Host { CurrentSessionId = "s1", CurrentOwner = PanelOwner.Session("s1"), ContextFolder = folder };
+        var store = NewStore();
+        SidePanelRouter.Configure(store, host);
+
+        Assert.True(SidePanelRouter.OpenFile(file));
+        var tab = store.State(PanelOwner.Session("s1")).ActiveTab;
+        Assert.Equal(SidePanelKind.File, tab!.Kind);
+        Assert.Equal("notes.md", tab.DisplayTitle);
+        Assert.True(SidePanelRouter.IsPreviewing(file));
+
+        SidePanelRouter.CloseFile();
+        for (var i = 0; i < 50 && store.State(PanelOwner.Session("s1")).ActiveTab != null; i++) await Task.Delay(20);
+        Assert.Null(store.State(PanelOwner.Session("s1")).ActiveTab);
+    }
+
+    [Fact]
+    public void A_file_outside_the_working_folder_or_with_no_owner_is_not_opened()
+    {
+        var host = new Host { CurrentOwner = PanelOwner.Session("s1"), ContextFolder = Path.Combine(_root, "work") };
+        var store = NewStore();
+        SidePanelRouter.Configure(store, host);
+
+        Assert.False(SidePanelRouter.OpenFile(Path.Combine(_root, "elsewhere", "a.md")));
+        host.CurrentOwner = null;
+        Assert.False(SidePanelRouter.OpenFile(Path.Combine(_root, "work", "a.md")));
+        Assert.Equal(2, host.Logs.Count);
+        Assert.True(store.State(PanelOwner.Session("s1")).IsEmpty);
+    }
+
+    [Fact]
+    public void Panel_pages_leave_their_origin_only_in_an_isolated_tab_and_never_to_other_schemes()
+    {
+        const string api = "https://api.example.test";
+        var own = PanelOriginTier.OwnReport;
+        Assert.Equal(PanelNavigationVerdict.Cancel,
+            PanelNavigationPolicy.Decide(own, "file:///c:/secret.txt", true, api).Verdict);
+        Assert.Equal(PanelNavigationVerdict.OpenIsolated,
+            PanelNavigationPolicy.Decide(own, "https://elsewhere.test/page", true, api).Verdict);
+        // Subframes and tiers without a bridge are not guarded.
+        Assert.Equal(PanelNavigationVerdict.Allow,
+            PanelNavigationPolicy.Decide(own, "https://elsewhere.test/page", false, api).Verdict);
+        Assert.Equal(PanelNavigationVerdict.Allow,
+            PanelNavigationPolicy.Decide(PanelOriginTier.ThirdParty, "javascript:alert(1)", true, api).Verdict);
+    }
+
+    [Fact]
+    public void File_preview_kind_follows_the_extension()
+    {
+        foreach (var (name, kind, text) in new[]
+        {
+            ("a.MD", FilePreviewKind.Markdown, true),
+            ("b.xlsx", FilePreviewKind.Sheet, true),
+            ("c.doc", FilePreviewKind.LegacyOffice, false),
+            ("d.pdf", FilePreviewKind.Pdf, false),
+            ("e.bin", FilePreviewKind.Unsupported, false),
+        })
+        {
+            Assert.Equal(kind, FilePreviewContent.KindOf(name));
+            Assert.Equal(text, FilePreviewContent.HasPlainText(kind));
+        }
+    }
+
+    [Fact]
+    public void Sidebar_drag_clamps_its_width_compacts_past_the_threshold_and_a_cancel_restores_it()
+    {
+        var s = new SidebarLayoutState();
+        s.Expand();
+        s.BeginDrag(280);
+        s.DragTo(600);
+        Assert.Equal(SidebarLayoutState.MaxWidth, s.Width);
+        s.EndDrag();
+
+        s.BeginDrag(460);
+        s.DragTo(280);                                   // back to the minimum width
+        s.DragTo(280 - SidebarLayoutState.Threshold - 1); // then past the threshold
+        Assert.Equal(SidebarMode.Icons, s.Mode);
+        s.EndDrag(canceled: true);
+        Assert.Equal(SidebarMode.Expanded, s.Mode);
+        Assert.Equal(SidebarLayoutState.MaxWidth, s.Width);
+
+        // Opening a module compacts automatically; leaving it expands again.
+        s.ObserveContext(new object(), false);
+        Assert.Equal(SidebarMode.Icons, s.Mode);
+        s.ObserveContext(null, false);
+        Assert.Equal(SidebarMode.Expanded, s.Mode);
+    }
+}
