@@ -595,7 +595,7 @@ namespace AIAssistantClient.Views
         private async void DeleteProject(Project p)
         {
             if (!ConfirmDialog.Show(Window.GetWindow(this),
-                    "删除项目", $"确定删除项目「{p.Name}」吗？\n项目下的会话会降级为普通会话，不会被删除。", "删除", danger: true))
+                    "删除项目", $"确定删除项目「{p.Name}」吗？\n项目下的会话会降级为普通会话，不会被删除。", "删除", destructive: true))
                 return;
             // 删除当前激活项目：先清除侧栏高亮
             if (_appState.ActiveContainerId == p.Id)
@@ -643,7 +643,7 @@ namespace AIAssistantClient.Views
             string title = vm.Conv.Title?.Trim();
             string what = string.IsNullOrEmpty(title) ? "这个会话" : "「" + title + "」";
             if (!ConfirmDialog.Show(Window.GetWindow(this),
-                    "删除会话", $"确定删除{what}吗？删除后不可恢复。", "删除", danger: true))
+                    "删除会话", $"确定删除{what}吗？删除后不可恢复。", "删除", destructive: true))
                 return;
             await _conv.DeleteConversationAsync(vm.Conv.Id);
         }

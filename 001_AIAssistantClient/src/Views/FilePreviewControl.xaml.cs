@@ -887,7 +887,7 @@ namespace AIAssistantClient.Views
                 {
                     _officeWindow = new FilePreviewWindow(
                         _appState, _path, host,
-                        onReturn: () =>
+                        returnToTab: () =>
                         {
                             _officeWindow = null;
                             // The editor comes back here only if this control was not released
@@ -929,7 +929,7 @@ namespace AIAssistantClient.Views
                 if (Window.GetWindow(_office) is FilePreviewWindow officeWindow)
                     // 独立任务窗的对话区不靠外层展开状态。打开它只赋予显示权限；
                     // 只有用户明确关闭聊天时才以反向切换语义隐藏。
-                    officeWindow.ShowDocumentChat(_office, open: true);
+                    officeWindow.ShowDocumentChat(_office, toggle: true);
                 else await OfficeEditorRegistry.AttachConversationAsync(_office);
             }
             catch (Exception ex) { ShowToastRequested?.Invoke(ex.Message, 4000); }
@@ -945,7 +945,7 @@ namespace AIAssistantClient.Views
             {
                 await editor.CaptureSelectionAsync();
                 if (Window.GetWindow(editor) is FilePreviewWindow officeWindow)
-                    officeWindow.ShowDocumentChat(editor, open: false);
+                    officeWindow.ShowDocumentChat(editor, toggle: false);
                 else await OfficeEditorRegistry.AttachConversationAsync(editor);
                 // The count is read after the capture, so it includes the selection just added.
                 ShowToastRequested?.Invoke($"已加入 {editor.References.Count} 处引用，仅用于下一次发送；修改文档后需重新引用", 4000);

@@ -191,7 +191,7 @@ namespace AIAssistantClient.Views
         {
             // PreviewMouseRightButtonDown fires on any element inside the list; clicks on empty
             // space find no ListBoxItem and fall through unhandled.
-            var item = ContainerFromElement(L2List, (DependencyObject)e.OriginalSource) as ListBoxItem;
+            var item = ItemsControl.ContainerFromElement(L2List, (DependencyObject)e.OriginalSource) as ListBoxItem;
             if (item?.DataContext is not ConvRowVm vm) return;
 
             e.Handled = true;

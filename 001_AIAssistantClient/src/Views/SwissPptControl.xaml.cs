@@ -464,14 +464,14 @@ namespace AIAssistantClient.Views
                 var html = _store.LoadHtml(loc.Id);
                 if (!string.IsNullOrEmpty(html))
                 {
-                    _plan.AdoptSession(loc.Id, loc.Title, loc.Messages, null, deckReady: true, inputMarkdown: loc.InputMarkdown);
+                    _plan.AdoptSession(loc.Id, loc.Title, loc.Messages, null, hasDeck: true, inputMarkdown: loc.InputMarkdown);
                     _svc.LoadDeck(html, loc.Id);
                     SyncStatus();
                     return;
                 }
                 if (row.Server == null)
                 {
-                    _plan.AdoptSession(loc.Id, loc.Title, loc.Messages, null, deckReady: false, inputMarkdown: loc.InputMarkdown);
+                    _plan.AdoptSession(loc.Id, loc.Title, loc.Messages, null, hasDeck: false, inputMarkdown: loc.InputMarkdown);
                     InputBox.Text = "";
                     SyncStatus();
                     return;
@@ -482,7 +482,7 @@ namespace AIAssistantClient.Views
                 // A cloud task without a parsable session id gets a fresh Guid, so the adopted
                 // session always has an id.
                 var sid = Guid.TryParse(t.SessionId, out var g) ? g : Guid.NewGuid();
-                _plan.AdoptSession(sid, t.Title, row.Local?.Messages, t.Style, deckReady: true, inputMarkdown: row.Local?.InputMarkdown);
+                _plan.AdoptSession(sid, t.Title, row.Local?.Messages, t.Style, hasDeck: true, inputMarkdown: row.Local?.InputMarkdown);
                 _server.OpenDeck(t.TaskId, sid);
                 SyncStatus();
                 return;
