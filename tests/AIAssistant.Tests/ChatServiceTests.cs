@@ -9,8 +9,8 @@ namespace AIAssistant.Tests;
 
 /// <summary>
 /// WebSocketChatService sends and reconciles through the WPF Dispatcher, which can't run here; these
-/// tests go through its parts that load no WPF type: the tool dispatch, the frame handling of the
-/// streamed reply, and the 409 round rules the send loop reconciles with.
+/// tests go through its parts that load no WPF type: the gateway connection, the tool dispatch, the
+/// frame handling of the streamed reply, and the 409 round rules the send loop reconciles with.
 /// </summary>
 public class ChatServiceTests : IDisposable
 {
@@ -23,14 +23,20 @@ public class ChatServiceTests : IDisposable
     private static List<JsonElement> Frames(params string[] frames) =>
         frames.Select(f => JsonDocument.Parse(f).RootElement.Clone()).ToList();
 
-    [Fact]
-    public async Task Tool_invoke_from_the_server_runs_on_the_local_tool_server_of_its_session()
+    private static int FreePort()
     {
-        var folder = Directory.CreateDirectory(Path.Combine(_dir, "work")).FullName;
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task Tool_invoke_from_the_server_runs_on_the_local_tool_server_of_its_session()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "work")).FullName;
+        var port = FreePort();
         var server = new NativeAPIServer(port) { ConversationFolderOf = sid => sid == "s1" ? ConversationFolder.Of(folder) : null };
         server.Start();
         WebSocketChatService.NativeApiPort = port;
@@ -50,6 +56,33 @@ public class ChatServiceTests : IDisposable
         // With the tool server gone the invoke still answers, with an error object for the model.
         var down = JsonDocument.Parse(await chat.ExecuteToolInvokeAsync("file_operations", """{"action":"file_read","path":"a.txt"}""")).RootElement;
         Assert.False(down.GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Connecting_to_the_chat_gateway_registers_the_client_capabilities()
+    {
+        var port = FreePort();
+        using var gateway = new HttpListener();
+        gateway.Prefixes.Add($"http://127.0.0.1:{port}/");
+        gateway.Start();
+        var config = new ConfigManager(_dir);
+        config.Set("chat_gateway_url", $"ws://127.0.0.1:{port}/");
+        var chat = new WebSocketChatService(config, null!, null!);
+
+        var connecting = chat.ConnectWithTokenAsync("tok");
+        var ctx = await gateway.GetContextAsync();
+        Assert.Equal("Bearer tok", ctx.Request.Headers["Authorization"]);
+        var socket = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+        var buffer = new byte[4096];
+        var frame = await socket.ReceiveAsync(buffer, CancellationToken.None);
+        await connecting;
+
+        var register = JsonDocument.Parse(buffer.AsMemory(0, frame.Count)).RootElement;
+        Assert.Equal("register", register.GetProperty("type").GetString());
+        Assert.Contains(register.GetProperty("capabilities").EnumerateArray(), c => c.GetString() == "file_operations");
+        Assert.True(chat.IsConnected);
+        chat.Disconnect();
+        Assert.False(chat.IsConnected);
     }
 
     [Fact]
