@@ -85,6 +85,44 @@ public class ServicesTests : IDisposable
         Assert.False(svc.IsDownloading);
     }
 
+    // ── 专家 ──
+
+    [Fact]
+    public async Task Experts_list_loads_from_the_manifest_and_a_failed_reload_keeps_it()
+    {
+        var fail = false;
+        var handler = new Handler(_ => fail
+            ? Json("""{"detail":"boom"}""", HttpStatusCode.InternalServerError)
+            : Json("""
+                {"code":0,"data":{"agents":[
+                {"agent_id":"a1","name":"策略官","ui":{"icon":"compass"},"sensitivity":"high",
+                 "capabilities":{"expert_model_picker":true,"x":"no"},"suggested_questions":["怎么定价？"],"default_model":" m1 "},
+                {"name":"没有 id"}]}}
+                """));
+        var http = new HttpClient(handler);
+        var svc = new ExpertService(new ServerlessAPIClient(Config(), new CredentialManager(), http), null, http);
+        var changed = 0;
+        svc.ExpertsChanged += (_, _) => changed++;
+
+        await svc.LoadExpertsAsync();
+        Assert.Equal("GET /api/native/agent_manifest/list", handler.Seen.Single());
+        var e = Assert.Single(svc.Experts);
+        Assert.Equal(("a1", "策略官", "m1", true), (e.ExpertId, e.Name, e.DefaultModel, e.IsHighSensitivity));
+        Assert.True(e.Capabilities["expert_model_picker"]);
+        Assert.False(e.Capabilities.ContainsKey("x"));
+        Assert.Equal((1, 1, false), (svc.LoadedGeneration, changed, svc.IsLoading));
+
+        fail = true;
+        await svc.LoadExpertsAsync(2);
+        Assert.Equal(3, handler.Seen.Count);
+        Assert.Single(svc.Experts);
+        Assert.Equal(1, svc.LoadedGeneration);
+
+        svc.Reset();
+        Assert.Empty(svc.Experts);
+        Assert.Equal(1, svc.TenantGeneration);
+    }
+
     // ── 公司项目 ──
 
     [Fact]
