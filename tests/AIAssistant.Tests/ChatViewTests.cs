@@ -5,8 +5,12 @@ using Xunit;
 
 namespace AIAssistant.Tests;
 
-public class ChatViewTests
+public class ChatViewTests : IDisposable
 {
+    private readonly string _dir = Directory.CreateTempSubdirectory("chatview").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
     [Fact]
     public void Action_card_keeps_usable_buttons_and_counts_its_ttl_from_arrival()
     {
@@ -60,5 +64,83 @@ public class ChatViewTests
         Assert.Equal(ChatRailGeometry.PreviewMaxChars + 1, ChatRailGeometry.Preview(new string('a', 300), false).Length);
         Assert.Equal(0, ChatRailGeometry.CardTop(10, 80, 400));
         Assert.Equal(320, ChatRailGeometry.CardTop(390, 80, 400));
+    }
+
+    [Fact]
+    public void Tool_steps_and_thinking_between_them_fold_into_one_log_and_only_the_trailing_log_is_live()
+    {
+        ThinkingStep Tool(string name) => new() { Type = ThinkingStepType.ToolCall, ToolName = name, Status = ThinkingStepStatus.Completed };
+        var blocks = new List<ContentBlock>
+        {
+            new() { Type = ContentBlockType.Thinking, Text = "先查一下" },
+            new() { Type = ContentBlockType.Tool, ToolStep = Tool("read_file") },
+            new() { Type = ContentBlockType.Thinking, Text = "   " },
+            new() { Type = ContentBlockType.Text, Text = "结论" },
+            new() { Type = ContentBlockType.Tool, ToolStep = Tool("write_file") },
+        };
+        var rendered = blocks.Select(b => new ContentBlockVm(b)).ToList();
+
+        var grouped = ChatActivityGrouping.Group(blocks, rendered, isStreaming: true);
+
+        Assert.Equal(3, grouped.Count);
+        Assert.True(grouped[0].IsTrack);
+        Assert.Equal(2, grouped[0].Track!.Items.Count);     // 思考片段 + 工具；空白片段不算
+        Assert.False(grouped[0].Track!.IsLive);             // 被正文截断的组已结束
+        Assert.Same(rendered[3], grouped[1]);
+        Assert.True(grouped[2].Track!.IsLive);
+        Assert.False(ChatActivityGrouping.Group(blocks, rendered, isStreaming: false)[2].Track!.IsLive);
+    }
+
+    [Fact]
+    public async Task Input_assist_posts_the_draft_and_reads_missing_and_filled_fields()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var cfg = new AIAssistantClient.Services.ConfigManager(_dir);
+        cfg.Set("api_base_url", $"http://127.0.0.1:{port}/");
+        cfg.TenantCode = "t1";
+        var conv = new AIAssistantClient.Services.ConversationService(cfg, new AIAssistantClient.Services.CredentialManager(), null!, new AppState(), null!);
+
+        string? body = null, action = null;
+        var replies = new Queue<string>(new[]
+        {
+            """{"code":0,"data":{"intent":"报销","question":"还差金额","missing_fields":[{"name":"金额","label":""},{}],"filled_fields":[{"name":"reason","label":"事由","value":"出差"}],"panel":{"skill":"exp","prefilled":{"amount":300,"x":true}}}}""",
+            """{"code":1001,"data":{}}""",
+        });
+        var server = Task.Run(async () =>
+        {
+            while (replies.Count > 0)
+            {
+                var ctx = await listener.GetContextAsync();
+                action = ctx.Request.QueryString["action"];
+                body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+                var bytes = System.Text.Encoding.UTF8.GetBytes(replies.Dequeue());
+                await ctx.Response.OutputStream.WriteAsync(bytes);
+                ctx.Response.Close();
+            }
+        });
+
+        var r = await conv.RequestInputAssistAsync("帮我报销", "s1");
+
+        Assert.Equal("native_input_assist", action);
+        using (var sent = JsonDocument.Parse(body!))
+        {
+            Assert.Equal("帮我报销", sent.RootElement.GetProperty("text").GetString());
+            Assert.Equal("s1", sent.RootElement.GetProperty("session_id").GetString());
+            Assert.Equal("t1", sent.RootElement.GetProperty("tenant_code").GetString());
+            Assert.Equal("param_panel", sent.RootElement.GetProperty("client_caps")[0].GetString());
+        }
+        Assert.Equal(new MissingField("金额", "金额"), Assert.Single(r!.MissingFields));   // 空 label 回退到 name，空项丢弃
+        Assert.Equal(new FilledField("reason", "事由", "出差"), Assert.Single(r.FilledFields));
+        Assert.Equal("300", Assert.Single(r.Panel!.Prefilled).Value);
+
+        Assert.Null(await conv.RequestInputAssistAsync("帮我报销"));   // 业务码非 0
+        Assert.Null(await conv.RequestInputAssistAsync("  "));        // 空白不发请求
+        await server;
     }
 }
