@@ -26,12 +26,12 @@ sealed class SidePanelBridgeHost(WebSocketChatService chat, AppState appState, C
     {
         // The allow-list sees the page source as reported with the message; the reply re-checks
         // the live address separately, so both gates matter.
-        var verdict = SidePanelBridge.Admit(panelSidePanelEnabled: true, source: source, kind: ctx.Kind, action: req.Action, apiBaseUrl: _config.ApiBaseUrl);
+        var verdict = SidePanelBridge.Admit(isMainFrame: true, pageUrl: source, kind: ctx.Kind, action: req.Action, apiBaseUrl: _config.ApiBaseUrl);
         if (!verdict.Allowed)
         {
             Logger.Warn($"[SidePanel] 🔒 拒绝 {req.Via} {req.Action}：{verdict.Why} tab={ctx.TabId} " +
                         $"kind={SidePanelKindInfo.Name(ctx.Kind)} page={SidePanelRouter.Scrub(source)}");
-            Reply(req, ok: false, error: "forbidden", core: core);
+            Reply(req, ok: false, data: null, error: "forbidden", core: core);
             return;
         }
         // 不 await：动作里有些刻意晚于页面应答（close 必须在应答送达之后，outcome.After 在应答之后才跑）。
@@ -115,7 +115,7 @@ sealed class SidePanelBridgeHost(WebSocketChatService chat, AppState appState, C
         // A missing id list becomes empty rather than null; HandoffUrl then decides validity, and
         // a null link is reported as invalid_payload.
         var reportIds = SidePanelBridge.ReportIds(req.Payload) ?? [];
-        string? link = SelfHostedReport.HandoffUrl(reportIds: reportIds, ownerSessionId: ctx.Owner.SessionId);
+        string? link = SelfHostedReport.HandoffUrl(reportIds: reportIds, sessionId: ctx.Owner.SessionId);
         if (link is null) { Logger.Warn($"[SidePanel] handoff 未发出：没有所属会话或 id 不合法 ids={string.Join(",", reportIds)} {tag}"); _appState.ShowBubble("找不到这份报告所在的会话，没能转过去", BubbleType.Warning, 3000); return Outcome.Fail("invalid_payload"); }
         Logger.Info($"[SidePanel] handoff ids={string.Join(",", reportIds)} from={ctx.Owner.StorageKey} {tag}");
         return new Outcome(Ok: true, After: () =>

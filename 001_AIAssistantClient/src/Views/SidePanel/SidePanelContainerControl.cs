@@ -523,11 +523,11 @@ internal sealed class SidePanelContainerControl : UserControl
         var closeTab = new MenuItem { Header = "关闭标签" };
         closeTab.Click += (_, _) => SidePanelRouter.CloseTab(owner, id);
         var closeOthers = new MenuItem { Header = "关闭其他标签", IsEnabled = tabsNow?.Count > 1 };
-        closeOthers.Click += async (_, _) => await SidePanelRouter.CloseRelatedTabsAsync(owner, id, right: false);
+        closeOthers.Click += async (_, _) => await SidePanelRouter.CloseRelatedTabsAsync(owner, id, rightOnly: false);
         // "Close tabs to the right" and "move right" are disabled on the last tab and when the tab
         // is not found (index -1).
         var closeRight = new MenuItem { Header = "关闭右侧标签", IsEnabled = myIndex >= 0 && myIndex < (tabsNow?.Count ?? 0) - 1 };
-        closeRight.Click += async (_, _) => await SidePanelRouter.CloseRelatedTabsAsync(owner, id, right: true);
+        closeRight.Click += async (_, _) => await SidePanelRouter.CloseRelatedTabsAsync(owner, id, rightOnly: true);
         var moveLeft = new MenuItem { Header = "标签左移", IsEnabled = myIndex > 0 };
         moveLeft.Click += (_, _) => SidePanelRouter.MoveTab(owner, id, -1);
         var moveRight = new MenuItem { Header = "标签右移", IsEnabled = myIndex >= 0 && myIndex < (tabsNow?.Count ?? 0) - 1 };
