@@ -66,6 +66,27 @@ public class ViewsTests : IDisposable
     }
 
     [Fact]
+    public void An_open_tab_request_needs_a_kind_prefixed_key_a_dispatchable_kind_and_a_trusted_origin()
+    {
+        const string api = "https://api.example.test";
+        static Dictionary<string, System.Text.Json.JsonElement> P(string key, string kind, string url) => new()
+        {
+            ["key"] = System.Text.Json.JsonSerializer.SerializeToElement(key),
+            ["kind"] = System.Text.Json.JsonSerializer.SerializeToElement(kind),
+            ["url"] = System.Text.Json.JsonSerializer.SerializeToElement(url),
+        };
+
+        var (ok, refusal) = SidePanelProtocol.ParseOpenTab(P("report:r1", "report", api + "/r/abcd1234"), api);
+        Assert.Null(refusal);
+        Assert.Equal(SidePanelKind.Report, ok.Kind);
+        Assert.True(ok.Activate);
+
+        Assert.Equal(SidePanelProtocol.Reason.InvalidPayload, SidePanelProtocol.ParseOpenTab(P("web:x", "report", api + "/r/abcd1234"), api).refusal);
+        Assert.Equal(SidePanelProtocol.Reason.UnsupportedKind, SidePanelProtocol.ParseOpenTab(P("file:x", "file", api + "/r/abcd1234"), api).refusal);
+        Assert.Equal(SidePanelProtocol.Reason.UntrustedOrigin, SidePanelProtocol.ParseOpenTab(P("web:1", "web", "https://evil.test/"), api).refusal);
+    }
+
+    [Fact]
     public void Panel_pages_leave_their_origin_only_in_an_isolated_tab_and_never_to_other_schemes()
     {
         const string api = "https://api.example.test";
