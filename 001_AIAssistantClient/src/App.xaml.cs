@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Media;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
+using AIAssistantClient.Views;
 
 namespace AIAssistantClient;
 
@@ -65,19 +66,88 @@ public partial class App : Application
 
         var api = new ServerlessAPIClient(config, credentials);
         RestoreLogin(config, credentials, appState);
-        new NativeAPIServer().Start();
         var executor = new TaskExecutor(api, config);
-        new HeartbeatService(api, appState, executor, config).Start();
+        var heartbeat = new HeartbeatService(api, appState, executor, config);
+        heartbeat.Start();
         _ = PollTasksAsync(api, config, appState, executor);
-        PersonaFolderSyncLifecycle.HookSystemTriggers(PersonaFolderSyncLifecycle.Create(config));
+
+        // The services MainWindow and the chat view take, in the order their constructors need them.
+        var chat = new WebSocketChatService(config, heartbeat, api);
+        var whaleTasks = new WhaleTasksService(api);
+        var docInbox = new CloudDocInboxService(api);
+        var personaDelegate = new PersonaDelegateService(api);
+        chat.SetTaskExecutor(executor);
+        chat.SetAppState(appState);
+        chat.SetWhaleTasksService(whaleTasks);
+        chat.SetCloudDocInboxService(docInbox);
+        chat.SetPersonaDelegateService(personaDelegate);
+        var menu = new MenuService(api, config);
+        var conversations = new ConversationService(config, credentials, chat, appState, menu);
+        chat.ConversationService = conversations;
+        var container = new ContainerService(conversations);
+        // The local tool server resolves each tool call's folder from the session it names.
+        new NativeAPIServer
+        {
+            ConversationFolderOf = sid => conversations.Conversations.FirstOrDefault(c => c.Id == sid) is { } c
+                ? conversations.WorkingFolderFor(c) : null,
+            CurrentSessionId = () => chat.CurrentSessionId,
+            InteractiveFolder = () => appState.WorkingFolderPath,
+            OfficeEditorTool = OfficeEditorRegistry.ExecuteToolAsync,
+        }.Start();
+        var experts = new ExpertService(api, conversations);
+        var design = new DesignService(api, config, appState);
+        var voice = new VoiceService(config, credentials, new PcmPlayer());
+        var pptStore = new PPTSessionStore();
+        var swiss = new SwissPptService(api, pptStore, config);
+        var serverPpt = new ServerPptService(config, swiss, appState);
+        var expense = new AutoExpenseService(api);
         var updates = new UpdateCheckService(config);
+        var oauth = new OAuthManager(api, config, credentials, appState);
+        var phone = new PhoneLoginManager(api, config, credentials, appState);
+        var health = new HealthSnapshotService(config, appState, DiagnosticContextService.Shared);
+        var bundles = new SupportBundleService(config, appState, health, DiagnosticContextService.Shared);
+        var personaFolders = PersonaFolderSyncLifecycle.Create(config);
+        PersonaFolderSyncLifecycle.HookSystemTriggers(personaFolders);
+        var chatPanel = new ChatPanelView(chat, conversations, appState, api, menu, design, config, container,
+            new VoiceModeController(voice, appState), new ArtifactService(api, config), experts);
+        var main = new MainWindow(chatPanel, design, menu, conversations, appState, api, updates, config, swiss, oauth,
+            new FeishuQRLoginManager(api, phone), phone,
+            new BlueprintCenterControl(new BlueprintService(new BlueprintSessionStore(), api)),
+            new TravelCenterControl(new TravelService(api)), new ExpenseCenterControl(expense),
+            new ExpensePreviewControl(expense), new ExpenseInvoiceDetailControl(expense), new ExpenseTransferControl(expense),
+            new SwissPptControl(swiss, serverPpt, new PptPlanService(api, swiss, serverPpt, pptStore), api, pptStore, appState),
+            chat, new KnowledgeService(api, config), new AssetLibraryService(api, config), new IngestService(appState),
+            health, bundles, new DiagnosticUploadService(api, bundles, DiagnosticContextService.Shared, config, appState),
+            new CanvasService(config, credentials), whaleTasks, container, experts, voice,
+            new CliKeyService(config, credentials, appState), docInbox, new CloudDocAuthService(config, credentials),
+            personaDelegate, personaFolders);
+        MainWindow = main;
+
+        // Tray, floating window and hotkeys; the tray's notifications go to the main window.
+        var floating = new FloatingWindow();
+        var tray = new SystemTrayManager(appState, oauth, new ScreenCaptureService(), api);
+        tray.Initialize(floating);
+        if (tray.NotificationManager != null) main.SetNotificationManager(tray.NotificationManager);
+        new GlobalHotkeyService(oauth).Register(floating);
         ToastService.RegisterActivator(() => Dispatcher.BeginInvoke(() => updates.InstallUpdate(true)));
+
+        // The chat gateway is joined with the device token once the user is signed in.
+        async void ConnectChat(bool signedIn)
+        {
+            if (signedIn && credentials.LoadDeviceToken() is { Length: > 0 } token) await chat.ConnectWithTokenAsync(token);
+            else if (!signedIn) chat.Disconnect();
+        }
+        appState.AuthenticationChanged += (_, signedIn) => ConnectChat(signedIn);
+        if (appState.IsAuthenticated) ConnectChat(true);
 
         DeepLinkService.RegisterScheme();
         DeepLinkService.RegisterContextMenu();
         DeepLinkService.RegisterOfficeOpenWith();
         // Links from later processes arrive on the pipe thread; the router runs on the UI thread.
         DeepLinkService.StartServer(url => Dispatcher.BeginInvoke(() => DeepLinkService.RouteInProcess(url)));
+        main.Show();
+        // The link this process was started with goes through the same router.
+        if (link != null) DeepLinkService.RouteInProcess(link);
     }
 
     /// <summary>
