@@ -122,6 +122,7 @@ public partial class App : Application
             new CliKeyService(config, credentials, appState), docInbox, new CloudDocAuthService(config, credentials),
             personaDelegate, personaFolders);
         MainWindow = main;
+        DeepLinkService.InProcessRouter = main.RouteDeepLink;
 
         // Tray, floating window and hotkeys; the tray's notifications go to the main window.
         var floating = new FloatingWindow();
