@@ -16,9 +16,6 @@ public sealed class SlashSkillVm
     }
 
     public SceneHallItem Item { get; }
-    public string Name => Item.Name;
-    public string Description => Item.Description;
     /// <summary>别的专家的技能 = 专家名；本会话可直接用的为空。</summary>
     public string ExpertTag { get; }
-    public bool HasExpertTag => ExpertTag.Length > 0;
 }
