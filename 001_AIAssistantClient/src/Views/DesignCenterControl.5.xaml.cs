@@ -781,7 +781,7 @@ namespace AIAssistantClient.Views
             var off = InputBorderRest;
             // Add a new drop-zone? Add it here too (name = the content zone's brush).
             foreach (var b in new[] { Image1DropBrush, Image2DropBrush, StyleGarmentDropBrush, VmGarmentDropBrush, RefImageDropBrush })
-                ColorAnimateBorder(b, active ? on : off);
+                AnimateInputBorder(b, active ? on : off);
         }
 
     }
