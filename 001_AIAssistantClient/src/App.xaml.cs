@@ -31,6 +31,17 @@ public partial class App : Application
         ["AccentLightBrush"] = ("#E1F0FF", "#1D3550"),
         ["AccentMicroBrush"] = ("#F0F7FF", "#1A2736"),
         ["DesignBlueBrush"] = ("#3370FF", "#4C84FF"),
+        ["DesignFieldBrush"] = ("#F7F8FA", "#2C2C32"),
+        ["DesignLabelBrush"] = ("#1F2329", "#F0F0F2"),
+        ["DesignFieldTitleBrush"] = ("#1F2329", "#F0F0F2"),
+        ["DesignDescBrush"] = ("#646A73", "#A6A8AD"),
+        ["DesignTimeBrush"] = ("#8F959E", "#75777D"),
+        ["DesignSceneTitleBrush"] = ("#1F2329", "#F0F0F2"),
+        ["DesignPanelBorderBrush"] = ("#DEE0E3", "#3A3A40"),
+        ["DesignHairlineBrush"] = ("#EFF0F1", "#303036"),
+        ["DesignSelBrush"] = ("#E1EAFF", "#1D2C4D"),
+        ["DesignCardInnerBrush"] = ("#FFFFFF", "#242429"),
+        ["SegmentThumbBrush"] = ("#FFFFFF", "#3A3A40"),
     };
 
     protected override void OnStartup(StartupEventArgs e)
