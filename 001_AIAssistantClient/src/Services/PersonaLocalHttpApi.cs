@@ -76,8 +76,8 @@ public sealed class PersonaLocalHttpApi : IPersonaLocalApi
         {
             // 错误体：reason/message 在根上，或在 detail 对象里；detail 也可能就是一句话。
             var src = isObject && root.TryGetProperty("detail", out var det) && det.ValueKind == JsonValueKind.Object ? det : root;
-            var reason = Str(src, "reason") ?? Str(src, "error") ?? $"http_{http}";
-            var message = Str(src, "message") ?? Str(src, "msg") ?? Str(root, "detail") ?? $"服务器拒绝了这次请求（HTTP {http}）";
+            var reason = Models.PdJson.Str(src, "reason") ?? Models.PdJson.Str(src, "error") ?? $"http_{http}";
+            var message = Models.PdJson.Str(src, "message") ?? Models.PdJson.Str(src, "msg") ?? Models.PdJson.Str(root, "detail") ?? $"服务器拒绝了这次请求（HTTP {http}）";
             return PersonaLocalResult<T>.Fail(http, reason, message);
         }
         var data = isObject && root.TryGetProperty("data", out var d) && d.ValueKind == JsonValueKind.Object ? d : root;
@@ -104,10 +104,6 @@ public sealed class PersonaLocalHttpApi : IPersonaLocalApi
             || id.ValueKind != JsonValueKind.Number || !id.TryGetInt64(out var bindingId) || bindingId <= 0) return null;
         bool? mine = el.TryGetProperty("isThisDevice", out var d) && d.ValueKind is JsonValueKind.True or JsonValueKind.False
             ? d.GetBoolean() : null;
-        return new PersonaLocalBinding(bindingId, Str(el, "rootPath") ?? "", mine);
+        return new PersonaLocalBinding(bindingId, Models.PdJson.Str(el, "rootPath") ?? "", mine);
     }
-
-    private static string? Str(JsonElement o, string key)
-        => o.ValueKind == JsonValueKind.Object && o.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString() : null;
 }
