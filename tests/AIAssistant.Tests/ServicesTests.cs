@@ -218,4 +218,69 @@ public class ServicesTests : IDisposable
         Assert.Equal((false, 0, "network"), (r.Ok, r.Http, r.Reason));
         Assert.False(await syncer.RefreshBindingsAsync("network", fullAll: true));
     }
+
+    // ── 瑞士风 PPT：引擎页的桥命令 ──
+
+    [Fact]
+    public async Task Swiss_engine_bridge_answers_the_page_keeps_the_decks_page_count_and_resumes_from_the_checkpoint()
+    {
+        var cfg = Config();
+        cfg.TenantCode = "t" + Guid.NewGuid().ToString("N");
+        var store = new PPTSessionStore();
+        var evals = new List<string>();
+        SwissPptService Service() => new(new ServerlessAPIClient(cfg, new CredentialManager(), new HttpClient()), store, cfg)
+            { EvalJs = js => { lock (evals) evals.Add(js); } };
+        static System.Text.Json.JsonElement Args(string json) => System.Text.Json.JsonDocument.Parse(json).RootElement.Clone();
+        string Reply(string reqId) { lock (evals) return evals.LastOrDefault(e => e.Contains($"\"reqId\":\"{reqId}\"")) ?? ""; }
+        async Task<string> AwaitReply(string reqId, string part)
+        {
+            for (var i = 0; i < 200 && !Reply(reqId).Contains(part); i++) await Task.Delay(25);
+            return Reply(reqId);
+        }
+        var sid = Guid.NewGuid();
+        try
+        {
+            var svc = Service();
+            svc.RequestGenerate("# Q3 report\n- revenue", "Q3", sid, targetPages: 2);
+            svc.WebViewDidFinishLoad();
+            Assert.Contains(evals, e => e.StartsWith("window.__swissGenerate&&") && e.Contains("\"targetPages\":2"));
+            svc.HandleBridge("r1", "read_file", Args("{}"));
+            Assert.Contains("\"ok\":true,\"p\":\"# Q3 report\\n- revenue\"", Reply("r1"));
+            // 模型不通（127.0.0.1:1 没有服务）：页面拿到失败，而不是一直等。
+            svc.HandleBridge("r2", "ask_llm", Args("""{"system":"s","prompt":"p"}"""));
+            Assert.Contains("\"ok\":false", await AwaitReply("r2", "ok"));
+
+            svc.HandleBridge("r3", "ckpt_save", Args("""{"json":"{\"title\":\"Q3\",\"doneCount\":1,\"totalCount\":2,\"pages\":[\"a\"]}"}"""));
+            Assert.Equal("《Q3》已完成 1/2 页", svc.ResumableInfo);
+            const string deck = "<!doctype html><html><body><section class=\"bslide\">a</section><section class=\"bslide\">b</section></body></html>";
+            svc.HandleBridge("r4", "write_file", Args(System.Text.Json.JsonSerializer.Serialize(new { name = "Q3.html", content = deck })));
+            Assert.Equal(2, store.LoadAll().Single(s => s.Id == sid).SlideCount);
+            string? exported = null;
+            svc.ExportDeckHandler = (_, html) => { exported = html; return Task.FromResult(true); };
+            svc.HandleBridge("r5", "export_pdf", Args("""{"name":"Q3","content":""}"""));
+            Assert.Equal(deck, exported);
+            svc.HandleBridge("r6", "export_pptx", Args("""{"name":"Q3"}"""));
+            Assert.Contains("\"ok\":false", Reply("r6"));
+            svc.HandleBridge("", "__generate_done", Args("""{"ok":false}"""));
+            Assert.Equal((false, "生成失败，请重试"), (svc.IsGenerating, svc.Status));
+
+            // 重开客户端：断点还在，续生成把它连同会话 id 交回引擎页；完成后清掉。
+            svc.HandleBridge("r7", "ckpt_load", Args("{}"));
+            Assert.Contains("doneCount", await AwaitReply("r7", "doneCount"));
+            var again = Service();
+            Assert.True(again.HasResumableGeneration);
+            again.RequestResume();
+            again.WebViewDidFinishLoad();
+            Assert.Equal(sid, again.CurrentSessionId);
+            Assert.Contains(evals, e => e.StartsWith("window.__swissResumeGenerate && window.__swissResumeGenerate({") && e.Contains(sid.ToString()));
+            again.HandleBridge("r8", "ckpt_clear", Args("{}"));
+            Assert.False(Service().HasResumableGeneration);
+        }
+        finally
+        {
+            store.Delete(sid);
+            Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "AIAssistantClient", "swiss_ppt_ckpt", cfg.TenantCode!), true);
+        }
+    }
 }
