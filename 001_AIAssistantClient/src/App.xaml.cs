@@ -17,31 +17,33 @@ public partial class App : Application
     /// <summary>The monospace font of code blocks.</summary>
     public static FontFamily MonoFontFamily { get; } = new("Cascadia Mono, Consolas, Microsoft YaHei UI");
 
-    private static readonly Dictionary<string, (string Light, string Dark)> Palette = new()
+    /// <summary>The dark values of the palette brushes; the light ones are App.xaml's.</summary>
+    private static readonly Dictionary<string, string> DarkPalette = new()
     {
-        ["BackgroundBrush"] = ("#FFFFFF", "#1B1B1F"),
-        ["SurfaceBrush"] = ("#F7F8FA", "#242429"),
-        ["SurfaceDimBrush"] = ("#EEF0F3", "#2C2C32"),
-        ["TextPrimaryBrush"] = ("#1F2329", "#F0F0F2"),
-        ["TextSecondaryBrush"] = ("#646A73", "#A6A8AD"),
-        ["TextTertiaryBrush"] = ("#8F959E", "#75777D"),
-        ["BorderBrush"] = ("#DEE0E3", "#3A3A40"),
-        ["BorderSubtleBrush"] = ("#EFF0F1", "#303036"),
-        ["AccentBrush"] = ("#0084FF", "#3B9EFF"),
-        ["AccentLightBrush"] = ("#E1F0FF", "#1D3550"),
-        ["AccentMicroBrush"] = ("#F0F7FF", "#1A2736"),
-        ["DesignBlueBrush"] = ("#3370FF", "#4C84FF"),
-        ["DesignFieldBrush"] = ("#F7F8FA", "#2C2C32"),
-        ["DesignLabelBrush"] = ("#1F2329", "#F0F0F2"),
-        ["DesignFieldTitleBrush"] = ("#1F2329", "#F0F0F2"),
-        ["DesignDescBrush"] = ("#646A73", "#A6A8AD"),
-        ["DesignTimeBrush"] = ("#8F959E", "#75777D"),
-        ["DesignSceneTitleBrush"] = ("#1F2329", "#F0F0F2"),
-        ["DesignPanelBorderBrush"] = ("#DEE0E3", "#3A3A40"),
-        ["DesignHairlineBrush"] = ("#EFF0F1", "#303036"),
-        ["DesignSelBrush"] = ("#E1EAFF", "#1D2C4D"),
-        ["DesignCardInnerBrush"] = ("#FFFFFF", "#242429"),
-        ["SegmentThumbBrush"] = ("#FFFFFF", "#3A3A40"),
+        ["BackgroundBrush"] = "#1B1B1F",
+        ["SurfaceBrush"] = "#242429",
+        ["SurfaceDimBrush"] = "#2C2C32",
+        ["TextPrimaryBrush"] = "#F0F0F2",
+        ["TextSecondaryBrush"] = "#A6A8AD",
+        ["TextTertiaryBrush"] = "#75777D",
+        ["BorderBrush"] = "#3A3A40",
+        ["BorderSubtleBrush"] = "#303036",
+        ["AccentBrush"] = "#3B9EFF",
+        ["AccentLightBrush"] = "#1D3550",
+        ["AccentMicroBrush"] = "#1A2736",
+        ["DesignBlueBrush"] = "#4C84FF",
+        ["DesignFieldBrush"] = "#2C2C32",
+        ["DesignLabelBrush"] = "#F0F0F2",
+        ["DesignFieldTitleBrush"] = "#F0F0F2",
+        ["DesignDescBrush"] = "#A6A8AD",
+        ["DesignTimeBrush"] = "#75777D",
+        ["DesignSceneTitleBrush"] = "#F0F0F2",
+        ["DesignPanelBorderBrush"] = "#3A3A40",
+        ["DesignHairlineBrush"] = "#303036",
+        ["DesignSelBrush"] = "#1D2C4D",
+        ["DesignCardInnerBrush"] = "#242429",
+        ["SegmentThumbBrush"] = "#3A3A40",
+        ["NavRailBrush"] = "#2C2C32",
     };
 
     protected override void OnStartup(StartupEventArgs e)
@@ -49,10 +51,11 @@ public partial class App : Application
         base.OnStartup(e);
         // The process identity goes first: it must be set before any window or toast exists.
         ToastService.InitProcessIdentity();
-        // Single instance: a link for a running client is handed to it over the deep-link pipe.
+        CrashReporter.Install(this);
+        // Single instance: a second start hands its link (or, without one, a bring-to-front) to the running client.
         var link = DeepLinkService.GetUrlFromArgs(e.Args) ?? DeepLinkService.GetIngestUrlFromArgs(e.Args)
                    ?? OfficeFileRoute.FromArgs(e.Args);
-        if (link != null && DeepLinkService.ForwardToRunningInstance(link))
+        if (DeepLinkService.HandOverToRunningInstance(link))
         {
             Shutdown();
             return;
@@ -60,6 +63,8 @@ public partial class App : Application
 
         // The settings store comes first: the theme, the backend calls and the browser bridge read it.
         var config = new ConfigManager();
+        SidePanelFeature.Initialize(config.Get<System.Text.Json.JsonElement?>(SidePanelFeature.ConfigKey));
+        Resources["UiFont"] = UiFontFamily;
         ThemeManager.Shared.SetConfigManager(config);
         ApplyTheme(ThemeManager.Shared.IsDarkMode);
         // DarkModeChanged can fire on the theme watcher thread.
@@ -96,15 +101,15 @@ public partial class App : Application
         var conversations = new ConversationService(config, credentials, chat, appState, menu);
         chat.ConversationService = conversations;
         var container = new ContainerService(conversations);
-        // The local tool server resolves each tool call's folder from the session it names.
-        new NativeAPIServer
+        // The local tool server resolves each tool call's folder from the session it names; the tray and preferences show its state.
+        appState.LocalServiceStatus = new NativeAPIServer
         {
             ConversationFolderOf = sid => conversations.Conversations.FirstOrDefault(c => c.Id == sid) is { } c
                 ? conversations.WorkingFolderFor(c) : null,
             CurrentSessionId = () => chat.CurrentSessionId,
             InteractiveFolder = () => appState.WorkingFolderPath,
             OfficeEditorTool = OfficeEditorRegistry.ExecuteToolAsync,
-        }.Start();
+        }.Start() ? ServiceStatus.Ready : ServiceStatus.Error;
         var experts = new ExpertService(api, conversations);
         var design = new DesignService(api, config, appState);
         var voice = new VoiceService(config, credentials, new PcmPlayer());
@@ -136,11 +141,14 @@ public partial class App : Application
         DeepLinkService.InProcessRouter = main.RouteDeepLink;
 
         // Tray, floating window and hotkeys; the tray's notifications go to the main window.
-        var floating = new FloatingWindow();
         var tray = new SystemTrayManager(appState, oauth, new ScreenCaptureService(), api);
+        var floating = new FloatingWindow(appState, tray.ShowMainWindow);
         tray.Initialize(floating);
+        tray.SetMainWindow(main);
+        tray.BindUpdateService(updates);
         if (tray.NotificationManager != null) main.SetNotificationManager(tray.NotificationManager);
         new GlobalHotkeyService(oauth).Register(floating);
+        floating.Show();
         ToastService.RegisterActivator(() => Dispatcher.BeginInvoke(() => updates.InstallUpdate(true)));
 
         // The chat gateway is joined with the device token once the user is signed in.
@@ -150,6 +158,17 @@ public partial class App : Application
             else if (!signedIn) chat.Disconnect();
         }
         appState.AuthenticationChanged += (_, signedIn) => ConnectChat(signedIn);
+        // The remote service state that the tray and preferences show follows the gateway connection.
+        chat.PropertyChanged += (_, ev) =>
+        {
+            if (ev.PropertyName != nameof(WebSocketChatService.ConnectionState)) return;
+            appState.RemoteServiceStatus = chat.ConnectionState switch
+            {
+                WsConnectionState.Connected => ServiceStatus.Ready,
+                WsConnectionState.Reconnecting => ServiceStatus.Error,
+                _ => ServiceStatus.Unknown,
+            };
+        };
         if (appState.IsAuthenticated) ConnectChat(true);
 
         DeepLinkService.RegisterScheme();
@@ -169,12 +188,8 @@ public partial class App : Application
     private static void RestoreLogin(ConfigManager config, CredentialManager credentials, AppState appState)
     {
         if (string.IsNullOrEmpty(config.DeviceId) || string.IsNullOrEmpty(credentials.LoadDeviceToken())) return;
-        appState.DeviceId = config.DeviceId;
-        appState.UserName = config.UserName ?? "用户";
-        appState.UserUnionId = config.UserUnionId;
-        appState.UserAvatarUrl = config.UserAvatarUrl;
-        if (!string.IsNullOrEmpty(config.TenantName)) appState.TenantName = config.TenantName;
-        appState.IsAuthenticated = true;
+        PhoneLoginManager.ApplyIdentity(appState, config.DeviceId, config.UserName, config.UserUnionId, config.UserAvatarUrl,
+            config.TenantName);
     }
 
     /// <summary>The worker long-poll: tasks the server queues for this device run through the task executor.</summary>
@@ -201,10 +216,15 @@ public partial class App : Application
         }
     }
 
-    /// <summary>Swaps the palette's brushes for the light or dark set.</summary>
+    private readonly Dictionary<string, object> _lightPalette = new();
+
+    /// <summary>Swaps the palette's brushes for the dark set, or back to App.xaml's light ones.</summary>
     internal void ApplyTheme(bool dark)
     {
-        foreach (var (key, (light, darkHex)) in Palette)
-            Resources[key] = new SolidColorBrush((Color)ColorConverter.ConvertFromString(dark ? darkHex : light));
+        foreach (var (key, darkHex) in DarkPalette)
+        {
+            _lightPalette.TryAdd(key, Resources[key]);
+            Resources[key] = dark ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(darkHex)) : _lightPalette[key];
+        }
     }
 }

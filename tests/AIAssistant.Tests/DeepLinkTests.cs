@@ -43,18 +43,24 @@ public class DeepLinkTests
     }
 
     [Fact]
-    public async Task A_second_process_link_reaches_the_running_instance_router_over_the_pipe()
+    public async Task A_second_process_link_reaches_the_running_instance_router_over_the_pipe_and_a_plain_second_start_hands_over()
     {
         const string url = "swork://session?id=s1";
         Assert.False(DeepLinkService.ForwardToRunningInstance(url, 100));   // no instance: carry on as the first
+        Assert.False(DeepLinkService.HandOverToRunningInstance(url));       // the first start keeps its link
 
-        var routed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        DeepLinkService.InProcessRouter = routed.SetResult;
+        var routed = System.Threading.Channels.Channel.CreateUnbounded<string>();
+        DeepLinkService.InProcessRouter = u => routed.Writer.TryWrite(u);
         try
         {
             DeepLinkService.StartServer(u => DeepLinkService.RouteInProcess(u));
             Assert.True(DeepLinkService.ForwardToRunningInstance(url, 5000));
-            Assert.Equal(url, await routed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(url, await routed.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+            // A second start without a link exits and hands the running client a bare link: it only comes to the front.
+            Assert.True(DeepLinkService.HandOverToRunningInstance(null));
+            var plain = await routed.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("swork://", plain);
+            Assert.Null(DeepLinkService.ParseTab(plain));
         }
         finally { DeepLinkService.InProcessRouter = null; }
     }

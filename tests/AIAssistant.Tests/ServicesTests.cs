@@ -218,4 +218,17 @@ public class ServicesTests : IDisposable
         Assert.Equal((false, 0, "network"), (r.Ok, r.Http, r.Reason));
         Assert.False(await syncer.RefreshBindingsAsync("network", fullAll: true));
     }
+
+    [Fact]
+    public void A_crash_is_reported_once_with_its_stack_trimmed_and_the_font_folder_state()
+    {
+        var ex = new InvalidOperationException(new string('x', 3 * CrashReportShaping.StackLimit));
+        var body = CrashReporter.Report("dispatcher", ex)!;
+        Assert.StartsWith("source=dispatcher\nfonts=dir=MISSING(", body);
+        Assert.Contains("InvalidOperationException", body);                 // the head keeps the type,
+        Assert.Contains("中间省略", body);                                     // the middle is left out,
+        Assert.EndsWith(ex.ToString()[^50..], body);                          // the end stays
+        Assert.True(body.Length < ex.ToString().Length);
+        Assert.Null(CrashReporter.Report("domain", ex));                     // the same crash reaching AppDomain writes nothing
+    }
 }

@@ -123,7 +123,7 @@ public class ViewsTests : IDisposable
     public void Sidebar_drag_clamps_its_width_compacts_past_the_threshold_and_a_cancel_restores_it()
     {
         var s = new SidebarLayoutState();
-        s.Expand();
+        Assert.Equal(SidebarMode.Expanded, s.Mode);   // the sidebar starts expanded
         s.BeginDrag(280);
         s.DragTo(600);
         Assert.Equal(SidebarLayoutState.MaxWidth, s.Width);

@@ -54,4 +54,4 @@ public enum ViewNodeType { Folder, Grid, Image, Video }
 
 public enum IngestSource { UrlScheme }
 
-public enum ServiceStatus { Ready, Error }
+public enum ServiceStatus { Unknown, Ready, Error }

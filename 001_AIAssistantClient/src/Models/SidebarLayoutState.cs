@@ -9,7 +9,7 @@ namespace AIAssistantClient.Models;
 /// </summary>
 public sealed class SidebarLayoutState
 {
-    public SidebarMode Mode { get; private set; }
+    public SidebarMode Mode { get; private set; } = SidebarMode.Expanded;
     public double ExpandedWidth { get; private set; } = SidebarLayoutState.MinWidth;
     public double Width => Mode switch
     {

@@ -388,6 +388,20 @@ public static class DeepLinkService
         }
     }
 
+    private static Mutex? _instance;
+
+    /// <summary>
+    /// 单实例：已有客户端在运行时把 url 交给它（不带链接的再次启动发 swork://，只让它把窗口提到前台），
+    /// 返回 true 即本进程该退出。
+    /// </summary>
+    public static bool HandOverToRunningInstance(string? url)
+    {
+        _instance = new Mutex(false, PipeName, out var first);
+        if (first) return false;
+        ForwardToRunningInstance(url ?? Scheme + "://");
+        return true;
+    }
+
     // ===== 同进程内路由 =====
 
     /// <summary>宿主注册的路由处理器：swork:// 链接交给宿主处理。</summary>

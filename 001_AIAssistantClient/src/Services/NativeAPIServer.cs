@@ -36,14 +36,22 @@ public sealed class NativeAPIServer
     /// <summary>
     /// 只监听回环地址。用 TcpListener 而非 HttpListener：后者在 Windows 上绑 127.0.0.1 需要管理员
     /// 预留 URL。请求只有两种：带 Content-Length 的 POST /，和 GET /v1/excel/*；每个连接答一次即关。
+    /// 端口被占时返回 false（本地服务异常），不抛出。
     /// </summary>
-    public void Start()
+    public bool Start()
     {
-        if (_listener != null) return;
-        _listener = new TcpListener(IPAddress.Loopback, _port);
-        _listener.Start();
+        if (_listener != null) return true;
+        var listener = new TcpListener(IPAddress.Loopback, _port);
+        try { listener.Start(); }
+        catch (SocketException ex)
+        {
+            Logger.Warn($"[NativeAPI] 本机工具服务启动失败 127.0.0.1:{_port}：{ex.Message}");
+            return false;
+        }
+        _listener = listener;
         Logger.Info($"[NativeAPI] 本机工具服务已启动 127.0.0.1:{_port}");
-        _ = Task.Run(() => AcceptLoopAsync(_listener));
+        _ = Task.Run(() => AcceptLoopAsync(listener));
+        return true;
     }
 
     public void Stop()

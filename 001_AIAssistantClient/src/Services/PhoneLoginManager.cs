@@ -89,17 +89,9 @@ public class PhoneLoginManager
         // The token is written to credentials, not config, after the config identity is set.
         _credentials.SaveDeviceToken(result.DeviceToken);
 
-        _appState.DeviceId = result.DeviceId;
-        _appState.UserName = result.UserName ?? "用户";
-        _appState.UserUnionId = result.UserUnionId;
-        _appState.UserAvatarUrl = result.AvatarUrl;
-        if (!string.IsNullOrEmpty(result.TenantName))
-        {
-            _appState.TenantName = result.TenantName;
-        }
         // Authentication is flipped only after config, credentials and app state all hold the new
         // identity, so anything reacting to it sees a complete login.
-        _appState.IsAuthenticated = true;
+        ApplyIdentity(_appState, result.DeviceId, result.UserName, result.UserUnionId, result.AvatarUrl, result.TenantName);
         _appState.ShowBubble("登录成功，欢迎使用！", BubbleType.Success, 4000);
 
         // 拿到 DeviceToken 就是恢复的证据：解除托管不可用态。
@@ -107,5 +99,20 @@ public class PhoneLoginManager
         {
             _appState.RaiseAccountReauthenticated();
         }
+    }
+
+    /// <summary>身份进 AppState，最后置已登录；登录成功与启动时恢复已存登录（App.RestoreLogin）都经这里。</summary>
+    internal static void ApplyIdentity(AppState appState, string? deviceId, string? userName, string? unionId,
+        string? avatarUrl, string? tenantName)
+    {
+        appState.DeviceId = deviceId;
+        appState.UserName = userName ?? "用户";
+        appState.UserUnionId = unionId;
+        appState.UserAvatarUrl = avatarUrl;
+        if (!string.IsNullOrEmpty(tenantName))
+        {
+            appState.TenantName = tenantName;
+        }
+        appState.IsAuthenticated = true;
     }
 }

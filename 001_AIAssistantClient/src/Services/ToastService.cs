@@ -12,7 +12,8 @@ namespace AIAssistantClient.Services;
 /// </summary>
 public static class ToastService
 {
-    public const string AumId = "SyneRen.AIAssistantClient";
+    /// <summary>安装器给快捷方式盖的是同一个 ID（InstallService.ToastAumId），两边必须一致。</summary>
+    public const string AumId = "SWork.AIAssistantClient";
 
     [DllImport("shell32.dll", PreserveSig = false)]
     private static extern void SetCurrentProcessExplicitAppUserModelID(
@@ -31,7 +32,7 @@ public static class ToastService
             // grouped under a different identity. PreserveSig = false turns a failing HRESULT into
             // an exception, which is caught below.
             SetCurrentProcessExplicitAppUserModelID(AumId);
-            Logger.Info("[Toast] 进程 AUMID 已设置 SyneRen.AIAssistantClient");
+            Logger.Info("[Toast] 进程 AUMID 已设置 " + AumId);
         }
         catch (Exception ex) { Logger.Warn("[Toast] 设置 AUMID 失败: " + ex.Message); }
     }

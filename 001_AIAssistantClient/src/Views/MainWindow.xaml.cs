@@ -359,6 +359,7 @@ public partial class MainWindow : Window
         // This is the initial view. It runs after all wiring so chat handlers are in place.
         SelectTab(NavTab.Chat);
 
+        SourceInitialized += (_, _) => _micaEnabled = WindowBackdrop.TryEnableMica(this, ThemeManager.Shared.IsDarkMode);
         // Refresh highlight colors when dark mode changes (button colors are hardcoded, not DynamicResource)
         ThemeManager.Shared.DarkModeChanged += isDark => Dispatcher.InvokeAsync(() =>
         {
