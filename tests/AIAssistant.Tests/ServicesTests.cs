@@ -88,6 +88,34 @@ public class ServicesTests : IDisposable
     // ── 专家 ──
 
     [Fact]
+    public async Task Voice_transcription_goes_out_authless_with_no_sign_in_headers()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var cfg = Config();
+        cfg.Set("api_base_url", $"http://127.0.0.1:{port}");
+        cfg.DeviceId = "dev1";
+        ApiHttp.Init(cfg, new CredentialManager());
+
+        var transcribing = new VoiceService(cfg, new CredentialManager(), null!).TranscribeAsync(new byte[] { 1, 2 });
+        var ctx = await listener.GetContextAsync();
+        var headers = ctx.Request.Headers;
+        var body = Encoding.UTF8.GetBytes("{\"text\":\"你好\"}");
+        ctx.Response.OutputStream.Write(body);
+        ctx.Response.Close();
+
+        Assert.Equal("你好", await transcribing);
+        Assert.Equal("/api/native/voice/transcribe", ctx.Request.Url!.AbsolutePath);
+        Assert.Null(headers["Authorization"]);
+        Assert.Null(headers["X-Device-ID"]);
+    }
+
+    [Fact]
     public async Task Experts_list_loads_from_the_manifest_and_a_failed_reload_keeps_it()
     {
         var fail = false;

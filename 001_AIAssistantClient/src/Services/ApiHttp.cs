@@ -20,7 +20,8 @@ namespace AIAssistantClient.Services
 
         /// <param name="timeout">HttpClient 超时。</param>
         /// <param name="allowAutoRedirect">关掉时 3xx 原样交回调用方。</param>
-        public static HttpClient Create(TimeSpan timeout, bool allowAutoRedirect = true)
+        /// <param name="authless">不带登录 token / 设备 ID。</param>
+        public static HttpClient Create(TimeSpan timeout, bool allowAutoRedirect = true, bool authless = false)
         {
             // Without Init a plain client is still returned so callers keep working, just without
             // the injected headers.
@@ -33,7 +34,7 @@ namespace AIAssistantClient.Services
             // A handler is built per client, so each HttpClient owns its own chain and inner
             // handler.
             var handler = new AuthTenantHandler(_config, _credentials)
-            { InnerHandler = new HttpClientHandler { AllowAutoRedirect = allowAutoRedirect } };
+            { Authless = authless, InnerHandler = new HttpClientHandler { AllowAutoRedirect = allowAutoRedirect } };
             return new HttpClient(handler) { Timeout = timeout };
         }
     }
@@ -49,10 +50,12 @@ namespace AIAssistantClient.Services
             _credentials = credentials;
         }
 
+        public bool Authless { get; init; }
+
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             // 每次请求现取 token（凭据可能刚被更新）。
-            if (request.Headers.Authorization == null)
+            if (!Authless && request.Headers.Authorization == null)
             {
                 // The token is read for every request, so a refreshed credential applies without
                 // rebuilding clients.

@@ -314,6 +314,7 @@ namespace AIAssistantClient.Services
                 case"config.open":OpenFixed(AppDir);break;
                 case"browser.store":OpenFixed("https://chromewebstore.google.com/detail/gnbioahlgkooomeeaglcoabkfnibdjof");break;
                 case"browser.restore":UpdateBrowserIds(new[]{"gnbioahlgkooomeeaglcoabkfnibdjof"});break;
+                case"apps.edit":new Views.ComputerUseAuthWindow(_state){Owner=Application.Current.MainWindow}.ShowDialog();break;
                 case"diagnostics.refresh":if(_health is null)throw new InvalidOperationException("健康检查服务尚未就绪");await _health.CaptureAsync("settings");if(Current(epoch,session))await RefreshAsync("diagnostics",epoch,session);break;
                 case"diagnostics.export":
                     if(_bundle is null)throw new InvalidOperationException("诊断包服务尚未就绪");_diagFailed=false;_diagExportPath="";

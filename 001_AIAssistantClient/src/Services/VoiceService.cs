@@ -357,7 +357,7 @@ namespace AIAssistantClient.Services
             {
                 // The whole request, including upload, is limited to 12 seconds. Any exception
                 // returns null.
-                using var client = ApiHttp.Create(TimeSpan.FromSeconds(12), true);
+                using var client = ApiHttp.Create(TimeSpan.FromSeconds(12), authless: true);
                 using var req = new HttpRequestMessage(HttpMethod.Post,
                     ApiBase + "/api/native/voice/transcribe");
                 req.Content = new ByteArrayContent(pcm);
@@ -456,7 +456,7 @@ namespace AIAssistantClient.Services
         {
             try
             {
-                using var client = ApiHttp.Create(TimeSpan.FromSeconds(120), true);
+                using var client = ApiHttp.Create(TimeSpan.FromSeconds(120), authless: true);
                 var payload = new Dictionary<string, object?> { ["text"] = text, ["voice"] = voice };
                 if (messageId is not null) payload["message_id"] = messageId;
 

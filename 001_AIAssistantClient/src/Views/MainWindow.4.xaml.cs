@@ -789,11 +789,10 @@ public partial class MainWindow : Window
         // any team is picked.
         string tenantCode = _config.TenantCode ?? "";
         FeatureConfig cfg = await _api.FetchFeatureConfigAsync(tenantCode);
-        _appState.FeatureConfig = cfg;
         await _designService.FetchRemoteCapabilitiesAsync();
-        // This is not awaited. The UI applies the config on the dispatcher while the team name and
-        // Feishu status load.
-        Dispatcher.InvokeAsync(() => ApplyFeatureConfig(cfg));
+        // Setting it has the UI apply the config on the dispatcher (the AppState listener in the
+        // constructor), not awaited, while the team name and Feishu status load.
+        _appState.FeatureConfig = cfg;
 
         if (!string.IsNullOrEmpty(tenantCode) && _appState.IsAuthenticated)
         {

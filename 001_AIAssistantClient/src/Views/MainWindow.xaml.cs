@@ -129,7 +129,16 @@ public partial class MainWindow : Window
         {
             if (_settingsWebControl != null && _activeTab == NavTab.Prefs) ReloadSettingsPage();
         });
-        _appState.AccountReauthenticated += (_, _) => _webChatSkills.Clear();
+        // 添加账号（已登录时再登录另一企业）：走团队菜单切换的同一路径重初始化，并按新账号重拉团队菜单。
+        _appState.AccountReauthenticated += (_, _) =>
+        {
+            _webChatSkills.Clear();
+            _ = Dispatcher.InvokeAsync(async () =>
+            {
+                await ApplyTenantSelectionAsync(_config.TenantCode ?? "", _config.TenantName ?? "", true);
+                await RefreshTeamMenuAsync();
+            });
+        };
         _knowledgeService = knowledgeService;
         _assetService = assetService;
         _ingestService = ingestService;
@@ -267,6 +276,9 @@ public partial class MainWindow : Window
             // 预览可见路径变更 → 同步右侧预览栏（顶兄弟窗口场景下切 tab 不重触发 _previewState 赋值）
             else if (e.PropertyName == nameof(AppState.PreviewVisiblePath))
                 Dispatcher.InvokeAsync(() => Dispatcher.InvokeAsync(ApplyFilePreview, DispatcherPriority.Background));
+            // 功能开关（启动加载、设置页「拉取最新配置」）写入即应用到界面
+            else if (e.PropertyName == nameof(AppState.FeatureConfig))
+                Dispatcher.InvokeAsync(() => ApplyFeatureConfig(_appState.FeatureConfig));
         };
 
         _updateService.PropertyChanged += (_, e) =>

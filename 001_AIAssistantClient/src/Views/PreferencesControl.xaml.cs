@@ -200,7 +200,7 @@ public partial class PreferencesControl : UserControl
 
     private static void AnimateProgress(ProgressBar progressBar, double value)
     {
-        // Clamped to the bar's range (0–100 in XAML) so an out-of-range progress value cannot
+        // Clamped to the bar's range (0–1 in XAML) so an out-of-range progress value cannot
         // drive the animation past either end.
         var clamped = Math.Clamp(value, progressBar.Minimum, progressBar.Maximum);
         var animation = new System.Windows.Media.Animation.DoubleAnimation

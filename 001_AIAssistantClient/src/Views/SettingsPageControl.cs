@@ -21,6 +21,9 @@ public sealed class SettingsPageControl : UserControl
     {
         var retry = new Button { Content = "重试网页设置", Margin = new Thickness(12, 0, 0, 0) };
         retry.Click += (_, _) => RetryRequested?.Invoke(this, EventArgs.Empty);
+        retry.SetResourceReference(StyleProperty, "DialogSecondaryBtn");
+        SetResourceReference(BackgroundProperty, "BackgroundBrush");
+        SetResourceReference(ForegroundProperty, "TextPrimaryBrush");
         _banner = new Border
         {
             Padding = new Thickness(12, 6, 12, 6),
@@ -31,6 +34,7 @@ public sealed class SettingsPageControl : UserControl
                 Children = { new TextBlock { Text = "正在使用旧版设置", VerticalAlignment = VerticalAlignment.Center }, retry },
             },
         };
+        _banner.SetResourceReference(Border.BackgroundProperty, "SurfaceDimBrush");
         var root = new DockPanel();
         DockPanel.SetDock(_banner, Dock.Top);
         root.Children.Add(_banner);
