@@ -96,7 +96,8 @@ public partial class App : Application
         var conversations = new ConversationService(config, credentials, chat, appState, menu);
         chat.ConversationService = conversations;
         var container = new ContainerService(conversations);
-        // The local tool server resolves each tool call's folder from the session it names.
+        // The local tool server resolves each tool call's folder from the session it names; page tools go
+        // to the side panel, uploads through the API client, and input only to the apps the user authorised.
         new NativeAPIServer
         {
             ConversationFolderOf = sid => conversations.Conversations.FirstOrDefault(c => c.Id == sid) is { } c
@@ -104,6 +105,9 @@ public partial class App : Application
             CurrentSessionId = () => chat.CurrentSessionId,
             InteractiveFolder = () => appState.WorkingFolderPath,
             OfficeEditorTool = OfficeEditorRegistry.ExecuteToolAsync,
+            WebviewTool = Views.SidePanel.SidePanelWebTools.ExecuteAsync,
+            Api = api,
+            AppAuthorized = appState.IsAppAuthorized,
         }.Start();
         var experts = new ExpertService(api, conversations);
         var design = new DesignService(api, config, appState);

@@ -26,7 +26,11 @@ public class LocalToolsTests : IDisposable
         _base = $"http://127.0.0.1:{port}/";
         var folder = Path.Combine(_root, "session");
         Directory.CreateDirectory(folder);
-        _server = new NativeAPIServer(port) { ConversationFolderOf = sid => sid == "s1" ? ConversationFolder.Of(folder) : null };
+        _server = new NativeAPIServer(port)
+        {
+            ConversationFolderOf = sid => sid == "s1" ? ConversationFolder.Of(folder) : null,
+            WebviewTool = (_, _) => throw new InvalidOperationException("no page here"),
+        };
         _server.Start();
     }
 
@@ -75,6 +79,34 @@ public class LocalToolsTests : IDisposable
         var unknown = await CallAsync(new { action = "teleport" }, "s1");
         Assert.False(unknown.GetProperty("ok").GetBoolean());
         Assert.Equal("unsupported_action", unknown.GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task Search_edit_and_commands_run_in_the_session_folder_and_not_outside()
+    {
+        var folder = Path.Combine(_root, "session");
+        File.WriteAllText(Path.Combine(folder, "plan.md"), "draft v1");
+        var found = await CallAsync(new { action = "file_search", query = "plan" }, "s1");
+        Assert.Equal(Path.Combine(folder, "plan.md"), Assert.Single(found.GetProperty("files").EnumerateArray()).GetProperty("path").GetString());
+
+        var edited = await CallAsync(new { action = "file_edit", path = "plan.md", old_string = "v1", new_string = "v2" }, "s1");
+        Assert.True(edited.GetProperty("ok").GetBoolean());
+        Assert.Equal("draft v2", File.ReadAllText(Path.Combine(folder, "plan.md")));
+
+        var ran = await CallAsync(new { action = "shell_exec", command = "echo done> out.txt" }, "s1");
+        Assert.Equal(0, ran.GetProperty("exit_code").GetInt32());
+        Assert.True(File.Exists(Path.Combine(folder, "out.txt")));
+        var outside = await CallAsync(new { action = "shell_exec", command = "echo x> out.txt", dir = _root }, "s1");
+        Assert.Equal("path_denied", outside.GetProperty("code").GetString());
+        Assert.False(File.Exists(Path.Combine(_root, "out.txt")));
+    }
+
+    [Fact]
+    public async Task A_page_tool_call_for_a_tab_not_open_in_the_session_is_refused()
+    {
+        var refused = await CallAsync(new { action = "webview_eval", tab_id = "web:gone", session_id = "s1", script = "1" }, "s1");
+        Assert.False(refused.GetProperty("ok").GetBoolean());
+        Assert.Equal("tab_not_found", refused.GetProperty("reason").GetString());
     }
 
     [Fact]

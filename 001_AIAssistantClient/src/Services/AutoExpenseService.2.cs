@@ -415,7 +415,7 @@ namespace AIAssistantClient.Services
                 : "";
         }
 
-        private static string MimeOf(string path)
+        internal static string MimeOf(string path)
         {
             string ext = Path.GetExtension(path).ToLowerInvariant();
             return ext switch

@@ -101,7 +101,7 @@ public static class CriteriaExtractor
 
     // ---- 本地可单测的段 ----
 
-    private static readonly JsonSerializerOptions RequestJson = new JsonSerializerOptions
+    internal static readonly JsonSerializerOptions RequestJson = new JsonSerializerOptions
     {
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping // 中文别写成 \uXXXX 喂模型
     };

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -11,8 +12,9 @@ namespace AIAssistantClient.Services;
 
 /// <summary>
 /// 本机工具服务（127.0.0.1:9123）：聊天的 tool_invoke 经 POST / 转来（带会话头），
-/// Excel 面板经 GET /v1/excel/* 读写工作簿。本机文件动作先按 NativeCallScope 判会话文件夹，
-/// 再按 PathClamp 判路径；未实现的动作回 ok=false。
+/// Excel 面板经 GET /v1/excel/* 读写工作簿。本机文件/命令动作先按 NativeCallScope 判会话文件夹，
+/// 再按 PathClamp 判路径（命令在会话文件夹里跑）；截屏、键鼠输入与 webview_* 页面工具也在这里执行；
+/// 不认识的动作回 ok=false。
 /// </summary>
 public sealed class NativeAPIServer
 {
@@ -28,6 +30,13 @@ public sealed class NativeAPIServer
     public Func<string?> InteractiveFolder { get; set; } = () => null;
     /// <summary>office_editor 交给打开着这个文件的编辑器（工具输入、会话 id、文件夹绑定 → 回复）。</summary>
     public Func<string, string, FolderBinding, Task<string>>? OfficeEditorTool { get; set; }
+    /// <summary>webview_* 页面工具交侧边面板执行（动作名、工具输入 → 回执）；落点判不出的已在这里回绝。</summary>
+    public Func<string, IReadOnlyDictionary<string, JsonElement>, Task<object>>? WebviewTool { get; set; }
+    /// <summary>oss_upload 与截图走聊天附件的上传链接；未设时上传失败。</summary>
+    public ServerlessAPIClient? Api { get; set; }
+    public IScreenCaptureService ScreenCapture { get; set; } = new ScreenCaptureService();
+    /// <summary>screen_control 只操作这里放行的应用（进程名，AppState.IsAppAuthorized）。</summary>
+    public Func<string, bool> AppAuthorized { get; set; } = _ => false;
     /// <summary>普通聊天（无文件夹）下相对路径的落点。</summary>
     public string WorkspaceDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SWork");
 
@@ -124,18 +133,15 @@ public sealed class NativeAPIServer
         return -1;
     }
 
-    /// <summary>回复要喂给模型：中文别写成 \uXXXX。</summary>
-    internal static readonly JsonSerializerOptions Relaxed = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-
     private static string Ok(object extra)
     {
         var d = JsonSerializer.SerializeToNode(extra)!.AsObject();
         d["ok"] = true;
-        return d.ToJsonString(Relaxed);
+        return d.ToJsonString(CriteriaExtractor.RequestJson);
     }
 
     private static string Error(string code, string message)
-        => JsonSerializer.Serialize(new { ok = false, code, error = message }, Relaxed);
+        => JsonSerializer.Serialize(new { ok = false, code, error = message }, CriteriaExtractor.RequestJson);
 
     /// <summary>一次工具调用：会话 → 文件夹绑定 → 拒绝判定 → 路径判定 → 执行。</summary>
     internal async Task<string> InvokeAsync(string toolInputJson, string? sessionId)
@@ -231,6 +237,113 @@ public sealed class NativeAPIServer
                         : new Dictionary<string, string>();
                     return WriteWorkbook(p, Str(input, "sheet"), cells);
                 }
+                case "file_edit":
+                {
+                    var p = Resolve(pathArg, PathIntent.Write, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    var text = File.ReadAllText(p);
+                    var old = Str(input, "old_string") ?? "";
+                    var at = old.Length == 0 ? -1 : text.IndexOf(old, StringComparison.Ordinal);
+                    if (at < 0) return Error("no_match", "文件里找不到 old_string：" + p);
+                    File.WriteAllText(p, text[..at] + Str(input, "new_string") + text[(at + old.Length)..]);
+                    return Ok(new { path = p });
+                }
+                // file_scan 是不带条件的 file_search：整理文件夹前列出其中全部文件。
+                case "file_search" or "file_scan":
+                {
+                    var p = Resolve(Str(input, "dir") ?? folderRoot ?? WorkspaceDir, PathIntent.Read, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    var query = Str(input, "query") ?? "";
+                    var ext = Str(input, "ext")?.TrimStart('.');
+                    var files = new DirectoryInfo(p).EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true })
+                        .Where(f => f.Name.Contains(query, StringComparison.OrdinalIgnoreCase)
+                                    && (ext == null || f.Extension.Equals("." + ext, StringComparison.OrdinalIgnoreCase)))
+                        .Take(500).Select(f => new { path = f.FullName, size = f.Length, modified = f.LastWriteTime }).ToList();
+                    return Ok(new { dir = p, files });
+                }
+                // 先判完全部路径再动：有一条越界就一个都不移动。
+                case "file_organize_apply":
+                {
+                    var plan = new List<(string Src, string Dest)>();
+                    foreach (var m in Items(input, "moves"))
+                    {
+                        var src = Resolve(Str(m, "src"), PathIntent.Write, out var denied);
+                        var dest = src == null ? null : Resolve(Str(m, "dest"), PathIntent.Write, out denied);
+                        if (dest == null) return Error("path_denied", denied!);
+                        plan.Add((src!, dest));
+                    }
+                    foreach (var (src, dest) in plan)
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                        File.Move(src, dest);
+                    }
+                    return Ok(new { moved = plan.Count });
+                }
+                case "shell_exec":
+                {
+                    var cwd = Resolve(Str(input, "dir") ?? folderRoot ?? WorkspaceDir, PathIntent.Write, out var denied);
+                    if (cwd == null) return Error("path_denied", denied!);
+                    var command = Str(input, "command") ?? "";
+                    Directory.CreateDirectory(cwd);
+                    // cmd 先切到 UTF-8 代码页，输出才按 UTF-8 读得对。
+                    return await RunAsync(OperatingSystem.IsWindows() ? new ProcessStartInfo("cmd.exe", $"/s /c \"chcp 65001>nul & {command}\"")
+                        : new ProcessStartInfo("/bin/sh", new[] { "-c", command }), cwd);
+                }
+                // officecli <command> <文件> [args…]：文件按 PathClamp 判过再交给它。
+                case "officecli":
+                {
+                    if (ResolveOfficeCliExe() is not { } exe) return Error("officecli_missing", "本机没有装 OfficeCLI");
+                    var p = Resolve(pathArg, PathIntent.Write, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    var psi = new ProcessStartInfo(exe) { ArgumentList = { Str(input, "command") ?? "view", p } };
+                    foreach (var a in Items(input, "args")) psi.ArgumentList.Add(a.ToString());
+                    psi.Environment["OFFICECLI_RESIDENT_FLUSH"] = "each";
+                    psi.Environment["OFFICECLI_SKIP_UPDATE"] = "1";
+                    return await RunAsync(psi, Path.GetDirectoryName(p)!);
+                }
+                case "oss_upload":
+                {
+                    var p = Resolve(pathArg, PathIntent.Read, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    var up = await UploadAsync(p);
+                    return up.OssUrl != null ? Ok(new { path = p, url = up.OssUrl })
+                        : Error("upload_failed", up.QuotaMessage ?? up.FailureReason ?? "上传失败");
+                }
+                case "file_download":
+                {
+                    var p = Resolve(pathArg, PathIntent.Write, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(50) };
+                    var bytes = await http.GetByteArrayAsync(Str(input, "url"));
+                    Directory.CreateDirectory(Path.GetDirectoryName(p)!);
+                    await File.WriteAllBytesAsync(p, bytes);
+                    return Ok(new { path = p, size = bytes.Length });
+                }
+                case "project_memory_append":
+                {
+                    if (folderRoot == null) return Error("no_folder", "这个会话没有项目文件夹，记不了项目记忆");
+                    ProjectMemoryStore.AppendNote(folderRoot, Str(input, "text") ?? "");
+                    return Ok(new { path = ProjectMemoryBoard.MemoryPath(folderRoot) });
+                }
+                case "open_file" or "reveal_file":
+                {
+                    var p = Resolve(pathArg, PathIntent.Read, out var denied);
+                    if (p == null) return Error("path_denied", denied!);
+                    Process.Start(action == "open_file" ? new ProcessStartInfo(p) { UseShellExecute = true }
+                        : new ProcessStartInfo("explorer.exe", $"/select,\"{p}\""));
+                    return Ok(new { path = p });
+                }
+                case "screen_capture":
+                {
+                    var (shot, resolution) = await ScreenCapture.CaptureScreenAsync();
+                    if (shot == null) return Error("capture_failed", "截屏失败");
+                    return Ok(new { path = shot, resolution, url = (await UploadAsync(shot)).OssUrl });
+                }
+                case "screen_control":
+                    return ScreenInput.Run(Str(input, "operation") ?? "", input, AppAuthorized) is { } refused
+                        ? Error("app_not_authorized", refused) : Ok(new { });
+                case var _ when action.StartsWith("webview_", StringComparison.Ordinal) && WebviewTool != null:
+                    return await WebviewAsync(action, input);
                 default:
                     return Error("unsupported_action", "本机不支持这个动作：" + action);
             }
@@ -243,6 +356,51 @@ public sealed class NativeAPIServer
 
     private static string? Str(JsonElement o, string name)
         => o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+    private static IEnumerable<JsonElement> Items(JsonElement o, string name)
+        => o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array ? v.EnumerateArray() : Enumerable.Empty<JsonElement>();
+
+    /// <summary>跑一个命令行程序，最多等 50 秒（转发工具调用的一方只等 58 秒），回退出码与输出。</summary>
+    private static async Task<string> RunAsync(ProcessStartInfo psi, string workingDirectory)
+    {
+        psi.WorkingDirectory = workingDirectory;
+        psi.UseShellExecute = false;
+        psi.CreateNoWindow = true;
+        psi.RedirectStandardOutput = psi.RedirectStandardError = true;
+        psi.StandardOutputEncoding = psi.StandardErrorEncoding = Encoding.UTF8;
+        using var proc = Process.Start(psi)!;
+        var stdout = proc.StandardOutput.ReadToEndAsync();
+        var stderr = proc.StandardError.ReadToEndAsync();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(50));
+        try { await proc.WaitForExitAsync(cts.Token); }
+        catch (OperationCanceledException)
+        {
+            proc.Kill(true);
+            return Error("timed_out", "命令 50 秒内没有结束，已终止");
+        }
+        return Ok(new { exit_code = proc.ExitCode, stdout = await stdout, stderr = await stderr });
+    }
+
+    /// <summary>本机文件传到对象存储（聊天附件的上传链接），回公开地址或失败原因。</summary>
+    private async Task<ServerlessAPIClient.ChatAttachmentUploadResult> UploadAsync(string path)
+        => Api == null ? new ServerlessAPIClient.ChatAttachmentUploadResult { FailureReason = "未登录" }
+            : await Api.ChatAttachmentUploadAsync(await File.ReadAllBytesAsync(path), Path.GetFileName(path), AutoExpenseService.MimeOf(path));
+
+    /// <summary>
+    /// webview_* 页面工具：先在 UI 线程上按 tab_id 判落点，tab 不在本会话或不是网页就按 WebviewRefusal 回绝，
+    /// 本会话没有网页 tab 也不执行；其余交侧边面板执行，网页截图传上去给模型看。
+    /// </summary>
+    private async Task<string> WebviewAsync(string action, JsonElement input)
+    {
+        var p = input.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.Clone());
+        var target = SidePanelProtocol.WebTarget.None;
+        SidePanelProtocol.RunOnUi(() => target = SidePanelProtocol.ResolveWebTarget(p));
+        if (target.Refusal is { } reason) return SidePanelProtocol.WebviewRefusal(reason, action).ToJsonString(CriteriaExtractor.RequestJson);
+        if (target.Kind == SidePanelProtocol.WebTargetKind.None) return Error("no_web_tab", action + "：本会话没有打开的网页 tab");
+        var result = await WebviewTool!(action, p);
+        if (result is Dictionary<string, object> d && d.GetValueOrDefault("path") is string shot) d["url"] = (await UploadAsync(shot)).OssUrl!;
+        return JsonSerializer.Serialize(result, CriteriaExtractor.RequestJson);
+    }
 
     /// <summary>Excel 面板：GET /v1/excel/read?path=&amp;sheet= 与 /v1/excel/write?path=&amp;sheet=&amp;cell=&amp;value=。</summary>
     private string Excel(string op, System.Collections.Specialized.NameValueCollection q)

@@ -183,7 +183,7 @@ internal static class OfficeEditorRegistry
                 if (!current()) return null;
                 context["guidance"] = OfficePdfPolicy.Guidance(capabilities["capabilities"] as JsonObject ?? capabilities);
             }
-            return "当前打开的本地文档（用 office_editor 工具按 path 操作，写入须带 instanceId/documentKey/expectedRevision）：\n" + context.ToJsonString(NativeAPIServer.Relaxed);
+            return "当前打开的本地文档（用 office_editor 工具按 path 操作，写入须带 instanceId/documentKey/expectedRevision）：\n" + context.ToJsonString(CriteriaExtractor.RequestJson);
         }
         catch (IOException ex)
         {
@@ -203,22 +203,22 @@ internal static class OfficeEditorRegistry
         var command = Str("command") ?? "";
         var editor = path.Length == 0 ? null : FindCurrent(path);
         if (editor == null)
-            return new JsonObject { ["ok"] = false, ["code"] = "editor_not_open", ["error"] = "这个文件没有在编辑器中打开：" + path }.ToJsonString(NativeAPIServer.Relaxed);
+            return new JsonObject { ["ok"] = false, ["code"] = "editor_not_open", ["error"] = "这个文件没有在编辑器中打开：" + path }.ToJsonString(CriteriaExtractor.RequestJson);
         if (NativeCallScope.DenyReason("office_editor", binding, editor.OwnsConversation(sessionId)) is { } deny)
-            return new JsonObject { ["ok"] = false, ["code"] = "session_folder_unresolved", ["error"] = deny }.ToJsonString(NativeAPIServer.Relaxed);
+            return new JsonObject { ["ok"] = false, ["code"] = "session_folder_unresolved", ["error"] = deny }.ToJsonString(CriteriaExtractor.RequestJson);
         JsonObject payload;
         try { payload = OfficeEditorPayload.Read(request, out _); }
-        catch (IOException ex) { return OfficeEditorPayload.Failure(path, request, ex.Message).ToJsonString(NativeAPIServer.Relaxed); }
+        catch (IOException ex) { return OfficeEditorPayload.Failure(path, request, ex.Message).ToJsonString(CriteriaExtractor.RequestJson); }
         if (command != "get_state" && !OfficeEditorTarget.Matches(editor.InstanceId, editor.DocumentKey, payload))
             return new JsonObject { ["ok"] = false, ["code"] = "stale_identity", ["error"] = "instanceId/documentKey 与当前编辑器不一致，请先 get_state", ["command"] = command,
-                ["diagnostic"] = OfficeEditorTarget.Diagnose(editor.InstanceId, editor.DocumentKey, payload) }.ToJsonString(NativeAPIServer.Relaxed);
+                ["diagnostic"] = OfficeEditorTarget.Diagnose(editor.InstanceId, editor.DocumentKey, payload) }.ToJsonString(CriteriaExtractor.RequestJson);
         try
         {
             var result = await editor.Dispatcher.InvokeAsync(() => editor.SendAsync(command, OfficeEditorTarget.AdapterPayload(payload))).Task.Unwrap();
             result["instanceId"] = editor.InstanceId;
             result["documentKey"] = editor.DocumentKey;
-            return result.ToJsonString(NativeAPIServer.Relaxed);
+            return result.ToJsonString(CriteriaExtractor.RequestJson);
         }
-        catch (Exception ex) { return OfficeEditorPayload.ExecutionFailure(path, command, ex).ToJsonString(NativeAPIServer.Relaxed); }
+        catch (Exception ex) { return OfficeEditorPayload.ExecutionFailure(path, command, ex).ToJsonString(CriteriaExtractor.RequestJson); }
     }
 }

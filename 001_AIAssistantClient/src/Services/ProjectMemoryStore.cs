@@ -40,6 +40,15 @@ public static class ProjectMemoryStore
         }
     }
 
+    /// <summary>对话中记下一条项目记忆：带时间戳接在 memory.md 末尾（一行一条，<see cref="ProjectMemoryBoard.LoadNotes"/> 读的格式）。</summary>
+    public static void AppendNote(string folder, string text)
+    {
+        var path = ProjectMemoryBoard.MemoryPath(folder);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var lead = File.Exists(path) && !File.ReadAllText(path).EndsWith('\n') ? "\n" : "";
+        File.AppendAllText(path, $"{lead}- [{DateTime.Now:yyyy-MM-dd HH:mm}] {text.Trim().Replace("\r", "").Replace("\n", " ")}\n", new UTF8Encoding(false));
+    }
+
     /// <summary>进 stable_context 的「项目说明 + 项目记忆」段；两者都空时返回 null。</summary>
     public static string? Context(string folder)
     {

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -17,7 +16,7 @@ public class TaskExecutor
     private readonly HttpClient _http;
 
     public TaskExecutor(ServerlessAPIClient api, ConfigManager config)
-        : this(api, config, new HttpClient { Timeout = ScheduledTaskFolders.ServerTurnCeiling }) { }
+        : this(api, config, ApiHttp.Create(ScheduledTaskFolders.ServerTurnCeiling)) { }
 
     internal TaskExecutor(ServerlessAPIClient api, ConfigManager config, HttpClient http)
     {
@@ -91,21 +90,14 @@ public class TaskExecutor
         {
             Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")
         };
-        var token = _api.GetCurrentToken();
-        if (!string.IsNullOrEmpty(token)) request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
-        request.Headers.TryAddWithoutValidation("X-Client-OS", "windows");
-        ClientIdentityHeaders.Apply(request, _config.DeviceId);
-        if (!string.IsNullOrEmpty(_config.TenantCode)) request.Headers.TryAddWithoutValidation("User-Tenant-Code", _config.TenantCode);
+        WebSocketChatService.ApplyChatHeaders(request, _api.GetCurrentToken(), _config);
 
         using var resp = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
         if (!resp.IsSuccessStatusCode) return ("", $"HTTP {(int)resp.StatusCode}");
-        using var reader = new StreamReader(await resp.Content.ReadAsStreamAsync());
         var text = new StringBuilder();
-        while (await reader.ReadLineAsync() is { } line)
+        await foreach (var frame in WebSocketChatService.ReadSseFramesAsync(await resp.Content.ReadAsStreamAsync(), CancellationToken.None))
         {
-            if (!line.StartsWith("data: ", StringComparison.Ordinal) || line.Length == 6 || line == "data: [DONE]") continue;
-            using var doc = JsonDocument.Parse(line[6..]);
-            var root = doc.RootElement;
+            if (frame is not { } root) continue;
             var type = root.TryGetProperty("type", out var t) ? t.GetString() : null;
             var content = root.TryGetProperty("content", out var c) && c.ValueKind == JsonValueKind.String ? c.GetString() ?? "" : "";
             if (type == "chunk") text.Append(content);

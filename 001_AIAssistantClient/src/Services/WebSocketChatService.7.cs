@@ -269,14 +269,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     {
                         Content = new StringContent(json, Encoding.UTF8, "application/json")
                     };
-                    var token = _serverlessApi.GetCurrentToken();
-                    if (!string.IsNullOrEmpty(token))
-                        request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
-                    request.Headers.TryAddWithoutValidation("X-Client-OS", "windows");
-                    ClientIdentityHeaders.Apply(request, _config.DeviceId);
-                    var tenantCode = _config.TenantCode;
-                    if (!string.IsNullOrEmpty(tenantCode))
-                        request.Headers.TryAddWithoutValidation("User-Tenant-Code", tenantCode);
+                    ApplyChatHeaders(request, _serverlessApi.GetCurrentToken(), _config);
                     ApplyBrowserBridgeHeaders(request, requestSessionId);
                     NativeChatRoundRejection.ApplyRequestId(request, sendRequestId);
 
@@ -621,28 +614,52 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         }
     }
 
+    /// <summary>聊天请求（/api/native/chat/events）的身份头：设备 token、平台、客户端身份与租户。</summary>
+    internal static void ApplyChatHeaders(HttpRequestMessage request, string? token, ConfigManager config)
+    {
+        if (!string.IsNullOrEmpty(token))
+            request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
+        request.Headers.TryAddWithoutValidation("X-Client-OS", "windows");
+        ClientIdentityHeaders.Apply(request, config.DeviceId);
+        var tenantCode = config.TenantCode;
+        if (!string.IsNullOrEmpty(tenantCode))
+            request.Headers.TryAddWithoutValidation("User-Tenant-Code", tenantCode);
+    }
+
+    /// <summary>SSE 响应体的 "data: " 帧，逐帧解析；不是 JSON 的帧给 null。onLine 在每行到达时调用（空闲计时）。</summary>
+    internal static async IAsyncEnumerable<JsonElement?> ReadSseFramesAsync(Stream stream,
+        [EnumeratorCancellation] CancellationToken ct, Action? onLine = null)
+    {
+        using var reader = new StreamReader(stream, Encoding.UTF8);
+        while (await reader.ReadLineAsync(ct) is { } line)
+        {
+            onLine?.Invoke();
+            if (!line.StartsWith("data: ", StringComparison.Ordinal)) continue;
+            JsonElement? frame;
+            try
+            {
+                using var doc = JsonDocument.Parse(line.Substring(6));
+                frame = doc.RootElement.Clone();
+            }
+            catch (JsonException) { frame = null; }
+            yield return frame;
+        }
+    }
+
     /// <summary>
-    /// 读 SSE 响应体：每个 "data: " 行解析成一帧进批，隔 SseFlushIntervalMs 交 UI 线程一次，
+    /// 读 SSE 响应体：每一帧进批，隔 SseFlushIntervalMs 交 UI 线程一次，
     /// 流正常结束时同步冲掉余下的帧；不是 JSON 的帧跳过并计数。
     /// </summary>
     private async Task ReadSseStreamAsync(Stream stream, string sessionId, string msgId, ActiveStream active, CancellationToken ct)
     {
-        using var reader = new StreamReader(stream, Encoding.UTF8);
-        string? line;
-        while ((line = await reader.ReadLineAsync(ct)) != null)
+        await foreach (var frame in ReadSseFramesAsync(stream, ct, () => active.LastByteMs = Environment.TickCount64))
         {
-            active.LastByteMs = Environment.TickCount64;
-            if (!line.StartsWith("data: ", StringComparison.Ordinal)) continue;
-            try
-            {
-                using var doc = JsonDocument.Parse(line.Substring(6));
-                active.Batch.Add(doc.RootElement.Clone());
-            }
-            catch (JsonException)
+            if (frame is not { } json)
             {
                 active.DroppedFrames++;
                 continue;
             }
+            active.Batch.Add(json);
             if (Environment.TickCount64 - active.LastFlushMs >= SseFlushIntervalMs)
                 FlushSseBatchBlocking(msgId, active, sessionId);
         }
