@@ -119,6 +119,7 @@ public partial class App : Application
         var bundles = new SupportBundleService(config, appState, health, DiagnosticContextService.Shared);
         var personaFolders = PersonaFolderSyncLifecycle.Create(config);
         PersonaFolderSyncLifecycle.HookSystemTriggers(personaFolders);
+        PersonaFolderSyncLifecycle.FollowSignIn(personaFolders, config, appState);
         var chatPanel = new ChatPanelView(chat, conversations, appState, api, menu, design, config, container,
             new VoiceModeController(voice, appState), new ArtifactService(api, config), experts);
         var main = new MainWindow(chatPanel, design, menu, conversations, appState, api, updates, config, swiss, oauth,

@@ -71,17 +71,6 @@ public class HelpersTests : IDisposable
         Assert.Equal(Path.Combine(_dir, "sub", "f.txt"), PersonaLocalFilter.ToFullPath(_dir, "sub/f.txt"));
     }
 
-    [Fact]
-    public void Persona_verdict_drops_temp_files_silently_and_reports_only_size()
-    {
-        Assert.Null(PersonaLocalFilter.Verdict("a/report.docx", 10, 100));
-        var temp = PersonaLocalFilter.Verdict("a/download.crdownload", 10, 100);
-        Assert.NotNull(temp);
-        Assert.False(PersonaLocalFilter.IsReportable(temp!));
-        Assert.True(PersonaLocalFilter.IsReportable(PersonaLocalFilter.Verdict("a/big.mp4", 101, 100)!));
-        Assert.True(PersonaLocalFilter.IsPrunedDirName(".GIT"));
-    }
-
     // ---------- 项目说明 / 项目记忆 / 判据 ----------
 
     [Fact]

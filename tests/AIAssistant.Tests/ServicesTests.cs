@@ -218,4 +218,27 @@ public class ServicesTests : IDisposable
         Assert.Equal((false, 0, "network"), (r.Ok, r.Http, r.Reason));
         Assert.False(await syncer.RefreshBindingsAsync("network", fullAll: true));
     }
+
+    [Fact]
+    public async Task Persona_folder_sync_starts_at_sign_in_and_stops_at_sign_out()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(_dir, "persona")).FullName;
+        var rootJson = System.Text.Json.JsonSerializer.Serialize(root);
+        var handler = new Handler(r => r.Method == HttpMethod.Get
+            ? Json($$$"""{"bindings":[{"bindingId":7,"rootPath":{{{rootJson}}},"isThisDevice":true}]}""")
+            : Json("""{"code":0,"data":{"status":"active","upload":[]}}"""));
+        using var syncer = new PersonaFolderSyncer(new PersonaLocalHttpApi(new HttpClient(handler), () => "http://127.0.0.1:1"),
+            null, (_, _) => { }, "test-pc");
+        var state = new AppState();
+        PersonaFolderSyncLifecycle.FollowSignIn(syncer, Config(), state);
+        Assert.False(await syncer.RefreshBindingsAsync("periodic", fullAll: true));   // 没登入：不同步
+
+        state.IsAuthenticated = true;
+        for (var i = 0; i < 100 && syncer.Watching.Count == 0; i++) await Task.Delay(50);
+        Assert.Equal(new long[] { 7 }, syncer.Watching);
+
+        state.IsAuthenticated = false;
+        Assert.Empty(syncer.Watching);
+        Assert.False(await syncer.RefreshBindingsAsync("periodic", fullAll: true));
+    }
 }

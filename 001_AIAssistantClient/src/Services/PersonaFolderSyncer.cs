@@ -335,6 +335,23 @@ public static class PersonaFolderSyncLifecycle
             Environment.MachineName);
     }
 
+    /// <summary>登入（启动时已登入也算）与切租户后按新身份开始同步，登出全部停下。</summary>
+    public static void FollowSignIn(PersonaFolderSyncer syncer, ConfigManager config, AppState appState)
+    {
+        appState.AuthenticationChanged += (_, signedIn) =>
+        {
+            if (signedIn) _ = syncer.StartAsync("login");
+            else syncer.StopAll("logout");
+        };
+        config.TenantCodeChanged += () =>
+        {
+            if (!appState.IsAuthenticated) return;
+            syncer.StopAll("tenant");
+            _ = syncer.StartAsync("tenant");
+        };
+        if (appState.IsAuthenticated) _ = syncer.StartAsync("startup");
+    }
+
     /// <summary>
     /// 把休眠唤醒/网络恢复挂到 syncer 做一轮对齐（设计文档 §2.3.1.1）。
     /// 每 30 分钟定时全量本来就会触发对账，这里挂的是**唤醒/恢复网络时立刻**补一次——否则
