@@ -23,7 +23,7 @@ public class ChatServiceTests : IDisposable
     private static List<JsonElement> Frames(params string[] frames) =>
         frames.Select(f => JsonDocument.Parse(f).RootElement.Clone()).ToList();
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -143,4 +143,40 @@ public class ViewsTests : IDisposable
         s.ObserveContext(null, false);
         Assert.Equal(SidebarMode.Expanded, s.Mode);
     }
+
+    [Fact]
+    public async Task A_page_task_action_reaches_the_whale_service_and_the_reply_carries_its_request_id()
+    {
+        var port = ChatServiceTests.FreePort();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var cfg = new ConfigManager(Path.Combine(_root, "cfg"), Path.Combine(_root, "none.json"));
+        cfg.Set("api_base_url", $"http://127.0.0.1:{port}");
+        var tasks = new WhaleTasksService(new ServerlessAPIClient(cfg, new CredentialManager()));
+        string? path = null, body = null;
+        var server = Task.Run(async () =>
+        {
+            var ctx = await listener.GetContextAsync();
+            path = ctx.Request.Url!.AbsolutePath;
+            body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+            await ctx.Response.OutputStream.WriteAsync("""{"code":0,"data":{"ok":true}}"""u8.ToArray());
+            ctx.Response.Close();
+        });
+        using var page = System.Text.Json.JsonDocument.Parse("""{"requestId":"r1","taskId":"t9","action":"approve","extra":{"n":2}}""");
+
+        var served = await AIAssistantClient.Views.DesignWebBridge.ServeAsync("tasks.action", page.RootElement, tasks, null);
+        var reply = AIAssistantClient.Views.DesignWebBridge.Reply(1, "h1", "tasks.action", NativeAPIServer.Flatten(page.RootElement), served!);
+        await server;
+
+        Assert.Equal("/client/tasks/action", path);
+        Assert.Contains("\"taskId\":\"t9\"", body);
+        Assert.Contains("\"n\":2", body);
+        using var sent = System.Text.Json.JsonDocument.Parse(reply!);
+        Assert.Equal("tasks.action.result", sent.RootElement.GetProperty("type").GetString());
+        var payload = sent.RootElement.GetProperty("payload");
+        Assert.Equal("r1", payload.GetProperty("requestId").GetString());
+        Assert.True(payload.GetProperty("ok").GetBoolean());
+        Assert.Null(await AIAssistantClient.Views.DesignWebBridge.ServeAsync("tasks.action", page.RootElement, null, null));
+    }
 }

@@ -45,23 +45,8 @@ public static class PersonaLocalFolderBridge
     /// <summary>
     /// Envelope order is v, id, type, payload; the type is always ChangedType.
     /// </summary>
-    public static string BuildBridgeMessage(int contractVersion, string id, PersonaLocalFolderEvent e)
-    {
-        using var s = new MemoryStream();
-        using (var w = new Utf8JsonWriter(s))
-        {
-            w.WriteStartObject();
-            w.WriteNumber("v", contractVersion);
-            w.WriteString("id", id);
-            w.WriteString("type", ChangedType);
-            w.WritePropertyName("payload");
-            WritePayload(w, e);
-            w.WriteEndObject();
-        }
-        // The writer is disposed before reading the stream so its buffered output is flushed;
-        // reading inside the block could return truncated JSON.
-        return Encoding.UTF8.GetString(s.ToArray());
-    }
+    public static string BuildBridgeMessage(int contractVersion, string id, PersonaLocalFolderEvent e) =>
+        TodoWebChange.BuildBridgeMessage(contractVersion, id, PayloadJson(e), ChangedType)!;
 
     /// <summary>
     /// Same payload object as BuildBridgeMessage, without the envelope.

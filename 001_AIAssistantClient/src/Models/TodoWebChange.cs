@@ -95,9 +95,9 @@ public static class TodoWebChange
         return v.Kind == TodoWebVerdictKind.Forward ? v.PayloadJson : null;
     }
 
-    /// <summary>外翻桥接报文：{ "v": N, "id": "…", "type": "todo.changed", "payload": {…} }。
+    /// <summary>外翻桥接报文：{ "v": N, "id": "…", "type": "todo.changed"（或给定的 type）, "payload": {…} }。
     /// payload 为空、不是合法 JSON 或不是对象时返回 null。</summary>
-    public static string? BuildBridgeMessage(int contractVersion, string id, string payloadJson)
+    public static string? BuildBridgeMessage(int contractVersion, string id, string payloadJson, string type = MessageType)
     {
         // Null or empty payload returns null before parsing.
         if (string.IsNullOrEmpty(payloadJson)) return null;
@@ -117,7 +117,7 @@ public static class TodoWebChange
                 w.WriteStartObject();
                 w.WriteNumber("v", contractVersion);
                 w.WriteString("id", id);
-                w.WriteString("type", MessageType);
+                w.WriteString("type", type);
                 w.WritePropertyName("payload");
                 doc.RootElement.WriteTo(w);
                 w.WriteEndObject();

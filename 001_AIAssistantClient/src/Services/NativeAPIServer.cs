@@ -226,10 +226,7 @@ public sealed class NativeAPIServer
                 {
                     var p = Resolve(pathArg, PathIntent.Write, out var denied);
                     if (p == null) return Error("path_denied", denied!);
-                    var cells = input.TryGetProperty("cells", out var c) && c.ValueKind == JsonValueKind.Object
-                        ? c.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.ValueKind == JsonValueKind.String ? x.Value.GetString() ?? "" : x.Value.GetRawText())
-                        : new Dictionary<string, string>();
-                    return WriteWorkbook(p, Str(input, "sheet"), cells);
+                    return WriteWorkbook(p, Str(input, "sheet"), Flatten(input.TryGetProperty("cells", out var c) ? c : default));
                 }
                 default:
                     return Error("unsupported_action", "本机不支持这个动作：" + action);
@@ -243,6 +240,12 @@ public sealed class NativeAPIServer
 
     private static string? Str(JsonElement o, string name)
         => o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+    /// <summary>JSON 对象摊平成字符串字典：非字符串值取原始 JSON 文本；不是对象时为空。</summary>
+    internal static Dictionary<string, string> Flatten(JsonElement o)
+        => o.ValueKind == JsonValueKind.Object
+            ? o.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.ValueKind == JsonValueKind.String ? x.Value.GetString() ?? "" : x.Value.GetRawText())
+            : new Dictionary<string, string>();
 
     /// <summary>Excel 面板：GET /v1/excel/read?path=&amp;sheet= 与 /v1/excel/write?path=&amp;sheet=&amp;cell=&amp;value=。</summary>
     private string Excel(string op, System.Collections.Specialized.NameValueCollection q)

@@ -36,6 +36,8 @@ public sealed class DesignWebControl : UserControl
     private readonly Border _cover;
     private string? _popupUrl;
     private string? _pendingPath;
+    private string? _hostScriptId, _navRequestId;
+    private readonly List<string> _queued = new();
     private bool _ready, _torn, _started;
     private int _seq;
 
@@ -60,6 +62,10 @@ public sealed class DesignWebControl : UserControl
 
     /// <summary>设置页的宿主：settings.* / host.* 等报文交给它处理。</summary>
     public SettingsHostAdapter? SettingsAdapter { get; set; }
+
+    /// <summary>页面的小鲸看板（tasks.*）与文档收件箱（docInbox.*）请求交给这两个服务。</summary>
+    public WhaleTasksService? WhaleTasks { get; set; }
+    public CloudDocInboxService? DocInbox { get; set; }
 
     public DesignWebControl(ConfigManager config, ServerlessAPIClient api, AppState appState, EmbeddedWebSite site)
     {
@@ -92,6 +98,7 @@ public sealed class DesignWebControl : UserControl
     /// <summary>把另一个控件（弹窗里的）页面事件转到本控件的订阅者。</summary>
     public void RelayEventsFrom(DesignWebControl other)
     {
+        (other.WhaleTasks, other.DocInbox) = (WhaleTasks, DocInbox);
         other.WebChatContextRequested += (s, a) => WebChatContextRequested?.Invoke(s, a) ?? Task.FromResult("{}");
         other.ChatFileOpenRequested += (s, r) => ChatFileOpenRequested?.Invoke(s, r) ?? Task.CompletedTask;
         other.ChatSkillIntentRequested += (p, d) => ChatSkillIntentRequested?.Invoke(p, d) ?? new Dictionary<string, string>();
@@ -122,7 +129,11 @@ public sealed class DesignWebControl : UserControl
             var core = _web.CoreWebView2;
             core.WebMessageReceived += OnWebMessage;
             core.NavigationCompleted += OnNavigationCompleted;
-            await core.AddScriptToExecuteOnDocumentCreatedAsync(HostScript());
+            core.NewWindowRequested += OnNewWindowRequested;
+            _hostScriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(HostScript());
+            _config.TenantCodeChanged += OnIdentityChanged;
+            _appState.AuthenticationChanged += OnSignedIn;
+            _appState.AccountReauthenticated += OnReauthenticated;
             var path = _pendingPath ?? LandingPath();
             _pendingPath = null;
             core.Navigate(_popupUrl ?? UrlFor(path));
@@ -159,10 +170,34 @@ public sealed class DesignWebControl : UserControl
         return $"(function(){{ var h = {host}; window.__swork_host = h; {legacy} }})();";
     }
 
+    private void OnSignedIn(object? sender, bool signedIn) { if (signedIn) OnIdentityChanged(); }
+    private void OnReauthenticated(object? sender, EventArgs e) => OnIdentityChanged();
+    private void OnIdentityChanged() => Dispatcher.InvokeAsync(ReloadWithIdentityAsync);
+
+    /// <summary>租户切换或登入后（控件不随之重建）：换上带当前令牌与租户的宿主脚本，重载页面。</summary>
+    private async Task ReloadWithIdentityAsync()
+    {
+        if (_torn || _web.CoreWebView2 is not { } core || !_appState.IsAuthenticated) return;
+        if (_hostScriptId != null) core.RemoveScriptToExecuteOnDocumentCreated(_hostScriptId);
+        _hostScriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(HostScript());
+        _ready = false;
+        core.Reload();
+    }
+
+    /// <summary>站点要开新窗口：本站地址开成弹窗（页面事件转回本控件），外站交给外链出口。</summary>
+    private void OnNewWindowRequested(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
+    {
+        e.Handled = true;
+        if (e.Uri.StartsWith(_site.BaseUrlOf(_config).TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+            DesignPopupWindow.Open(e.Uri, _config, _api, _appState, this, _site);
+        else ExternalLink.Open(e.Uri);
+    }
+
     private void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
-        _cover.Visibility = Visibility.Collapsed;
-        if (e.IsSuccess) { _ready = true; return; }
+        // 设计站换位置时，盖板等页面的 design.navigate.result 再撤。
+        if (_navRequestId == null || !e.IsSuccess) _cover.Visibility = Visibility.Collapsed;
+        if (e.IsSuccess) { MarkReady(); return; }
         Logger.Warn($"{_site.LogTag} 页面加载失败: {e.WebErrorStatus}");
         NavigationFailed?.Invoke(e.WebErrorStatus.ToString());
     }
@@ -170,8 +205,24 @@ public sealed class DesignWebControl : UserControl
     /// <summary>导航前盖住旧画面，直到下一次导航完成。</summary>
     public void ArmNavCover() => _cover.Visibility = Visibility.Visible;
 
-    public Task NavigateToAsync(DesignNavTarget target) =>
-        PostAsync("design.navigate", JsonSerializer.Serialize(target.ToPayload()));
+    /// <summary>设计站里换位置：页面以 design.navigate.result 回 ok 或失败原因，20 秒没回按 timeout。</summary>
+    public async Task NavigateToAsync(DesignNavTarget target)
+    {
+        var id = _navRequestId = NextId();
+        var payload = target.ToPayload();
+        payload["requestId"] = id;
+        await PostAsync("design.navigate", JsonSerializer.Serialize(payload));
+        await Task.Delay(TimeSpan.FromSeconds(20));
+        OnNavResult(id, "timeout");
+    }
+
+    private void OnNavResult(string id, string? failure)
+    {
+        if (id != _navRequestId) return;
+        _navRequestId = null;
+        _cover.Visibility = Visibility.Collapsed;
+        if (failure != null) NavigationFailed?.Invoke(failure);
+    }
 
     public Task NavigateToSessionAsync(string? sessionId) => OpenAssetLibraryPathAsync(WebChatRoute.Path(sessionId));
 
@@ -213,40 +264,29 @@ public sealed class DesignWebControl : UserControl
     private string NextId() => "h" + (++_seq);
 
     private Task PostAsync(string type, string payloadJson) =>
-        PostRaw(BuildMessage(ContractVersion, NextId(), type, payloadJson));
-
-    /// <summary>宿主报文信封：payload 原样嵌入（必须是合法 JSON）。</summary>
-    internal static string BuildMessage(int v, string id, string type, string payloadJson) =>
-        $"{{\"v\":{v},\"id\":{JsonSerializer.Serialize(id)},\"type\":{JsonSerializer.Serialize(type)},\"payload\":{payloadJson}}}";
+        PostRaw(DesignWebBridge.Message(ContractVersion, NextId(), type, payloadJson));
 
     private Task PostRaw(string? message)
     {
-        // 页面还没起来或已拆掉：丢弃，页面打开时会自己拉取。
-        if (message == null || _torn || !_ready || _web.CoreWebView2 == null) return Task.CompletedTask;
+        if (message == null || _torn) return Task.CompletedTask;
+        // 页面还接不住：先排着，页面起来（加载完成或它先发来报文）时一并送出。
+        if (!_ready || _web.CoreWebView2 == null) { _queued.Add(message); return Task.CompletedTask; }
         try { _web.CoreWebView2.PostWebMessageAsJson(message); }
         catch (Exception ex) { Logger.Warn($"{_site.LogTag} 发往页面失败: {ex.Message}"); }
         return Task.CompletedTask;
     }
 
-    private Task Reply(string requestType, IReadOnlyDictionary<string, string> req, object payload)
+    private void MarkReady()
     {
-        var body = JsonSerializer.SerializeToElement(payload);
-        var dict = body.ValueKind == JsonValueKind.Object
-            ? body.EnumerateObject().ToDictionary(p => p.Name, p => (object?)p.Value)
-            : new Dictionary<string, object?> { ["value"] = body };
-        dict["requestId"] = req.TryGetValue("requestId", out var rid) ? rid : "";
-        return PostAsync(requestType + ".result", JsonSerializer.Serialize(dict));
+        if (_ready) return;
+        _ready = true;
+        var queued = _queued.ToArray();
+        _queued.Clear();
+        foreach (var m in queued) PostRaw(m);
     }
 
-    /// <summary>payload 摊平成字符串字典：非字符串值取原始 JSON 文本。</summary>
-    internal static IReadOnlyDictionary<string, string> Flatten(JsonElement payload)
-    {
-        var d = new Dictionary<string, string>();
-        if (payload.ValueKind != JsonValueKind.Object) return d;
-        foreach (var p in payload.EnumerateObject())
-            d[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() ?? "" : p.Value.GetRawText();
-        return d;
-    }
+    private Task Reply(string requestType, IReadOnlyDictionary<string, string> req, object payload) =>
+        PostRaw(DesignWebBridge.Reply(ContractVersion, NextId(), requestType, req, payload));
 
     private async void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
@@ -254,6 +294,7 @@ public sealed class DesignWebControl : UserControl
         if (!e.Source.StartsWith(_site.BaseUrlOf(_config).TrimEnd('/'), StringComparison.OrdinalIgnoreCase)
             && (_popupUrl == null || !e.Source.StartsWith(new Uri(_popupUrl).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase)))
             return;
+        MarkReady();
         try
         {
             using var doc = JsonDocument.Parse(e.WebMessageAsJson);
@@ -261,7 +302,7 @@ public sealed class DesignWebControl : UserControl
             if (!root.TryGetProperty("type", out var t) || t.ValueKind != JsonValueKind.String) return;
             var type = t.GetString()!;
             var payloadEl = root.TryGetProperty("payload", out var pe) ? pe.Clone() : default;
-            await DispatchAsync(type, payloadEl, Flatten(payloadEl));
+            await DispatchAsync(type, payloadEl, NativeAPIServer.Flatten(payloadEl));
         }
         catch (Exception ex)
         {
@@ -276,7 +317,7 @@ public sealed class DesignWebControl : UserControl
         switch (type)
         {
             case "auth.expired": LoginRequested?.Invoke(Get("reason")); return;
-            case "notify": NotifyRequested?.Invoke(Get("title"), Get("body")); return;
+            case "notify": NotifyRequested?.Invoke(Get("title") is { Length: > 0 } title ? title : _site.NoticeTitleFallback, Get("body")); return;
             case "chat.open": ChatOpenRequested?.Invoke(p.TryGetValue("prefill", out var pf) && pf.Length > 0 ? pf : null); return;
             case "chat.attach": if (AssetBridgeUrls.HttpOrNull(Get("url")) is { } img) ChatAttachRequested?.Invoke(img); return;
             case "persona.badge.changed": PersonaBadgeChanged?.Invoke(); return;
@@ -285,19 +326,24 @@ public sealed class DesignWebControl : UserControl
                 if (AssetAttachRequest.Parse(p) is { } attach) AssetAttachRequested?.Invoke(attach);
                 return;
             case "cloud_doc.open" or "report.open" or "design.open" or "canvas.open" when declared:
-                if (AssetNavTarget.Parse(p) is { } nav) AssetNavRequested?.Invoke(nav);
+                // 跳转目标就是报文类型（cloud_doc.open → cloud_doc）。
+                if (AssetNavTarget.Parse(new Dictionary<string, string>(p) { ["target"] = type[..^".open".Length] }) is { } nav)
+                    AssetNavRequested?.Invoke(nav);
+                else Logger.Warn($"{_site.LogTag} {type} 缺必填字段，未打开");
                 return;
             case "file.preview" when declared:
                 if (AssetFilePreviewRequest.Parse(p) is { } preview) FilePreviewRequested?.Invoke(preview);
                 return;
             case "chat.file.open" when declared:
-                if (AssetFilePreviewRequest.Parse(p) is { } file && ChatFileOpenRequested is { } open)
-                    await open(Get("sessionId"), file);
+                if (AssetFilePreviewRequest.Parse(p) is not { } file || ChatFileOpenRequested is not { } open) return;
+                try { await open(Get("sessionId"), file); }
+                catch (Exception ex) { await Reply(type, p, new { ok = false, error = ex.Message }); return; }
+                await Reply(type, p, new { ok = true });
                 return;
             case "chat.context" or "chat.turnContext" when declared:
                 if (WebChatContextRequested is not { } ctx) return;
                 string json;
-                try { json = await ctx(Get("sessionId"), type == "chat.turnContext" ? "turn" : "context"); }
+                try { json = await ctx(Get("sessionId"), Get("action") is { Length: > 0 } action ? action : type == "chat.turnContext" ? "turn" : "context"); }
                 catch (Exception ex) { await Reply(type, p, new { error = ex.Message }); return; }
                 await Reply(type, p, new { context = JsonSerializer.Deserialize<JsonElement>(json) });
                 return;
@@ -308,6 +354,14 @@ public sealed class DesignWebControl : UserControl
                     await PostAsync(WebChatSkillHandoff.ResultType, JsonSerializer.Serialize(result));
                 }
                 return;
+            case "design.navigate.result":
+                OnNavResult(Get("requestId"), Get("ok") == "true" ? null : Get("reason") is { Length: > 0 } r ? r : "error");
+                return;
+        }
+        if (await DesignWebBridge.ServeAsync(type, payloadEl, WhaleTasks, DocInbox) is { } served)
+        {
+            await Reply(type, p, served);
+            return;
         }
         if (PersonaLocalFolderBridge.IsRequestType(type))
         {
@@ -324,6 +378,9 @@ public sealed class DesignWebControl : UserControl
         if (_torn) return;
         _torn = true;
         _ready = false;
+        _config.TenantCodeChanged -= OnIdentityChanged;
+        _appState.AuthenticationChanged -= OnSignedIn;
+        _appState.AccountReauthenticated -= OnReauthenticated;
         try { _web.Dispose(); }
         catch (Exception ex) { Logger.Warn($"{_site.LogTag} 拆除 WebView2 失败: {ex.Message}"); }
     }

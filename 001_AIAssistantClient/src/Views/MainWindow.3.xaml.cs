@@ -424,7 +424,7 @@ namespace AIAssistantClient.Views
             // Without an explicit tab, notifications attribute to the design tab for design sites
             // and to the persona tab otherwise.
             var home = homeTab ?? (site.IsDesign ? NavTab.DesignWeb : NavTab.Persona);
-            var w = new DesignWebControl(_config, _api, _appState, site);
+            var w = new DesignWebControl(_config, _api, _appState, site) { WhaleTasks = _whaleTasks, DocInbox = _docInbox };
             w.WebChatContextRequested += GetWebChatContextAsync;
             w.ChatFileOpenRequested += OpenWebChatFileAsync;
             w.ChatSkillIntentRequested += (payload, declared) => _webChatSkills.Handle(payload, new WebChatSkillHandoff.HostState(

@@ -359,7 +359,10 @@ public partial class MainWindow : Window
             case AssetNavTargetKind.Report:
                 try
                 {
-                    ExternalLink.Open(target.Url);
+                    // Our own report opens in the report window with the signed-in token; any
+                    // other page goes out through the external link.
+                    if (ReportWindow.IsReportUrl(target.Url, _config)) ReportWindow.Open(target.Url, _config, new CredentialManager(), this);
+                    else ExternalLink.Open(target.Url);
                 }
                 catch (Exception ex)
                 {
