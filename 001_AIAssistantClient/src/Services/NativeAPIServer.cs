@@ -240,10 +240,7 @@ public sealed class NativeAPIServer
                 {
                     var p = Resolve(pathArg, PathIntent.Write, out var denied);
                     if (p == null) return Error("path_denied", denied!);
-                    var cells = input.TryGetProperty("cells", out var c) && c.ValueKind == JsonValueKind.Object
-                        ? c.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.ValueKind == JsonValueKind.String ? x.Value.GetString() ?? "" : x.Value.GetRawText())
-                        : new Dictionary<string, string>();
-                    return WriteWorkbook(p, Str(input, "sheet"), cells);
+                    return WriteWorkbook(p, Str(input, "sheet"), Flatten(input.TryGetProperty("cells", out var c) ? c : default));
                 }
                 case "file_edit":
                 {
@@ -409,6 +406,12 @@ public sealed class NativeAPIServer
         if (result is Dictionary<string, object> d && d.GetValueOrDefault("path") is string shot) d["url"] = (await UploadAsync(shot)).OssUrl!;
         return JsonSerializer.Serialize(result, CriteriaExtractor.RequestJson);
     }
+
+    /// <summary>JSON 对象摊平成字符串字典：非字符串值取原始 JSON 文本；不是对象时为空。</summary>
+    internal static Dictionary<string, string> Flatten(JsonElement o)
+        => o.ValueKind == JsonValueKind.Object
+            ? o.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.ValueKind == JsonValueKind.String ? x.Value.GetString() ?? "" : x.Value.GetRawText())
+            : new Dictionary<string, string>();
 
     /// <summary>Excel 面板：GET /v1/excel/read?path=&amp;sheet= 与 /v1/excel/write?path=&amp;sheet=&amp;cell=&amp;value=。</summary>
     private string Excel(string op, System.Collections.Specialized.NameValueCollection q)
