@@ -840,10 +840,9 @@ namespace AIAssistantClient.Services
             }, regenerateAction);
         }
 
-        /// <summary>作品流上的快捷操作：把这张结果图直接交给对应能力（去背景 / 变高清 / 多视角）。</summary>
+        /// <summary>作品流上的快捷操作：把这张结果图直接交给对应能力（去背景 / 变高清）。</summary>
         public void GenerateQuickRemoveBg(string imageUrl) => GenerateQuickFromImage("background_removal", imageUrl);
         public void GenerateQuickHd(string imageUrl) => GenerateQuickFromImage("image_enhance", imageUrl);
-        public void GenerateQuickThreeView(string imageUrl) => GenerateQuickFromImage("studio_photography", imageUrl);
 
         private void GenerateQuickFromImage(string capabilityId, string imageUrl)
         {
@@ -1020,43 +1019,6 @@ namespace AIAssistantClient.Services
                 }
             });
         }
-
-        /// <summary>
-        /// 视频入口（图片为 JPEG 字节）：先把图传 OSS 换 URL，再走 <see cref="GenerateVideo"/>。
-        /// 上传失败的图按未提供处理。
-        /// </summary>
-        public async Task GenerateVideoAsync(DesignCapability capability, string userPrompt, VideoModel model, VideoDuration duration, VideoRatio ratio, VideoResolution resolution,
-            byte[]? image1Jpeg, byte[]? image2Jpeg, string subjectType, List<byte[]>? refImagesJpeg)
-        {
-            var image1Url = await UploadJpegAsync(image1Jpeg);
-            var image2Url = await UploadJpegAsync(image2Jpeg);
-            List<string>? imageUrls = null;
-            if (refImagesJpeg != null)
-            {
-                imageUrls = new List<string>();
-                foreach (var jpeg in refImagesJpeg)
-                    if (await UploadJpegAsync(jpeg) is { } u) imageUrls.Add(u);
-            }
-            Application.Current.Dispatcher.Invoke(() => GenerateVideo(capability, userPrompt, image1Url, image2Url, null, null,
-                model, duration, ratio, resolution, subjectType, imageUrls: imageUrls));
-        }
-
-        // 编辑 / 替换 / 延长以源素材为准：模型与比例不另选，取默认值。
-        public Task GenerateVideoEditAsync(DesignCapability capability, string userPrompt, byte[]? imageJpeg, VideoDuration duration, VideoResolution resolution) =>
-            GenerateVideoAsync(capability, userPrompt, default, duration, default, resolution, imageJpeg, null, "character", null);
-
-        public Task GenerateVideoReplaceAsync(DesignCapability capability, string userPrompt, byte[]? imageJpeg, VideoDuration duration, VideoResolution resolution) =>
-            GenerateVideoAsync(capability, userPrompt, default, duration, default, resolution, imageJpeg, null, "character", null);
-
-        public async Task GenerateVideoExtendAsync(DesignCapability capability, byte[]? image2Jpeg, VideoDuration duration, VideoResolution resolution, List<string>? refUrls = null)
-        {
-            var image2Url = await UploadJpegAsync(image2Jpeg);
-            Application.Current.Dispatcher.Invoke(() => GenerateVideo(capability, "", null, image2Url, null, null,
-                default, duration, default, resolution, imageUrls: refUrls));
-        }
-
-        private async Task<string?> UploadJpegAsync(byte[]? jpeg) =>
-            jpeg == null ? null : await UploadToOSSAsync(jpeg, Guid.NewGuid().ToString("N") + ".jpg", "image/jpeg");
 
         /// <summary>本地视频 / 音频文件传 OSS，返回公开 URL；失败返回 null。</summary>
         public async Task<string?> UploadLocalFilePublicAsync(string path)

@@ -354,57 +354,7 @@ public partial class DesignCenterControl : UserControl
         // The worker reads _image1Jpeg and _image2Jpeg when it runs, not when the button is
         // clicked. Only the reference images and the capability are snapshotted on the UI thread,
         // so a picture swapped right after clicking can still be the one sent.
-        _ = Task.Run(async () =>
-        {
-            // 按能力具体类型路由
-            if (capSnap.Id == "video_replace")
-            {
-                // 替换人物：无额外参数
-                await _design.GenerateVideoReplaceAsync(
-                    capSnap,
-                    prompt,
-                    _image1Jpeg,
-                    duration,
-                    resolution);
-            }
-            else if (capSnap.Id == "video_extend")
-            {
-                // 视频延长：无提示词
-                await _design.GenerateVideoExtendAsync(
-                    capSnap,
-                    image2Jpeg: _image1Jpeg,
-                    duration: duration,
-                    resolution: resolution,
-                    refUrls: _videoRefImages
-                        .Select((_, i) => $"ref_{i}")
-                        .ToList());
-            }
-            else if (capSnap.Id == "video_edit")
-            {
-                // 编辑视频：提示词 + 视频
-                await _design.GenerateVideoEditAsync(
-                    capSnap,
-                    prompt,
-                    _image1Jpeg,
-                    duration,
-                    resolution);
-            }
-            else
-            {
-                // 图生视频 / 文生视频
-                await _design.GenerateVideoAsync(
-                    capSnap,
-                    prompt,
-                    model,
-                    duration,
-                    ratio,
-                    resolution,
-                    _image1Jpeg,
-                    _image2Jpeg,
-                    subjectType,
-                    videoRefSnapshot);
-            }
-        });
+        _ = Task.Run(() => ProcessVideoUpload(capSnap, videoRefSnapshot, subjectType, model, duration, ratio, resolution, prompt));
     }
 
     // ══════════════════════════════════════════════════════════════════

@@ -347,16 +347,18 @@ public partial class DesignCenterControl : UserControl
         };
         if (TryFindResource("FeedActionBtnStyle") is Style favBtnStyle)
             favBtn.Style = favBtnStyle;
+        // The card's favourite, team-space, copy, image-download and multi-view clicks run on its
+        // HistoryGridItemState.
+        var st = new HistoryGridItemState { control = this, item = item, url = url, isFav = isFav, isVideo = isVideo,
+            favIconImg = favIconImg, favTip = favToolTip, container = container, barBg = barBg };
         ToolTipService.SetToolTip(favBtn, favToolTip);
         ToolTipService.SetPlacement(favBtn, System.Windows.Controls.Primitives.PlacementMode.Bottom);
         ToolTipService.SetInitialShowDelay(favBtn, 400);
-        // Handled is set so the click does not bubble to the container and open the item. The
-        // tooltip is refreshed from the item after the toggle completes.
-        favBtn.Click += async (s, ev) =>
+        // Handled is set so the click does not bubble to the container and open the item.
+        favBtn.Click += (s, ev) =>
         {
             ev.Handled = true;
-            await ToggleFeedFavoriteAsync(item, favIconImg);
-            favToolTip.Content = item.IsAnyFavorite ? "取消收藏" : "添加至个人收藏夹";
+            st.OnFavoriteClick(s, ev);
         };
         barStack.Children.Add(favBtn);
 
@@ -364,10 +366,10 @@ public partial class DesignCenterControl : UserControl
         // Shown only when the canvas tab feature is enabled. The button is still built so the
         // expanded width counts it.
         canvasAddBtn.Visibility = _featureConfig.IsEnabled("tab_canvas") ? Visibility.Visible : Visibility.Collapsed;
-        canvasAddBtn.Click += async (s, ev) =>
+        canvasAddBtn.Click += (s, ev) =>
         {
             ev.Handled = true;
-            await AddFeedItemToCanvasAsync(item, null, container, "");
+            st.OnArchiveClick(s, ev);
         };
         barStack.Children.Add(canvasAddBtn);
 
@@ -383,7 +385,7 @@ public partial class DesignCenterControl : UserControl
             }
             else
             {
-                CopyFeedImageToClipboard(container);
+                Task.Run(st.CopyImageToClipboardAsync);
             }
         };
         barStack.Children.Add(copyIconBtn);
@@ -393,7 +395,7 @@ public partial class DesignCenterControl : UserControl
         {
             ev.Handled = true;
             if (isVideo) await DownloadVideoAsync(url);
-            else await DownloadFeedItemAsync(item, snapshot, null, container);
+            else st.OnDownloadClick(s, ev);
         };
         barStack.Children.Add(downloadIconBtn);
 
@@ -459,8 +461,7 @@ public partial class DesignCenterControl : UserControl
             threeViewBtn.Click += (s, ev) =>
             {
                 ev.Handled = true;
-                _design.GenerateQuickThreeView(url);
-                ShowFeedToast("已提交，正在生成");
+                st.OnMultiviewClick(s, ev);
                 SetTab("design");
             };
             bottomBarStack.Children.Add(threeViewBtn);

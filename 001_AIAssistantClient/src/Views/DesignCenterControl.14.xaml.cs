@@ -42,6 +42,12 @@ public partial class DesignCenterControl : UserControl
         BuildOutputFeed();
     }
 
+    // The full-history view has no place in the layout; the code below keeps its parts here.
+    private readonly RotateTransform RefreshFullRotate = new();
+    private readonly RadioButton FullFilterAll = new(), FullFilterImage = new(), FullFilterVideo = new(), FullFilterMusic = new(), FullFilterAudio = new();
+    private readonly StackPanel FullHistoryEmpty = new(), FullHistoryPanel = new();
+    private readonly TextBlock FullHistoryEmptyIcon = new();
+
     private void BtnRefreshFullHistory_Click(object sender, RoutedEventArgs e)
     {
         var anim = new DoubleAnimation(0, 360, TimeSpan.FromSeconds(0.6))

@@ -40,7 +40,7 @@ namespace AIAssistantClient.Views
         private Dictionary<string, object>? _detailProductInfo;
 
         /// <summary>
-        /// One service instance per control, shared by every request this page makes.
+        /// The app's one DesignService (made in App), shared with the other views that open design tasks.
         /// </summary>
         private readonly DesignService _design;
         /// <summary>
