@@ -56,24 +56,22 @@ public class ApiClientTests : IDisposable
     }
 
     [Fact]
-    public async Task Design_generate_returns_the_task_and_status_reads_it()
+    public async Task Design_generate_status_and_history_build_their_creation_requests()
     {
-        var h = new Handler(r => Q(r) switch
-        {
-            "/client/creation/generate" => (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"taskId\":\"t1\"}}"),
-            "/client/creation/video/status/t1" => (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"status\":\"succeeded\",\"outputUrl\":\"u\"}}"),
-            _ => (HttpStatusCode.NotFound, "{}"),
-        });
+        var h = new Handler(_ => (HttpStatusCode.OK, "{\"code\":0,\"data\":{}}"));
         var api = Client(h);
 
-        var data = await api.DesignGenerateAsync(new() { ["capability"] = "text_to_image", ["userPrompt"] = "p" });
-        Assert.Equal("t1", data!.Value.GetProperty("taskId").GetString());
-        Assert.Contains("\"userPrompt\":\"p\"", h.Seen[0].Body);
-        var status = await api.VideoTaskStatusAsync("t1");
-        Assert.Equal("succeeded", status!.Value.GetProperty("status").GetString());
+        await api.DesignGenerateAsync(new() { ["capability"] = "text_to_image", ["userPrompt"] = "p" });
+        await api.VideoTaskStatusAsync("t/1");
+        await api.DesignHistoryAsync(2, 20, "text_to_image", true, null, "2026-01-02");
 
-        await api.DesignHistoryAsync(2, 20, "text_to_image", true, null, null);
-        Assert.Equal("/client/creation/history?current=2&size=20&capability=text_to_image&favorite=true", h.Seen.Last().Path);
+        Assert.Equal(new[]
+        {
+            (HttpMethod.Post, "/client/creation/generate"),
+            (HttpMethod.Get, "/client/creation/video/status/t%2F1"),
+            (HttpMethod.Get, "/client/creation/history?current=2&size=20&capability=text_to_image&favorite=true&endDate=2026-01-02"),
+        }, h.Seen.Select(s => (s.Method, s.Path)));
+        Assert.Equal("{\"capability\":\"text_to_image\",\"userPrompt\":\"p\"}", h.Seen[0].Body);
     }
 
     [Fact]

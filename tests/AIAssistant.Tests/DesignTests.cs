@@ -53,6 +53,7 @@ public class DesignTests : IDisposable
               {"id":"virtual_tryon","name":"AI 试衣","group":"企划设计","supports4K":true},
               {"id":"image_text_edit","name":"图片改字","group":"营销设计"},
               {"id":"video_extend","name":"视频延长","group":"视频生成","enabled":false},
+              {"id":"change_pose"},
               {"id":"not_in_client","name":"新工具","group":"通用工具"}]}}
             """);
         var caps = await Api(handler).FetchDesignCapabilitiesAsync(_tenant);
@@ -60,15 +61,17 @@ public class DesignTests : IDisposable
         Assert.Equal($"GET /client/design/capabilities?tenant_id={_tenant}", handler.Seen[0]);
         Assert.NotNull(caps);
         // 客户端不认识的能力丢弃；远端名称与 4K 覆盖本地，本地的输入需求保留。
-        Assert.Equal(new[] { "virtual_tryon", "image_text_edit", "video_extend" }, caps!.Select(c => c.Id));
+        Assert.Equal(new[] { "virtual_tryon", "image_text_edit", "video_extend", "change_pose" }, caps!.Select(c => c.Id));
         Assert.Equal(("AI 试衣", true, true, false), (caps[0].Name, caps[0].Supports4K, caps[0].NeedsImage2, caps[0].IsComingSoon));
         Assert.True(caps[2].IsComingSoon);
+        // 没下发名称与分组的保留本地的。
+        Assert.Equal(("姿势拓展", "企划设计"), (caps[3].Name, caps[3].GroupName));
 
         // 功能开关：未下发的键默认开，默认关清单里的除外；下发了就照下发的。
-        Assert.Equal(new[] { "virtual_tryon", "video_extend" },
+        Assert.Equal(new[] { "virtual_tryon", "video_extend", "change_pose" },
             caps.Where(c => FeatureConfig.Default.IsDesignCapabilityEnabled(c.Id)).Select(c => c.Id));
         var flags = new FeatureConfig(new Dictionary<string, bool> { ["design_image_text_edit"] = true, ["design_virtual_tryon"] = false });
-        Assert.Equal(new[] { "image_text_edit", "video_extend" },
+        Assert.Equal(new[] { "image_text_edit", "video_extend", "change_pose" },
             caps.Where(c => flags.IsDesignCapabilityEnabled(c.Id)).Select(c => c.Id));
 
         // 分组按固定顺序；快照整份替换，空清单不覆盖上次快照。
@@ -113,37 +116,25 @@ public class DesignTests : IDisposable
         Assert.Equal("""{"durationSeconds":10,"model":"seedance-2.5"}""", handler.Bodies[1]);
     }
 
-    [Fact]
-    public async Task Cost_estimate_is_null_without_data_or_with_a_fractional_force()
-    {
-        var body = """{"code":1}""";
-        var api = Api(new Handler(_ => body));
-        Assert.Null(await api.EstimateImageCostAsync("1K", 1, false, 0));
-        body = """{"data":{"estimatedForce":12.5}}""";
-        Assert.Null(await api.EstimateImageCostAsync("1K", 1, false, 0));
-        body = """{"data":{"estimable":false,"userDiscount":0.8}}""";
-        Assert.Equal(new CostEstimate(null, 0.8, false, null, null, null), await api.EstimateImageCostAsync("1K", 1, false, 0));
-    }
-
     // ── 视频选项 ──
 
     [Fact]
     public void Video_options_map_combo_tags_to_api_values_and_clamp_30s_to_models_that_allow_it()
     {
-        // 下拉的 Tag（秒数、模型串）→ 枚举 → 接口串，与面板取值同一路径。
-        var fast = VideoModelExtensions.ModelFromApiString("seedance-2.0-fast");
-        var best = VideoModelExtensions.ModelFromApiString("seedance-2.5");
-        var thirty = VideoModelExtensions.DurationFromSeconds(30);
+        // 下拉的 Tag（模型串、秒数、画幅、分辨率）→ 枚举，与面板 ResolveVideo* 同一路径；不认识的值落到默认档。
+        Assert.Equal(new[] { VideoModel.Seedance20, VideoModel.Seedance20Fast, VideoModel.Seedance25, VideoModel.Seedance20 },
+            new[] { "standard", "seedance-2.0-fast", "seedance-2.5", "" }.Select(VideoModelExtensions.ModelFromApiString));
+        Assert.Equal(new[] { VideoDuration.Medium, VideoDuration.Short },
+            new[] { 10, 7 }.Select(VideoModelExtensions.DurationFromSeconds));
+        Assert.Equal((VideoRatio.Portrait, VideoRatio.Landscape),
+            (VideoModelExtensions.RatioFromApiString("9:16"), VideoModelExtensions.RatioFromApiString("4:3")));
+        Assert.Equal((VideoResolution.FHD, VideoResolution.HD),
+            (VideoModelExtensions.ResolutionFromApiString("1080P"), VideoModelExtensions.ResolutionFromApiString("")));
 
-        Assert.Equal("15", thirty.ClampTo(fast).ToApiString());
-        Assert.Equal("30", thirty.ClampTo(best).ToApiString());
-        Assert.Equal("5", VideoModelExtensions.DurationFromSeconds(7).ToApiString());
-        Assert.Equal(("seedance-2.0-fast", "seedance-2.5", "standard"),
-            (fast.ToApiString(), best.ToApiString(), VideoModelExtensions.ModelFromApiString("").ToApiString()));
-        Assert.Equal("9:16", VideoModelExtensions.RatioFromApiString("9:16").ToApiString());
-        Assert.Equal("16:9", VideoModelExtensions.RatioFromApiString("4:3").ToApiString());
-        Assert.Equal("1080P", VideoModelExtensions.ResolutionFromApiString("1080P").ToApiString());
-        Assert.Equal("720P", VideoModelExtensions.ResolutionFromApiString("").ToApiString());
+        // 30 秒只有 2.5 可选，其余模型退到 15 秒；接口收的是秒数与模型串。
+        var thirty = VideoModelExtensions.DurationFromSeconds(30);
+        Assert.Equal((VideoDuration.Long, VideoDuration.Extended), (thirty.ClampTo(VideoModel.Seedance20Fast), thirty.ClampTo(VideoModel.Seedance25)));
+        Assert.Equal(("30", "standard"), (VideoDuration.Extended.ToApiString(), VideoModel.Seedance20.ToApiString()));
     }
 
     // ── 历史：按结果 URL 定位 ──

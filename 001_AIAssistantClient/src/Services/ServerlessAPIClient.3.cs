@@ -100,8 +100,8 @@ namespace AIAssistantClient.Services
                             if (o.ValueKind != JsonValueKind.Object) continue;
                             // Options with no value are dropped, and the label falls back to the
                             // value, e.g. {"value":"1080p"} shows "1080p".
-                            var v = dpv(o, "value"); if (string.IsNullOrEmpty(v)) continue;
-                            var l = dpv(o, "label"); list.Add(new SceneParamOption(v, string.IsNullOrEmpty(l) ? v : l));
+                            var v = OptionText(o, "value"); if (string.IsNullOrEmpty(v)) continue;
+                            var l = OptionText(o, "label"); list.Add(new SceneParamOption(v, string.IsNullOrEmpty(l) ? v : l));
                         }
                         // A dimension whose options were all dropped is left out entirely, so
                         // callers see the key as missing and use their static fallback.
@@ -469,13 +469,8 @@ namespace AIAssistantClient.Services
 
         // ─── 私有方法 ────────────────────────────────────────────
 
-        /// <summary>取 JSON 字符串字段；缺失/非字符串返回空串。</summary>
-        private static string ReadString(JsonElement el, string key) =>
-            el.ValueKind == JsonValueKind.Object && el.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String
-                ? v.GetString() ?? "" : "";
-
         /// <summary>取选项值的文本：字符串原样，数字/布尔取原始文本；缺失或 null 返回 null。</summary>
-        private static string? dpv(JsonElement el, string key)
+        private static string? OptionText(JsonElement el, string key)
         {
             if (!el.TryGetProperty(key, out var v)) return null;
             return v.ValueKind switch

@@ -540,7 +540,7 @@ public partial class ServerlessAPIClient
         var data = await CreationRequestAsync(HttpMethod.Post, "/client/creation/regenerate",
             new Dictionary<string, object?> { ["taskId"] = taskId }, throwOnApiError: true);
         if (data == null) return (null, null);
-        return (ReadString(data.Value, "taskId"), ReadString(data.Value, "capability"));
+        return (JsonRead.Str(data.Value, "taskId"), JsonRead.Str(data.Value, "capability"));
     }
 
     /// <summary>创作历史分页（records / pages / current）。</summary>
@@ -585,7 +585,10 @@ public partial class ServerlessAPIClient
         foreach (var c in arr.EnumerateArray())
         {
             // A missing "enabled" counts as enabled; only an explicit false marks the tool coming soon.
-            var cap = DesignCapability.Merge(ReadString(c, "id"), ReadString(c, "name"), ReadString(c, "group"),
+            // A reply without a name or group keeps the local one.
+            var local = DesignCapability.All.FirstOrDefault(x => x.Id == JsonRead.Str(c, "id"));
+            string Or(string key, string? kept) => JsonRead.Str(c, key) is { Length: > 0 } v ? v : kept ?? "";
+            var cap = DesignCapability.Merge(JsonRead.Str(c, "id"), Or("name", local?.Name), Or("group", local?.GroupName),
                 !(c.TryGetProperty("enabled", out var en) && en.ValueKind == JsonValueKind.False),
                 c.TryGetProperty("supports4K", out var k4) && k4.ValueKind == JsonValueKind.True);
             if (cap != null) list.Add(cap);
@@ -609,24 +612,24 @@ public partial class ServerlessAPIClient
             if (t.TryGetProperty("params", out var pa) && pa.ValueKind == JsonValueKind.Array)
                 foreach (var p in pa.EnumerateArray())
                 {
-                    var key = ReadString(p, "key");
-                    var control = ReadString(p, "control");
+                    var key = JsonRead.Str(p, "key");
+                    var control = JsonRead.Str(p, "control");
                     if (key.Length == 0) continue;
                     if (!SceneParamControls.IsSupported(control)) { dropped.Add(key); continue; }
                     var opts = new List<SceneParamOption>();
                     if (p.TryGetProperty("options", out var op) && op.ValueKind == JsonValueKind.Array)
                         foreach (var o in op.EnumerateArray())
                         {
-                            var v = dpv(o, "value"); if (string.IsNullOrEmpty(v)) continue;
-                            var l = dpv(o, "label"); opts.Add(new SceneParamOption(v, string.IsNullOrEmpty(l) ? v : l));
+                            var v = OptionText(o, "value"); if (string.IsNullOrEmpty(v)) continue;
+                            var l = OptionText(o, "label"); opts.Add(new SceneParamOption(v, string.IsNullOrEmpty(l) ? v : l));
                         }
-                    var label = ReadString(p, "label");
+                    var label = JsonRead.Str(p, "label");
                     parms.Add(new SceneParam(key, label.Length == 0 ? key : label, control,
                         p.TryGetProperty("required", out var rq) && rq.ValueKind == JsonValueKind.True,
-                        dpv(p, "default"), ReadString(p, "placeholder"), ReadString(p, "phrase"), opts));
+                        OptionText(p, "default"), JsonRead.Str(p, "placeholder"), JsonRead.Str(p, "phrase"), opts));
                 }
-            list.Add(new DesignTemplate(ReadString(t, "key"), capabilityId, ReadString(t, "displayName"),
-                ReadString(t, "oneLiner"), ReadString(t, "coverUrl"), ReadString(t, "sourceImage"),
+            list.Add(new DesignTemplate(JsonRead.Str(t, "key"), capabilityId, JsonRead.Str(t, "displayName"),
+                JsonRead.Str(t, "oneLiner"), JsonRead.Str(t, "coverUrl"), JsonRead.Str(t, "sourceImage"),
                 t.TryGetProperty("sortOrder", out var so) && so.ValueKind == JsonValueKind.Number ? so.GetInt32() : 0,
                 parms, dropped));
         }
@@ -731,10 +734,10 @@ public partial class ServerlessAPIClient
                 && (!root.TryGetProperty("code", out var c) || c.ValueKind != JsonValueKind.Number || c.GetInt32() == 0);
             if (ok && root.TryGetProperty("data", out var data))
                 return data.Clone();
-            var error = ReadString(root, "error");
-            var message = ReadString(root, "detail");
-            if (message.Length == 0) message = ReadString(root, "msg");
-            if (message.Length == 0) message = ReadString(root, "message");
+            var error = JsonRead.Str(root, "error");
+            var message = JsonRead.Str(root, "detail");
+            if (message.Length == 0) message = JsonRead.Str(root, "msg");
+            if (message.Length == 0) message = JsonRead.Str(root, "message");
             Logger.Warn($"[Design] {method} {path} HTTP {(int)response.StatusCode} {error} {message}");
             if (throwOnApiError)
             {

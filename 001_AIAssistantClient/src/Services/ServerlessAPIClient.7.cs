@@ -161,7 +161,7 @@ public partial class ServerlessAPIClient
                             if (!string.IsNullOrEmpty(s))
                             {
                                 items.Add(new MemoryFact(
-                                    ReadString(v, "id"), s, ReadString(v, "source"), ReadString(v, "updated_at")));
+                                    JsonRead.Str(v, "id"), s, JsonRead.Str(v, "source"), JsonRead.Str(v, "updated_at")));
                             }
                         }
                     }
