@@ -115,18 +115,19 @@ internal sealed class ChunkAssembler
         if (!obj.TryGetProperty("seq", out var seqEl) || seqEl.ValueKind != JsonValueKind.Number || !seqEl.TryGetInt32(out var seq)) return null;
         if (!obj.TryGetProperty("total", out var totalEl) || totalEl.ValueKind != JsonValueKind.Number || !totalEl.TryGetInt32(out var total)) return null;
         if (!obj.TryGetProperty("payload", out var payEl) || payEl.ValueKind != JsonValueKind.String) return null;
-        if (total <= 0 || seq < 0 || seq >= total) return null;
+        if (total <= 0 || seq < 0) return null;
 
         var key = rid.GetString()!;
         // Only the first chunk of a request_id sets total; the total in later chunks is ignored.
         if (!_buffers.TryGetValue(key, out var buf))
             buf = (total, new Dictionary<int, string>());
+        if (seq >= buf.total) return null;
         // A repeated seq overwrites the earlier payload and does not raise the count.
         buf.parts[seq] = payEl.GetString() ?? "";
         _buffers[key] = buf;
 
-        // Because seq was checked to lie in [0, total), Count reaches total only when every index
-        // is present. For example, with total 3, seqs 0, 2, 1 complete on the third chunk.
+        // Because seq was checked to lie in [0, stored total), Count reaches total only when every
+        // index is present. For example, with total 3, seqs 0, 2, 1 complete on the third chunk.
         if (buf.parts.Count != buf.total) return null;
 
         var sb = new StringBuilder();

@@ -112,37 +112,64 @@ public class ApiClientTests : IDisposable
     }
 
     [Fact]
-    public async Task Usage_summary_reads_balance_and_points_and_an_http_error_gives_null()
+    public async Task Usage_centre_reads_todays_usage_calls_and_history_and_an_http_error_gives_no_usage()
     {
-        var reply = (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"balance_cny\":\"12.5\",\"total_points\":300}}");
-        var api = Client(new Handler(_ => reply));
+        var status = HttpStatusCode.OK;
+        var h = new Handler(r => (status, r.RequestUri!.AbsolutePath switch
+        {
+            "/api/v2/balance/today_usage" => "{\"data\":{\"today_force_used\":120,\"daily_force_limit\":1000,\"daily_force_remaining\":880}}",
+            "/api/v2/balance/transactions" => "{\"data\":{\"detailEnabled\":true,\"records\":[{\"calledAt\":\"2024-05-01 09:00:00\",\"detailLabel\":\"写周报\",\"forceCost\":40},{\"forceCost\":1}]}}",
+            _ => "{\"data\":{\"days\":[{\"date\":\"2024-05-01\",\"force\":50,\"cny\":\"0.5\",\"call_count\":2},{\"force\":1}]}}",
+        }));
+        var api = Client(h);
 
-        var summary = await api.FetchUsageSummaryAsync("u1");
-        Assert.Equal(new UsageSummary(12.5, 300), summary);
+        var stats = await api.GetTokenUsageAsync("u1");
+        Assert.Equal((120, 1000, true), (stats!.TodayForceUsed, stats.DailyForceLimit, stats.HasDailyLimit));
+        var (detail, calls) = await api.GetTodayCallsAsync("u1");
+        Assert.True(detail);
+        Assert.Equal("写周报", Assert.Single(calls).DisplayName);
+        var day = Assert.Single(await api.GetUsageHistoryAsync("u1", 30));
+        Assert.Equal((50, 0.5, 2), (day.Force, day.Cny, day.CallCount));
+        Assert.EndsWith("usage_history?days=30", h.Seen[2].Path);
 
-        reply = (HttpStatusCode.Unauthorized, "{\"detail\":\"no\"}");
-        Assert.Null(await api.FetchUsageSummaryAsync("u1"));
+        status = HttpStatusCode.Unauthorized;
+        Assert.Null(await api.GetTokenUsageAsync("u1"));
     }
 
     [Fact]
-    public async Task Scene_catalog_is_paged_by_cursor_until_the_server_gives_none()
+    public async Task Scene_hall_pages_by_cursor_and_the_first_page_skips_caches()
     {
         var h = new Handler(r =>
         {
             var first = Q(r).Contains("cursor=0&");
-            var item = first ? "s1" : "s2";
-            var next = first ? "200" : "null";
-            return (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"items\":[{\"id\":\"" + item + "\",\"name\":\"N\",\"usage30d\":7," +
-                "\"params\":[{\"key\":\"k\",\"control\":\"text\",\"phrase\":\"写{value}\"}]}],\"nextCursor\":" + next + "}}");
+            Assert.Equal(first, r.Headers.CacheControl?.NoCache == true);
+            return (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"items\":[{\"id\":\"" + (first ? "s1" : "s2") + "\",\"name\":\"N\",\"usage30d\":7," +
+                "\"params\":[{\"key\":\"k\",\"control\":\"text\",\"phrase\":\"写{value}\"}]}],\"nextCursor\":" + (first ? "20" : "null") + "}}");
         });
         var api = Client(h, tenant: "scene-tenant");
 
-        var all = await api.FetchAllScenesAsync(forceReload: true);
+        var page = await api.GetSceneHallCatalogAsync(20, 0, forceReload: true);
+        Assert.Equal(("s1", 7, 20), (Assert.Single(page!.Items).Id, page.Items[0].Usage, page.NextCursor));
+        page = await api.GetSceneHallCatalogAsync(20, page.NextCursor!.Value);
+        Assert.Equal(("s2", null), (Assert.Single(page!.Items).Id, page.NextCursor));
+        Assert.All(h.Seen, s => Assert.Contains("limit=20", s.Path));
+    }
 
-        Assert.Equal(new[] { "s1", "s2" }, all.Select(s => s.Id));
-        Assert.Equal(7, all[0].Usage);
-        Assert.Equal(2, h.Seen.Count);
-        Assert.All(h.Seen, s => Assert.Contains("limit=200", s.Path));
+    [Fact]
+    public async Task A_failed_task_poll_comes_back_as_null_so_the_worker_polls_again_and_reads_the_next_task()
+    {
+        var replies = new Queue<Func<(HttpStatusCode, string)>>(new Func<(HttpStatusCode, string)>[]
+        {
+            () => throw new HttpRequestException("unreachable"),
+            () => (HttpStatusCode.OK, "<html>gateway</html>"),
+            () => (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"has_task\":\"yes\"}}"),
+            () => (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"has_task\":true,\"task\":{\"task_id\":\"t1\",\"user_input\":\"hi\"}}}"),
+        });
+        var api = Client(new Handler(_ => replies.Dequeue()()));
+
+        for (var i = 0; i < 3; i++) Assert.Null(await api.PollTaskAsync("d1"));
+        var task = await api.PollTaskAsync("d1");
+        Assert.Equal((true, "t1", "hi"), (task!.HasTask, task.TaskId, task.UserInput));
     }
 
     [Fact]

@@ -43,6 +43,15 @@ public class BridgeHostTests
     }
 
     [Fact]
+    public void A_seq_past_the_first_chunks_total_is_dropped_and_the_set_still_completes()
+    {
+        var asm = new ChunkAssembler();
+        Assert.Null(asm.Feed(Chunk(0, 2, "a")));
+        Assert.Null(asm.Feed(Chunk(3, 5, "x")));
+        Assert.Equal("ab", Encoding.UTF8.GetString(asm.Feed(Chunk(1, 2, "b"))!));
+    }
+
+    [Fact]
     public void Repeated_seq_overwrites_and_does_not_count()
     {
         var asm = new ChunkAssembler();

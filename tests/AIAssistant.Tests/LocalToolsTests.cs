@@ -175,7 +175,7 @@ public class LocalToolsTests : IDisposable
     [Fact]
     public void Clipboard_snapshots_are_per_account_and_the_oldest_is_dropped()
     {
-        var store = new OfficeClipboardStore(null, 100, 1000, 2);
+        var store = new OfficeClipboardStore(100, 1000, 2);
         store.Put("t", "u", "k1", "one");
         Assert.Null(store.Read("t", "other", "k1"));
         store.Put("t", "u", "k2", "two");
@@ -186,10 +186,31 @@ public class LocalToolsTests : IDisposable
     }
 
     [Fact]
-    public void A_broken_encrypted_container_is_refused()
+    public void An_agile_encrypted_container_is_accepted_and_one_whose_chain_loops_is_refused()
     {
-        var bytes = new byte[1024];
+        // CFB with 512-byte sectors: 0 FAT, 1 directory, 2-9 EncryptionInfo, 10-17 EncryptedPackage (4096 bytes each, no mini stream).
+        var bytes = new byte[512 * 19];
         new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }.CopyTo(bytes, 0);
+        void U16(int p, int v) => BitConverter.GetBytes((ushort)v).CopyTo(bytes, p);
+        void U32(int p, uint v) => BitConverter.GetBytes(v).CopyTo(bytes, p);
+        U16(0x1E, 9); U16(0x20, 6); U32(0x2C, 1); U32(0x30, 1); U32(0x3C, 0xFFFFFFFE); U32(0x44, 0xFFFFFFFE);
+        for (var i = 1; i < 109; i++) U32(0x4C + i * 4, 0xFFFFFFFF);
+        U32(512, 0xFFFFFFFD); U32(516, 0xFFFFFFFE);
+        for (var s = 2; s < 18; s++) U32(512 + s * 4, s is 9 or 17 ? 0xFFFFFFFE : (uint)s + 1);
+        void Entry(int i, string name, byte type, uint start, uint size)
+        {
+            Encoding.Unicode.GetBytes(name).CopyTo(bytes, 1024 + i * 128);
+            U16(1024 + i * 128 + 0x40, (name.Length + 1) * 2); bytes[1024 + i * 128 + 0x42] = type;
+            U32(1024 + i * 128 + 0x74, start); U32(1024 + i * 128 + 0x78, size);
+        }
+        Entry(0, "Root Entry", 5, 0xFFFFFFFE, 0);
+        Entry(1, "EncryptionInfo", 2, 2, 4096);
+        Entry(2, "EncryptedPackage", 2, 10, 4096);
+        U16(1536, 4); U16(1538, 4); U32(1540, 0x40);
+        U32(5632, 100);
+        OfficeLocalFile.Validate("locked.xlsx", bytes);
+
+        U32(516, 1);   // the directory sector now points at itself
         Assert.Throws<IOException>(() => OfficeLocalFile.Validate("locked.xlsx", bytes));
     }
     private sealed class StubHandler(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
@@ -231,6 +252,7 @@ public class LocalToolsTests : IDisposable
         var (url, body) = Assert.Single(reports);
         Assert.Contains("action=task_result&task_id=42", url);
         Assert.Contains("\"text\":\"report ready\"", body);
+        Assert.Contains("\"status\":\"completed\"", body);
         Assert.False(ScheduledTaskFolders.Shared.Lookup("sched-9").Known);
     }
 

@@ -123,6 +123,40 @@ public class ServicesTests : IDisposable
         Assert.Equal(1, svc.TenantGeneration);
     }
 
+    // ── 文档对话附件 / 工具文案 ──
+
+    [Fact]
+    public async Task A_document_chat_attachment_downloads_as_ok_to_a_file_under_its_url_name()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var server = Task.Run(async () =>
+        {
+            var ctx = await listener.GetContextAsync();
+            await ctx.Response.OutputStream.WriteAsync("PK-bytes"u8.ToArray());
+            ctx.Response.Close();
+        });
+        var cfg = Config();
+        var assets = new AssetLibraryService(new ServerlessAPIClient(cfg, new CredentialManager()), cfg);
+        var request = new AssetFilePreviewRequest($"http://127.0.0.1:{port}/f/plan.docx", "Q3 plan", "file", "r1");
+
+        var download = await assets.DownloadForPreviewAsync(request.ToAssetItem(), request.Url);
+        await server;
+        Assert.Equal(PreviewDownloadOutcome.Ok, download.Outcome);
+        Assert.Equal(("plan.docx", "PK-bytes"), (Path.GetFileName(download.Path), File.ReadAllText(download.Path!)));
+        Directory.Delete(Path.GetDirectoryName(download.Path)!, true);
+    }
+
+    [Fact]
+    public void Tool_texts_say_Windows_for_the_words_Mac_and_macOS_only()
+        => Assert.Equal("在Windows上打开 machine.log 和 emacs，Windows 终端",
+            ToolDisplayMapping.NormalizePlatformText("在Mac上打开 machine.log 和 emacs，macOS 终端"));
+
     // ── 公司项目 ──
 
     [Fact]

@@ -9,7 +9,7 @@ namespace AIAssistantClient.Helpers;
 
 /// <summary>
 /// 「项目文件」浮层：锚在按钮下方，内容就是 <see cref="ProjectFilesPanel"/>。
-/// 点别处收起；点中文件（打开预览）后收起，再通知宿主。
+/// 点别处收起；点中文件（打开预览）后收起。
 /// </summary>
 public sealed class ProjectFilesPopupHost
 {
@@ -21,15 +21,11 @@ public sealed class ProjectFilesPopupHost
 
     public bool IsOpen => _popup.IsOpen;
 
-    public ProjectFilesPopupHost(FrameworkElement anchor, AppState appState, Action? onFileOpened)
+    public ProjectFilesPopupHost(FrameworkElement anchor, AppState appState)
     {
         _anchor = anchor;
         Panel = new ProjectFilesPanel(appState) { Width = 360, Height = 420 };
-        Panel.OnSelected = () =>
-        {
-            Close();
-            onFileOpened?.Invoke();
-        };
+        Panel.OnSelected = Close;
         var card = new Border
         {
             Child = Panel,

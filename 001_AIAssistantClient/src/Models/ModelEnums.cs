@@ -32,7 +32,7 @@ public enum PersonaOpenAckKind { Accepted, Busy, TimedOut }
 
 public enum PersonaOpenOutcome { Navigate, LandedByAck, LandedByReadback }
 
-public enum PreviewDownloadOutcome { Ok, Ready, TooBig, Failed }
+public enum PreviewDownloadOutcome { Ok, TooBig, Failed }
 
 public enum SidebarMode { Hidden, Icons, Expanded }
 

@@ -8,7 +8,7 @@ namespace AIAssistantClient.Services;
 /// 公司端「我的项目」：最近动过的我的项目（/my）和我的待办里逾期的总数（/my/todos）。
 /// GET {ApiBaseUrl}/client/projects/my → { items: [项目...] }；
 /// GET {ApiBaseUrl}/client/projects/my/todos → { overdue: n }；均可带 code/msg/data 信封。
-/// 网络异常与取消照常抛给调用方（MyProjectsCenterControl 自己分开处理）。
+/// 网络异常成失败结果；取消照常抛给调用方（MyProjectsCenterControl 自己分开处理）。
 /// </summary>
 public sealed class CompanyProjectsService
 {
@@ -42,13 +42,6 @@ public sealed class CompanyProjectsService
                && n.ValueKind == JsonValueKind.Number && n.TryGetInt32(out var count) ? count : null;
     }
 
-    private async Task<PersonaApiResult<JsonElement>> GetAsync(string path, CancellationToken ct)
-    {
-        using var req = new HttpRequestMessage(HttpMethod.Get, _api.ApiBaseUrl + path);
-        _api.ApplyAuthHeaders(req);
-        using var resp = await _http.SendAsync(req, ct);
-        var r = PersonaDelegateEnvelope.Unwrap((int)resp.StatusCode, await resp.Content.ReadAsStringAsync(ct));
-        if (!r.Ok) Logger.Warn($"[CompanyProjects] GET {path} → {r.HttpCode?.ToString() ?? "-"} {r.Error}");
-        return r;
-    }
+    private Task<PersonaApiResult<JsonElement>> GetAsync(string path, CancellationToken ct)
+        => PersonaDelegateService.GetAsync(_http, _api, _api.ApiBaseUrl + path, "CompanyProjects", ct);
 }

@@ -5,20 +5,18 @@ namespace AIAssistantClient.Services;
 
 /// <summary>
 /// 表格编辑器之间的私有剪贴板快照：按 租户/用户/令牌 存取，单条与总量都有上限，
-/// 超出条数或总量时先丢最早的。给了目录就落盘（多窗口共享），否则只在内存里。
+/// 超出条数或总量时先丢最早的；只在内存里。
 /// </summary>
 internal sealed class OfficeClipboardStore
 {
-    private readonly string? _dir;
     private readonly long _maxEntryBytes;
     private readonly long _maxTotalBytes;
     private readonly int _maxEntries;
     private readonly object _gate = new();
     private readonly LinkedList<(string Key, string Data)> _entries = new();
 
-    internal OfficeClipboardStore(string? dir, long maxEntryBytes, long maxTotalBytes, int maxEntries)
+    internal OfficeClipboardStore(long maxEntryBytes, long maxTotalBytes, int maxEntries)
     {
-        _dir = dir;
         _maxEntryBytes = maxEntryBytes;
         _maxTotalBytes = maxTotalBytes;
         _maxEntries = maxEntries;
@@ -39,11 +37,7 @@ internal sealed class OfficeClipboardStore
                 if (node.Value.Key == key) { _entries.Remove(node); break; }
             _entries.AddLast((key, data));
             while (_entries.Count > _maxEntries || _entries.Sum(e => e.Data.Length * 2L) > _maxTotalBytes)
-            {
-                if (_dir != null) File.Delete(Path.Combine(_dir, _entries.First!.Value.Key));
                 _entries.RemoveFirst();
-            }
-            if (_dir != null) { Directory.CreateDirectory(_dir); File.WriteAllText(Path.Combine(_dir, key), data); }
         }
     }
 
@@ -53,8 +47,7 @@ internal sealed class OfficeClipboardStore
         lock (_gate)
         {
             foreach (var entry in _entries) if (entry.Key == key) return entry.Data;
-            var file = _dir == null ? null : Path.Combine(_dir, key);
-            return file != null && File.Exists(file) ? File.ReadAllText(file) : null;
+            return null;
         }
     }
 }

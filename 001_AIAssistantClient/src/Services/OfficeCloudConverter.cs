@@ -16,7 +16,7 @@ internal static class OfficeCloudConverter
         var file = new ByteArrayContent(bytes);
         file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
         form.Add(file, "file", "source" + extension);
-        using var resp = await http.PostAsync(new Uri(apiBase, "/api/native/office/convert?to=" + target), form, ct);
+        using var resp = await http.PostAsync(apiBase.OriginalString + "/api/native/office/convert?to=" + target, form, ct);
         if (!resp.IsSuccessStatusCode) throw new IOException($"云端转换失败（HTTP {(int)resp.StatusCode}），可用系统程序打开后另存为新格式");
         var result = await resp.Content.ReadAsByteArrayAsync(ct);
         if (result.Length == 0 || result.Length > OfficeLocalFile.MaxBytes) throw new IOException("云端转换结果为空或超过 50 MB");

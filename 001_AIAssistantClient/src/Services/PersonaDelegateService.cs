@@ -53,7 +53,7 @@ namespace AIAssistantClient.Services
 
         public async Task RefreshBadgeAsync()
         {
-            var r = await GetAsync($"{BaseUrl}/board/badge");
+            var r = await GetAsync(_http, _api, $"{BaseUrl}/board/badge", "PersonaDelegate");
             // A successful reply without a total is treated like a failure: the badge becomes
             // null, not 0.
             var total = r.Ok ? PdJson.Int(r.Value, "total") : null;
@@ -209,25 +209,25 @@ namespace AIAssistantClient.Services
             SetBadge(null);
         }
 
-        /// <summary>带登录身份的 GET，返回已解好信封的 data。</summary>
-        private async Task<PersonaApiResult<JsonElement>> GetAsync(string url)
+        /// <summary>带登录身份的 GET，返回已解好信封的 data（专家目录、公司项目也走这里）。</summary>
+        internal static async Task<PersonaApiResult<JsonElement>> GetAsync(HttpClient http, ServerlessAPIClient api, string url, string tag, CancellationToken ct = default)
         {
             try
             {
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
-                _api.ApplyAuthHeaders(req);
-                using var resp = await _http.SendAsync(req);
+                api.ApplyAuthHeaders(req);
+                using var resp = await http.SendAsync(req, ct);
                 var code = (int)resp.StatusCode;
-                var body = await resp.Content.ReadAsStringAsync();
+                var body = await resp.Content.ReadAsStringAsync(ct);
                 var r = PersonaDelegateEnvelope.Unwrap(code, body);
-                if (!r.Ok) Logger.Warn($"[PersonaDelegate] GET {url} → {r.HttpCode?.ToString() ?? "-"} {r.Error}");
+                if (!r.Ok) Logger.Warn($"[{tag}] GET {url} → {r.HttpCode?.ToString() ?? "-"} {r.Error}");
                 return r;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
-                Logger.Warn($"[PersonaDelegate] GET {url} 网络错误：{ex.Message}");
+                Logger.Warn($"[{tag}] GET {url} 网络错误：{ex.Message}");
                 // Network and parse exceptions become a failed result with no HTTP code, so
-                // callers only check Ok and never see a throw.
+                // callers only check Ok; only a cancellation through ct is thrown.
                 return PersonaApiResult<JsonElement>.Fail($"网络错误：{ex.Message}", null, false);
             }
         }

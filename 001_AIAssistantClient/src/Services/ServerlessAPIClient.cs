@@ -377,6 +377,9 @@ namespace AIAssistantClient.Services
                 return result;
             }
             catch (OperationCanceledException) { return new PollTaskResult { HasTask = false }; }
+            // A failed poll (unreachable server, non-JSON reply, unexpected field type) comes back as
+            // null like an HTTP error, so the worker loop pauses and polls again.
+            catch (Exception e) { Logger.Warn($"[ServerlessAPI] PollTask 失败: {e.Message}"); return null; }
         }
 
         /// <summary>
@@ -386,8 +389,7 @@ namespace AIAssistantClient.Services
         public async Task<bool> ReportTaskResultAsync(string taskId, string status, object? result)
         {
             var url = _config.ApiBaseUrl + "?action=task_result&task_id=" + taskId;
-            // The status argument is not part of the request body; only the result object is sent.
-            var body = new { result };
+            var body = new { status, result };
             var resp = await PostJsonAsync(url, body, authenticated: true);
             if (resp == null) { return false; }
             // A non-JSON response or a missing "code" field throws from here instead of returning

@@ -290,11 +290,11 @@ public static class ToolDisplayMapping
 
     /// <summary>
     /// 平台規範：客戶端是 Windows 程式，統一按 Windows 呈現工具文案。
-    /// UI 顯示層統一把「macOS」/「Mac」正規化成「Windows」。僅顯示文字，不影響任務執行與路由推薦。
+    /// UI 顯示層統一把「macOS」/「Mac」整詞（前後不接英文字母）正規化成「Windows」。僅顯示文字，不影響任務執行與路由推薦。
     /// </summary>
     internal static string NormalizePlatformText(string text)
-        => text.Replace("macOS", "Windows", StringComparison.OrdinalIgnoreCase)
-               .Replace("Mac", "Windows", StringComparison.OrdinalIgnoreCase);
+        => System.Text.RegularExpressions.Regex.Replace(text, "(?<![A-Za-z])mac(os)?(?![A-Za-z])", "Windows",
+               System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
     // ──────────────────────────────────────────────
     // 後端拉取 + 本機快取

@@ -137,7 +137,7 @@ namespace AIAssistantClient.Views
         private void OnThemeChanged(bool isDark) => Dispatcher.InvokeAsync(UpdateUsageCard);
 
         /// <summary>用量刷新出口：外部经此刷新卡片数值。</summary>
-        public void RefreshUsage() => FetchUsageAsync();
+        public Task RefreshUsage() => FetchUsageAsync();
 
         /// <summary>强制重建会话列表（高亮会话/工作目录等非集合字段变更后用）</summary>
         public void ForceRebuildConvList() => Dispatcher.Invoke(RebuildConvList);

@@ -58,13 +58,13 @@ namespace AIAssistantClient.Views
 
         private void OnOpenStore(object sender, RoutedEventArgs e)
         {
-            try { Process.Start(new ProcessStartInfo("https://chromewebstore.google.com/detail/EXTENSION_ID_PLACEHOLDER") { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(BrowserBridgeService.StoreListingUrl) { UseShellExecute = true }); }
             catch (Exception ex) { ShowHint($"打不开商店页：{ex.Message}", warning: true); }
         }
 
         private void OnRestoreDefault(object sender, RoutedEventArgs e)
         {
-            TbIds.Text = "EXTENSION_ID_PLACEHOLDER";
+            TbIds.Text = BrowserBridgeService.StoreExtensionId;
             Save();
         }
 

@@ -246,7 +246,7 @@ public partial class ChatPanelView
     {
         var target = _appState.WorkingFolderPath;
         if (string.IsNullOrEmpty(target)) return;
-        _chatFilesPopup ??= new AIAssistantClient.Helpers.ProjectFilesPopupHost(ProjectFilesBtn, _appState, null);
+        _chatFilesPopup ??= new AIAssistantClient.Helpers.ProjectFilesPopupHost(ProjectFilesBtn, _appState);
         _chatFilesPopup.Toggle(target);
     }
 

@@ -181,7 +181,7 @@ public partial class FilePreviewWindow : Window
             _chatFileAssets??=new AssetLibraryService(new ServerlessAPIClient(cfg,new CredentialManager()),cfg);
             var download=await _chatFileAssets.DownloadForPreviewAsync(request.ToAssetItem(),request.Url);
             EnsureCurrent();
-            if(download.Outcome!=PreviewDownloadOutcome.Ready||download.Path==null)throw new IOException(download.Message??"附件无法打开，请下载后查看");
+            if(download.Outcome!=PreviewDownloadOutcome.Ok||download.Path==null)throw new IOException(download.Message??"附件无法打开，请下载后查看");
             path=download.Path;_chatFilePaths[request.Url]=path;_workspaceState!.RegisterAttachmentPath(path);
         }
         EnsureCurrent();

@@ -200,7 +200,7 @@ public partial class MainWindow : Window
             NavTab.Chat => UseWebChat ? ShowWebChat() : _chatPanel,
             NavTab.Whale => _personaWebControl ??= CreateEmbeddedWebControl(PersonaWebSite, NavTab.Persona),
             NavTab.Data => _dataControl ??= new DataAnalysisCenterControl(_menuService, _api, _config, _chat, _appState, _swissPptService),
-            NavTab.Usage => _usageControl ??= new UsageCenterControl(_appState, _api),
+            NavTab.Usage => _usageControl ??= new UsageCenterControl(_appState, _api, _sidebar.RefreshUsage),
             NavTab.Design => _designControl ??= CreateDesignControl(),
             NavTab.DesignWeb => _designWebControl ??= CreateDesignWebControl(),
             NavTab.Office => _officeControl ??= CreateOfficeControl(),

@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         });
         OfficeEditorRegistry.Configure(config);
         // Office 编辑壳三通道接线（DDD-06, E3.Q4）：聊天外链入口 / 回话叙事路由 / 开删清理。
-        OfficeEditorRegistry.OpenInChatRequested = OpenOfficeFileFromChatSidePanelAsync;
+        OfficeEditorRegistry.OpenInChatRequested = OpenOfficeFromLinkAsync;   // 拒绝原因与深链一样弹气泡
         OfficeEditorRegistry.Conversations = convService;
         OfficeEditorRegistry.AppState = appState;
         // An id that matches no loaded conversation is ignored. The conversation is switched only

@@ -17,7 +17,7 @@ namespace AIAssistantClient.Views;
 internal sealed class OfficeFileEditorControl : UserControl, IDisposable
 {
     private const string Protocol = "ywps/local/1";
-    private static readonly OfficeClipboardStore ClipboardSnapshots = new(null, 12582912, 25165824, 4);
+    private static readonly OfficeClipboardStore ClipboardSnapshots = new(12582912, 25165824, 4);
     private readonly WebView2CompositionControl _web = new();
     private readonly OfficeWebViewHost _nativeHost;
     private readonly ConfigManager _config;

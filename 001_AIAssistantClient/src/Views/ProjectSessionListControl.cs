@@ -338,7 +338,7 @@ namespace AIAssistantClient.Views
 
             // The popup host is created once and reused, so Toggle can close the same instance it
             // opened.
-            _filesPopup ??= new ProjectFilesPopupHost(ProjectFilesPill, _appState, null);
+            _filesPopup ??= new ProjectFilesPopupHost(ProjectFilesPill, _appState);
             _filesPopup.Toggle(folder);
 
             // Toggle 刚展示时若已有缓存，直接补数字

@@ -27,6 +27,8 @@ public sealed class SceneHallControl : UserControl
     public SceneHallControl(ServerlessAPIClient api)
     {
         _api = api;
+        SetResourceReference(BackgroundProperty, "BackgroundBrush");
+        SetResourceReference(ForegroundProperty, "TextPrimaryBrush");
         _more.Click += async (_, _) => await LoadPageAsync();
         Content = new ScrollViewer
         {

@@ -16,14 +16,19 @@ public sealed class UsageCenterControl : UserControl
     private const int HistoryDays = 30;
     private readonly AppState _appState;
     private readonly ServerlessAPIClient _api;
+    private readonly Func<Task> _refreshUsage;
     private readonly TextBlock _today = new() { FontSize = 16, FontWeight = FontWeights.SemiBold };
     private readonly StackPanel _calls = new();
     private readonly StackPanel _history = new();
 
-    public UsageCenterControl(AppState appState, ServerlessAPIClient api)
+    /// <param name="refreshUsage">侧栏的今日用量重拉（写 AppState.TokenStats）。</param>
+    public UsageCenterControl(AppState appState, ServerlessAPIClient api, Func<Task> refreshUsage)
     {
         _appState = appState;
         _api = api;
+        _refreshUsage = refreshUsage;
+        SetResourceReference(BackgroundProperty, "BackgroundBrush");
+        SetResourceReference(ForegroundProperty, "TextPrimaryBrush");
         Content = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -49,10 +54,9 @@ public sealed class UsageCenterControl : UserControl
         if (string.IsNullOrEmpty(unionId)) { _today.Text = "登录后查看用量"; return; }
         try
         {
-            var stats = await _api.GetTokenUsageAsync(unionId);
-            if (stats != null)
+            await _refreshUsage();
+            if (_appState.TokenStats is { } stats)
             {
-                _appState.TokenStats = stats;
                 _today.Text = stats.HasDailyLimit
                     ? $"今日已用 {stats.TodayForceUsed:N0} / {stats.DailyForceLimit:N0} 原力"
                     : $"今日已用 {stats.TodayForceUsed:N0} 原力";
