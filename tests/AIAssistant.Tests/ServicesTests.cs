@@ -90,10 +90,7 @@ public class ServicesTests : IDisposable
     [Fact]
     public async Task Voice_transcription_goes_out_authless_with_no_sign_in_headers()
     {
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = ChatServiceTests.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -156,10 +153,7 @@ public class ServicesTests : IDisposable
     [Fact]
     public async Task A_document_chat_attachment_downloads_as_ok_to_a_file_under_its_url_name()
     {
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = ChatServiceTests.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
