@@ -143,14 +143,9 @@ public partial class App : Application
         new GlobalHotkeyService(oauth).Register(floating);
         ToastService.RegisterActivator(() => Dispatcher.BeginInvoke(() => updates.InstallUpdate(true)));
 
-        // The chat gateway is joined with the device token once the user is signed in.
-        async void ConnectChat(bool signedIn)
-        {
-            if (signedIn && credentials.LoadDeviceToken() is { Length: > 0 } token) await chat.ConnectWithTokenAsync(token);
-            else if (!signedIn) chat.Disconnect();
-        }
-        appState.AuthenticationChanged += (_, signedIn) => ConnectChat(signedIn);
-        if (appState.IsAuthenticated) ConnectChat(true);
+        // The chat gateway is joined with the device token once the user is signed in, and again on a
+        // re-login or a team switch.
+        chat.FollowSignIn(appState, credentials.LoadDeviceToken);
 
         DeepLinkService.RegisterScheme();
         DeepLinkService.RegisterContextMenu();

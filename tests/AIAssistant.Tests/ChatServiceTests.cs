@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text.Json;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
@@ -33,18 +34,16 @@ public class ChatServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Tool_invoke_from_the_server_runs_on_the_local_tool_server_of_its_session()
+    public async Task A_tool_call_for_a_background_session_runs_in_that_sessions_folder()
     {
         var folder = Directory.CreateDirectory(Path.Combine(_dir, "work")).FullName;
-        var port = FreePort();
-        var server = new NativeAPIServer(port) { ConversationFolderOf = sid => sid == "s1" ? ConversationFolder.Of(folder) : null };
+        var server = new NativeAPIServer { ConversationFolderOf = sid => sid == "bg" ? ConversationFolder.Of(folder) : null };
         server.Start();
-        WebSocketChatService.NativeApiPort = port;
         var chat = NewChat();
-        chat.CurrentSessionId = "s1";
+        chat.CurrentSessionId = "on-screen";
         try
         {
-            var result = await chat.ExecuteToolInvokeAsync("file_operations", """{"action":"file_write","path":"a.txt","content":"hi"}""");
+            var result = await chat.ExecuteToolInvokeAsync("file_operations", """{"action":"file_write","path":"a.txt","content":"hi"}""", "bg");
             Assert.True(JsonDocument.Parse(result).RootElement.GetProperty("ok").GetBoolean());
             Assert.Equal("hi", File.ReadAllText(Path.Combine(folder, "a.txt")));
         }
@@ -54,35 +53,76 @@ public class ChatServiceTests : IDisposable
         }
 
         // With the tool server gone the invoke still answers, with an error object for the model.
-        var down = JsonDocument.Parse(await chat.ExecuteToolInvokeAsync("file_operations", """{"action":"file_read","path":"a.txt"}""")).RootElement;
+        var down = JsonDocument.Parse(await chat.ExecuteToolInvokeAsync("file_operations", """{"action":"file_read","path":"a.txt"}""", "bg")).RootElement;
         Assert.False(down.GetProperty("ok").GetBoolean());
+    }
+
+    /// <summary>Starts the gateway on a free 127.0.0.1 port; the settings name it by <paramref name="scheme"/>.</summary>
+    private ConfigManager StartGateway(HttpListener gateway, string scheme)
+    {
+        var port = FreePort();
+        gateway.Prefixes.Add($"http://127.0.0.1:{port}/");
+        gateway.Start();
+        var config = new ConfigManager(_dir);
+        config.Set("chat_gateway_url", $"{scheme}://127.0.0.1:{port}/");
+        return config;
+    }
+
+    /// <summary>Accepts the client's next connection and reads its first frame, the register.</summary>
+    private static async Task<(HttpListenerContext Request, WebSocket Socket, JsonElement Register)> AcceptAsync(HttpListener gateway)
+    {
+        var ctx = await gateway.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        var socket = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+        var buffer = new byte[4096];
+        var frame = await socket.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+        return (ctx, socket, JsonDocument.Parse(buffer.AsMemory(0, frame.Count)).RootElement.Clone());
     }
 
     [Fact]
     public async Task Connecting_to_the_chat_gateway_registers_the_client_capabilities()
     {
-        var port = FreePort();
         using var gateway = new HttpListener();
-        gateway.Prefixes.Add($"http://127.0.0.1:{port}/");
-        gateway.Start();
-        var config = new ConfigManager(_dir);
-        config.Set("chat_gateway_url", $"ws://127.0.0.1:{port}/");
+        // The settings name the gateway by http; the socket goes to ws.
+        var config = StartGateway(gateway, "http");
         var chat = new WebSocketChatService(config, null!, null!);
 
         var connecting = chat.ConnectWithTokenAsync("tok");
-        var ctx = await gateway.GetContextAsync();
+        var (ctx, _, register) = await AcceptAsync(gateway);
         Assert.Equal("Bearer tok", ctx.Request.Headers["Authorization"]);
-        var socket = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
-        var buffer = new byte[4096];
-        var frame = await socket.ReceiveAsync(buffer, CancellationToken.None);
         await connecting;
 
-        var register = JsonDocument.Parse(buffer.AsMemory(0, frame.Count)).RootElement;
         Assert.Equal("register", register.GetProperty("type").GetString());
         Assert.Contains(register.GetProperty("capabilities").EnumerateArray(), c => c.GetString() == "file_operations");
         Assert.True(chat.IsConnected);
         chat.Disconnect();
         Assert.False(chat.IsConnected);
+    }
+
+    [Fact]
+    public async Task After_a_sign_out_the_next_sign_in_reconnects_a_dropped_socket_and_a_team_switch_rejoins()
+    {
+        using var gateway = new HttpListener();
+        var config = StartGateway(gateway, "ws");
+        var appState = new AppState();
+        var chat = new WebSocketChatService(config, null!, null!);
+        chat.FollowSignIn(appState, () => "tok");
+
+        appState.IsAuthenticated = true;
+        await AcceptAsync(gateway);
+        appState.IsAuthenticated = false;
+        Assert.False(chat.IsConnected);
+        appState.IsAuthenticated = true;
+        var (_, socket, _) = await AcceptAsync(gateway);
+
+        // The gateway drops the socket: the client comes back by itself.
+        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+        await AcceptAsync(gateway);
+
+        // A team switch rejoins with the new team.
+        config.TenantCode = "t2";
+        var (rejoin, _, _) = await AcceptAsync(gateway);
+        Assert.Equal("t2", rejoin.Request.Headers["User-Tenant-Code"]);
+        chat.Disconnect();
     }
 
     [Fact]
@@ -115,7 +155,7 @@ public class ChatServiceTests : IDisposable
     }
 
     [Fact]
-    public void A_409_round_rejection_is_reconciled_with_the_server_instead_of_resent()
+    public async Task A_409_round_rejection_is_reconciled_with_the_server_instead_of_resent()
     {
         var headers = new Dictionary<string, string> { ["X-Round-In-Flight"] = "1", ["X-Round-Duplicate"] = "user", ["X-Round-Duplicate-Msg"] = "m0" };
         string? Header(string name) => headers.TryGetValue(name, out var v) ? v : null;
@@ -125,8 +165,9 @@ public class ChatServiceTests : IDisposable
         Assert.Equal("m0", duplicate.DuplicateMsg);
         Assert.Equal(RoundRejectionNext.PullAnswer, NativeChatRoundRejection.Decide(duplicate.Kind, ReconcileOutcome.Done));
         Assert.Equal(RoundRejectionNext.ShowFailure, NativeChatRoundRejection.Decide(duplicate.Kind, ReconcileOutcome.Failed));
-        Assert.Equal(RoundRejectionNext.ShowFailure, NativeChatRoundRejection.Decide(duplicate.Kind, ReconcileOutcome.Unknown));
-        Assert.Equal(RoundRejectionNext.ShowHint, NativeChatRoundRejection.Decide(duplicate.Kind, ReconcileOutcome.Indeterminate));
+        // An outcome the reconcile can't tell (here: no session to reconcile) shows the in-flight hint.
+        var (done, hint, keepUnaccepted) = await NewChat().SettleRoundRejectionAsync(duplicate.Kind, "", "m1", "上一轮还在进行中", CancellationToken.None);
+        Assert.Equal((false, "上一轮还在进行中", false), (done, hint, keepUnaccepted));
 
         headers.Remove("X-Round-Duplicate");
         var busy = NativeChatRoundRejection.Classify(409, Header);

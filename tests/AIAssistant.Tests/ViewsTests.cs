@@ -91,6 +91,9 @@ public class ViewsTests : IDisposable
     {
         const string api = "https://api.example.test";
         var own = PanelOriginTier.OwnReport;
+        // A page of the same origin tier continues in its tab (the value the panel view lets through).
+        Assert.Equal(PanelNavigationVerdict.Allow,
+            PanelNavigationPolicy.DecideForTab(SidePanelKind.Report, own, api + "/r/abcd5678", true, api).Verdict);
         Assert.Equal(PanelNavigationVerdict.Cancel,
             PanelNavigationPolicy.Decide(own, "file:///c:/secret.txt", true, api).Verdict);
         Assert.Equal(PanelNavigationVerdict.OpenIsolated,

@@ -80,9 +80,6 @@ namespace AIAssistantClient.Models
         private bool _forceDetailEnabled;
 
         [ObservableProperty]
-        private double _balanceCNY;
-
-        [ObservableProperty]
         private int _pointsBalance;
 
         private ThirdPanelMode _thirdPanelMode;
@@ -350,12 +347,13 @@ namespace AIAssistantClient.Models
         }
 
         /// <summary>
-        /// 侧窗栏模式：后端推来的页面面板（open_h5）挂到当前会话的报告标签，null（close_h5）收起报告。
+        /// 侧窗栏模式：后端推来的页面面板（open_h5）挂到当前会话的报告标签，null（close_h5）收起
+        /// <paramref name="sessionId"/> 的报告（空则为当前会话的）。
         /// </summary>
-        public Task ApplyPagePanelAsync(H5PreviewInfo? info)
+        public Task ApplyPagePanelAsync(H5PreviewInfo? info, string? sessionId = null)
         {
             if (info == null)
-                SidePanelRouter.CloseReport(null);
+                SidePanelRouter.CloseReport(sessionId);
             else
                 SidePanelRouter.PlaceReport(SidePanelRouter.Host?.CurrentSessionId ?? "", info.Url, info.Title, info.BfpToken ?? "");
             return Task.CompletedTask;

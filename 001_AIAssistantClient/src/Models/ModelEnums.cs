@@ -18,7 +18,7 @@ public enum DesignTemplatesStatus { Idle, Loading, Loaded, Failed }
 
 public enum MessageRole { User, Assistant }
 
-public enum PanelNavigationVerdict { Allow, Proceed, OpenIsolated, Cancel }
+public enum PanelNavigationVerdict { Allow, OpenIsolated, Cancel }
 
 public enum PanelOrigin { Other, OwnApp, OwnReport }
 

@@ -1189,6 +1189,11 @@ public class ConversationService : INotifyPropertyChanged
                     _appState.WebPanelInfo = new WebPanelInfo(finalUrl, convTitle, token, originUrl);
                 });
             }
+            // The side panel shows no in-chat web panel: the session's page opens there as a web
+            // tab, once, while its panel holds no web tab yet.
+            if (SidePanelFeature.IsEnabled && SidePanelRouter.Host?.CurrentOwner is { } owner
+                && SidePanels.State(owner).Tabs.All(t => t.Kind != SidePanelKind.Web))
+                SidePanelRouter.OpenWeb(finalUrl, conversation.Title);
         }
         else if (!string.IsNullOrEmpty(conversation.ContainerId)
                  && WorkingFolderFor(conversation).Folder is { } cwd)

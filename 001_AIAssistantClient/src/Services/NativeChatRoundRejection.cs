@@ -73,7 +73,7 @@ public static class NativeChatRoundRejection
     public static RoundRejectionNext Decide(RoundRejectionKind kind, ReconcileOutcome outcome)
     {
         // 取不到真值：就地提示，永不原样重发。
-        if (outcome == ReconcileOutcome.Indeterminate) return RoundRejectionNext.ShowHint;
+        if (outcome == ReconcileOutcome.Unknown) return RoundRejectionNext.ShowHint;
         if (kind == RoundRejectionKind.LockBusy) return RoundRejectionNext.PullPriorKeepUnaccepted;
         if (outcome != ReconcileOutcome.Done) return RoundRejectionNext.ShowFailure;
         return RoundRejectionNext.PullAnswer;

@@ -12,7 +12,7 @@ public enum PathIntent { Read, Write }
 
 public enum PptPhase { Idle, Chatting, Planning, Reviewing }
 
-public enum ReconcileOutcome { Unknown, Done, Failed, Indeterminate }
+public enum ReconcileOutcome { Unknown, Done, Failed }
 
 public enum UpdateExitPlan { CheckFirst, InstallDirect }
 

@@ -92,9 +92,6 @@ namespace AIAssistantClient.Services
             if (handle != null) ProjectSnapshotService.Shared.DiscardAsync(handle);
         }
 
-        /// <summary>本机 NativeAPIServer 的端口（与它监听的端口一致）。</summary>
-        internal static int NativeApiPort { get; set; } = NativeAPIServer.DefaultPort;
-
         /// <summary>把工具调用转发给本机 NativeAPIServer，失败时返回带 ok=false 的错误对象。</summary>
         private static async Task<(string Content, bool IsError)> PostToNativeApiServerAsync(string toolInputJson, string sessionId)
         {
@@ -104,7 +101,7 @@ namespace AIAssistantClient.Services
                 var content = new StringContent(toolInputJson, Encoding.UTF8, "application/json");
                 // The header value is never empty: an empty session id is sent as "(none)".
                 content.Headers.Add("X-SWork-Session-Id", sessionId.Length == 0 ? "(none)" : sessionId);
-                var resp = await http.PostAsync($"http://127.0.0.1:{NativeApiPort}/", content);
+                var resp = await http.PostAsync($"http://127.0.0.1:{NativeAPIServer.DefaultPort}/", content);
                 var body = await resp.Content.ReadAsStringAsync();
                 // The body is returned as a non-error whatever the HTTP status; only an exception
                 // produces an error result.
@@ -337,7 +334,7 @@ namespace AIAssistantClient.Services
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
                 var url = _config.ApiBaseUrl + $"/api/native/messages/{Uri.EscapeDataString(message.ServerMsgId!)}/rating";
                 var req = new HttpRequestMessage(HttpMethod.Post, url);
-                var body = new { device_id = sessionId, rating = next };
+                var body = new { device_id = _config.DeviceId, rating = next };
                 req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
                 var jwt = _serverlessApi.GetCurrentToken();
                 if (!string.IsNullOrEmpty(jwt)) req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + jwt);

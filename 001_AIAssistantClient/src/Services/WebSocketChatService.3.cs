@@ -186,13 +186,14 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         // rather than a bare heading.
         return lines.Count <= 1 ? "" : string.Join("\n", lines);
     }
-    private async Task ReceiveLoopAsync(int generation)
+    private async Task ReceiveLoopAsync(ClientWebSocket ws, int generation)
     {
         byte[] buffer = new byte[8192];
         var asm = new WsTextAssembler();
         try
         {
-            while (_ws?.State == WebSocketState.Open)
+            // The loop reads its own socket: by the time it starts, a newer connect may have replaced _ws.
+            while (ws.State == WebSocketState.Open)
             {
                 // The assembler is cleared before each message so a partly received message cut
                 // short by a close or an exception never leaks bytes into the next one.
@@ -204,7 +205,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     WebSocketReceiveResult result;
                     do
                     {
-                        result = await _ws!.ReceiveAsync(new ArraySegment<byte>(buffer), _cts!.Token);
+                        result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), _cts!.Token);
                         // A close frame ends the loop without handing anything to HandleIncoming,
                         // even if fragments of a text message were already appended.
                         if (result.MessageType == WebSocketMessageType.Close) { closed = true; break; }
@@ -426,8 +427,9 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 // executed at all.
                 if (string.IsNullOrEmpty(requestId)) return;
                 // Any failure, or an empty tool name, still posts an empty text so the backend
-                // receives a reply for every request id.
-                _ = Task.Run(async () => { var text = ""; try { if (!string.IsNullOrEmpty(invokeTool)) text = await ExecuteToolInvokeAsync(invokeTool, toolInput); } catch { } await _serverlessApi.PostToolResultAsync(requestId, text); });
+                // receives a reply for every request id. The frame's session goes on with the call,
+                // so a background or scheduled session's tool runs in its own folder.
+                _ = Task.Run(async () => { var text = ""; try { if (!string.IsNullOrEmpty(invokeTool)) text = await ExecuteToolInvokeAsync(invokeTool, toolInput, sessionId); } catch { } await _serverlessApi.PostToolResultAsync(requestId, text); });
             }
             else if (type == "session_list_updated")
             {
@@ -468,7 +470,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
             else if (type == "close_h5")
             {
                 var payloadSid = json.TryGetProperty("session_id", out var csid) && csid.ValueKind == JsonValueKind.String ? csid.GetString() : null;
-                System.Windows.Application.Current.Dispatcher.Invoke(() => _ = _appState?.ApplyPagePanelAsync((AppState.H5PreviewInfo?)null));
+                System.Windows.Application.Current.Dispatcher.Invoke(() => _ = _appState?.ApplyPagePanelAsync(null, payloadSid));
             }
             else if (type == "session_id")
             {

@@ -172,7 +172,6 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                             var summary = await _serverlessApi.FetchUsageSummaryAsync(balanceUid);
                             if (summary != null)
                             {
-                                _appState.BalanceCNY = summary.BalanceCNY;
                                 _appState.PointsBalance = summary.TotalPoints;
                             }
                         });
@@ -469,6 +468,11 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     // this frame's values.
                     string mime = mimeType, url = ossUrl;
                     var anchor = imgAnchor;
+                    // The placeholder the download below replaces, matched by this URL.
+                    int phIdx = IndexOf(msgId);
+                    if (phIdx >= 0)
+                        Messages[phIdx] = Messages[phIdx] with { Images = new List<MessageImage>(Messages[phIdx].Images)
+                            { new MessageImage(null, mime, "正在生成图片…", null, url, null, null, null, anchor) } };
                     _ = Task.Run(async () =>
                     {
                         try

@@ -33,9 +33,10 @@ namespace AIAssistantClient.Services
 
         /// <summary>
         /// 执行后端经 WS 下发的工具调用：侧边面板动作就地处理，browser_operate 交浏览器桥，
-        /// 其余转本机 NativeAPIServer（带发起会话头）。返回回传给服务端的结果文本。
+        /// 其余转本机 NativeAPIServer（带发起会话头：输入里的 session_id，其次调用帧的会话，最后才是屏上会话）。
+        /// 返回回传给服务端的结果文本。
         /// </summary>
-        internal async Task<string> ExecuteToolInvokeAsync(string toolName, string toolInputJson)
+        internal async Task<string> ExecuteToolInvokeAsync(string toolName, string toolInputJson, string? invokeSessionId = null)
         {
             string? action = null, sessionId = null;
             var p = new Dictionary<string, JsonElement>();
@@ -50,7 +51,7 @@ namespace AIAssistantClient.Services
             catch (JsonException) { }
             if (action != null && SidePanelProtocol.DispatchActions.Contains(action))
                 return SidePanelProtocol.Handle(action, p).ToJsonString();
-            var sid = sessionId ?? CurrentSessionId ?? "";
+            var sid = sessionId ?? (string.IsNullOrEmpty(invokeSessionId) ? CurrentSessionId : invokeSessionId) ?? "";
             var (content, _) = await TryRunClientToolAsync(toolName, toolInputJson, json => PostToNativeApiServerAsync(json, sid));
             return content;
         }

@@ -325,39 +325,8 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                             var inFlightHint = !string.IsNullOrWhiteSpace(detail) ? detail : "上一轮还在进行中，它的结果会自己落到这个会话里。";
                             System.Windows.Application.Current.Dispatcher.Invoke(() => ShowInFlightHint(msgId, inFlightHint));
 
-                            ReconcileOutcome outcome;
-                            string? failureHint;
-                            // Without a session id there is nothing to reconcile against, so the
-                            // outcome stays Unknown and the default branch shows the in-flight
-                            // hint.
-                            if (string.IsNullOrEmpty(requestSessionId))
-                            {
-                                outcome = ReconcileOutcome.Unknown;
-                                failureHint = null;
-                            }
-                            else
-                            {
-                                (outcome, failureHint) = await ReconcileAfterDisconnectAsync(requestSessionId, msgId, ct);
-                            }
-
-                            switch (NativeChatRoundRejection.Decide(rejection.Kind, outcome))
-                            {
-                                case RoundRejectionNext.PullAnswer:
-                                    done = true;
-                                    break;
-                                case RoundRejectionNext.ShowFailure:
-                                    fatalHint = failureHint ?? "这轮处理未能完成，请重新发送。";
-                                    break;
-                                case RoundRejectionNext.PullPriorKeepUnaccepted:
-                                    fatalHint = "上一轮已经结束，结果见上方。这条消息当时没有被受理、没有运行，需要的话请重新发送。";
-                                    keepUnaccepted = true;
-                                    break;
-                                default:
-                                    fatalHint = inFlightHint;
-                                    break;
-                            }
-                            // This break leaves the retry loop, not only the switch. PullAnswer
-                            // ends as done; every other decision ends with fatalHint set.
+                            // PullAnswer ends as done; every other decision ends with fatalHint set.
+                            (done, fatalHint, keepUnaccepted) = await SettleRoundRejectionAsync(rejection.Kind, requestSessionId, msgId, inFlightHint, ct);
                             break;
                         }
 
@@ -496,6 +465,27 @@ public partial class WebSocketChatService : INotifyPropertyChanged
             // exception, so the session can send again.
             System.Windows.Application.Current.Dispatcher.Invoke(() => EndSendOnUi(sid, msgId));
         }
+    }
+
+    /// <summary>
+    /// 409 回合拒绝：与服务端对账后按 <see cref="NativeChatRoundRejection.Decide"/> 定终局——
+    /// 是否算完成、给用户的提示、是否保留这条未受理的消息。
+    /// </summary>
+    internal async Task<(bool Done, string? FatalHint, bool KeepUnaccepted)> SettleRoundRejectionAsync(
+        RoundRejectionKind kind, string sessionId, string msgId, string inFlightHint, CancellationToken ct)
+    {
+        // Without a session id there is nothing to reconcile against, so the outcome stays Unknown
+        // and the in-flight hint is shown.
+        var (outcome, failureHint) = string.IsNullOrEmpty(sessionId)
+            ? (ReconcileOutcome.Unknown, null)
+            : await ReconcileAfterDisconnectAsync(sessionId, msgId, ct);
+        return NativeChatRoundRejection.Decide(kind, outcome) switch
+        {
+            RoundRejectionNext.PullAnswer => (true, null, false),
+            RoundRejectionNext.ShowFailure => (false, failureHint ?? "这轮处理未能完成，请重新发送。", false),
+            RoundRejectionNext.PullPriorKeepUnaccepted => (false, "上一轮已经结束，结果见上方。这条消息当时没有被受理、没有运行，需要的话请重新发送。", true),
+            _ => (false, inFlightHint, false),
+        };
     }
 
     /// <summary>发送按钮的目标：把用户消息交给原生对话通道。</summary>

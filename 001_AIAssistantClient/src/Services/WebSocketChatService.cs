@@ -682,14 +682,8 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         // Placeholder cleanup and the orphan scan only run when no stream is in flight. Streams
         // that are alive keep their bubbles streaming across the reconnect, so their replies can
         // still finish or be reconciled.
-        if (_activeStreams.Count == 0)
-        {
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
-            {
-                CleanupUIPlaceholder();
-                SettleOrphanStreams("reconnect");
-            });
-        }
+        // With no messages on screen there is nothing to settle, and no UI thread is needed.
+        if (_activeStreams.Count == 0 && Messages.Count > 0) SettleOrphansForReconnect();
 
         if (_reconnectAttempt == ReconnectAlertThreshold && !_reconnectAlertShown)
         {
@@ -717,6 +711,28 @@ public partial class WebSocketChatService : INotifyPropertyChanged
             await ConnectAsync();
     }
 
+    private void SettleOrphansForReconnect() => System.Windows.Application.Current.Dispatcher.Invoke(() =>
+    {
+        CleanupUIPlaceholder();
+        SettleOrphanStreams("reconnect");
+    });
+
+    /// <summary>
+    /// 登录、重新登录与切换团队时带设备令牌（重新）连上聊天网关，并恢复断线重连；登出时断开。
+    /// </summary>
+    public void FollowSignIn(AppState appState, Func<string?> deviceToken)
+    {
+        void Rejoin(bool signedIn)
+        {
+            if (!signedIn) Disconnect();
+            else if (deviceToken() is { Length: > 0 } token) { _shouldReconnect = true; _ = ConnectWithTokenAsync(token); }
+        }
+        appState.AuthenticationChanged += (_, signedIn) => Rejoin(signedIn);
+        appState.AccountReauthenticated += (_, _) => Rejoin(true);
+        _config.TenantCodeChanged += () => Rejoin(appState.IsAuthenticated);
+        if (appState.IsAuthenticated) Rejoin(true);
+    }
+
     /// <summary>记下令牌后连接聊天网关（重连沿用这个令牌）。</summary>
     public async Task ConnectWithTokenAsync(string token)
     {
@@ -730,7 +746,9 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     /// </summary>
     public async Task ConnectAsync()
     {
-        var url = _config.ChatGatewayUrl;
+        // ClientWebSocket takes only ws/wss, while the settings may name the gateway by http(s).
+        var url = _config.ChatGatewayUrl.Replace("https://", "wss://", StringComparison.OrdinalIgnoreCase)
+            .Replace("http://", "ws://", StringComparison.OrdinalIgnoreCase);
         if (string.IsNullOrEmpty(url))
         {
             Logger.Warn("[WebSocketChat] 未配置 chat_gateway_url，不连接");
@@ -769,6 +787,6 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         ConnectionState = WsConnectionState.Connected;
         await SendRegisterMessageAsync();
         StartPingTimer();
-        _ = ReceiveLoopAsync(generation);
+        _ = ReceiveLoopAsync(ws, generation);
     }
 }

@@ -237,13 +237,12 @@ internal sealed class H5PanelWebView
                 try
                 {
                     // The marker is set only in the top window. Framed documents do not see
-                    // __sworkPanelHost.
-                    await core.AddScriptToExecuteOnDocumentCreatedAsync(
-                        "(function(){if(window.top!==window)return;window.__sworkPanelHost={v:1};})();");
+                    // __synerenPanelHost.
+                    await core.AddScriptToExecuteOnDocumentCreatedAsync(SidePanelBridge.HostMarkerScript);
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error("[SidePanel] 注入 __sworkPanelHost 标记失败 tab=" + Panel?.TabId + ": " + ex.Message);
+                    Logger.Error("[SidePanel] 注入 __synerenPanelHost 标记失败 tab=" + Panel?.TabId + ": " + ex.Message);
                 }
             }
 
@@ -636,7 +635,7 @@ internal sealed class H5PanelWebView
         string uri;
         try { uri = e.Uri; } catch (Exception ex) { Logger.Warn("[SidePanel] 读导航目标失败: " + ex.Message); return; }
         var d = PanelNavigationPolicy.DecideForTab(Panel.Kind, Panel.Tier, uri, true, _config.ApiBaseUrl);
-        if (d.Verdict == PanelNavigationVerdict.Proceed) return;
+        if (d.Verdict == PanelNavigationVerdict.Allow) return;
         // Cancelling here stops the navigation in this tab; a cross-tier target is then reopened
         // by ApplyIsolationVerdict in a separate third_party tab instead of loading here.
         e.Cancel = true;
@@ -652,7 +651,7 @@ internal sealed class H5PanelWebView
         // own; a request whose Uri cannot be read is still swallowed, with only a log line.
         try { uri = e.Uri; e.Handled = true; } catch (Exception ex) { Logger.Warn("[SidePanel] 读新窗口目标失败: " + ex.Message); return; }
         var d = PanelNavigationPolicy.DecideForTab(Panel.Kind, Panel.Tier, uri, true, _config.ApiBaseUrl);
-        if (d.Verdict == PanelNavigationVerdict.Proceed)
+        if (d.Verdict == PanelNavigationVerdict.Allow)
         {
             if (PanelOriginPolicy.IsNavigableScheme(uri))
                 Web.CoreWebView2?.Navigate(uri);
