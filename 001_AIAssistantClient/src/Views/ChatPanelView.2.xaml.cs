@@ -426,7 +426,11 @@ namespace AIAssistantClient.Views
 
             _artifacts.PropertyChanged += (_, _) => Dispatcher.InvokeAsync(OnArtifactsChanged);
             ArtifactsScroll.ScrollChanged += (_, _) => UpdateArtifactsScrim();
-            _chat.ReplyCompleted += _ => Dispatcher.InvokeAsync(() => _artifacts.RefreshAfterTurn(_chat.CurrentSessionId));
+            _chat.ReplyCompleted += reply => Dispatcher.InvokeAsync(() =>
+            {
+                _artifacts.RefreshAfterTurn(_chat.CurrentSessionId);
+                _voice.AutoPlayReplyIfVoiceMode(reply.Id, reply.Text);
+            });
 
             _chat.UserDraftReturned += draft =>
             {
@@ -510,6 +514,11 @@ namespace AIAssistantClient.Views
                     });
                 }
             };
+            // Before the first Loaded the list is loaded there; after it, each sign-in reloads it.
+            _appState.AuthenticationChanged += (_, signedIn) =>
+            {
+                if (signedIn && _initialized) Dispatcher.InvokeAsync(LoadConversationListAsync);
+            };
             // This sets the initial value. The ActiveAgentId handler above only keeps it in sync
             // after later changes.
             ChatActivityGrouping.KeepExpanded = !string.IsNullOrEmpty(_appState.ActiveAgentId);
@@ -583,17 +592,7 @@ namespace AIAssistantClient.Views
                 FetchTokenStatsAsync();
                 _artifacts.SwitchSession(_chat.CurrentSessionId);
                 _conv.LoadSelectableModelsAsync();
-                // This flag stops the collection-change handler from auto-selecting a conversation
-                // while the initial list is still arriving.
-                _loadInProgress = true;
-                await _conv.LoadConversationsAsync();
-                _loadInProgress = false;
-                RebuildGroupedList();
-                UpdateConvEmptyState();
-                // An empty account gets one conversation created, so the chat area always has a
-                // session to bind to.
-                if (_conv.Conversations.Count == 0)
-                    await _conv.CreateConversationAsync(null, null, null);
+                await LoadConversationListAsync();
             }
 
             ApplyThirdPanelMode();
@@ -605,6 +604,22 @@ namespace AIAssistantClient.Views
             RefreshCloudPcChip();
             UpdateExpertBackButton();
             UpdateProjectBackButton();
+        }
+
+        /// <summary>拉会话列表：首次 Loaded 时，以及之后每次登录时（启动时未登录的列表这时才拉得到）。</summary>
+        private async Task LoadConversationListAsync()
+        {
+            // This flag stops the collection-change handler from auto-selecting a conversation
+            // while the initial list is still arriving.
+            _loadInProgress = true;
+            await _conv.LoadConversationsAsync();
+            _loadInProgress = false;
+            RebuildGroupedList();
+            UpdateConvEmptyState();
+            // An empty account gets one conversation created, so the chat area always has a
+            // session to bind to.
+            if (_conv.Conversations.Count == 0)
+                await _conv.CreateConversationAsync(null, null, null);
         }
 
         private void OnExpertsChanged(object sender, EventArgs e)

@@ -318,7 +318,6 @@ public partial class ChatPanelView
             _slashLoading = false;
         }
 
-        // 拉技能目录：空 scope = 全部场景，非空 = 该专家的技能
         if (_slashAllSkills.Count == 0 && !_slashLoading)
         {
             _slashLoading = true;
@@ -328,9 +327,7 @@ public partial class ChatPanelView
                 List<SceneHallItem> fetched;
                 try
                 {
-                    fetched = string.IsNullOrEmpty(want)
-                        ? await _api.FetchAllScenesAsync(false)
-                        : await _api.FetchExpertSkillsAsync(want);
+                    fetched = await FetchSkillsAsync(want);
                 }
                 catch { fetched = new List<SceneHallItem>(); }
                 if (want != _slashLoadedScope) return;   // 拉取期间专家已切换
@@ -346,6 +343,11 @@ public partial class ChatPanelView
         // the hint says it is loading.
         ApplySlashQuery(q);
     }
+
+    // 拉技能目录：空 scope = 全部场景，非空 = 该专家的技能（/ 面板与「+」→ 技能共用）
+    private Task<List<SceneHallItem>> FetchSkillsAsync(string scope) => string.IsNullOrEmpty(scope)
+        ? _api.FetchAllScenesAsync(false)
+        : _api.FetchExpertSkillsAsync(scope);
 
     private void ApplySlashQuery(string query)
     {

@@ -80,7 +80,7 @@ public partial class ChatPanelView : UserControl
         ModelPickerPopup.Closed += ModelPickerPopup_Closed;
 
         // + 号菜单
-        var plusMenuAttachBtn = new Button();
+        var plusMenuAttachBtn = new Button { Content = "图片或文档", Style = (Style)FindResource("FlatButton"), HorizontalContentAlignment = HorizontalAlignment.Left };
         // This attach entry exists only as a local and is appended after any children
         // PlusMenuRootPage already has, so its position in the menu depends on when this runs.
         plusMenuAttachBtn.Click += OnPlusMenuAttach;
@@ -95,7 +95,7 @@ public partial class ChatPanelView : UserControl
         // Border holds a single child, so this assignment replaces whatever CloudPcChip held
         // before. The close button is created here rather than kept as a field, so
         // OnCloudPcChipClose is its only hook.
-        var cloudPcChipCloseBtn = new Button();
+        var cloudPcChipCloseBtn = new Button { Content = "云电脑  ✕", Style = (Style)FindResource("FlatButton"), FontSize = 12, ToolTip = "关闭云电脑" };
         cloudPcChipCloseBtn.Click += OnCloudPcChipClose;
         CloudPcChip.Child = cloudPcChipCloseBtn;
 
@@ -121,21 +121,21 @@ public partial class ChatPanelView : UserControl
         BtnQuickBlueprint.Click += QuickNavOffice_Click;
         BtnQuickTravel.Click += QuickNavOffice_Click;
 
-        // Adds exactly three suggestion buttons and sets no content, so their text must be filled
-        // in elsewhere. Each call appends three more, and Suggestion_Click has to tell the buttons
-        // apart by sender.
-        for (int i = 0; i < 3; i++)
-        {
-            var suggestionBtn = new Button();
-            suggestionBtn.Click += Suggestion_Click;
-            SuggestionGrid.Children.Add(suggestionBtn);
-        }
+        // Three built-in suggestions; the feature config's starter suggestions replace them.
+        // Suggestion_Click prefills a button's text.
+        BuildSuggestions(new[] { "帮我写一份本周工作周报", "总结一下这份文件的要点", "帮我规划今天的待办事项" });
 
         // Four scenario buttons go into ProjectScenarioPanel only; ExpertScenarioPanel and
-        // ExpertSuggestionGrid get no buttons or handlers here.
-        for (int i = 0; i < 4; i++)
+        // ExpertSuggestionGrid get no buttons or handlers here. ScenarioCard_Click prefills the Tag.
+        foreach (var (label, prompt) in new[]
         {
-            var scenarioBtn = new Button();
+            ("梳理项目进度", "帮我梳理这个项目目前的进度、风险和待办"),
+            ("整理项目文件", "帮我整理这个项目的文件，说明每个文件的用途"),
+            ("写项目周报", "根据这个项目的资料写一份本周项目周报"),
+            ("拆解下一步", "帮我把这个项目的下一步工作拆成具体任务"),
+        })
+        {
+            var scenarioBtn = new Button { Content = label, Tag = prompt, Style = (Style)FindResource("SuggestionBtnStyle"), Margin = new Thickness(3) };
             scenarioBtn.Click += ScenarioCard_Click;
             ProjectScenarioPanel.Children.Add(scenarioBtn);
         }

@@ -19,7 +19,7 @@ namespace AIAssistantClient.Views
         private void OnPlusMenuSkill(object sender, RoutedEventArgs e)
         {
             AttachMenuPopup.IsOpen = false;
-            var picker = new SkillPickerWindow(_api, Window.GetWindow(this), _appState.ActiveAgentId ?? "");
+            var picker = new SkillPickerWindow(() => FetchSkillsAsync(_appState.ActiveAgentId ?? ""), Window.GetWindow(this));
             if (picker.ShowDialog() != true || picker.Picked is not { } item) return;
 
             // 工作流 = 一个技能的「专家入口」

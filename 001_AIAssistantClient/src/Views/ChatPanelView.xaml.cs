@@ -203,7 +203,7 @@ public partial class ChatPanelView : UserControl
         // The jump highlight takes precedence over pointer focus.
         if (item.Id == _railHighlightId) return (TryFindResource("TextPrimaryBrush") as Brush) ?? Brushes.Black;
         return ChatRailGeometry.IsFocused(RailWidthAt(center))
-            ? ((TryFindResource("TextSecondary") as Brush) ?? Brushes.DimGray)
+            ? ((TryFindResource("TextSecondaryBrush") as Brush) ?? Brushes.DimGray)
             : RailLineBrush;
     }
 
