@@ -157,13 +157,9 @@ public partial class App : Application
         floating.Show();
         ToastService.RegisterActivator(() => Dispatcher.BeginInvoke(() => updates.InstallUpdate(true)));
 
-        // The chat gateway is joined with the device token once the user is signed in.
-        async void ConnectChat(bool signedIn)
-        {
-            if (signedIn && credentials.LoadDeviceToken() is { Length: > 0 } token) await chat.ConnectWithTokenAsync(token);
-            else if (!signedIn) chat.Disconnect();
-        }
-        appState.AuthenticationChanged += (_, signedIn) => ConnectChat(signedIn);
+        // The chat gateway is joined with the device token once the user is signed in, and again on a
+        // re-login or a team switch.
+        chat.FollowSignIn(appState, credentials.LoadDeviceToken);
         // The remote service state that the tray and preferences show follows the gateway connection.
         chat.PropertyChanged += (_, ev) =>
         {
@@ -175,7 +171,6 @@ public partial class App : Application
                 _ => ServiceStatus.Unknown,
             };
         };
-        if (appState.IsAuthenticated) ConnectChat(true);
 
         DeepLinkService.RegisterScheme();
         DeepLinkService.RegisterContextMenu();
