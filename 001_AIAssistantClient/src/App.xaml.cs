@@ -157,9 +157,6 @@ public partial class App : Application
         floating.Show();
         ToastService.RegisterActivator(() => Dispatcher.BeginInvoke(() => updates.InstallUpdate(true)));
 
-        // The chat gateway is joined with the device token once the user is signed in, and again on a
-        // re-login or a team switch.
-        chat.FollowSignIn(appState, credentials.LoadDeviceToken);
         // The remote service state that the tray and preferences show follows the gateway connection.
         chat.PropertyChanged += (_, ev) =>
         {
@@ -171,6 +168,9 @@ public partial class App : Application
                 _ => ServiceStatus.Unknown,
             };
         };
+        // The chat gateway is joined with the device token once the user is signed in, and again on a
+        // re-login or a team switch.
+        chat.FollowSignIn(appState, credentials.LoadDeviceToken);
 
         DeepLinkService.RegisterScheme();
         DeepLinkService.RegisterContextMenu();
