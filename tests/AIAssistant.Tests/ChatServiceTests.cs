@@ -38,7 +38,7 @@ public class ChatServiceTests : IDisposable
     {
         var folder = Directory.CreateDirectory(Path.Combine(_dir, "work")).FullName;
         var server = new NativeAPIServer { ConversationFolderOf = sid => sid == "bg" ? ConversationFolder.Of(folder) : null };
-        server.Start();
+        Assert.True(server.Start());
         var chat = NewChat();
         chat.CurrentSessionId = "on-screen";
         try
@@ -105,7 +105,8 @@ public class ChatServiceTests : IDisposable
         var config = StartGateway(gateway, "ws");
         var appState = new AppState();
         var chat = new WebSocketChatService(config, null!, null!);
-        chat.FollowSignIn(appState, () => "tok");
+        var token = "tok";
+        chat.FollowSignIn(appState, () => token);
 
         appState.IsAuthenticated = true;
         await AcceptAsync(gateway);
@@ -122,6 +123,11 @@ public class ChatServiceTests : IDisposable
         config.TenantCode = "t2";
         var (rejoin, _, _) = await AcceptAsync(gateway);
         Assert.Equal("t2", rejoin.Request.Headers["User-Tenant-Code"]);
+        // Adding an account (a login while signed in) rejoins with the new account's token.
+        token = "tok2";
+        appState.RaiseAccountReauthenticated();
+        var (relogin, _, _) = await AcceptAsync(gateway);
+        Assert.Equal("Bearer tok2", relogin.Request.Headers["Authorization"]);
         chat.Disconnect();
     }
 

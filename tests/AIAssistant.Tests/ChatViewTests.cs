@@ -94,10 +94,7 @@ public class ChatViewTests : IDisposable
     [Fact]
     public async Task Input_assist_posts_the_draft_and_reads_missing_and_filled_fields()
     {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = ChatServiceTests.FreePort();
         using var listener = new System.Net.HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using AIAssistantClient.Services;
@@ -19,10 +18,7 @@ public class LocalToolsTests : IDisposable
 
     public LocalToolsTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = ChatServiceTests.FreePort();
         _base = $"http://127.0.0.1:{port}/";
         var folder = Path.Combine(_root, "session");
         Directory.CreateDirectory(folder);

@@ -1189,11 +1189,11 @@ public class ConversationService : INotifyPropertyChanged
                     _appState.WebPanelInfo = new WebPanelInfo(finalUrl, convTitle, token, originUrl);
                 });
             }
-            // The side panel shows no in-chat web panel: the session's page opens there as a web
-            // tab, once, while its panel holds no web tab yet.
-            if (SidePanelFeature.IsEnabled && SidePanelRouter.Host?.CurrentOwner is { } owner
-                && SidePanels.State(owner).Tabs.All(t => t.Kind != SidePanelKind.Web))
-                SidePanelRouter.OpenWeb(finalUrl, conversation.Title);
+            // The side panel shows no in-chat web panel: the session's page opens in that session's
+            // panel as its web tab (one key, so switching back replaces it rather than adding one).
+            if (SidePanelFeature.IsEnabled)
+                SidePanelRouter.OpenServerTab(PanelOwner.Session(conversation.Id), "web:session", SidePanelKind.Web,
+                    finalUrl, conversation.Title, token, activate: true);
         }
         else if (!string.IsNullOrEmpty(conversation.ContainerId)
                  && WorkingFolderFor(conversation).Folder is { } cwd)

@@ -373,7 +373,7 @@ public static class DeepLinkService
         {
             using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
             // Connect throws TimeoutException when no instance is listening; the catch turns that
-            // into false so the caller can carry on as the first instance.
+            // into false.
             client.Connect(timeoutMs);
             // The URL is sent raw with no length prefix or terminator; the server relies on this
             // client disposing the pipe to end its ReadToEnd.
@@ -398,7 +398,8 @@ public static class DeepLinkService
     {
         _instance = new Mutex(false, PipeName, out var first);
         if (first) return false;
-        ForwardToRunningInstance(url ?? Scheme + "://");
+        if (!ForwardToRunningInstance(url ?? Scheme + "://"))
+            Logger.Warn("[DeepLink] 已有客户端在运行，但它的管道没有接（可能还在启动），链接未交出");
         return true;
     }
 

@@ -698,6 +698,8 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         }
 
         await Task.Delay(_reconnectDelay);
+        // A sign-out during the wait ends the reconnect: the old account's token is not reused.
+        if (!_shouldReconnect) return;
         // Backoff doubles after each wait and is capped at MaxReconnectDelay. From 1s it goes 1,
         // 2, 4, 8, 16... until the cap. The delay just slept is the value logged above, so the
         // doubling only applies to the next attempt.

@@ -188,9 +188,16 @@ public sealed class DesignWebControl : UserControl
     private void OnNewWindowRequested(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
     {
         e.Handled = true;
-        if (e.Uri.StartsWith(_site.BaseUrlOf(_config).TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+        if (Within(e.Uri, _site.BaseUrlOf(_config)))
             DesignPopupWindow.Open(e.Uri, _config, _api, _appState, this, _site);
         else ExternalLink.Open(e.Uri);
+    }
+
+    /// <summary>url 在 root 之下：前缀之后须是边界，免得 https://站点.别家.net 冒充本站。</summary>
+    private static bool Within(string url, string root)
+    {
+        root = root.TrimEnd('/');
+        return url.StartsWith(root, StringComparison.OrdinalIgnoreCase) && (url.Length == root.Length || "/?#".Contains(url[root.Length]));
     }
 
     private void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
@@ -291,8 +298,8 @@ public sealed class DesignWebControl : UserControl
     private async void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         // 只收本站点来源的报文。
-        if (!e.Source.StartsWith(_site.BaseUrlOf(_config).TrimEnd('/'), StringComparison.OrdinalIgnoreCase)
-            && (_popupUrl == null || !e.Source.StartsWith(new Uri(_popupUrl).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase)))
+        if (!Within(e.Source, _site.BaseUrlOf(_config))
+            && (_popupUrl == null || !Within(e.Source, new Uri(_popupUrl).GetLeftPart(UriPartial.Authority))))
             return;
         MarkReady();
         try

@@ -135,6 +135,8 @@ public partial class MainWindow : Window
             _webChatSkills.Clear();
             _ = Dispatcher.InvokeAsync(async () =>
             {
+                // As the team switch does, the old enterprise's Office editors close first (the login has already switched).
+                await OfficeEditorRegistry.CloseAllAsync();
                 await ApplyTenantSelectionAsync(_config.TenantCode ?? "", _config.TenantName ?? "", true);
                 await RefreshTeamMenuAsync();
             });
