@@ -186,7 +186,9 @@ public record DesignCapability(
         // changes colour and upload handling while its Needs flags stay local. A disabled tool is
         // kept but marked IsComingSoon. Supports4K defaults to false, so a caller that omits it
         // clears any 4K flag. IsBeta, NeedsVideo and NeedsAudio are copied from All unchanged.
-        return local with { Name = remoteName, GroupName = remoteGroup, IsComingSoon = !enabled, Supports4K = supports4K };
+        // An empty remote name or group keeps the local one.
+        return local with { Name = remoteName is { Length: > 0 } ? remoteName : local.Name,
+            GroupName = remoteGroup is { Length: > 0 } ? remoteGroup : local.GroupName, IsComingSoon = !enabled, Supports4K = supports4K };
     }
 
     /// <summary>

@@ -840,24 +840,6 @@ namespace AIAssistantClient.Services
             }, regenerateAction);
         }
 
-        /// <summary>作品流上的快捷操作：把这张结果图直接交给对应能力（去背景 / 变高清）。</summary>
-        public void GenerateQuickRemoveBg(string imageUrl) => GenerateQuickFromImage("background_removal", imageUrl);
-        public void GenerateQuickHd(string imageUrl) => GenerateQuickFromImage("image_enhance", imageUrl);
-
-        private void GenerateQuickFromImage(string capabilityId, string imageUrl)
-        {
-            if (string.IsNullOrEmpty(imageUrl)) return;
-            SubmitQuickDesign(capabilityId, new Dictionary<string, object?>
-            {
-                ["type"] = "design",
-                ["capability"] = capabilityId,
-                ["inputImages"] = new List<Dictionary<string, object?>>
-                {
-                    new() { ["image"] = imageUrl, ["type"] = "person" }
-                },
-            }, null);
-        }
-
         private void SubmitQuickDesign(string capabilityId, Dictionary<string, object?> body, Action? regenerateAction)
         {
             if (IsSubmitting) return;

@@ -585,10 +585,7 @@ public partial class ServerlessAPIClient
         foreach (var c in arr.EnumerateArray())
         {
             // A missing "enabled" counts as enabled; only an explicit false marks the tool coming soon.
-            // A reply without a name or group keeps the local one.
-            var local = DesignCapability.All.FirstOrDefault(x => x.Id == JsonRead.Str(c, "id"));
-            string Or(string key, string? kept) => JsonRead.Str(c, key) is { Length: > 0 } v ? v : kept ?? "";
-            var cap = DesignCapability.Merge(JsonRead.Str(c, "id"), Or("name", local?.Name), Or("group", local?.GroupName),
+            var cap = DesignCapability.Merge(JsonRead.Str(c, "id"), JsonRead.Str(c, "name"), JsonRead.Str(c, "group"),
                 !(c.TryGetProperty("enabled", out var en) && en.ValueKind == JsonValueKind.False),
                 c.TryGetProperty("supports4K", out var k4) && k4.ValueKind == JsonValueKind.True);
             if (cap != null) list.Add(cap);

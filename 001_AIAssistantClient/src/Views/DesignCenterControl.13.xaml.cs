@@ -347,8 +347,8 @@ public partial class DesignCenterControl : UserControl
         };
         if (TryFindResource("FeedActionBtnStyle") is Style favBtnStyle)
             favBtn.Style = favBtnStyle;
-        // The card's favourite, team-space, copy, image-download and multi-view clicks run on its
-        // HistoryGridItemState.
+        // The card's favourite, team-space, copy, image-download, remove-background, HD and
+        // multi-view clicks run on its HistoryGridItemState.
         var st = new HistoryGridItemState { control = this, item = item, url = url, isFav = isFav, isVideo = isVideo,
             favIconImg = favIconImg, favTip = favToolTip, container = container, barBg = barBg };
         ToolTipService.SetToolTip(favBtn, favToolTip);
@@ -378,15 +378,7 @@ public partial class DesignCenterControl : UserControl
         copyIconBtn.Click += (s, ev) =>
         {
             ev.Handled = true;
-            if (isVideo)
-            {
-                Clipboard.SetText(url);
-                ShowFeedToast("已复制视频链接");
-            }
-            else
-            {
-                Task.Run(st.CopyImageToClipboardAsync);
-            }
+            st.OnCopyClick(s, ev);
         };
         barStack.Children.Add(copyIconBtn);
 
@@ -424,8 +416,7 @@ public partial class DesignCenterControl : UserControl
         removeBgBtn.Click += (s, ev) =>
         {
             ev.Handled = true;
-            _design.GenerateQuickRemoveBg(url);
-            ShowFeedToast("已提交，正在生成");
+            st.OnRemoveBackgroundClick(s, ev);
             SetTab("design");
         };
         bottomBarStack.Children.Add(removeBgBtn);
@@ -434,8 +425,7 @@ public partial class DesignCenterControl : UserControl
         hdBtn.Click += (s, ev) =>
         {
             ev.Handled = true;
-            _design.GenerateQuickHd(url);
-            ShowFeedToast("已提交，正在生成");
+            st.OnEnhanceClick(s, ev);
             SetTab("design");
         };
         bottomBarStack.Children.Add(hdBtn);

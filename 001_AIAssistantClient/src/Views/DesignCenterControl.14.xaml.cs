@@ -39,14 +39,10 @@ public partial class DesignCenterControl : UserControl
         // The side history host is always kept collapsed. Toggling history only rebuilds the
         // output feed.
         HistoryHost.Visibility = Visibility.Collapsed; // 侧栏历史已移除
+        FullHistoryDrawer.Visibility = _design.ShowingHistory ? Visibility.Visible : Visibility.Collapsed;
+        UpdateFullHistory();
         BuildOutputFeed();
     }
-
-    // The full-history view has no place in the layout; the code below keeps its parts here.
-    private readonly RotateTransform RefreshFullRotate = new();
-    private readonly RadioButton FullFilterAll = new(), FullFilterImage = new(), FullFilterVideo = new(), FullFilterMusic = new(), FullFilterAudio = new();
-    private readonly StackPanel FullHistoryEmpty = new(), FullHistoryPanel = new();
-    private readonly TextBlock FullHistoryEmptyIcon = new();
 
     private void BtnRefreshFullHistory_Click(object sender, RoutedEventArgs e)
     {

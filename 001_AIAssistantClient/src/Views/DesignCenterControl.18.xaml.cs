@@ -157,6 +157,7 @@ public partial class DesignCenterControl : UserControl
                 else
                 {
                     this._design.DecomposeHasPerson = false;
+                    this._design.DecomposeLastFrameUrl = null;
                     this._lastDecomposePersonAlertShown = false;
                     this._design.GenerateVideo(cap, "", img1Url, null, null, null,
                         model, duration, ratio, resolution, subjectType, previewOnly: true);
