@@ -573,14 +573,17 @@ public partial class ServerlessAPIClient
         }
     }
 
+    /// <summary>data 本身是数组，或 data.key 是数组；都不是时为 null。</summary>
+    private static JsonElement? ArrayOf(JsonElement data, string key)
+        => data.ValueKind == JsonValueKind.Array ? data
+            : data.TryGetProperty(key, out var a) && a.ValueKind == JsonValueKind.Array ? a : null;
+
     /// <summary>当前租户可用的设计能力（远端清单与本地 All 合并；未知 Id 丢弃）。失败返回 null。</summary>
     public async Task<List<DesignCapability>?> FetchDesignCapabilitiesAsync(string tenantCode)
     {
         var data = await CreationRequestAsync(HttpMethod.Get, "/client/design/capabilities?tenant_id=" + Uri.EscapeDataString(tenantCode));
         if (data == null) return null;
-        var arr = data.Value.ValueKind == JsonValueKind.Array ? data.Value
-            : data.Value.TryGetProperty("capabilities", out var a) && a.ValueKind == JsonValueKind.Array ? a : default;
-        if (arr.ValueKind != JsonValueKind.Array) return null;
+        if (ArrayOf(data.Value, "capabilities") is not { } arr) return null;
         var list = new List<DesignCapability>();
         foreach (var c in arr.EnumerateArray())
         {
@@ -598,9 +601,7 @@ public partial class ServerlessAPIClient
     {
         var data = await CreationRequestAsync(HttpMethod.Get, "/client/design/templates?capability=" + Uri.EscapeDataString(capabilityId));
         if (data == null) return null;
-        var arr = data.Value.ValueKind == JsonValueKind.Array ? data.Value
-            : data.Value.TryGetProperty("templates", out var a) && a.ValueKind == JsonValueKind.Array ? a : default;
-        if (arr.ValueKind != JsonValueKind.Array) return null;
+        if (ArrayOf(data.Value, "templates") is not { } arr) return null;
         var list = new List<DesignTemplate>();
         foreach (var t in arr.EnumerateArray())
         {
