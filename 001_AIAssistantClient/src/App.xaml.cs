@@ -7,7 +7,7 @@ using AIAssistantClient.Views;
 namespace AIAssistantClient;
 
 /// <summary>
-/// The client's application object: the shared fonts, the theme brushes of App.xaml, and the start.
+/// The client's application object: the shared fonts, the theme brushes of App.xaml, the start and the exit.
 /// </summary>
 public partial class App : Application
 {
@@ -44,6 +44,7 @@ public partial class App : Application
         ["DesignCardInnerBrush"] = "#242429",
         ["SegmentThumbBrush"] = "#3A3A40",
         ["NavRailBrush"] = "#2C2C32",
+        ["SbBrandBrush"] = "#3B9EFF",
     };
 
     protected override void OnStartup(StartupEventArgs e)
@@ -147,13 +148,13 @@ public partial class App : Application
         DeepLinkService.InProcessRouter = main.RouteDeepLink;
 
         // Tray, floating window and hotkeys; the tray's notifications go to the main window.
-        var tray = new SystemTrayManager(appState, oauth, new ScreenCaptureService(), api);
+        var tray = _tray = new SystemTrayManager(appState, oauth, new ScreenCaptureService(), api);
         var floating = new FloatingWindow(appState, tray.ShowMainWindow);
         tray.Initialize(floating);
         tray.SetMainWindow(main);
         tray.BindUpdateService(updates);
         if (tray.NotificationManager != null) main.SetNotificationManager(tray.NotificationManager);
-        new GlobalHotkeyService(oauth).Register(floating);
+        (_hotkeys = new GlobalHotkeyService(oauth)).Register(floating);
         floating.Show();
         ToastService.RegisterActivator(() => Dispatcher.BeginInvoke(() => updates.InstallUpdate(true)));
 
@@ -180,6 +181,18 @@ public partial class App : Application
         main.Show();
         // The link this process was started with goes through the same router.
         if (link != null) DeepLinkService.RouteInProcess(link);
+    }
+
+    private SystemTrayManager? _tray;
+    private GlobalHotkeyService? _hotkeys;
+
+    /// <summary>At exit the tray icon leaves the tray, the hotkeys are released and AppLogger is flushed.</summary>
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _tray?.Dispose();
+        _hotkeys?.Unregister();
+        AppLogger.Shared.Dispose();
+        base.OnExit(e);
     }
 
     /// <summary>

@@ -85,7 +85,7 @@ public class ServicesTests : IDisposable
         Assert.False(svc.IsDownloading);
     }
 
-    // ── 专家 ──
+    // ── 语音 ──
 
     [Fact]
     public async Task Voice_transcription_goes_out_authless_with_no_sign_in_headers()
@@ -111,6 +111,8 @@ public class ServicesTests : IDisposable
         Assert.Null(headers["Authorization"]);
         Assert.Null(headers["X-Device-ID"]);
     }
+
+    // ── 专家 ──
 
     [Fact]
     public async Task Experts_list_loads_from_the_manifest_and_a_failed_reload_keeps_it()

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows;
+using AIAssistantClient.Helpers;
 
 namespace AIAssistantClient.Services;
 
@@ -13,13 +14,6 @@ public static class CrashReporter
 {
     private static readonly CrashReportShaping.ReentryGate Gate = new();
 
-    /// <summary>随程序发的字体（Resources\Fonts，MarkdownHtmlRenderer 的 @font-face 引用它们）。</summary>
-    private static readonly string[] FontFiles =
-    [
-        "AlimamaFangYuanTiRound-Regular.ttf", "AlimamaFangYuanTiRound-Medium.ttf", "AlimamaFangYuanTiRound-SemiBold.ttf",
-        "AlimamaFangYuanTiRound-Bold.ttf", "SourceHanSansSC-Regular.otf", "SourceHanSansSC-Bold.otf",
-    ];
-
     /// <summary>启动时接上：UI 线程（Dispatcher）和任意线程（AppDomain）的未处理异常。</summary>
     public static void Install(Application app)
     {
@@ -32,7 +26,7 @@ public static class CrashReporter
     {
         if (!Gate.TryEnter()) return null;
         var body = $"source={source}\nfonts={CrashReportShaping.FontFileSnapshot(
-            Path.Combine(AppContext.BaseDirectory, "Resources", "Fonts"), FontFiles)}\n"
+            Path.Combine(AppContext.BaseDirectory, "Resources", "Fonts"), MarkdownHtmlRenderer.Fonts.Select(f => f.File))}\n"
             + (CrashReportShaping.TrimStack(ex?.ToString()) ?? "(no exception object)");
         try
         {

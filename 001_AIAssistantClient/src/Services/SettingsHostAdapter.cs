@@ -56,6 +56,8 @@ namespace AIAssistantClient.Services
         public Func<string,object,Task>? Send { get; set; }
         public Action? CloseRequested { get; set; }
         public Action? UnderstandingRequested { get; set; }
+        /// <summary>「管理应用白名单」（apps.edit）：MainWindow 打开应用授权窗口。</summary>
+        public Action? AppsEditRequested { get; set; }
         /// <summary>宿主一次性页面、契约与构建元数据准备完成。</summary>
         public Action? Ready { get; set; }
         private static string AppDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AIAssistantClient");
@@ -314,7 +316,7 @@ namespace AIAssistantClient.Services
                 case"config.open":OpenFixed(AppDir);break;
                 case"browser.store":OpenFixed("https://chromewebstore.google.com/detail/gnbioahlgkooomeeaglcoabkfnibdjof");break;
                 case"browser.restore":UpdateBrowserIds(new[]{"gnbioahlgkooomeeaglcoabkfnibdjof"});break;
-                case"apps.edit":new Views.ComputerUseAuthWindow(_state){Owner=Application.Current.MainWindow}.ShowDialog();break;
+                case"apps.edit":AppsEditRequested?.Invoke();break;
                 case"diagnostics.refresh":if(_health is null)throw new InvalidOperationException("健康检查服务尚未就绪");await _health.CaptureAsync("settings");if(Current(epoch,session))await RefreshAsync("diagnostics",epoch,session);break;
                 case"diagnostics.export":
                     if(_bundle is null)throw new InvalidOperationException("诊断包服务尚未就绪");_diagFailed=false;_diagExportPath="";

@@ -206,8 +206,7 @@ public class SystemTrayManager : IDisposable
         // if no change event arrived.
         RefreshMenuState();
 
-        // _mainWindow may still be null here; placement uses MousePoint, so the menu opens at the
-        // cursor either way.
+        // App sets _mainWindow at start; placement uses MousePoint, so the menu opens at the cursor.
         _trayMenu.PlacementTarget = _mainWindow;
         _trayMenu.IsOpen = true;
     }
@@ -229,12 +228,14 @@ public class SystemTrayManager : IDisposable
         if (_wpfStatusItem != null)
             _wpfStatusItem.Header = GetStatusText();
 
-        if (_updateItem != null)
+        // The tray's and the pet's update items (the pet menu is rebuilt collapsed at each sign-in or
+        // sign-out). Visibility depends on UpdateReady, so a null StagedVersion simply leaves the
+        // version text blank while the item stays hidden.
+        foreach (var updateItem in new[] { _updateItem, _wpfUpdateItem })
         {
-            // Only the header is rewritten. Visibility depends on UpdateReady, so a null
-            // StagedVersion simply leaves the version text blank while the item stays hidden.
-            _updateItem.Header = $"● 有新版本 {_updateService?.StagedVersion} - 点击安装";
-            _updateItem.Visibility = _updateService?.UpdateReady == true ? Visibility.Visible : Visibility.Collapsed;
+            if (updateItem == null) continue;
+            updateItem.Header = $"● 有新版本 {_updateService?.StagedVersion} - 点击安装";
+            updateItem.Visibility = _updateService?.UpdateReady == true ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 
@@ -348,7 +349,6 @@ public class SystemTrayManager : IDisposable
 
         Application.Current.Dispatcher.InvokeAsync(() =>
         {
-            RefreshMenuState();
             // 登录态变化时刷新 WPF 右键菜单（创建时 IsAuthenticated 可能尚未恢复）
             if (e.PropertyName == nameof(AppState.IsAuthenticated) && _floatingWindow != null)
             {
@@ -356,6 +356,8 @@ public class SystemTrayManager : IDisposable
                 // after login state is restored.
                 _floatingWindow.SetContextMenu(BuildWpfContextMenu());
             }
+            // After the rebuild, so the new pet menu's update item is refreshed too.
+            RefreshMenuState();
         });
     }
 
@@ -562,23 +564,13 @@ public class SystemTrayManager : IDisposable
 
             // 监听 UpdateReady 状态变化，更新托盘和回调
             if (e.PropertyName != nameof(UpdateCheckService.UpdateReady)) return;
-            // The values are captured here, on the raising thread, so the dispatched updates below
-            // use the state at the time of the event.
+            // The values are captured here, on the raising thread, so the bubble below uses the
+            // state at the time of the event.
             var ready = svc.UpdateReady;
             var version = svc.StagedVersion ?? "";
-            var header = $"● 有新版本 {version} - 点击安装";
 
-            // 刷新托盘菜单
+            // 刷新托盘菜单与宠物菜单
             Application.Current.Dispatcher.InvokeAsync(RefreshMenuState);
-
-            if (_wpfUpdateItem != null)
-            {
-                Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    _wpfUpdateItem.Header = header;
-                    _wpfUpdateItem.Visibility = ready ? Visibility.Visible : Visibility.Collapsed;
-                });
-            }
 
             // 发送冒泡通知
             if (ready)

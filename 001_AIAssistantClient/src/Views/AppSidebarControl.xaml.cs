@@ -898,12 +898,12 @@ namespace AIAssistantClient.Views
         }
 
         /// <summary>版本状态：挂「有新版」圆点 + 底部升级入口。
-        /// available/ready 任一为真即挂点（红/绿），展开态显示升级入口。</summary>
+        /// available/ready 任一为真即挂点（橙/品牌蓝），展开态显示升级入口。</summary>
         public void SetUpdateState(bool available, bool ready, string latestVersion = null)
         {
             bool any = available || ready;
             UpdateDot.Visibility = any ? Visibility.Visible : Visibility.Collapsed;
-            // 绿点=更新包已就绪；红点=仅有新版本。
+            // 品牌蓝点=更新包已就绪；橙点=仅有新版本。
             UpdateDot.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, ready ? "SbBrandBrush" : "WarningTextBrush");
             _upgradeEntryWanted = any;
             UpgradeEntryBtn.Visibility = any && !IsCompact ? Visibility.Visible : Visibility.Collapsed;

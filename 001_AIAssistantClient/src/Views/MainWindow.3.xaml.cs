@@ -231,6 +231,7 @@ namespace AIAssistantClient.Views
                     _settingsAdapter.Send = (type, payload) => _settingsWebControl?.PostSettingsAsync(type, payload) ?? Task.CompletedTask;
                     _settingsAdapter.CloseRequested = () => SelectTab(NavTab.Chat);
                     _settingsAdapter.UnderstandingRequested = () => OpenPersonaWeb(PersonaWebRoute.Understanding);
+                    _settingsAdapter.AppsEditRequested = () => new ComputerUseAuthWindow(_appState) { Owner = this }.ShowDialog();
                     _settingsAdapter.Ready = () => _settingsHandshakeTimer?.Stop();
                     _settingsAdapter.StartHostInstance();
                     // Fallback: if the page has not signalled Ready within 20 s, switch to the

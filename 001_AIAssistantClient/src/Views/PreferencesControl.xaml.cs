@@ -1096,8 +1096,8 @@ public partial class PreferencesControl : UserControl
 
     private long _queueRefreshGeneration;
 
-    // CLI Key 管理已迁入 Web，桌面端不再本地生成/撤销。
+    // CLI Key 管理已迁入 Web（与设置页同一站点 swork_web_base_url 的 /settings），桌面端不再本地生成/撤销。
     private void OnOpenCloudSettings(object sender, RoutedEventArgs e)
-        => Process.Start(new ProcessStartInfo("https://cloud.example/settings?section=cliKeys") { UseShellExecute = true });
+        => Process.Start(new ProcessStartInfo(_config!.SworkWebBaseUrl.TrimEnd('/') + "/settings?section=cliKeys") { UseShellExecute = true });
 
 }
