@@ -306,10 +306,11 @@ public class ServicesTests : IDisposable
             svc.HandleBridge("r2", "ask_llm", Args("""{"system":"s","prompt":"p"}"""));
             Assert.Contains("\"ok\":false", await AwaitReply("r2", "ok"));
 
-            svc.HandleBridge("r3", "ckpt_save", Args("""{"json":"{\"title\":\"Q3\",\"doneCount\":1,\"totalCount\":2,\"pages\":[\"a\"]}"}"""));
+            svc.HandleBridge("r3", "ckpt_save", Args("""{"json":"{\"title\":\"Q3\",\"doneCount\":1,\"totalCount\":2,\"name\":\"Q3\",\"markdown\":\"# Q3 report\\n- revenue\",\"pages\":[\"a\"]}"}"""));
             Assert.Equal("《Q3》已完成 1/2 页", svc.ResumableInfo);
             const string deck = "<!doctype html><html><body><section class=\"bslide\">a</section><section class=\"bslide\">b</section></body></html>";
-            svc.HandleBridge("r4", "write_file", Args(System.Text.Json.JsonSerializer.Serialize(new { name = "Q3.html", content = deck })));
+            var writeDeck = Args(System.Text.Json.JsonSerializer.Serialize(new { name = "Q3.html", content = deck }));
+            svc.HandleBridge("r4", "write_file", writeDeck);
             Assert.Equal(2, store.LoadAll().Single(s => s.Id == sid).SlideCount);
             string? exported = null;
             svc.ExportDeckHandler = (_, html) => { exported = html; return Task.FromResult(true); };
@@ -329,7 +330,11 @@ public class ServicesTests : IDisposable
             again.WebViewDidFinishLoad();
             Assert.Equal(sid, again.CurrentSessionId);
             Assert.Contains(evals, e => e.StartsWith("window.__swissResumeGenerate && window.__swissResumeGenerate({") && e.Contains(sid.ToString()));
-            again.HandleBridge("r8", "ckpt_clear", Args("{}"));
+            // 续生成的成稿仍以输入稿命名会话，而不是「输入」。
+            again.HandleBridge("r8", "write_file", writeDeck);
+            var resumed = store.Load(sid)!;
+            Assert.Equal(("Q3 report", "# Q3 report\n- revenue"), (resumed.Title, resumed.Messages[0].Text));
+            again.HandleBridge("r9", "ckpt_clear", Args("{}"));
             Assert.False(Service().HasResumableGeneration);
         }
         finally

@@ -821,33 +821,29 @@ namespace AIAssistantClient.Services
         /// </summary>
         public void GenerateQuickTextEdit(string imageUrl, string prompt, Action? regenerateAction = null)
         {
-            if (string.IsNullOrEmpty(imageUrl) || string.IsNullOrEmpty(prompt)) return;
-            SubmitQuickDesign("text_to_image", new Dictionary<string, object?>
-            {
-                ["type"] = "design",
-                ["capability"] = "text_to_image",
-                ["userPrompt"] = prompt,
-                ["inputImages"] = new List<Dictionary<string, object?>>
-                {
-                    new()
-                    {
-                        ["image"] = imageUrl,
-                        ["type"] = "person"
-                    }
-                },
-                ["smartCutout"] = false,
-                ["sliderValue"] = 0.8,
-            }, regenerateAction);
-        }
-
-        private void SubmitQuickDesign(string capabilityId, Dictionary<string, object?> body, Action? regenerateAction)
-        {
             if (IsSubmitting) return;
+            if (string.IsNullOrEmpty(imageUrl) || string.IsNullOrEmpty(prompt)) return;
             IsSubmitting = true;
             _ = Task.Run(async () =>
             {
                 try
                 {
+                    var body = new Dictionary<string, object?>
+                    {
+                        ["type"] = "design",
+                        ["capability"] = "text_to_image",
+                        ["userPrompt"] = prompt,
+                        ["inputImages"] = new List<Dictionary<string, object?>>
+                        {
+                            new()
+                            {
+                                ["image"] = imageUrl,
+                                ["type"] = "person"
+                            }
+                        },
+                        ["smartCutout"] = false,
+                        ["sliderValue"] = 0.8,
+                    };
                     var data = await _api.DesignGenerateAsync(body);
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -855,13 +851,13 @@ namespace AIAssistantClient.Services
                         var taskId = data?.TryGetProperty("taskId", out var t) == true ? t.GetString() : null;
                         if (taskId == null)
                         {
-                            AddFailure(capabilityId, "提交失败，请检查网络后重试", regenerateAction);
+                            AddFailure("text_to_image", "提交失败，请检查网络后重试", regenerateAction);
                             return;
                         }
                         AddPendingTask(new DesignTask
                         {
                             Id = taskId,
-                            CapabilityId = capabilityId,
+                            CapabilityId = "text_to_image",
                             Status = DesignTaskStatus.Pending,
                             CreatedAt = DateTime.Now,
                             IsVideoTask = false,
@@ -875,7 +871,7 @@ namespace AIAssistantClient.Services
                     {
                         IsSubmitting = false;
                         var reason = ex is QuotaExceededException ? "额度已用尽" : ex.Message;
-                        AddFailure(capabilityId, reason, regenerateAction);
+                        AddFailure("text_to_image", reason, regenerateAction);
                         if (ex is QuotaExceededException)
                             _appState.RequestErrorAlert("您的使用额度已用尽，请联系管理员充值或升级套餐。");
                     });
@@ -885,8 +881,8 @@ namespace AIAssistantClient.Services
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         IsSubmitting = false;
-                        AddFailure(capabilityId, "提交失败，请重试", regenerateAction);
-                        Logger.Error("[Design] 快捷生成异常: " + ex.Message);
+                        AddFailure("text_to_image", "提交失败，请重试", regenerateAction);
+                        Logger.Error("[Design] 快捷文本改图异常: " + ex.Message);
                     });
                 }
             });

@@ -672,9 +672,7 @@ public partial class ServerlessAPIClient
         var list = new List<AudioLanguageItem>();
         var data = await CreationRequestAsync(HttpMethod.Get, "/client/creation/audio/languages");
         if (data is not { } d) return list;
-        var arr = d.ValueKind == JsonValueKind.Array ? d
-            : d.TryGetProperty("languages", out var a) && a.ValueKind == JsonValueKind.Array ? a : default;
-        if (arr.ValueKind == JsonValueKind.Array)
+        if (ArrayOf(d, "languages") is { } arr)
             foreach (var l in arr.EnumerateArray())
                 if (AudioLanguageItem.FromJson(l) is { } item) list.Add(item);
         return list;
@@ -694,9 +692,7 @@ public partial class ServerlessAPIClient
         var ids = new List<string>();
         var data = await CreationRequestAsync(HttpMethod.Get, "/client/creation/pending-results");
         if (data is not { } d) return ids;
-        var arr = d.ValueKind == JsonValueKind.Array ? d
-            : d.TryGetProperty("taskIds", out var a) && a.ValueKind == JsonValueKind.Array ? a : default;
-        if (arr.ValueKind == JsonValueKind.Array)
+        if (ArrayOf(d, "taskIds") is { } arr)
             foreach (var t in arr.EnumerateArray())
                 if (t.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(t.GetString())) ids.Add(t.GetString()!);
         return ids;

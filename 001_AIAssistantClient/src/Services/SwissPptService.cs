@@ -416,9 +416,10 @@ namespace AIAssistantClient.Services
                     onError: err => onError(err),
                     ct: ct);
             }
-            // 用户 RequestAbort 取消 — 静默结束，不回调 onError。
-            catch (OperationCanceledException) { Logger.Info("[SwissPPT] ask_llm cancelled by abort request"); return; }
-            catch (Exception ex) { onError(ex.Message); }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) { onError(ex.Message); return; }
+            // 用户 RequestAbort 取消：流静默结束、不回调，这里答复失败，引擎页据此结束本轮（否则一直停在「正在生成…」）。
+            if (ct.IsCancellationRequested) { Logger.Info("[SwissPPT] ask_llm cancelled by abort request"); onError("已中止"); }
         }
 
         private void Persist(string html)
@@ -592,6 +593,10 @@ namespace AIAssistantClient.Services
                     CurrentSessionId = sid;
                 else
                     CurrentSessionId = Guid.NewGuid();
+                // 输入稿与名称也从断点恢复：完成时 Persist 按它们写会话标题与消息。
+                string Field(string key) => doc != null && doc.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+                _inputMarkdown = Field("markdown");
+                _inputName = Field("name") is { Length: > 0 } name ? name : "输入";
             }
             catch { CurrentSessionId = Guid.NewGuid(); }
 

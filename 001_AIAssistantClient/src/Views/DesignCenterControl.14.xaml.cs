@@ -36,8 +36,8 @@ public partial class DesignCenterControl : UserControl
 
     private void ApplyShowingHistory()
     {
-        // The side history host is always kept collapsed. Toggling history only rebuilds the
-        // output feed.
+        // The side history host is always kept collapsed. Toggling history opens or closes the
+        // full-history drawer and rebuilds the output feed.
         HistoryHost.Visibility = Visibility.Collapsed; // 侧栏历史已移除
         FullHistoryDrawer.Visibility = _design.ShowingHistory ? Visibility.Visible : Visibility.Collapsed;
         UpdateFullHistory();

@@ -143,20 +143,10 @@ public partial class DesignCenterControl : UserControl
 
         internal async Task DownloadResultAsync(string format, string downloadsDir, string outPath)
         {
-            var r = await ImageExport.ExportAsync(url, format, outPath, ImageTranscoder.Convert);
-            // 先回到 UI 线程再弹反馈
-            control.Dispatcher.Invoke(() =>
-            {
-                if (!r.Ok)
-                    control.ReportExportFailure(url, r.Error);
-                else
-                {
-                    control.ShowFeedToast("已保存至下载文件夹");
-                    // Opening the folder is best-effort. If it fails, the file is still saved and
-                    // the toast still shows.
-                    try { Process.Start(new ProcessStartInfo(downloadsDir) { UseShellExecute = true }); } catch { }
-                }
-            });
+            if (!await control.ExportImageAsync(url, format, outPath, "已保存至下载文件夹")) return;
+            // Opening the folder is best-effort. If it fails, the file is still saved and
+            // the toast still shows.
+            try { Process.Start(new ProcessStartInfo(downloadsDir) { UseShellExecute = true }); } catch { }
         }
 
         internal void Video_MediaOpened(object sender, RoutedEventArgs e)

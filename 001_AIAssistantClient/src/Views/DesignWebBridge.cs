@@ -55,14 +55,18 @@ internal static class DesignWebBridge
         if (inbox != null)
             switch (type)
             {
-                case "docInbox.markRead" or "docInbox.loadMoreMentions":
+                case "docInbox.markRead" or "docInbox.loadMoreMentions" or "docInbox.reloadMentions":
                     await (type == "docInbox.loadMoreMentions" ? inbox.LoadMoreMentionsAsync()
+                        : type == "docInbox.reloadMentions" ? inbox.ReloadMentionsAsync()
                         : inbox.MarkReadAsync(p.TryGetProperty("mentionIds", out var ids) && ids.ValueKind == JsonValueKind.Array
                             ? ids.EnumerateArray().Select(i => i.GetString() ?? "").ToArray() : []));
                     return new { items = inbox.Mentions, hasMore = inbox.MentionsHasMore, unread = inbox.Unread, error = inbox.MentionsError };
                 case "docInbox.reloadShared" or "docInbox.loadMoreShared":
                     await (type == "docInbox.reloadShared" ? inbox.ReloadSharedAsync() : inbox.LoadMoreSharedAsync());
                     return new { items = inbox.Shared, hasMore = inbox.SharedHasMore, error = inbox.SharedError };
+                case "docInbox.loadSpaces":
+                    await (JsonRead.Bool(p, "reload") ? inbox.ReloadSpacesAsync() : inbox.LoadSpacesIfNeededAsync());
+                    return new { items = inbox.Spaces, hasMore = false, error = inbox.SpacesError };
                 case "docInbox.openSpace" or "docInbox.loadMoreSpaceDocs":
                     if (type == "docInbox.loadMoreSpaceDocs") await inbox.LoadMoreSpaceDocsAsync();
                     else if (DocSpaceItem.From(p) is { } space) await inbox.OpenSpaceAsync(space);

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         if (DeepLinkService.ParseReportAuth(url) is { } report)
         {
             ReportWindow.Open(ReportWindow.IsReportUrl(report, _config) ? report
-                : $"{_config.ApiBaseUrl.TrimEnd('/')}/report/{Uri.EscapeDataString(report)}", _config, new CredentialManager(), this);
+                : $"{_config.ApiBaseUrl.TrimEnd('/')}/r/{Uri.EscapeDataString(report)}", _config, new CredentialManager(), this);
             return;
         }
         if (DeepLinkService.ParseTab(url) is { } tab) _appState.RequestNavigateToTab(tab);

@@ -10,7 +10,7 @@ using Microsoft.Web.WebView2.Core;
 namespace AIAssistantClient.Views;
 
 /// <summary>
-/// 自托管报告窗口：加载 <c>{APIBaseUrl}/report/{rid}</c>，有设备 token 时带
+/// 自托管报告窗口：加载 <c>{APIBaseUrl}/r/{rid}</c>，有设备 token 时带
 /// <c>Authorization: Bearer 设备token</c> 直接拿页面。
 /// <para>按 rid 单键窗口 <see cref="_open"/>：有则前置，无则新建——同一报告有且只有一个窗口，禁多实例。</para>
 /// <para>窗口内点「在线查看」云端文档链接交给 <see cref="ExternalLink"/> 处理；其它外域链接走系统浏览器。</para>
@@ -37,13 +37,15 @@ public partial class ReportWindow : Window
         => SelfHostedReport.IsReportUrl(url, config.ApiBaseUrl);
 
     /// <summary>
-    /// The rid is the second path segment, e.g. /report/abc/x gives "abc". Unparsable URLs use the
-    /// whole string as the key, and short paths use the full path.
+    /// The rid is the second path segment, e.g. /r/abc/x gives "abc"; a live report /r/live/{session}
+    /// is keyed "live/{session}". Unparsable URLs use the whole string as the key, and short paths
+    /// use the full path.
     /// </summary>
     private static string ReportId(string url)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var u))
             return url;
+        if (SidePanelPaths.LiveSessionIdOf(url) is { Length: > 0 } sid) return "live/" + sid;
         var segs = u.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
         return segs.Length >= 2 ? segs[1] : u.AbsolutePath;
     }
