@@ -68,10 +68,10 @@ public class ChatServiceTests : IDisposable
         return config;
     }
 
-    /// <summary>Accepts the client's next connection and reads its first frame, the register.</summary>
-    private static async Task<(HttpListenerContext Request, WebSocket Socket, JsonElement Register)> AcceptAsync(HttpListener gateway)
+    /// <summary>Accepts the client's next connection (or the one <paramref name="next"/> waits for) and reads its first frame, the register.</summary>
+    private static async Task<(HttpListenerContext Request, WebSocket Socket, JsonElement Register)> AcceptAsync(HttpListener gateway, Task<HttpListenerContext>? next = null)
     {
-        var ctx = await gateway.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        var ctx = await (next ?? gateway.GetContextAsync()).WaitAsync(TimeSpan.FromSeconds(10));
         var socket = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
         var buffer = new byte[4096];
         var frame = await socket.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
@@ -128,6 +128,41 @@ public class ChatServiceTests : IDisposable
         appState.RaiseAccountReauthenticated();
         var (relogin, _, _) = await AcceptAsync(gateway);
         Assert.Equal("Bearer tok2", relogin.Request.Headers["Authorization"]);
+        chat.Disconnect();
+    }
+
+    [Fact]
+    public async Task A_sign_out_during_the_reconnect_backoff_connects_nothing_and_a_sign_in_then_connects_once()
+    {
+        using var gateway = new HttpListener();
+        var config = StartGateway(gateway, "ws");
+        var appState = new AppState();
+        var chat = new WebSocketChatService(config, null!, null!);
+        chat.FollowSignIn(appState, () => "tok");
+        appState.IsAuthenticated = true;
+        var (_, socket, _) = await AcceptAsync(gateway);
+
+        // The gateway drops the socket and the user signs out while the 1 s reconnect waits.
+        async Task DropAndWaitForBackoff(WebSocket dropped)
+        {
+            await dropped.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+            for (var i = 0; i < 500 && chat.ConnectionState != WsConnectionState.Reconnecting; i++) await Task.Delay(10);
+        }
+        await DropAndWaitForBackoff(socket);
+        appState.IsAuthenticated = false;
+        var next = gateway.GetContextAsync();
+        Assert.NotSame(next, await Task.WhenAny(next, Task.Delay(2500)));
+
+        // Signed in again: one connection; dropped, out and in again within the backoff: one more, and
+        // none after the backoff.
+        appState.IsAuthenticated = true;
+        (_, socket, _) = await AcceptAsync(gateway, next);
+        await DropAndWaitForBackoff(socket);
+        appState.IsAuthenticated = false;
+        appState.IsAuthenticated = true;
+        await AcceptAsync(gateway);
+        next = gateway.GetContextAsync();
+        Assert.NotSame(next, await Task.WhenAny(next, Task.Delay(2500)));
         chat.Disconnect();
     }
 

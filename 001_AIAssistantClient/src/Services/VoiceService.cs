@@ -41,6 +41,11 @@ namespace AIAssistantClient.Services
 
         private string ApiBase => _config.ApiBaseUrl;
 
+        /// <summary>http(s) 地址换成 ws(s)：ClientWebSocket 只认 ws/wss。</summary>
+        internal static string WebSocketUrl(string url)
+            => url.Replace("https://", "wss://", StringComparison.OrdinalIgnoreCase)
+                  .Replace("http://", "ws://", StringComparison.OrdinalIgnoreCase);
+
         /// <summary>
         /// 开始一段实时听写：建连 WS、随后 Send 音频块、
         /// 说完 EndTranscribeStream()。onPartial 给上屏实时文字，onFinal 给整段最终文字，
@@ -60,9 +65,7 @@ namespace AIAssistantClient.Services
             // it cannot reach the new callbacks.
             CancelTranscribeStream();
 
-            var ws = ApiBase.Replace("https://", "wss://", StringComparison.OrdinalIgnoreCase)
-                            .Replace("http://", "ws://", StringComparison.OrdinalIgnoreCase);
-            var url = ws + "/api/native/voice/stream";
+            var url = WebSocketUrl(ApiBase) + "/api/native/voice/stream";
 
             _streamOnPartial = onPartial;
             _streamOnFinal = onFinal;

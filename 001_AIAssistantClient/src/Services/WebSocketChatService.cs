@@ -666,6 +666,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     private async Task ScheduleReconnectAsync()
     {
         if (!_shouldReconnect) return;
+        var generation = _connGeneration;
 
         _reconnectAttempt++;
         Logger.Info($"[WebSocketChat] {_reconnectDelay.TotalSeconds}s 后重连（第 {_reconnectAttempt} 次）...");
@@ -698,8 +699,9 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         }
 
         await Task.Delay(_reconnectDelay);
-        // A sign-out during the wait ends the reconnect: the old account's token is not reused.
-        if (!_shouldReconnect) return;
+        // A sign-out during the wait ends the reconnect (the old account's token is not reused), and
+        // so does a newer connection (a sign-in or team switch meanwhile), which this one would replace.
+        if (Superseded(generation)) return;
         // Backoff doubles after each wait and is capped at MaxReconnectDelay. From 1s it goes 1,
         // 2, 4, 8, 16... until the cap. The delay just slept is the value logged above, so the
         // doubling only applies to the next attempt.
@@ -749,8 +751,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     public async Task ConnectAsync()
     {
         // ClientWebSocket takes only ws/wss, while the settings may name the gateway by http(s).
-        var url = _config.ChatGatewayUrl.Replace("https://", "wss://", StringComparison.OrdinalIgnoreCase)
-            .Replace("http://", "ws://", StringComparison.OrdinalIgnoreCase);
+        var url = VoiceService.WebSocketUrl(_config.ChatGatewayUrl);
         if (string.IsNullOrEmpty(url))
         {
             Logger.Warn("[WebSocketChat] 未配置 chat_gateway_url，不连接");
@@ -782,13 +783,19 @@ public partial class WebSocketChatService : INotifyPropertyChanged
             if (generation == _connGeneration) _ = ScheduleReconnectAsync();
             return;
         }
+        // A sign-out or a newer connection while this one was opening leaves it aside.
+        if (Superseded(generation)) return;
         Logger.Info("[WebSocketChat] 已连接 " + url);
         _reconnectAttempt = 0;
         _reconnectDelay = TimeSpan.FromSeconds(1);
         _reconnectAlertShown = false;
         ConnectionState = WsConnectionState.Connected;
         await SendRegisterMessageAsync();
+        if (Superseded(generation)) return;
         StartPingTimer();
         _ = ReceiveLoopAsync(ws, generation);
     }
+
+    /// <summary>登出了，或已有更新的连接：这一代的连接与重连就此作罢。</summary>
+    private bool Superseded(int generation) => !_shouldReconnect || generation != _connGeneration;
 }
