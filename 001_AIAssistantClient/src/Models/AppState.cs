@@ -348,11 +348,13 @@ namespace AIAssistantClient.Models
 
         /// <summary>
         /// 侧窗栏模式：后端推来的页面面板（open_h5）挂到当前会话的报告标签，null（close_h5）收起
-        /// <paramref name="sessionId"/> 的报告（空则为当前会话的）。
+        /// <paramref name="sessionId"/> 的报告（空则为当前会话的）；旧（无侧窗栏）路径下 close_h5 收起右侧的页面预览。
         /// </summary>
         public Task ApplyPagePanelAsync(H5PreviewInfo? info, string? sessionId = null)
         {
-            if (info == null)
+            if (info == null && !SidePanelFeature.IsEnabled)
+                H5PreviewPanel = null;
+            else if (info == null)
                 SidePanelRouter.CloseReport(sessionId);
             else
                 SidePanelRouter.PlaceReport(SidePanelRouter.Host?.CurrentSessionId ?? "", info.Url, info.Title, info.BfpToken ?? "");

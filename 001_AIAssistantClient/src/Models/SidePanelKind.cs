@@ -127,6 +127,8 @@ public static class SidePanelKeys
     /// </summary>
     public static string Web(int n) => "web:" + n;
     public static string CloudPc(string sessionId) => "cloud_pc:" + sessionId;
+    /// <summary>网页会话自己的页面（会话的 web_url）在它的面板里只占这一个 tab。</summary>
+    public const string SessionWeb = "web:session";
 }
 
 /// <summary>

@@ -1190,10 +1190,20 @@ public class ConversationService : INotifyPropertyChanged
                 });
             }
             // The side panel shows no in-chat web panel: the session's page opens in that session's
-            // panel as its web tab (one key, so switching back replaces it rather than adding one).
+            // panel as its web tab. Switching back activates the tab already there (no reload, the page
+            // keeps where it went) and leaves a panel the user hid hidden.
             if (SidePanelFeature.IsEnabled)
-                SidePanelRouter.OpenServerTab(PanelOwner.Session(conversation.Id), "web:session", SidePanelKind.Web,
-                    finalUrl, conversation.Title, token, activate: true);
+            {
+                var owner = PanelOwner.Session(conversation.Id);
+                var panel = SidePanelRouter.Store?.State(owner);
+                if (panel?.TabByKey(SidePanelKeys.SessionWeb) is { } tab)
+                {
+                    if (panel.Visible) SidePanelRouter.ActivateTab(owner, tab.Id);
+                }
+                else
+                    SidePanelRouter.OpenServerTab(owner, SidePanelKeys.SessionWeb, SidePanelKind.Web,
+                        finalUrl, conversation.Title, token, activate: true);
+            }
         }
         else if (!string.IsNullOrEmpty(conversation.ContainerId)
                  && WorkingFolderFor(conversation).Folder is { } cwd)
