@@ -25,7 +25,6 @@ public class LocalToolsTests : IDisposable
         _server = new NativeAPIServer(port)
         {
             ConversationFolderOf = sid => sid == "s1" ? ConversationFolder.Of(folder) : null,
-            WebviewTool = (_, _) => throw new InvalidOperationException("no page here"),
         };
         _server.Start();
     }
@@ -82,9 +81,14 @@ public class LocalToolsTests : IDisposable
     {
         var folder = Path.Combine(_root, "session");
         File.WriteAllText(Path.Combine(folder, "plan.md"), "draft v1");
-        var found = await CallAsync(new { action = "file_search", query = "plan" }, "s1");
-        Assert.Equal(Path.Combine(folder, "plan.md"), Assert.Single(found.GetProperty("files").EnumerateArray()).GetProperty("path").GetString());
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "docs")).FullName, "plan-old.md"), "");
+        var found = await CallAsync(new { action = "file_search", query = "plan", path = "docs" }, "s1");
+        Assert.Equal(Path.Combine(folder, "docs", "plan-old.md"), Assert.Single(found.GetProperty("files").EnumerateArray()).GetProperty("path").GetString());
 
+        // An edit without new_string is refused and leaves the file as it was.
+        var unedited = await CallAsync(new { action = "file_edit", path = "plan.md", old_string = "v1" }, "s1");
+        Assert.Equal("bad_input", unedited.GetProperty("code").GetString());
+        Assert.Equal("draft v1", File.ReadAllText(Path.Combine(folder, "plan.md")));
         var edited = await CallAsync(new { action = "file_edit", path = "plan.md", old_string = "v1", new_string = "v2" }, "s1");
         Assert.True(edited.GetProperty("ok").GetBoolean());
         Assert.Equal("draft v2", File.ReadAllText(Path.Combine(folder, "plan.md")));
@@ -95,14 +99,6 @@ public class LocalToolsTests : IDisposable
         var outside = await CallAsync(new { action = "shell_exec", command = "echo x> out.txt", dir = _root }, "s1");
         Assert.Equal("path_denied", outside.GetProperty("code").GetString());
         Assert.False(File.Exists(Path.Combine(_root, "out.txt")));
-    }
-
-    [Fact]
-    public async Task A_page_tool_call_for_a_tab_not_open_in_the_session_is_refused()
-    {
-        var refused = await CallAsync(new { action = "webview_eval", tab_id = "web:gone", session_id = "s1", script = "1" }, "s1");
-        Assert.False(refused.GetProperty("ok").GetBoolean());
-        Assert.Equal("tab_not_found", refused.GetProperty("reason").GetString());
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -94,42 +95,53 @@ public static class CriteriaExtractorHost
         return string.Join("\n", lines);
     }
 
-    /// <summary>路径可能有空格 —— 用 ArgumentList 逐参转义，绝不拼字符串。</summary>
+    /// <summary>officecli 的启动参数。路径可能有空格 —— 用 ArgumentList 逐参转义，绝不拼字符串。</summary>
+    internal static ProcessStartInfo OfficeCli(string exe, IEnumerable<string> args)
+    {
+        var psi = new ProcessStartInfo(exe);
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        psi.Environment["OFFICECLI_RESIDENT_FLUSH"] = "each";
+        psi.Environment["OFFICECLI_SKIP_UPDATE"] = "1";
+        return psi;
+    }
+
     private static string? RunTool(string exe, string[] args)
     {
         try
         {
-            var psi = new ProcessStartInfo(exe)
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8,
-                StandardErrorEncoding = Encoding.UTF8
-            };
-            foreach (var a in args) psi.ArgumentList.Add(a);
-            psi.Environment["OFFICECLI_RESIDENT_FLUSH"] = "each";
-            psi.Environment["OFFICECLI_SKIP_UPDATE"] = "1";
-            using var p = Process.Start(psi);
-            if (p == null) return null;
-            // Both streams are read at the same time while waiting, so a full stderr pipe cannot
-            // block the child process until the timeout.
-            var so = p.StandardOutput.ReadToEndAsync();
-            var se = p.StandardError.ReadToEndAsync();
-            if (!p.WaitForExit(OfficeTimeoutSeconds * 1000))
-            {
-                // The whole process tree is killed on timeout, so any child processes the tool
-                // started don't keep running.
-                try { p.Kill(true); } catch (Exception) { }
-                return null;
-            }
-            string o = so.GetAwaiter().GetResult();
-            se.GetAwaiter().GetResult();
-            // A non-zero exit code discards stdout, and the document counts as having no text.
-            return p.ExitCode == 0 ? o : null;
+            // A non-zero exit code (or a timeout) discards stdout, and the document counts as having
+            // no text.
+            return RunTool(OfficeCli(exe, args), OfficeTimeoutSeconds) is { ExitCode: 0 } r ? r.Stdout : null;
         }
         catch (Exception) { return null; }
+    }
+
+    /// <summary>
+    /// 跑一个命令行程序，两路输出按 UTF-8 读，回退出码与输出；<paramref name="timeoutSeconds"/> 秒内没结束
+    /// 就连同它起的子进程一起结束，回 null。起不来时抛出。
+    /// </summary>
+    internal static (int ExitCode, string Stdout, string Stderr)? RunTool(ProcessStartInfo psi, int timeoutSeconds)
+    {
+        psi.UseShellExecute = false;
+        psi.CreateNoWindow = true;
+        psi.RedirectStandardOutput = true;
+        psi.RedirectStandardError = true;
+        psi.StandardOutputEncoding = Encoding.UTF8;
+        psi.StandardErrorEncoding = Encoding.UTF8;
+        using var p = Process.Start(psi);
+        if (p == null) return null;
+        // Both streams are read at the same time while waiting, so a full stderr pipe cannot
+        // block the child process until the timeout.
+        var so = p.StandardOutput.ReadToEndAsync();
+        var se = p.StandardError.ReadToEndAsync();
+        if (!p.WaitForExit(timeoutSeconds * 1000))
+        {
+            // The whole process tree is killed on timeout, so any child processes the tool
+            // started don't keep running.
+            try { p.Kill(true); } catch (Exception) { }
+            return null;
+        }
+        return (p.ExitCode, so.GetAwaiter().GetResult(), se.GetAwaiter().GetResult());
     }
 
     /// <summary>生产用 HttpClient 实现：不用 GetStringAsync（它把传输失败和非 2xx 扔成同一种异常）。</summary>

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using AIAssistantClient.Models;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -30,7 +31,7 @@ public sealed class NativeAPIServer
     public Func<string?> InteractiveFolder { get; set; } = () => null;
     /// <summary>office_editor 交给打开着这个文件的编辑器（工具输入、会话 id、文件夹绑定 → 回复）。</summary>
     public Func<string, string, FolderBinding, Task<string>>? OfficeEditorTool { get; set; }
-    /// <summary>webview_* 页面工具交侧边面板执行（动作名、工具输入 → 回执）；落点判不出的已在这里回绝。</summary>
+    /// <summary>webview_* 页面工具交侧边面板执行（动作名、工具输入 → 回执，落点判不出的由它回绝）。</summary>
     public Func<string, IReadOnlyDictionary<string, JsonElement>, Task<object>>? WebviewTool { get; set; }
     /// <summary>oss_upload 与截图走聊天附件的上传链接；未设时上传失败。</summary>
     public ServerlessAPIClient? Api { get; set; }
@@ -158,7 +159,7 @@ public sealed class NativeAPIServer
         try { input = JsonSerializer.Deserialize<JsonElement>(toolInputJson); }
         catch (JsonException ex) { return Error("bad_input", "参数解析失败：" + ex.Message); }
         if (input.ValueKind != JsonValueKind.Object) return Error("bad_input", "参数必须是 JSON 对象");
-        var action = Str(input, "action") ?? "";
+        var action = JsonRead.StrOrNull(input, "action") ?? "";
         var sid = (sessionId ?? "").Trim();
         var binding = NativeCallScope.Resolve(sid, ScheduledTaskFolders.Shared.Lookup(sid),
             ConversationFolderOf(sid)!, CurrentSessionId(), InteractiveFolder());
@@ -180,7 +181,7 @@ public sealed class NativeAPIServer
             denied = r.DenyMessage;
             return null;
         }
-        var pathArg = Str(input, "path") ?? Str(input, "file_path");
+        var pathArg = JsonRead.StrOrNull(input, "path") ?? JsonRead.StrOrNull(input, "file_path");
         try
         {
             switch (action)
@@ -196,12 +197,12 @@ public sealed class NativeAPIServer
                     var p = Resolve(pathArg, PathIntent.Write, out var denied);
                     if (p == null) return Error("path_denied", denied!);
                     Directory.CreateDirectory(Path.GetDirectoryName(p)!);
-                    File.WriteAllText(p, Str(input, "content") ?? "");
+                    File.WriteAllText(p, JsonRead.StrOrNull(input, "content") ?? "");
                     return Ok(new { path = p });
                 }
                 case "file_list" or "list_files":
                 {
-                    var p = Resolve(Str(input, "dir") ?? pathArg ?? folderRoot ?? WorkspaceDir, PathIntent.Read, out var denied);
+                    var p = Resolve(JsonRead.StrOrNull(input, "dir") ?? pathArg ?? folderRoot ?? WorkspaceDir, PathIntent.Read, out var denied);
                     if (p == null) return Error("path_denied", denied!);
                     var entries = new DirectoryInfo(p).EnumerateFileSystemInfos()
                         .Select(e => new { name = e.Name, is_dir = e is DirectoryInfo, size = (e as FileInfo)?.Length }).ToList();
@@ -223,9 +224,9 @@ public sealed class NativeAPIServer
                 }
                 case "file_move" or "move_file":
                 {
-                    var src = Resolve(Str(input, "src") ?? pathArg, PathIntent.Write, out var denied);
+                    var src = Resolve(JsonRead.StrOrNull(input, "src") ?? pathArg, PathIntent.Write, out var denied);
                     if (src == null) return Error("path_denied", denied!);
-                    var dest = Resolve(Str(input, "dest") ?? Str(input, "destination"), PathIntent.Write, out denied);
+                    var dest = Resolve(JsonRead.StrOrNull(input, "dest") ?? JsonRead.StrOrNull(input, "destination"), PathIntent.Write, out denied);
                     if (dest == null) return Error("path_denied", denied!);
                     File.Move(src, dest);
                     return Ok(new { src, dest });
@@ -234,32 +235,33 @@ public sealed class NativeAPIServer
                 {
                     var p = Resolve(pathArg, PathIntent.Read, out var denied);
                     if (p == null) return Error("path_denied", denied!);
-                    return ReadWorkbook(p, Str(input, "sheet"));
+                    return ReadWorkbook(p, JsonRead.StrOrNull(input, "sheet"));
                 }
                 case "write_excel":
                 {
                     var p = Resolve(pathArg, PathIntent.Write, out var denied);
                     if (p == null) return Error("path_denied", denied!);
-                    return WriteWorkbook(p, Str(input, "sheet"), Flatten(input.TryGetProperty("cells", out var c) ? c : default));
+                    return WriteWorkbook(p, JsonRead.StrOrNull(input, "sheet"), Flatten(input.TryGetProperty("cells", out var c) ? c : default));
                 }
                 case "file_edit":
                 {
                     var p = Resolve(pathArg, PathIntent.Write, out var denied);
                     if (p == null) return Error("path_denied", denied!);
+                    if (JsonRead.StrOrNull(input, "new_string") is not { } replacement) return Error("bad_input", "缺少 new_string");
                     var text = File.ReadAllText(p);
-                    var old = Str(input, "old_string") ?? "";
+                    var old = JsonRead.StrOrNull(input, "old_string") ?? "";
                     var at = old.Length == 0 ? -1 : text.IndexOf(old, StringComparison.Ordinal);
                     if (at < 0) return Error("no_match", "文件里找不到 old_string：" + p);
-                    File.WriteAllText(p, text[..at] + Str(input, "new_string") + text[(at + old.Length)..]);
+                    File.WriteAllText(p, text[..at] + replacement + text[(at + old.Length)..]);
                     return Ok(new { path = p });
                 }
                 // file_scan 是不带条件的 file_search：整理文件夹前列出其中全部文件。
                 case "file_search" or "file_scan":
                 {
-                    var p = Resolve(Str(input, "dir") ?? folderRoot ?? WorkspaceDir, PathIntent.Read, out var denied);
+                    var p = Resolve(JsonRead.StrOrNull(input, "dir") ?? pathArg ?? folderRoot ?? WorkspaceDir, PathIntent.Read, out var denied);
                     if (p == null) return Error("path_denied", denied!);
-                    var query = Str(input, "query") ?? "";
-                    var ext = Str(input, "ext")?.TrimStart('.');
+                    var query = JsonRead.StrOrNull(input, "query") ?? "";
+                    var ext = JsonRead.StrOrNull(input, "ext")?.TrimStart('.');
                     var files = new DirectoryInfo(p).EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true })
                         .Where(f => f.Name.Contains(query, StringComparison.OrdinalIgnoreCase)
                                     && (ext == null || f.Extension.Equals("." + ext, StringComparison.OrdinalIgnoreCase)))
@@ -272,8 +274,8 @@ public sealed class NativeAPIServer
                     var plan = new List<(string Src, string Dest)>();
                     foreach (var m in Items(input, "moves"))
                     {
-                        var src = Resolve(Str(m, "src"), PathIntent.Write, out var denied);
-                        var dest = src == null ? null : Resolve(Str(m, "dest"), PathIntent.Write, out denied);
+                        var src = Resolve(JsonRead.StrOrNull(m, "src"), PathIntent.Write, out var denied);
+                        var dest = src == null ? null : Resolve(JsonRead.StrOrNull(m, "dest"), PathIntent.Write, out denied);
                         if (dest == null) return Error("path_denied", denied!);
                         plan.Add((src!, dest));
                     }
@@ -286,12 +288,12 @@ public sealed class NativeAPIServer
                 }
                 case "shell_exec":
                 {
-                    var cwd = Resolve(Str(input, "dir") ?? folderRoot ?? WorkspaceDir, PathIntent.Write, out var denied);
+                    if (JsonRead.StrOrNull(input, "command") is not { } command) return Error("bad_input", "缺少 command");
+                    var cwd = Resolve(JsonRead.StrOrNull(input, "dir") ?? folderRoot ?? WorkspaceDir, PathIntent.Write, out var denied);
                     if (cwd == null) return Error("path_denied", denied!);
-                    var command = Str(input, "command") ?? "";
                     Directory.CreateDirectory(cwd);
                     // cmd 先切到 UTF-8 代码页，输出才按 UTF-8 读得对。
-                    return await RunAsync(OperatingSystem.IsWindows() ? new ProcessStartInfo("cmd.exe", $"/s /c \"chcp 65001>nul & {command}\"")
+                    return Run(OperatingSystem.IsWindows() ? new ProcessStartInfo("cmd.exe", $"/s /c \"chcp 65001>nul & {command}\"")
                         : new ProcessStartInfo("/bin/sh", new[] { "-c", command }), cwd);
                 }
                 // officecli <command> <文件> [args…]：文件按 PathClamp 判过再交给它。
@@ -300,11 +302,8 @@ public sealed class NativeAPIServer
                     if (ResolveOfficeCliExe() is not { } exe) return Error("officecli_missing", "本机没有装 OfficeCLI");
                     var p = Resolve(pathArg, PathIntent.Write, out var denied);
                     if (p == null) return Error("path_denied", denied!);
-                    var psi = new ProcessStartInfo(exe) { ArgumentList = { Str(input, "command") ?? "view", p } };
-                    foreach (var a in Items(input, "args")) psi.ArgumentList.Add(a.ToString());
-                    psi.Environment["OFFICECLI_RESIDENT_FLUSH"] = "each";
-                    psi.Environment["OFFICECLI_SKIP_UPDATE"] = "1";
-                    return await RunAsync(psi, Path.GetDirectoryName(p)!);
+                    var args = new[] { JsonRead.StrOrNull(input, "command") ?? "view", p }.Concat(Items(input, "args").Select(a => a.ToString()));
+                    return Run(CriteriaExtractorHost.OfficeCli(exe, args), Path.GetDirectoryName(p)!);
                 }
                 case "oss_upload":
                 {
@@ -319,7 +318,7 @@ public sealed class NativeAPIServer
                     var p = Resolve(pathArg, PathIntent.Write, out var denied);
                     if (p == null) return Error("path_denied", denied!);
                     using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(50) };
-                    var bytes = await http.GetByteArrayAsync(Str(input, "url"));
+                    var bytes = await http.GetByteArrayAsync(JsonRead.StrOrNull(input, "url"));
                     Directory.CreateDirectory(Path.GetDirectoryName(p)!);
                     await File.WriteAllBytesAsync(p, bytes);
                     return Ok(new { path = p, size = bytes.Length });
@@ -327,7 +326,7 @@ public sealed class NativeAPIServer
                 case "project_memory_append":
                 {
                     if (folderRoot == null) return Error("no_folder", "这个会话没有项目文件夹，记不了项目记忆");
-                    ProjectMemoryStore.AppendNote(folderRoot, Str(input, "text") ?? "");
+                    ProjectMemoryStore.AppendNote(folderRoot, JsonRead.StrOrNull(input, "text") ?? "");
                     return Ok(new { path = ProjectMemoryBoard.MemoryPath(folderRoot) });
                 }
                 case "open_file" or "reveal_file":
@@ -345,7 +344,7 @@ public sealed class NativeAPIServer
                     return Ok(new { path = shot, resolution, url = (await UploadAsync(shot)).OssUrl });
                 }
                 case "screen_control":
-                    return ScreenInput.Run(Str(input, "operation") ?? "", input, AppAuthorized) is { } refused
+                    return ScreenInput.Run(JsonRead.StrOrNull(input, "operation") ?? "", input, AppAuthorized) is { } refused
                         ? Error("app_not_authorized", refused) : Ok(new { });
                 case var _ when action.StartsWith("webview_", StringComparison.Ordinal) && WebviewTool != null:
                     return await WebviewAsync(action, input);
@@ -359,31 +358,15 @@ public sealed class NativeAPIServer
         }
     }
 
-    private static string? Str(JsonElement o, string name)
-        => o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-
     private static IEnumerable<JsonElement> Items(JsonElement o, string name)
         => o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array ? v.EnumerateArray() : Enumerable.Empty<JsonElement>();
 
     /// <summary>跑一个命令行程序，最多等 50 秒（转发工具调用的一方只等 58 秒），回退出码与输出。</summary>
-    private static async Task<string> RunAsync(ProcessStartInfo psi, string workingDirectory)
+    private static string Run(ProcessStartInfo psi, string workingDirectory)
     {
         psi.WorkingDirectory = workingDirectory;
-        psi.UseShellExecute = false;
-        psi.CreateNoWindow = true;
-        psi.RedirectStandardOutput = psi.RedirectStandardError = true;
-        psi.StandardOutputEncoding = psi.StandardErrorEncoding = Encoding.UTF8;
-        using var proc = Process.Start(psi)!;
-        var stdout = proc.StandardOutput.ReadToEndAsync();
-        var stderr = proc.StandardError.ReadToEndAsync();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(50));
-        try { await proc.WaitForExitAsync(cts.Token); }
-        catch (OperationCanceledException)
-        {
-            proc.Kill(true);
-            return Error("timed_out", "命令 50 秒内没有结束，已终止");
-        }
-        return Ok(new { exit_code = proc.ExitCode, stdout = await stdout, stderr = await stderr });
+        return CriteriaExtractorHost.RunTool(psi, 50) is { } r ? Ok(new { exit_code = r.ExitCode, stdout = r.Stdout, stderr = r.Stderr })
+            : Error("timed_out", "命令 50 秒内没有结束，已终止");
     }
 
     /// <summary>本机文件传到对象存储（聊天附件的上传链接），回公开地址或失败原因。</summary>
@@ -392,16 +375,11 @@ public sealed class NativeAPIServer
             : await Api.ChatAttachmentUploadAsync(await File.ReadAllBytesAsync(path), Path.GetFileName(path), AutoExpenseService.MimeOf(path));
 
     /// <summary>
-    /// webview_* 页面工具：先在 UI 线程上按 tab_id 判落点，tab 不在本会话或不是网页就按 WebviewRefusal 回绝，
-    /// 本会话没有网页 tab 也不执行；其余交侧边面板执行，网页截图传上去给模型看。
+    /// webview_* 页面工具交侧边面板执行（它按 tab_id 判落点并回绝判不出的），网页截图传上去给模型看。
     /// </summary>
     private async Task<string> WebviewAsync(string action, JsonElement input)
     {
         var p = input.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.Clone());
-        var target = SidePanelProtocol.WebTarget.None;
-        SidePanelProtocol.RunOnUi(() => target = SidePanelProtocol.ResolveWebTarget(p));
-        if (target.Refusal is { } reason) return SidePanelProtocol.WebviewRefusal(reason, action).ToJsonString(CriteriaExtractor.RequestJson);
-        if (target.Kind == SidePanelProtocol.WebTargetKind.None) return Error("no_web_tab", action + "：本会话没有打开的网页 tab");
         var result = await WebviewTool!(action, p);
         if (result is Dictionary<string, object> d && d.GetValueOrDefault("path") is string shot) d["url"] = (await UploadAsync(shot)).OssUrl!;
         return JsonSerializer.Serialize(result, CriteriaExtractor.RequestJson);

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using AIAssistantClient.Models;
 
 namespace AIAssistantClient.Services;
 
@@ -25,14 +26,12 @@ internal static class ScreenInput
     /// <summary>执行 operation；目标应用不在授权名单里时什么都不做，回拒绝原因。</summary>
     public static string? Run(string operation, JsonElement input, Func<string, bool> authorized)
     {
-        int Int(string name) => input.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0;
-        string Text(string name) => input.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
-        int x = Int("x"), y = Int("y");
+        int x = JsonRead.Int(input, "x"), y = JsonRead.Int(input, "y");
         var window = operation is "key_press" or "type_text" ? GetForegroundWindow() : WindowFromPoint(new POINT { X = x, Y = y });
         GetWindowThreadProcessId(window, out var pid);
         var app = pid == 0 ? "" : Process.GetProcessById((int)pid).ProcessName;
         if (!authorized(app)) return $"应用「{app}」不在允许操控的名单里";
-        var right = Text("button") == "right";
+        var right = JsonRead.Str(input, "button") == "right";
         switch (operation)
         {
             case "mouse_move":
@@ -46,20 +45,20 @@ internal static class ScreenInput
             case "mouse_drag":
                 SetCursorPos(x, y);
                 mouse_event(LeftDown, 0, 0, 0, UIntPtr.Zero);
-                SetCursorPos(Int("to_x"), Int("to_y"));
+                SetCursorPos(JsonRead.Int(input, "to_x"), JsonRead.Int(input, "to_y"));
                 mouse_event(LeftUp, 0, 0, 0, UIntPtr.Zero);
                 break;
             case "scroll":
                 // delta：一格 120，正数向上。
                 SetCursorPos(x, y);
-                mouse_event(Wheel, 0, 0, Int("delta"), UIntPtr.Zero);
+                mouse_event(Wheel, 0, 0, JsonRead.Int(input, "delta"), UIntPtr.Zero);
                 break;
             case "key_press":
                 // key 用 SendKeys 的写法：{ENTER}、^c、%{F4}…
-                System.Windows.Forms.SendKeys.SendWait(Text("key"));
+                System.Windows.Forms.SendKeys.SendWait(JsonRead.Str(input, "key"));
                 break;
             case "type_text":
-                System.Windows.Forms.SendKeys.SendWait(Regex.Replace(Text("text"), @"[+^%~(){}\[\]]", "{$0}"));
+                System.Windows.Forms.SendKeys.SendWait(Regex.Replace(JsonRead.Str(input, "text"), @"[+^%~(){}\[\]]", "{$0}"));
                 break;
             default:
                 throw new ArgumentException("screen_control 不认识的 operation：" + operation);

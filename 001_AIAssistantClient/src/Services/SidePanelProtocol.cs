@@ -384,7 +384,7 @@ public static class SidePanelProtocol
         };
     }
 
-    private static bool Str(IReadOnlyDictionary<string, JsonElement> p, string name, out string value)
+    internal static bool Str(IReadOnlyDictionary<string, JsonElement> p, string name, out string value)
     {
         value = "";
         // Missing and non-string values both return false with an empty string, so callers can

@@ -6,7 +6,8 @@ namespace AIAssistantClient.Services;
 
 /// <summary>
 /// Decorates a generative tool's arguments before execution (PC side).
-/// Only the panel-opening tools get the invoke's session; other tools keep ignoring it.
+/// Only the panel-opening tools get the invoke's session in their arguments; the other tools run in
+/// it through the call's session header (NativeCallScope.SessionHeader).
 /// </summary>
 public static class ToolInvokeInput
 {

@@ -17,8 +17,7 @@ namespace AIAssistantClient.Views.SidePanel
     {
         public static async Task<object> ExecuteAsync(string action, IReadOnlyDictionary<string, JsonElement> p)
         {
-            string Str(string name) => p.TryGetValue(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
-            var url = Str("url");
+            SidePanelProtocol.Str(p, "url", out var url);
             if (action == "webview_navigate")
             {
                 if (!PanelOriginPolicy.IsNavigableScheme(url))
@@ -30,7 +29,9 @@ namespace AIAssistantClient.Views.SidePanel
             }
             // Acquire 自己上 Dispatcher 解析并等重载，只能在 UI 线程之外调。
             using var lease = await Task.Run(() => SidePanelWebLease.Acquire(p, action));
-            if (lease.Web is not { } web) return SidePanelProtocol.WebviewRefusal(lease.Refusal ?? SidePanelProtocol.Reason.TabNotFound, action);
+            if (lease.Web is not { } web)
+                return lease.Refusal is { } reason ? SidePanelProtocol.WebviewRefusal(reason, action)
+                    : new JsonObject { ["ok"] = false, ["code"] = "no_web_tab", ["error"] = action + "：本会话没有打开的网页 tab" };
             var ui = web.Dispatcher;
             var d = new Dictionary<string, object> { ["ok"] = true };
             switch (action)
@@ -43,11 +44,13 @@ namespace AIAssistantClient.Views.SidePanel
                     d["navigating"] = url;
                     break;
                 case "webview_eval":
-                    d["result"] = await EvalAsync(web, Str("script"));
+                    SidePanelProtocol.Str(p, "script", out var script);
+                    d["result"] = await EvalAsync(web, script);
                     break;
                 case "webview_call_tool":
                     var toolInput = p.TryGetValue("tool_input", out var ti) ? ti.GetRawText() : "{}";
-                    d["result"] = await EvalAsync(web, $"window.sworkTools[{JsonSerializer.Serialize(Str("tool_name"))}]({toolInput})");
+                    SidePanelProtocol.Str(p, "tool_name", out var toolName);
+                    d["result"] = await EvalAsync(web, $"window.sworkTools[{JsonSerializer.Serialize(toolName)}]({toolInput})");
                     break;
                 case "webview_get_hints" or "webview_debug_tools":
                     d["hints"] = await ui.InvokeAsync(() => WebViewRegistry.Shared.CurrentPageConfig) ?? new() { ["registered"] = false };
