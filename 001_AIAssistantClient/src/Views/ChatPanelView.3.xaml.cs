@@ -547,7 +547,7 @@ namespace AIAssistantClient.Views
 
         private void BuildSuggestions(IReadOnlyList<string>? remote)
         {
-            // An empty remote list does nothing, so the built-in suggestions set in InitializeLayout
+            // An empty remote list does nothing, so the built-in suggestions defined in the markup
             // stay in place.
             if (remote == null || remote.Count == 0) return;
             SuggestionGrid.Children.Clear();

@@ -121,25 +121,6 @@ public partial class ChatPanelView : UserControl
         BtnQuickBlueprint.Click += QuickNavOffice_Click;
         BtnQuickTravel.Click += QuickNavOffice_Click;
 
-        // Three built-in suggestions; the feature config's starter suggestions replace them.
-        // Suggestion_Click prefills a button's text.
-        BuildSuggestions(new[] { "帮我写一份本周工作周报", "总结一下这份文件的要点", "帮我规划今天的待办事项" });
-
-        // Four scenario buttons go into ProjectScenarioPanel only; ExpertScenarioPanel and
-        // ExpertSuggestionGrid get no buttons or handlers here. ScenarioCard_Click prefills the Tag.
-        foreach (var (label, prompt) in new[]
-        {
-            ("梳理项目进度", "帮我梳理这个项目目前的进度、风险和待办"),
-            ("整理项目文件", "帮我整理这个项目的文件，说明每个文件的用途"),
-            ("写项目周报", "根据这个项目的资料写一份本周项目周报"),
-            ("拆解下一步", "帮我把这个项目的下一步工作拆成具体任务"),
-        })
-        {
-            var scenarioBtn = new Button { Content = label, Tag = prompt, Style = (Style)FindResource("SuggestionBtnStyle"), Margin = new Thickness(3) };
-            scenarioBtn.Click += ScenarioCard_Click;
-            ProjectScenarioPanel.Children.Add(scenarioBtn);
-        }
-
         // @ 提及 / 斜杠命令
         MentionList.PreviewMouseDown += MentionList_PreviewMouseDown;
         SlashList.PreviewMouseDown += SlashList_PreviewMouseDown;
