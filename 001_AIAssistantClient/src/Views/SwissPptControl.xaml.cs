@@ -283,6 +283,8 @@ namespace AIAssistantClient.Views
             // While chatting the send button acts as stop and cancels outline generation, even
             // when the input is empty. SyncStatus keeps it enabled for this reason.
             if (_plan.Phase == PptPhase.Chatting) { _plan.Cancel(); SyncStatus(); return; }
+            // 生成 PPT 中同样是停止：中止本轮生成（SwissPptService.RequestAbort）。
+            if (_svc.IsGenerating) { _svc.RequestAbort(); SyncStatus(); return; }
             Send();
         }
         private void Send()
@@ -380,8 +382,8 @@ namespace AIAssistantClient.Views
             ThemeStrip.Visibility = _plan.Phase == PptPhase.Idle ? Visibility.Visible : Visibility.Collapsed;
             BtnConfirmGenerate.Visibility = _plan.ShowConfirmButton ? Visibility.Visible : Visibility.Collapsed;
             PlaceholderTb.Text = _plan.InputPlaceholder;
-            // 发送钮两用：聊天中 = 停止（随时可打断大纲生成），其余 = 发送
-            var chatting = _plan.Phase == PptPhase.Chatting;
+            // 发送钮两用：聊天中或生成 PPT 中 = 停止（随时可打断大纲生成与页面生成），其余 = 发送
+            var chatting = _plan.Phase == PptPhase.Chatting || _svc.IsGenerating;
             SendIcon.Text = chatting ? "\uE71A" : "\uE768";
             BtnSend.Tag = chatting ? "stop" : null;
             BtnSend.ToolTip = chatting ? "停止" : "发送";
