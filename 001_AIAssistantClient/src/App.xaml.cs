@@ -191,7 +191,9 @@ public partial class App : Application
     {
         _tray?.Dispose();
         _hotkeys?.Unregister();
-        AppLogger.Shared.Dispose();
+        // A second start that only handed its link over never used the logger: creating it now would
+        // upload and rewrite the running client's log.
+        if (_tray != null) AppLogger.Shared.Dispose();
         base.OnExit(e);
     }
 

@@ -353,7 +353,11 @@ namespace AIAssistantClient.Models
         public Task ApplyPagePanelAsync(H5PreviewInfo? info, string? sessionId = null)
         {
             if (info == null && !SidePanelFeature.IsEnabled)
+            {
+                // 同用户点关闭：清预览与页面提示
                 H5PreviewPanel = null;
+                CurrentPageHint = null;
+            }
             else if (info == null)
                 SidePanelRouter.CloseReport(sessionId);
             else
