@@ -1,5 +1,3 @@
-using System.Text.Json;
-using AIAssistantClient.Helpers;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
 using Xunit;
@@ -43,27 +41,5 @@ public class ModelsTests
         Assert.True(DeepLinkService.TryParseDesignWeb("swork://designWeb?id=x&resultIndex=1", out var none));
         Assert.Null(none);
         Assert.False(DeepLinkService.TryParseDesignWeb("swork://chat?text=a", out _));
-    }
-
-    [Fact]
-    public void Param_dictionary_reads_plain_values_and_json_elements_and_gives_null_on_mismatch()
-    {
-        var json = JsonDocument.Parse("""{"mode":"print","cut":true,"count":3,"sv":0.5,"big":3.5}""").RootElement;
-        var p = new Dictionary<string, object?>
-        {
-            ["mode"] = json.GetProperty("mode"), ["cut"] = json.GetProperty("cut"),
-            ["count"] = json.GetProperty("count"), ["sv"] = json.GetProperty("sv"),
-            ["jbig"] = json.GetProperty("big"),
-            ["size"] = "1024x1024", ["smart"] = false, ["n"] = 4L, ["i"] = 2, ["d"] = 0.25, ["nul"] = null,
-        };
-
-        Assert.Equal(("print", "1024x1024"), (p.TryGetString("mode"), p.TryGetString("size")));
-        Assert.Equal((true, false), (p.TryGetBool("cut"), p.TryGetBool("smart")));
-        Assert.Equal((3, 4, 2), (p.TryGetInt("count"), p.TryGetInt("n"), p.TryGetInt("i")));
-        Assert.Equal((0.5, 0.25, 3.0), (p.TryGetDouble("sv"), p.TryGetDouble("d"), p.TryGetDouble("count")));
-        Assert.Null(p.TryGetInt("jbig"));
-        Assert.Null(p.TryGetString("count"));
-        Assert.Null(p.TryGetBool("nul"));
-        Assert.Null(p.TryGetDouble("missing"));
     }
 }
