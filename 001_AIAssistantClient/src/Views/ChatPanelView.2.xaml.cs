@@ -233,7 +233,7 @@ namespace AIAssistantClient.Views
             return MessageList.ItemContainerGenerator.ContainerFromIndex(idx) as FrameworkElement;
         }
 
-        internal static T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        private static T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
         {
             int count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent);
             for (int i = 0; i < count; i++)
