@@ -260,7 +260,7 @@ public class SystemTrayManager : IDisposable
             IsEnabled = false
         });
 
-        // Kept in a field so the update-service handler can show or hide it later; it starts
+        // Kept in a field so RefreshMenuState can show or hide it later; it starts
         // collapsed.
         _wpfUpdateItem = new MenuItem
         {
