@@ -35,8 +35,8 @@ public partial class DesignCenterControl : UserControl
         { "鞋靴", "包包", "手饰", "帽子", "眼镜", "项链", "耳饰", "皮带", "手套", "围巾", "其它" };
 
     /// <summary>
-    /// One shared client is reused for every request; the 120-second timeout (that of the fuller
-    /// copy this one replaced) applies to all calls made through it, video downloads included.
+    /// One shared client is reused for every request; the 120-second timeout applies to all calls
+    /// made through it, video downloads included.
     /// </summary>
     private static readonly HttpClient SharedHttpClient = new()
     {
