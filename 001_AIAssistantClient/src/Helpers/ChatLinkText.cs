@@ -165,7 +165,7 @@ namespace AIAssistantClient.Helpers
         }
 
         private static readonly System.Text.RegularExpressions.Regex BareUrl = new(
-            @"https?://[^\s]+",
+            @"https?://[^\s\u3000-\u303F\u2010-\u203B\uFF01-\uFF0F\uFF1A-\uFF20\uFF3B-\uFF40\uFF5B-\uFF65]+",
             System.Text.RegularExpressions.RegexOptions.Compiled);
     }
 }
