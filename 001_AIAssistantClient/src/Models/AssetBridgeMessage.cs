@@ -61,7 +61,7 @@ public sealed record AssetNavTarget(
         {
             "cloud_doc" when Get("docId") is { Length: > 0 } doc =>
                 new AssetNavTarget(AssetNavTargetKind.CloudDoc, doc,
-                    ThreadId: Opt("threadId"), BlockId: Opt("threadId") is null ? Opt("blockId") : null,
+                    ThreadId: Opt("threadId"), BlockId: Opt("blockId"),
                     TenantCode: Opt("tenantCode"),
                     Url: AssetBridgeUrls.HttpOrNull(Get("url"))),
             "report" when AssetBridgeUrls.HttpOrNull(Get("url")) is { } url &&
