@@ -60,7 +60,7 @@ public class ViewNode
             dict[p.Name] = p.Value.ValueKind switch
             {
                 JsonValueKind.String => p.Value.GetString(),
-                JsonValueKind.Number => p.Value.TryGetInt64(out var i) ? i : p.Value.GetDouble(),
+                JsonValueKind.Number => p.Value.TryGetInt64(out var i) ? (object)i : p.Value.GetDouble(),
                 JsonValueKind.True => true,
                 JsonValueKind.False => false,
                 _ => null  // null/array/object 透传为 null
