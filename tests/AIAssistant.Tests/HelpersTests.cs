@@ -58,6 +58,19 @@ public class HelpersTests : IDisposable
     }
 
     [Fact]
+    public void Persona_file_skipped_before_and_now_taken_is_uploaded_and_not_removed()
+    {
+        var state = PersonaLocalState.InMemory(1, _dir);
+        state.PutSkipped(new PersonaSkippedFile("big.bin", 200, 1, PersonaLocalFilter.ReasonTooLarge));
+        var now = new PersonaLocalFile("big.bin", 50, 2, new string('a', 64));
+
+        var plan = PersonaLocalPlanner.Incremental(state, new Dictionary<string, PersonaLocalFile> { ["big.bin"] = now });
+
+        Assert.Equal(new[] { now }, plan.Files);
+        Assert.Empty(plan.Removed);
+    }
+
+    [Fact]
     public void Persona_paths_are_normalized_and_kept_under_the_root()
     {
         Assert.Equal("a/b/c.txt", PersonaLocalFilter.TryNormalizeRel("a\\b//c.txt"));

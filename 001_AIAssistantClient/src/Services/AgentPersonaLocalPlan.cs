@@ -87,7 +87,7 @@ public static class PersonaLocalPlanner
             {
                 // A path that was skipped before and is neither skipped now nor present still goes
                 // into Removed, so the server drops its skipped record too.
-                removed.Add(rel);
+                if (f == null) removed.Add(rel);
                 removedSkipped++;
             }
         }
