@@ -104,6 +104,7 @@ namespace AIAssistantClient.Services
             // Without this guard, a second scroll event during a fetch would skip a page number.
             // Appends use the current generation, so a reload started meanwhile discards them.
             if (!HasMore || Loading) return;
+            Loading = true;
             _page++;
             await FetchPageAsync(append: true, _generation);
         }
