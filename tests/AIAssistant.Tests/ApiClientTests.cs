@@ -201,4 +201,15 @@ public class ApiClientTests : IDisposable
         Assert.Null(preview);
         Assert.Equal("发票已报销", expense.ErrorMessage);
     }
+
+    [Fact]
+    public async Task An_invoice_file_gone_before_upload_is_skipped_and_a_later_upload_is_not_refused()
+    {
+        var expense = new AutoExpenseService(Client(new Handler(_ => (HttpStatusCode.NotFound, "{}"))));
+
+        await expense.UploadAndOcrAsync(new[] { Path.Combine(_dir, "gone.pdf") });
+
+        Assert.False(expense.IsUploading);
+        Assert.Contains(expense.Messages, m => m.Text.StartsWith("· gone.pdf 上传失败"));
+    }
 }

@@ -122,9 +122,16 @@ namespace AIAssistantClient.Services
                     AppendAssistant("· " + name + " 不是支持的发票格式（PDF / jpg / png / webp / bmp），已跳过");
                     continue;
                 }
-                // This throws if the file has vanished, and it sits outside the try, so that error
-                // escapes the method with IsUploading still true.
-                long size = new FileInfo(path).Length;
+                // This throws if the file has vanished; that error is logged and the file skipped,
+                // the same as a read failure inside the upload try.
+                long size;
+                try { size = new FileInfo(path).Length; }
+                catch (Exception ex)
+                {
+                    Logger.Error($"[Expense] 读取/上传失败 {name}: {ex.GetType().Name} {ex.Message}");
+                    AppendAssistant("· " + name + " 上传失败：" + ex.Message);
+                    continue;
+                }
                 if (size > InvoiceMaxBytes)
                 {
                     Logger.Error($"[Expense] 发票过大 {name} ({size / 1024}KB)");
