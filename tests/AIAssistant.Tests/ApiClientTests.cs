@@ -212,4 +212,28 @@ public class ApiClientTests : IDisposable
         Assert.False(expense.IsUploading);
         Assert.Contains(expense.Messages, m => m.Text.StartsWith("· gone.pdf 上传失败"));
     }
+
+    [Fact]
+    public async Task Expense_cost_amount_with_a_decimal_dot_reads_the_same_under_a_comma_decimal_culture()
+    {
+        var h = new Handler(r => Q(r) switch
+        {
+            "/client/expense/invoices" => (HttpStatusCode.OK, "{\"code\":0,\"data\":[{\"invoiceId\":\"i1\"}]}"),
+            _ => (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"sections\":{\"billFields\":{\"fields\":[{\"key\":\"costAmount\",\"value\":12.5}]}}}}"),
+        });
+        var expense = new AutoExpenseService(Client(h));
+        BillPreview? preview = null;
+        expense.PreviewReady += p => preview = p;
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            await expense.RefreshListAsync();
+            expense.SelectedIds.Add("i1");
+            await expense.StartBillForSelectionAsync();
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+
+        Assert.Equal(12.5, preview!.CostAmount);
+    }
 }

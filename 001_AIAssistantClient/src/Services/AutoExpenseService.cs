@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -136,9 +137,9 @@ namespace AIAssistantClient.Services
                 InvoiceRows2.Add(row.Select(ParseField).ToList());
             var cost = BillFields.FirstOrDefault(x => x.Key == "costAmount");
             // This reads the parsed value, so a number stays in its raw JSON text. A missing field
-            // or an unparseable value gives 0. Parsing uses the current culture, so "12.5" may
-            // fail under a comma-decimal culture.
-            CostAmount = cost != null && double.TryParse(cost.Value, out var c) ? c : 0d;
+            // or an unparseable value gives 0. Parsing uses the invariant culture, matching JSON
+            // number text.
+            CostAmount = cost != null && double.TryParse(cost.Value, CultureInfo.InvariantCulture, out var c) ? c : 0d;
 
             // The object initializer assigns Value and ValueLabel through their setters, which
             // marks every parsed field dirty. Dirty is reset here so that only later user edits
