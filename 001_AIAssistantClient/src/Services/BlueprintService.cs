@@ -296,6 +296,11 @@ display:grid; grid-template-columns:1fr 1fr; height:100%
             _cts?.Cancel();
             CurrentSessionId = summary.Id;
             _enrichedFirstUserMessage = null;
+            SelectedImageBytes = null;
+            SelectedImageName = "";
+            ImageVersionOssUrl = null;
+            ImageVersionBytes = null;
+            ImageVersionErrorMessage = null;
             Messages.Clear();
             foreach (var r in summary.Messages)
             {
