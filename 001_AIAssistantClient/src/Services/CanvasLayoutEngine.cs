@@ -49,12 +49,11 @@ public static class CanvasLayoutEngine
     }
 
     /// <summary>
-    /// A child group counts as a grid only with more than one child, each present in nodes and not
-    /// of Grid type. The test looks at type alone, so the children's own children play no part in
-    /// it.
+    /// A child group counts as a grid only with more than one child, each present in nodes, not
+    /// of Grid type and without children of its own.
     /// </summary>
-    private static bool IsLeafGrid(List<string> kids, Dictionary<string, ViewNode> nodes) =>
-        kids.Count > 1 && kids.All(id => nodes.TryGetValue(id, out var n) && n.Type != ViewNodeType.Grid);
+    private static bool IsLeafGrid(List<string> kids, Dictionary<string, ViewNode> nodes, Dictionary<string, List<string>> children) =>
+        kids.Count > 1 && kids.All(id => nodes.TryGetValue(id, out var n) && n.Type != ViewNodeType.Grid && !children.ContainsKey(id));
 
     /// <summary>
     /// The grid is near-square. For 5 items, ceil(sqrt(5)) gives 3 columns and GridSize gives 2
@@ -80,7 +79,7 @@ public static class CanvasLayoutEngine
         if (kids.Count == 0)
             return thisH;
 
-        if (IsLeafGrid(kids, nodes))
+        if (IsLeafGrid(kids, nodes, children))
             return Math.Max(thisH, GridSize(kids.Count).H);
 
         double sum = 0;
@@ -112,7 +111,7 @@ public static class CanvasLayoutEngine
         var childX = x + NodeWidth(node) + 60;
 
         // Leaf grid: place children in compact grid, vertically centered with parent
-        if (IsLeafGrid(kids, nodes))
+        if (IsLeafGrid(kids, nodes, children))
         {
             // These cell sizes and gap must match GridSize, or the grid will not fit the height
             // reserved for it.
