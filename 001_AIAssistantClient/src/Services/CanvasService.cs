@@ -189,12 +189,15 @@ namespace AIAssistantClient.Services
                         OnPropertyChanged(nameof(Nodes));
                     });
                 }
+                else
+                {
+                    LoadedLeafFolders.Remove(folderId);
+                }
             }
             catch
             {
-                // Only an exception releases the folder; a non-zero code or a non-array payload
-                // leaves it marked, so later Expands do not retry until the mark is cleared
-                // elsewhere.
+                // An exception, a non-zero code or a non-array payload releases the folder, so a
+                // later Expand retries.
                 LoadedLeafFolders.Remove(folderId); // 失败则放行，下次 Expand 可重试
             }
         }
