@@ -184,7 +184,7 @@ namespace AIAssistantClient.Services
 
         public async Task ReloadMentionsAsync()
         {
-            int gen = ++_generation;
+            int gen = ++_mentionsGen;
             _mentionsPage = 1;
             OnUi(() => { MentionsLoading = true; MentionsError = null; });
             await FetchMentionsAsync(append: false, gen);
@@ -200,7 +200,7 @@ namespace AIAssistantClient.Services
             OnUi(() => MentionsLoading = true);
             // Load-more passes the current generation without bumping it, so an append page counts
             // as part of the same load; a reload started meanwhile makes this page be thrown away.
-            await FetchMentionsAsync(append: true, _generation);
+            await FetchMentionsAsync(append: true, _mentionsGen);
         }
 
         private async Task FetchMentionsAsync(bool append, int gen)
@@ -216,7 +216,7 @@ namespace AIAssistantClient.Services
                         var json = await resp.Content.ReadAsStringAsync();
                         // A reply from an older generation is ignored here, so a non-success
                         // status from a stale request doesn't overwrite the current error either.
-                        if (gen != _generation) return;
+                        if (gen != _mentionsGen) return;
                         if (!resp.IsSuccessStatusCode)
                         {
                             FinishMentions(append, $"加载失败（HTTP {(int)resp.StatusCode}）");
@@ -267,7 +267,7 @@ namespace AIAssistantClient.Services
             }
             catch (Exception ex)
             {
-                if (gen != _generation) return;
+                if (gen != _mentionsGen) return;
                 FinishMentions(append, "网络错误：" + ex.Message);
             }
         }
@@ -294,7 +294,7 @@ namespace AIAssistantClient.Services
 
         public async Task ReloadSharedAsync()
         {
-            int gen = ++_generation;
+            int gen = ++_sharedGen;
             _sharedPage = 1;
             OnUi(() => { SharedLoading = true; SharedError = null; });
             await FetchSharedAsync(append: false, gen);
@@ -305,7 +305,7 @@ namespace AIAssistantClient.Services
             if (!SharedHasMore || SharedLoading) return;
             _sharedPage++;
             OnUi(() => SharedLoading = true);
-            await FetchSharedAsync(append: true, _generation);
+            await FetchSharedAsync(append: true, _sharedGen);
         }
 
         private async Task FetchSharedAsync(bool append, int gen)
@@ -319,7 +319,7 @@ namespace AIAssistantClient.Services
                     using (var resp = await _http.SendAsync(req))
                     {
                         var json = await resp.Content.ReadAsStringAsync();
-                        if (gen != _generation) return;
+                        if (gen != _sharedGen) return;
                         if (!resp.IsSuccessStatusCode)
                         {
                             FinishShared(append, $"加载失败（HTTP {(int)resp.StatusCode}）");
@@ -360,7 +360,7 @@ namespace AIAssistantClient.Services
             }
             catch (Exception ex)
             {
-                if (gen != _generation) return;
+                if (gen != _sharedGen) return;
                 FinishShared(append, "网络错误：" + ex.Message);
             }
         }
@@ -391,7 +391,7 @@ namespace AIAssistantClient.Services
 
         public async Task ReloadSpacesAsync()
         {
-            int gen = ++_generation;
+            int gen = ++_spacesGen;
             OnUi(() => { SpacesLoading = true; SpacesError = null; });
             await FetchSpacesAsync(gen);
         }
@@ -404,7 +404,7 @@ namespace AIAssistantClient.Services
                 _api.ApplyAuthHeaders(req);
                 using var resp = await _http.SendAsync(req);
                 var json = await resp.Content.ReadAsStringAsync();
-                if (gen != _generation) return;
+                if (gen != _spacesGen) return;
                 if (!resp.IsSuccessStatusCode)
                 {
                     FinishSpaces($"加载失败（HTTP {(int)resp.StatusCode}）");
@@ -443,7 +443,7 @@ namespace AIAssistantClient.Services
             }
             catch (Exception ex)
             {
-                if (gen != _generation) return;
+                if (gen != _spacesGen) return;
                 FinishSpaces("网络错误：" + ex.Message);
             }
         }
@@ -487,8 +487,8 @@ namespace AIAssistantClient.Services
         /// <summary>退回空间列表。_generation 递增让还在飞的那一次空间文档加载作废。</summary>
         public void CloseSpace()
         {
-            // Bumping the generation drops any in-flight space-docs reply. It also drops in-flight
-            // mention, shared and space loads, because they share the counter.
+            // Bumping the generation drops any in-flight space-docs reply. Mention, shared and
+            // space loads keep their own counters and are not affected.
             _generation++;
             _spaceDocsPage = 1;
             OpenedSpace = null;
@@ -512,9 +512,8 @@ namespace AIAssistantClient.Services
         }
 
         /// <summary>
-        /// The generation check runs before the space check: a newer open or close beats this
-        /// reply, and so does any other reload, since the counter is shared. The id check then
-        /// drops pages that belong to a different space.
+        /// The generation check runs before the space check: a newer open, close or tenant reset
+        /// beats this reply. The id check then drops pages that belong to a different space.
         /// </summary>
         private async Task FetchSpaceDocsAsync(string spaceId, bool append, int gen)
         {
@@ -529,7 +528,7 @@ namespace AIAssistantClient.Services
                     {
                         var json = await resp.Content.ReadAsStringAsync();
                         // The body is read in full before the generation check, so a reply that
-                        // arrives after a newer reload, close or tenant switch is dropped before
+                        // arrives after a newer open, close or tenant switch is dropped before
                         // it touches the collections or the error text.
                         if (gen != _generation) return;
                         // 期间钻进去看的已经不是这个空间了，别把旧空间的文档拉回来塞进去。
@@ -768,11 +767,15 @@ namespace AIAssistantClient.Services
         }
 
         /// <summary>
-        /// One counter serves all four lists, CloseSpace and the tenant reset. Each reload, open or
-        /// reset bumps it, and any fetch started under an older value discards its reply, including
-        /// its error message.
+        /// This counter serves the space-docs list: opening or closing a space and the tenant reset
+        /// bump it. The mention, shared and space lists each keep their own counter, which their
+        /// reloads and the tenant reset bump. Any fetch started under an older value discards its
+        /// reply, including its error message.
         /// </summary>
         private int _generation;
+        private int _mentionsGen;
+        private int _sharedGen;
+        private int _spacesGen;
 
         private int _mentionsPage = 1;
         private int _sharedPage = 1;
@@ -784,6 +787,9 @@ namespace AIAssistantClient.Services
             // The bump drops every in-flight fetch, so a reply from the old tenant can't refill
             // the lists after they are cleared.
             _generation++;
+            _mentionsGen++;
+            _sharedGen++;
+            _spacesGen++;
             OnUi(() =>
             {
                 Mentions.Clear();
