@@ -39,6 +39,7 @@ public class ConversationService : INotifyPropertyChanged
     private const int SessionPageSize = 30;
     private const string IndexCacheKey = "all";
     private const int MessagePageSize = 30;
+    private int _messagePage = 1;
     public const int ReloadMaxAttempts = 5;
     public const int ReloadRetryDelayMs = 3000;
     private int _sessionPage = 1;
@@ -1248,6 +1249,7 @@ public class ConversationService : INotifyPropertyChanged
             _chat.Messages.Clear();
             _chat.CurrentThinkingSteps = new();
             _chat.HasMoreMessages = true;
+            _messagePage = 1;
             _chat.IsLoadingMore = false; // 切换会话时强制复位，避免新会话拿不到 IsLoadingMore
         });
     }
@@ -1325,6 +1327,7 @@ public class ConversationService : INotifyPropertyChanged
                 // If the total header is missing (total 0), HasMoreMessages is false even when a
                 // full page arrived.
                 _chat.HasMoreMessages = messages.Count < total;
+                _messagePage = 1;
             });
         }
         finally
@@ -1368,6 +1371,7 @@ public class ConversationService : INotifyPropertyChanged
                     _chat.Messages.Clear();
                     foreach (var m in msgs) _chat.Messages.Add(m);
                     _chat.HasMoreMessages = msgs.Count < tot;
+                    _messagePage = 1;
                 });
                 return;
             }
@@ -1826,9 +1830,8 @@ public class ConversationService : INotifyPropertyChanged
         _chat.IsLoadingMore = true;
         try
         {
-            // The next page number comes from how many messages are loaded. For example, 45 loaded
-            // gives page 45/30+1 = 2. Messages appended locally can shift this estimate.
-            int page = _chat.Messages.Count / MessagePageSize + 1;
+            // The next page number follows the last server page that was fetched for this session.
+            int page = _messagePage + 1;
             var (older, total) = await LoadMessagesCloudAsync(sessionId, page);
             if (_chat.CurrentSessionId != sessionId) return;
             Application.Current.Dispatcher.Invoke(() =>
@@ -1837,6 +1840,7 @@ public class ConversationService : INotifyPropertyChanged
                 // Older messages are inserted at the top in the order they arrive, so the page
                 // stays chronological above the existing messages. Ids already shown are skipped.
                 int insertAt = 0;
+                if (older.Count > 0) _messagePage = page;
                 foreach (var m in older)
                 {
                     if (!_chat.Messages.Any(x => x.Id == m.Id))
@@ -1862,6 +1866,7 @@ public class ConversationService : INotifyPropertyChanged
 
             var req = MakeCloudRequest(HttpMethod.Get, url);
             var resp = await _http.SendAsync(req);
+            resp.EnsureSuccessStatusCode();
             var body = await resp.Content.ReadAsStringAsync();
             using var doc = JsonDocument.Parse(body);
             int total = 0;
