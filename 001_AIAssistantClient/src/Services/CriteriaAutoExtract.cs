@@ -205,7 +205,7 @@ namespace AIAssistantClient.Services
                     StringComparer.Ordinal);
                 if (!force)
                 {
-                    if (fresh.Count == 0) return; // 没有候选文档就什么都不做
+                    if (fresh.Count == 0 && vanished.Count == 0) return; // 没有候选文档、也没有消失的出处就什么都不做
                     // 上次失败过就不早退，让文档未变的触发也能重试。
                     if (changedFiles.Count == 0 && vanished.Count == 0 && st.LastError == null) return;
                 }
@@ -274,10 +274,10 @@ namespace AIAssistantClient.Services
             {
                 var s = new State();
                 // On failure the old snapshot is kept, so the same changes show up as changed
-                // again on the next try. On success the folder is re-scanned, so edits made during
-                // the run are counted as handled.
+                // again on the next try. On success the snapshot taken before the run is stored, so
+                // edits made during the run show up as changed on a later trigger.
                 var files = report.Error is null
-                    ? CriteriaCandidates.CandidateFingerprints(folder) : st.Files;
+                    ? fresh : st.Files;
                 // An empty signature on failure makes the stored signature match no real document
                 // set.
                 s.Signature = report.Error is null
