@@ -322,16 +322,13 @@ namespace AIAssistantClient.Services
             set
             {
                 if (_selectedCapabilityId == value) return;
-                // While a single-canvas job is running, the outgoing state is not saved. Any
-                // previously saved state for that capability stays in place.
-                if (!SingleCanvasGenerating)
+                // The outgoing state is always saved, so a running single-canvas task is restored
+                // when the user comes back.
+                _capabilityStates[_selectedCapabilityId] = new CapabilityState
                 {
-                    _capabilityStates[_selectedCapabilityId] = new CapabilityState
-                    {
-                        ActiveTask = _activeTask,
-                        SelectedHistoryItem = _selectedHistoryItem
-                    };
-                }
+                    ActiveTask = _activeTask,
+                    SelectedHistoryItem = _selectedHistoryItem
+                };
                 // The id is changed before ActiveTask and SelectedHistoryItem are restored, so
                 // listeners see the new capability first.
                 _selectedCapabilityId = value;
@@ -1236,9 +1233,9 @@ namespace AIAssistantClient.Services
                         }
                         return;
                     }
-                    // The canvas path does not compare task ids. Any video response while a
-                    // single-canvas job runs updates the canvas.
-                    if (!SingleCanvasGenerating) return;
+                    // Only a response for the current canvas task, while a single-canvas job runs,
+                    // updates the canvas.
+                    if (!SingleCanvasGenerating || ActiveTask == null || ActiveTask.Id != taskId) return;
                     switch (status)
                     {
                         case "succeeded":
