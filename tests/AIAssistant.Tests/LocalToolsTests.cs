@@ -5,6 +5,8 @@ using AIAssistantClient.Services;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using D = DocumentFormat.OpenXml.Drawing;
+using P = DocumentFormat.OpenXml.Presentation;
 using Xunit;
 
 namespace AIAssistant.Tests;
@@ -177,6 +179,28 @@ public class LocalToolsTests : IDisposable
             await Assert.ThrowsAsync<IOException>(() => create(path, null));
         }
         Assert.Contains("第 1 页", FilePreviewContent.PptxToMarkdown(Path.Combine(_root, "c.pptx")));
+    }
+
+    [Fact]
+    public void Slides_are_previewed_in_presentation_order()
+    {
+        var path = Path.Combine(_root, "order.pptx");
+        using (var doc = PresentationDocument.Create(path, PresentationDocumentType.Presentation))
+        {
+            var pres = doc.AddPresentationPart();
+            string Slide(string text)
+            {
+                var part = pres.AddNewPart<SlidePart>();
+                part.Slide = new P.Slide(new P.CommonSlideData(new P.ShapeTree(new P.Shape(
+                    new P.TextBody(new D.BodyProperties(), new D.Paragraph(new D.Run(new D.Text(text))))))));
+                return pres.GetIdOfPart(part);
+            }
+            var second = Slide("second");
+            pres.Presentation = new P.Presentation(new P.SlideIdList(
+                new P.SlideId { Id = 256U, RelationshipId = Slide("first") }, new P.SlideId { Id = 257U, RelationshipId = second }));
+        }
+        var items = FilePreviewContent.PptxToMarkdown(path).Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("- "));
+        Assert.Equal(new[] { "- first", "- second" }, items);
     }
 
     [Fact]

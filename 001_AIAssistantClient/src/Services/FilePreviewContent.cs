@@ -456,7 +456,9 @@ public static class FilePreviewContent
         if (pres == null) return "（这个演示文稿是空的）";
         var sb = new StringBuilder();
         int slide = 0;
-        foreach (var sp in pres.SlideParts)
+        foreach (var sp in pres.Presentation?.SlideIdList?.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
+                     .Select(id => pres.GetPartById(id.RelationshipId!.Value!))
+                     .OfType<DocumentFormat.OpenXml.Packaging.SlidePart>() ?? pres.SlideParts)
         {
             slide++;
             sb.AppendLine($"## 第 {slide} 页").AppendLine();
