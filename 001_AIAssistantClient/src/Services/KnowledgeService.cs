@@ -309,8 +309,9 @@ namespace AIAssistantClient.Services
 
         private async Task AskStreamAsync(string content, KnowledgeMessage asst)
         {
-            _streamCts = new CancellationTokenSource();
-            var ct = _streamCts.Token;
+            var cts = new CancellationTokenSource();
+            _streamCts = cts;
+            var ct = cts.Token;
             bool finished = false;
 
             // Done, error, HTTP failure, cancellation and end of stream can each reach finish, and
@@ -320,11 +321,11 @@ namespace AIAssistantClient.Services
                 if (finished) return;
                 finished = true;
                 Application.Current.Dispatcher.Invoke(() => asst.IsStreaming = false);
-                IsStreaming = false;
+                if (ReferenceEquals(_streamCts, cts)) IsStreaming = false;
                 // 刷新时传 silent=true：
                 //   流式结束后立即拉历史可能撞服务端索引延迟 → 返回空列表 → 用户看到历史记录被清空。
                 //   silent 模式下 fetch 返回 0 条时保留现有本地气泡。
-                if (reload) _ = LoadMessagesAsync(silent: true);
+                if (reload && ReferenceEquals(_streamCts, cts)) _ = LoadMessagesAsync(silent: true);
             }
 
             await Task.Run(async () =>

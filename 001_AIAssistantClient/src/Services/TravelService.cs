@@ -206,7 +206,7 @@ namespace AIAssistantClient.Services
                                     Application.Current.Dispatcher.InvokeAsync(() =>
                                     {
                                         assistantMsg.IsStreaming = false;
-                                        IsLoading = false;
+                                        if (!ct.IsCancellationRequested) IsLoading = false;
                                         TravelSessionStore.Instance.Upsert(CurrentSessionId, Messages);
                                     });
                                     return;
@@ -224,7 +224,7 @@ namespace AIAssistantClient.Services
                                         else
                                             assistantMsg.IsStreaming = false;
                                         ErrorMessage = err;
-                                        IsLoading = false;
+                                        if (!ct.IsCancellationRequested) IsLoading = false;
                                     });
                                     return;
 
