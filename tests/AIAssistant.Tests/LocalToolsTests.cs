@@ -66,6 +66,14 @@ public class LocalToolsTests : IDisposable
     }
 
     [Fact]
+    public void A_relative_path_outside_a_folder_session_is_refused_in_a_protected_folder()
+    {
+        var work = Path.Combine(_root, "work");
+        var r = PathClamp.Resolve("locked/a.txt", PathIntent.Write, null, work, agentWriteBlockedRoots: new[] { Path.Combine(work, "locked") });
+        Assert.Equal((false, Path.Combine(work, "locked", "a.txt")), (r.Allowed, r.Resolved));
+    }
+
+    [Fact]
     public async Task File_actions_without_a_known_session_folder_are_refused_and_unknown_tools_answer_ok_false()
     {
         var noSession = await CallAsync(new { action = "file_list" }, "(none)");

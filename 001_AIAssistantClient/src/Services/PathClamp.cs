@@ -51,8 +51,8 @@ public static class PathClamp
 
             // ---- 路径解析 ----
             string resolved;
-            // Relative paths return before the system-root, grant and blocked-root checks; only
-            // the folder-session bound applies to them.
+            // In a folder session, relative paths return before the system-root, grant and
+            // blocked-root checks; only the folder-session bound applies to them.
             if (!Path.IsPathRooted(requested))
             {
                 if (folderRoot != null)
@@ -68,7 +68,7 @@ public static class PathClamp
                     return Result.Ok(joined);
                 }
                 // 普通聊天：相对路径相对工作区默认文件夹解析
-                return Result.Ok(Path.GetFullPath(Path.Combine(workspaceDir, requested)));
+                requested = Path.Combine(workspaceDir, requested);
             }
             // GetFullPath can throw on malformed input; the raw text is returned as Resolved
             // because there is nothing resolved.
