@@ -252,6 +252,29 @@ public class ServicesTests : IDisposable
     }
 
     [Fact]
+    public async Task Persona_folder_linked_again_to_another_folder_stops_watching_the_first()
+    {
+        var first = Directory.CreateDirectory(Path.Combine(_dir, "first")).FullName;
+        var second = Directory.CreateDirectory(Path.Combine(_dir, "second")).FullName;
+        var root = first;
+        var handler = new Handler(r => r.RequestUri!.AbsolutePath.EndsWith("/plan")
+            ? Json("""{"code":0,"data":{"status":"active","upload":[]}}""")
+            : Json($$$"""{"code":0,"data":{"bindingId":7,"rootPath":{{{System.Text.Json.JsonSerializer.Serialize(root)}}}}}"""));
+        using var syncer = new PersonaFolderSyncer(new PersonaLocalHttpApi(new HttpClient(handler), () => "http://127.0.0.1:1"),
+            null, (_, _) => { }, "test-pc");
+
+        await syncer.BindAsync(first);
+        var old = syncer.WatchOf(7)!;
+        for (var i = 0; i < 100 && !old.WatcherAlive; i++) await Task.Delay(50);
+        Assert.True(old.WatcherAlive);
+        root = second;
+        await syncer.BindAsync(second);
+
+        Assert.Equal(second, syncer.WatchOf(7)!.Root);
+        Assert.False(old.WatcherAlive);
+    }
+
+    [Fact]
     public async Task Persona_folder_sync_drops_a_binding_the_server_no_longer_knows_and_reports_a_dead_server()
     {
         var root = Directory.CreateDirectory(Path.Combine(_dir, "persona")).FullName;

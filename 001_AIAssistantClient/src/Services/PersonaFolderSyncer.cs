@@ -230,14 +230,17 @@ public sealed class PersonaFolderSyncer : IDisposable
         }
         var b = res.Value!;
         PersonaBindingSync w;
+        PersonaBindingSync? replaced = null;
         lock (_gate)
         {
             if (gen != _generation) { _log("[PersonaLocal] 关联回来时已登出，不挂监听", true); return null; }
+            if (_watches.TryGetValue(b.BindingId, out var prev) && !PersonaLocalFilter.SameRoot(prev.Root, b.RootPath)) replaced = prev;
             // <20> 同一个绑定再关联一次 = 改目录：监听路径换掉，不会叠加
             w = _watches.TryGetValue(b.BindingId, out var old) && PersonaLocalFilter.SameRoot(old.Root, b.RootPath)
                 ? old
                 : NewWatchLocked(b.BindingId, b.RootPath.Length > 0 ? b.RootPath : full);
         }
+        if (replaced != null) { replaced.Stop(); replaced.State.Delete(); }
         _log($"[PersonaLocal] 已关联 binding={b.BindingId} root={w.Root}", false);
         Emit(PersonaLocalFolderEvent.Bound(b.BindingId));
         _ = w.RunRoundAsync("bound", forceFull: true);
