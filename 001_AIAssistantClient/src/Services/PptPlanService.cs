@@ -183,8 +183,11 @@ namespace AIAssistantClient.Services
                 if (IsGenerateIntent(trimmed))
                 {
                     // The user message added just above is excluded with Take(Count - 1) so a bare
-                    // "生成" request does not become part of the generation context.
+                    // "生成" request does not become part of the generation context; with no earlier
+                    // history the message itself is used as the context.
                     var histCtx = BuildGenerationContext(Messages.Take(Messages.Count - 1));
+                    if (string.IsNullOrWhiteSpace(histCtx))
+                        histCtx = BuildGenerationContext(Messages);
                     GenerateSwiss(histCtx, ExtractTargetPages(Messages));
                     return;
                 }
