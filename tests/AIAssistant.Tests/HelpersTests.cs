@@ -117,6 +117,26 @@ public class HelpersTests : IDisposable
         Assert.Null(ChatContextAssembler.BuildStableContext(_dir));
     }
 
+    [Fact]
+    public void Criteria_from_a_document_keep_a_multiline_quote_and_are_revoked_when_the_document_is_deleted()
+    {
+        var doc = Write("周会纪要.md", "账期超 90 天的\n一律不接");
+        ProjectCriteriaStore.Entry Quoted(string text) => new()
+            { Text = text, SourceFile = "周会纪要.md", SourceQuote = "账期超 90 天的\n一律不接", Basis = ProjectCriteriaStore.Basis.Quoted };
+        CriteriaAutoExtract.Runner = (folder, _) => new CriteriaExtractor.Report { Added = ProjectCriteriaStore.Merge(folder, new[] { Quoted("账期超 90 天不接") }).Added };
+        try
+        {
+            CriteriaAutoExtract.Consider(_dir, force: true);
+            // Reworded, but quoting the same lines: the quote still marks it as a duplicate.
+            Assert.Equal(1, ProjectCriteriaStore.Merge(_dir, new[] { Quoted("长账期一律不接") }).SkippedDuplicate);
+
+            File.Delete(doc);
+            CriteriaAutoExtract.Consider(_dir, force: false, clearThrottle: true);
+            Assert.Empty(ProjectCriteriaStore.Load(_dir).Entries);
+        }
+        finally { CriteriaAutoExtract.Runner = CriteriaAutoExtract.UnconfiguredRunner; }
+    }
+
     // ---------- 任务快照：变化清单与撤销 ----------
 
     [Fact]

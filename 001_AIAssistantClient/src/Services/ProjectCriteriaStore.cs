@@ -273,8 +273,7 @@ public static class ProjectCriteriaStore
 
     public static Parsed Load(string folder)
     {
-        // Any read or parse failure, including a missing file, yields an empty Parsed, so callers
-        // then write a file with only the default header.
+        // Any read or parse failure, including a missing file, yields an empty Parsed.
         try { return Parse(File.ReadAllText(CriteriaPath(folder), Encoding.UTF8)); }
         catch { return new Parsed(); }
     }
@@ -315,7 +314,18 @@ public static class ProjectCriteriaStore
     public static MergeResult Merge(string folder, IEnumerable<Entry> incoming, DateTime? now = null)
     {
         var result = new MergeResult { FilePath = CriteriaPath(folder) };
-        var parsed = Load(folder);
+        Parsed parsed;
+        try
+        {
+            parsed = File.Exists(result.FilePath)
+                ? Parse(File.ReadAllText(result.FilePath, Encoding.UTF8))
+                : new Parsed();
+        }
+        catch (Exception ex)
+        {
+            result.Error = ex.Message;
+            return result;
+        }
 
         // 他删过的
         var rejected = new HashSet<string>();
@@ -354,6 +364,7 @@ public static class ProjectCriteriaStore
             // read it back. Truncation to 200 chars happens before the key is built, so dedup
             // compares the truncated text.
             e.Text = e.Text.Trim().Replace("\n", " ");
+            e.SourceQuote = e.SourceQuote.Replace("\n", " ");
             if (e.Text.Length > MaxEntryChars) e.Text = e.Text[..MaxEntryChars];
             if (e.Text.Length == 0) continue;
 
