@@ -505,9 +505,9 @@ public sealed class ServerPptService : INotifyPropertyChanged
 
     /// <summary>
     /// Called when a live stream ends without a done frame. The task is looked up once: if it is
-    /// gone, the header is cleared; if it is terminal, it is settled; if it is still running, the
-    /// stream is reopened after 2 s. This keeps retrying for as long as the server reports the task
-    /// as running.
+    /// gone (404), the header is cleared; if it is terminal, it is settled; if it is still running or
+    /// the lookup failed, the stream is reopened after 2 s. This keeps retrying until the server
+    /// reports the task as gone or terminal.
     /// </summary>
     private async void StreamEnded(string taskId, Guid? sessionId, string reason)
     {
@@ -517,15 +517,15 @@ public sealed class ServerPptService : INotifyPropertyChanged
         if (_settled.Contains(taskId))
             return;
 
-        var task = await FetchTaskAsync(taskId);
-        if (task == null)
+        var (task, gone) = await FetchTaskStateAsync(taskId);
+        if (task == null && gone)
         {
             Running = null;
             RunningMessage = "";
             return;
         }
 
-        if (task.IsTerminal)
+        if (task != null && task.IsTerminal)
         {
             Upsert(task);
             Settle(taskId, task.Status, sessionId);
@@ -629,20 +629,28 @@ public sealed class ServerPptService : INotifyPropertyChanged
 
     public async Task<ServerPptTask?> FetchTaskAsync(string taskId)
     {
+        return (await FetchTaskStateAsync(taskId)).task;
+    }
+
+    /// <summary>Looks up a task and reports whether the server answered that it does not exist.</summary>
+    private async Task<(ServerPptTask? task, bool gone)> FetchTaskStateAsync(string taskId)
+    {
         try
         {
             using var req = Request("/" + taskId, HttpMethod.Get);
             using var resp = await _http.SendAsync(req);
+            if (resp.StatusCode == System.Net.HttpStatusCode.NotFound)
+                return (null, true);
             if (!resp.IsSuccessStatusCode)
-                return null;
+                return (null, false);
 
             using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-            return doc.RootElement.TryGetProperty("task", out var taskEl) ? ServerPptTask.FromJson(taskEl) : null;
+            return (doc.RootElement.TryGetProperty("task", out var taskEl) ? ServerPptTask.FromJson(taskEl) : null, false);
         }
         catch (Exception ex)
         {
             Logger.Warn("[ServerPPT] 查任务失败 " + taskId + "：" + ex.Message);
-            return null;
+            return (null, false);
         }
     }
 
