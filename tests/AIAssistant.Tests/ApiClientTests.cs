@@ -236,4 +236,14 @@ public class ApiClientTests : IDisposable
 
         Assert.Equal(12.5, preview!.CostAmount);
     }
+
+    [Fact]
+    public async Task A_schedule_without_an_execution_count_still_lists_with_the_others()
+    {
+        var api = Client(new Handler(_ => (HttpStatusCode.OK, "{\"code\":0,\"data\":[{\"id\":1,\"is_active\":true,\"execution_count\":3}," +
+            "{\"id\":2,\"is_active\":null,\"execution_count\":null}]}")));
+
+        var list = await api.FetchSchedulesAsync(strict: true);
+        Assert.Equal(new[] { ("1", true, 3), ("2", false, 0) }, list.Select(s => (s.Id, s.IsActive, s.ExecutionCount)));
+    }
 }

@@ -363,8 +363,8 @@ namespace AIAssistantClient.Services
                     TriggerType = e.TryGetProperty("trigger_type", out var trig) ? trig.GetString() ?? "" : "",
                     TriggerConfig = e.TryGetProperty("trigger_config", out var tc) ? tc.GetRawText() : null,
                     NextRunTime = e.TryGetProperty("next_run_time", out var nrt) ? nrt.GetString() : null,
-                    IsActive = e.TryGetProperty("is_active", out var ia) && ia.GetBoolean(),
-                    ExecutionCount = e.TryGetProperty("execution_count", out var ec) ? ec.GetInt32() : 0,
+                    IsActive = e.TryGetProperty("is_active", out var ia) && ia.ValueKind == JsonValueKind.True,
+                    ExecutionCount = e.TryGetProperty("execution_count", out var ec) && ec.ValueKind == JsonValueKind.Number ? ec.GetInt32() : 0,
                     // None = 响应未带 execution_count；request 层判定它"少"必须看到这个 null，
                     // 否则服务端刚回写 next_run_time 的合法情况会被误判为把 count 置 0。
                     KnownExecutionCount = e.TryGetProperty("execution_count", out var ecnt) && ecnt.ValueKind == System.Text.Json.JsonValueKind.Number ? ecnt.GetInt32() : (int?)null,
