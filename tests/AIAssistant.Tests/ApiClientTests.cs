@@ -246,4 +246,15 @@ public class ApiClientTests : IDisposable
         var list = await api.FetchSchedulesAsync(strict: true);
         Assert.Equal(new[] { ("1", true, 3), ("2", false, 0) }, list.Select(s => (s.Id, s.IsActive, s.ExecutionCount)));
     }
+
+    [Fact]
+    public async Task Cloud_memory_grouped_with_a_core_facts_list_reads_every_category()
+    {
+        var api = Client(new Handler(_ => (HttpStatusCode.OK,
+            "{\"code\":0,\"data\":{\"core_facts\":[\"住在杭州\"],\"preferences\":{\"语气\":\"简洁\"}}}")));
+
+        var memory = await api.FetchUserMemoryAsync();
+        Assert.Equal("住在杭州", Assert.Single(memory!["core_facts"]));
+        Assert.Equal("语气: 简洁", Assert.Single(memory["preferences"]));
+    }
 }

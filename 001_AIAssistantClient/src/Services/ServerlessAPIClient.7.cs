@@ -139,7 +139,7 @@ public partial class ServerlessAPIClient
             if (code != 0) return null;
             var data = root.GetProperty("data");
             // data 直接就是 { category: [facts] } 或者包裹在 core_facts 里
-            var node = data.TryGetProperty("core_facts", out var inner) ? inner : data;
+            var node = data.TryGetProperty("core_facts", out var inner) && inner.ValueKind == JsonValueKind.Object ? inner : data;
             var groups = new Dictionary<string, List<MemoryFact>>();
             foreach (var prop in node.EnumerateObject())
             {
