@@ -371,6 +371,12 @@ public class ServicesTests : IDisposable
     }
 
     [Fact]
+    public void An_ordinal_page_in_the_request_is_not_read_as_the_page_count()
+    {
+        Assert.Equal(12, SwissPptService.ExtractTargetPages("做 12 页，第十三页放总结"));
+    }
+
+    [Fact]
     public void A_crash_is_reported_once_with_its_stack_trimmed_and_the_font_folder_state()
     {
         var ex = new InvalidOperationException(new string('x', 3 * CrashReportShaping.StackLimit));

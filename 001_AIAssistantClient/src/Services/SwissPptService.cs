@@ -795,7 +795,7 @@ namespace AIAssistantClient.Services
         }
 
         private static readonly Regex TargetPagesRegex = new(
-            @"(?<!第)([0-9一二三四五六七八九十百两]+)\s*[页張张頁]",
+            @"(?<![第0-9一二三四五六七八九十百两])([0-9一二三四五六七八九十百两]+)\s*[页張张頁]",
             RegexOptions.Compiled);
 
         private static readonly Dictionary<char, int> ChineseDigitMap = new()
