@@ -23,6 +23,8 @@ public class TravelSessionStore : System.ComponentModel.INotifyPropertyChanged
     public static TravelSessionStore Instance => _inst.Value;
 
     private readonly string _indexPath;
+    private readonly object _writeLock = new();
+    private Task _lastWrite = Task.CompletedTask;
     private readonly ObservableCollection<TravelSessionSummary> _sessions = new();
     public IReadOnlyList<TravelSessionSummary> Sessions => _sessions;
 
@@ -138,17 +140,20 @@ public class TravelSessionStore : System.ComponentModel.INotifyPropertyChanged
         // The list is copied before the background write, so later changes cannot alter what this
         // write serializes.
         var snapshot = _sessions.ToList();
-        // Writes run fire-and-forget and errors are ignored; two quick saves can finish in either
-        // order.
-        _ = Task.Run(() =>
+        // Writes run fire-and-forget and errors are ignored; quick saves are queued and finish in
+        // call order.
+        lock (_writeLock)
         {
-            try
+            _lastWrite = _lastWrite.ContinueWith(_ =>
             {
-                var json = JsonSerializer.Serialize(snapshot);
-                File.WriteAllText(_indexPath, json);
-            }
-            catch { }
-        });
+                try
+                {
+                    var json = JsonSerializer.Serialize(snapshot);
+                    File.WriteAllText(_indexPath, json);
+                }
+                catch { }
+            }, TaskScheduler.Default);
+        }
     }
 
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
