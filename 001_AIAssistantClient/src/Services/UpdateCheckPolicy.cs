@@ -29,7 +29,8 @@ public static class UpdateInstallDecider
         if (check.Kind == UpdateRevalidateKind.NoUpdate) return UpdateInstallDecision.AbortWithdrawn;
         // A failed check cannot disprove the staged package, so it is installed without
         // confirmation rather than blocking exit.
-        if (check.Kind == UpdateRevalidateKind.Failed) return UpdateInstallDecision.InstallStagedUnverified;
+        if (check.Kind == UpdateRevalidateKind.Failed)
+            return staged != null ? UpdateInstallDecision.InstallStagedUnverified : UpdateInstallDecision.AbortWithdrawn;
 
         var latest = check.Version;
         // A latest that is not newer than the running version also counts as withdrawn, e.g.
