@@ -213,7 +213,7 @@ public sealed class VoiceModeController : INotifyPropertyChanged
             {
                 // Rechecked on the UI thread because the stream final or the watchdog may have
                 // finished the session while the recognition was running.
-                if (_finalized || RecordingState != RecordingStateKind.Transcribing) return;
+                if (_finalized || cts.IsCancellationRequested || RecordingState != RecordingStateKind.Transcribing) return;
                 if (!string.IsNullOrWhiteSpace(text)) { FinishWithFinal(text!); return; }
                 // 一次性识别也没出结果，但流式已经出过字就用它
                 if (!string.IsNullOrWhiteSpace(LiveTranscript)) { FinishWithFinal(LiveTranscript); return; }
