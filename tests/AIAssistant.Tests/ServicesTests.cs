@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.WebSockets;
 using System.Text;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
@@ -31,6 +32,17 @@ public class ServicesTests : IDisposable
     {
         var cfg = new ConfigManager(Path.Combine(_dir, "cfg"), Path.Combine(_dir, "none.json"));
         cfg.Set("api_base_url", "http://127.0.0.1:1");
+        return cfg;
+    }
+
+    /// <summary>Starts <paramref name="listener"/> on a free 127.0.0.1 port and names it as the settings' API base.</summary>
+    private ConfigManager ServeApi(HttpListener listener)
+    {
+        var port = ChatServiceTests.FreePort();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var cfg = Config();
+        cfg.Set("api_base_url", $"http://127.0.0.1:{port}");
         return cfg;
     }
 
@@ -90,12 +102,8 @@ public class ServicesTests : IDisposable
     [Fact]
     public async Task Voice_transcription_goes_out_authless_with_no_sign_in_headers()
     {
-        var port = ChatServiceTests.FreePort();
         using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var cfg = Config();
-        cfg.Set("api_base_url", $"http://127.0.0.1:{port}");
+        var cfg = ServeApi(listener);
         cfg.DeviceId = "dev1";
         ApiHttp.Init(cfg, new CredentialManager());
 
@@ -110,6 +118,29 @@ public class ServicesTests : IDisposable
         Assert.Equal("/api/native/voice/transcribe", ctx.Request.Url!.AbsolutePath);
         Assert.Null(headers["Authorization"]);
         Assert.Null(headers["X-Device-ID"]);
+    }
+
+    [Fact]
+    public async Task Voice_stream_ended_before_the_handshake_sends_its_end_marker_after_the_audio()
+    {
+        using var listener = new HttpListener();
+        var cfg = ServeApi(listener);
+        var final = new TaskCompletionSource<string>();
+        var voice = new VoiceService(cfg, new CredentialManager(), null!);
+        voice.StartTranscribeStream(_ => { }, t => final.TrySetResult(t), () => final.TrySetResult("error"));
+        // The user stops speaking while the server has not yet accepted the connection.
+        voice.SendAudioChunk(new byte[] { 1, 2 });
+        voice.EndTranscribeStream();
+
+        var ctx = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        var socket = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+        var buffer = new byte[256];
+        var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
+        Assert.Equal(WebSocketMessageType.Binary, (await socket.ReceiveAsync(buffer, timeout)).MessageType);
+        var end = await socket.ReceiveAsync(buffer, timeout);
+        Assert.Equal("{\"op\":\"asr_end\"}", Encoding.UTF8.GetString(buffer, 0, end.Count));
+        await socket.SendAsync(Encoding.UTF8.GetBytes("{\"ev\":\"asr_final\",\"text\":\"你好\"}"), WebSocketMessageType.Text, true, default);
+        Assert.Equal("你好", await final.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     // ── 专家 ──

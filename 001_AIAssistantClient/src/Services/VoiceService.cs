@@ -73,7 +73,7 @@ namespace AIAssistantClient.Services
             _streamFinished = false;
             _wsConnected = false;
             _bytesSent = 0;
-            lock (_preLock) { _preBuffer.Clear(); }
+            lock (_preLock) { _preBuffer.Clear(); _endPending = false; }
 
             var cts = new CancellationTokenSource();
             _streamCts = cts;
@@ -119,6 +119,7 @@ namespace AIAssistantClient.Services
                 catch (Exception ex)
                 {
                     Logger.Warn("[VoiceService] ASR 流异常: " + ex.GetType().Name + ": " + ex.Message);
+                    if (!ReferenceEquals(_streamWs, net)) return;
                     if (!_streamFinished) InvokeStreamError();
                     // After an unexpected failure the socket and callbacks are released, so later
                     // SendAudioChunk calls become no-ops.
@@ -134,6 +135,7 @@ namespace AIAssistantClient.Services
         /// </summary>
         private async Task FlushPreConnectBufferAsync(ClientWebSocket ws, CancellationToken ct)
         {
+            bool sendEnd = false;
             while (true)
             {
                 List<byte[]> drained;
@@ -146,6 +148,7 @@ namespace AIAssistantClient.Services
                         // buffered and picked up on the next pass, never sent live ahead of it.
                         // That is why this loops instead of draining once.
                         _wsConnected = true;
+                        sendEnd = _endPending;
                         break;
                     }
                     drained = new List<byte[]>(_preBuffer);
@@ -158,6 +161,11 @@ namespace AIAssistantClient.Services
                     _bytesSent += pcm.Length;
                     await SendFrameAsync(ws, pcm, WebSocketMessageType.Binary, ct);
                 }
+            }
+            if (sendEnd)
+            {
+                var end = System.Text.Encoding.UTF8.GetBytes("{\"op\":\"asr_end\"}");
+                await SendFrameAsync(ws, end, WebSocketMessageType.Text, ct);
             }
         }
 
@@ -201,8 +209,12 @@ namespace AIAssistantClient.Services
             var cts = _streamCts;
             if (ws == null || cts == null) return;
             Logger.Info($"[VoiceService] 发送 asr_end（本段已上行 {_bytesSent} 字节，state={ws.State}）");
-            // The end marker is skipped unless the socket is open, so it is never queued behind a
-            // connecting or closed socket.
+            // While the handshake is still running, the end marker is deferred and sent after the
+            // buffered audio. It is skipped for a closed socket.
+            lock (_preLock)
+            {
+                if (!_wsConnected) { _endPending = true; return; }
+            }
             if (ws.State != WebSocketState.Open) return;
             var end = System.Text.Encoding.UTF8.GetBytes("{\"op\":\"asr_end\"}");
             _ = SendFrameAsync(ws, end, WebSocketMessageType.Text, cts.Token);
@@ -233,6 +245,7 @@ namespace AIAssistantClient.Services
         private readonly object _preLock = new object();
         private readonly List<byte[]> _preBuffer = new List<byte[]>();
         private volatile bool _wsConnected;
+        private bool _endPending;
         private long _bytesSent;
 
         /// <summary>取消当前实时听写流（关闭连接）。</summary>
@@ -279,7 +292,7 @@ namespace AIAssistantClient.Services
                 catch (Exception ex)
                 {
                     Logger.Warn("[VoiceService] ASR receive 失败: " + ex.Message);
-                    if (!_streamFinished) InvokeStreamError();
+                    if (!_streamFinished && ReferenceEquals(_streamWs, ws)) InvokeStreamError();
                     break;
                 }
 
