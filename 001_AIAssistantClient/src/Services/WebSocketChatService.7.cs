@@ -43,6 +43,9 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         System.Windows.Application.Current.Dispatcher.Invoke(() =>
             PrepareSendOnUi(sid, msgId, text, msgImages, activeStream, historySnapshot));
 
+        try
+        {
+
         var snapshotFolder = _appState?.WorkingFolderPath;
         if (!string.IsNullOrEmpty(snapshotFolder))
         {
@@ -249,8 +252,6 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         // same send rather than a new round.
         var sendRequestId = NativeChatRoundRejection.NewSendRequestId();
 
-        try
-        {
             // At most three attempts. Each pass ends in one of three ways: done (the reply
             // completed or the server confirmed it), userCancelled (the token was cancelled), or a
             // retry after reconciliation with the server.
@@ -451,6 +452,11 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 FinalizeTaskSnapshot(msgId);
             else
                 DiscardTaskSnapshot(msgId);
+        }
+        catch
+        {
+            DiscardTaskSnapshot(msgId);
+            throw;
         }
         finally
         {
