@@ -59,7 +59,14 @@ namespace AIAssistantClient.Views
 
             // The first build waits for Loaded, so the ScrollViewer has a real size when the fit
             // scale is computed.
-            Loaded += (_, _) => { RebuildCanvas(); RebuildParams(); };
+            Loaded += (_, _) =>
+            {
+                _design.PropertyChanged -= OnDesignChanged;
+                _design.PropertyChanged += OnDesignChanged;
+                RebuildCanvas();
+                RebuildParams();
+                OnDesignChanged(_design, new System.ComponentModel.PropertyChangedEventArgs(null));
+            };
 
             _design.PropertyChanged += OnDesignChanged;
             // The handler is removed on Unload, so the service does not keep holding this control
