@@ -107,7 +107,9 @@ namespace AIAssistantClient.Views
             FolderTree.Visibility       = Visibility.Collapsed;
 
             // A null result is treated like an empty tree and shows the empty hint.
-            _folderMap = await _canvas.FetchFolderTreeAsync(viewId);
+            var folderMap = await _canvas.FetchFolderTreeAsync(viewId);
+            if (viewId != _selectedViewId) return;
+            _folderMap = folderMap;
 
             FolderLoadingText.Visibility = Visibility.Collapsed;
 
