@@ -200,12 +200,28 @@ namespace AIAssistantClient.Views
                     return;
                 }
 
-                // UseShellExecute makes the OS open the file with its associated program instead
-                // of trying to run it.
+                // Files whose extension would run as a program are not handed to the shell.
+                // UseShellExecute makes the OS open the rest with their associated program.
+                if (IsRunnable(path))
+                    return;
                 System.Diagnostics.Process.Start(
                     new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
             }
             catch { }
+        }
+
+        private static readonly string[] RunnableExts =
+        {
+            ".exe", ".com", ".bat", ".cmd", ".scr", ".pif", ".msi", ".msp", ".msc", ".cpl",
+            ".vbs", ".vbe", ".js", ".jse", ".wsf", ".wsh", ".ps1", ".psm1", ".hta", ".jar",
+            ".lnk", ".url", ".scf", ".reg", ".inf", ".application", ".appref-ms", ".gadget",
+            ".settingcontent-ms"
+        };
+
+        private static bool IsRunnable(string path)
+        {
+            var ext = Path.GetExtension(path.TrimEnd('.', ' ')).ToLowerInvariant();
+            return Array.IndexOf(RunnableExts, ext) >= 0;
         }
 
         private string WriteTemp()
