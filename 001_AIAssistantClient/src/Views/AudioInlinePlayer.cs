@@ -24,6 +24,8 @@ internal static class AudioInlinePlayer
 {
     // ---- single active media guard ------------------------------------
     private static MediaElement? _active;
+    // Resets the active card's playing flag, glyph and timer when another card takes over.
+    private static Action? _pauseActive;
 
     private const string PlayGeom = "M4.167 4.166C4.167 3.5 4.88 3.08 5.46 3.42L16.67 9.25C17.25 9.58 17.25 10.42 16.67 10.75L5.46 16.58C4.88 16.92 4.167 16.5 4.167 15.83Z";
     private const string PauseGeom = "M11.5 5C11.5 3.9 12.4 3 13.5 3C14.6 3 15.5 3.9 15.5 5V15C15.5 16.1 14.6 17 13.5 17C12.4 17 11.5 16.1 11.5 15Z M4.5 5C4.5 3.9 5.4 3 6.5 3C7.6 3 8.5 3.9 8.5 5V15C8.5 16.1 7.6 17 6.5 17C5.4 17 4.5 16.1 4.5 15Z";
@@ -446,13 +448,15 @@ internal static class AudioInlinePlayer
             else
             {
                 // Only one card plays at a time: starting this one pauses whichever other
-                // MediaElement is recorded as active. The other card's own playing flag, glyph and
-                // timer are not updated by this.
+                // MediaElement is recorded as active and resets that card's playing flag, glyph and
+                // timer.
                 if (_active != null && _active != media)
                 {
                     try { _active.Pause(); } catch { /* ignore */ }
+                    _pauseActive?.Invoke();
                 }
                 _active = media;
+                _pauseActive = () => { playing = false; playGlyph.Data = Geometry.Parse(PlayGeom); timer.Stop(); };
                 try { media.Play(); } catch { /* ignore */ }
                 playing = true;
                 playGlyph.Data = Geometry.Parse(PauseGeom);
@@ -476,8 +480,8 @@ internal static class AudioInlinePlayer
                     try { media.Play(); playing = true; playGlyph.Data = Geometry.Parse(PauseGeom); timer.Start();
                         // Here the other active card is paused only after this one starts;
                         // toggling pauses it first.
-                        if (_active != null && _active != media) { try { _active.Pause(); } catch { } }
-                        _active = media; }
+                        if (_active != null && _active != media) { try { _active.Pause(); } catch { } _pauseActive?.Invoke(); }
+                        _active = media; _pauseActive = () => { playing = false; playGlyph.Data = Geometry.Parse(PlayGeom); timer.Stop(); }; }
                     catch { /* ignore */ }
                 },
                 register => onTick = register,
