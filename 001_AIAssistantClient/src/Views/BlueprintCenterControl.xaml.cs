@@ -359,7 +359,7 @@ namespace AIAssistantClient.Views
 
             // While generating, only the loading panel is shown; the result and error views stay
             // hidden until generation ends.
-            if (_bp.IsGeneratingImageVersion) return;
+            if (_bp.IsGeneratingImageVersion) { BpImageVersionImg.Source = null; return; }
 
             if (_bp.ImageVersionErrorMessage != null)
             {
@@ -369,7 +369,7 @@ namespace AIAssistantClient.Views
             else if (_bp.HasImageVersion)
             {
                 // The bitmap is loaded only once per result; UpdateImageVersionOverlay clears
-                // Source when things go idle, so the next result gets loaded again.
+                // Source when things go idle or a new run starts, so the next result gets loaded again.
                 if (BpImageVersionImg.Source == null) LoadImageVersionBitmap();
                 // When the bytes fail to decode, the catch clears Source, so the error text is
                 // shown here. A remote URL still has a Source at this point, and a download
