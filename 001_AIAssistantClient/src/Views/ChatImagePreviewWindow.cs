@@ -158,8 +158,10 @@ namespace AIAssistantClient.Views
             var ratio = _scale / old;
             // Keeps the point under the cursor still: its offset from the centre is scaled by the
             // ratio, so at ratio 1.1, X 0 and the cursor 100 px right of centre, X becomes -10.
-            _translateTransform.X = (_translateTransform.X - (pos.X - imageCenterX)) * ratio + (pos.X - imageCenterX);
-            _translateTransform.Y = (_translateTransform.Y - (pos.Y - imageCenterY)) * ratio + (pos.Y - imageCenterY);
+            var offsetX = (pos.X - imageCenterX) * old + _translateTransform.X;
+            var offsetY = (pos.Y - imageCenterY) * old + _translateTransform.Y;
+            _translateTransform.X = (_translateTransform.X - offsetX) * ratio + offsetX;
+            _translateTransform.Y = (_translateTransform.Y - offsetY) * ratio + offsetY;
             // Back at scale 1 any rounding drift in the offset is removed, so the image recentres.
             if (_scale <= MinScale + 0.0001)
             {
@@ -176,6 +178,8 @@ namespace AIAssistantClient.Views
             // At scale 1 the click is not handled and no capture starts, so dragging an unzoomed
             // image does nothing.
             if (_scale <= MinScale + 0.0001) return;
+            // The second click of a double click is left to the MouseDown handler, which resets zoom.
+            if (e.ClickCount == 2) return;
             _isPanning = true;
             // Positions are taken relative to the window, not the image, because the image moves
             // under the cursor while dragging.
