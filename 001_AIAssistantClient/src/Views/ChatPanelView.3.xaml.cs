@@ -528,6 +528,7 @@ namespace AIAssistantClient.Views
                     ? Visibility.Visible
                     : Visibility.Collapsed;
                 UpdateHeaderPlaceholder();
+                if (cfg == null) return;
 
                 // ── 三个快捷按钮：依据「office_ppt / office_blueprint / office_travel」显隐 ──
                 BtnQuickPPT.Visibility       = cfg.IsEnabled("office_ppt")       ? Visibility.Visible : Visibility.Collapsed;
