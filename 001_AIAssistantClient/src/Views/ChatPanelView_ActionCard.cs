@@ -52,7 +52,7 @@ public partial class ChatPanelView
         if (_actionCardCollapsed)
         {
             _actionCardTicker?.Stop();
-            if (card.ExpiresAt != null)
+            if (card.ExpiresAt != null && !card.IsExpired(DateTimeOffset.Now))
             {
                 // The ticker only runs for cards with an expiry; it is stopped first so a card
                 // without one never keeps ticking from an earlier card.
@@ -80,7 +80,7 @@ public partial class ChatPanelView
 
         // 倒计时节拍
         _actionCardTicker?.Stop();
-        if (card.ExpiresAt != null)
+        if (card.ExpiresAt != null && !card.IsExpired(DateTimeOffset.Now))
         {
             _actionCardTicker ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             _actionCardTicker.Tick -= ActionCardTicker_Tick;
