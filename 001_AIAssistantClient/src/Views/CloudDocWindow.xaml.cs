@@ -460,10 +460,10 @@ public partial class CloudDocWindow : Window
         // relative jump within the page.
         if (!Uri.TryCreate(uri, UriKind.Absolute, out var u)) return true;  // 相对路径：是本页跳转
         var host = u.Host;
-        // This is a substring match on the host, not a same-origin check, so a host that only
-        // contains one of these names also stays in the window.
-        return host.Contains("lorvetra.com", StringComparison.OrdinalIgnoreCase)
-            || host.Contains("feishu.cn", StringComparison.OrdinalIgnoreCase)
-            || host.Contains("larksuite.com", StringComparison.OrdinalIgnoreCase);
+        // This matches the host itself or its subdomains, not a same-origin check, so any
+        // subdomain of one of these names also stays in the window.
+        return ReportWindow.IsHostOrSubdomain(host, "lorvetra.com")
+            || ReportWindow.IsHostOrSubdomain(host, "feishu.cn")
+            || ReportWindow.IsHostOrSubdomain(host, "larksuite.com");
     }
 }

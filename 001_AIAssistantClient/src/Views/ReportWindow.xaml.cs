@@ -188,7 +188,7 @@ public partial class ReportWindow : Window
     /// A subdomain match needs the leading dot, so a host that merely ends with the same letters
     /// does not count.
     /// </summary>
-    private static bool IsHostOrSubdomain(string host, string domain)
+    internal static bool IsHostOrSubdomain(string host, string domain)
         => host.Equals(domain, StringComparison.OrdinalIgnoreCase)
            || host.EndsWith("." + domain, StringComparison.OrdinalIgnoreCase);
 }
