@@ -124,6 +124,12 @@ public partial class DataAnalysisCenterControl : UserControl
 
         // Unloaded 时释放轮询计时器
         Unloaded += (_, _) => { _pollTimer?.Dispose(); _pollTimer = null; };
+        // Loaded 时恢复未完成任务的轮询
+        Loaded += (_, _) =>
+        {
+            if (_pollTimer == null && _pollTaskId != null && _pollVm != null)
+                StartPolling(_pollTaskId, _pollVm);
+        };
 
         // IsVisibleChanged：Tab 切换回来时消费 PendingDataQuestion
         IsVisibleChanged += (_, e) =>
@@ -450,7 +456,7 @@ public partial class DataAnalysisCenterControl : UserControl
 
     /// <summary>
     /// 生成注入看板页面的「token + 品牌 + 上下文上报」脚本：
-    ///   - 有 token → 写入 localStorage/sessionStorage
+    ///   - 有 token 且位于看板域名 → 写入 localStorage/sessionStorage
     ///   - 始终 → 注入租户品牌（window.__SWORK_TENANT_BRAND），并监听路由变化上报 daContext
     /// </summary>
     private static string BuildContextScript(string bfpToken, string? tenantBrand)
@@ -459,6 +465,7 @@ public partial class DataAnalysisCenterControl : UserControl
         // token, no storage keys are touched.
         var tokenBlock = string.IsNullOrEmpty(bfpToken) ? "" : $@"
 (function() {{
+    if (!/(^|\.)quanelio\.com$/.test(location.hostname)) return;
     var t = '{bfpToken.Replace("'", "\\'")}';
     var keys = ['token','access_token','accessToken','Authorization','AUTHORIZATION','bfp_token','userToken','user_token','PSM.token'];
     var ok = [], fail = [];
@@ -838,6 +845,9 @@ public partial class DataAnalysisCenterControl : UserControl
 
     // System.Threading.Timer（回调在线程池执行），状态更新必须经 Dispatcher 回到 UI 线程
     private System.Threading.Timer? _pollTimer;
+    // 当前轮询中的任务（用于重新加载时恢复轮询、忽略其他任务的回包）
+    private string? _pollTaskId;
+    private DaMsgVm? _pollVm;
     // 当前查询已上报过的 token 累计（对齐 Mac lastReportedTokens）；
     // 仅把 da_status 返回的「本次查询累计」部分增量上报 AddTokens，绝不能重复上报历史轮总量。
     private (int InTok, int OutTok) _lastReportedTokens;
@@ -846,6 +856,8 @@ public partial class DataAnalysisCenterControl : UserControl
     {
         // Disposing any earlier timer first keeps at most one task polling and updating a message.
         _pollTimer?.Dispose();
+        _pollTaskId = taskId;
+        _pollVm     = vm;
         // The callback runs on a thread-pool thread, starts at once and repeats every 2 s.
         // Requests are not serialized, so a slow reply can overlap the next tick. All UI and state
         // changes therefore go through the Dispatcher inside PollStatusAsync.
@@ -962,6 +974,7 @@ public partial class DataAnalysisCenterControl : UserControl
 
                 await Dispatcher.InvokeAsync(() =>
                 {
+                    if (taskId != _pollTaskId) return;
                     // Token 上报：da_status 返回的是「本次查询累计」token，只上报自上次上报后新增的部分
                     var deltaIn  = inTok  - _lastReportedTokens.InTok;
                     var deltaOut = outTok - _lastReportedTokens.OutTok;
@@ -981,10 +994,12 @@ public partial class DataAnalysisCenterControl : UserControl
                     if (done)
                     {
                         vm.FinalText = finalText;
-                        // Polling stops here, and only here or on tenant switch or unload. A task
+                        // Polling stops here, on an error code, or on tenant switch or unload. A task
                         // that never reports done keeps being polled.
                         _pollTimer?.Dispose();
                         _pollTimer = null;
+                        _pollTaskId = null;
+                        _pollVm = null;
 
                         // 将最终文本压入查询历史（finalText 为空时退回 entrySummary）
                         var historyContent = !string.IsNullOrEmpty(finalText) ? finalText : entrySummary;
@@ -994,6 +1009,20 @@ public partial class DataAnalysisCenterControl : UserControl
                         FinishWaiting();
                     }
                     ChatScroll.ScrollToEnd();
+                });
+            }
+            else if (code != 0)
+            {
+                await Dispatcher.InvokeAsync(() =>
+                {
+                    if (taskId != _pollTaskId) return;
+                    _pollTimer?.Dispose();
+                    _pollTimer = null;
+                    _pollTaskId = null;
+                    _pollVm = null;
+                    vm.Steps.Add(new DAStepVm("error", "error", "查询失败，请重试"));
+                    vm.IsLoading = false;
+                    FinishWaiting();
                 });
             }
         }
@@ -1123,12 +1152,12 @@ public partial class DataAnalysisCenterControl : UserControl
     private void OnTenantSwitched()
     {
         // The tenant event can fire off the UI thread, so the reset runs on the Dispatcher. An
-        // in-flight poll that has already passed its Dispatcher call can still update a cleared
-        // message.
+        // in-flight poll for the old task is ignored once it reaches the Dispatcher.
         Dispatcher.InvokeAsync(() =>
         {
             // 重置内存状态
             _pollTimer?.Dispose(); _pollTimer = null;
+            _pollTaskId = null; _pollVm = null;
             _isWaiting      = false;
             _history.Clear();
             _messages.Clear();

@@ -167,7 +167,8 @@ public sealed class DesignWebControl : UserControl
         var legacy = _site.WritesLegacyLocalStorage
             ? "try { if (h.token) localStorage.setItem('token', h.token); } catch (e) {}"
             : "";
-        return $"(function(){{ var h = {host}; window.__swork_host = h; {legacy} }})();";
+        var origin = JsonSerializer.Serialize(new Uri(_popupUrl ?? UrlFor(null)).GetLeftPart(UriPartial.Authority));
+        return $"(function(){{ if (location.origin !== {origin}) return; var h = {host}; window.__swork_host = h; {legacy} }})();";
     }
 
     private void OnSignedIn(object? sender, bool signedIn) { if (signedIn) OnIdentityChanged(); }
