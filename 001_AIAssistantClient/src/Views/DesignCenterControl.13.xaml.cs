@@ -268,6 +268,7 @@ public partial class DesignCenterControl : UserControl
                     Stretch = Stretch.UniformToFill
                 };
                 if (video.Parent is Panel p) p.Children.Remove(video);
+                if (playOverlay.Parent is Panel op) op.Children.Remove(playOverlay);
                 bg.Child = new Grid { Children = { poster, playOverlay } };
             };
         }
@@ -589,10 +590,10 @@ public partial class DesignCenterControl : UserControl
             if (isVideo)
             {
                 if (video == null || playOverlay == null) return;
-                if (!videoPlaying)
+                if (!videoPlaying || !ReferenceEquals(_inlineVideo, video))
                 {
                     // Only one inline video plays across the whole feed. Starting a new card first
-                    // detaches the previous player from its owner panel, stops it and clears its
+                    // returns the previous player to its layered grid, stops it and clears its
                     // Source. The previous card's play overlay and dark background are then
                     // restored so it reads as stopped.
                     if (_inlineVideo != null && !ReferenceEquals(_inlineVideo, video))
@@ -600,8 +601,13 @@ public partial class DesignCenterControl : UserControl
                         if (_inlineVideoOwnerBg != null)
                             _inlineVideoOwnerBg.Background = new SolidColorBrush(Color.FromRgb(17, 24, 39));
 
-                        if (_inlineVideoOwner != null)
-                            _inlineVideoOwner.Children.Remove(_inlineVideo);
+                        if (_inlineVideoOwnerBg != null && _inlineVideoOwner != null
+                            && ReferenceEquals(_inlineVideoOwnerBg.Child, _inlineVideo))
+                        {
+                            _inlineVideoOwnerBg.Child = null;
+                            _inlineVideoOwner.Children.Insert(0, _inlineVideo);
+                            _inlineVideoOwnerBg.Child = _inlineVideoOwner;
+                        }
                         _inlineVideo.Stop();
                         _inlineVideo.Source = null;
 
@@ -610,7 +616,7 @@ public partial class DesignCenterControl : UserControl
                     }
 
                     _inlineVideo = video;
-                    _inlineVideoOwner = video.Parent as Panel;
+                    if (!ReferenceEquals(bg.Child, video)) _inlineVideoOwner = bg.Child as Panel;
                     _inlineVideoOwnerBg = bg;
                     _inlineVideoOwnerPlayOverlay = playOverlay;
 
@@ -623,6 +629,7 @@ public partial class DesignCenterControl : UserControl
                     bg.Background = new SolidColorBrush(Color.FromRgb(17, 24, 39));
 
                     video.UnloadedBehavior = MediaState.Manual;
+                    if (video.Source == null) try { video.Source = new Uri(url); } catch { }
                     video.Stop();
                     video.Position = TimeSpan.Zero;
                     video.Play();
