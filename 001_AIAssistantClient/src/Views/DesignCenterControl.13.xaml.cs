@@ -170,7 +170,7 @@ public partial class DesignCenterControl : UserControl
         // string after the extension makes the URL count as an image.
         var isVideo = url.ToLowerInvariant().EndsWith(".mp4") || url.ToLowerInvariant().EndsWith(".mov");
         var isAudio = url.ToLowerInvariant().EndsWith(".mp3") || url.ToLowerInvariant().EndsWith(".m4a")
-                      || url.ToLowerInvariant().EndsWith(".wav");
+                      || url.ToLowerInvariant().EndsWith(".wav") || url.ToLowerInvariant().EndsWith(".aac");
         var container = new Grid
         {
             MinHeight = 150,
@@ -388,6 +388,7 @@ public partial class DesignCenterControl : UserControl
         {
             ev.Handled = true;
             if (isVideo) await DownloadVideoAsync(url);
+            else if (isAudio) DownloadFromContext(url);
             else st.OnDownloadClick(s, ev);
         };
         barStack.Children.Add(downloadIconBtn);

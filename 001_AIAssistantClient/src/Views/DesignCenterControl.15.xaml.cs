@@ -216,6 +216,7 @@ public partial class DesignCenterControl : System.Windows.Controls.UserControl
 
         // 左键：选中 + 打开大图预览（支持上下条目切换）
         var capItem = item;
+        bool previewPending = false;
         card.MouseLeftButtonDown += (_, e) =>
         {
             // Only one card holds the highlight; the previous one's border is cleared before this
@@ -231,8 +232,13 @@ public partial class DesignCenterControl : System.Windows.Controls.UserControl
             _design.SelectedHistoryItem = capItem;
 
             // Every left click, single or double, opens the preview.
-            if (e.ClickCount >= 1)
+            if (e.ClickCount >= 1) previewPending = true;
+        };
+        card.MouseLeftButtonUp += (_, _) =>
+        {
+            if (previewPending)
             {
+                previewPending = false;
                 // The preview pages through the snapshot the card was built from; an item no
                 // longer in it starts the preview at the first entry.
                 var idx = snapshot.ToList().FindIndex(x => x.Id == capItem.Id);
@@ -283,6 +289,7 @@ public partial class DesignCenterControl : System.Windows.Controls.UserControl
                     // Tracking is reset before DoDragDrop, which blocks until the drop ends, so
                     // one gesture starts only one drag.
                     tracking = false;
+                    previewPending = false;
                     var data = new DataObject(DataFormats.UnicodeText, item.OutputUrl);
                     DragDrop.DoDragDrop(card, data, DragDropEffects.Copy);
                 }
@@ -294,11 +301,11 @@ public partial class DesignCenterControl : System.Windows.Controls.UserControl
 
     private void DownloadFromContext(string url)
     {
-        // This suffix list is shorter than the card's, so an .aac URL is treated as an image here
-        // and goes through the format dialog and image export.
+        // This suffix list matches the card's, so an .aac URL is treated as audio here.
         bool isAudio = url.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase)
                     || url.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)
-                    || url.EndsWith(".m4a", StringComparison.OrdinalIgnoreCase);
+                    || url.EndsWith(".m4a", StringComparison.OrdinalIgnoreCase)
+                    || url.EndsWith(".aac", StringComparison.OrdinalIgnoreCase);
         bool isVideo  = !isAudio && (url.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase)
                    || url.EndsWith(".mov", StringComparison.OrdinalIgnoreCase));
         // Only images get a format choice; cancelling that dialog stops the download before any
