@@ -384,7 +384,11 @@ namespace AIAssistantClient.Views
                     Margin = new Thickness(6, 0, 0, 0),
                     TextAlignment = TextAlignment.Center
                 };
-                del.MouseLeftButtonUp += (_, _) => RemoveCustomWord(capturedCategory, capturedWord);
+                del.MouseLeftButtonUp += (_, me) =>
+                {
+                    me.Handled = true;
+                    RemoveCustomWord(capturedCategory, capturedWord);
+                };
                 inner.Children.Add(del);
                 chip.Child = inner;
             }
