@@ -23,6 +23,9 @@ namespace AIAssistantClient.Views;
     {
         #region 视频/音频文件选择（UI部分）
 
+        private int _videoUploadSeq;
+        private int _audioUploadSeq;
+
         private void PickVideoFile()
         {
             var dlg = new Microsoft.Win32.OpenFileDialog
@@ -53,6 +56,7 @@ namespace AIAssistantClient.Views;
             VideoFilePreviewZone.Visibility = Visibility.Visible;
             VideoUploadingPanel.Visibility  = Visibility.Visible;
             _isUploadingVideo = true;
+            int seq = ++_videoUploadSeq;
             // The upload runs on a worker thread, so the picker returns at once. The busy flag is
             // cleared through the Dispatcher because it is UI-thread state. It is cleared in
             // finally so that a failed upload still ends the busy state.
@@ -61,13 +65,15 @@ namespace AIAssistantClient.Views;
                 // _videoOSSUrl stays null if the upload throws, and it was already set to null
                 // before the upload started. A failed upload therefore never leaves the URL of an
                 // earlier file in place.
-                try   { _videoOSSUrl = await _design.UploadLocalFilePublicAsync(path); }
-                finally { Dispatcher.Invoke(() => { _isUploadingVideo = false; }); }
+                string? url = null;
+                try   { url = await _design.UploadLocalFilePublicAsync(path); }
+                finally { Dispatcher.Invoke(() => { if (seq != _videoUploadSeq) return; _videoOSSUrl = url; _isUploadingVideo = false; VideoUploadingPanel.Visibility = Visibility.Collapsed; RefreshGenerateButton(); }); }
             });
         }
 
         private void HandleAudioFilePicked(string path)
         {
+            int seq = ++_audioUploadSeq;
             // For a music capability, a file that ValidateMusicRefAudio accepts is not uploaded at
             // all. The early return skips the upload path below and leaves _isUploadingAudio
             // false.
@@ -100,8 +106,9 @@ namespace AIAssistantClient.Views;
             // succeeds or fails.
             _ = Task.Run(async () =>
             {
-                try   { _audioOSSUrl = await _design.UploadLocalFilePublicAsync(path); }
-                finally { Dispatcher.Invoke(() => { _isUploadingAudio = false; RefreshGenerateButton(); }); }
+                string? url = null;
+                try   { url = await _design.UploadLocalFilePublicAsync(path); }
+                finally { Dispatcher.Invoke(() => { if (seq != _audioUploadSeq) return; _audioOSSUrl = url; _isUploadingAudio = false; RefreshGenerateButton(); }); }
             });
         }
 
@@ -112,11 +119,13 @@ namespace AIAssistantClient.Views;
             VideoFilePreviewZone.Visibility = Visibility.Collapsed;
             VideoUploadingPanel.Visibility  = Visibility.Collapsed;
             _isUploadingVideo = false;
+            _videoUploadSeq++;
         }
 
         private void AudioFileClear_Click(object sender, RoutedEventArgs e)
         {
             _audioOSSUrl    = null;
+            _audioUploadSeq++;
             _isUploadingAudio = false;
             AudioFilePlaceholder.Visibility = Visibility.Visible;
             AudioFilePreviewZone.Visibility = Visibility.Collapsed;
@@ -135,6 +144,8 @@ namespace AIAssistantClient.Views;
             _customLastFrameSelected = false;
             _isUploadingVideo      = false;
             _isUploadingAudio      = false;
+            _videoUploadSeq++;
+            _audioUploadSeq++;
             if (VideoFilePlaceholder  != null) VideoFilePlaceholder.Visibility  = Visibility.Visible;
             if (VideoFilePreviewZone  != null) VideoFilePreviewZone.Visibility  = Visibility.Collapsed;
             if (VideoUploadingPanel   != null) VideoUploadingPanel.Visibility   = Visibility.Collapsed;
