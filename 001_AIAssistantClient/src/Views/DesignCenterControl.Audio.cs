@@ -17,6 +17,7 @@ namespace AIAssistantClient.Views;
 
 public partial class DesignCenterControl
 {
+    private int _audioRefImageUploadSeq;
     // ───────────────────────────────────────────────────────────
     //  [1] 音色库 & 音频参考（声音克隆）
     // ───────────────────────────────────────────────────────────
@@ -118,6 +119,7 @@ public partial class DesignCenterControl
         var fileName = Path.GetFileName(path);
         // Any earlier avatar URL is dropped at once, so only the new upload's result can be used.
         _audioRefImageUrl = null;
+        var seq = ++_audioRefImageUploadSeq;
         AudioRefImageNameText.Text = fileName;
         AudioRefImagePlaceholder.Visibility = Visibility.Collapsed;
         AudioRefImagePreview.Visibility = Visibility.Visible;
@@ -139,6 +141,7 @@ public partial class DesignCenterControl
 
             Dispatcher.Invoke(() =>
             {
+                if (seq != _audioRefImageUploadSeq) return;
                 _isUploadingAudioRef = false;
                 if (url != null)
                 {
@@ -160,9 +163,10 @@ public partial class DesignCenterControl
     private void AudioRefImageClear_Click(object sender, RoutedEventArgs e)
     {
         _audioRefImageUrl = null;
-        // Clearing also drops the uploading flag; an upload still running will set the URL when it
+        // Clearing also drops the uploading flag; an upload still running is ignored when it
         // finishes.
         _isUploadingAudioRef = false;
+        _audioRefImageUploadSeq++;
         AudioRefImagePlaceholder.Visibility = Visibility.Visible;
         AudioRefImagePreview.Visibility = Visibility.Collapsed;
         RefreshGenerateButton();
@@ -610,8 +614,11 @@ public partial class DesignCenterControl
         byte[]? data = null;
         try { data = await Task.Run(() => System.IO.File.ReadAllBytes(filePath)); }
         catch { /* 忽略 */ }
-        // An unreadable file resets the area to the placeholder and clears the selected state.
-        if (data is null)
+        var fileName = Path.GetFileName(filePath);
+        var url = data is null ? null : await _design.UploadToOSSAsync(data, fileName, "image/jpeg");
+        // An unreadable file or a failed upload resets the area to the placeholder and clears the
+        // selected state.
+        if (url is null)
         {
             CustomLastFrameLoading.Visibility = Visibility.Collapsed;
             CustomLastFramePlaceholder.Visibility = Visibility.Visible;
@@ -620,8 +627,6 @@ public partial class DesignCenterControl
             return;
         }
 
-        var fileName = Path.GetFileName(filePath);
-        var url = await _design.UploadToOSSAsync(data, fileName, "image/jpeg");
         _customLastFrameOSSUrl = url;
         CustomLastFrameLoading.Visibility = Visibility.Collapsed;
         CustomLastFrameSelected.Visibility = Visibility.Visible;
