@@ -603,7 +603,7 @@ public partial class DesignCenterControl
                             using (var ms = new System.IO.MemoryStream(bytes))
                             {
                                 bitmap.StreamSource = ms;
-                                bitmap.EndInit();
+                                try { bitmap.EndInit(); } catch { return; }
                             }
                             var jpeg = ConvertToJpeg(bitmap, 1024);
                             // If JPEG conversion returns null the raw downloaded bytes are kept
@@ -647,7 +647,7 @@ public partial class DesignCenterControl
                         using (var ms = new MemoryStream(bytes))
                         {
                             bitmap.StreamSource = ms;
-                            bitmap.EndInit();
+                            try { bitmap.EndInit(); } catch { return; }
                         }
                         var jpeg = ConvertToJpeg(bitmap, 1024);
                         _image2Jpeg = jpeg ?? bytes;
