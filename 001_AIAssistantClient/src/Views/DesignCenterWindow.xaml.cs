@@ -70,9 +70,14 @@ public partial class DesignCenterWindow : Window
                         new TextBlock { Text = cap.Name, FontSize = 12, VerticalAlignment = System.Windows.VerticalAlignment.Center },
                     }
                 };
-                // Items sit in separate ListBoxes, one per group, so an item in another group can
-                // stay selected, and clicking it again raises no Selected event.
-                item.Selected += (_, _) => SelectCapability(cap);
+                // Items sit in separate ListBoxes, one per group, so selecting one clears the other
+                // groups' selections, letting a later click on those items raise Selected again.
+                item.Selected += (_, _) =>
+                {
+                    foreach (var other in CapabilityGroupsPanel.Children.OfType<ListBox>())
+                        if (other != listBox) other.SelectedItem = null;
+                    SelectCapability(cap);
+                };
                 listBox.Items.Add(item);
             }
 
