@@ -183,9 +183,11 @@ namespace AIAssistantClient.Views
             // Remove first to prevent stacking when ShowItem is called multiple times
             PreviewImage.SizeChanged -= OnPreviewImageSizeChanged;
             PreviewImage.SizeChanged += OnPreviewImageSizeChanged;
+            _loadCts.Cancel();
+            _loadCts = new CancellationTokenSource();
             var cts = _loadCts;
-            // The token is captured before the download starts; ShowItem swaps _loadCts for a new
-            // source, so a late result from an earlier image sees its own cancelled token and
+            // The token is captured before the download starts; each later load swaps _loadCts for
+            // a new source, so a late result from an earlier image sees its own cancelled token and
             // never replaces the current preview.
             _ = Task.Run(async () =>
             {
@@ -216,7 +218,7 @@ namespace AIAssistantClient.Views
                             PreviewImage.Source = bmp;
                     });
                 }
-                catch { Dispatcher.Invoke(() => PlaceholderIcon.Visibility = Visibility.Visible); }
+                catch { Dispatcher.Invoke(() => { if (!cts.IsCancellationRequested) PlaceholderIcon.Visibility = Visibility.Visible; }); }
             }, cts.Token);
         }
 
@@ -471,9 +473,8 @@ namespace AIAssistantClient.Views
             var ext = Path.GetExtension(url).TrimStart('.').ToLower();
 
             var isVideo = ext is "mp4" or "mov";
-            // Unlike ShowItem, aac is not listed here, so an aac result goes through the image
-            // format dialog.
-            var isAudio = ext is "mp3" or "m4a" or "wav";
+            // Same audio extensions as ShowItem, so an aac result skips the image format dialog.
+            var isAudio = ext is "mp3" or "m4a" or "wav" or "aac";
             var imageFormat = (isVideo || isAudio) ? null : DownloadFormatDialog.Show(this);
             // A null format means the dialog was cancelled, so nothing is saved.
             if (!isVideo && !isAudio && imageFormat == null) return;
@@ -496,10 +497,17 @@ namespace AIAssistantClient.Views
                     });
                 else
                     _ = Task.Run(async () => {
-                        using var http = new HttpClient();
-                        var bytes = await http.GetByteArrayAsync(url);
-                        await File.WriteAllBytesAsync(savePath, bytes);
-                        Dispatcher.Invoke(() => ShowToast("已下载"));
+                        try
+                        {
+                            using var http = new HttpClient();
+                            var bytes = await http.GetByteArrayAsync(url);
+                            await File.WriteAllBytesAsync(savePath, bytes);
+                            Dispatcher.Invoke(() => ShowToast("已下载"));
+                        }
+                        catch (Exception ex)
+                        {
+                            Dispatcher.Invoke(() => ShowToast("下载失败：" + ex.Message));
+                        }
                     });
             }
         }
@@ -530,6 +538,7 @@ namespace AIAssistantClient.Views
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             AIAssistantClient.Helpers.WindowFitHelper.FitToWorkArea(this, Width, Height);
+            ShowItem();
         }
 
         private void Window_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
