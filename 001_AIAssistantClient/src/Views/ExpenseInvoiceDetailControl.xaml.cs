@@ -10,6 +10,7 @@ namespace AIAssistantClient.Views
     public partial class ExpenseInvoiceDetailControl : UserControl
     {
         private readonly AutoExpenseService _svc;
+        private int _showVersion;
 
         public ExpenseInvoiceDetailControl(AutoExpenseService svc)
         {
@@ -34,9 +35,10 @@ namespace AIAssistantClient.Views
             Visibility = Visibility.Visible;
 
             // Two requests can overlap: if another invoice is picked before this await returns,
-            // the earlier call may finish last and overwrite the newer rows, because nothing here
-            // checks which id is current.
+            // the earlier reply is discarded so it cannot overwrite the newer rows.
+            var version = ++_showVersion;
             var detail = await _svc.GetInvoiceDetailAsync(invoiceId);
+            if (version != _showVersion) return;
             DetailContent.Children.Clear();
             // A null result and any non-object JSON (array, string, null) both produce the same
             // failure text.
