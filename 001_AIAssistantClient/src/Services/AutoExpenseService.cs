@@ -156,7 +156,7 @@ namespace AIAssistantClient.Services
         /// <summary>基线/依赖可见性重算。</summary>
         public void RefreshVisibility()
         {
-            foreach (var f in BillFields)
+            foreach (var f in BillFields.Concat(DetailRows.SelectMany(r => r)))
             {
                 var vis = f.BaseVisible;
                 var vw = f.VisibleWhen;

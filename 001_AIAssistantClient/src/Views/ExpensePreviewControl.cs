@@ -404,6 +404,7 @@ public partial class ExpensePreviewControl : UserControl
                 ctrl.Clear();
                 ctrl.RefreshParentState();
             }
+            ClearDependents(p, f.Key);
         }
     }
 
@@ -485,7 +486,13 @@ public partial class ExpensePreviewControl : UserControl
                 if (f.BaseVisible || f.VisibleWhen != null)
                 {
                     var rowEl = BuildFieldRow(p, f);
-                    if (rowEl != null) inner.Children.Add(rowEl);
+                    if (rowEl == null) continue;
+                    rowEl.SetBinding(FrameworkElement.VisibilityProperty, new System.Windows.Data.Binding("Visible")
+                    {
+                        Source = f,
+                        Converter = (System.Windows.Data.IValueConverter)FindResource("BoolToVis"),
+                    });
+                    inner.Children.Add(rowEl);
                 }
             }
             card.Child = inner;
