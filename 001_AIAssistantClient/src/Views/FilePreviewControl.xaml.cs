@@ -720,12 +720,12 @@ namespace AIAssistantClient.Views
         private async Task<WebView2CompositionControl?> EnsureWebViewAsync(int generation)
         {
             // CoreWebView2 一旦就位，后续切换直接复用，什么都不用再做
-            if (_web?.CoreWebView2 != null) return _web;
+            if (_web?.CoreWebView2 != null) { WebHost.Content = _web; return _web; }
 
             // 已经有控件但 CoreWebView2 还没就绪 —— 几个路径（HTML、PDF、排版）
             // 都走这里，绝不能再造一个控件重入初始化。
             var web = _web ?? new WebView2CompositionControl();
-            if (_web == null) { _web = web; WebHost.Content = web; }
+            _web = web; WebHost.Content = web;
             // 复用共享环境
             var env = await Helpers.WebView2SharedEnvironment.GetAsync(true);
             await web.EnsureCoreWebView2Async(env);
@@ -755,7 +755,10 @@ namespace AIAssistantClient.Views
                 web.CoreWebView2.NewWindowRequested += (_, e) =>
                 {
                     e.Handled = true;
-                    TryOpenExternal(e.Uri);
+                    if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var link)
+                        && (link.Scheme == Uri.UriSchemeHttp || link.Scheme == Uri.UriSchemeHttps
+                            || link.Scheme == Uri.UriSchemeMailto))
+                        TryOpenExternal(link.AbsoluteUri);
                 };
                 _webConfigured = true;
             }
