@@ -80,7 +80,7 @@ namespace AIAssistantClient.Views
                     if (favUrls.Count > 0)
                     {
                         foreach (var url in favUrls)
-                            entries.Add((url, item.CapabilityName, item.ThumbnailUrl ?? url));
+                            entries.Add((url, item.CapabilityName, item.OutputUrls?.Count > 1 ? url : item.ThumbnailUrl ?? url));
                     }
                     else if (item.IsFavorite && !string.IsNullOrEmpty(item.OutputUrl))
                     {
@@ -96,7 +96,7 @@ namespace AIAssistantClient.Views
                         : (!string.IsNullOrEmpty(item.OutputUrl) ? new List<string> { item.OutputUrl } : null);
                     if (urls is not null)
                         foreach (var url in urls)
-                            entries.Add((url, item.CapabilityName, item.ThumbnailUrl ?? url));
+                            entries.Add((url, item.CapabilityName, urls.Count > 1 ? url : item.ThumbnailUrl ?? url));
                 }
             }
 
