@@ -60,8 +60,8 @@ namespace AIAssistantClient.Views
             EmptyHint.Visibility   = Visibility.Collapsed;
 
             // The library is fetched off the UI thread, and the result is marshalled back through
-            // the Dispatcher because ShowModels touches controls. An exception from
-            // GetModelLibraryAsync is not caught here, so the loading hint would stay visible.
+            // the Dispatcher because ShowModels touches controls. A failed fetch is shown as an
+            // empty library, so the loading hint is replaced by the empty hint.
             _ = Task.Run(async () =>
             {
                 var models = await _api.GetModelLibraryAsync();
