@@ -96,6 +96,7 @@ namespace AIAssistantClient.Views
                 // Skips rebinding when the cached result is already shown, which keeps the list
                 // and its scroll position intact on repeated loads of the same folder.
                 if (!ReferenceEquals(_boundResult, cached)) ApplyResult(cached);
+                else SetStates(loading: false, empty: !cached.Items.Any());
                 return;
             }
             SetStates(loading: true, empty: false);
