@@ -31,6 +31,7 @@ public class RemoteSelectControl : Border
     private readonly TextBlock _hint = new();
     private int _page = 1;
     private bool _hasMore, _loading;
+    private int _gen;
 
     public RemoteSelectControl(AutoExpenseService svc, string source, bool searchable,
         string initValue, string initLabel,
@@ -159,16 +160,17 @@ public class RemoteSelectControl : Border
     /// Clearing and resetting to page 1 before loading keeps a new keyword from being appended to
     /// the results of the old one.
     /// </summary>
-    private async Task Reload() { _page = 1; _list.Items.Clear(); await LoadPage(); }
+    private async Task Reload() { _gen++; _loading = false; _page = 1; _list.Items.Clear(); await LoadPage(); }
 
     /// <summary>
-    /// A second request while one is in flight is dropped rather than queued, so scrolling or
-    /// pressing Enter during a load does not fetch the same page twice or interleave pages.
+    /// A second request while one is in flight is dropped rather than queued, so scrolling during
+    /// a load does not fetch the same page twice or interleave pages. Reload supersedes a load in flight.
     /// </summary>
     private async Task LoadPage()
     {
         if (_loading) return;
         _loading = true; _hint.Text = "加载中…";
+        int gen = _gen;
         // The caller's dictionary is written into below, so paging and keyword keys end up in
         // whatever instance the delegate returns; a null result falls back to an empty query.
         var q = _extraQuery() ?? new Dictionary<string, string>();
@@ -177,6 +179,7 @@ public class RemoteSelectControl : Border
         // items and the next scroll requests current=3.
         q["current"] = _page.ToString(); q["size"] = "20";
         var res = await _svc.FetchOptionsAsync(_source, q);
+        if (gen != _gen) return;
         _loading = false;
         // Anything other than a JSON object, including a null result, counts as a failure. The
         // items already listed stay, and the paging state is left unchanged.
