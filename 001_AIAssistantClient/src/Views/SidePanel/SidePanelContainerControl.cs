@@ -330,6 +330,7 @@ internal sealed class SidePanelContainerControl : UserControl
             inlineAdd.Visibility = overflows ? Visibility.Hidden : Visibility.Visible;
         }
 
+        if (_tabScroller is not null) _tabScroller.Content = null;
         _tabs.Children.Clear();
         foreach (var t in s.Tabs)
             _tabs.Children.Add(TabChip(owner, t, t.Id == s.ActiveId));
