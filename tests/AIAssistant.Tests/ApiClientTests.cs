@@ -201,4 +201,60 @@ public class ApiClientTests : IDisposable
         Assert.Null(preview);
         Assert.Equal("发票已报销", expense.ErrorMessage);
     }
+
+    [Fact]
+    public async Task An_invoice_file_gone_before_upload_is_skipped_and_a_later_upload_is_not_refused()
+    {
+        var expense = new AutoExpenseService(Client(new Handler(_ => (HttpStatusCode.NotFound, "{}"))));
+
+        await expense.UploadAndOcrAsync(new[] { Path.Combine(_dir, "gone.pdf") });
+
+        Assert.False(expense.IsUploading);
+        Assert.Contains(expense.Messages, m => m.Text.StartsWith("· gone.pdf 上传失败"));
+    }
+
+    [Fact]
+    public async Task Expense_cost_amount_with_a_decimal_dot_reads_the_same_under_a_comma_decimal_culture()
+    {
+        var h = new Handler(r => Q(r) switch
+        {
+            "/client/expense/invoices" => (HttpStatusCode.OK, "{\"code\":0,\"data\":[{\"invoiceId\":\"i1\"}]}"),
+            _ => (HttpStatusCode.OK, "{\"code\":0,\"data\":{\"sections\":{\"billFields\":{\"fields\":[{\"key\":\"costAmount\",\"value\":12.5}]}}}}"),
+        });
+        var expense = new AutoExpenseService(Client(h));
+        BillPreview? preview = null;
+        expense.PreviewReady += p => preview = p;
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            await expense.RefreshListAsync();
+            expense.SelectedIds.Add("i1");
+            await expense.StartBillForSelectionAsync();
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+
+        Assert.Equal(12.5, preview!.CostAmount);
+    }
+
+    [Fact]
+    public async Task A_schedule_without_an_execution_count_still_lists_with_the_others()
+    {
+        var api = Client(new Handler(_ => (HttpStatusCode.OK, "{\"code\":0,\"data\":[{\"id\":1,\"is_active\":true,\"execution_count\":3}," +
+            "{\"id\":2,\"is_active\":null,\"execution_count\":null}]}")));
+
+        var list = await api.FetchSchedulesAsync(strict: true);
+        Assert.Equal(new[] { ("1", true, 3), ("2", false, 0) }, list.Select(s => (s.Id, s.IsActive, s.ExecutionCount)));
+    }
+
+    [Fact]
+    public async Task Cloud_memory_grouped_with_a_core_facts_list_reads_every_category()
+    {
+        var api = Client(new Handler(_ => (HttpStatusCode.OK,
+            "{\"code\":0,\"data\":{\"core_facts\":[\"住在杭州\"],\"preferences\":{\"语气\":\"简洁\"}}}")));
+
+        var memory = await api.FetchUserMemoryAsync();
+        Assert.Equal("住在杭州", Assert.Single(memory!["core_facts"]));
+        Assert.Equal("语气: 简洁", Assert.Single(memory["preferences"]));
+    }
 }

@@ -58,6 +58,19 @@ public class HelpersTests : IDisposable
     }
 
     [Fact]
+    public void Persona_file_skipped_before_and_now_taken_is_uploaded_and_not_removed()
+    {
+        var state = PersonaLocalState.InMemory(1, _dir);
+        state.PutSkipped(new PersonaSkippedFile("big.bin", 200, 1, PersonaLocalFilter.ReasonTooLarge));
+        var now = new PersonaLocalFile("big.bin", 50, 2, new string('a', 64));
+
+        var plan = PersonaLocalPlanner.Incremental(state, new Dictionary<string, PersonaLocalFile> { ["big.bin"] = now });
+
+        Assert.Equal(new[] { now }, plan.Files);
+        Assert.Empty(plan.Removed);
+    }
+
+    [Fact]
     public void Persona_paths_are_normalized_and_kept_under_the_root()
     {
         Assert.Equal("a/b/c.txt", PersonaLocalFilter.TryNormalizeRel("a\\b//c.txt"));
@@ -102,6 +115,26 @@ public class HelpersTests : IDisposable
     {
         Assert.Null(ProjectMemoryStore.Context(_dir));
         Assert.Null(ChatContextAssembler.BuildStableContext(_dir));
+    }
+
+    [Fact]
+    public void Criteria_from_a_document_keep_a_multiline_quote_and_are_revoked_when_the_document_is_deleted()
+    {
+        var doc = Write("周会纪要.md", "账期超 90 天的\n一律不接");
+        ProjectCriteriaStore.Entry Quoted(string text) => new()
+            { Text = text, SourceFile = "周会纪要.md", SourceQuote = "账期超 90 天的\n一律不接", Basis = ProjectCriteriaStore.Basis.Quoted };
+        CriteriaAutoExtract.Runner = (folder, _) => new CriteriaExtractor.Report { Added = ProjectCriteriaStore.Merge(folder, new[] { Quoted("账期超 90 天不接") }).Added };
+        try
+        {
+            CriteriaAutoExtract.Consider(_dir, force: true);
+            // Reworded, but quoting the same lines: the quote still marks it as a duplicate.
+            Assert.Equal(1, ProjectCriteriaStore.Merge(_dir, new[] { Quoted("长账期一律不接") }).SkippedDuplicate);
+
+            File.Delete(doc);
+            CriteriaAutoExtract.Consider(_dir, force: false, clearThrottle: true);
+            Assert.Empty(ProjectCriteriaStore.Load(_dir).Entries);
+        }
+        finally { CriteriaAutoExtract.Runner = CriteriaAutoExtract.UnconfiguredRunner; }
     }
 
     // ---------- 任务快照：变化清单与撤销 ----------

@@ -5,6 +5,8 @@ using AIAssistantClient.Services;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using D = DocumentFormat.OpenXml.Drawing;
+using P = DocumentFormat.OpenXml.Presentation;
 using Xunit;
 
 namespace AIAssistant.Tests;
@@ -61,6 +63,14 @@ public class LocalToolsTests : IDisposable
         var escaped = await CallAsync(new { action = "file_write", path = "../escape.txt", content = "x" }, "s1");
         Assert.False(escaped.GetProperty("ok").GetBoolean());
         Assert.False(File.Exists(Path.Combine(_root, "escape.txt")));
+    }
+
+    [Fact]
+    public void A_relative_path_outside_a_folder_session_is_refused_in_a_protected_folder()
+    {
+        var work = Path.Combine(_root, "work");
+        var r = PathClamp.Resolve("locked/a.txt", PathIntent.Write, null, work, agentWriteBlockedRoots: new[] { Path.Combine(work, "locked") });
+        Assert.Equal((false, Path.Combine(work, "locked", "a.txt")), (r.Allowed, r.Resolved));
     }
 
     [Fact]
@@ -177,6 +187,28 @@ public class LocalToolsTests : IDisposable
             await Assert.ThrowsAsync<IOException>(() => create(path, null));
         }
         Assert.Contains("第 1 页", FilePreviewContent.PptxToMarkdown(Path.Combine(_root, "c.pptx")));
+    }
+
+    [Fact]
+    public void Slides_are_previewed_in_presentation_order()
+    {
+        var path = Path.Combine(_root, "order.pptx");
+        using (var doc = PresentationDocument.Create(path, PresentationDocumentType.Presentation))
+        {
+            var pres = doc.AddPresentationPart();
+            string Slide(string text)
+            {
+                var part = pres.AddNewPart<SlidePart>();
+                part.Slide = new P.Slide(new P.CommonSlideData(new P.ShapeTree(new P.Shape(
+                    new P.TextBody(new D.BodyProperties(), new D.Paragraph(new D.Run(new D.Text(text))))))));
+                return pres.GetIdOfPart(part);
+            }
+            var second = Slide("second");
+            pres.Presentation = new P.Presentation(new P.SlideIdList(
+                new P.SlideId { Id = 256U, RelationshipId = Slide("first") }, new P.SlideId { Id = 257U, RelationshipId = second }));
+        }
+        var items = FilePreviewContent.PptxToMarkdown(path).Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("- "));
+        Assert.Equal(new[] { "- first", "- second" }, items);
     }
 
     [Fact]
