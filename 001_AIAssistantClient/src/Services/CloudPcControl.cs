@@ -12,7 +12,7 @@ public static class CloudPcControl
 
     public const string ClosedLabel = "已关闭";
 
-    /// <summary>切回 AI 时自动发的交接句（产品需求 §二·切回 AI）。</summary>
+    /// <summary>切回 AI 时自动发的交接句。</summary>
     public const string HandbackMessage = "我已把云电脑的控制权交还给你，云电脑仍在运行，请继续刚才的任务";
 
     public const string ClosedBubble = "这台云电脑已关闭";
@@ -84,17 +84,17 @@ public static class CloudPcControl
     public static string FailureBubble(string reason) =>
         reason == "not_running" ? ClosedBubble : $"没切换成功（{reason}），请稍后再试";
 
-    /// 切换成功后是否把窗口顶出去（需求 §二）：切到 User ＝ 要动手了 → 顶出去；
+    /// 切换成功后是否把窗口顶出去：切到 User ＝ 要动手了 → 顶出去；
     /// 切回 AI 不动窗口（底部的传递条才是那条路）；目标与结果不一致时为 null。
     public static bool? EnlargeAfterSwitch(CloudPcController want, CloudPcController got) =>
         want == got ? got == CloudPcController.User : null;
 
-    /// 切回 AI 后要不要自动给它交代一句（需求 §二·切回 AI）。一次按钮只做一件事：
+    /// 切回 AI 后要不要自动给它交代一句。一次按钮只做一件事：
     /// 只有真切到 AI（目标是 AI、上游也认了）才需要；切到 User 没什么可交代的。
     public static bool ShouldFollowUp(CloudPcController want, CloudPcController got) =>
         want == CloudPcController.Ai && got == CloudPcController.Ai;
 
-    /// 交代这一句借用的继续路由（需求 §七·P-FOLLOWUP-1）：复用「继续」的那条
+    /// 交代这一句借用的继续路由：复用「继续」的那条
     /// 路 —— 从所属会话的面板发（跟着会话走），没有所属面板才退主面板；发送态回落主面板 Composer。
     public static SidePanelBridge.SendTarget HandbackFollowUp(
         Models.PanelOwner owner, string? currentSessionId, bool sessionBusy) =>

@@ -1,6 +1,6 @@
 namespace AIAssistantClient.Services;
 
-/// <summary>云电脑窗标记（H5 viewToken）当前的控制者 —— 进程内缓存（产品需求 §七·P2）。
+/// <summary>云电脑窗标记（H5 viewToken）当前的控制者 —— 进程内缓存。
 ///
 /// 作用域：只在本进程内有效并无持久化 —— 冷启把控制者复位成 AI。它**不是**持久授权，
 /// 别被它的位置骗了以为能跨会话记住。</summary>

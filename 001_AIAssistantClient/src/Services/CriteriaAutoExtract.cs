@@ -11,14 +11,14 @@ using System.Threading.Tasks;
 namespace AIAssistantClient.Services
 {
     /// <summary>
-    /// 项目判据自动重提炼（用户需求 31、32、36）。
+    /// 项目判据自动重提炼。
     ///
     /// <para>判据的数据流：文档 → 模型提炼 → 写入判据存储。自动化把提炼挪到
     /// 文档到位之后、用户打开表格之前完成：切入文件夹、文档变动、手动重试
     /// 三个入口都走 <see cref="Consider"/>。</para>
     ///
     /// <list type="bullet">
-    /// <item><description><b>撤回</b>（用户需求 32）——出处文件被删掉或改动，
+    /// <item><description><b>撤回</b>——出处文件被删掉或改动，
     ///     <see cref="ProjectCriteriaStore.RevokeBySource"/> 把来自它的判据撤回。</description></item>
     /// <item><description><b>节流</b>——背景触发受安静节流与失败退避约束；
     ///     文档变动入口先清掉安静节流；手动重提炼不受限。</description></item>
@@ -139,7 +139,7 @@ namespace AIAssistantClient.Services
                 : st.LastSummary, false);
         }
 
-        /// <summary>切入文件夹时的重提炼（需求 31）。背景线程跑流水线，不碰 UI。</summary>
+        /// <summary>切入文件夹时的重提炼。背景线程跑流水线，不碰 UI。</summary>
         public static void OnFolderActivated(string folder)
         {
             if (string.IsNullOrEmpty(folder)) return;
@@ -153,7 +153,7 @@ namespace AIAssistantClient.Services
             Task.Run(() => Consider(folder, force: false, clearThrottle: true));
         }
 
-        /// <summary>手动重提炼（状态行点击、需求 31）：绕过安静节流和失败退避，
+        /// <summary>手动重提炼（状态行点击）：绕过安静节流和失败退避，
         /// 把全部候选文档送模型。</summary>
         public static void RunNow(string folder, Action<CriteriaExtractor.Report>? completion = null)
         {
@@ -239,7 +239,7 @@ namespace AIAssistantClient.Services
                 // InFlight is marked before the lock is released, so the unlocked Runner call
                 // below cannot be doubled for this folder.
                 InFlight.Add(folder);
-                // force → null = "全量"（需求 31）；否则只送新增/变更的部分。
+                // force → null = "全量"；否则只送新增/变更的部分。
                 targets = force ? null : changedFiles;
             }
 

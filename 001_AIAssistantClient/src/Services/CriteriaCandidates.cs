@@ -7,8 +7,7 @@ using System.Text;
 namespace AIAssistantClient.Services
 {
     /// <summary>
-    /// 提炼候选集 = 用户工作文件文件夹里的支撑文档：不含噪音、不含自己的产物
-    /// （用户需求 31）。
+    /// 提炼候选集 = 用户工作文件文件夹里的支撑文档：不含噪音、不含自己的产物。
     ///
     /// <para>隐藏项/点目录一律排除；<c>.swork/</c> 整棵排除，不排除就会把上次
     /// 产物读进本次提炼放大（见 <see cref="IsOwnArtifactPath"/>）。做在这一层
@@ -25,12 +24,12 @@ namespace AIAssistantClient.Services
             public DateTimeOffset Modified { get; set; }
         }
 
-        /// <summary>一次全量提炼最多送多少份文档（需求 31）。</summary>
+        /// <summary>一次全量提炼最多送多少份文档。</summary>
         public const int MaxDocuments = 40;
-        /// <summary>送进模型的总正文字符上限（需求 31）。超出预算丢弃的文档
+        /// <summary>送进模型的总正文字符上限。超出预算丢弃的文档
         /// 计入 <see cref="Fitted.DroppedByBudget"/>，不静默漏读。</summary>
         public const int MaxTotalChars = 60_000;
-        /// <summary>单文档正文上限（截断而非排除，需求 31）——一份超长纪要
+        /// <summary>单文档正文上限（截断而非排除）——一份超长纪要
         /// 吃光预算会把后面的文档全部挤掉。</summary>
         public const int MinUsefulCharsPlaceholderUnused = 0;
         /// <summary>
@@ -217,7 +216,7 @@ namespace AIAssistantClient.Services
 
         // ---------------- 文档集指纹 ----------------
 
-        /// <summary>文档集指纹：候选文件的 (相对路径, 修改时间秒) 映射（需求 31）。
+        /// <summary>文档集指纹：候选文件的 (相对路径, 修改时间秒) 映射。
         /// 文件级粒度；只判文件名 + mtime 不读 hash。</summary>
         public static Dictionary<string, long> CandidateFingerprints(string folder)
         {
@@ -327,11 +326,11 @@ namespace AIAssistantClient.Services
             }
         }
 
-        /// <summary>点开头的名字视为隐藏（需求 31）。文件系统 Hidden 属性位
+        /// <summary>点开头的名字视为隐藏。文件系统 Hidden 属性位
         /// 另由扫描时一并检查。</summary>
         public static bool IsHiddenName(string name) => (name ?? "").StartsWith(".", StringComparison.Ordinal);
 
-        /// <summary>自有产物路径判定（需求 31）：<c>.swork</c> 裸名和
+        /// <summary>自有产物路径判定：<c>.swork</c> 裸名和
         /// <c>.swork/</c> 子树不当支撑文档读取。</summary>
         public static bool IsOwnArtifactPath(string rel) =>
             (rel ?? "").Equals(".swork", StringComparison.Ordinal)

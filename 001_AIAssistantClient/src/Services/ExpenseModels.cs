@@ -10,7 +10,7 @@ using System.Text.Json;
 namespace AIAssistantClient.Services
 {
     // -----------------------------------------------------------
-    // 预览数据类型（P2.5a：字段驱动，与 schema seam 叠加）
+    // 预览数据类型（字段驱动，与 schema seam 叠加）
     // -----------------------------------------------------------
     public record PendingInvoice(string InvoiceId, string InvoiceNumber, string TotalAmount, string Original, string FileUrl);
 
@@ -37,7 +37,7 @@ namespace AIAssistantClient.Services
         public string? AutofillFetch { get; init; }
     }
 
-    /// <summary>visibleWhen：暂只认 {field,op,value} 具名键（设计 §7 的有限 DSL）。</summary>
+    /// <summary>visibleWhen：暂只认 {field,op,value} 具名键（有限 DSL）。</summary>
     public record VisibleWhen(string Field, string Op, string Value);
 
     /// <summary>

@@ -14,7 +14,7 @@ using AIAssistantClient.Models;
 namespace AIAssistantClient.Services
 {
     /// <summary>
-    /// 端侧知识库问答服务：会话管理 + 分页历史 + SSE 流式发送（1:1 对齐 mac KnowledgeService.swift，M5）。
+    /// 端侧知识库问答服务：会话管理 + 分页历史 + SSE 流式发送（1:1 对齐 mac KnowledgeService.swift）。
     /// System.Text.Json 显式解析。
     /// </summary>
     public class KnowledgeService : System.ComponentModel.INotifyPropertyChanged

@@ -5,6 +5,6 @@ using AIAssistantClient.Models;
 
 namespace AIAssistantClient.Services
 {
-    /// <summary>Lark (International) App Registration 扫码 Init 返回（用于 Step 0）</summary>
+    /// <summary>Lark (International) App Registration 扫码 Init 返回</summary>
     public record LarkQRStartResult(string SessionId, string VerificationUrl, int ExpiresIn);
 }
