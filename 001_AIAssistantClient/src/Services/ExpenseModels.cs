@@ -117,12 +117,12 @@ namespace AIAssistantClient.Services
 
         public ObservableCollection<FieldVm> BillFields { get; } = new();
         public List<List<FieldVm>> DetailRows { get; } = new();
-        public List<List<FieldVm>> InvoiceRows2 { get; } = new(); // 每行一个发票
+        public List<List<FieldVm>> InvoiceRows { get; } = new(); // 每行一个发票
         public double CostAmount { get; }
         /// <summary>
         /// This counts row entries, not distinct invoice numbers.
         /// </summary>
-        public int InvoiceCount => InvoiceRows2.Count;
+        public int InvoiceCount => InvoiceRows.Count;
 
         public BillPreview(JsonElement data)
         {
@@ -134,7 +134,7 @@ namespace AIAssistantClient.Services
             foreach (var row in RowsOf(data, "detailFields"))
                 DetailRows.Add(row.Select(ParseField).ToList());
             foreach (var row in RowsOf(data, "invoiceFields"))
-                InvoiceRows2.Add(row.Select(ParseField).ToList());
+                InvoiceRows.Add(row.Select(ParseField).ToList());
             var cost = BillFields.FirstOrDefault(x => x.Key == "costAmount");
             // This reads the parsed value, so a number stays in its raw JSON text. A missing field
             // or an unparseable value gives 0. Parsing uses the invariant culture, matching JSON
@@ -146,7 +146,7 @@ namespace AIAssistantClient.Services
             // count.
             foreach (var f in BillFields) f.ResetDirty();
             foreach (var row in DetailRows) foreach (var f in row) f.ResetDirty();
-            foreach (var row in InvoiceRows2) foreach (var f in row) f.ResetDirty();
+            foreach (var row in InvoiceRows) foreach (var f in row) f.ResetDirty();
 
             RefreshVisibility();
         }

@@ -505,7 +505,7 @@ public partial class ExpensePreviewControl : UserControl
     private void BuildInvoiceRows(BillPreview p)
     {
         var rows = new List<PreviewInvoiceVm>();
-        foreach (var row in p.InvoiceRows2)
+        foreach (var row in p.InvoiceRows)
         {
             // The first cell with a matching key wins. A missing key yields "".
             string Get(string key) => row.FirstOrDefault(c => c.Key == key)?.DisplayText ?? "";
