@@ -201,17 +201,16 @@ namespace AIAssistantClient.Services
         {
             if (n <= 0 || string.IsNullOrEmpty(s)) return "";
             var count = 0;
-            var bytes = 0;
+            var units = 0;
             foreach (var r in s.EnumerateRunes())
             {
                 if (count == n) break;
-                // bytes counts UTF-16 units despite its name. It is the slice length that keeps
-                // surrogate pairs whole.
-                bytes += r.Utf16SequenceLength;
+                // units is the slice length in UTF-16 units, which keeps surrogate pairs whole.
+                units += r.Utf16SequenceLength;
                 count++;
             }
             // If the string has fewer than n code points it is returned unchanged.
-            return count < n ? s : s[..bytes];
+            return count < n ? s : s[..units];
         }
 
         // ---------------- 文档集指纹 ----------------
