@@ -30,9 +30,7 @@ namespace AIAssistantClient.Services
         /// 计入 <see cref="Fitted.DroppedByBudget"/>，不静默漏读。</summary>
         public const int MaxTotalChars = 60_000;
         /// <summary>单文档正文上限（截断而非排除）——一份超长纪要
-        /// 吃光预算会把后面的文档全部挤掉。</summary>
-        public const int MinUsefulCharsPlaceholderUnused = 0;
-        /// <summary>
+        /// 吃光预算会把后面的文档全部挤掉。
         /// This cap is counted in code points, the same as MaxTotalChars.
         /// </summary>
         public const int MaxDocChars = 20_000;
