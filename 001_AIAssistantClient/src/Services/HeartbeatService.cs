@@ -61,10 +61,9 @@ public class HeartbeatService
     }
 
     /// <summary>立即触发一次待执行任务轮询。</summary>
-    public void ResetFailureState()
+    public void PollNow()
     {
-        // Despite its name, this only fires one immediate poll; it can overlap with a timer-driven
-        // poll.
+        // This fires one poll at once; it can overlap with a timer-driven poll.
         _ = FetchAndExecutePendingTasksAsync();
     }
 
