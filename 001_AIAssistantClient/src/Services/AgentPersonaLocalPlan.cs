@@ -77,13 +77,13 @@ public static class PersonaLocalPlanner
                 removed.Add(rel);
             }
             // 跳过件的去向独立于 Plan —— 粒度不同，不能用 Plan 是 null 去判断。
-            bool kSkip = state.TryGetSkipped(rel, out var ps);
+            bool knownSkipped = state.TryGetSkipped(rel, out var ps);
             if (skippedNow.TryGetValue(rel, out var sf))
             {
-                if (!kSkip || ps.Size != sf.Size || ps.MtimeMs != sf.MtimeMs || ps.Reason != sf.Reason)
+                if (!knownSkipped || ps.Size != sf.Size || ps.MtimeMs != sf.MtimeMs || ps.Reason != sf.Reason)
                     upsert.Add(sf);
             }
-            else if (kSkip)
+            else if (knownSkipped)
             {
                 // A path that was skipped before and is neither skipped now nor present still goes
                 // into Removed, so the server drops its skipped record too.
