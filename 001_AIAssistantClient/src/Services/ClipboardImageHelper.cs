@@ -149,8 +149,7 @@ namespace AIAssistantClient.Services
                 using var ms = new MemoryStream(data);
                 // OnLoad reads all pixels now, so the image stays valid after the stream is
                 // disposed at the end of this block.
-                var bi = BitmapFrame.Create(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                return bi;
+                return BitmapFrame.Create(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
             }
             catch { return null; }
         }

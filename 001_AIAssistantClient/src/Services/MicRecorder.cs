@@ -85,7 +85,7 @@ public sealed class MicRecorder
       DisposeWaveIn();
       byte[] result = _buffer.ToArray();
       // 32000 bytes per second is 16000 samples times 2 bytes.
-      Logger.Info($"[MicRecorder] 停录：{result.Length} 字节 / {((double)result.Length / 32000.0):F1}s，峰值电平={_peakLevel:F3}，检测到说话={_speechStarted}");
+      Logger.Info($"[MicRecorder] 停录：{result.Length} 字节 / {(result.Length / 32000.0):F1}s，峰值电平={_peakLevel:F3}，检测到说话={_speechStarted}");
       return result;
     }
   }
@@ -131,7 +131,7 @@ public sealed class MicRecorder
     {
       // Samples are little-endian; the short cast restores the sign, so 0x00,0x80 reads as -32768.
       short val = (short)(chunk[i * 2] | (chunk[i * 2 + 1] << 8));
-      double normalized = (double)val / 32768.0;
+      double normalized = val / 32768.0;
       sum += normalized * normalized;
       int abs = Math.Abs((int)val);
       // _peakAbs is updated here without _lock, unlike the running sums below.
@@ -143,7 +143,7 @@ public sealed class MicRecorder
       _sumSq += sum;
       _sampleCount += sampleCount;
     }
-    double rms = Math.Sqrt(sum / (double)sampleCount);
+    double rms = Math.Sqrt(sum / sampleCount);
     lock (_lock)
     {
       if (rms > _peakLevel)
@@ -160,7 +160,7 @@ public sealed class MicRecorder
     if (!(threshold > 0.0) || !_speechStarted)
       return;
     // A 100 ms buffer holds 1600 samples, giving 0.1 s per chunk.
-    double chunkSeconds = (double)sampleCount / (double)TargetFormat.SampleRate;
+    double chunkSeconds = (double)sampleCount / TargetFormat.SampleRate;
     if (rms < SilenceRms)
     {
       _silenceAccum += chunkSeconds;
@@ -203,7 +203,7 @@ public sealed class MicRecorder
     for (int j = 0; j < sampleCount; j++)
     {
       short val = (short)(pcm[j * 2] | (pcm[j * 2 + 1] << 8));
-      int scaled = (int)Math.Round((double)val * gain);
+      int scaled = (int)Math.Round(val * gain);
       if (scaled > 32767)
         scaled = 32767;
       else if (scaled < -32768)

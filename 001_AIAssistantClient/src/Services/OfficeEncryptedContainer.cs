@@ -25,7 +25,7 @@ internal static class OfficeEncryptedContainer
     /// Each FAT sector holds sector/4 entries, e.g. 128 for 512-byte sectors, so id 300 is entry 44
     /// of FAT sector 2.
     /// </summary>
-    private static uint Next(uint id, ref Container a) { var perFat = (uint)(a.sector / 4); long f = id / perFat; if (f >= a.fat.Count) throw Error(); return U32(Off((uint)a.fat[(int)f], ref a) + (int)((long)(ulong)id % perFat) * 4, ref a); }
+    private static uint Next(uint id, ref Container a) { var perFat = (uint)(a.sector / 4); long f = id / perFat; if (f >= a.fat.Count) throw Error(); return U32(Off(a.fat[(int)f], ref a) + (int)((long)id % perFat) * 4, ref a); }
     private static byte[] Chain(uint first, ref Container a)
     { using var ms = new MemoryStream(); var seen = new HashSet<uint>(); uint id = first; while (id != 0xFFFFFFFE) { if (!seen.Add(id) || seen.Count > a.bytes.Length / a.sector) throw Error(); int off = Off(id, ref a); ms.Write(a.bytes, off, a.sector); if (ms.Length > 50L << 20) throw Error(); id = Next(id, ref a); } return ms.ToArray(); }
     private static uint Field(int p, ref Container a) { if (p < 0 || p + 4 > a.directory.Length) throw Error(); return BitConverter.ToUInt32(a.directory, p); }
