@@ -1,13 +1,13 @@
 namespace AIAssistantClient.Services;
 
 /// <summary>
-/// 本机义体文件夹本地监听的 <b>每义体防抖表</b>（阶段10 5.1 Android `PersonaChangeDebouncer` 的直译）。
+/// 本机义体文件夹本地监听的 <b>每义体防抖表</b>（Android `PersonaChangeDebouncer` 的直译）。
 ///
-/// <para><b>为什么要有这张表</b>（spec §9.2）：FileSystemWatcher 一次文件变化会来好几个事件（保存文件：Changed
+/// <para><b>为什么要有这张表</b>：FileSystemWatcher 一次文件变化会来好几个事件（保存文件：Changed
 /// 好几下 + Created + Renamed），目录建立时会炸一片 Created。每个相对路径维护<b>一个截止时间</b>——新事件把它往后推
 /// （防抖）；安静期内仍未发生变化再触发一次上传。同一路径多次变化只会触发最后一次，快速改写不会每改一次传一遍。</para>
 ///
-/// <para><b>线程安全</b>（对齐 Android：§9.2 明确 Android 这张 map 本身<b>不是线程安全的</b>，它靠"所有事件先切回
+/// <para><b>线程安全</b>（对齐 Android：Android 这张 map 本身<b>不是线程安全的</b>，它靠"所有事件先切回
 /// 一个协程 + 一个后台协程扫它"串行化——<b>不抄那个隐式约定</b>）：本类自己用一把锁把这张表保护起来，
 /// C# 侧 FileSystemWatcher 的回调在线程池线程、扫描协程在另一个线程，必须显式 join。</para>
 ///
@@ -21,13 +21,13 @@ public sealed class PersonaChangeDebouncer
     private readonly int _maxRequeues;
     private readonly object _gate = new();
 
-    // <20> rel → 最近一次变化的时刻。这就是 Android `DebounceState.lastTouchedAt / fileChangeDebounce` 的本体：
+    // rel → 最近一次变化的时刻。这就是 Android `DebounceState.lastTouchedAt / fileChangeDebounce` 的本体：
     // "超过安静期没变化"就等价于 now - lastTouched >= quiet（Android 扫描协程每 2 秒看一次，
     // 本类换成查询时精确比对，避免扫描间隔带来的最多一个周期的延迟）。
-    // Ordinal：相对路径里的大小写就是字节事实（§20）。
+    // Ordinal：相对路径里的大小写就是字节事实。
     private readonly Dictionary<string, DateTime> _last = new(StringComparer.Ordinal);
 
-    // <20> rel → 已重排次数。Android 把这个计数写在 FileVersion.debounceCount，
+    // rel → 已重排次数。Android 把这个计数写在 FileVersion.debounceCount，
     // 让"一直在变的文件"最终能排上队——不能无限期延后。
     private readonly Dictionary<string, int> _requeues = new(StringComparer.Ordinal);
 
@@ -119,7 +119,7 @@ public sealed class PersonaChangeDebouncer
     }
 
     /// <summary>
-    /// 稳定判定（spec §9.6：文件大小和修改时间在两次检查中完全一致才允许上传）。任一次为 null（读不到）
+    /// 稳定判定（文件大小和修改时间在两次检查中完全一致才允许上传）。任一次为 null（读不到）
     /// 不算稳定——拿不到时间就当仍在写，等下一个防抖周期。
     /// </summary>
     public static bool IsStable((long Size, long Mtime)? first, (long Size, long Mtime)? second) =>

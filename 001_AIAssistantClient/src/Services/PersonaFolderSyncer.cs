@@ -6,7 +6,7 @@ using Microsoft.Win32;
 namespace AIAssistantClient.Services;
 
 /// <summary>
-/// 本机义体文件夹同步编排器（阶段10 任务 5）。
+/// 本机义体文件夹同步编排器。
 ///
 /// <para><b>它干什么</b>：本类在登出前 StopAll()，登入后按"绑定列表 ∩ 本机"重建监听。
 /// 监听范围来自绑定列表的 rootPath；上传上下文只使用绑定 ID + 相对路径。</para>
@@ -26,7 +26,7 @@ public sealed class PersonaFolderSyncer : IDisposable
     private readonly Options _o;
 
     private readonly object _gate = new();
-    private readonly Dictionary<long, PersonaBindingSync> _watches = new();   // <20> bindingId → 监听
+    private readonly Dictionary<long, PersonaBindingSync> _watches = new();   // bindingId → 监听
     private System.Threading.Timer? _periodic;
     private int _generation;                                    // 每次登出 +1
     private long _maxBytes = 20L * 1024 * 1024;
@@ -43,7 +43,7 @@ public sealed class PersonaFolderSyncer : IDisposable
         _o = options ?? new Options();
     }
 
-    /// <summary>事件输出（§18）。回调在工作线程触发，订阅方自己 marshal 到 UI 线程。</summary>
+    /// <summary>事件输出。回调在工作线程触发，订阅方自己 marshal 到 UI 线程。</summary>
     public event Action<PersonaLocalFolderEvent>? Changed;
 
     public long MaxBytes => Interlocked.Read(ref _maxBytes);
@@ -65,7 +65,7 @@ public sealed class PersonaFolderSyncer : IDisposable
     {
         lock (_gate)
         {
-            // <20> 已经在监听就不重复装定时器（登入回调可能连着进来两次）
+            // 已经在监听就不重复装定时器（登入回调可能连着进来两次）
             _periodic ??= new System.Threading.Timer(_ => _ = RefreshBindingsAsync("periodic", fullAll: true),
                 null, _o.Periodic, _o.Periodic);
         }
@@ -146,7 +146,7 @@ public sealed class PersonaFolderSyncer : IDisposable
         // becomes 26,214,400 bytes.
         if (list.MaxFileMb > 0) Interlocked.Exchange(ref _maxBytes, list.MaxFileMb * 1024L * 1024);
 
-        // <20> 只监听本机的、有绑定目录的义体
+        // 只监听本机的、有绑定目录的义体
         var mine = list.Bindings.Where(b => b.IsThisDevice == true && b.RootPath.Length > 0).ToList();
 
         var starts = new List<PersonaBindingSync>();
@@ -158,7 +158,7 @@ public sealed class PersonaFolderSyncer : IDisposable
             // logged out.
             if (gen != _generation) return false;   // 拉列表途中登出了，别复活
 
-            // <20> 删掉不在新列表里的（用户解绑了 / 换目录了）
+            // 删掉不在新列表里的（用户解绑了 / 换目录了）
             foreach (var (id, w) in _watches.ToList())
             {
                 // A watch whose binding is missing, or whose folder has moved to a different root,
@@ -235,7 +235,7 @@ public sealed class PersonaFolderSyncer : IDisposable
         {
             if (gen != _generation) { _log("[PersonaLocal] 关联回来时已登出，不挂监听", true); return null; }
             if (_watches.TryGetValue(b.BindingId, out var prev) && !PersonaLocalFilter.SameRoot(prev.Root, b.RootPath)) replaced = prev;
-            // <20> 同一个绑定再关联一次 = 改目录：监听路径换掉，不会叠加
+            // 同一个绑定再关联一次 = 改目录：监听路径换掉，不会叠加
             w = _watches.TryGetValue(b.BindingId, out var old) && PersonaLocalFilter.SameRoot(old.Root, b.RootPath)
                 ? old
                 : NewWatchLocked(b.BindingId, b.RootPath.Length > 0 ? b.RootPath : full);
@@ -285,7 +285,7 @@ public sealed class PersonaFolderSyncer : IDisposable
     // ---------------------------------------------------------------- 组件
 
     /// <summary>
-    /// 调参（spec §9.1 表格）。全部给默认值；测试把 Debounce 压到几十毫秒，
+    /// 调参。全部给默认值；测试把 Debounce 压到几十毫秒，
     /// 其余都是契约里定死的，不该在线上调。
     /// </summary>
     public sealed class Options
@@ -302,7 +302,7 @@ public sealed class PersonaFolderSyncer : IDisposable
         public TimeSpan SystemTriggerDelay { get; init; } = TimeSpan.FromSeconds(8);
         /// <summary>进度事件节流（Android NOTIFICATION_UPDATE_THROTTLE_MS）。</summary>
         public TimeSpan ProgressThrottle { get; init; } = TimeSpan.FromSeconds(1);
-        /// <summary>同时飞行的上传数。<b>固定为 2</b>（§3 业务常量，与 Android MAX_CONCURRENT_UPLOADS 同值）。</summary>
+        /// <summary>同时飞行的上传数。<b>固定为 2</b>（业务常量，与 Android MAX_CONCURRENT_UPLOADS 同值）。</summary>
         public int MaxConcurrentUploads { get; init; } = 2;
         /// <summary>FileSystemWatcher 缓冲区字节数（Android FOLDER_WATCHER_BUFFER_SIZE）。</summary>
         public int InternalBufferSize { get; init; } = 65536;
@@ -316,7 +316,7 @@ public sealed class PersonaFolderSyncer : IDisposable
 }
 
 /// <summary>
-/// 持久生命周期装配（设计文档 §2.3.1.1 / §2.3.4）：创建 syncer，并把系统唤醒/网络恢复挂上去。
+/// 持久生命周期装配：创建 syncer，并把系统唤醒/网络恢复挂上去。
 /// </summary>
 public static class PersonaFolderSyncLifecycle
 {
@@ -356,7 +356,7 @@ public static class PersonaFolderSyncLifecycle
     }
 
     /// <summary>
-    /// 把休眠唤醒/网络恢复挂到 syncer 做一轮对齐（设计文档 §2.3.1.1）。
+    /// 把休眠唤醒/网络恢复挂到 syncer 做一轮对齐。
     /// 每 30 分钟定时全量本来就会触发对账，这里挂的是**唤醒/恢复网络时立刻**补一次——否则
     /// 要等 30 分钟。
     /// </summary>

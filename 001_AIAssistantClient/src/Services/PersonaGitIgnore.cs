@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace AIAssistantClient.Services;
 
 /// <summary>
-/// clone-canonical .gitignore 规则集（阶段10 spec §9.4）。
+/// clone-canonical .gitignore 规则集。
 ///
 /// <para>每一层目录的 .gitignore 由 loader 按相对目录读取并缓存；判定时从根往下逐层叠加，
 /// 后面的规则覆盖前面的，<c>!</c> 否定保留。祖先目录被忽略，则其下所有路径都被忽略。</para>
@@ -30,7 +30,7 @@ public sealed class PersonaGitIgnore
         // Paths must use forward slashes; "a/b/c.txt" first checks "a" and "a/b" as directories,
         // then the file itself.
         var parts = rel.Split('/');
-        // <20> 先看祖先段（从最浅到最深）：任一祖先目录被忽略，整棵子树都被忽略。
+        // 先看祖先段（从最浅到最深）：任一祖先目录被忽略，整棵子树都被忽略。
         for (int i = 1; i < parts.Length; i++)
             if (MatchOne(parts, i, isDir: true))
                 return true;
@@ -75,7 +75,7 @@ public sealed class PersonaGitIgnore
         string? text = null;
         // A loader exception is treated like a missing file, so that level has no rules.
         try { text = _loader(dir); } catch { text = null; }
-        var rules = text == null ? new List<Rule>() : Parse(text);   // <20> 找不到 = 这层没有规则，不是错误
+        var rules = text == null ? new List<Rule>() : Parse(text);   // 找不到 = 这层没有规则，不是错误
         lock (_gate) _byDir[dir] = rules;
         return rules;
     }
@@ -116,7 +116,7 @@ public sealed class PersonaGitIgnore
         if (line.Length == 0) return null;
 
         string pat = GlobToRegex(line);
-        // <20> 不含 / 的规则：任意层（含根自身）都能命中，用可选的 "任意目录/" 前缀。
+        // 不含 / 的规则：任意层（含根自身）都能命中，用可选的 "任意目录/" 前缀。
         string body = anchored ? $"^{pat}$" : $"^(?:.*/)?{pat}$";
         try
         {

@@ -47,7 +47,7 @@ namespace AIAssistantClient.Services
     {
         private readonly ServerlessAPIClient _sls;
         private readonly SwissPptService _swiss;
-        private readonly ServerPptService _server;   // module-structured 服务端生成（Phase B）
+        private readonly ServerPptService _server;   // module-structured 服务端生成
         private readonly PPTSessionStore _store;
 
         // 首条用户消息的富化版本（用户消息 + 文档/网页原文）
@@ -117,7 +117,7 @@ namespace AIAssistantClient.Services
             _server = server;
             _store = store;
 
-            // Phase B 服务端 PPT 任务的提交层失败（提示词预检 500 递归 / 上传失败）：回到计划阶段让用户重试
+            // 服务端 PPT 任务的提交层失败（提示词预检 500 递归 / 上传失败）：回到计划阶段让用户重试
             // （已有内容不丢）；守卫：正在显示本地 HTML 结果 或 已离开 Reviewing 则不打断。
             _server.SubmitFailed += why => OnUi(() =>
             {
@@ -420,7 +420,7 @@ namespace AIAssistantClient.Services
             // 用 CurrentSessionId 保证基于特定 planning 会话内容生成
             if (_server.IsEnabled)
             {
-                // Phase B：服务端 module-structured 生成（保真 bullets / 设计系统 / 真实图片）
+                // 服务端 module-structured 生成（保真 bullets / 设计系统 / 真实图片）
                 _swiss.AdoptServerSession(CurrentSessionId, context, title);
                 // "ikb" is passed unchanged to the server call.
                 _server.Submit(context, title, CurrentSessionId,
@@ -474,7 +474,7 @@ namespace AIAssistantClient.Services
 
         // ── 文档 URL 识别 + 飞书注入 ─────────────────────────────────────────────
 
-        // 飞书文档链接（FR-4 起支持知识空间文档 /wiki/TOKEN）
+        // 飞书文档链接（支持知识空间文档 /wiki/TOKEN）
         private static readonly Regex FeishuDocRegex =
             new(@"https?://[^\s/]*\.feishu\.cn/(docx|doc|wiki)/([A-Za-z0-9_-]+)", RegexOptions.Compiled);
 

@@ -3,7 +3,7 @@ using System.Text;
 
 namespace AIAssistantClient.Services;
 
-/// 方案 B' 的读写两件事。三段信任按来源标出来（用户判断 Critique#2）：你定的 / 提炼自文档 / 对话中记的。
+/// 记忆板的读写两件事。三段信任按来源标出来：你定的 / 提炼自文档 / 对话中记的。
 public static class ProjectMemoryBoard
 {
     public enum Kind { Rule, Criterion, Note }
@@ -21,10 +21,10 @@ public static class ProjectMemoryBoard
         public string SourceQuote = "";
         /// 日期戳（"2026-09-03 09:12"）
         public string Stamp = "";
-        /// 它在文件里独占的窗口——写回时靠这窗口切，注释写在间隙里所以不会被碰（Critique#12）。
+        /// 它在文件里独占的窗口——写回时靠这窗口切，注释写在间隙里所以不会被碰。
         public int LineStart = -1;
         public int LineEnd = -1;
-        /// 写回前比对这几行有没有动过，动了就不写（Critique#11）。
+        /// 写回前比对这几行有没有动过，动了就不写。
         public List<string> RawSpan = new();
     }
 
@@ -156,7 +156,7 @@ public static class ProjectMemoryBoard
             if (!lines[i].StartsWith("- [", StringComparison.Ordinal)) { i++; continue; }
             var start = i;
             var span = new List<string> { lines[i] };
-            // 注释把一条 note 吃进来了就整块带走——不然首行成了 "#### xxx … -->"（codex#12）
+            // 注释把一条 note 吃进来了就整块带走——不然首行成了 "#### xxx … -->"
             var end = i;
             for (var j = i + 1; j < lines.Length; j++)
             {
@@ -237,7 +237,7 @@ public static class ProjectMemoryBoard
         }
     }
 
-    /// 加一条规定。直接写进 instructions.md：某个章节底下，没有就退到末尾（Critique#11）。
+    /// 加一条规定。直接写进 instructions.md：某个章节底下，没有就退到末尾。
     public static WriteResult AddRule(string folder, string text)
     {
         var r = new WriteResult { File = InstructionsPath(folder) };
@@ -293,7 +293,7 @@ public static class ProjectMemoryBoard
         // A window outside the current file means the file shrank or changed since loading.
         if (row.LineStart < 0 || row.LineEnd >= lines.Count || row.LineStart > row.LineEnd)
         {
-            r.Stale = true; // 板子开着期间文件被外面改过了（Critique#11）
+            r.Stale = true; // 板子开着期间文件被外面改过了
             return r;
         }
         var now = lines.GetRange(row.LineStart, row.LineEnd - row.LineStart + 1);

@@ -310,7 +310,7 @@ public partial class ServerlessAPIClient
     /// <summary>请求 presigned URL → PUT 直传。返回 oss_url，失败返回 null。</summary>
     public async Task<string?> VideoUploadToOSSAsync(byte[] fileData, string fileName, string mimeType)
     {
-        // Step 1: 向服务器请求 presigned URL
+        // 向服务器请求 presigned URL
         var presignUrl = $"{_config.ApiBaseUrl}/client/creation/upload_url";
         var reqBody = JsonSerializer.Serialize(new
         {
@@ -344,7 +344,7 @@ public partial class ServerlessAPIClient
             return null;
         }
 
-        // Step 2: PUT 直传 OSS
+        // PUT 直传 OSS
         try
         {
             // A separate client is used for the presigned PUT, so no API auth headers travel with

@@ -285,7 +285,7 @@ public partial class ServerlessAPIClient
     }
 
     /// <summary>
-    /// 聊天附件上传 OSS（A1 联调）：presign kind=chat_image(图片)/document(文档) →
+    /// 聊天附件上传 OSS：presign kind=chat_image(图片)/document(文档) →
     /// PUT OSS（直传，不过 Vercel）→ 返回公开 ossUrl；上传完成后 **fire-and-forget** 报
     /// `upload_commit`（只为让服务端拿到并记录 userUploadId；巡扫会持续兜底，此处失败不影响发送）。
     /// 失败 → OssUrl=null + 原因；存储配额不足时返回 QuotaMessage。

@@ -312,12 +312,11 @@ namespace AIAssistantClient.Services
     }
 
     // ════════════════════════════════════════════
-    // v1.6.6 Phase B / Step B1 — 诊断日志上传
+    // v1.6.6 — 诊断日志上传
     // ════════════════════════════════════════════
 
     /// <summary>
     /// 拉取 OSS 签名上传 token（POST /client/diagnostic/upload-token）的返回值。
-    /// 详见 docs/v166-diagnostic-upload-design.md §4.2。
     /// </summary>
     public class DiagnosticUploadToken
     {
@@ -361,7 +360,7 @@ namespace AIAssistantClient.Services
     public record UsageSummary(double BalanceCNY, int TotalPoints);
 
     // ════════════════════════════════════════════
-    // v1.7.0 裂变版登录重构 Phase B/C 数据模型
+    // v1.7.0 裂变版登录重构数据模型
     // ════════════════════════════════════════════
 
     /// <summary>GET /api/auth/oauth-authorize?mode=legacy 的返回值（设备态）</summary>
@@ -374,7 +373,7 @@ namespace AIAssistantClient.Services
         public string? AvatarUrl { get; set; }
     }
 
-    /// <summary>POST /api/auth/phone-login（Phase C）的返回值（设备态，带 tenant）</summary>
+    /// <summary>POST /api/auth/phone-login 的返回值（设备态，带 tenant）</summary>
     public class PhoneLoginResult
     {
         public string DeviceId { get; set; } = "";

@@ -6,11 +6,11 @@ using AIAssistantClient.Models;
 namespace AIAssistantClient.Services
 {
     /// <summary>
-    /// 侧拉框全局 store（PRD §6.2）：
+    /// 侧拉框全局 store：
     /// - 数据按归属者分桶，切会话 / 项目只换读写桶，这里不关 tab
-    /// - 内存为准读写，只在 tab 生命周期事件落盘（PRD §7.3）
-    /// - 属于哪个账号由磁盘文件决定，与 currentUser 解耦（PRD §6.6）
-    /// 这是侧拉框数据的唯一入口：聊天页侧拉框与未来独立侧拉框窗（PRD §6.2.2）共用同一个 store，
+    /// - 内存为准读写，只在 tab 生命周期事件落盘
+    /// - 属于哪个账号由磁盘文件决定，与 currentUser 解耦
+    /// 这是侧拉框数据的唯一入口：聊天页侧拉框与未来独立侧拉框窗共用同一个 store，
     /// 不另立数据源。
     /// </summary>
     public sealed class SidePanelStore
@@ -32,7 +32,7 @@ namespace AIAssistantClient.Services
             _log = log;
         }
 
-        /// <summary>M3 装桶后填；null 则按全员可淘汰处理。</summary>
+        /// <summary>装桶后填；null 则按全员可淘汰处理。</summary>
         public Func<SidePanelTab, bool>? CanEvict { get; set; }
 
         /// <summary>全量只读快照（供单测读结果）。</summary>
@@ -59,7 +59,7 @@ namespace AIAssistantClient.Services
             }
         }
 
-        // 读 —— 返回副本，调用方不许绕开 store 改数据（§7.7.1）。
+        // 读 —— 返回副本，调用方不许绕开 store 改数据。
 
         public SidePanelState State(PanelOwner owner)
         {
@@ -78,8 +78,8 @@ namespace AIAssistantClient.Services
             return tab?.Kind == SidePanelKind.File ? tab.Url : null;
         }
 
-        /// <summary>当前归属者：项目总是胜过会话；都没有则 null（PRD §4.4.4）。openedProjectId 是最近一次
-        /// 真正进入的项目，与同步进来的 currentProjectId 分开（PRD §4.2.2）。</summary>
+        /// <summary>当前归属者：项目总是胜过会话；都没有则 null。openedProjectId 是最近一次
+        /// 真正进入的项目，与同步进来的 currentProjectId 分开。</summary>
         public static PanelOwner? CurrentOwner(string? openedProjectId, string? currentSessionId)
         {
             // The project wins even when a session is also set. An empty string counts as absent.
@@ -88,10 +88,10 @@ namespace AIAssistantClient.Services
             return null;
         }
 
-        // 写 —— 归属者写死参数，调用方不许传 currentUser（§7.7.2）。落盘挂在各 tab 生命周期原语的公开
-        // 变更方法里；批量入口不会叠加多次写盘（§7.5）。
+        // 写 —— 归属者写死参数，调用方不许传 currentUser。落盘挂在各 tab 生命周期原语的公开
+        // 变更方法里；批量入口不会叠加多次写盘。
 
-        /// <summary>打开一个 tab。归属者、开启方、类型登记都由调用方显式传入，不在 store 内偷读环境（§7.7.2）。</summary>
+        /// <summary>打开一个 tab。归属者、开启方、类型登记都由调用方显式传入，不在 store 内偷读环境。</summary>
         public SidePanelState.UpsertResult Open(
             PanelOwner owner, string key, SidePanelKind kind, string url, string title,
             SidePanelOpener opener, string? bfpToken = null, bool activate = true, bool isolated = false)
@@ -108,7 +108,7 @@ namespace AIAssistantClient.Services
             return result;
         }
 
-        /// <summary>工作区整理（PRD §3.8.3 / §3.10.1）：文件 tab 跟文件从 from 搬到 to，不净开净关 tab。</summary>
+        /// <summary>工作区整理：文件 tab 跟文件从 from 搬到 to，不净开净关 tab。</summary>
         public void TransferFile(PanelOwner from, PanelOwner to, string id)
         {
             if (from == to) return;
@@ -132,7 +132,7 @@ namespace AIAssistantClient.Services
             });
         }
 
-        /// <summary>tab 跟文件一起恢复 / 改名后对准文件的新位置（PRD §4.6.5）。原地改路径，不关 tab。</summary>
+        /// <summary>tab 跟文件一起恢复 / 改名后对准文件的新位置。原地改路径，不关 tab。</summary>
         public void RebindFile(PanelOwner owner, string id, string path, string title)
             => Mutate(owner, (s, clock) =>
             {
@@ -165,7 +165,7 @@ namespace AIAssistantClient.Services
 
         public void Activate(PanelOwner owner, string id) => Mutate(owner, (s, clock) => s.Activate(id, clock));
 
-        /// <summary>当前激活 tab 刚被交互（画布点击 / 拉宽到大 / 输入）：记一次激活时间（PRD §4.4.1 第 5 条）。</summary>
+        /// <summary>当前激活 tab 刚被交互（画布点击 / 拉宽到大 / 输入）：记一次激活时间。</summary>
         public void TouchActive(PanelOwner owner)
         {
             var id = State(owner).ActiveId;
@@ -194,8 +194,8 @@ namespace AIAssistantClient.Services
             }
         }
 
-        /// <summary>激活工作表变了（PRD §4.4.4 第 2、3 条）：会话 excel 桶恰好一个 tab。动不到
-        /// user 级文件的 excel tab。* 会话没有交接的概念（PRD §1.9），不做丢弃交接快照这类清理。</summary>
+        /// <summary>激活工作表变了：会话 excel 桶恰好一个 tab。动不到
+        /// user 级文件的 excel tab。* 会话没有交接的概念，不做丢弃交接快照这类清理。</summary>
         public void SyncSessionExcel(string sid, string? path)
         {
             var owner = PanelOwner.Session(sid);
@@ -214,14 +214,14 @@ namespace AIAssistantClient.Services
         }
 
         /// <summary>web tab 导航后更新 url（落盘）。bfp 是 ticket 带的参数，进 key；这里的 url 已撤掉 ticket，
-        /// 但换过 ticket（换过桶）后纯 URL 切换 url 相同而 key 不同——那是个新 tab（§7.8.7 非主路径 web）。</summary>
+        /// 但换过 ticket（换过桶）后纯 URL 切换 url 相同而 key 不同——那是个新 tab（非主路径 web）。</summary>
         public bool UpdateUrl(PanelOwner owner, string id, string url)
         {
             var changed = false;
             Mutate(owner, (s, _) =>
             {
                 if (s.TabById(id) is not { } t) return;
-                if (t.Url == url) return;   // 子 frame 导航也会触发，单子 tab 时可能循环（§7.8.3 调研口径）
+                if (t.Url == url) return;   // 子 frame 导航也会触发，单子 tab 时可能循环
                 t.Url = url; changed = true;
             });
             return changed;
@@ -239,7 +239,7 @@ namespace AIAssistantClient.Services
             return changed;
         }
 
-        /// <summary>实时稿 tab 是会话自己的：URL 里 30 位 ID 与会话 ID 对不上直接关掉（同 2s 实时稿 §6.5.10）。</summary>
+        /// <summary>实时稿 tab 是会话自己的：URL 里 30 位 ID 与会话 ID 对不上直接关掉（同 2s 实时稿）。</summary>
         /// <param name="sid">触发时刻的会话 ID——异步等待期间焦点可能已离开该会话，调用方不再读 currentUser。</param>
         /// <returns>关掉说明；null = 没越界。</returns>
         public string? ValidateLiveOwnership(string sid)
@@ -292,7 +292,7 @@ namespace AIAssistantClient.Services
                 // added only if it ended up non-empty.
                 if (!_states.TryGetValue(owner, out var s)) s = new SidePanelState();
                 // 失败的变更可能在返回前已经改了内存（Upsert 超额淘汰时 Ensure 已写入 _states），
-                // 读回状态并落盘，磁盘才能跟上这些半成品变更（PRD §7.2）。
+                // 读回状态并落盘，磁盘才能跟上这些半成品变更。
                 body(s, _clock);
                 // Emptied buckets are removed from memory and written as null, so neither memory
                 // nor the file keeps owners with no tabs.
@@ -305,7 +305,7 @@ namespace AIAssistantClient.Services
             }
         }
 
-        /// <summary>租户一变就换桶（再登录 / 登出再登录），账号随 currentUser 走（§6.6）。</summary>
+        /// <summary>租户一变就换桶（再登录 / 登出再登录），账号随 currentUser 走。</summary>
         private void EnsureLoaded()
         {
             // The tenant provider is read on every read and write. If the tenant changes, the
@@ -337,7 +337,7 @@ namespace AIAssistantClient.Services
                 $"{states.Values.Sum(s => s.Tabs.Count)} 个 tab" + (cache.LoadNote != null ? "；" + cache.LoadNote : ""));
         }
 
-        /// <summary>cloud-pc 默认 tab 不落盘（PRD §6.2.3）。</summary>
+        /// <summary>cloud-pc 默认 tab 不落盘。</summary>
         public static SidePanelOwnerSnapshot Snapshot(SidePanelState s)
         {
             // Because CloudPc tabs are never saved, a CloudPc active tab is stored as no active

@@ -6,8 +6,8 @@ using AIAssistantClient.Models;
 namespace AIAssistantClient.Services
 {
     /// <summary>
-    /// 输入框 `/` 面板的纯搜索逻辑（WebView2 2.0 PRD §3.18）：拿点击上来的全文跑，不另起接口（§3.18.7）。
-    /// 抽出来是为了单测 —— 测试是 src 这份，不能复刻（§9.4.1）。
+    /// 输入框 `/` 面板的纯搜索逻辑：拿点击上来的全文跑，不另起接口。
+    /// 抽出来是为了单测 —— 测试是 src 这份，不能复刻。
     /// 当前能力：搜技能名（含全拼 / 首字母）、技能原名与描述。
     /// </summary>
     public static class SkillSlashSearch

@@ -7,7 +7,7 @@ using System.Text;
 namespace AIAssistantClient.Services
 {
     /// <summary>
-    /// PPT 导出成设计稿（PRD §3.8.1）的 PDF 写出器。
+    /// PPT 导出成设计稿的 PDF 写出器。
     ///
     /// 每页就是一张整图铺满的 1280×720（16:9）JPEG，由调用方逐页渲染、压成 JPEG 后传进来——PDF 只做容器。
     /// </summary>

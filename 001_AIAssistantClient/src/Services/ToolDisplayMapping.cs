@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace AIAssistantClient.Services;
 
 /// <summary>
-/// 工具展示映射：後端 tool_name → 活動欄顯示資訊（P0-3 / P0-4）。
+/// 工具展示映射：後端 tool_name → 活動欄顯示資訊。
 ///
 /// **這個檔是「後端拉取 + 本機快取 + 兜底 fallback」**：
 ///   1. 啟動後盡快呼叫 <c>RefreshAsync</c> 拉取後端 JSON（失敗就靜默略過，不影響啟動）。

@@ -31,14 +31,14 @@ public partial class WebSocketChatService : INotifyPropertyChanged
 
         // param_panel：AI 向用户追问时发出的结构化"参数卡片"请求。仍是会话级事件，
         // 不依赖 msgId——派发给 MainWindow 弹框，用户填完后由 MainWindow 走
-        // scene-dispatch 直连（≡ 场景大厅执行器），不调 /chat（ZD-20260706-08 #17）。
+        // scene-dispatch 直连（≡ 场景大厅执行器），不调 /chat。
         if (type == "param_panel")
         {
             HandleParamPanelEvent(json, sessionId ?? CurrentSessionId);
             return;
         }
 
-        /// ZD-20260714-04 模型四控制：bad_request 已切回会话模型，派发气泡
+        /// 模型四控制：bad_request 已切回会话模型，派发气泡
         if (type == "model_fallback")
         {
             string fbMsg = json.TryGetProperty("message", out var fbP) && fbP.GetString() is { Length: > 0 } fbText
@@ -63,7 +63,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 int ci = IndexOf(msgId);
                 if (ci >= 0)
                 {
-                    // ZD-20260703-21 P-17 FIX-4: 累积到当前文字块（无文字块则新开一个）。
+                    // 累积到当前文字块（无文字块则新开一个）。
                     // 文字与工具交错的顺序被忠实记录——这是块渲染能区分"前言/操作/总结"的前提。
                     if (CurrentContentBlocks.Count > 0 && CurrentContentBlocks[^1].Type == ContentBlockType.Text)
                         CurrentContentBlocks[^1].Text += chunk;
@@ -103,7 +103,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     string full = Messages[di].Text;
                     // An empty reply gets a fixed placeholder text so the bubble never ends blank.
                     if (string.IsNullOrEmpty(full)) full = "服务无响应，请稍后重试";
-                    // 8终止态机 ④-1：归一终止状态从 done 帧派生（唯一权威）
+                    // 归一终止状态从 done 帧派生（唯一权威）
                     string doneStatus = json.TryGetProperty("status", out var stP) ? stP.GetString() ?? "" : "";
                     // A done frame with no status counts as a normal finish, so only an explicit
                     // non-"done" status marks steps Failed.
@@ -116,7 +116,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                         Logger.Warn($"[WebSocketChat] 本轮以 status={doneStatus} 收尾{(reason.Length > 0 ? $"，break_reason={reason}" : "")}");
                     }
 
-                    // ④-4邻机同改：流式结束 → 每个子 step 独立落终态（仅正常收尾视为全部完成）
+                    // 流式结束 → 每个子 step 独立落终态（仅正常收尾视为全部完成）
                     var streamEndStatus = isDone ? ThinkingStepStatus.Completed : ThinkingStepStatus.Failed;
                     // The shared step state is settled only when this message owns it. A stale
                     // done for another bubble must not settle the current round.
@@ -125,11 +125,11 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     // The lists stored on the message are then kept rather than being overwritten
                     // with nothing.
                     var steps = CurrentThinkingSteps.Count > 0 ? CurrentThinkingSteps : Messages[di].ThinkingSteps;
-                    // ZD-20260703-21: 块集合也要随 done 一次性写回，深色操作磁贴区才能显示
+                    // 块集合也要随 done 一次性写回，深色操作磁贴区才能显示
                     var blocks = CurrentContentBlocks.Count > 0 ? CurrentContentBlocks : Messages[di].ContentBlocks;
 
-                    // ④-4：done 时落 ElapsedSeconds（按墙钟计算）
-                    // ZD-20260706-11 时长持久化：若已落了墙钟值，沿用。
+                    // done 时落 ElapsedSeconds（按墙钟计算）
+                    // 时长持久化：若已落了墙钟值，沿用。
                     double elapsed = Messages[di].ElapsedSeconds ??
                                      Math.Max(0.0, (DateTime.Now - Messages[di].Timestamp).TotalSeconds);
                     var doneMsg = Messages[di] with
@@ -143,7 +143,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                             ? doneModel
                             : Messages[di].Model
                     };
-                    // ZD-20260708-05 流式 done 固化 msg_id（纳管登记 B 方案）
+                    // 流式 done 固化 msg_id
                     if (json.TryGetProperty("msg_id", out var doneMid) &&
                         doneMid.GetString() is { Length: > 0 } doneMidStr)
                         doneMsg.ServerMsgId = doneMidStr;
@@ -159,7 +159,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 AutoNameIfDefaultAsync();
                 UpdateConversationLastMessage();
 
-                // SJ-20260516-01: 流式结束后 fire-and-forget 拉余额+积分
+                // 流式结束后 fire-and-forget 拉余额+积分
                 if (_appState != null)
                 {
                     string? balanceUid = _config.UserUnionId;
@@ -195,13 +195,13 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     else
                         CurrentContentBlocks.Add(new ContentBlock { Type = ContentBlockType.Text, Text = errSegment });
 
-                    // 档 B（改动方案 第七章 §4 D-X08）：error 帧的清理语义仍是“清当前消息的
-                    // tool_status 块”；这里收为统一 StepSettling 入口，语义归 StepSettling（B-3 实现）。
+                    // error 帧的清理语义仍是“清当前消息的
+                    // tool_status 块”；这里收为统一 StepSettling 入口，语义归 StepSettling。
                     string errText = Messages[ei].Text + errSegment;
                     // The block list is copied before settling, so SettleRunning works on a
                     // snapshot and not on the live list.
                     var errBlocks = new List<ContentBlock>(CurrentContentBlocks);
-                    // 顺序契约：error 路径终态是 Failed 且恒发游标，与 ④-1 done 路径必须同构
+                    // 顺序契约：error 路径终态是 Failed 且恒发游标，与 done 路径必须同构
                     // （EndStreaming 前先落 Failed）；否则 took-by-agent 误判窗口放大
                     SettleStreamEnd(msgId, ThinkingStepStatus.Failed, "error_frame", m => m with
                     {
@@ -215,8 +215,8 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 break;
 
             case "status":
-                // ZD-20260703-21 P-17 FIX-4: status 帧改写本工具步骤的进度文案（"已读取约 34 行…" 等），
-                // 实现 改动方案 第五章 «读取中工具卡实时显示进度文案» 的 (c) 服务端进度回灌。
+                // status 帧改写本工具步骤的进度文案（"已读取约 34 行…" 等），
+                // 实现 «读取中工具卡实时显示进度文案» 的服务端进度回灌。
                 // 帧格式契约（与服务端 _emit_tool_progress 对齐）：{type:"status", tool_id, text}。
                 string stToolId = json.TryGetProperty("tool_id", out var stIdP) ? stIdP.GetString() ?? "" : "";
                 string stText = json.TryGetProperty("text", out var stTextP) ? stTextP.GetString() ?? "" : "";
@@ -235,13 +235,13 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 CurrentThinkingSteps = stSteps;
 
                 // 2) 深色操作磁贴区：与 tool_result 同款，深复制后整段回写
-                //    （原地赋属性会让 ContentBlocks 集合不触发 Messages 替换，磁贴区不刷新——调用链警告④）
+                //    （原地赋属性会让 ContentBlocks 集合不触发 Messages 替换，磁贴区不刷新）
                 int stBlk = CurrentContentBlocks.FindLastIndex(b => b.ToolStep?.ToolId == stToolId);
                 if (stBlk >= 0)
                     CurrentContentBlocks[stBlk].ToolStep = stPatched;
                 else
                 {
-                    // SJ-20260805-04 流式中：卡片块还在 _pendingInlineCards 队列里
+                    // 流式中：卡片块还在 _pendingInlineCards 队列里
                     int stQIdx = _pendingInlineCards.FindLastIndex(b => b.ToolStep?.ToolId == stToolId);
                     // A card still in the pending queue is patched there, so it carries the latest
                     // progress text when it is flushed.
@@ -258,22 +258,22 @@ public partial class WebSocketChatService : INotifyPropertyChanged
 
             // tool_call_start and tool_call share one path. Whichever arrives second finds the
             // step by tool id and patches it instead of adding a duplicate.
-            case "tool_call_start":  // ZD-20260703-23：起始桩事件，尽早登记工具步骤（解决工具执行早期无"进度文案"问题）；后续完整 tool_call 到达则覆盖
+            case "tool_call_start":  // 起始桩事件，尽早登记工具步骤（解决工具执行早期无"进度文案"问题）；后续完整 tool_call 到达则覆盖
             case "tool_call":
-                // ⑥-b FIX-3 修复 B/C：用 sessionId+msgId 双重校验确认步骤归属本会话本消息
+                // 用 sessionId+msgId 双重校验确认步骤归属本会话本消息
                 // ApplyEvent 已做 msgId 校验，还需确认 CurrentThinkingSteps 属于正确的 sessionId
                 // （CurrentThinkingSteps 按需在 Chat() 开始时 clear，跨消息安全）
                 string tcToolId = json.TryGetProperty("tool_id", out var tcIdP) ? tcIdP.GetString() ?? "" : "";
                 string tcName = json.TryGetProperty("tool_name", out var tcNameP) ? tcNameP.GetString() ?? "" : "";
                 string tcInput = json.TryGetProperty("tool_input", out var tcInputP) ? tcInputP.GetRawText() : "{}";
-                // ZD-20260706-15 #14 预估耗时：服务端定的、算好剩余量的秒数——前端计数器直读
+                // 预估耗时：服务端定的、算好剩余量的秒数——前端计数器直读
                 int? tcEta = json.TryGetProperty("eta_seconds", out var etaP) && etaP.TryGetInt32(out int etaSec) && etaSec > 0
                     ? etaSec : null;
 
                 // With an empty tool id there is no lookup, and every frame appends a new step.
                 if (!string.IsNullOrEmpty(tcToolId))
                 {
-                    // ⑥-c 修复提示词问题 H 代码层：start 占位 → 完整 call 的 tool_input
+                    // start 占位 → 完整 call 的 tool_input
                     // 覆盖必须进行，否则 tool_result 的 display_summary 会读到 '{}' 导致"耗时/结果空白"
                     int existIdx = CurrentThinkingSteps.FindLastIndex(s =>
                         s.Type == ThinkingStepType.ToolCall && s.ToolId == tcToolId);
@@ -291,7 +291,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                         var existSteps = new List<ThinkingStep>(CurrentThinkingSteps);
                         existSteps[existIdx] = patched;
                         CurrentThinkingSteps = existSteps;
-                        // Inc-5 严重-2 修复：同步覆盖 ContentBlocks 里对应 Tool 块的 ToolStep，
+                        // 同步覆盖 ContentBlocks 里对应 Tool 块的 ToolStep，
                         // 避免 bubble.ToolStep 空时 T-TRACE 数字列因 DataContext=null 而空白。
                         int blkIdxEx = CurrentContentBlocks.FindLastIndex(b =>
                             b.ToolStep?.ToolId == tcToolId);
@@ -299,7 +299,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                             CurrentContentBlocks[blkIdxEx].ToolStep = patched;
                         else
                         {
-                            // SJ-20260805-04 响应快时 tool_call 成块前就到 → 队列里也找一遍
+                            // 响应快时 tool_call 成块前就到 → 队列里也找一遍
                             int qIdx = _pendingInlineCards.FindLastIndex(b =>
                                 b.ToolStep?.ToolId == tcToolId);
                             if (qIdx >= 0) _pendingInlineCards[qIdx].ToolStep = patched;
@@ -322,7 +322,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                     Type = ThinkingStepType.ToolCall,
                     ToolId = tcToolId,
                     ToolName = tcName,
-                    ToolInput = tcInput,  // ⑥-b FIX-5：存储 tool_input 供 TryFlushTrace 使用
+                    ToolInput = tcInput,  // 存储 tool_input 供 TryFlushTrace 使用
                     EtaSeconds = tcEta,
                     Status = ThinkingStepStatus.Running
                 };
@@ -330,10 +330,10 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 var callSteps = new List<ThinkingStep>(CurrentThinkingSteps) { step };
                 CurrentThinkingSteps = callSteps;
 
-                // ZD-20260703-21 P-17 FIX-4: 深色操作磁贴区内联显示——文字块之后追加一个 Type=Tool 的 ContentBlock
-                // （"工具卡显示在思考后缀钩执行工具前半段文字出来"：顺序契约①，工具块插在文字块之后）
+                // 深色操作磁贴区内联显示——文字块之后追加一个 Type=Tool 的 ContentBlock
+                // （"工具卡显示在思考后缀钩执行工具前半段文字出来"：顺序契约，工具块插在文字块之后）
                 var toolBlock = new ContentBlock { Type = ContentBlockType.Tool, ToolStep = step };
-                // SJ-20260804-02 工具卡内联插入：最后一块是文字时入待插入队列，
+                // 工具卡内联插入：最后一块是文字时入待插入队列，
                 // 等正文到块边界再插入；否则直接追加
                 if (CurrentContentBlocks.Count > 0 && CurrentContentBlocks[^1].Type == ContentBlockType.Text)
                 {
@@ -356,7 +356,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 break;
 
             case "tool_result":
-                // ⑥-b FIX-3 修复 C：归属校验——确保 tool_use_id 在 CurrentThinkingSteps 里存在
+                // 归属校验——确保 tool_use_id 在 CurrentThinkingSteps 里存在
                 OfficeEditorRegistry.RefreshExternalFiles(CurrentSessionId);
                 string trUseId = json.TryGetProperty("tool_use_id", out var trIdP) ? trIdP.GetString() ?? "" : "";
                 string trContent = json.TryGetProperty("content", out var trContP) ? trContP.GetString() ?? "" : "";
@@ -389,7 +389,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 }
                 CurrentThinkingSteps = nextSteps;
 
-                // ZD-20260703-21 P-17 FIX-4: 从后往前找对应 Type=Tool 且 ToolStep.ToolId 匹配的块，替换其 ToolStep
+                // 从后往前找对应 Type=Tool 且 ToolStep.ToolId 匹配的块，替换其 ToolStep
                 if (ti >= 0)
                 {
                     bool replaced = false;
@@ -405,7 +405,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                             break;
                         }
                     }
-                    // SJ-20260805-04 补：流式中这张卡还在 _pendingInlineCards（由 tool_call 塞进去），CurrentContentBlocks 里还没它
+                    // 流式中这张卡还在 _pendingInlineCards（由 tool_call 塞进去），CurrentContentBlocks 里还没它
                     if (!replaced)
                     {
                         for (int bi = _pendingInlineCards.Count - 1; bi >= 0; bi--)
@@ -432,12 +432,12 @@ public partial class WebSocketChatService : INotifyPropertyChanged
             case "image":
                 string imgData = json.TryGetProperty("image_data", out var imgP) ? imgP.GetString() ?? "" : "";
                 string mimeType = json.TryGetProperty("media_type", out var mimeP) ? mimeP.GetString() ?? "image/png" : "image/png";
-                // ZD-20260712-05 P2：附件以 OSS URL 透传、由前端拉取解码——
+                // 附件以 OSS URL 透传、由前端拉取解码——
                 // 服务端点评配图/播报业务图必须走这条链路（base64 仅播报业务图走，≤1MB）。
                 string? ossUrl = json.TryGetProperty("oss_url", out var ossP) && ossP.GetString() is { Length: > 0 } ossStr
                     ? ossStr
                     : null;
-                // SJ-20260817-02：服务端嵌入图片随表格片段派发锚点（base64 帧答到 anchor）
+                // 服务端嵌入图片随表格片段派发锚点（base64 帧答到 anchor）
                 var imgAnchor = AIAssistantClient.Helpers.ChatTableImages.ParseAnchor(json);
 
                 if (!string.IsNullOrEmpty(imgData))
@@ -482,7 +482,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                             // matching this URL is turned into a failure entry with no bytes.
                             if (dl == null || dl.Length == 0)
                             {
-                                // 图失败（OSS 过期/网络）：占位如实收口成下载失败（二审 #5）——
+                                // 图失败（OSS 过期/网络）：占位如实收口成下载失败——
                                 // 否则会永远显示"正在生成图片…"
                                 System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                                 {
@@ -507,7 +507,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                                 var m2 = Messages[idx2];
                                 var imgs2 = new List<MessageImage>(m2.Images);
                                 // 换掉对应占位（按 URL 匹配）：同消息多图时顺序 FirstOrDefault 会
-                                // 错位到别的占位上（审查 C 建议1）
+                                // 错位到别的占位上
                                 int ph = imgs2.FindIndex(im => im.SourceUrl == url);
                                 // If no image has this URL, the list is still written back
                                 // unchanged.
@@ -522,7 +522,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 break;
 
             case "context_warning":
-                // 后端 ZD-20260504-01：对话历史接近模型上下文 70% 阈值，提示用户精简
+                // 后端：对话历史接近模型上下文 70% 阈值，提示用户精简
                 string? warn = json.TryGetProperty("content", out var warnP) ? warnP.GetString() : null;
                 // A missing content clears the warning. The raw form is always reset, so it never
                 // outlives the text.
@@ -544,7 +544,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 break;
         }
 
-        // ZD-20260711-20 F3 收口点：语义收尾 status 分支 apply 之后读到的就是归一后的权威值
+        // 收口点：语义收尾 status 分支 apply 之后读到的就是归一后的权威值
         // （orphan 判定/气泡状态/面板渐隐/插入态都以此为准）。流式中是空操作，零开销。
         EnforceIdleInvariant(msgId, type);
     }
@@ -557,7 +557,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     {
         var card = ActionCardData.FromJson(json);
         if (card == null) return;
-        // SJ-20260805-01 标记本轮正文有确认卡
+        // 标记本轮正文有确认卡
         if (!string.IsNullOrEmpty(msgId) && card.Actions.Any(a => a.Kind == "confirm"))
             _msgsWithConfirmCard.Add(msgId);
         _pendingActionCard = card;
@@ -627,7 +627,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// ZD-20260713-03 卡片重新发起（03-330）：handle 失效（强刷页/清缓存丢了）→ 服务端用
+    /// 卡片重新发起：handle 失效（强刷页/清缓存丢了）→ 服务端用
     /// 服务端持有的原始意图重新调 skill-propose。成功返回空串（卡片已就位）；失败返回文案，
     /// 调用方走文案兜底。
     /// </summary>
@@ -636,7 +636,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         // An empty handle returns a message right away with no server call. Callers treat any
         // non-empty return as failure text.
         if (string.IsNullOrEmpty(handleId)) return "这张卡缺少重新发起所需的信息，请重说一遍该操作";
-        // 归属校验用提议时所在的会话，而非当前会话（登记簿按提议时绑定——审查 R10-Warning2）
+        // 归属校验用提议时所在的会话，而非当前会话（登记簿按提议时绑定）
         string? boundSession = _actionCardSessionId;
         var (newCard, note) = await _serverlessApi.PostReproposeAsync(handleId, boundSession);
         // On failure the current card and its binding stay as they were.
@@ -658,9 +658,9 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// ZD-20260706-03 源头回写：显式关闭确认卡时（区别于 DismissActionCard —— 那只清队列）
+    /// 源头回写：显式关闭确认卡时（区别于 DismissActionCard —— 那只清队列）
     /// 回写服务端取消。仅对未过期且带 handle 的卡回写。
-    /// ZD-20260708-02：用提议时绑定的会话 ID 回写，缺省时用当前会话。
+    /// 用提议时绑定的会话 ID 回写，缺省时用当前会话。
     /// </summary>
     public void CancelActionCard()
     {

@@ -38,7 +38,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     private bool _reconnectAlertShown;
     private const int ReconnectAlertThreshold = 5; // 连续重连到此次数时提醒用户一次
 
-    // WS 重连二期 · P3 —— 会话流空窗防护参数
+    // 会话流空窗防护参数
     private const int StreamIdleTimeoutMs = 45_000;   // 流进行中且这么久无任何入站帧 → 判坏
     private const int StreamIdleTickMs = 5_000;       // Watchdog 巡检周期
     private const int StreamReconcileMinGapMs = 30_000; // 流沉默时的对账节流
@@ -68,11 +68,11 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         if (output > 0) SessionOutputTokens += output;
     }
 
-    // ===== 消息加载状态（P5：列表虚拟化 + 分页）=====
+    // ===== 消息加载状态（列表虚拟化 + 分页）=====
     private bool _isLoadingMessages;
     private bool _isLoadingMore;
     private bool _hasMoreMessages = true;
-    private int _lastRegisteredCapsCount = -1; // H2-Q11: 避免每次心跳都打日志
+    private int _lastRegisteredCapsCount = -1; // 避免每次心跳都打日志
     public bool IsLoadingMessages { get => _isLoadingMessages; set { _isLoadingMessages = value; OnPropertyChanged(nameof(IsLoadingMessages)); } }
     public bool IsLoadingMore { get => _isLoadingMore; set { _isLoadingMore = value; OnPropertyChanged(nameof(IsLoadingMore)); } }
     public bool HasMoreMessages { get => _hasMoreMessages; set { _hasMoreMessages = value; OnPropertyChanged(nameof(HasMoreMessages)); } }
@@ -129,7 +129,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
 
     public bool IsConnected => _connectionState == WsConnectionState.Connected;
 
-    // ===== AI 消息（uow-0501 新增：本地数据 + Thinking Steps + 确认卡）=====
+    // ===== AI 消息（本地数据 + Thinking Steps + 确认卡）=====
     public ObservableCollection<ChatMessage> Messages { get; } = new();
 
     /// <summary>当前 AI 回复的思维链集合（Markdown 正文保持纯粹，工具/编辑/命令操作统一归入折叠面板）</summary>
@@ -172,25 +172,25 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         }
     }
 
-    // uow-0501 P7 续：保持 ActionCard 状态独立字段（不走 Messages 集合），供 MainWindow 数据绑定
+    // 保持 ActionCard 状态独立字段（不走 Messages 集合），供 MainWindow 数据绑定
     private ActionCardData? _pendingActionCard;
     private string? _actionCardSessionId;
     public ActionCardData? PendingActionCard => (_pendingActionCard != null && _actionCardSessionId == CurrentSessionId) ? _pendingActionCard : null;
     public bool HasConfirmCard(string msgId) => _msgsWithConfirmCard.Contains(msgId);
 
-    // uow-0501 P3 T2-1b：上下文滑窗裁剪横幅（Services 层只暴露纯文本属性，UI 层自行包装）
+    // 上下文滑窗裁剪横幅（Services 层只暴露纯文本属性，UI 层自行包装）
     private string? _contextWarning;
     private string? _contextWarningRaw;
     public string? ContextWarning { get => _contextWarning; set { _contextWarning = value; OnPropertyChanged(nameof(ContextWarning)); } }
     public string? ContextWarningRaw { get => _contextWarningRaw; set { _contextWarningRaw = value; OnPropertyChanged(nameof(ContextWarningRaw)); } }
 
-    /// <summary>uow-0501 P5 TR-1：历史消息会话缓存 —— 切回上一个会话无需重新请求网络</summary>
+    /// <summary>历史消息会话缓存 —— 切回上一个会话无需重新请求网络</summary>
     private readonly Dictionary<string, List<ChatMessage>> _sessionCache = new();
     private readonly Dictionary<string, List<ThinkingStep>> _sessionThinkingCache = new();
     private readonly Dictionary<string, List<ContentBlock>> _sessionContentBlocksCache = new();
     private readonly Dictionary<string, DateTime> _sessionCacheTime = new(); // TTL 记录
 
-    /// <summary>I2: CONSTITUTION.md + MEMORY.md 合并注入缓存</summary>
+    /// <summary>CONSTITUTION.md + MEMORY.md 合并注入缓存</summary>
     private string _cachedMemoryContext = "";
     private DateTime _memoryFetchedAt = DateTime.MinValue;
     /// <summary>
@@ -218,7 +218,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     public readonly HashSet<string> StreamingSessionIds = new();
 
     /// <summary>
-    /// uow-v1.6.149：保存会话缓存
+    /// 保存会话缓存
     /// v1.7.138: 有在飞流会话时保留活快照；否则对所有气泡 EndStreaming
     /// </summary>
     internal void SaveSessionCache(string sessionId)
@@ -286,7 +286,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// uow-v1.6.149：恢复/初始化会话缓存，确保无残留 IsStreaming 气泡
+    /// 恢复/初始化会话缓存，确保无残留 IsStreaming 气泡
     /// v1.7.138: 无在飞流时对所有气泡调 EndStreaming 而非只动 Messages.Last()
     /// </summary>
     internal void RestoreSessionCache(string sessionId)
@@ -333,7 +333,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
         // merged into the restored blocks.
         _pendingInlineCards.Clear();
         _charsSinceCardQueued = 0;
-        // uow-v1.6.150：切换到无在飞流的会话时主动终态化所有气泡，
+        // 切换到无在飞流的会话时主动终态化所有气泡，
         // 防止快照里的气泡仍是 IsStreaming=true 导致切回后加载标志卡死
         if (!_activeStreams.ContainsKey(sessionId))
         {
@@ -423,7 +423,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
     }
 
     // =====================================================================
-    // WS 重连二期 · P3：会话流收尾
+    // 会话流收尾
     // =====================================================================
 
     /// <summary>
