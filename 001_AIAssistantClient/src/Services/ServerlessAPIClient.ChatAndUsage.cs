@@ -528,7 +528,7 @@ public partial class ServerlessAPIClient
             var resp = await _http.SendAsync(req);
             var body = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode)
-                return VipPackageFetchOutcome.Failure($"HTTP {(int)resp.StatusCode} {(body.Length > ImagePollBudgetSeconds ? body.Substring(0, ImagePollBudgetSeconds) : body)}");
+                return VipPackageFetchOutcome.Failure($"HTTP {(int)resp.StatusCode} {(body.Length > 300 ? body.Substring(0, 300) : body)}");
             return ParseActiveVipPackage(body);
         }
         catch (Exception ex)

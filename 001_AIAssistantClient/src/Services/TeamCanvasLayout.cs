@@ -286,7 +286,7 @@ public static class TeamCanvasLayout
         // no folder node to reassign them to.
         var fileNodes = looseFiles.Select(f => BuildFileNode(f.Node)).ToList();
         double innerW = fileNodes.Count > 0
-            ? Math.Ceiling(RowMaxWidth(fileNodes.Select(n => n.W).ToArray(), FILE_GAP, MAXCOLS_FILES_L1))
+            ? Math.Ceiling(RowMaxWidth(fileNodes.Select(n => n.W).ToArray(), FILE_GAP, MAXCOLS_HEADCARD))
             : Math.Ceiling(name.Length * TEXT_W + (count > 0 ? COUNT_W : 0));
         double headerW = innerW + REGION_PAD;
 
@@ -296,7 +296,7 @@ public static class TeamCanvasLayout
 
         double bodyH = childY, usedH = 0;
         if (fileNodes.Count > 0)
-            usedH = WrapItems(fileNodes, FILE_GAP, MAXCOLS_FILES_L1, true, childX, bodyH).usedH;
+            usedH = WrapItems(fileNodes, FILE_GAP, MAXCOLS_HEADCARD, true, childX, bodyH).usedH;
 
         double totalH = HEAD_MB + lineH_t + HEAD_MB + usedH + REGION_PAD_B + REGION_BORDER;
 

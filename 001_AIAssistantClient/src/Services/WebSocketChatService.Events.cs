@@ -211,7 +211,7 @@ public partial class WebSocketChatService : INotifyPropertyChanged
                 }
                 // The bubble is shown even when the message could not be found, so the user still
                 // sees the error.
-                _appState?.ShowBubble($"服务端异常：{err}", BubbleType.Error, StreamIdleTickMs);
+                _appState?.ShowBubble($"服务端异常：{err}", BubbleType.Error, 5000);
                 break;
 
             case "status":

@@ -415,9 +415,9 @@ public partial class WebSocketChatService : INotifyPropertyChanged
 
                 if (attempt < 3)
                 {
-                    // The first retry waits 2000 ms and the second waits StreamIdleTickMs. No wait
+                    // The first retry waits 2000 ms and the second waits 5000 ms. No wait
                     // follows the third attempt.
-                    var delay = attempt == 1 ? 2000 : StreamIdleTickMs;
+                    var delay = attempt == 1 ? 2000 : 5000;
                     Logger.Info($"[WebSocketChat] 🔁 retry attempt={attempt + 1} delay={delay}ms msgId={msgId.Substring(0, 8)}");
                     try
                     {

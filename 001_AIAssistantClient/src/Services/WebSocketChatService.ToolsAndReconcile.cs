@@ -241,7 +241,7 @@ namespace AIAssistantClient.Services
                     // need another 30 s gap, so a long stall queries the server at most about once
                     // every 30 s, not on every tick. Example: silent since t=0, first query at
                     // about t=50 s on the 5 s tick, next no earlier than t=80 s.
-                    if (now - stream.LastByteMs > 45000 && (lastReconcileMs <= 0 || now - lastReconcileMs > 30000))
+                    if (now - stream.LastByteMs > StreamIdleTimeoutMs && (lastReconcileMs <= 0 || now - lastReconcileMs > StreamReconcileMinGapMs))
                     {
                         lastReconcileMs = now;
                         await ReconcileIdleStreamAsync(sessionId, msgId, stream, ct);
