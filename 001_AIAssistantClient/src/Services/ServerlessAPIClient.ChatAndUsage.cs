@@ -476,10 +476,9 @@ public partial class ServerlessAPIClient
             var remaining = GetIntOrNull(data, "daily_force_remaining");
             var cny = ParseCny(data, "today_cny_used");
             var calls = data.TryGetProperty("today_call_count", out var tc) ? tc.GetInt32() : 0;
-            var stats = new TokenUsageStats(
+            return new TokenUsageStats(
                 usedForce, limit, remaining, cny, calls, isActive,
                 data.TryGetProperty("is_unlimited", out var un) && (un.ValueKind == JsonValueKind.True || un.ValueKind == JsonValueKind.False) ? un.GetBoolean() : null);
-            return stats;
         }
         catch (Exception ex)
         {

@@ -67,7 +67,7 @@ public partial class ServerlessAPIClient
             // GetInt32 throws on a non-integral number such as 12.5. The catch below turns that
             // into a null result for the whole estimate, not just a missing field.
             int? eff = data.TryGetProperty("estimatedForce", out var e) && e.ValueKind == JsonValueKind.Number
-                ? e.GetInt32() : (int?)null;
+                ? e.GetInt32() : null;
             // A missing or non-numeric discount falls back to 1.0, which means no discount.
             var discount = data.TryGetProperty("userDiscount", out var d) && d.ValueKind == JsonValueKind.Number
                 ? d.GetDouble() : 1.0;
@@ -80,7 +80,7 @@ public partial class ServerlessAPIClient
             string? billingMode = data.TryGetProperty("billingMode", out var bm) && bm.ValueKind == JsonValueKind.String
                 ? bm.GetString() : null;
             int? perSecForce = data.TryGetProperty("perSecondForce", out var psf) && psf.ValueKind == JsonValueKind.Number
-                ? psf.GetInt32() : (int?)null;
+                ? psf.GetInt32() : null;
             string? perSecCny = data.TryGetProperty("perSecondCny", out var psc) && psc.ValueKind == JsonValueKind.String
                 ? psc.GetString() : null;
             return new CostEstimate(eff, discount, estimable, billingMode, perSecForce, perSecCny);
@@ -159,7 +159,7 @@ public partial class ServerlessAPIClient
             // This method reads through GetDouble and casts, so a fractional value truncates (12.9
             // becomes 12) instead of throwing as in EstimateImageCostAsync.
             int? eff = data.TryGetProperty("estimatedForce", out var e) && e.ValueKind == JsonValueKind.Number
-                ? (int)e.GetDouble() : (int?)null;
+                ? (int)e.GetDouble() : null;
             // Missing numeric fields come back as 0, so a caller sees 0 multiple or 0×0 output and
             // no error.
             var multiple = data.TryGetProperty("multiple", out var mu) && mu.ValueKind == JsonValueKind.Number

@@ -367,7 +367,7 @@ namespace AIAssistantClient.Services
                     ExecutionCount = e.TryGetProperty("execution_count", out var ec) && ec.ValueKind == JsonValueKind.Number ? ec.GetInt32() : 0,
                     // None = 响应未带 execution_count；request 层判定它"少"必须看到这个 null，
                     // 否则服务端刚回写 next_run_time 的合法情况会被误判为把 count 置 0。
-                    KnownExecutionCount = e.TryGetProperty("execution_count", out var ecnt) && ecnt.ValueKind == System.Text.Json.JsonValueKind.Number ? ecnt.GetInt32() : (int?)null,
+                    KnownExecutionCount = e.TryGetProperty("execution_count", out var ecnt) && ecnt.ValueKind == System.Text.Json.JsonValueKind.Number ? ecnt.GetInt32() : null,
                     LastStatus = e.TryGetProperty("last_status", out var ls) ? ls.GetString() : null,
                     ExecutionTarget = e.TryGetProperty("execution_target", out var et) ? et.GetString() ?? "server" : "server",
                     DeviceId = e.TryGetProperty("device_id", out var did) ? did.GetString() : null,
