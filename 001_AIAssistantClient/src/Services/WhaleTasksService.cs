@@ -330,7 +330,7 @@ public partial class WhaleTasksService : ObservableObject
             Title = original.Title,
             ActionHint = "小鲸正在办…",
         };
-        OnUi(() => { _optSpawn[id] = ShNow(); OptimisticRunning.Add(card); });
+        OnUi(() => { _optSpawn[id] = ShanghaiNow(); OptimisticRunning.Add(card); });
 
         _ = Task.Run(async () =>
         {
@@ -411,7 +411,7 @@ public partial class WhaleTasksService : ObservableObject
     /// Spawn times are compared with finish times converted by WhaleTime.ToShanghai, so both use
     /// China Standard Time.
     /// </summary>
-    private static DateTime ShNow()
+    private static DateTime ShanghaiNow()
     {
         try
         {
