@@ -476,10 +476,9 @@ public partial class ServerlessAPIClient
             var remaining = GetIntOrNull(data, "daily_force_remaining");
             var cny = ParseCny(data, "today_cny_used");
             var calls = data.TryGetProperty("today_call_count", out var tc) ? tc.GetInt32() : 0;
-            var stats = new TokenUsageStats(
+            return new TokenUsageStats(
                 usedForce, limit, remaining, cny, calls, isActive,
                 data.TryGetProperty("is_unlimited", out var un) && (un.ValueKind == JsonValueKind.True || un.ValueKind == JsonValueKind.False) ? un.GetBoolean() : null);
-            return stats;
         }
         catch (Exception ex)
         {
@@ -528,7 +527,7 @@ public partial class ServerlessAPIClient
             var resp = await _http.SendAsync(req);
             var body = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode)
-                return VipPackageFetchOutcome.Failure($"HTTP {(int)resp.StatusCode} {(body.Length > ImagePollBudgetSeconds ? body.Substring(0, ImagePollBudgetSeconds) : body)}");
+                return VipPackageFetchOutcome.Failure($"HTTP {(int)resp.StatusCode} {(body.Length > 300 ? body.Substring(0, 300) : body)}");
             return ParseActiveVipPackage(body);
         }
         catch (Exception ex)
