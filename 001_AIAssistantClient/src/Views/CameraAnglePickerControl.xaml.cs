@@ -217,9 +217,9 @@ namespace AIAssistantClient.Views
             ProductSkewTransform.AngleY = -_livePitch * 0.3;
 
             // ── 相机图标 ──
-            double camRad2 = (90 - _liveAzimuth) * Math.PI / 180.0;
-            Canvas.SetLeft(CameraIcon, cx + Math.Cos(camRad2) * orbitHalfW - 7);
-            Canvas.SetTop(CameraIcon,  PhotoSize + Math.Sin(camRad2) * orbitHalfH - 7);
+            double camRad = (90 - _liveAzimuth) * Math.PI / 180.0;
+            Canvas.SetLeft(CameraIcon, cx + Math.Cos(camRad) * orbitHalfW - 7);
+            Canvas.SetTop(CameraIcon,  PhotoSize + Math.Sin(camRad) * orbitHalfH - 7);
 
             // ── 标签 ──
             AzimuthLabel.Text = AzimuthLabelFor(_liveAzimuth);

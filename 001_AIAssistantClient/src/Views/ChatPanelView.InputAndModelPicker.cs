@@ -121,11 +121,11 @@ namespace AIAssistantClient.Views
         private void UpdateSendBtn()
         {
             // 页面类会话未识别出 PageHint 时统一锁定
-            var _cs = GetSelectedConv();
+            var conv = GetSelectedConv();
             // A web conversation with no recognized page hint locks all input and shows the
             // lockout panel; the early return keeps the later enabling logic from undoing the
             // lock.
-            if (_cs != null && _cs.Kind == ConversationKind.Web && _appState.CurrentPageHint is null)
+            if (conv != null && conv.Kind == ConversationKind.Web && _appState.CurrentPageHint is null)
             {
                 WebLockoutPanel.Visibility = Visibility.Visible;
                 InputBox.IsEnabled = false;

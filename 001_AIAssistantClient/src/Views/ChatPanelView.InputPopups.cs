@@ -87,7 +87,7 @@ public partial class ChatPanelView
         if (!IsSupportedAttachmentPath(vm.FullPath)) return;  // 不认识的格式默认不送上去
         try
         {
-            var (bytes, mime, driveWarn) = await System.Threading.Tasks.Task.Run(() => ReadAttachmentForModel(vm.FullPath));
+            var (bytes, mime, _) = await System.Threading.Tasks.Task.Run(() => ReadAttachmentForModel(vm.FullPath));
             _pendingImages.Add(new PendingImageVm(bytes, mime, vm.Name, null, vm.FullPath, null, null, null));
             RefreshPendingImagesUI();
         }

@@ -143,7 +143,7 @@ public partial class ChatPanelView : UserControl
     private FrameworkElement BuildDatetimeControl(SceneParam p)
     {
         // 已有值拆成日期 + 时/分；没填：空
-        var d = ParsePanelDate(_skillParamValues.TryGetValue(p.Key, out var cur0) && cur0.Count > 0 ? cur0[0] : "");
+        var d = ParsePanelDate(_skillParamValues.TryGetValue(p.Key, out var cur) && cur.Count > 0 ? cur[0] : "");
         // With no stored value, the default date is shown faded (opacity 0.45) but is not stored.
         // The parameter still counts as missing until the user changes the date or the time.
         var shown = d ?? DefaultPanelDate();

@@ -235,10 +235,10 @@ public partial class ChatPanelView : UserControl
     /// <summary>桥接栏提示：本次可用动作；尚无动作时提示未握手。</summary>
     private static string ActionsTooltip(BrowserBridgeService bridge)
     {
-        var efective = bridge.EffectiveActions;
-        return efective.Count == 0
+        var effective = bridge.EffectiveActions;
+        return effective.Count == 0
             ? "尚未与扩展握手"
-            : "本次可用动作：" + string.Join("、", efective);
+            : "本次可用动作：" + string.Join("、", effective);
     }
 
     private void OnBrowserBridgeBind(object sender, RoutedEventArgs e)

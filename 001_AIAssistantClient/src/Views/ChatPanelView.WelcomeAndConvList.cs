@@ -251,9 +251,9 @@ namespace AIAssistantClient.Views
         private void ExpertBackBtn_Click(object sender, RoutedEventArgs e)
         {
             // An empty id raises no event, so listeners always receive a non-empty agent id.
-            var cid = (sender as Button)?.Tag as string ?? _appState.ActiveAgentId;
-            if (string.IsNullOrEmpty(cid)) return;
-            ExpertBackRequested?.Invoke(this, cid!);
+            var agentId = (sender as Button)?.Tag as string ?? _appState.ActiveAgentId;
+            if (string.IsNullOrEmpty(agentId)) return;
+            ExpertBackRequested?.Invoke(this, agentId!);
         }
 
         // 项目容器激活时显示「← 项目名」按钮，点击回到该项目的会话列表

@@ -492,7 +492,7 @@ namespace AIAssistantClient.Views
         private UIElement BuildSingleSourceRow()
         {
             // With no image chosen, the hint says the most recent image in this session is used.
-            var has = _pendingImages.Count;
+            var count = _pendingImages.Count;
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
             row.Children.Add(new TextBlock
             {
@@ -502,14 +502,14 @@ namespace AIAssistantClient.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Foreground = (Brush)FindResource("TextTertiaryBrush"),
             });
-            row.Children.Add(MakePickButton(has > 0 ? "重选" : "选图", () => PickImageForSlot(null)));
+            row.Children.Add(MakePickButton(count > 0 ? "重选" : "选图", () => PickImageForSlot(null)));
             row.Children.Add(new TextBlock
             {
-                Text = has > 0 ? $"已选 {has} 张" : "不选就用本会话里最近一张图",
+                Text = count > 0 ? $"已选 {count} 张" : "不选就用本会话里最近一张图",
                 FontSize = 11,
                 Margin = new Thickness(8, 0, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center,
-                Foreground = (Brush)FindResource(has > 0 ? "AccentBrush" : "TextTertiaryBrush"),
+                Foreground = (Brush)FindResource(count > 0 ? "AccentBrush" : "TextTertiaryBrush"),
             });
             return row;
         }

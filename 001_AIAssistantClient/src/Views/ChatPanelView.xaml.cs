@@ -300,11 +300,11 @@ public partial class ChatPanelView : UserControl
         int itemIndex = -1;
         // The lookup runs on the displayed view-model list. A message that isn't in that list is
         // logged and skipped.
-        if (MessageList.ItemsSource is MessageVmCollection coll0)
+        if (MessageList.ItemsSource is MessageVmCollection coll)
         {
-            for (int i = 0; i < coll0.Count; i++)
+            for (int i = 0; i < coll.Count; i++)
             {
-                if (coll0[i].Id == id)
+                if (coll[i].Id == id)
                 {
                     itemIndex = i;
                     break;

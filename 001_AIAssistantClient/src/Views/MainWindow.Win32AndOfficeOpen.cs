@@ -46,7 +46,7 @@ public partial class MainWindow
     private static readonly System.Windows.Media.SolidColorBrush InactiveBg = System.Windows.Media.Brushes.Transparent;
 
     /// <summary>Re-fits the CloudPC side panel, then clears the pending flag.</summary>
-    private void OnContext2SettledCloudPcRefit()
+    private void RunQueuedCloudPcRefit()
     {
         // The pending flag is cleared even if the refit throws, so a later refit request is not
         // blocked forever.

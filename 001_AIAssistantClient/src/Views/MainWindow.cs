@@ -427,10 +427,10 @@ public partial class MainWindow : Window
     private void QueueCloudPcRefit()
     {
         if (_cloudPcRefitPending) return;
-        // The flag is set before queueing; OnContext2SettledCloudPcRefit clears it, or later refits never
+        // The flag is set before queueing; RunQueuedCloudPcRefit clears it, or later refits never
         // run.
         _cloudPcRefitPending = true;
-        Dispatcher.InvokeAsync(OnContext2SettledCloudPcRefit, DispatcherPriority.Loaded);
+        Dispatcher.InvokeAsync(RunQueuedCloudPcRefit, DispatcherPriority.Loaded);
     }
 
     private bool IsSidePanelShowing() => SidePanelRouter.IsContainerShowing(CurrentSidePanelOwner());
