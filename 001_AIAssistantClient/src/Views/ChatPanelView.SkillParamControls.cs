@@ -129,7 +129,7 @@ public partial class ChatPanelView : UserControl
         {
             Text = hint,
             FontSize = 11,
-            Height = ArtifactFadeHeight,
+            Height = 22,
             VerticalAlignment = VerticalAlignment.Center,
             Foreground = (Brush)FindResource("TextTertiaryBrush"),
         };

@@ -617,7 +617,7 @@ public partial class ChatPanelView : UserControl
 
     private void AnimateInputCardBorder(Color to)
     {
-        var anim = new ColorAnimation(to, new Duration(TimeSpan.FromMilliseconds(InputMaxHeightNormal)))  // 复用 180ms
+        var anim = new ColorAnimation(to, new Duration(TimeSpan.FromMilliseconds(180)))
         {
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         };

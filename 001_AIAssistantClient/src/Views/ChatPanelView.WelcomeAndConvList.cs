@@ -448,8 +448,8 @@ namespace AIAssistantClient.Views
         {
             var icon = new Border
             {
-                Width = ArtifactFadeHeight,
-                Height = ArtifactFadeHeight,
+                Width = 22,
+                Height = 22,
                 CornerRadius = new CornerRadius(5),
                 Background = new System.Windows.Media.SolidColorBrush(iconColor),
                 Margin = new Thickness(0, 0, 8, 0),

@@ -154,8 +154,8 @@ public partial class ChatPanelView
             {
                 content.Children.Add(new Border
                 {
-                    Width = RailMaxW,
-                    Height = RailMaxW,
+                    Width = 18,
+                    Height = 18,
                     CornerRadius = new CornerRadius(9),
                     Margin = new Thickness(0, 0, 8, 0),
                     Background = isPrimary
