@@ -148,7 +148,7 @@ public partial class ChatPanelView
         // ≤5 项时铺满；> 5 项露出第 6 行前沿提示可滚动，并用料带提示后续内容。
         ArtifactsScroll.UpdateLayout();
         MeasureArtifactRowHeight();
-        if (items.Count <= 5)
+        if (items.Count <= ArtifactVisibleRowCap)
         {
             ArtifactsScroll.ClearValue(FrameworkElement.HeightProperty);
             ArtifactsScrim.Visibility = Visibility.Collapsed;
@@ -157,7 +157,7 @@ public partial class ChatPanelView
         {
             // Five full rows plus a sliver of the sixth. For example, 40-pixel rows give 5 × 40 +
             // ArtifactPeekHeight.
-            ArtifactsScroll.Height = _artifactRowHeight * 5 + ArtifactPeekHeight;
+            ArtifactsScroll.Height = _artifactRowHeight * ArtifactVisibleRowCap + ArtifactPeekHeight;
             ArtifactsScrim.Visibility = Visibility.Visible;
             UpdateArtifactsScrim();
         }
@@ -357,7 +357,7 @@ public partial class ChatPanelView
         // 有历史消息时，置顶「带后续操作」的技能
         if (_chat.Messages.Count > 0)
             matched = matched.OrderByDescending(i => i.PostAction).ToList();
-        var items = matched.Take(8)
+        var items = matched.Take(SlashLimit)
             .Select(i => new SlashSkillVm(i, _slashLoadedScope))
             .ToList();
         SlashList.ItemsSource = items;

@@ -432,7 +432,7 @@ namespace AIAssistantClient.Views
 
         /// <summary>enum 不定宽:少量短选项就内联平分整行,选项多或标签长就折回下拉框。</summary>
         private static bool ShouldInlineEnum(SceneParam p) =>
-            p.Control == "enum" && p.Options is { Count: > 0 } opts && opts.Count <= 5 &&
+            p.Control == "enum" && p.Options is { Count: > 0 } opts && opts.Count <= InlineEnumMaxOptions &&
             opts.All(o => (o.Label ?? "").Length <= InlineEnumMaxLabelChars) &&
             opts.Sum(o => (o.Label ?? "").Length) <= InlineEnumMaxTotalChars;
 

@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         // an interrupted animation, so a reversal continues from where it is instead of jumping.
         SidebarCol.Width = new GridLength(current);
 
-        var anim = new DoubleAnimation(current, target, TimeSpan.FromMilliseconds(160))
+        var anim = new DoubleAnimation(current, target, TimeSpan.FromMilliseconds(SidebarAnimMs))
         {
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut }
         };
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         var fade = new DoubleAnimation
         {
             To = collapsing ? 0 : 1,
-            Duration = TimeSpan.FromMilliseconds(160),
+            Duration = TimeSpan.FromMilliseconds(SidebarAnimMs),
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut }
         };
         // The fade has no From value, so it starts from the current opacity, even halfway through
