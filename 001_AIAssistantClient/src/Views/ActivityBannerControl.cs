@@ -909,7 +909,7 @@ namespace AIAssistantClient.Views
             };
             panel.Children.Add(tb);
 
-            ((FrameworkElement)panel).HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+            panel.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             return panel;
         }
 

@@ -479,14 +479,13 @@ namespace AIAssistantClient.Views
             Grid.SetColumn(check, 2);
             grid.Children.Add(check);
 
-            var container = new Border
+            return new Border
             {
                 Padding = new Thickness(10, 7, 10, 7),
                 Margin = new Thickness(0, 1, 0, 1),
                 Background = Brushes.Transparent,
                 Child = grid
             };
-            return container;
         }
 
         private void ToggleThinking(bool on)

@@ -282,8 +282,7 @@ public partial class ChatPanelView
 
     private void OpenArtifact(ArtifactRowVm vm)
     {
-        var url = vm.Url;
-        ExternalLink.Open(url);
+        ExternalLink.Open(vm.Url);
     }
 
     #endregion

@@ -353,7 +353,7 @@ namespace AIAssistantClient.Views
                 SidebarPanel.Width = 0;
                 SidebarSplitterColumn.Width = new System.Windows.GridLength(0);
                 _sidebarVisible = false;
-                ((System.Windows.Controls.ContentControl)BtnToggleSidebar).Content = "\uEF15";
+                BtnToggleSidebar.Content = "\uEF15";
                 BtnToggleSidebar.ToolTip = "展开侧边栏";
             }
             else
@@ -385,7 +385,7 @@ namespace AIAssistantClient.Views
                 anim.Completed += (_, _) => { SidebarSplitterColumn.Width = new System.Windows.GridLength(0); };
                 SidebarPanel.BeginAnimation(FrameworkElement.WidthProperty, anim);
                 _sidebarVisible = false;
-                ((System.Windows.Controls.ContentControl)BtnToggleSidebar).Content = "\uEF15";
+                BtnToggleSidebar.Content = "\uEF15";
                 BtnToggleSidebar.ToolTip = "展开侧边栏";
                 BtnToggleSidebar.Background = System.Windows.Media.Brushes.Transparent;
                 // 折叠态：显示工具栏上的「新建对话」按钮
@@ -399,7 +399,7 @@ namespace AIAssistantClient.Views
                     _lastSidebarWidth > 0 ? _lastSidebarWidth : 240, dur) { EasingFunction = ease };
                 SidebarPanel.BeginAnimation(FrameworkElement.WidthProperty, anim);
                 _sidebarVisible = true;
-                ((System.Windows.Controls.ContentControl)BtnToggleSidebar).Content = "\uE89F";
+                BtnToggleSidebar.Content = "\uE89F";
                 BtnToggleSidebar.ToolTip = "折叠侧边栏";
                 BtnToggleSidebar.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["SurfaceDimBrush"];
                 BtnNewConvToolbar.Visibility = Visibility.Collapsed;

@@ -303,7 +303,7 @@ public partial class MainWindow : Window
         var center = new MyProjectsCenterControl(
             _container, _convService, _appState, _chat,
             ct => companyProjects.LoadAsync(ct),
-            path => { var web = _projectsWebControl ??= CreateEmbeddedWebControl(EmbeddedWebSite.Projects, null); web.OpenPath(path, false); return (FrameworkElement)web; },
+            path => { var web = _projectsWebControl ??= CreateEmbeddedWebControl(EmbeddedWebSite.Projects, null); web.OpenPath(path, false); return web; },
             ct => companyProjects.LoadOverdueTodosAsync(ct));
         center.SessionSelected += (_, conv) => OpenConversationFromSidebar(conv);
         center.SessionCreated += (_, conv) => OpenConversationFromSidebar(conv);
