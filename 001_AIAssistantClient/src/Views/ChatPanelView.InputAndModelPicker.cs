@@ -195,7 +195,7 @@ namespace AIAssistantClient.Views
             _ = SendMessageCoreAsync();
         }
 
-        // ============ 模型切换（方案 C：chip + 气泡菜单）============
+        // ============ 模型切换（chip + 气泡菜单）============
         // 会话的有效 model：优先取会话自身的 model，否则使用用户在空会话里
         //（还没有消息/会话记录）刚选的 model。
 

@@ -28,7 +28,7 @@ public partial class ChatPanelView
     };
 
     /// <summary>
-    /// 自动行（D19）：选中时 = 清空覆盖回到跟随模式。
+    /// 自动行：选中时 = 清空覆盖回到跟随模式。
     /// 专家 = 员工卡片（"专家默认"）；个人 = 产品首页句（"自动选择"）。
     /// </summary>
     private FrameworkElement BuildAutoRow(bool selected)
@@ -67,7 +67,7 @@ public partial class ChatPanelView
 
         // 中：主标题 + 副标题
         // 专家 = 员工卡片（"专家默认"，跟随所选专家默认）；
-        // 个人 = 产品首页句（"自动选择"，D19）。
+        // 个人 = 产品首页句（"自动选择"）。
         var isExpert = IsExpertSession;
         var textColumn = new StackPanel
         {
@@ -194,7 +194,7 @@ public partial class ChatPanelView
         Grid.SetColumn(namePanel, 1);
         row.Children.Add(namePanel);
 
-        // 右：仅选中态 accent ✓（整行单击即切换 D13）
+        // 右：仅选中态 accent ✓（整行单击即切换）
         if (selected)
         {
             var check = new TextBlock
@@ -304,7 +304,7 @@ public partial class ChatPanelView
 
     private void SelectModel(string model)
     {
-        // D13：single-click-select（整行即选中并立即关闭）
+        // single-click-select（整行即选中并立即关闭）
         ModelPickerPopup.IsOpen = false;
         // With a live session the choice is applied at once; an empty model clears the override
         // back to follow mode, and the pending selection is dropped so a later session change

@@ -61,7 +61,7 @@ namespace AIAssistantClient.Views
         private readonly Dictionary<string, PendingImageVm> _skillSlotImages = new();
         // 每个文件参数绑定的绝对路径列表（同一参数可有多个文件）
         private readonly Dictionary<string, List<string>> _skillParamValues = new();
-        // S1.17：plus 菜单上传的附件（按绝对路径去重）。界面上挂为参数"文件"标签的子 chip；
+        // plus 菜单上传的附件（按绝对路径去重）。界面上挂为参数"文件"标签的子 chip；
         // 发送时并入 file_paths、不生成飞书文档链接——和技能槽图片的本地路径语义完全一致。
         private readonly Dictionary<string, PendingImageVm> _panelFileAttachments = new();
         // 技能面板用的参数值预填（字段编码 → 值）。面板是"被召唤"时才构造的，而触发技能

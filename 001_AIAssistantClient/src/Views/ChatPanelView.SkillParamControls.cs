@@ -35,7 +35,7 @@ public partial class ChatPanelView : UserControl
         foreach (var o in options)
         {
             var isOn = current == o.Value;
-            var b = new Button                  // 2.0.36：共用「芯片」样式（ChipToggleButtonStyle）
+            var b = new Button                  // 共用「芯片」样式（ChipToggleButtonStyle）
             {
                 Style = (Style)FindResource("ChipToggleButtonStyle"),
                 Content = new TextBlock

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         _api = api;
         _updateService = updateService;
         _config = config;
-        // WebChat 3.0 收尾：设置里切 pref ⇒ 侧栏/宿主形态随之切（终稿）
+        // 设置里切 pref ⇒ 侧栏/宿主形态随之切
         _config.WebChatModeChanged += () => _ = Dispatcher.InvokeAsync(() =>
         {
             _webChatSkills.CancelSelection();
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
             if (_activeTab == NavTab.Chat) SelectTab(NavTab.Chat);
         });
         OfficeEditorRegistry.Configure(config);
-        // Office 编辑壳三通道接线（DDD-06, E3.Q4）：聊天外链入口 / 回话叙事路由 / 开删清理。
+        // Office 编辑壳三通道接线：聊天外链入口 / 回话叙事路由 / 开删清理。
         OfficeEditorRegistry.OpenInChatRequested = OpenOfficeFromLinkAsync;   // 拒绝原因与深链一样弹气泡
         OfficeEditorRegistry.Conversations = convService;
         OfficeEditorRegistry.AppState = appState;
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
                 convService.SwitchConversation(target);
             _chatPanel.FocusChatInput();
         };
-        // 右侧面板「文件壳」的「关闭」须可否决（DDD-05 裁决：Office 必须实际关闭成功才让路）。
+        // 右侧面板「文件壳」的「关闭」须可否决（Office 必须实际关闭成功才让路）。
         SidePanelRouter.BeforeCloseFile = OfficeEditorRegistry.ClosePathAsync;
         _swissPptService = swissPptService;
         _oauthManager = oauthManager;
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
             if (args.PropertyName == nameof(WebSocketChatService.CurrentSessionId))
                 _webChatSkills.CancelSelection();
             // web-chat 模式下，内嵌 ai-assistant-web 的当前对话也跟着切（对话切换是独立选择，不复用 NavigateToSessionAsync）
-            // 反向同步见 WebSiteChatControl.OnHostSessionChanged（DDD-09 裁决 2）
+            // 反向同步见 WebSiteChatControl.OnHostSessionChanged
             if (args.PropertyName == nameof(WebSocketChatService.CurrentSessionId)
                 && _activeTab == NavTab.Chat && UseWebChat && _webChatControl != null)
                 _ = Dispatcher.InvokeAsync(() => _webChatControl.NavigateToSessionAsync(_chat.CurrentSessionId));
@@ -167,13 +167,13 @@ public partial class MainWindow : Window
         _personaDelegate.BadgeChanged += () => _ = Dispatcher.InvokeAsync(() =>
         {
             _sidebar?.SetPersonaBadge(_personaDelegate.Total);
-            UpdateTaskbarBadge();   // M4：app 角标内含委派未读（DDD-L §3.3）
+            UpdateTaskbarBadge();   // app 角标内含委派未读
         });
         _personaDelegate.OpenWebRequested += path => _ = Dispatcher.InvokeAsync(() => OpenPersonaWeb(path));
         _personaDelegate.WebChanged += m => _ = Dispatcher.InvokeAsync(() => ForwardPersonaChanged(m));
         _chat.TodoWebChanged += payload => _ = Dispatcher.InvokeAsync(() => ForwardTodoChanged(payload));
         _cloudDocAuth = cloudDocAuth;
-        // 文档 chip 点击 → 独立窗口；副作用在此（消费方），InboxService 保持纯缓存（裁决 10）
+        // 文档 chip 点击 → 独立窗口；副作用在此（消费方），InboxService 保持纯缓存
         _docInbox.OpenDocRequested += (_, t) => _ = Dispatcher.InvokeAsync(() =>
             CloudDocWindow.Open(t.DocId, _config, _cloudDocAuth, null, t.ThreadId, t.BlockId));
         _docInbox.MentionPushed += () => _ = Dispatcher.InvokeAsync(() => ForwardDocInboxChanged("mention"));
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
             Dispatcher.InvokeAsync(UpdateLoginOverlay);
             Dispatcher.InvokeAsync(UpdateUserDisplay);
             if (!authenticated)
-                _webChatSkills.Clear();   // 登出清胶囊（4.0 §3.4.3）
+                _webChatSkills.Clear();   // 登出清胶囊
             // Re-apply nav feature gating: refreshes App/experts visibility and reroutes if active view is hidden.
             Dispatcher.InvokeAsync(() =>
             {
@@ -262,9 +262,9 @@ public partial class MainWindow : Window
 
         _qrManager.StateChanged += () => _ = Dispatcher.InvokeAsync(OnLoginQRStateChanged);
 
-        // 冷启动：登录态恢复产生的寻址检测会在窗口构造「之前」就跑完（PING_M3 §7.⑨，AppInitializer），
-        // 当时这订阅还不存在，AuthenticationChanged 不会再为「已认证」这一事实补发一次 —— 会话大厅因此永远空着
-        // （大厅修复同批）。构造时若已认证，主动补跑一次认证流程。
+        // 冷启动：登录态恢复产生的寻址检测会在窗口构造「之前」就跑完（AppInitializer），
+        // 当时这订阅还不存在，AuthenticationChanged 不会再为「已认证」这一事实补发一次 —— 会话大厅因此永远空着。
+        // 构造时若已认证，主动补跑一次认证流程。
         if (_appState.IsAuthenticated)
             _ = Dispatcher.InvokeAsync(async () => await OnAuthenticatedAsync());
 
@@ -313,9 +313,9 @@ public partial class MainWindow : Window
                 SelectTab(NavTab.Chat);
                 await _chatPanel.PrefillDraftAsync(draft);
             });
-        // 设计中心网页化 4.1 §4 批次 C：onNavigate(make) → 切到侧栏内嵌的大网页（独立三栏，与原生右栏脱钩）
+        // onNavigate(make) → 切到侧栏内嵌的大网页（独立三栏，与原生右栏脱钩）
         _appState.NavigateToDesignWebRequested += (_, target) =>
-            Dispatcher.InvokeAsync(() => { OpenDesignWeb(target); BringSelfToFront(); }); // 4.2 §3.4 置前零参
+            Dispatcher.InvokeAsync(() => { OpenDesignWeb(target); BringSelfToFront(); }); // 置前零参
         _appState.OpenAssetLibraryRequested += (_, path) =>
             Dispatcher.InvokeAsync(() => OpenAssetLibraryWeb(path));
         _appState.NavigateToTabRequested += (_, tab) =>
@@ -326,21 +326,21 @@ public partial class MainWindow : Window
                 switch ((tab ?? "").ToLowerInvariant())
                 {
                     case "design":
-                        // 设计中心网页化 4.1 §4 批次 E：顶层设计 Tab 即新设计 web，按当前活跃会话交接启动
+                        // 顶层设计 Tab 即新设计 web，按当前活跃会话交接启动
                         if (!_appState.TryNavigateToDesign(new DesignNavTarget()))
                             SelectTab(NavTab.Design);
                         break;
-                    case "designweb": SelectTab(NavTab.DesignWeb); break;    // 批次 C：独立侧栏设计（后门保留，不在侧栏 pinTabs 暴露）
+                    case "designweb": SelectTab(NavTab.DesignWeb); break;    // 独立侧栏设计（后门保留，不在侧栏 pinTabs 暴露）
                     case "chat": SelectTab(NavTab.Chat); break;
-                    case "whale": case "tasks": OpenWhaleWeb(null); break;   // 「我的任务」独立窗口（2099）
+                    case "whale": case "tasks": OpenWhaleWeb(null); break;   // 「我的任务」独立窗口
                     case "data": SelectTab(NavTab.Data); break;
                     case "my-todos": SelectTab(NavTab.Projects); _projectsCenter?.SelectMyTodos(); break;
                     case "usage": SelectTab(NavTab.Usage); break;
                     case "office": SelectTab(NavTab.Office); break;
                     case "canvas":
-                        // 鲸宝 canvas_analysis 完成确认按钮（设计中心网页化 4.1 批次 D）
+                        // 鲸宝 canvas_analysis 完成确认按钮
                         if (!_appState.TryNavigateToDesign(new DesignNavTarget(Page: "teamSpace")))
-                            SelectTab(NavTab.Design);   // 批次 E：teamSpace 经共享设计网页查看（顶层设计 Tab）
+                            SelectTab(NavTab.Design);   // teamSpace 经共享设计网页查看（顶层设计 Tab）
                         break;
                     case "prefs":
                     case "settings": SelectTab(NavTab.Prefs); break;
@@ -378,7 +378,7 @@ public partial class MainWindow : Window
         ThemeManager.Shared.DarkModeChanged += isDark => Dispatcher.InvokeAsync(() =>
         {
             UpdateNavHighlight();
-            // A.Q4：Mica 重绘必须跟随深色开关（配置/OS 主题均可触发）
+            // Mica 重绘必须跟随深色开关（配置/OS 主题均可触发）
             if (_micaEnabled)
                 WindowBackdrop.SyncDarkMode(this, isDark);
         });
@@ -386,7 +386,7 @@ public partial class MainWindow : Window
         // Reconcile PENDING design results whenever window regains focus
         Activated += (_, _) => { _ = _designService.ReconcilePendingResultsAsync(); };
 
-        // v2.2.29 修（2026-08-16 实杀证据）：窗口激活时若对话列表距上拉已陈旧就重拉 —— 修「长时间运行中本地
+        // 窗口激活时若对话列表距上拉已陈旧就重拉 —— 修「长时间运行中本地
         // 重拉终身失效」的失联。激活触发（覆盖「隔夜/长睡后开窗口」）由 ExpertService.ReloadOnActivateIfStale
         // 内部节流（开窗自触发 ~覆盖冷启动未登录拉）；只竖亮信号，视图可见性与重复 Refresh 已在 Service 内把守。
         Activated += (_, _) =>
@@ -395,8 +395,8 @@ public partial class MainWindow : Window
                 _expertService.ReloadOnActivateIfStale();
         };
 
-        // 云文档 2.0（DDD-09 裁决 6）：激活 = web-chat「激活资源通知」→ 未读态移除。
-        // 推送（裁决 7，E3 U7 实测达成）：扇出给专家「产品文档与通知」根节点 web（活跃网页激活收件/获焦上报 →
+        // 激活 = web-chat「激活资源通知」→ 未读态移除。
+        // 推送：扇出给专家「产品文档与通知」根节点 web（活跃网页激活收件/获焦上报 →
         // peek）+ Office 壳（OfficeEditorRegistry）+ 文档 chip 面板；resume 统一走 2s FocusResumeGate，不补抖。
         Activated += (_, _) =>
         {
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
             // skipped.
             if (!_personaResume.ShouldPush(TimeSpan.FromMilliseconds(Environment.TickCount64))) return;
             ForwardPersonaChanged(PersonaChangedMessage.Resume());
-            // E4.Q5：resume 补发也要重拉角标，idle 闲置后冷度若已超 HOT 5min 则重拉一次
+            // resume 补发也要重拉角标，idle 闲置后冷度若已超 HOT 5min 则重拉一次
             if (_appState.IsAuthenticated && _appState.FeatureConfig.IsEnabled("tab_self_persona"))
                 _personaDelegate.RefreshBadgeAsync();
         };
