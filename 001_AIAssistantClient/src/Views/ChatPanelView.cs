@@ -339,7 +339,7 @@ namespace AIAssistantClient.Views
                         FontSize = 9,
                         Foreground = (Brush)FindResource("TextTertiaryBrush"),
                     },
-                    Width = RailMaxW, Height = RailMaxW, Padding = new Thickness(0),
+                    Width = 18, Height = 18, Padding = new Thickness(0),
                     BorderThickness = new Thickness(0),
                     Background = Brushes.Transparent,
                     Cursor = Cursors.Hand,
@@ -361,7 +361,7 @@ namespace AIAssistantClient.Views
                     FontSize = 9,
                     Foreground = (Brush)FindResource("TextTertiaryBrush"),
                 },
-                Width = RailMaxW, Height = RailMaxW, Padding = new Thickness(0),
+                Width = 18, Height = 18, Padding = new Thickness(0),
                 BorderThickness = new Thickness(0),
                 Background = Brushes.Transparent,
                 Cursor = Cursors.Hand,
@@ -432,7 +432,7 @@ namespace AIAssistantClient.Views
 
         /// <summary>enum 不定宽:少量短选项就内联平分整行,选项多或标签长就折回下拉框。</summary>
         private static bool ShouldInlineEnum(SceneParam p) =>
-            p.Control == "enum" && p.Options is { Count: > 0 } opts && opts.Count <= 5 &&
+            p.Control == "enum" && p.Options is { Count: > 0 } opts && opts.Count <= InlineEnumMaxOptions &&
             opts.All(o => (o.Label ?? "").Length <= InlineEnumMaxLabelChars) &&
             opts.Sum(o => (o.Label ?? "").Length) <= InlineEnumMaxTotalChars;
 
@@ -492,7 +492,7 @@ namespace AIAssistantClient.Views
         private UIElement BuildSingleSourceRow()
         {
             // With no image chosen, the hint says the most recent image in this session is used.
-            var has = _pendingImages.Count;
+            var count = _pendingImages.Count;
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
             row.Children.Add(new TextBlock
             {
@@ -502,14 +502,14 @@ namespace AIAssistantClient.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Foreground = (Brush)FindResource("TextTertiaryBrush"),
             });
-            row.Children.Add(MakePickButton(has > 0 ? "重选" : "选图", () => PickImageForSlot(null)));
+            row.Children.Add(MakePickButton(count > 0 ? "重选" : "选图", () => PickImageForSlot(null)));
             row.Children.Add(new TextBlock
             {
-                Text = has > 0 ? $"已选 {has} 张" : "不选就用本会话里最近一张图",
+                Text = count > 0 ? $"已选 {count} 张" : "不选就用本会话里最近一张图",
                 FontSize = 11,
                 Margin = new Thickness(8, 0, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center,
-                Foreground = (Brush)FindResource(has > 0 ? "AccentBrush" : "TextTertiaryBrush"),
+                Foreground = (Brush)FindResource(count > 0 ? "AccentBrush" : "TextTertiaryBrush"),
             });
             return row;
         }

@@ -35,7 +35,7 @@ public partial class ChatPanelView : UserControl
         foreach (var o in options)
         {
             var isOn = current == o.Value;
-            var b = new Button                  // 2.0.36：共用「芯片」样式（ChipToggleButtonStyle）
+            var b = new Button                  // 共用「芯片」样式（ChipToggleButtonStyle）
             {
                 Style = (Style)FindResource("ChipToggleButtonStyle"),
                 Content = new TextBlock
@@ -129,7 +129,7 @@ public partial class ChatPanelView : UserControl
         {
             Text = hint,
             FontSize = 11,
-            Height = ArtifactFadeHeight,
+            Height = 22,
             VerticalAlignment = VerticalAlignment.Center,
             Foreground = (Brush)FindResource("TextTertiaryBrush"),
         };
@@ -143,7 +143,7 @@ public partial class ChatPanelView : UserControl
     private FrameworkElement BuildDatetimeControl(SceneParam p)
     {
         // 已有值拆成日期 + 时/分；没填：空
-        var d = ParsePanelDate(_skillParamValues.TryGetValue(p.Key, out var cur0) && cur0.Count > 0 ? cur0[0] : "");
+        var d = ParsePanelDate(_skillParamValues.TryGetValue(p.Key, out var cur) && cur.Count > 0 ? cur[0] : "");
         // With no stored value, the default date is shown faded (opacity 0.45) but is not stored.
         // The parameter still counts as missing until the user changes the date or the time.
         var shown = d ?? DefaultPanelDate();

@@ -121,11 +121,11 @@ namespace AIAssistantClient.Views
         private void UpdateSendBtn()
         {
             // 页面类会话未识别出 PageHint 时统一锁定
-            var _cs = GetSelectedConv();
+            var conv = GetSelectedConv();
             // A web conversation with no recognized page hint locks all input and shows the
             // lockout panel; the early return keeps the later enabling logic from undoing the
             // lock.
-            if (_cs != null && _cs.Kind == ConversationKind.Web && _appState.CurrentPageHint is null)
+            if (conv != null && conv.Kind == ConversationKind.Web && _appState.CurrentPageHint is null)
             {
                 WebLockoutPanel.Visibility = Visibility.Visible;
                 InputBox.IsEnabled = false;
@@ -195,7 +195,7 @@ namespace AIAssistantClient.Views
             _ = SendMessageCoreAsync();
         }
 
-        // ============ 模型切换（方案 C：chip + 气泡菜单）============
+        // ============ 模型切换（chip + 气泡菜单）============
         // 会话的有效 model：优先取会话自身的 model，否则使用用户在空会话里
         //（还没有消息/会话记录）刚选的 model。
 
@@ -479,14 +479,13 @@ namespace AIAssistantClient.Views
             Grid.SetColumn(check, 2);
             grid.Children.Add(check);
 
-            var container = new Border
+            return new Border
             {
                 Padding = new Thickness(10, 7, 10, 7),
                 Margin = new Thickness(0, 1, 0, 1),
                 Background = Brushes.Transparent,
                 Child = grid
             };
-            return container;
         }
 
         private void ToggleThinking(bool on)

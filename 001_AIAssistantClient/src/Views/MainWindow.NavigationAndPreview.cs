@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         // an interrupted animation, so a reversal continues from where it is instead of jumping.
         SidebarCol.Width = new GridLength(current);
 
-        var anim = new DoubleAnimation(current, target, TimeSpan.FromMilliseconds(160))
+        var anim = new DoubleAnimation(current, target, TimeSpan.FromMilliseconds(SidebarAnimMs))
         {
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut }
         };
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         var fade = new DoubleAnimation
         {
             To = collapsing ? 0 : 1,
-            Duration = TimeSpan.FromMilliseconds(160),
+            Duration = TimeSpan.FromMilliseconds(SidebarAnimMs),
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut }
         };
         // The fade has no From value, so it starts from the current opacity, even halfway through
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
         var center = new MyProjectsCenterControl(
             _container, _convService, _appState, _chat,
             ct => companyProjects.LoadAsync(ct),
-            path => { var web = _projectsWebControl ??= CreateEmbeddedWebControl(EmbeddedWebSite.Projects, null); web.OpenPath(path, false); return (FrameworkElement)web; },
+            path => { var web = _projectsWebControl ??= CreateEmbeddedWebControl(EmbeddedWebSite.Projects, null); web.OpenPath(path, false); return web; },
             ct => companyProjects.LoadOverdueTodosAsync(ct));
         center.SessionSelected += (_, conv) => OpenConversationFromSidebar(conv);
         center.SessionCreated += (_, conv) => OpenConversationFromSidebar(conv);

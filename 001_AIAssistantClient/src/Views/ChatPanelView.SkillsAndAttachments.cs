@@ -235,10 +235,10 @@ public partial class ChatPanelView : UserControl
     /// <summary>桥接栏提示：本次可用动作；尚无动作时提示未握手。</summary>
     private static string ActionsTooltip(BrowserBridgeService bridge)
     {
-        var efective = bridge.EffectiveActions;
-        return efective.Count == 0
+        var effective = bridge.EffectiveActions;
+        return effective.Count == 0
             ? "尚未与扩展握手"
-            : "本次可用动作：" + string.Join("、", efective);
+            : "本次可用动作：" + string.Join("、", effective);
     }
 
     private void OnBrowserBridgeBind(object sender, RoutedEventArgs e)
@@ -617,7 +617,7 @@ public partial class ChatPanelView : UserControl
 
     private void AnimateInputCardBorder(Color to)
     {
-        var anim = new ColorAnimation(to, new Duration(TimeSpan.FromMilliseconds(InputMaxHeightNormal)))  // 复用 180ms
+        var anim = new ColorAnimation(to, new Duration(TimeSpan.FromMilliseconds(180)))
         {
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         };
