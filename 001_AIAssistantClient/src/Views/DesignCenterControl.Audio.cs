@@ -83,7 +83,7 @@ public partial class DesignCenterControl
             {
                 // The chip is removed by URL, not by its captured index, because the list may have
                 // shifted since this chip was built.
-                int idx = _audioRefs.FindIndex(x => x.FileId == url);
+                int idx = _audioRefs.FindIndex(x => x.Url == url);
                 if (idx >= 0) _audioRefs.RemoveAt(idx);
                 RebuildAudioRefList();
                 RefreshGenerateButton();
@@ -527,13 +527,13 @@ public partial class DesignCenterControl
                 };
 
                 var contextMenu = new ContextMenu();
-                var playItem = new MenuItem { Header = "在浏览器中打开" };
-                playItem.Click += (_, _) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(capUrl) { UseShellExecute = true });
+                var openItem = new MenuItem { Header = "在浏览器中打开" };
+                openItem.Click += (_, _) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(capUrl) { UseShellExecute = true });
                 var copyItem = new MenuItem { Header = "复制音频链接" };
                 copyItem.Click += (_, _) => AIAssistantClient.Helpers.ClipboardHelper.TrySetText(capUrl);
                 var downloadItem = new MenuItem { Header = "下载到本地…" };
                 downloadItem.Click += (_, _) => DownloadFromContext(capUrl);
-                contextMenu.Items.Add(playItem);
+                contextMenu.Items.Add(openItem);
                 contextMenu.Items.Add(copyItem);
                 contextMenu.Items.Add(new Separator());
                 contextMenu.Items.Add(downloadItem);

@@ -130,8 +130,7 @@ namespace AIAssistantClient.Views
             }
             if (!r.EstimatedForce.HasValue) { CostEstimateText.Text = "预计消耗 — 原力"; CostDiscountPill.Visibility = Visibility.Collapsed; return; }
 
-            var tc = r.EstimatedForce.Value;
-            CostEstimateText.Text = $"预计消耗 {tc} 原力";
+            CostEstimateText.Text = $"预计消耗 {r.EstimatedForce.Value} 原力";
             ApplyDiscountPill(r.Discount);
         }
 

@@ -31,9 +31,9 @@ namespace AIAssistantClient.Views
         private FrameworkElement BuildFeedGeneratingCard(DesignCapability cap, bool isFailed, string errorMsg, string failureId = null, bool retrying = false, string retryMessage = null)
         {
             FontFamily feedFont = App.UiFontFamily;
-            StackPanel stackPanel = new StackPanel { Margin = new Thickness(0.0, 0.0, 0.0, 28.0) };
-            StackPanel stackPanel2 = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0.0, 0.0, 0.0, 12.0) };
-            ((Panel)(object)stackPanel2).Children.Add((UIElement)new TextBlock
+            StackPanel card = new StackPanel { Margin = new Thickness(0.0, 0.0, 0.0, 28.0) };
+            StackPanel header = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0.0, 0.0, 0.0, 12.0) };
+            ((Panel)(object)header).Children.Add((UIElement)new TextBlock
             {
                 Text = cap.Name,
                 FontSize = 14.0,
@@ -43,7 +43,7 @@ namespace AIAssistantClient.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0.0, 0.0, 10.0, 0.0)
             });
-            ((Panel)(object)stackPanel2).Children.Add((UIElement)new TextBlock
+            ((Panel)(object)header).Children.Add((UIElement)new TextBlock
             {
                 // Failed takes priority over retrying. So a card passed both flags shows as
                 // failed, in red, and never in orange.
@@ -53,12 +53,12 @@ namespace AIAssistantClient.Views
                 Foreground = isFailed ? new SolidColorBrush(Color.FromRgb(229,77,77)) : (Brush)(retrying ? new SolidColorBrush(Color.FromRgb(255,156,0)) : Br("DesignBlueBrush")),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)stackPanel).Children.Add((UIElement)stackPanel2);
+            ((Panel)(object)card).Children.Add((UIElement)header);
             // The failed and in-progress branches both end in a box of the same size, so a card
             // keeps its size when it flips between states.
             if (isFailed)
             {
-                StackPanel stackPanel3 = new StackPanel
+                StackPanel failedContent = new StackPanel
                 {
                     VerticalAlignment = VerticalAlignment.Center,
                     HorizontalAlignment = HorizontalAlignment.Center
@@ -72,8 +72,8 @@ namespace AIAssistantClient.Views
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
                 };
-                ((Panel)(object)stackPanel3).Children.Add((UIElement)crossIcon);
-                ((Panel)(object)stackPanel3).Children.Add((UIElement)new TextBlock
+                ((Panel)(object)failedContent).Children.Add((UIElement)crossIcon);
+                ((Panel)(object)failedContent).Children.Add((UIElement)new TextBlock
                 {
                     // A blank or whitespace-only error falls back to a generic retry prompt, so
                     // the box never shows empty.
@@ -117,15 +117,15 @@ namespace AIAssistantClient.Views
                         }
                     }
                 };
-                ((Panel)(object)stackPanel3).Children.Add((UIElement)retryBtn);
-                ((Panel)(object)stackPanel).Children.Add((UIElement)new Border
+                ((Panel)(object)failedContent).Children.Add((UIElement)retryBtn);
+                ((Panel)(object)card).Children.Add((UIElement)new Border
                 {
                     Width = 260.0,
                     Height = 180.0,
                     CornerRadius = new CornerRadius(8.0),
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Background = Br("DesignFieldBrush"),
-                    Child = (UIElement)(object)stackPanel3
+                    Child = (UIElement)(object)failedContent
                 });
             }
             else
@@ -155,10 +155,10 @@ namespace AIAssistantClient.Views
                         VerticalAlignment = VerticalAlignment.Center
                     }
                 };
-                ((Panel)(object)stackPanel).Children.Add((UIElement)bg);
+                ((Panel)(object)card).Children.Add((UIElement)bg);
             }
 
-            return (FrameworkElement)stackPanel;
+            return (FrameworkElement)card;
         }
 
         private void OutputFeed_ScrollChanged(object sender, ScrollChangedEventArgs e)
@@ -248,8 +248,8 @@ namespace AIAssistantClient.Views
                     ((UIElement)root).BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0.0, 1.0, new Duration(TimeSpan.FromSeconds(0.3))));
                 };
             }
-            StackPanel stackPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0.0, 0.0, 0.0, 8.0) };
-            ((Panel)(object)stackPanel).Children.Add((UIElement)new Image
+            StackPanel header = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0.0, 0.0, 0.0, 8.0) };
+            ((Panel)(object)header).Children.Add((UIElement)new Image
             {
                 Source = TryFindResource("ImgIconImage") as ImageSource,
                 Width = 16.0,
@@ -258,7 +258,7 @@ namespace AIAssistantClient.Views
                 Margin = new Thickness(0.0, 0.0, 7.0, 0.0),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)stackPanel).Children.Add((UIElement)new TextBlock
+            ((Panel)(object)header).Children.Add((UIElement)new TextBlock
             {
                 Text = item.CapabilityName,
                 FontSize = 14.0,
@@ -267,7 +267,7 @@ namespace AIAssistantClient.Views
                 Foreground = Br("DesignLabelBrush"),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)stackPanel).Children.Add((UIElement)new TextBlock
+            ((Panel)(object)header).Children.Add((UIElement)new TextBlock
             {
                 Text = FormatFeedTime(item.CreatedAt),
                 FontSize = 12.0,
@@ -276,7 +276,7 @@ namespace AIAssistantClient.Views
                 Margin = new Thickness(10.0, 0.0, 0.0, 0.0),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)root).Children.Add((UIElement)stackPanel);
+            ((Panel)(object)root).Children.Add((UIElement)header);
 
             // A null input list is treated as empty, so records without inputs skip the thumbnail
             // and prompt row.

@@ -26,7 +26,7 @@ namespace AIAssistantClient.Views
             var hasGarments = _styleGarments.Count > 0;
             StyleGarmentEmpty.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
             StyleGarmentWrap.Visibility = hasGarments ? Visibility.Visible : Visibility.Collapsed;
-            var darkBrush = (Brush)new BrushConverter().ConvertFromString("#E2E8F0");
+            var borderBrush = (Brush)new BrushConverter().ConvertFromString("#E2E8F0");
             // Each border gets a Clone of this effect rather than sharing one instance.
             var shadow = new System.Windows.Media.Effects.DropShadowEffect
             {
@@ -69,7 +69,7 @@ namespace AIAssistantClient.Views
                 var border = new Border
                 {
                     Width = 108, Height = 108, CornerRadius = new CornerRadius(6), ClipToBounds = true,
-                    Child = thumb, BorderBrush = darkBrush, BorderThickness = new Thickness(1),
+                    Child = thumb, BorderBrush = borderBrush, BorderThickness = new Thickness(1),
                     Effect = shadow.Clone(), Background = System.Windows.Media.Brushes.White
                 };
 
@@ -295,7 +295,7 @@ namespace AIAssistantClient.Views
             var hasAcc = _accessories.Count > 0;
             AccessoryEmpty.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
             AccessoryWrap.Visibility = hasAcc ? Visibility.Visible : Visibility.Collapsed;
-            var darkBrush = (Brush)new BrushConverter().ConvertFromString("#E2E8F0");
+            var borderBrush = (Brush)new BrushConverter().ConvertFromString("#E2E8F0");
             var shadow = new System.Windows.Media.Effects.DropShadowEffect
             {
                 Color = (Color)ColorConverter.ConvertFromString("#D4D4D4"),
@@ -331,7 +331,7 @@ namespace AIAssistantClient.Views
                 var border = new Border
                 {
                     Width = 108, Height = 108, CornerRadius = new CornerRadius(6), ClipToBounds = true,
-                    Child = thumb, BorderBrush = darkBrush, BorderThickness = new Thickness(1),
+                    Child = thumb, BorderBrush = borderBrush, BorderThickness = new Thickness(1),
                     Effect = shadow.Clone(), Background = System.Windows.Media.Brushes.White
                 };
                 // The wrap stretches items to the column width, so a right margin keeps them at
@@ -494,7 +494,7 @@ namespace AIAssistantClient.Views
             var has = _sources.Count > 0;
             SourceEmpty.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
             SourceWrap.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
-            var darkBrush = (Brush)new BrushConverter().ConvertFromString("#E2E8F0");
+            var borderBrush = (Brush)new BrushConverter().ConvertFromString("#E2E8F0");
             var shadow = new System.Windows.Media.Effects.DropShadowEffect
             {
                 Color = (Color)ColorConverter.ConvertFromString("#D4D4D4"),
@@ -524,7 +524,7 @@ namespace AIAssistantClient.Views
                 var border = new Border
                 {
                     Width = 108, Height = 108, CornerRadius = new CornerRadius(6), ClipToBounds = true,
-                    Child = thumb, BorderBrush = darkBrush, BorderThickness = new Thickness(1),
+                    Child = thumb, BorderBrush = borderBrush, BorderThickness = new Thickness(1),
                     Effect = shadow.Clone(), Background = System.Windows.Media.Brushes.White, Margin = new Thickness(0, 0, 6, 14)
                 };
                 SourceWrap.Children.Add(border);

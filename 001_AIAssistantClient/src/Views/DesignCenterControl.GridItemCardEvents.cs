@@ -33,7 +33,7 @@ public partial class DesignCenterControl : UserControl
         private Point dragOrigin;
         private bool dragged;
 
-        internal void Card_MouseEnter(object sender, MouseEventArgs e)
+        internal void Card_MouseLeave(object sender, MouseEventArgs e)
         {
             // One easing instance is shared by the width and fade animations so both slow down the
             // same way.

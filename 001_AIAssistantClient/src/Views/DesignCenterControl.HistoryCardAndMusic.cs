@@ -260,10 +260,10 @@ public partial class DesignCenterControl : System.Windows.Controls.UserControl
         miOpen.Click += (_, _) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         var miCopy = new MenuItem { Header = "复制链接" };
         miCopy.Click += (_, _) => ClipboardHelper.TrySetText(url);
-        var miSaveAs = new Separator();
+        var separator = new Separator();
         var miDownload = new MenuItem { Header = "下载到本地…" };
         miDownload.Click += (_, _) => DownloadFromContext(url);
-        ctx.Items.Add(miOpen); ctx.Items.Add(miCopy); ctx.Items.Add(miSaveAs); ctx.Items.Add(miDownload);
+        ctx.Items.Add(miOpen); ctx.Items.Add(miCopy); ctx.Items.Add(separator); ctx.Items.Add(miDownload);
         card.ContextMenu = ctx;
 
         // 拖出保存（图片允许，视频/音频跳过）

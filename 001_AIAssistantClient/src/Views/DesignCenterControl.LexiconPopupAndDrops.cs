@@ -203,8 +203,8 @@ namespace AIAssistantClient.Views
             var uiFont = App.UiFontFamily;
             // The preset categories depend on the selected capability, and a null capability id is
             // passed through as it is.
-            var style = LexiconPresetsFor(_selectedCap?.Id);
-            foreach (var (category, presets) in style)
+            var presetGroups = LexiconPresetsFor(_selectedCap?.Id);
+            foreach (var (category, presets) in presetGroups)
             {
                 var header = new TextBlock
                 {

@@ -74,18 +74,18 @@ namespace AIAssistantClient.Views;
         private void HandleAudioFilePicked(string path)
         {
             int seq = ++_audioUploadSeq;
-            // For a music capability, a file that ValidateMusicRefAudio accepts is not uploaded at
+            // For a music capability, a file that ValidateMusicRefAudio rejects is not uploaded at
             // all. The early return skips the upload path below and leaves _isUploadingAudio
             // false.
             if (_selectedCap?.IsMusicCapability == true)
             {
-                string? ext = ValidateMusicRefAudio(path);
-                if (ext != null)
+                string? error = ValidateMusicRefAudio(path);
+                if (error != null)
                 {
                     _audioOSSUrl = null;
                     // The string returned by ValidateMusicRefAudio is shown as the file name here,
                     // not Path.GetFileName(path).
-                    AudioFileNameText.Text          = ext;
+                    AudioFileNameText.Text          = error;
                     AudioFilePlaceholder.Visibility = Visibility.Collapsed;
                     AudioFilePreviewZone.Visibility = Visibility.Visible;
                     _isUploadingAudio               = false;
@@ -400,7 +400,7 @@ namespace AIAssistantClient.Views;
                     speakers = _selectedVoices.Select(v => v.Speaker).Take(3).ToList();
                     break;
                 case AudioInputKind.RefAudio:
-                    refAudioUrls = _audioRefs.Select(r => r.Item1).Take(3).ToList();
+                    refAudioUrls = _audioRefs.Select(r => r.Url).Take(3).ToList();
                     break;
                 case AudioInputKind.RefImage:
                     // An empty reference-image URL is sent as null rather than as an empty string.

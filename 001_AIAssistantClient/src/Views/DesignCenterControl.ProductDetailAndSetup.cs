@@ -345,7 +345,7 @@ public partial class DesignCenterControl : UserControl
     private string _lexiconLoadedForCap = "";  // 当前词表面板对应的能力编号（切换时重建）
     private Dictionary<string, List<string>> _vmLexiconCustom = [];
     private readonly List<VoiceItem> _selectedVoices = [];
-    private readonly List<(string FileId, string Path)> _audioRefs = [];
+    private readonly List<(string Url, string FileName)> _audioRefs = [];
     private IReadOnlyList<AudioWord> _currentWords = [];
     private readonly List<TextBlock> _wordBlocks = new();
     private int _lastHighlightIndex = -1;

@@ -285,8 +285,8 @@ namespace AIAssistantClient.Views
             else
             {
                 // Manual text description label and optimize-button text
-                bool emailManual = cap.Id is "visual_merchandising" or "studio_photography";
-                if (emailManual)
+                bool manualDescription = cap.Id is "visual_merchandising" or "studio_photography";
+                if (manualDescription)
                 {
                     PromptSectionLabel.Text = "输入文本描述";
                     if (BtnOptimizePromptText != null) BtnOptimizePromptText.Text = "AI修改";
