@@ -302,7 +302,7 @@ namespace AIAssistantClient.Views
                     Width = 54, Height = 54, Margin = new Thickness(0, 0, 10, 10), ClipToBounds = true,
                     CornerRadius = new CornerRadius(6), Child = cell,
                     BorderBrush = borderBrush, BorderThickness = new Thickness(1),
-                    Effect = (System.Windows.Media.Effects.Effect)shadow.Clone(), Background = System.Windows.Media.Brushes.White
+                    Effect = shadow.Clone(), Background = System.Windows.Media.Brushes.White
                 });
             }
 
@@ -461,7 +461,7 @@ namespace AIAssistantClient.Views
                 var removeBtn = new Button { Style = (Style)FindResource("UploadRemoveButtonStyle") };
                 removeBtn.Click += (_, __) => { if (idx < _videoRefImages.Count) { _videoRefImages.RemoveAt(idx); RefreshVideoRefImages(); } };
                 cell.Children.Add(removeBtn);
-                VideoRefWrap.Children.Add(new Border { Width = 54, Height = 54, Margin = new Thickness(0, 0, 10, 10), ClipToBounds = true, CornerRadius = new CornerRadius(6), Child = cell, BorderBrush = borderBrush, BorderThickness = new Thickness(1), Effect = (System.Windows.Media.Effects.Effect)shadow.Clone(), Background = System.Windows.Media.Brushes.White });
+                VideoRefWrap.Children.Add(new Border { Width = 54, Height = 54, Margin = new Thickness(0, 0, 10, 10), ClipToBounds = true, CornerRadius = new CornerRadius(6), Child = cell, BorderBrush = borderBrush, BorderThickness = new Thickness(1), Effect = shadow.Clone(), Background = System.Windows.Media.Brushes.White });
             }
 
             if (_videoRefImages.Count < 9)

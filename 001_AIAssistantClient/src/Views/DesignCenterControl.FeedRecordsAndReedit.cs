@@ -33,7 +33,7 @@ namespace AIAssistantClient.Views
             FontFamily feedFont = App.UiFontFamily;
             StackPanel card = new StackPanel { Margin = new Thickness(0.0, 0.0, 0.0, 28.0) };
             StackPanel header = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0.0, 0.0, 0.0, 12.0) };
-            ((Panel)(object)header).Children.Add((UIElement)new TextBlock
+            header.Children.Add(new TextBlock
             {
                 Text = cap.Name,
                 FontSize = 14.0,
@@ -43,17 +43,17 @@ namespace AIAssistantClient.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0.0, 0.0, 10.0, 0.0)
             });
-            ((Panel)(object)header).Children.Add((UIElement)new TextBlock
+            header.Children.Add(new TextBlock
             {
                 // Failed takes priority over retrying. So a card passed both flags shows as
                 // failed, in red, and never in orange.
                 Text = isFailed ? "生成失败" : retrying ? "重试中" : "生成中",
                 FontSize = 12.0,
                 FontFamily = feedFont,
-                Foreground = isFailed ? new SolidColorBrush(Color.FromRgb(229,77,77)) : (Brush)(retrying ? new SolidColorBrush(Color.FromRgb(255,156,0)) : Br("DesignBlueBrush")),
+                Foreground = isFailed ? new SolidColorBrush(Color.FromRgb(229,77,77)) : (retrying ? new SolidColorBrush(Color.FromRgb(255,156,0)) : Br("DesignBlueBrush")),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)card).Children.Add((UIElement)header);
+            card.Children.Add(header);
             // The failed and in-progress branches both end in a box of the same size, so a card
             // keeps its size when it flips between states.
             if (isFailed)
@@ -68,12 +68,12 @@ namespace AIAssistantClient.Views
                     Text = "",
                     FontFamily = new FontFamily("Segoe MDL2 Assets"),
                     FontSize = 26.0,
-                    Foreground = (Brush)(object)new SolidColorBrush(Color.FromRgb(229, 77, 77)),
+                    Foreground = new SolidColorBrush(Color.FromRgb(229, 77, 77)),
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
                 };
-                ((Panel)(object)failedContent).Children.Add((UIElement)crossIcon);
-                ((Panel)(object)failedContent).Children.Add((UIElement)new TextBlock
+                failedContent.Children.Add(crossIcon);
+                failedContent.Children.Add(new TextBlock
                 {
                     // A blank or whitespace-only error falls back to a generic retry prompt, so
                     // the box never shows empty.
@@ -95,7 +95,7 @@ namespace AIAssistantClient.Views
                     Height = 30.0,
                     Padding = new Thickness(16.0, 0.0, 16.0, 0.0),
                     Foreground = Brushes.White,
-                    Background = (Brush)(object)new SolidColorBrush(Color.FromRgb(65, 118, 230)),
+                    Background = new SolidColorBrush(Color.FromRgb(65, 118, 230)),
                     BorderThickness = new Thickness(0.0),
                     Cursor = Cursors.Hand,
                     HorizontalAlignment = HorizontalAlignment.Center
@@ -117,15 +117,15 @@ namespace AIAssistantClient.Views
                         }
                     }
                 };
-                ((Panel)(object)failedContent).Children.Add((UIElement)retryBtn);
-                ((Panel)(object)card).Children.Add((UIElement)new Border
+                failedContent.Children.Add(retryBtn);
+                card.Children.Add(new Border
                 {
                     Width = 260.0,
                     Height = 180.0,
                     CornerRadius = new CornerRadius(8.0),
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Background = Br("DesignFieldBrush"),
-                    Child = (UIElement)(object)failedContent
+                    Child = failedContent
                 });
             }
             else
@@ -155,21 +155,21 @@ namespace AIAssistantClient.Views
                         VerticalAlignment = VerticalAlignment.Center
                     }
                 };
-                ((Panel)(object)card).Children.Add((UIElement)bg);
+                card.Children.Add(bg);
             }
 
-            return (FrameworkElement)card;
+            return card;
         }
 
         private void OutputFeed_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
-            if (((UIElement)OutputFeed).Visibility != Visibility.Visible)
+            if (OutputFeed.Visibility != Visibility.Visible)
                 return;
             HideTextEditPopover();
             // Hide the popover before the source check, so a scroll inside any nested scroller
             // also closes it. ScrollChanged bubbles up from inner ScrollViewers, so the loading
             // logic below only reacts to the feed's own scrolling.
-            if (!ReferenceEquals(((RoutedEventArgs)(object)e).OriginalSource, OutputFeed))
+            if (!ReferenceEquals(e.OriginalSource, OutputFeed))
                 return;
 
             // Go on only if the offset really moved (more than 0.5 px) or the content fits in the
@@ -204,7 +204,7 @@ namespace AIAssistantClient.Views
             EvaluateLazyImages(false);
 
             // No rebuild while the feed is hidden or the team canvas is open.
-            if (((UIElement)OutputFeed).Visibility != Visibility.Visible || _teamCanvasOpen)
+            if (OutputFeed.Visibility != Visibility.Visible || _teamCanvasOpen)
                 return;
 
             // Debounce: every size change throws away the pending timer and starts a new 150 ms
@@ -242,14 +242,14 @@ namespace AIAssistantClient.Views
             bool isNewCard = _feedFadedIds.Add(item.Id);
             if (isNewCard)
             {
-                ((UIElement)root).Opacity = 0.0;
-                ((FrameworkElement)root).Loaded += delegate (object _, RoutedEventArgs _)
+                root.Opacity = 0.0;
+                root.Loaded += delegate (object _, RoutedEventArgs _)
                 {
-                    ((UIElement)root).BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0.0, 1.0, new Duration(TimeSpan.FromSeconds(0.3))));
+                    root.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0.0, 1.0, new Duration(TimeSpan.FromSeconds(0.3))));
                 };
             }
             StackPanel header = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0.0, 0.0, 0.0, 8.0) };
-            ((Panel)(object)header).Children.Add((UIElement)new Image
+            header.Children.Add(new Image
             {
                 Source = TryFindResource("ImgIconImage") as ImageSource,
                 Width = 16.0,
@@ -258,7 +258,7 @@ namespace AIAssistantClient.Views
                 Margin = new Thickness(0.0, 0.0, 7.0, 0.0),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)header).Children.Add((UIElement)new TextBlock
+            header.Children.Add(new TextBlock
             {
                 Text = item.CapabilityName,
                 FontSize = 14.0,
@@ -267,7 +267,7 @@ namespace AIAssistantClient.Views
                 Foreground = Br("DesignLabelBrush"),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)header).Children.Add((UIElement)new TextBlock
+            header.Children.Add(new TextBlock
             {
                 Text = FormatFeedTime(item.CreatedAt),
                 FontSize = 12.0,
@@ -276,7 +276,7 @@ namespace AIAssistantClient.Views
                 Margin = new Thickness(10.0, 0.0, 0.0, 0.0),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)root).Children.Add((UIElement)header);
+            root.Children.Add(header);
 
             // A null input list is treated as empty, so records without inputs skip the thumbnail
             // and prompt row.
@@ -372,7 +372,7 @@ namespace AIAssistantClient.Views
                         VerticalAlignment = VerticalAlignment.Center
                     });
                 }
-                ((Panel)(object)root).Children.Add((UIElement)dock);
+                root.Children.Add(dock);
             }
 
             List<string> outputUrls;
@@ -400,17 +400,17 @@ namespace AIAssistantClient.Views
             };
             foreach (string outputUrl in outputUrls)
             {
-                ((Panel)(object)grid).Children.Add((UIElement)(object)BuildFeedResultImage(item, outputUrl, (IReadOnlyList<DesignHistoryItem>)snapshot));
+                grid.Children.Add(BuildFeedResultImage(item, outputUrl, snapshot));
             }
-            ((Panel)(object)root).Children.Add((UIElement)grid);
+            root.Children.Add(grid);
 
             if (!string.IsNullOrEmpty(item.LongImageUrl))
             {
-                ((Panel)(object)root).Children.Add(BuildLongImageEntry(item.LongImageUrl));
+                root.Children.Add(BuildLongImageEntry(item.LongImageUrl));
             }
 
-            ((Panel)(object)root).Children.Add(BuildFeedRecordActions(item));
-            return (FrameworkElement)(object)root;
+            root.Children.Add(BuildFeedRecordActions(item));
+            return root;
         }
 
         /// <summary>
@@ -418,14 +418,14 @@ namespace AIAssistantClient.Views
         /// </summary>
         private FrameworkElement BuildFeedRecordActions(DesignHistoryItem item)
         {
-            return (FrameworkElement)(object)new StackPanel
+            return new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0.0, 6.0, 0.0, 0.0),
-                Children = { (UIElement)MakeFeedActionPill("\ue72c", "重新生成", delegate
+                Children = { MakeFeedActionPill("\ue72c", "重新生成", delegate
                 {
                     RegenerateHistoryRecord(item);
-                }), (UIElement)MakeFeedActionPill("\ue70f", "重新编辑", delegate
+                }), MakeFeedActionPill("\ue70f", "重新编辑", delegate
                 {
                     ReeditHistoryRecord(item);
                 }) }
@@ -445,7 +445,7 @@ namespace AIAssistantClient.Views
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            ((Panel)content).Children.Add((UIElement)new TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = glyph,
                 FontFamily = new FontFamily("Segoe MDL2 Assets"),
@@ -454,7 +454,7 @@ namespace AIAssistantClient.Views
                 Margin = new Thickness(0.0, 0.0, 4.0, 0.0),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)content).Children.Add((UIElement)new TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = label,
                 FontSize = 11.0,
@@ -472,19 +472,19 @@ namespace AIAssistantClient.Views
                 Margin = new Thickness(0.0, 0.0, 8.0, 0.0),
                 Child = content
             };
-            ((UIElement)pill).MouseEnter += delegate (object _, MouseEventArgs _)
+            pill.MouseEnter += delegate (object _, MouseEventArgs _)
             {
                 pill.Background = Br("DesignPanelBorderBrush");
             };
-            ((UIElement)pill).MouseLeave += delegate (object _, MouseEventArgs _)
+            pill.MouseLeave += delegate (object _, MouseEventArgs _)
             {
                 pill.Background = Br("DesignFieldBrush");
             };
-            ((UIElement)pill).MouseLeftButtonUp += delegate (object _, MouseButtonEventArgs _)
+            pill.MouseLeftButtonUp += delegate (object _, MouseButtonEventArgs _)
             {
                 onClick();
             };
-            return (FrameworkElement)(object)pill;
+            return pill;
         }
 
         /// <summary>
@@ -517,7 +517,7 @@ namespace AIAssistantClient.Views
         private bool ReeditHistoryRecord(DesignHistoryItem item)
         {
             DesignCapability cap = _design.RenderableCapabilities.FirstOrDefault((DesignCapability c) => c.Id == item.CapabilityId);
-            if ((object)cap == null)
+            if (cap == null)
             {
                 ShowFeedToast("该能力当前不可用，无法重新编辑");
                 return false;
@@ -727,9 +727,9 @@ namespace AIAssistantClient.Views
             }
             _image1Jpeg = jpeg;
             Image1Preview.Source = bmp;
-            ((UIElement)Image1Preview).Visibility = Visibility.Visible;
-            ((UIElement)Image1Placeholder).Visibility = Visibility.Collapsed;
-            ((UIElement)Image1ClearBtn).Visibility = Visibility.Visible;
+            Image1Preview.Visibility = Visibility.Visible;
+            Image1Placeholder.Visibility = Visibility.Collapsed;
+            Image1ClearBtn.Visibility = Visibility.Visible;
             // The camera-angle picker is kept in step with the main image.
             CameraAnglePicker.SetProductImage(bmp);
             // Mask strokes and the redo stack belong to the old image, so they are dropped when
@@ -753,9 +753,9 @@ namespace AIAssistantClient.Views
             }
             _image2Jpeg = jpeg;
             Image2Preview.Source = bmp;
-            ((UIElement)Image2Preview).Visibility = Visibility.Visible;
-            ((UIElement)Image2Placeholder).Visibility = Visibility.Collapsed;
-            ((UIElement)Image2ClearBtn).Visibility = Visibility.Visible;
+            Image2Preview.Visibility = Visibility.Visible;
+            Image2Placeholder.Visibility = Visibility.Collapsed;
+            Image2ClearBtn.Visibility = Visibility.Visible;
             // Image 2 holds one image, so the counter is shown as full.
             if (Image2CountText != null)
             {
@@ -773,8 +773,8 @@ namespace AIAssistantClient.Views
             }
             _referenceImageJpeg = jpeg;
             RefImagePreview.Source = bmp;
-            ((UIElement)RefImagePlaceholder).Visibility = Visibility.Collapsed;
-            ((UIElement)RefImagePreviewZone).Visibility = Visibility.Visible;
+            RefImagePlaceholder.Visibility = Visibility.Collapsed;
+            RefImagePreviewZone.Visibility = Visibility.Visible;
             UpdateVmRefCount();
             RefreshGenerateButton();
         }

@@ -184,7 +184,7 @@ public partial class DesignCenterControl : UserControl
             ClipToBounds = true,
             Background = isVideo
                 ? new SolidColorBrush(Color.FromRgb(17, 24, 39))
-                : (Brush)Br("DesignFieldBrush")
+                : Br("DesignFieldBrush")
         };
 
         MediaElement? video = null;

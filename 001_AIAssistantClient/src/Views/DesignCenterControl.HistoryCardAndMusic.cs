@@ -37,7 +37,7 @@ public partial class DesignCenterControl : System.Windows.Controls.UserControl
             Height = 180,
             Margin = new Thickness(3), CornerRadius = new CornerRadius(6),
             ClipToBounds = true, Cursor = System.Windows.Input.Cursors.Hand,
-            Background = (Brush)Br("SurfaceDimBrush"),
+            Background = Br("SurfaceDimBrush"),
         };
         if (!double.IsNaN(cardWidth)) card.Width = cardWidth;
 

@@ -321,10 +321,10 @@ namespace AIAssistantClient.Views;
 
             PromptSectionLabel.Text = "音频内容文本 *";
 
-            ((FrameworkElement)PromptPanel).Visibility = Visibility.Visible;
+            PromptPanel.Visibility = Visibility.Visible;
             PromptBox.MaxLength = MusicPromptMax;
             // 音频分区隐藏 AI 优化按钮
-            ((FrameworkElement)BtnOptimizePrompt).Visibility = Visibility.Collapsed;
+            BtnOptimizePrompt.Visibility = Visibility.Collapsed;
 
             RebuildAudioLanguages();
             // The indices depend on the item order in the XAML combos. Index 0 is wav and index 2

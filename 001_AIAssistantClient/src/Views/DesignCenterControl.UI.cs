@@ -682,7 +682,7 @@ public partial class DesignCenterControl
     private void LoadImageFromUrl(string url)
     {
         // 商品库选图同样强制转 JPEG
-        ((UIElement)PickerButtonsPanel).IsEnabled = false;
+        PickerButtonsPanel.IsEnabled = false;
         _ = Task.Run(async () =>
         {
             try
@@ -692,16 +692,16 @@ public partial class DesignCenterControl
                 // re-enabled.
                 if (jpegData != null && jpegData.Length > 0)
                 {
-                    Dispatcher.InvokeAsync(() => { ApplyImage1Bytes(jpegData); ((UIElement)PickerButtonsPanel).IsEnabled = true; });
+                    Dispatcher.InvokeAsync(() => { ApplyImage1Bytes(jpegData); PickerButtonsPanel.IsEnabled = true; });
                 }
                 else
                 {
-                    Dispatcher.InvokeAsync(() => { ((UIElement)PickerButtonsPanel).IsEnabled = true; });
+                    Dispatcher.InvokeAsync(() => { PickerButtonsPanel.IsEnabled = true; });
                 }
             }
             catch
             {
-                Dispatcher.InvokeAsync(() => { ((UIElement)PickerButtonsPanel).IsEnabled = true; });
+                Dispatcher.InvokeAsync(() => { PickerButtonsPanel.IsEnabled = true; });
             }
         });
     }
