@@ -26,7 +26,7 @@ public partial class DesignCenterControl
     {
         // At most three reference clips are kept; further picks are ignored, and the drop area is
         // hidden once three are present.
-        if (_audioRefs.Count >= 3) return;
+        if (_audioRefs.Count >= AudioMaxRefs) return;
 
         var fileName = Path.GetFileName(path);
         // The uploading flag is raised before the background work starts so the generate button is
@@ -71,7 +71,7 @@ public partial class DesignCenterControl
     {
         AudioRefAudioList.Children.Clear();
         bool hasAny = _audioRefs.Count > 0;
-        AudioRefAudioEmpty.Visibility = _audioRefs.Count >= 3 ? Visibility.Collapsed : Visibility.Visible;
+        AudioRefAudioEmpty.Visibility = _audioRefs.Count >= AudioMaxRefs ? Visibility.Collapsed : Visibility.Visible;
 
         for (int i = 0; i < _audioRefs.Count; i++)
         {

@@ -244,12 +244,12 @@ namespace AIAssistantClient.Views
             // Visual merchandising accepts at most 15 garments. The limit is checked before the
             // dialog opens and again on each file, so a multi-select that goes over the limit
             // keeps only the first files.
-            if (_vmGarments.Count >= 15) return;
+            if (_vmGarments.Count >= VmMaxGarments) return;
             var dialog = new OpenFileDialog { Filter = "图片|*.jpg;*.jpeg;*.png;*.webp;*.bmp", Multiselect = true };
             if (dialog.ShowDialog() != true) return;
             foreach (var f in dialog.FileNames)
             {
-                if (_vmGarments.Count >= 15) break;
+                if (_vmGarments.Count >= VmMaxGarments) break;
                 try
                 {
                     var bytes = File.ReadAllBytes(f);
@@ -308,7 +308,7 @@ namespace AIAssistantClient.Views
 
             // The "+" tile appears only while there is still room under the limit, and clicking it
             // opens the same add dialog.
-            if (_vmGarments.Count < 15)
+            if (_vmGarments.Count < VmMaxGarments)
             {
                 var emptyBtn = new Button
                 {
@@ -323,7 +323,7 @@ namespace AIAssistantClient.Views
             // The generate button's state depends on the garment count, so it is refreshed after
             // every change.
             RefreshGenerateButton();
-            if (VmGarmentCountText != null) VmGarmentCountText.Text = $"{_vmGarments.Count}/15";
+            if (VmGarmentCountText != null) VmGarmentCountText.Text = $"{_vmGarments.Count}/{VmMaxGarments}";
         }
 
         // ---------------- @参考图 弹窗 & 插入 ----------------
@@ -414,12 +414,12 @@ namespace AIAssistantClient.Views
         {
             // Video reference images are limited to 9, with the same checks before the dialog
             // opens and on each file as the garment list.
-            if (_videoRefImages.Count >= 9) return;
+            if (_videoRefImages.Count >= VideoMaxRefImages) return;
             var dialog = new OpenFileDialog { Filter = "图片|*.jpg;*.jpeg;*.png;*.webp;*.bmp", Multiselect = true };
             if (dialog.ShowDialog() != true) return;
             foreach (var f in dialog.FileNames)
             {
-                if (_videoRefImages.Count >= 9) break;
+                if (_videoRefImages.Count >= VideoMaxRefImages) break;
                 try
                 {
                     var bytes = File.ReadAllBytes(f);
@@ -438,7 +438,7 @@ namespace AIAssistantClient.Views
         private void RefreshVideoRefImages()
         {
             VideoRefWrap.Children.Clear();
-            if (VideoRefCountText != null) VideoRefCountText.Text = $"{_videoRefImages.Count}/9";
+            if (VideoRefCountText != null) VideoRefCountText.Text = $"{_videoRefImages.Count}/{VideoMaxRefImages}";
             var hasItems = _videoRefImages.Count > 0;
             VideoRefEmpty.Visibility = hasItems ? Visibility.Collapsed : Visibility.Visible;
             VideoRefWrap.Visibility = hasItems ? Visibility.Visible : Visibility.Collapsed;
@@ -464,7 +464,7 @@ namespace AIAssistantClient.Views
                 VideoRefWrap.Children.Add(new Border { Width = 54, Height = 54, Margin = new Thickness(0, 0, 10, 10), ClipToBounds = true, CornerRadius = new CornerRadius(6), Child = cell, BorderBrush = borderBrush, BorderThickness = new Thickness(1), Effect = shadow.Clone(), Background = System.Windows.Media.Brushes.White });
             }
 
-            if (_videoRefImages.Count < 9)
+            if (_videoRefImages.Count < VideoMaxRefImages)
             {
                 var emptyBtn = new Button
                 {

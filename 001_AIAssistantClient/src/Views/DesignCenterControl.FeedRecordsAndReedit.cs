@@ -796,7 +796,7 @@ namespace AIAssistantClient.Views
 
         private void AddAccessoryBytes(byte[] jpeg, string category = null)
         {
-            if (_accessories.Count < 4)
+            if (_accessories.Count < AccessoryMax)
             {
                 _accessories.Add(new StyleGarmentItem
                 {
@@ -809,7 +809,7 @@ namespace AIAssistantClient.Views
 
         private void AddSourceBytes(byte[] jpeg)
         {
-            if (_sources.Count < 15)
+            if (_sources.Count < SourceMax)
             {
                 _sources.Add(jpeg);
                 RefreshSources();
@@ -818,7 +818,7 @@ namespace AIAssistantClient.Views
 
         private void AddVmGarmentBytes(byte[] jpeg)
         {
-            if (_vmGarments.Count < 15)
+            if (_vmGarments.Count < VmMaxGarments)
             {
                 _vmGarments.Add(jpeg);
                 RefreshVmGarments();
@@ -827,7 +827,7 @@ namespace AIAssistantClient.Views
 
         private void AddVideoRefBytes(byte[] jpeg)
         {
-            if (_videoRefImages.Count < 9)
+            if (_videoRefImages.Count < VideoMaxRefImages)
             {
                 _videoRefImages.Add(jpeg);
                 RefreshVideoRefImages();

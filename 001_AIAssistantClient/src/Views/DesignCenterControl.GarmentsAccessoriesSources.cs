@@ -167,14 +167,14 @@ namespace AIAssistantClient.Views
 
         private void AccessoryAdd_Click(object sender, RoutedEventArgs e)
         {
-            if (_accessories.Count >= 4) return;
+            if (_accessories.Count >= AccessoryMax) return;
             var dlg = new OpenFileDialog { Filter = "图片|*.jpg;*.jpeg;*.png;*.webp;*.bmp", Multiselect = true };
             if (dlg.ShowDialog() != true) return;
             foreach (var f in dlg.FileNames)
             {
                 // Checked per file so a multi-select stops at the cap. Picking 6 files with 2
                 // already added keeps only the first 2.
-                if (_accessories.Count >= 4) break;
+                if (_accessories.Count >= AccessoryMax) break;
                 try
                 {
                     var bytes = File.ReadAllBytes(f);
@@ -214,7 +214,7 @@ namespace AIAssistantClient.Views
             {
                 foreach (var f in files)
                 {
-                    if (_accessories.Count >= 4) break;
+                    if (_accessories.Count >= AccessoryMax) break;
                     try
                     {
                         var bytes = File.ReadAllBytes(f);
@@ -241,7 +241,7 @@ namespace AIAssistantClient.Views
         // 从图片 URL 抓图并加入配饰列表（手机拖链接过来）
         private void AddAccessoryFromUrl(string url)
         {
-            if (_accessories.Count >= 4) return;
+            if (_accessories.Count >= AccessoryMax) return;
             _ = Task.Run(async () =>
             {
                 try
@@ -265,7 +265,7 @@ namespace AIAssistantClient.Views
                             }
                             // Check the cap again on the UI thread. Other drops or downloads may
                             // have filled the four slots while this one was being fetched.
-                            if (_accessories.Count >= 4) return;
+                            if (_accessories.Count >= AccessoryMax) return;
                             var jpg = ConvertToJpeg(bmp, maxSide: 1024) ?? bytes;
                             _accessories.Add(new StyleGarmentItem { Bytes = jpg });
                             RefreshAccessories();
@@ -291,7 +291,7 @@ namespace AIAssistantClient.Views
             AccessoryWrap.Children.Clear();
             // The add zone stays visible until all four accessory slots are used. The wrap appears
             // as soon as there is one.
-            var empty = _accessories.Count < 4;
+            var empty = _accessories.Count < AccessoryMax;
             var hasAcc = _accessories.Count > 0;
             AccessoryEmpty.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
             AccessoryWrap.Visibility = hasAcc ? Visibility.Visible : Visibility.Collapsed;
@@ -385,18 +385,18 @@ namespace AIAssistantClient.Views
                 stack.Children.Add(combo);
                 AccessoryWrap.Children.Add(stack);
             }
-            if (AccessoryCountText != null) AccessoryCountText.Text = $"{_accessories.Count}/{4}";
+            if (AccessoryCountText != null) AccessoryCountText.Text = $"{_accessories.Count}/{AccessoryMax}";
             RefreshGenerateButton();
         }
 
         private void SourceAdd_Click(object sender, RoutedEventArgs e)
         {
-            if (_sources.Count >= 15) return;
+            if (_sources.Count >= SourceMax) return;
             var dlg = new OpenFileDialog { Filter = "图片|*.jpg;*.jpeg;*.png;*.webp;*.bmp", Multiselect = true };
             if (dlg.ShowDialog() != true) return;
             foreach (var f in dlg.FileNames)
             {
-                if (_sources.Count >= 15) break;
+                if (_sources.Count >= SourceMax) break;
                 try
                 {
                     var bytes = File.ReadAllBytes(f);
@@ -428,7 +428,7 @@ namespace AIAssistantClient.Views
             {
                 foreach (var f in files)
                 {
-                    if (_sources.Count >= 15) break;
+                    if (_sources.Count >= SourceMax) break;
                     try
                     {
                         var bytes = System.IO.File.ReadAllBytes(f);
@@ -451,7 +451,7 @@ namespace AIAssistantClient.Views
 
         private void AddSourceFromUrl(string url)
         {
-            if (_sources.Count >= 15) return;
+            if (_sources.Count >= SourceMax) return;
             _ = System.Threading.Tasks.Task.Run(async () =>
             {
                 try
@@ -469,7 +469,7 @@ namespace AIAssistantClient.Views
                             }
                             // Re-check the 15-image cap after the download, because the list may
                             // have filled while the request was running.
-                            if (_sources.Count >= 15) return;
+                            if (_sources.Count >= SourceMax) return;
                             _sources.Add(ConvertToJpeg(bmp, maxSide: 1024) ?? bytes);
                             RefreshSources();
                         }
@@ -490,7 +490,7 @@ namespace AIAssistantClient.Views
         {
             if (SourceWrap == null) return;
             SourceWrap.Children.Clear();
-            var empty = _sources.Count < 15;
+            var empty = _sources.Count < SourceMax;
             var has = _sources.Count > 0;
             SourceEmpty.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
             SourceWrap.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
@@ -529,7 +529,7 @@ namespace AIAssistantClient.Views
                 };
                 SourceWrap.Children.Add(border);
             }
-            if (SourceCountText != null) SourceCountText.Text = $"{_sources.Count}/{15}";
+            if (SourceCountText != null) SourceCountText.Text = $"{_sources.Count}/{SourceMax}";
             RefreshGenerateButton();
         }
     }

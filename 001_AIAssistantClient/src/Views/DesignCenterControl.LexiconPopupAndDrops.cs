@@ -124,7 +124,7 @@ namespace AIAssistantClient.Views
         private void BtnVmGoodsLibrary_Click(object sender, RoutedEventArgs e)
         {
             // Virtual try-on garments are capped at 15 items, here and in every other add path.
-            int remaining = 15 - _vmGarments.Count;
+            int remaining = VmMaxGarments - _vmGarments.Count;
             if (remaining <= 0) return;
 
             var win = new GoodsPickerWindow(_design.Api) { Owner = Window.GetWindow(this), MaxSelect = remaining };
@@ -134,7 +134,7 @@ namespace AIAssistantClient.Views
             if (!string.IsNullOrEmpty(win.LocalFilePath))
             {
                 var jpeg = LoadFileAsJpeg(win.LocalFilePath);
-                if (jpeg != null && _vmGarments.Count < 15)
+                if (jpeg != null && _vmGarments.Count < VmMaxGarments)
                 {
                     _vmGarments.Add(jpeg);
                     RefreshVmGarments();
@@ -160,7 +160,7 @@ namespace AIAssistantClient.Views
                     BtnVmGoodsLibrary.IsEnabled = true;
                     foreach (var jpeg in jpegs)
                     {
-                        if (_vmGarments.Count >= 15) break;
+                        if (_vmGarments.Count >= VmMaxGarments) break;
                         _vmGarments.Add(jpeg);
                     }
                     RefreshVmGarments();
@@ -702,7 +702,7 @@ namespace AIAssistantClient.Views
             {
                 foreach (var file in files)
                 {
-                    if (_vmGarments.Count >= 15) break;
+                    if (_vmGarments.Count >= VmMaxGarments) break;
                     try
                     {
                         var raw = File.ReadAllBytes(file);
@@ -729,7 +729,7 @@ namespace AIAssistantClient.Views
 
         private void AddVmGarmentFromUrl(string url)
         {
-            if (_vmGarments.Count >= 15) return;
+            if (_vmGarments.Count >= VmMaxGarments) return;
             _ = Task.Run(async () =>
             {
                 byte[] bytes;
@@ -746,7 +746,7 @@ namespace AIAssistantClient.Views
                     {
                         // Check the cap again here. Other downloads or drops may have filled the
                         // list between the early check and this dispatcher callback.
-                        if (_vmGarments.Count >= 15) return;
+                        if (_vmGarments.Count >= VmMaxGarments) return;
                         var bmp = new BitmapImage();
                         using (var ms = new MemoryStream(bytes))
                         {

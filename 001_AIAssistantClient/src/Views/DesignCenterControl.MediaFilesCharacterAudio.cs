@@ -400,7 +400,7 @@ namespace AIAssistantClient.Views;
                     speakers = _selectedVoices.Select(v => v.Speaker).Take(3).ToList();
                     break;
                 case AudioInputKind.RefAudio:
-                    refAudioUrls = _audioRefs.Select(r => r.Url).Take(3).ToList();
+                    refAudioUrls = _audioRefs.Select(r => r.Url).Take(AudioMaxRefs).ToList();
                     break;
                 case AudioInputKind.RefImage:
                     // An empty reference-image URL is sent as null rather than as an empty string.
@@ -629,7 +629,7 @@ namespace AIAssistantClient.Views;
         {
             // The limit of three is checked before the dialog opens, so the user never picks a
             // file that would then be rejected.
-            if (_audioRefs.Count >= 3)
+            if (_audioRefs.Count >= AudioMaxRefs)
             {
                 MessageBox.Show(Window.GetWindow(this), "参考音频最多 3 条。", "提示",
                     MessageBoxButton.OK, MessageBoxImage.Information);

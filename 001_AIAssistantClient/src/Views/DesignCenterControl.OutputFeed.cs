@@ -569,7 +569,7 @@ public partial class DesignCenterControl : UserControl
             // which caps the number of extra requests for large trees.
             foreach (var folder in GetPreviewLeafFolders(folders))
             {
-                if (leafFiles.Count >= 8) break;
+                if (leafFiles.Count >= TeamPreviewLimit) break;
                 var folderId = folder.TryGetProperty("id", out var idElement) ? idElement.GetString() : null;
                 if (folderId == null) continue;
                 var leaves = await _design.Api.GetCanvasNodeLeavesAsync(viewId, folderId);
@@ -588,16 +588,16 @@ public partial class DesignCenterControl : UserControl
             // plain files.
             var previewFiles = files.Where(n => GetCanvasNodeSnapshotUrl(n) != null)
                 .Concat(files.Where(n => GetCanvasNodeSnapshotUrl(n) == null))
-                .Take(8)
+                .Take(TeamPreviewLimit)
                 .ToList();
             var previews = new List<TeamPreviewItem>();
             foreach (var file in previewFiles)
                 previews.Add(new TeamPreviewItem("file", GetCanvasNodeSnapshotUrl(file) ?? "", 64, 84, null));
             // Folders only fill the slots files left empty: with 5 file previews, at most 3 folder
             // tiles are added.
-            if (previews.Count < 8)
+            if (previews.Count < TeamPreviewLimit)
             {
-                foreach (var folder in folders.Take(8 - previews.Count))
+                foreach (var folder in folders.Take(TeamPreviewLimit - previews.Count))
                 {
                     var folderTitle = folder.TryGetProperty("title", out var titleElement) ? titleElement.GetString() : null;
                     previews.Add(new TeamPreviewItem("folder", "", 60, 84, folderTitle ?? "未命名"));

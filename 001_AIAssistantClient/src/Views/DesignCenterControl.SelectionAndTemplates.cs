@@ -551,7 +551,7 @@ namespace AIAssistantClient.Views
             if (GarmentCountText != null) GarmentCountText.Text = $"{_styleGarments.Count}/{_styleMaxGarments}";
             if (PromptCountText != null) PromptCountText.Text = $"{PromptBox.Text.Length}/1000";
             // The visual-merchandising limit is shown as a fixed 15.
-            if (VmGarmentCountText != null) VmGarmentCountText.Text = $"{_vmGarments.Count}/{15}";
+            if (VmGarmentCountText != null) VmGarmentCountText.Text = $"{_vmGarments.Count}/{VmMaxGarments}";
             // Order the input panels for the selected capability.
             ReorderInputPanels(vmGarments, cap.Id == "image_inpaint");
             UpdateEitherOrTip(cap);

@@ -25,13 +25,13 @@ namespace AIAssistantClient.Views
             var hasStats = folders.Any(f => f.TryGetProperty("stats", out _));
             // If no folder has a stats property, there is nothing to rank by, so the first 8 are
             // taken in their given order.
-            if (!hasStats) return folders.Take(8);
+            if (!hasStats) return folders.Take(TeamPreviewLimit);
             // Folders without stats give null and are kept; folders whose stats add up to zero are
             // dropped. The rest sort by file count, highest first, and ties go by sortOrder,
             // missing counting as 0. At most 8 are returned.
             return folders.Where(f => GetFolderFileCount(f) is null or > 0)
                 .OrderByDescending(f => GetFolderFileCount(f) ?? 0).ThenBy(f => f.TryGetProperty("sortOrder", out var so) ? so.GetInt32() : 0)
-                .Take(8);
+                .Take(TeamPreviewLimit);
         }
 
         /// <summary>detail.stats.imageCount + videoCount（对齐 web folderFileCountFromStats）；无 stats 时 null。</summary>
@@ -302,7 +302,7 @@ namespace AIAssistantClient.Views
                 };
                 // Only the first 8 items are drawn in the preview. Any more are left out of the
                 // thumbnail.
-                var items = project.Items.Take(8).ToList();
+                var items = project.Items.Take(TeamPreviewLimit).ToList();
                 // The image width is 16% of the card, kept between 42 and 112. The height is width
                 // / 0.77, so images are portrait. With cardW 338, the width is about 54 and the
                 // height about 70.

@@ -110,7 +110,7 @@ public partial class DesignCenterControl : UserControl
         {
             imageUrls = new System.Collections.Generic.List<string>();
             // At most the first 9 reference frames are uploaded. Any beyond that are ignored.
-            for (int i = 0; i < videoRefSnapshot.Count && i < 9; i++)
+            for (int i = 0; i < videoRefSnapshot.Count && i < VideoMaxRefImages; i++)
             {
                 var url = await this._design.UploadToOSSAsync(videoRefSnapshot[i], $"vref{i}.jpg", "image/jpeg");
                 if (url != null) imageUrls.Add(url);
