@@ -60,8 +60,8 @@ public partial class DesignCenterControl : UserControl
 
         // 填尺寸下拉；默认选中 defaultWidth
         DetailWidthCombo.Items.Clear();
-        // A missing defaultWidth yields 0, which matches no item. Line 72 then selects the first
-        // item instead.
+        // A missing defaultWidth yields 0, which matches no item. The check below then selects the
+        // first item instead.
         var defaultWidth = cfg.Value.TryGetProperty("defaultWidth", out var dw) ? dw.GetInt32() : 0;
         if (cfg.Value.TryGetProperty("widths", out var widths) && widths.ValueKind == JsonValueKind.Array) {
             foreach (var w in widths.EnumerateArray()) {

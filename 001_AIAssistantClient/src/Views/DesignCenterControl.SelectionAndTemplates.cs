@@ -136,7 +136,7 @@ namespace AIAssistantClient.Views
             // image box, no style-garment panel, and the face_only mode.
             if (faceSwap)
             {
-                // 50: single 模特图 box
+                // single 模特图 box
                 Image1Panel.Visibility = Visibility.Visible;
                 Image1Label.Text = "模特图 *";
                 Image2Panel.Visibility = Visibility.Collapsed;
@@ -150,7 +150,7 @@ namespace AIAssistantClient.Views
             }
             if (virtualTryon)
             {
-                // 40 virtual try-on: start on the garment segment
+                // virtual try-on: start on the garment segment
                 _tryonAccessoryMode = false;
                 if (TryonModeGarment != null) TryonModeGarment.IsChecked = true;
                 if (AccessoryHeaderLabel != null) AccessoryHeaderLabel.Text = "配饰（可选）";
@@ -197,15 +197,15 @@ namespace AIAssistantClient.Views
             // Image-input slot labels per capability
             Image1Label.Text = cap.Id switch
             {
-                "fashion_with_fabric" or "fashion_with_print" => "款式图 *",  // 43/44
-                "pattern_extraction" => "款式图 *",                            // 45
-                "material_transfer" => "上传款式图 *",                         // 48
-                "local_restyle" => "上传款式图 *",                               // 53
-                "ip_image_generation" => "上传IP图 *",                           // 54
-                "accessory_design" => "上传设计图 *",                            // 55
+                "fashion_with_fabric" or "fashion_with_print" => "款式图 *",
+                "pattern_extraction" => "款式图 *",
+                "material_transfer" => "上传款式图 *",
+                "local_restyle" => "上传款式图 *",
+                "ip_image_generation" => "上传IP图 *",
+                "accessory_design" => "上传设计图 *",
                 "sketch_to_garment" => "线稿图 *",
-                "virtual_tryon" => "模特图 *",                                  // 40
-                "face_swap" => "模特图 *",                                      // 50
+                "virtual_tryon" => "模特图 *",
+                "face_swap" => "模特图 *",
                 "change_background" or "change_pose" or "color_change" => "商品图 *",
                 "image_inpaint" or "listing_images" => "款式图 *",
                 "product_detail_page" => "商品图 *",                            // 一键出8张详情页
@@ -224,12 +224,12 @@ namespace AIAssistantClient.Views
             // change_pose override below replaces this mapping.
             Image2Label.Text = cap.Id switch
             {
-                "fashion_with_fabric" => "面料 *",                              // 43
-                "fashion_with_print" => "印花 *",                               // 44
-                "virtual_tryon" => "服装图 *",                                  // 40
-                "face_swap" => "目标人脸 *",                                    // 50
-                "ip_image_generation" => "参考图（可选）",                        // 54
-                "accessory_design" => "材质参考图（可选）",                       // 55
+                "fashion_with_fabric" => "面料 *",
+                "fashion_with_print" => "印花 *",
+                "virtual_tryon" => "服装图 *",
+                "face_swap" => "目标人脸 *",
+                "ip_image_generation" => "参考图（可选）",
+                "accessory_design" => "材质参考图（可选）",
                 _ => "参考图 *",
             };
 

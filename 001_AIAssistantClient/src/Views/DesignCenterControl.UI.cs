@@ -70,7 +70,7 @@ public partial class DesignCenterControl
         {
             foreach (var tpl in tState.Templates)
             {
-                TemplateCardsHost.Children.Add(BuildTemplateCard(tpl)); // R5 加分项：封面网格
+                TemplateCardsHost.Children.Add(BuildTemplateCard(tpl)); // 封面网格
             }
         }
 
@@ -373,7 +373,7 @@ public partial class DesignCenterControl
             };
             ColorSwatchPanel.Children.Add(swatch);
         }
-        // 默认选中第一个色块：普通生图能力「必须选纯色背景目标色」（/re 12）
+        // 默认选中第一个色块：普通生图能力「必须选纯色背景目标色」
         // — 不预填则生成按钮永远灰、用户无从下手。
         ColorHexBox.Text = "FF6B6B";
     }
@@ -381,7 +381,7 @@ public partial class DesignCenterControl
     private void ColorHexBox_TextChanged(object sender, TextChangedEventArgs e)
     {
         var hex = ColorHexBox.Text.Trim();
-        // 6 位合法 HEX → 联动预览条与输入框左侧色点（/re 12：选中色同步到输入框左侧色点，
+        // 6 位合法 HEX → 联动预览条与输入框左侧色点（选中色同步到输入框左侧色点，
         // 与点色块「直接给输入框回填 HEX」等效）。非法输入停在原色，不报错打断用户。
         if (hex.Length == 6)
         {
@@ -400,7 +400,7 @@ public partial class DesignCenterControl
 
     private void PromptBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        // 指令输入即刷新生成按钮可用性（/re 12「输入指令后便是启用态」）—
+        // 指令输入即刷新生成按钮可用性（「输入指令后便是启用态」）—
         // 覆盖生图/海报/换色/虚拟试穿等指令输入框，不止参考图文生。
         RefreshGenerateButton();
 
@@ -417,13 +417,13 @@ public partial class DesignCenterControl
             {
                 ShowRefMentionPopup();
             }
-            else if (RefMentionPopup != null) // M-2：ShowRefMentionPopup 里 lazy 创建，避免未 build 时空引用
+            else if (RefMentionPopup != null) // ShowRefMentionPopup 里 lazy 创建，避免未 build 时空引用
             {
                 RefMentionPopup.IsOpen = false;
             }
         }
 
-        PromptCountText.Text = $"{PromptBox.Text.Length}/1000"; // v2.2.7 生图塔顶状态：指令字数（服务端上限 1000）
+        PromptCountText.Text = $"{PromptBox.Text.Length}/1000"; // 生图塔顶状态：指令字数（服务端上限 1000）
         var cap = _selectedCap;
         if (cap != null)
         {
@@ -431,7 +431,7 @@ public partial class DesignCenterControl
             // the button state is never changed here.
             if (cap.NeedsPrompt || cap.Id == "virtual_tryon")
             {
-                // v2.1.3：视频/音频路径禁用 prompt 优化（扣同一 point 但跳过后端，浪费 points）
+                // 视频/音频路径禁用 prompt 优化（扣同一 point 但跳过后端，浪费 points）
                 if (cap.IsMusicCapability || cap.Id == "color_change")
                 {
                     return; // BtnOptimizePrompt 保持 IsEnabled=false（XAML 默认）

@@ -199,7 +199,7 @@ public partial class DesignCenterControl : UserControl
         this.TextEditPromptBox.Focus();
     }
 
-    // ── (4) 询价 ──────────────────────────
+    // ── 询价 ──────────────────────────
     private async Task UpdateTextEditCostEstimateAsync(CancellationTokenSource cts)
     {
         var r = await this._design.EstimateCostAsync("1K", 1, true, 1, null, null, capability: "text_to_image");

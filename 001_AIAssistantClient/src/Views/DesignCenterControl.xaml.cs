@@ -33,10 +33,10 @@ namespace AIAssistantClient.Views
         /// _detailConfig stays null until the first fetch lands.
         /// </summary>
         private bool _detailConfigLoading;
-        /// <summary>详情页生成宽度（PRODUCT_DETAIL_PAGE §3.2）：默认 750，可选 850/1080/1200/1500/1920/2160。
+        /// <summary>详情页生成宽度：默认 750，可选 850/1080/1200/1500/1920/2160。
         /// 仅生图模型（qwen-vl-max / qwen3.6-max-preview）使用，禁止作用于电商视觉模型（会导致原图拉伸）。</summary>
         private int _detailWidth = 750;
-        /// <summary>当前图1产品的 productInfo（POST /api/ai/detail-plan 返回），用于构造 backgroundInfo（§3.4#2）。</summary>
+        /// <summary>当前图1产品的 productInfo（POST /api/ai/detail-plan 返回），用于构造 backgroundInfo。</summary>
         private Dictionary<string, object>? _detailProductInfo;
 
         /// <summary>
@@ -71,9 +71,9 @@ namespace AIAssistantClient.Views
         /// Upper bound on external garment images for virtual try-on; more are rejected rather than
         /// sent.
         /// </summary>
-        private const int VmMaxGarments = 15; // 虚拟试衣外部参考图片上限（PRD R01）
+        private const int VmMaxGarments = 15; // 虚拟试衣外部参考图片上限
 
-        /// <summary>风格迁移 display group：参考风格图 Panel（共用构建，显隐编排见 pages.md）。</summary>
+        /// <summary>风格迁移 display group：参考风格图 Panel（共用构建）。</summary>
         private bool _showsStyleCategory;
         private const int AccessoryMax = 4;
         /// <summary>
@@ -93,7 +93,7 @@ namespace AIAssistantClient.Views
         /// </summary>
         private HistoryFilterKind _historyFilter = HistoryFilterKind.All;
 
-        // inpainting · B 手绘蒙版（P3.5）：画笔 vs 橡皮 / 是否正在执行 Redo / 当前底图宽高比（图_writes / m_floatings 假蒙版）
+        // inpainting · B 手绘蒙版：画笔 vs 橡皮 / 是否正在执行 Redo / 当前底图宽高比（图_writes / m_floatings 假蒙版）
         private bool _maskIsEraser;
         /// <summary>
         /// Set while a redo replays strokes, so the replay does not clear the redo stack the way a
@@ -112,9 +112,9 @@ namespace AIAssistantClient.Views
         private string? _vmLexiconEditingCategory;
 
         // ── 智能视频 OSS 上传（复刻得到的原视频 / 自定义视频出图素材 / 定制最后一帧参考图）──
-        // 模式（对应 PRD F-01/F-04/F-05 的 OSS 上传）：输出本地视频文件 → 先上传 OSS 拿 URL 才可生成；
-        // 定制数字人 → 最后一帧参考图上传 OSS 拿 URL 再进接口（MD §8.2）；
-        // 复刻得到的原视频可在 OSS 直接拿 URL，接口优先用 OSS URL（MD §8.1）。
+        // 模式：输出本地视频文件 → 先上传 OSS 拿 URL 才可生成；
+        // 定制数字人 → 最后一帧参考图上传 OSS 拿 URL 再进接口；
+        // 复刻得到的原视频可在 OSS 直接拿 URL，接口优先用 OSS URL。
         private string? _videoOSSUrl;            // 复刻视频或 OSS/文件上传视频的 OSS URL
         /// <summary>
         /// Each URL stays null until its upload succeeds. The matching _isUploading flag covers the
@@ -137,13 +137,13 @@ namespace AIAssistantClient.Views
         /// At most three reference items in audio mode.
         /// </summary>
         private const int AudioMaxRefs = 3;
-        /// <summary>字幕分段联动定时器（visual-chain.md）。</summary>
+        /// <summary>字幕分段联动定时器。</summary>
         private System.Windows.Threading.DispatcherTimer? _subtitleTimer;
         /// <summary>播放条进度拖拽中：暂停联动定时器。</summary>
         private bool _audioSeekDragging;
         /// <summary>历史播放按钮路径播放状态。</summary>
         private bool _audioIsPlaying;
-        // ── 上下文 Toast 队列（Phase G，visual-chain.md）──
+        // ── 上下文 Toast 队列 ──
         private System.Windows.Threading.DispatcherTimer? _toastTimer;
         /// <summary>
         /// Separate from _toastTimer so a feed toast and a contextual toast can time out
@@ -182,7 +182,7 @@ namespace AIAssistantClient.Views
         /// </summary>
         private (string Category, string Name)? _vmLexiconPendingDelete;
 
-        // ── 论文 §3.1.3：实时预估成本（防抖 + 取消） ──
+        // ── 实时预估成本（防抖 + 取消） ──
         private CancellationTokenSource? _estimateCts;
 
         /// <summary>
@@ -220,14 +220,14 @@ namespace AIAssistantClient.Views
         private System.Windows.Threading.DispatcherTimer? _feedResizeTimer;
         private double _cachedFeedWidth;
 
-        // ── 图片输入预览浮层（方案见 docs/ui/image-input-preview.md §4.3）──
+        // ── 图片输入预览浮层 ──
         // 图1/图2 输入卡片：悬停触发区时弹出方便预览小窗（参考 QT 版 ImagePreview 的 mouseEnter/leaveEvent）
         private int _inputPreviewToken;                          // 防异步覆盖：换图后忽略旧的解码结果
         /// <summary>
         /// A local path or an http URL; the prefix decides how the preview is loaded.
         /// </summary>
         private string? _textEditImageUrl;                       // 当前预览对应的 URL（路径=本地，http=网络；标识与输入）
-        // 防抖取消（§4.5）：cursor 离开时 cancel；新估算进来时 cancel 前一个
+        // 防抖取消：cursor 离开时 cancel；新估算进来时 cancel 前一个
         private CancellationTokenSource? _textEditEstimateCts;
 
         /// <summary>
@@ -249,7 +249,7 @@ namespace AIAssistantClient.Views
         /// </summary>
         private const int MusicPromptMax = 2000;
         private const int MusicCoverPromptMax = 300;
-        private const int MusicLyricsMax = 3500;    // pages.md §3 用户歌词上限
+        private const int MusicLyricsMax = 3500;    // 用户歌词上限
         private const int MusicCoverLyricsMax = 1000;
         /// <summary>
         /// 50 * 1024 * 1024 = 52,428,800 bytes. The long literal keeps the product out of int
