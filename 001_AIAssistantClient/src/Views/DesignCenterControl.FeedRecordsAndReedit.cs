@@ -15,9 +15,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using ImagingBitmapDecoder = System.Windows.Media.Imaging.BitmapDecoder;
-using ImagingJpegBitmapEncoder = System.Windows.Media.Imaging.JpegBitmapEncoder;
-using ImagingRenderTargetBitmap = System.Windows.Media.Imaging.RenderTargetBitmap;
 
 namespace AIAssistantClient.Views
 {

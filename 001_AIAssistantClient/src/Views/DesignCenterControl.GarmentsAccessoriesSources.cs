@@ -9,9 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using AIAssistantClient.Models;
 using Microsoft.Win32;
-// InkCanvas / DrawingAttributes disambiguation
-using DrawingAttributes = System.Windows.Ink.DrawingAttributes;
-using InkStrokeCollection = System.Windows.Ink.StrokeCollection;
 
 namespace AIAssistantClient.Views
 {
