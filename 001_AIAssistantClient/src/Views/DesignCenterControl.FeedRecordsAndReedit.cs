@@ -627,8 +627,7 @@ namespace AIAssistantClient.Views
         /// </summary>
         private void ApplyReeditSlot(DesignCapability cap, DesignInputImage input, byte[] jpeg)
         {
-            string capId = cap.Id;
-            switch (capId)
+            switch (cap.Id)
             {
                 case "virtual_tryon":
                     if (input.Type == "accessory")

@@ -534,8 +534,7 @@ public partial class DesignCenterControl : UserControl
                 // immediately only if it is already transparent. Otherwise a 200ms timer collapses
                 // it after the 30ms delay plus 150ms fade have finished.
                 bottomBarBg.BeginAnimation(System.Windows.UIElement.OpacityProperty, fadeOut);
-                var opacityForHide = bottomBarBg.Opacity;
-                if (opacityForHide <= 0.01) bottomBarBg.Visibility = Visibility.Collapsed;
+                if (bottomBarBg.Opacity <= 0.01) bottomBarBg.Visibility = Visibility.Collapsed;
                 else
                 {
                     var hideTimer = new System.Windows.Threading.DispatcherTimer

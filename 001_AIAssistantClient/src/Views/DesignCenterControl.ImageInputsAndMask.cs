@@ -306,12 +306,7 @@ public partial class DesignCenterControl
         {
             // 局部重绘：款式图 / 重绘区域 / 参考图 / 提示词 / 生成设置 排在最前，其余在后
             var all = InputPanelHost.Children.Cast<UIElement>().ToList();
-            var image1 = Image1Panel;            // 款式图
-            var inpaintMask = InpaintMaskPanel;       // 重绘区域
-            var inpaintRef = InpaintRefPanel;         // 参考图
-            var prompt = PromptPanel;
-            var gen = GenSettingsPanel;
-            var ordered = new UIElement[] { image1, inpaintMask, inpaintRef, prompt, gen };
+            var ordered = new UIElement[] { Image1Panel, InpaintMaskPanel, InpaintRefPanel, PromptPanel, GenSettingsPanel };
             // The remaining panels keep their current relative order behind the fixed ones.
             var others = all.Where(c => !ordered.Contains(c)).ToList();
             InputPanelHost.Children.Clear();
@@ -322,15 +317,12 @@ public partial class DesignCenterControl
 
         // 虚拟试穿：服装 / 产品参照图 / 提示词 排在最前，其余输入框排在后面
         var allChildren = InputPanelHost.Children.Cast<UIElement>().ToList();
-        var garment = VmGarmentPanel;
-        var reference = ReferenceImagePanel;
-        var vmPrompt = PromptPanel;
         // Equality is by reference. PromptPanel is moved to the front in both special modes.
-        var others2 = allChildren.Where(c => c != garment && c != reference && c != vmPrompt).ToList();
+        var others2 = allChildren.Where(c => c != VmGarmentPanel && c != ReferenceImagePanel && c != PromptPanel).ToList();
         InputPanelHost.Children.Clear();
-        InputPanelHost.Children.Add(garment);
-        InputPanelHost.Children.Add(reference);
-        InputPanelHost.Children.Add(vmPrompt);
+        InputPanelHost.Children.Add(VmGarmentPanel);
+        InputPanelHost.Children.Add(ReferenceImagePanel);
+        InputPanelHost.Children.Add(PromptPanel);
         foreach (var c in others2) InputPanelHost.Children.Add(c);
     }
 
