@@ -26,7 +26,7 @@ public partial class DesignCenterControl
     {
         // At most three reference clips are kept; further picks are ignored, and the drop area is
         // hidden once three are present.
-        if (_audioRefs.Count >= 3) return;
+        if (_audioRefs.Count >= AudioMaxRefs) return;
 
         var fileName = Path.GetFileName(path);
         // The uploading flag is raised before the background work starts so the generate button is
@@ -71,7 +71,7 @@ public partial class DesignCenterControl
     {
         AudioRefAudioList.Children.Clear();
         bool hasAny = _audioRefs.Count > 0;
-        AudioRefAudioEmpty.Visibility = _audioRefs.Count >= 3 ? Visibility.Collapsed : Visibility.Visible;
+        AudioRefAudioEmpty.Visibility = _audioRefs.Count >= AudioMaxRefs ? Visibility.Collapsed : Visibility.Visible;
 
         for (int i = 0; i < _audioRefs.Count; i++)
         {
@@ -83,7 +83,7 @@ public partial class DesignCenterControl
             {
                 // The chip is removed by URL, not by its captured index, because the list may have
                 // shifted since this chip was built.
-                int idx = _audioRefs.FindIndex(x => x.FileId == url);
+                int idx = _audioRefs.FindIndex(x => x.Url == url);
                 if (idx >= 0) _audioRefs.RemoveAt(idx);
                 RebuildAudioRefList();
                 RefreshGenerateButton();
@@ -527,13 +527,13 @@ public partial class DesignCenterControl
                 };
 
                 var contextMenu = new ContextMenu();
-                var playItem = new MenuItem { Header = "在浏览器中打开" };
-                playItem.Click += (_, _) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(capUrl) { UseShellExecute = true });
+                var openItem = new MenuItem { Header = "在浏览器中打开" };
+                openItem.Click += (_, _) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(capUrl) { UseShellExecute = true });
                 var copyItem = new MenuItem { Header = "复制音频链接" };
                 copyItem.Click += (_, _) => AIAssistantClient.Helpers.ClipboardHelper.TrySetText(capUrl);
                 var downloadItem = new MenuItem { Header = "下载到本地…" };
                 downloadItem.Click += (_, _) => DownloadFromContext(capUrl);
-                contextMenu.Items.Add(playItem);
+                contextMenu.Items.Add(openItem);
                 contextMenu.Items.Add(copyItem);
                 contextMenu.Items.Add(new Separator());
                 contextMenu.Items.Add(downloadItem);

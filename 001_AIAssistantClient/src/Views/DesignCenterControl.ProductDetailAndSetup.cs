@@ -60,8 +60,8 @@ public partial class DesignCenterControl : UserControl
 
         // 填尺寸下拉；默认选中 defaultWidth
         DetailWidthCombo.Items.Clear();
-        // A missing defaultWidth yields 0, which matches no item. Line 72 then selects the first
-        // item instead.
+        // A missing defaultWidth yields 0, which matches no item. The check below then selects the
+        // first item instead.
         var defaultWidth = cfg.Value.TryGetProperty("defaultWidth", out var dw) ? dw.GetInt32() : 0;
         if (cfg.Value.TryGetProperty("widths", out var widths) && widths.ValueKind == JsonValueKind.Array) {
             foreach (var w in widths.EnumerateArray()) {
@@ -345,7 +345,7 @@ public partial class DesignCenterControl : UserControl
     private string _lexiconLoadedForCap = "";  // 当前词表面板对应的能力编号（切换时重建）
     private Dictionary<string, List<string>> _vmLexiconCustom = [];
     private readonly List<VoiceItem> _selectedVoices = [];
-    private readonly List<(string FileId, string Path)> _audioRefs = [];
+    private readonly List<(string Url, string FileName)> _audioRefs = [];
     private IReadOnlyList<AudioWord> _currentWords = [];
     private readonly List<TextBlock> _wordBlocks = new();
     private int _lastHighlightIndex = -1;

@@ -15,9 +15,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using AIAssistantClient.Models;
 using AIAssistantClient.Services;
-using ImagingBitmapDecoder = System.Windows.Media.Imaging.BitmapDecoder;
-using ImagingJpegBitmapEncoder = System.Windows.Media.Imaging.JpegBitmapEncoder;
-using ImagingRenderTargetBitmap = System.Windows.Media.Imaging.RenderTargetBitmap;
 
 namespace AIAssistantClient.Views
 {
@@ -31,9 +28,9 @@ namespace AIAssistantClient.Views
         private FrameworkElement BuildFeedGeneratingCard(DesignCapability cap, bool isFailed, string errorMsg, string failureId = null, bool retrying = false, string retryMessage = null)
         {
             FontFamily feedFont = App.UiFontFamily;
-            StackPanel stackPanel = new StackPanel { Margin = new Thickness(0.0, 0.0, 0.0, 28.0) };
-            StackPanel stackPanel2 = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0.0, 0.0, 0.0, 12.0) };
-            ((Panel)(object)stackPanel2).Children.Add((UIElement)new TextBlock
+            StackPanel card = new StackPanel { Margin = new Thickness(0.0, 0.0, 0.0, 28.0) };
+            StackPanel header = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0.0, 0.0, 0.0, 12.0) };
+            header.Children.Add(new TextBlock
             {
                 Text = cap.Name,
                 FontSize = 14.0,
@@ -43,22 +40,22 @@ namespace AIAssistantClient.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0.0, 0.0, 10.0, 0.0)
             });
-            ((Panel)(object)stackPanel2).Children.Add((UIElement)new TextBlock
+            header.Children.Add(new TextBlock
             {
                 // Failed takes priority over retrying. So a card passed both flags shows as
                 // failed, in red, and never in orange.
                 Text = isFailed ? "生成失败" : retrying ? "重试中" : "生成中",
                 FontSize = 12.0,
                 FontFamily = feedFont,
-                Foreground = isFailed ? new SolidColorBrush(Color.FromRgb(229,77,77)) : (Brush)(retrying ? new SolidColorBrush(Color.FromRgb(255,156,0)) : Br("DesignBlueBrush")),
+                Foreground = isFailed ? new SolidColorBrush(Color.FromRgb(229,77,77)) : (retrying ? new SolidColorBrush(Color.FromRgb(255,156,0)) : Br("DesignBlueBrush")),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)stackPanel).Children.Add((UIElement)stackPanel2);
+            card.Children.Add(header);
             // The failed and in-progress branches both end in a box of the same size, so a card
             // keeps its size when it flips between states.
             if (isFailed)
             {
-                StackPanel stackPanel3 = new StackPanel
+                StackPanel failedContent = new StackPanel
                 {
                     VerticalAlignment = VerticalAlignment.Center,
                     HorizontalAlignment = HorizontalAlignment.Center
@@ -68,12 +65,12 @@ namespace AIAssistantClient.Views
                     Text = "",
                     FontFamily = new FontFamily("Segoe MDL2 Assets"),
                     FontSize = 26.0,
-                    Foreground = (Brush)(object)new SolidColorBrush(Color.FromRgb(229, 77, 77)),
+                    Foreground = new SolidColorBrush(Color.FromRgb(229, 77, 77)),
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
                 };
-                ((Panel)(object)stackPanel3).Children.Add((UIElement)crossIcon);
-                ((Panel)(object)stackPanel3).Children.Add((UIElement)new TextBlock
+                failedContent.Children.Add(crossIcon);
+                failedContent.Children.Add(new TextBlock
                 {
                     // A blank or whitespace-only error falls back to a generic retry prompt, so
                     // the box never shows empty.
@@ -95,7 +92,7 @@ namespace AIAssistantClient.Views
                     Height = 30.0,
                     Padding = new Thickness(16.0, 0.0, 16.0, 0.0),
                     Foreground = Brushes.White,
-                    Background = (Brush)(object)new SolidColorBrush(Color.FromRgb(65, 118, 230)),
+                    Background = new SolidColorBrush(Color.FromRgb(65, 118, 230)),
                     BorderThickness = new Thickness(0.0),
                     Cursor = Cursors.Hand,
                     HorizontalAlignment = HorizontalAlignment.Center
@@ -117,15 +114,15 @@ namespace AIAssistantClient.Views
                         }
                     }
                 };
-                ((Panel)(object)stackPanel3).Children.Add((UIElement)retryBtn);
-                ((Panel)(object)stackPanel).Children.Add((UIElement)new Border
+                failedContent.Children.Add(retryBtn);
+                card.Children.Add(new Border
                 {
                     Width = 260.0,
                     Height = 180.0,
                     CornerRadius = new CornerRadius(8.0),
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Background = Br("DesignFieldBrush"),
-                    Child = (UIElement)(object)stackPanel3
+                    Child = failedContent
                 });
             }
             else
@@ -155,21 +152,21 @@ namespace AIAssistantClient.Views
                         VerticalAlignment = VerticalAlignment.Center
                     }
                 };
-                ((Panel)(object)stackPanel).Children.Add((UIElement)bg);
+                card.Children.Add(bg);
             }
 
-            return (FrameworkElement)stackPanel;
+            return card;
         }
 
         private void OutputFeed_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
-            if (((UIElement)OutputFeed).Visibility != Visibility.Visible)
+            if (OutputFeed.Visibility != Visibility.Visible)
                 return;
             HideTextEditPopover();
             // Hide the popover before the source check, so a scroll inside any nested scroller
             // also closes it. ScrollChanged bubbles up from inner ScrollViewers, so the loading
             // logic below only reacts to the feed's own scrolling.
-            if (!ReferenceEquals(((RoutedEventArgs)(object)e).OriginalSource, OutputFeed))
+            if (!ReferenceEquals(e.OriginalSource, OutputFeed))
                 return;
 
             // Go on only if the offset really moved (more than 0.5 px) or the content fits in the
@@ -204,7 +201,7 @@ namespace AIAssistantClient.Views
             EvaluateLazyImages(false);
 
             // No rebuild while the feed is hidden or the team canvas is open.
-            if (((UIElement)OutputFeed).Visibility != Visibility.Visible || _teamCanvasOpen)
+            if (OutputFeed.Visibility != Visibility.Visible || _teamCanvasOpen)
                 return;
 
             // Debounce: every size change throws away the pending timer and starts a new 150 ms
@@ -242,14 +239,14 @@ namespace AIAssistantClient.Views
             bool isNewCard = _feedFadedIds.Add(item.Id);
             if (isNewCard)
             {
-                ((UIElement)root).Opacity = 0.0;
-                ((FrameworkElement)root).Loaded += delegate (object _, RoutedEventArgs _)
+                root.Opacity = 0.0;
+                root.Loaded += delegate (object _, RoutedEventArgs _)
                 {
-                    ((UIElement)root).BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0.0, 1.0, new Duration(TimeSpan.FromSeconds(0.3))));
+                    root.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0.0, 1.0, new Duration(TimeSpan.FromSeconds(0.3))));
                 };
             }
-            StackPanel stackPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0.0, 0.0, 0.0, 8.0) };
-            ((Panel)(object)stackPanel).Children.Add((UIElement)new Image
+            StackPanel header = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0.0, 0.0, 0.0, 8.0) };
+            header.Children.Add(new Image
             {
                 Source = TryFindResource("ImgIconImage") as ImageSource,
                 Width = 16.0,
@@ -258,7 +255,7 @@ namespace AIAssistantClient.Views
                 Margin = new Thickness(0.0, 0.0, 7.0, 0.0),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)stackPanel).Children.Add((UIElement)new TextBlock
+            header.Children.Add(new TextBlock
             {
                 Text = item.CapabilityName,
                 FontSize = 14.0,
@@ -267,7 +264,7 @@ namespace AIAssistantClient.Views
                 Foreground = Br("DesignLabelBrush"),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)stackPanel).Children.Add((UIElement)new TextBlock
+            header.Children.Add(new TextBlock
             {
                 Text = FormatFeedTime(item.CreatedAt),
                 FontSize = 12.0,
@@ -276,7 +273,7 @@ namespace AIAssistantClient.Views
                 Margin = new Thickness(10.0, 0.0, 0.0, 0.0),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)root).Children.Add((UIElement)stackPanel);
+            root.Children.Add(header);
 
             // A null input list is treated as empty, so records without inputs skip the thumbnail
             // and prompt row.
@@ -372,7 +369,7 @@ namespace AIAssistantClient.Views
                         VerticalAlignment = VerticalAlignment.Center
                     });
                 }
-                ((Panel)(object)root).Children.Add((UIElement)dock);
+                root.Children.Add(dock);
             }
 
             List<string> outputUrls;
@@ -400,17 +397,17 @@ namespace AIAssistantClient.Views
             };
             foreach (string outputUrl in outputUrls)
             {
-                ((Panel)(object)grid).Children.Add((UIElement)(object)BuildFeedResultImage(item, outputUrl, (IReadOnlyList<DesignHistoryItem>)snapshot));
+                grid.Children.Add(BuildFeedResultImage(item, outputUrl, snapshot));
             }
-            ((Panel)(object)root).Children.Add((UIElement)grid);
+            root.Children.Add(grid);
 
             if (!string.IsNullOrEmpty(item.LongImageUrl))
             {
-                ((Panel)(object)root).Children.Add(BuildLongImageEntry(item.LongImageUrl));
+                root.Children.Add(BuildLongImageEntry(item.LongImageUrl));
             }
 
-            ((Panel)(object)root).Children.Add(BuildFeedRecordActions(item));
-            return (FrameworkElement)(object)root;
+            root.Children.Add(BuildFeedRecordActions(item));
+            return root;
         }
 
         /// <summary>
@@ -418,14 +415,14 @@ namespace AIAssistantClient.Views
         /// </summary>
         private FrameworkElement BuildFeedRecordActions(DesignHistoryItem item)
         {
-            return (FrameworkElement)(object)new StackPanel
+            return new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0.0, 6.0, 0.0, 0.0),
-                Children = { (UIElement)MakeFeedActionPill("\ue72c", "重新生成", delegate
+                Children = { MakeFeedActionPill("\ue72c", "重新生成", delegate
                 {
                     RegenerateHistoryRecord(item);
-                }), (UIElement)MakeFeedActionPill("\ue70f", "重新编辑", delegate
+                }), MakeFeedActionPill("\ue70f", "重新编辑", delegate
                 {
                     ReeditHistoryRecord(item);
                 }) }
@@ -445,7 +442,7 @@ namespace AIAssistantClient.Views
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            ((Panel)content).Children.Add((UIElement)new TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = glyph,
                 FontFamily = new FontFamily("Segoe MDL2 Assets"),
@@ -454,7 +451,7 @@ namespace AIAssistantClient.Views
                 Margin = new Thickness(0.0, 0.0, 4.0, 0.0),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            ((Panel)(object)content).Children.Add((UIElement)new TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = label,
                 FontSize = 11.0,
@@ -472,19 +469,19 @@ namespace AIAssistantClient.Views
                 Margin = new Thickness(0.0, 0.0, 8.0, 0.0),
                 Child = content
             };
-            ((UIElement)pill).MouseEnter += delegate (object _, MouseEventArgs _)
+            pill.MouseEnter += delegate (object _, MouseEventArgs _)
             {
                 pill.Background = Br("DesignPanelBorderBrush");
             };
-            ((UIElement)pill).MouseLeave += delegate (object _, MouseEventArgs _)
+            pill.MouseLeave += delegate (object _, MouseEventArgs _)
             {
                 pill.Background = Br("DesignFieldBrush");
             };
-            ((UIElement)pill).MouseLeftButtonUp += delegate (object _, MouseButtonEventArgs _)
+            pill.MouseLeftButtonUp += delegate (object _, MouseButtonEventArgs _)
             {
                 onClick();
             };
-            return (FrameworkElement)(object)pill;
+            return pill;
         }
 
         /// <summary>
@@ -517,7 +514,7 @@ namespace AIAssistantClient.Views
         private bool ReeditHistoryRecord(DesignHistoryItem item)
         {
             DesignCapability cap = _design.RenderableCapabilities.FirstOrDefault((DesignCapability c) => c.Id == item.CapabilityId);
-            if ((object)cap == null)
+            if (cap == null)
             {
                 ShowFeedToast("该能力当前不可用，无法重新编辑");
                 return false;
@@ -630,8 +627,7 @@ namespace AIAssistantClient.Views
         /// </summary>
         private void ApplyReeditSlot(DesignCapability cap, DesignInputImage input, byte[] jpeg)
         {
-            string capId = cap.Id;
-            switch (capId)
+            switch (cap.Id)
             {
                 case "virtual_tryon":
                     if (input.Type == "accessory")
@@ -727,9 +723,9 @@ namespace AIAssistantClient.Views
             }
             _image1Jpeg = jpeg;
             Image1Preview.Source = bmp;
-            ((UIElement)Image1Preview).Visibility = Visibility.Visible;
-            ((UIElement)Image1Placeholder).Visibility = Visibility.Collapsed;
-            ((UIElement)Image1ClearBtn).Visibility = Visibility.Visible;
+            Image1Preview.Visibility = Visibility.Visible;
+            Image1Placeholder.Visibility = Visibility.Collapsed;
+            Image1ClearBtn.Visibility = Visibility.Visible;
             // The camera-angle picker is kept in step with the main image.
             CameraAnglePicker.SetProductImage(bmp);
             // Mask strokes and the redo stack belong to the old image, so they are dropped when
@@ -753,9 +749,9 @@ namespace AIAssistantClient.Views
             }
             _image2Jpeg = jpeg;
             Image2Preview.Source = bmp;
-            ((UIElement)Image2Preview).Visibility = Visibility.Visible;
-            ((UIElement)Image2Placeholder).Visibility = Visibility.Collapsed;
-            ((UIElement)Image2ClearBtn).Visibility = Visibility.Visible;
+            Image2Preview.Visibility = Visibility.Visible;
+            Image2Placeholder.Visibility = Visibility.Collapsed;
+            Image2ClearBtn.Visibility = Visibility.Visible;
             // Image 2 holds one image, so the counter is shown as full.
             if (Image2CountText != null)
             {
@@ -773,8 +769,8 @@ namespace AIAssistantClient.Views
             }
             _referenceImageJpeg = jpeg;
             RefImagePreview.Source = bmp;
-            ((UIElement)RefImagePlaceholder).Visibility = Visibility.Collapsed;
-            ((UIElement)RefImagePreviewZone).Visibility = Visibility.Visible;
+            RefImagePlaceholder.Visibility = Visibility.Collapsed;
+            RefImagePreviewZone.Visibility = Visibility.Visible;
             UpdateVmRefCount();
             RefreshGenerateButton();
         }
@@ -796,7 +792,7 @@ namespace AIAssistantClient.Views
 
         private void AddAccessoryBytes(byte[] jpeg, string category = null)
         {
-            if (_accessories.Count < 4)
+            if (_accessories.Count < AccessoryMax)
             {
                 _accessories.Add(new StyleGarmentItem
                 {
@@ -809,7 +805,7 @@ namespace AIAssistantClient.Views
 
         private void AddSourceBytes(byte[] jpeg)
         {
-            if (_sources.Count < 15)
+            if (_sources.Count < SourceMax)
             {
                 _sources.Add(jpeg);
                 RefreshSources();
@@ -818,7 +814,7 @@ namespace AIAssistantClient.Views
 
         private void AddVmGarmentBytes(byte[] jpeg)
         {
-            if (_vmGarments.Count < 15)
+            if (_vmGarments.Count < VmMaxGarments)
             {
                 _vmGarments.Add(jpeg);
                 RefreshVmGarments();
@@ -827,7 +823,7 @@ namespace AIAssistantClient.Views
 
         private void AddVideoRefBytes(byte[] jpeg)
         {
-            if (_videoRefImages.Count < 9)
+            if (_videoRefImages.Count < VideoMaxRefImages)
             {
                 _videoRefImages.Add(jpeg);
                 RefreshVideoRefImages();

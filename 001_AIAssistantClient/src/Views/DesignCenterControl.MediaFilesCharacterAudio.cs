@@ -74,18 +74,18 @@ namespace AIAssistantClient.Views;
         private void HandleAudioFilePicked(string path)
         {
             int seq = ++_audioUploadSeq;
-            // For a music capability, a file that ValidateMusicRefAudio accepts is not uploaded at
+            // For a music capability, a file that ValidateMusicRefAudio rejects is not uploaded at
             // all. The early return skips the upload path below and leaves _isUploadingAudio
             // false.
             if (_selectedCap?.IsMusicCapability == true)
             {
-                string? ext = ValidateMusicRefAudio(path);
-                if (ext != null)
+                string? error = ValidateMusicRefAudio(path);
+                if (error != null)
                 {
                     _audioOSSUrl = null;
                     // The string returned by ValidateMusicRefAudio is shown as the file name here,
                     // not Path.GetFileName(path).
-                    AudioFileNameText.Text          = ext;
+                    AudioFileNameText.Text          = error;
                     AudioFilePlaceholder.Visibility = Visibility.Collapsed;
                     AudioFilePreviewZone.Visibility = Visibility.Visible;
                     _isUploadingAudio               = false;
@@ -321,10 +321,10 @@ namespace AIAssistantClient.Views;
 
             PromptSectionLabel.Text = "音频内容文本 *";
 
-            ((FrameworkElement)PromptPanel).Visibility = Visibility.Visible;
+            PromptPanel.Visibility = Visibility.Visible;
             PromptBox.MaxLength = MusicPromptMax;
             // 音频分区隐藏 AI 优化按钮
-            ((FrameworkElement)BtnOptimizePrompt).Visibility = Visibility.Collapsed;
+            BtnOptimizePrompt.Visibility = Visibility.Collapsed;
 
             RebuildAudioLanguages();
             // The indices depend on the item order in the XAML combos. Index 0 is wav and index 2
@@ -400,7 +400,7 @@ namespace AIAssistantClient.Views;
                     speakers = _selectedVoices.Select(v => v.Speaker).Take(3).ToList();
                     break;
                 case AudioInputKind.RefAudio:
-                    refAudioUrls = _audioRefs.Select(r => r.Item1).Take(3).ToList();
+                    refAudioUrls = _audioRefs.Select(r => r.Url).Take(AudioMaxRefs).ToList();
                     break;
                 case AudioInputKind.RefImage:
                     // An empty reference-image URL is sent as null rather than as an empty string.
@@ -629,7 +629,7 @@ namespace AIAssistantClient.Views;
         {
             // The limit of three is checked before the dialog opens, so the user never picks a
             // file that would then be rejected.
-            if (_audioRefs.Count >= 3)
+            if (_audioRefs.Count >= AudioMaxRefs)
             {
                 MessageBox.Show(Window.GetWindow(this), "参考音频最多 3 条。", "提示",
                     MessageBoxButton.OK, MessageBoxImage.Information);
