@@ -1097,8 +1097,8 @@ public partial class DataAnalysisCenterControl : UserControl
 
             var resp = await _http.SendAsync(req);
             var body = await resp.Content.ReadAsStringAsync();
-            using var rootDoc2 = JsonDocument.Parse(body);
-            var root = rootDoc2.RootElement;
+            using var rootDoc = JsonDocument.Parse(body);
+            var root = rootDoc.RootElement;
             // 服务端把业务响应体包在 body 内，客户端解包（对齐 Mac .body）
             var dataEl = root.TryGetProperty("body", out var bodyEl) ? bodyEl : root;
             var code = dataEl.TryGetProperty("code", out var c) ? c.GetInt32() : -1;

@@ -177,10 +177,10 @@ public class MessageVmCollection : ObservableCollection<MessageVm>
                     {
                         // Only items that land past the current end slide in; middle inserts such
                         // as loaded history do not.
-                        var dropNow = idx >= Count;   // 在末尾附加 = 真正的新消息
+                        var atEnd = idx >= Count;   // 在末尾附加 = 真正的新消息
                         var vm = Make(msg);
                         Insert(idx++, vm);
-                        if (dropNow) MarkJustArrived(vm);
+                        if (atEnd) MarkJustArrived(vm);
                     }
                 }
                 break;

@@ -116,10 +116,10 @@ namespace AIAssistantClient.Views
                 return;
             }
             _appState.PreviewContextFolder = p.FolderPath; // 文件预览面板的「上下文根」= 当前项目目录
-            var ssl = new ProjectSessionListControl(_container, _conv, _appState, _chat, p);
-            ssl.SessionSelected += (_, c) => SessionSelected?.Invoke(this, c);
-            ssl.SessionCreated += (_, c) => SessionCreated?.Invoke(this, c);
-            DetailHost.Content = ssl;
+            var sessionList = new ProjectSessionListControl(_container, _conv, _appState, _chat, p);
+            sessionList.SessionSelected += (_, c) => SessionSelected?.Invoke(this, c);
+            sessionList.SessionCreated += (_, c) => SessionCreated?.Invoke(this, c);
+            DetailHost.Content = sessionList;
             DetailHost.Visibility = Visibility.Visible;
             DetailEmpty.Visibility = Visibility.Collapsed;
         }

@@ -139,11 +139,11 @@ public partial class OfficeCenterControl : UserControl
         BtnTogglePptHistory.Click -= BtnToggleBpHistoryProxy;
         BtnTogglePptHistory.Click -= BtnToggleTvHistoryProxy;
         BtnTogglePptHistory.Click += BtnTogglePptHistory_Click;
-        var histVisible = isExpense || tag == "travel_plan";
-        BtnTogglePptHistory.Visibility = histVisible ? Visibility.Collapsed : Visibility.Visible;
+        var historyButtonHidden = isExpense || tag == "travel_plan";
+        BtnTogglePptHistory.Visibility = historyButtonHidden ? Visibility.Collapsed : Visibility.Visible;
 
         // 报销与旅行规划隐藏历史按钮，强制关闭
-        if (histVisible && _historyVisible)
+        if (historyButtonHidden && _historyVisible)
         {
             _historyVisible = false;
             PptHistoryIcon.Foreground = (Brush)FindResource("TextSecondaryBrush");

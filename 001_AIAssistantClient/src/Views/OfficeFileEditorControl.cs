@@ -440,7 +440,7 @@ internal sealed class OfficeFileEditorControl : UserControl, IDisposable
             {
                 if (payload["target"] is not JsonObject target || payload["expectedRevision"] is not JsonValue expectedValue || !expectedValue.TryGetValue<int>(out var expectedRevision)) throw new IOException("引用请求缺少选区或修订");
                 if ((await SendAsync("get_state", new()))["revision"]?.GetValue<int>() != expectedRevision) throw new IOException("文档已修改，请重新选择后引用");
-                if (payload["action"]?.GetValue<string>() == "add") { await CaptureSelectionAsync(target, expectedRevision); if (Window.GetWindow(this) is FilePreviewWindow presentationWindow) presentationWindow.ShowDocumentChat(this); else await OfficeEditorRegistry.AttachConversationAsync(this); }
+                if (payload["action"]?.GetValue<string>() == "add") { await CaptureSelectionAsync(target, expectedRevision); if (Window.GetWindow(this) is FilePreviewWindow previewWindow) previewWindow.ShowDocumentChat(this); else await OfficeEditorRegistry.AttachConversationAsync(this); }
                 else if (payload["action"]?.GetValue<string>() == "remove") References.RemoveRanges(target["sheetId"].GetValue<string>(), target["range"].GetValue<string>());
                 else throw new IOException("引用操作无效");
                 await SyncReferencesAsync();

@@ -199,17 +199,17 @@ namespace AIAssistantClient.Views
             {
                 // A chip is selected by reference equality with the plan's SelectedTheme. The
                 // strip is rebuilt whenever that changes.
-                var chip = th == _plan.SelectedTheme;
+                var selected = th == _plan.SelectedTheme;
                 // 小色块：纸色底 + 底部 accent 条
                 var swatch = new Grid { Width = 32, Height = 20 };
                 swatch.Children.Add(new Border { CornerRadius = new CornerRadius(4), Background = new SolidColorBrush(ParseHex(th.PaperColor, Colors.White)) });
                 swatch.Children.Add(new Border { Height = 3, VerticalAlignment = System.Windows.VerticalAlignment.Bottom, Background = new SolidColorBrush(ParseHex(th.AccentColor, Colors.Gray)), CornerRadius = new CornerRadius(0, 0, 4, 4) });
-                var ring = new Border { CornerRadius = new CornerRadius(4), BorderThickness = new Thickness(chip ? 2 : 1) };
-                if (chip) ring.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
+                var ring = new Border { CornerRadius = new CornerRadius(4), BorderThickness = new Thickness(selected ? 2 : 1) };
+                if (selected) ring.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
                 else ring.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(26, 0, 0, 0));
                 swatch.Children.Add(ring);
                 var name = new TextBlock { Text = th.DisplayName, FontSize = 9, FontFamily = App.UiFontFamily, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 3, 0, 0) };
-                name.SetResourceReference(TextBlock.ForegroundProperty, chip ? "AccentBrush" : "TextSecondaryBrush");
+                name.SetResourceReference(TextBlock.ForegroundProperty, selected ? "AccentBrush" : "TextSecondaryBrush");
                 var stack = new StackPanel(); stack.Children.Add(swatch); stack.Children.Add(name);
                 // chip 命中区覆盖色块 + 标签
                 var chipBorder = new Border { Padding = new Thickness(6, 4, 6, 4), Background = System.Windows.Media.Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand, Child = stack, ToolTip = th.DisplayName };
@@ -613,8 +613,8 @@ namespace AIAssistantClient.Views
             try
             {
                 // 抓 engine 预览 iframe 在 webview 内的 CSS 逻辑矩形
-                var rectJson = "(function(){var f=document.querySelector('.preview-pane iframe');if(!f)return '';var r=f.getBoundingClientRect();return JSON.stringify({x:r.left,y:r.top,w:r.width,h:r.height,iw:window.innerWidth});})()";
-                var rectRaw = UnwrapString(await web.ExecuteScriptAsync(rectJson));
+                var rectScript = "(function(){var f=document.querySelector('.preview-pane iframe');if(!f)return '';var r=f.getBoundingClientRect();return JSON.stringify({x:r.left,y:r.top,w:r.width,h:r.height,iw:window.innerWidth});})()";
+                var rectRaw = UnwrapString(await web.ExecuteScriptAsync(rectScript));
                 if (string.IsNullOrEmpty(rectRaw)) return null;
                 var obj = System.Text.Json.Nodes.JsonNode.Parse(rectRaw)?.AsObject();
                 if (obj == null) return null;

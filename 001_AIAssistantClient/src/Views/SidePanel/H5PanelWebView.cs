@@ -615,17 +615,17 @@ internal sealed class H5PanelWebView
 
         // NotOurs messages are dropped without a log entry, because other handlers on the same
         // event may own them. Only Malformed messages are logged, up to 160 characters.
-        var i = SidePanelBridge.Classify(raw);
-        switch (i.Kind)
+        var inbound = SidePanelBridge.Classify(raw);
+        switch (inbound.Kind)
         {
             case SidePanelBridge.InboundKind.NotOurs: return;
             case SidePanelBridge.InboundKind.Malformed:
-                Logger.Warn($"[SidePanel] tab {Panel.TabId} 桥消息形状不对（{i.Why}），丢弃 body={raw[..Math.Min(160, raw.Length)]}");
+                Logger.Warn($"[SidePanel] tab {Panel.TabId} 桥消息形状不对（{inbound.Why}），丢弃 body={raw[..Math.Min(160, raw.Length)]}");
                 return;
         }
         // Dispatch gets the message's source URI and this tab's context, so the bridge host can
         // judge where the message came from.
-        Panel.Bridge.Dispatch(i.Request!, source, Panel, Web.CoreWebView2);
+        Panel.Bridge.Dispatch(inbound.Request!, source, Panel, Web.CoreWebView2);
     }
 
     /// <summary>导航判定：放行则照常导航；否则取消，交 <see cref="ApplyIsolationVerdict"/> 处理。</summary>

@@ -362,14 +362,14 @@ internal sealed class SidePanelContainerControl : UserControl
         var b = IconButton("\uE710", "新建或打开文件");
         b.Width = 36;
         // 图标前加一条竖向细分隔线。
-        var sep = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        var content = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         var vrule = new Border { Width = 1, Height = 16, Margin = new Thickness(0, 0, 8, 0) };
         vrule.SetResourceReference(Border.BackgroundProperty, "BorderBrush");
         var icon = b.Content;
         b.Content = null;
-        sep.Children.Add(vrule);
-        sep.Children.Add((UIElement)icon!);
-        b.Content = sep;
+        content.Children.Add(vrule);
+        content.Children.Add((UIElement)icon!);
+        b.Content = content;
 
         AutomationProperties.SetAutomationId(b, automationId);
         b.Click += (_, _) => OfficeFileMenu.Show(b, _appState, OfficeFileMenu.SidePanelFileOpener(owner), null);
@@ -697,9 +697,9 @@ internal sealed class SidePanelContainerControl : UserControl
         var ctl = CloudPcControlState.Shared;
         // The WebView is enabled only when the user has control or the view is closed. While the
         // AI has control it is disabled, so user input cannot reach the remote screen.
-        var ai = ctl.Current(token) == CloudPcController.User || ctl.IsClosed(token);
+        var interactive = ctl.Current(token) == CloudPcController.User || ctl.IsClosed(token);
         // 每次渲染都设：用户操作或已关闭时可交互，AI 操作时挡住输入。
-        if (slot.Web.Web.IsEnabled != ai) slot.Web.Web.IsEnabled = ai;
+        if (slot.Web.Web.IsEnabled != interactive) slot.Web.Web.IsEnabled = interactive;
     }
 
     // 画面大小：内容区给多大、画面就按比例适配进去。
