@@ -348,7 +348,7 @@ namespace AIAssistantClient.Views
             _todosSelected = true;
             _appState.PreviewContextFolder = null;
             Logger.Info("[CompanyProjects] 选中我的待办");
-            DetailHost.Content = _companyDetailFor("/my/todos");
+            DetailHost.Content = _companyDetailFor(EmbeddedWebSite.MyTodosPath);
             DetailHost.Visibility = Visibility.Visible;
             DetailEmpty.Visibility = Visibility.Collapsed;
         }

@@ -615,7 +615,7 @@ internal sealed class OfficeFileEditorControl : UserControl, IDisposable
                     using var stream=new FileStream(target,FileMode.Open,FileAccess.Read,FileShare.Read);
                     // The target is only hashed when it is 50 MB or smaller. The SHA-256 hex
                     // string becomes the expected value for the conditional write.
-                    if(stream.Length>50L*1024*1024)throw new IOException("目标文件超过 50 MB，请选择其他路径");
+                    if(stream.Length>OfficeLocalFile.MaxBytes)throw new IOException("目标文件超过 50 MB，请选择其他路径");
                     using var hash=System.Security.Cryptography.SHA256.Create();
                     return Convert.ToHexString(hash.ComputeHash(stream)).ToLowerInvariant();
                 });

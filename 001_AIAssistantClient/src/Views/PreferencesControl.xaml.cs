@@ -618,7 +618,7 @@ public partial class PreferencesControl : UserControl
             VoicePicker.Items.Add(new ComboBoxItem { Content = v.Name, Tag = v.Id });
         }
 
-        var selected = _config != null ? VoiceCatalog.Selected(_config) : "zh_female_tianmeixiaoyuan_moon_bigtts";
+        var selected = _config != null ? VoiceCatalog.Selected(_config) : VoiceCatalog.DefaultSpeaker;
         // If the saved voice id is not in the catalog, the first option is selected. That
         // selection is not written back to config.
         var selectedIndex = 0;
@@ -640,7 +640,7 @@ public partial class PreferencesControl : UserControl
         if (_voicePickerInitializing) return;
         // The Tag carries the voice id. Items without a string Tag are ignored.
         if (VoicePicker.SelectedItem is not ComboBoxItem item || item.Tag is not string voiceId) return;
-        _config?.Set("voiceMode.speaker", voiceId);
+        _config?.Set(VoiceCatalog.StorageKey, voiceId);
         _voiceService?.Speak("你好，我是你的语音助手。", voiceId);
     }
 
@@ -649,7 +649,7 @@ public partial class PreferencesControl : UserControl
         // With no selection, this falls back to the saved voice, or to the fixed default when
         // there is no config.
         var voiceId = (VoicePicker.SelectedItem as ComboBoxItem)?.Tag as string
-            ?? (_config != null ? VoiceCatalog.Selected(_config) : "zh_female_tianmeixiaoyuan_moon_bigtts");
+            ?? (_config != null ? VoiceCatalog.Selected(_config) : VoiceCatalog.DefaultSpeaker);
         _voiceService?.Speak("你好，我是你的语音助手。", voiceId);
     }
 

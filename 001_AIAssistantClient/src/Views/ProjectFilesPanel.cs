@@ -137,7 +137,7 @@ namespace AIAssistantClient.Views
             var known = result.Items.Count(i => !string.IsNullOrWhiteSpace(i.Summary));
             KnownText.Text = known > 0 ? $"已读懂 {known}" : string.Empty;
             TruncatedText.Text = result.Truncated
-                ? $"文件较多，只列出最近修改的 {400} 个（共 {result.Total} 个）"
+                ? $"文件较多，只列出最近修改的 {ProjectFilesScanner.MaxFiles} 个（共 {result.Total} 个）"
                 : string.Empty;
             TruncatedText.Visibility = result.Truncated ? Visibility.Visible : Visibility.Collapsed;
             // Total can be non-zero while Items is empty, so emptiness is judged from the rows

@@ -741,7 +741,7 @@ internal sealed class SidePanelContainerControl : UserControl
             slot.Host.VerticalAlignment = VerticalAlignment.Stretch;
         }
         // 适配时按画面宽 1280 折算缩放，贴满时不缩放。
-        var zf = fit is not null ? slot.Host.Width / 1280.0 : 1.0;
+        var zf = fit is not null ? slot.Host.Width / CloudPcViewport.Width : 1.0;
         // The 0.0005 tolerance keeps rounding noise from resetting ZoomFactor on every render.
         if (Math.Abs(slot.Web.Web.ZoomFactor - zf) > 0.0005) slot.Web.Web.ZoomFactor = zf;
     }
