@@ -880,9 +880,8 @@ namespace AIAssistantClient.Views
                 _officeWindow.Activate();
                 return;
             }
-            if (_office is { IsClosed: false } officeEditor)
+            if (_office is { IsClosed: false } host)
             {
-                var host = officeEditor;
                 // The editor is taken out of WebHost before the window takes it, because a WPF
                 // element can have only one parent.
                 WebHost.Content = null;

@@ -286,7 +286,7 @@ public partial class FilePreviewWindow : Window
     private async Task<bool> CloseWorkspaceTabAsync(TabItem tab)
     {
         // A tab that is no longer in this window counts as already closed.
-        var content=tab.Content; if(content is not FilePreviewControl ctrl||!_fileTabs!.Items.Contains(tab))return true;
+        if(tab.Content is not FilePreviewControl ctrl||!_fileTabs!.Items.Contains(tab))return true;
         // A tab that is already closing reports false rather than true. This makes the
         // window-close loop stop instead of assuming the tab is gone while its confirmation is
         // still pending.

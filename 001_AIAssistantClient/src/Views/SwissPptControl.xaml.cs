@@ -213,9 +213,7 @@ namespace AIAssistantClient.Views
                 var stack = new StackPanel(); stack.Children.Add(swatch); stack.Children.Add(name);
                 // chip 命中区覆盖色块 + 标签
                 var chipBorder = new Border { Padding = new Thickness(6, 4, 6, 4), Background = System.Windows.Media.Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand, Child = stack, ToolTip = th.DisplayName };
-                // Each chip gets its own copy of the theme for the click handler.
-                var captured = th;
-                chipBorder.MouseLeftButtonUp += (_, __) => _plan.SelectedTheme = captured;
+                chipBorder.MouseLeftButtonUp += (_, __) => _plan.SelectedTheme = th;
                 ThemeChips.Children.Add(chipBorder);
             }
         }
@@ -704,8 +702,7 @@ namespace AIAssistantClient.Views
                 try { File.WriteAllBytes(outPath, bytes); return (true, ""); }
                 catch (Exception ex) { return (false, "写入失败：" + ex.Message); }
             }
-            var result = SaveToDownloads(name, "pptx", bytes);
-            return result;
+            return SaveToDownloads(name, "pptx", bytes);
         }
 
         /// <summary>单页 JSON：抽出的文字层 JSON + 可选 bgImage（隐文字层抓帧得到的 jpeg data URI）。

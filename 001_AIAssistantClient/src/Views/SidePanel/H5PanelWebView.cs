@@ -332,10 +332,9 @@ internal sealed class H5PanelWebView
     console.log('[BFP-inject] atDocumentStart: localStorage pre-filled, token prefix=' + t.substring(0,12));
 }})();";
                 // 记住 ID，下次导航前摘掉。
-                var prefillId = await Web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(prefillScript);
                 // The id is kept only after AddScriptToExecuteOnDocumentCreatedAsync succeeds. On
                 // failure it stays null, and RemoveBfpPrefillScript then has nothing to remove.
-                _bfpPrefillScriptId = prefillId;
+                _bfpPrefillScriptId = await Web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(prefillScript);
             }
             catch (Exception ex)
             {

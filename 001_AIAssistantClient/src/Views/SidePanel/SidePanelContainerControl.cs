@@ -420,7 +420,7 @@ internal sealed class SidePanelContainerControl : UserControl
         };
         if (active) chip.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
         chip.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
-        AutomationProperties_SetName(chip, "标签 " + t.DisplayTitle);
+        AutomationProperties.SetName(chip, "标签 " + t.DisplayTitle);
         AutomationProperties.SetAutomationId(chip, "SidePanelTab_" + id);
 
         Point? start = null;
@@ -831,7 +831,7 @@ internal sealed class SidePanelContainerControl : UserControl
                         },
                         OfficeConversationId = fileOwner is { IsProject: false } cacheOwner
                             ? cacheOwner.Id
-                            : (string?)null,
+                            : null,
                         OfficeIdentityChanged = (path, title) =>
                         {
                             var owner = SidePanelRouter.OwnerOfTab(active.Id) ?? fileOwner;
@@ -962,7 +962,4 @@ internal sealed class SidePanelContainerControl : UserControl
         AutomationProperties.SetName(b, tip);
         return b;
     }
-
-    private static void AutomationProperties_SetName(DependencyObject d, string name)
-        => System.Windows.Automation.AutomationProperties.SetName(d, name);
 }
