@@ -248,9 +248,8 @@ namespace AIAssistantClient.Views
         private void BtnConfirm_Click(object sender, RoutedEventArgs e)
         {
             _result = CropToJpeg();
-            // A failed encode keeps the dialog open, since false from CropToJpeg leaves
-            // DialogResult false... assigned false closes it; either way CropImage then returns
-            // null.
+            // A failed encode sets DialogResult to false, which closes the dialog as well;
+            // CropImage then returns null.
             DialogResult = _result is not null;
         }
 
