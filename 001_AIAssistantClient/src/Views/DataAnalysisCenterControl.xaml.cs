@@ -1103,11 +1103,11 @@ public partial class DataAnalysisCenterControl : UserControl
             var dataEl = root.TryGetProperty("body", out var bodyEl) ? bodyEl : root;
             var code = dataEl.TryGetProperty("code", out var c) ? c.GetInt32() : -1;
             string? docUrl = null;
-            if (code == 0 && dataEl.TryGetProperty("data", out var dataEl2))
+            if (code == 0 && dataEl.TryGetProperty("data", out var data))
             {
                 // doc_url is used when present; otherwise url is tried.
-                docUrl = dataEl2.TryGetProperty("doc_url", out var u) ? u.GetString()
-                       : dataEl2.TryGetProperty("url", out var u2) ? u2.GetString()
+                docUrl = data.TryGetProperty("doc_url", out var u) ? u.GetString()
+                       : data.TryGetProperty("url", out var u2) ? u2.GetString()
                        : null;
             }
 

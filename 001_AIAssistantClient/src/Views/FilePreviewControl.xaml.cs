@@ -459,11 +459,11 @@ namespace AIAssistantClient.Views
             // While the editor sits in a separate FilePreviewWindow, ApplyContent only brings that
             // window forward. Drawing here would try to show the same control in two places.
             if (office != null && !office.IsClosed
-                && Window.GetWindow(office) is FilePreviewWindow foWindow)
+                && Window.GetWindow(office) is FilePreviewWindow editorWindow)
             {
-                if (foWindow.WindowState == WindowState.Minimized)
-                    foWindow.WindowState = WindowState.Normal;
-                foWindow.Activate();
+                if (editorWindow.WindowState == WindowState.Minimized)
+                    editorWindow.WindowState = WindowState.Normal;
+                editorWindow.Activate();
                 return;
             }
             // While the second window is loaded, this control draws nothing.
