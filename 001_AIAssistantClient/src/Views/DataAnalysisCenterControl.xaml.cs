@@ -1097,17 +1097,17 @@ public partial class DataAnalysisCenterControl : UserControl
 
             var resp = await _http.SendAsync(req);
             var body = await resp.Content.ReadAsStringAsync();
-            using var rootDoc2 = JsonDocument.Parse(body);
-            var root = rootDoc2.RootElement;
+            using var rootDoc = JsonDocument.Parse(body);
+            var root = rootDoc.RootElement;
             // 服务端把业务响应体包在 body 内，客户端解包（对齐 Mac .body）
             var dataEl = root.TryGetProperty("body", out var bodyEl) ? bodyEl : root;
             var code = dataEl.TryGetProperty("code", out var c) ? c.GetInt32() : -1;
             string? docUrl = null;
-            if (code == 0 && dataEl.TryGetProperty("data", out var dataEl2))
+            if (code == 0 && dataEl.TryGetProperty("data", out var data))
             {
                 // doc_url is used when present; otherwise url is tried.
-                docUrl = dataEl2.TryGetProperty("doc_url", out var u) ? u.GetString()
-                       : dataEl2.TryGetProperty("url", out var u2) ? u2.GetString()
+                docUrl = data.TryGetProperty("doc_url", out var u) ? u.GetString()
+                       : data.TryGetProperty("url", out var u2) ? u2.GetString()
                        : null;
             }
 

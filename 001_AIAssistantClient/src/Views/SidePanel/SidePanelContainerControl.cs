@@ -362,14 +362,14 @@ internal sealed class SidePanelContainerControl : UserControl
         var b = IconButton("\uE710", "新建或打开文件");
         b.Width = 36;
         // 图标前加一条竖向细分隔线。
-        var sep = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        var content = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         var vrule = new Border { Width = 1, Height = 16, Margin = new Thickness(0, 0, 8, 0) };
         vrule.SetResourceReference(Border.BackgroundProperty, "BorderBrush");
         var icon = b.Content;
         b.Content = null;
-        sep.Children.Add(vrule);
-        sep.Children.Add((UIElement)icon!);
-        b.Content = sep;
+        content.Children.Add(vrule);
+        content.Children.Add((UIElement)icon!);
+        b.Content = content;
 
         AutomationProperties.SetAutomationId(b, automationId);
         b.Click += (_, _) => OfficeFileMenu.Show(b, _appState, OfficeFileMenu.SidePanelFileOpener(owner), null);
@@ -420,7 +420,7 @@ internal sealed class SidePanelContainerControl : UserControl
         };
         if (active) chip.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
         chip.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
-        AutomationProperties_SetName(chip, "标签 " + t.DisplayTitle);
+        AutomationProperties.SetName(chip, "标签 " + t.DisplayTitle);
         AutomationProperties.SetAutomationId(chip, "SidePanelTab_" + id);
 
         Point? start = null;
@@ -697,9 +697,9 @@ internal sealed class SidePanelContainerControl : UserControl
         var ctl = CloudPcControlState.Shared;
         // The WebView is enabled only when the user has control or the view is closed. While the
         // AI has control it is disabled, so user input cannot reach the remote screen.
-        var ai = ctl.Current(token) == CloudPcController.User || ctl.IsClosed(token);
+        var interactive = ctl.Current(token) == CloudPcController.User || ctl.IsClosed(token);
         // 每次渲染都设：用户操作或已关闭时可交互，AI 操作时挡住输入。
-        if (slot.Web.Web.IsEnabled != ai) slot.Web.Web.IsEnabled = ai;
+        if (slot.Web.Web.IsEnabled != interactive) slot.Web.Web.IsEnabled = interactive;
     }
 
     // 画面大小：内容区给多大、画面就按比例适配进去。
@@ -741,7 +741,7 @@ internal sealed class SidePanelContainerControl : UserControl
             slot.Host.VerticalAlignment = VerticalAlignment.Stretch;
         }
         // 适配时按画面宽 1280 折算缩放，贴满时不缩放。
-        var zf = fit is not null ? slot.Host.Width / 1280.0 : 1.0;
+        var zf = fit is not null ? slot.Host.Width / CloudPcViewport.Width : 1.0;
         // The 0.0005 tolerance keeps rounding noise from resetting ZoomFactor on every render.
         if (Math.Abs(slot.Web.Web.ZoomFactor - zf) > 0.0005) slot.Web.Web.ZoomFactor = zf;
     }
@@ -831,7 +831,7 @@ internal sealed class SidePanelContainerControl : UserControl
                         },
                         OfficeConversationId = fileOwner is { IsProject: false } cacheOwner
                             ? cacheOwner.Id
-                            : (string?)null,
+                            : null,
                         OfficeIdentityChanged = (path, title) =>
                         {
                             var owner = SidePanelRouter.OwnerOfTab(active.Id) ?? fileOwner;
@@ -962,7 +962,4 @@ internal sealed class SidePanelContainerControl : UserControl
         AutomationProperties.SetName(b, tip);
         return b;
     }
-
-    private static void AutomationProperties_SetName(DependencyObject d, string name)
-        => System.Windows.Automation.AutomationProperties.SetName(d, name);
 }
