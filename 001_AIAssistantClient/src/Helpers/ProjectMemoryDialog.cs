@@ -1,9 +1,6 @@
 using System;
 using System.Runtime.Versioning;
 using AIAssistantClient.Services;
-using CriteriaAutoExtractCls = AIAssistantClient.Services.CriteriaAutoExtract;
-using CriteriaCandidatesCls = AIAssistantClient.Services.CriteriaCandidates;
-using ProjectMemoryBoardCls = AIAssistantClient.Services.ProjectMemoryBoard;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -161,7 +158,7 @@ namespace AIAssistantClient.Helpers
                 // 平时退回那句固定说明。
                 void UpdateFooter()
                 {
-                    var st = CriteriaAutoExtractCls.StatusLine(folder);
+                    var st = CriteriaAutoExtract.StatusLine(folder);
                     footer.Text = st?.text ?? defaultFooter;
                     footer.Foreground = st is { failed: true } ? errorBrush : textSecondary;
                 }
@@ -173,7 +170,7 @@ namespace AIAssistantClient.Helpers
                     if (footer.Text == text) UpdateFooter();
                 }
 
-                void ReportWrite(ProjectMemoryBoardCls.WriteResult r, Action? then = null)
+                void ReportWrite(ProjectMemoryBoard.WriteResult r, Action? then = null)
                 {
                     if (r.Ok)
                     {
@@ -193,7 +190,7 @@ namespace AIAssistantClient.Helpers
                     }
                 }
 
-                FrameworkElement BuildRow(ProjectMemoryBoardCls.Row row)
+                FrameworkElement BuildRow(ProjectMemoryBoard.Row row)
                 {
                     var stack = new StackPanel();
 
@@ -213,7 +210,7 @@ namespace AIAssistantClient.Helpers
 
                     var delBtn = new Button { Content = new TextBlock { Text = "×", FontFamily = uiFont, FontSize = 14, Foreground = textSecondary },
                         Width = 22, Height = 22, Style = StyleRes("IconButtonStyle"),
-                        ToolTip = row.Kind == ProjectMemoryBoardCls.Kind.Criterion ? "删掉这条（重新提炼时不会再加回来）" : "删掉这条",
+                        ToolTip = row.Kind == ProjectMemoryBoard.Kind.Criterion ? "删掉这条（重新提炼时不会再加回来）" : "删掉这条",
                         Opacity = 0 };
                     Grid.SetColumn(delBtn, 1); textGrid.Children.Add(delBtn);
 
@@ -225,7 +222,7 @@ namespace AIAssistantClient.Helpers
                         Padding = new Thickness(8), Margin = new Thickness(0, 4, 0, 0), Visibility = Visibility.Collapsed,
                         Child = new TextBlock { Text = "「" + row.SourceQuote + "」", FontSize = 11, Foreground = textSecondary, TextWrapping = TextWrapping.Wrap } };
 
-                    if (row.Kind == ProjectMemoryBoardCls.Kind.Criterion && !string.IsNullOrEmpty(row.SourceFile))
+                    if (row.Kind == ProjectMemoryBoard.Kind.Criterion && !string.IsNullOrEmpty(row.SourceFile))
                     {
                         sub.Children.Add(new TextBlock { Text = "来自《" + ShortName(row.SourceFile) + "》", FontSize = 10,
                             Foreground = textSecondary, VerticalAlignment = VerticalAlignment.Center });
@@ -246,7 +243,7 @@ namespace AIAssistantClient.Helpers
                     }
                     else
                     {
-                        sub.Children.Add(new TextBlock { Text = ProjectMemoryBoardCls.Label(row.Kind), FontSize = 10,
+                        sub.Children.Add(new TextBlock { Text = ProjectMemoryBoard.Label(row.Kind), FontSize = 10,
                             Foreground = textSecondary, VerticalAlignment = VerticalAlignment.Center });
                     }
                     stack.Children.Add(sub);
@@ -266,7 +263,7 @@ namespace AIAssistantClient.Helpers
                         textEdit.Visibility = Visibility.Collapsed;
                         textView.Visibility = Visibility.Visible;
                         if (newText.Trim() == row.Text.Trim()) { committing = false; return; }
-                        ReportWrite(ProjectMemoryBoardCls.Update(folder, row, newText));
+                        ReportWrite(ProjectMemoryBoard.Update(folder, row, newText));
                         committing = false;
                     }
                     textView.MouseLeftButtonDown += (_, _) => { textView.Visibility = Visibility.Collapsed; textEdit.Visibility = Visibility.Visible; textEdit.Focus(); textEdit.SelectAll(); };
@@ -289,7 +286,7 @@ namespace AIAssistantClient.Helpers
 
                     delBtn.Click += (_, _) =>
                     {
-                        var r = ProjectMemoryBoardCls.Delete(folder, row);
+                        var r = ProjectMemoryBoard.Delete(folder, row);
                         ReportWrite(r, then: () =>
                         {
                             if (r.NewlyRejected > 0) Flash("", false);
@@ -302,13 +299,13 @@ namespace AIAssistantClient.Helpers
                 void DoReload()
                 {
                     list.Children.Clear();
-                    ProjectMemoryBoardCls.Board board;
-                    try { board = ProjectMemoryBoardCls.Load(folder); }
+                    ProjectMemoryBoard.Board board;
+                    try { board = ProjectMemoryBoard.Load(folder); }
                     catch (Exception ex)
                     {
                         // 沉默坏数据风险：解析报错不静默无视，日志记一笔再返回空看板
                         Logger.Warn("[ProjectMemory] 看板读失败 folder=" + folder + " err=" + ex.Message);
-                        board = new ProjectMemoryBoardCls.Board();
+                        board = new ProjectMemoryBoard.Board();
                     }
 
                     if (board.Rows.Count == 0)
@@ -328,7 +325,7 @@ namespace AIAssistantClient.Helpers
                 {
                     var text = (addBox.Text ?? "").Trim();
                     if (text.Length == 0) return;
-                    ReportWrite(ProjectMemoryBoardCls.AddRule(folder, text), then: () =>
+                    ReportWrite(ProjectMemoryBoard.AddRule(folder, text), then: () =>
                     {
                         addBox.Text = "";
                         addPlaceholder.Visibility = Visibility.Visible;
@@ -350,7 +347,7 @@ namespace AIAssistantClient.Helpers
 
                 // ── 重新读 ──
                 // 只处理同一文件夹的变更
-                var canonFolder = CriteriaCandidatesCls.CanonicalBase(folder);
+                var canonFolder = CriteriaCandidates.CanonicalBase(folder);
 
                 void SetBusy(bool busy)
                 {
@@ -369,17 +366,17 @@ namespace AIAssistantClient.Helpers
 
                 Action<string> onChanged = f =>
                 {
-                    if (!string.Equals(CriteriaCandidatesCls.CanonicalBase(f), canonFolder,
+                    if (!string.Equals(CriteriaCandidates.CanonicalBase(f), canonFolder,
                         StringComparison.OrdinalIgnoreCase)) return;
                     win.Dispatcher.BeginInvoke(new Action(() => { SetBusy(false); reload(); }));
                 };
-                CriteriaAutoExtractCls.CriteriaChanged += onChanged;
-                win.Closed += (_, _) => CriteriaAutoExtractCls.CriteriaChanged -= onChanged;
+                CriteriaAutoExtract.CriteriaChanged += onChanged;
+                win.Closed += (_, _) => CriteriaAutoExtract.CriteriaChanged -= onChanged;
 
                 refreshBtn.Click += (_, _) =>
                 {
                     SetBusy(true);
-                    CriteriaAutoExtractCls.RunNow(folder, r =>
+                    CriteriaAutoExtract.RunNow(folder, r =>
                     {
                         win.Dispatcher.BeginInvoke(new Action(() => { SetBusy(false); reload(); }));
                     });
