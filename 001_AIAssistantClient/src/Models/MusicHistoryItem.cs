@@ -24,7 +24,7 @@ public record MusicHistoryItem(
         var id = idEl.GetString() ?? "";
         var cap = d.TryGetProperty("capability", out var capEl) ? capEl.GetString() : null;
         var prompt = d.TryGetProperty("userPrompt", out var p) ? p.GetString() : null;
-        var out_ = d.TryGetProperty("outputUrl", out var o) ? o.GetString() : null;
+        var outputUrl = d.TryGetProperty("outputUrl", out var o) ? o.GetString() : null;
         // The duration is read only when it is a JSON number. A string or null leaves it null. A
         // number outside the int range would make GetInt32 throw.
         int? durMs = d.TryGetProperty("musicDurationMs", out var md) && md.ValueKind == JsonValueKind.Number ? md.GetInt32() : null;
@@ -42,6 +42,6 @@ public record MusicHistoryItem(
         // RoundtripKind keeps the Utc or offset kind carried by the string. An unparsable or
         // missing createdAt falls back to the local current time.
         var created = DateTime.TryParse(ts, null, System.Globalization.DateTimeStyles.RoundtripKind, out var dt) ? dt : DateTime.Now;
-        return new MusicHistoryItem(id, cap ?? "", prompt, out_, durMs, status, err, created);
+        return new MusicHistoryItem(id, cap ?? "", prompt, outputUrl, durMs, status, err, created);
     }
 }

@@ -115,7 +115,7 @@ public sealed class WebChatSkillHandoff
                 // The native draft is cleared only if this intent was peeked and the draft is
                 // still exactly what was served then; text the user edited after the peek is kept.
                 // Empty and null count as equal.
-                if (Get(payload, "draftAdopted") == "true" && _draftSnapshot is { IntentId: var sid2, Draft: var snap } && sid2 == pending.IntentId
+                if (Get(payload, "draftAdopted") == "true" && _draftSnapshot is { IntentId: var snapshotIntentId, Draft: var snap } && snapshotIntentId == pending.IntentId
                     && NullIfEmpty(host.ReadNativeDraft()) == NullIfEmpty(snap))
                     host.ClearNativeDraft();
                 _draftSnapshot = null;
