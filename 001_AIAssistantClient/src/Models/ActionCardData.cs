@@ -93,7 +93,7 @@ public class ActionCardData
         int? ttl = json.TryGetProperty("ttl_seconds", out var ttlEl)
                    && ttlEl.ValueKind == JsonValueKind.Number
                    && ttlEl.TryGetInt32(out var t)
-            ? t : (int?)null;
+            ? t : null;
 
         // ReceivedAt is the local parse time, so the TTL counts from arrival on this client.
         var layout = GetStr("layout");

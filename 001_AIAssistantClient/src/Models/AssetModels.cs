@@ -176,7 +176,7 @@ public sealed class AssetUsage
     /// </summary>
     public double? Ratio => QuotaBytes is > 0
         ? (double)UsedBytes / QuotaBytes.Value
-        : (double?)null;
+        : null;
 
     /// <summary>
     /// A zero quota still counts, so any used bytes mark it over, while Ratio stays null for the
@@ -287,11 +287,7 @@ public readonly struct AssetFolderFilter : IEquatable<AssetFolderFilter>
     private readonly string? _value;   // null = 全部, UnfiledSentinel = 未归档, 其它 = folder id
     private AssetFolderFilter(string? v) => _value = v;
 
-    /// <summary>
-    /// The cast picks the private constructor, since a bare null would be ambiguous with no other
-    /// overload at hand.
-    /// </summary>
-    public static AssetFolderFilter All => new((string?)null);
+    public static AssetFolderFilter All => new(null);
     public static AssetFolderFilter Unfiled => new(UnfiledSentinel);
     public static AssetFolderFilter Folder(string id) => new(id);
 

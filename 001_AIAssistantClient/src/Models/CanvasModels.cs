@@ -112,7 +112,7 @@ public class ViewNode
             CreatedAt = d.TryGetProperty("createdAt", out var ca) && ca.ValueKind == JsonValueKind.String ? ca.GetString() : null,
             Capability = d.TryGetProperty("capability", out var cap) && cap.ValueKind == JsonValueKind.String ? cap.GetString() : null,
             ExtraParams = ParseExtraParams(d),
-            Duration = d.TryGetProperty("duration", out var dur) && dur.ValueKind == JsonValueKind.Number ? dur.GetDouble() : (double?)null,
+            Duration = d.TryGetProperty("duration", out var dur) && dur.ValueKind == JsonValueKind.Number ? dur.GetDouble() : null,
         };
     }
 }

@@ -34,10 +34,9 @@ public partial class WelcomePage : Page
     private void Next_Click(object sender, RoutedEventArgs e)
     {
         var config = (System.Windows.Application.Current as App)!.Config;
-        // The cast gives both branches the common Page type for the conditional expression.
         NavigationService.Navigate(config.ShowLicense
             ? new LicensePage()
-            : (Page)new DirectoryPage());
+            : new DirectoryPage());
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e) => Environment.Exit(1);
