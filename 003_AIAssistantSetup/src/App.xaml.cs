@@ -41,10 +41,8 @@ public partial class App : Application
             if (!OsRequirement.IsSatisfied)
             {
                 StartupDiag.LogStep($"[!] Unsupported OS: {OsRequirement.CurrentDescription}");
-                // The build number in this message is written out here, not read from
-                // OsRequirement.
                 Logger.Error($"Unsupported OS: {OsRequirement.CurrentDescription}. " +
-                             $"Minimum build is {17763}. Aborting install.");
+                             $"Minimum build is {OsRequirement.MinimumBuild}. Aborting install.");
                 Logger.LogCompletion(false);
                 if (!Config.Silent)
                 {

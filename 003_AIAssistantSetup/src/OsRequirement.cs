@@ -7,7 +7,7 @@ namespace AIAssistantSetup;
 /// </summary>
 internal static class OsRequirement
 {
-    private const int MinimumBuild = 17763;
+    internal const int MinimumBuild = 17763;
 
     public static bool IsSatisfied =>
         OperatingSystem.IsWindows() && IsSupportedBuild(Environment.OSVersion.Version.Build);

@@ -895,7 +895,7 @@ public static class MarkdownHelper
                 {
                     var isTableThumb = link.FirstChild is Markdig.Syntax.Inlines.LiteralInline alt
                         && alt.NextSibling == null
-                        && string.Equals(alt.Content.ToString(), "swork-table-row-image", StringComparison.Ordinal);
+                        && string.Equals(alt.Content.ToString(), ChatTableImages.TableImageAlt, StringComparison.Ordinal);
                     var image = new System.Windows.Controls.Image { Stretch = System.Windows.Media.Stretch.Uniform };
                     var imgBorder = new System.Windows.Controls.Border
                     {

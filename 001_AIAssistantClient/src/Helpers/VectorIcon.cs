@@ -56,7 +56,7 @@ public static class VectorIcon
         // An icon can carry both a filled part and a stroked part; either string may be empty, and
         // both empty produce an empty 24x24 grid.
         var i = Models.SceneIconPaths.Get(name);
-        var grid = new Grid { Width = 24, Height = 24 };
+        var grid = new Grid { Width = Models.SceneIconPaths.Canvas, Height = Models.SceneIconPaths.Canvas };
         if (i.Fill.Length > 0)
         {
             var f = new Path { Data = GeometryFor(i.Fill, evenOdd: true) };
@@ -64,8 +64,8 @@ public static class VectorIcon
             // scales, so the fill and stroke layers stay aligned.
             f.Stretch = Stretch.None;
             // 显式 24x24，锁死画布。
-            f.Width = 24;
-            f.Height = 24;
+            f.Width = Models.SceneIconPaths.Canvas;
+            f.Height = Models.SceneIconPaths.Canvas;
             if (brushKey is not null)
                 f.SetResourceReference(Path.FillProperty, brushKey);
             else
@@ -81,8 +81,8 @@ public static class VectorIcon
             // The stroke layer must stay unfilled, or open line paths would be filled in.
             s.Fill = null;
             s.Stretch = Stretch.None;
-            s.Width = 24;                        // 同 f 大小，显式锁定画布
-            s.Height = 24;
+            s.Width = Models.SceneIconPaths.Canvas; // 同 f 大小，显式锁定画布
+            s.Height = Models.SceneIconPaths.Canvas;
             if (brushKey is not null)
                 s.SetResourceReference(Path.StrokeProperty, brushKey);
             else

@@ -15,7 +15,7 @@ namespace AIAssistantClient.Models
         {
             var workable = Math.Max(available, ChatMinWidth + minWidth);
             if (maximized) return workable - ChatMinWidth;
-            var target = userWidth ?? Math.Round(workable * 0.5454545454545454);
+            var target = userWidth ?? Math.Round(workable * H5PanelLayout.PanelShare);
             return Math.Clamp(target, minWidth, workable - ChatMinWidth);
         }
     }
