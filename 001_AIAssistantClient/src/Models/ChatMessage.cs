@@ -14,7 +14,7 @@ public record ChatMessage
     public string Text { get; set; } = "";
     public bool IsStreaming { get; set; }
     public List<ThinkingStep> ThinkingSteps { get; set; } = new();
-    public List<ContentBlock> ContentBlocks { get; set; } = new();  // ★ v1.1.28: 交错内容块（区分段间空行）
+    public List<ContentBlock> ContentBlocks { get; set; } = new();  // 交错内容块（区分段间空行）
     public List<MessageImage> Images { get; set; } = new();
     public DateTime Timestamp { get; set; } = DateTime.Now;
     public double? ElapsedSeconds { get; set; }
@@ -23,7 +23,7 @@ public record ChatMessage
     public MessageMeta? Meta { get; set; }
 
     // ============================================================
-    // 一期最小化：反馈前置依赖
+    // 反馈前置依赖
     // ============================================================
 
     public string? ServerMsgId { get; set; }

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 namespace AIAssistantClient.Models;
 
 /// <summary>
-/// 智能输入助手分析结果（PRD §5.8.2）。
+/// 智能输入助手分析结果。
 /// 单向数据管线的「参数补齐」步骤：把用户的口语描述 + 本地 Skill Bundle
 /// 喂给 AI，返回意图 / 已知 / 未知字段 + 反问句 + 优化后的提示词。
-/// 反问印章最多 2 段，每段 8-15 字（PRD R4）。
+/// 反问印章最多 2 段，每段 8-15 字。
 ///
 /// <para>
 /// `FilledFields` 由 UI 解析自然语言响应而来，BridgeServer 原样透传给 AI 客户端，

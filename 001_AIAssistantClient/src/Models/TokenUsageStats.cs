@@ -18,11 +18,11 @@ public enum ForceQuotaState
 
 /// <summary>今日 AI 助手原力消耗统计。</summary>
 /// <remarks>
-/// <para><b>口径定义（严格按照原力消耗方案）：</b></para>
+/// <para><b>口径定义：</b></para>
 /// <para>· 当日原力消耗 = 本地日志中所有 InputTokens + OutputTokens 的原始累加（不折减、不封顶）</para>
 /// <para>· 原力掌控度 = 当日原力消耗 ÷ 当日额度原力上限（百分比）</para>
 /// <para>展示侧据此渲染"原力掌控度"进度圈（无上限态只显示消耗数值，
-/// 案例 5 不显示百分比且进度圈恒满圈）。</para>
+/// 不显示百分比且进度圈恒满圈）。</para>
 /// </remarks>
 public record TokenUsageStats(
     int TodayForceUsed,        // 今日总消耗原力
@@ -47,7 +47,7 @@ public record TokenUsageStats(
     /// <summary>
     /// 当日原力掌控度（0~1 比例；用于进度圈）。
     /// 已分配额度 = TodayForceUsed / DailyForceLimit（钳制 0~1）。
-    /// 无上限或未分配额度时恒 0（案例 5 及未拿到额度兜底态由调用方决定是否渲染进度圈）。
+    /// 无上限或未分配额度时恒 0（无上限态及未拿到额度兜底态由调用方决定是否渲染进度圈）。
     /// </summary>
     public double DailyUsedPercent =>
         DailyForceLimit is > 0 and var limit
