@@ -122,25 +122,16 @@ namespace AIAssistantClient.Services
                     AppendAssistant("· " + name + " 不是支持的发票格式（PDF / jpg / png / webp / bmp），已跳过");
                     continue;
                 }
-                // This throws if the file has vanished; that error is logged and the file skipped,
-                // the same as a read failure inside the upload try.
-                long size;
-                try { size = new FileInfo(path).Length; }
-                catch (Exception ex)
-                {
-                    Logger.Error($"[Expense] 读取/上传失败 {name}: {ex.GetType().Name} {ex.Message}");
-                    AppendAssistant("· " + name + " 上传失败：" + ex.Message);
-                    continue;
-                }
-                if (size > InvoiceMaxBytes)
-                {
-                    Logger.Error($"[Expense] 发票过大 {name} ({size / 1024}KB)");
-                    AppendAssistant($"· {name} 超过 {InvoiceMaxBytes / 1024 / 1024}MB，请压缩后重新上传");
-                    continue;
-                }
-
                 try
                 {
+                    // This throws if the file has vanished; the catch below logs it and skips the file.
+                    long size = new FileInfo(path).Length;
+                    if (size > InvoiceMaxBytes)
+                    {
+                        Logger.Error($"[Expense] 发票过大 {name} ({size / 1024}KB)");
+                        AppendAssistant($"· {name} 超过 {InvoiceMaxBytes / 1024 / 1024}MB，请压缩后重新上传");
+                        continue;
+                    }
                     byte[] bytes = await File.ReadAllBytesAsync(path);
                     string ext = Path.GetExtension(path).TrimStart('.');
                     // A file with no extension never reaches here, since MimeOf sends it to
