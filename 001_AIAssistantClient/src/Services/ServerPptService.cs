@@ -627,11 +627,6 @@ public sealed class ServerPptService : INotifyPropertyChanged
         }
     }
 
-    public async Task<ServerPptTask?> FetchTaskAsync(string taskId)
-    {
-        return (await FetchTaskStateAsync(taskId)).task;
-    }
-
     /// <summary>Looks up a task and reports whether the server answered that it does not exist.</summary>
     private async Task<(ServerPptTask? task, bool gone)> FetchTaskStateAsync(string taskId)
     {
