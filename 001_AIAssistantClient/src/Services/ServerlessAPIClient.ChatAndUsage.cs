@@ -487,7 +487,7 @@ public partial class ServerlessAPIClient
         }
     }
 
-    /// <summary>余额汇总（GET /api/v2/balance/summary）：人民币余额 + 积分。失败返回 null。</summary>
+    /// <summary>余额汇总（GET /api/v2/balance/summary）：积分。失败返回 null。</summary>
     public async Task<UsageSummary?> FetchUsageSummaryAsync(string unionId)
     {
         if (string.IsNullOrEmpty(unionId)) return null;
@@ -505,7 +505,7 @@ public partial class ServerlessAPIClient
             }
             using var doc = JsonDocument.Parse(json);
             if (!doc.RootElement.TryGetProperty("data", out var data)) return null;
-            return new UsageSummary(ParseCny(data, "balance_cny"), GetIntOrNull(data, "total_points") ?? 0);
+            return new UsageSummary(GetIntOrNull(data, "total_points") ?? 0);
         }
         catch (Exception ex)
         {

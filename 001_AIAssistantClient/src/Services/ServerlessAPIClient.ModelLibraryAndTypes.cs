@@ -357,7 +357,7 @@ namespace AIAssistantClient.Services
     public record PricingEstimate(string Status, int? EstimatedSeconds, int? EstimatedForce);
 
     /// <summary>GET /api/v2/balance/summary 的返回值。</summary>
-    public record UsageSummary(double BalanceCNY, int TotalPoints);
+    public record UsageSummary(int TotalPoints);
 
     // ════════════════════════════════════════════
     // v1.7.0 裂变版登录重构数据模型
