@@ -210,7 +210,7 @@ public sealed class DesignWebControl : UserControl
         NavigationFailed?.Invoke(e.WebErrorStatus.ToString());
     }
 
-    /// <summary>导航前盖住旧画面，直到下一次导航完成。</summary>
+    /// <summary>导航前盖住旧画面，直到下一次导航完成（设计站换位置时等页面回 design.navigate.result）。</summary>
     public void ArmNavCover() => _cover.Visibility = Visibility.Visible;
 
     /// <summary>设计站里换位置：页面以 design.navigate.result 回 ok 或失败原因，20 秒没回按 timeout。</summary>
