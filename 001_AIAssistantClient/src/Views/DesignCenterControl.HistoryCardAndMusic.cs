@@ -231,7 +231,7 @@ public partial class DesignCenterControl : System.Windows.Controls.UserControl
             _selectedHistoryCard = card;
             _design.SelectedHistoryItem = capItem;
 
-            // Every left click, single or double, opens the preview.
+            // Every left click, single or double, opens the preview on release, unless it became a drag.
             if (e.ClickCount >= 1) previewPending = true;
         };
         card.MouseLeftButtonUp += (_, _) =>
