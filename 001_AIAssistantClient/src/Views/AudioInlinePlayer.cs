@@ -435,6 +435,8 @@ internal static class AudioInlinePlayer
             slider.PreviewMouseUp += (_, _) => { Seek(slider.Value); seeking = false; };
         }
 
+        void ShowPaused() { playing = false; playGlyph.Data = Geometry.Parse(PlayGeom); timer.Stop(); }
+
         void ToggleMedia()
         {
             if (playing)
@@ -456,7 +458,7 @@ internal static class AudioInlinePlayer
                     _pauseActive?.Invoke();
                 }
                 _active = media;
-                _pauseActive = () => { playing = false; playGlyph.Data = Geometry.Parse(PlayGeom); timer.Stop(); };
+                _pauseActive = ShowPaused;
                 try { media.Play(); } catch { /* ignore */ }
                 playing = true;
                 playGlyph.Data = Geometry.Parse(PauseGeom);
@@ -481,7 +483,7 @@ internal static class AudioInlinePlayer
                         // Here the other active card is paused only after this one starts;
                         // toggling pauses it first.
                         if (_active != null && _active != media) { try { _active.Pause(); } catch { } _pauseActive?.Invoke(); }
-                        _active = media; _pauseActive = () => { playing = false; playGlyph.Data = Geometry.Parse(PlayGeom); timer.Stop(); }; }
+                        _active = media; _pauseActive = ShowPaused; }
                     catch { /* ignore */ }
                 },
                 register => onTick = register,
