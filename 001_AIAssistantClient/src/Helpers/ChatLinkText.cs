@@ -164,8 +164,11 @@ namespace AIAssistantClient.Helpers
             return parts;
         }
 
+        /// <summary>裸 URL：到空白或全角标点（<see cref="IsUrlStopper"/> 的区段）为止。</summary>
+        internal const string BareUrlPattern = @"https?://[^\s\u3000-\u303F\u2010-\u203B\uFF01-\uFF0F\uFF1A-\uFF20\uFF3B-\uFF40\uFF5B-\uFF65]+";
+
         private static readonly System.Text.RegularExpressions.Regex BareUrl = new(
-            @"https?://[^\s\u3000-\u303F\u2010-\u203B\uFF01-\uFF0F\uFF1A-\uFF20\uFF3B-\uFF40\uFF5B-\uFF65]+",
+            BareUrlPattern,
             System.Text.RegularExpressions.RegexOptions.Compiled);
     }
 }

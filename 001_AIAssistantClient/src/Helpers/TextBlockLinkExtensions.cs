@@ -17,7 +17,7 @@ public static class TextBlockLinkExtensions
     /// <see cref="ChatLinkText.IsUrlStopper"/>), so trailing ASCII punctuation such as a full stop
     /// or closing bracket becomes part of the link.
     /// </summary>
-    private static readonly Regex UrlRegex = new(@"https?://[^\s\u3000-\u303F\u2010-\u203B\uFF01-\uFF0F\uFF1A-\uFF20\uFF3B-\uFF40\uFF5B-\uFF65]+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex UrlRegex = new(ChatLinkText.BareUrlPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>文本里的 URL 会被自动转成 Hyperlink；每次变化先清空现有 Inlines。</summary>
     public static readonly DependencyProperty LinkAwareTextProperty =
