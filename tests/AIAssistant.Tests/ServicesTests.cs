@@ -295,13 +295,15 @@ public class ServicesTests : IDisposable
             null, (_, _) => { }, "test-pc");
 
         await syncer.BindAsync(first);
-        var old = syncer.WatchOf(7)!;
+        var watches = (Dictionary<long, PersonaBindingSync>)typeof(PersonaFolderSyncer)
+            .GetField("_watches", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(syncer)!;
+        var old = watches[7];
         for (var i = 0; i < 100 && !old.WatcherAlive; i++) await Task.Delay(50);
         Assert.True(old.WatcherAlive);
         root = second;
         await syncer.BindAsync(second);
 
-        Assert.Equal(second, syncer.WatchOf(7)!.Root);
+        Assert.Equal(second, watches[7].Root);
         Assert.False(old.WatcherAlive);
     }
 

@@ -280,7 +280,6 @@ public sealed class PersonaFolderSyncer : IDisposable
     }
 
     public void EmitStatus() => Emit(PersonaLocalFolderEvent.Status(Watching));
-    internal PersonaBindingSync? WatchOf(long id) { lock (_gate) return _watches.TryGetValue(id, out var w) ? w : null; }
 
     // ---------------------------------------------------------------- 组件
 
