@@ -186,4 +186,24 @@ public class HelpersTests : IDisposable
         Assert.False(svc.Restore(handle, changes));
         Assert.Equal("two", File.ReadAllText(Path.Combine(_dir, "proj", "a.txt")));
     }
+
+    [Fact]
+    public async Task Undo_in_progress_ignores_a_second_undo_and_a_keep()
+    {
+        var a = Write("proj/a.txt", "one");
+        var handle = ProjectSnapshotService.Shared.Begin(Path.Combine(_dir, "proj"));
+        Write("proj/a.txt", "changed");
+        var vm = new AIAssistantClient.Views.FileChangeVm(new FileChangeData
+            { Handle = handle, Changes = ProjectSnapshotService.Shared.ComputeChanges(handle) });
+        var texts = new List<string>();
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.SettledText)) texts.Add(vm.SettledText); };
+
+        var undo = vm.UndoAsync();
+        Assert.True(vm.UndoAsync().IsCompleted);
+        vm.Keep();
+        await undo;
+        Assert.DoesNotContain("已保留本次改动", texts);
+        Assert.Equal("已撤销，文件恢复到任务前", vm.SettledText);
+        Assert.Equal("one", File.ReadAllText(a));
+    }
 }

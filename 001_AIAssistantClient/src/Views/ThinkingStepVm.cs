@@ -356,12 +356,14 @@ namespace AIAssistantClient.Views
         {
             // CanUndo fails once settled, so a settled change cannot be undone again.
             if (!CanUndo) return;
+            // Settled before the restore starts, so a second undo or a keep while it runs does
+            // nothing, and settled even when the restore fails, so undo is not offered again.
+            _data.Settled = true;
+            RaiseAll();
             // The restore runs off the UI thread. The await resumes on the caller's context before
-            // the state below is updated.
+            // the text below is updated.
             var ok = await System.Threading.Tasks.Task.Run(
                 () => Services.ProjectSnapshotService.Shared.Restore(_data.Handle, _data.Changes));
-            // The change is settled even when the restore fails, so undo is not offered again.
-            _data.Settled = true;
             _data.SettledText = ok ? "已撤销，文件恢复到任务前" : "撤销未完全成功，请检查文件";
             RaiseAll();
         }
